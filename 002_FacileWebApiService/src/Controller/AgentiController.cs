@@ -63,7 +63,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Helpers.RsaException e)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (OdbcException myerr)
@@ -71,7 +71,7 @@ namespace FacileWebApiService.Controller
 				int errorCode = 0;
 				if (myerr.Errors.Count > 0)
 					errorCode = myerr.Errors[0].NativeError;
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (HttpResponseException hre)
@@ -81,7 +81,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 		}
@@ -187,7 +187,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Helpers.RsaException e)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (OdbcException myerr)
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
 				int errorCode = 0;
 				if (myerr.Errors.Count > 0)
 					errorCode = myerr.Errors[0].NativeError;
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (HttpResponseException hre)
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 		}
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller
 		// Ricarica i dati dello elemento corrente dal database ed aggiorna l'oggetto locale
 
 		[HttpGet, Route("api/agenti/get/{codice}")]
-		[HttpGet, Route("api/agenti/get/{codice}/{joined}")]
+		[Route("api/agenti/get/{codice}/{joined}")]
 		public Helpers.FacileJson<Models.AgentiDb> Get(int codice, bool joined = false)
 		{
 			try
@@ -245,7 +245,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Helpers.RsaException e)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (OdbcException myerr)
@@ -253,7 +253,7 @@ namespace FacileWebApiService.Controller
 				int errorCode = 0;
 				if (myerr.Errors.Count > 0)
 					errorCode = myerr.Errors[0].NativeError;
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (HttpResponseException hre)
@@ -263,7 +263,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 		}
@@ -282,9 +282,9 @@ namespace FacileWebApiService.Controller
 		//		data = data di partenza per record da aggiornare, null = tutti
 
 		[HttpGet, Route("api/agenti/getforsync")]
-		[HttpGet, Route("api/agenti/getforsync/{limit}")]
-		[HttpGet, Route("api/agenti/getforsync/{limit}/{offset}")]
-		[HttpGet, Route("api/agenti/getforsync/{limit}/{offset}/{data}")]
+		[Route("api/agenti/getforsync/{limit}")]
+		[Route("api/agenti/getforsync/{limit}/{offset}")]
+		[Route("api/agenti/getforsync/{limit}/{offset}/{data}")]
 		public Helpers.FacileJson<Models.AgentiDb> GetForSync(int limit = 0, int offset = 0, DateTime? data = null)
 		{
 			try
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Helpers.RsaException e)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (OdbcException myerr)
@@ -343,7 +343,7 @@ namespace FacileWebApiService.Controller
 				int errorCode = 0;
 				if (myerr.Errors.Count > 0)
 					errorCode = myerr.Errors[0].NativeError;
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 			catch (HttpResponseException hre)
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 		}
@@ -403,22 +403,22 @@ namespace FacileWebApiService.Controller
 
 						try
 						{
-							Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(ref cmd, Models.AgentiDb.Write, Helpers.DbMessage.Write, ref copy, ref res, false, false);
+							Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(ref cmd, Models.AgentiDb.Write, Helpers.DbMessage.DB_BULK_INS, ref copy, ref res, false, false);
 						}
 						catch (Helpers.RsaException e)
 						{
-							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                         }
 						catch (OdbcException myerr)
                         {
 							int errorCode = 0;
 							if (myerr.Errors.Count > 0)
 								errorCode = myerr.Errors[0].NativeError;
-							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                         }
 						catch (Exception err)
 						{
-							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+							sync.ex = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 						}
 						finally
 						{
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Helpers.RsaException e)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (OdbcException myerr)
@@ -445,7 +445,7 @@ namespace FacileWebApiService.Controller
                 int errorCode = 0;
                 if (myerr.Errors.Count > 0)
                     errorCode = myerr.Errors[0].NativeError;
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (HttpResponseException hre)
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception err)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
         }
@@ -522,7 +522,7 @@ namespace FacileWebApiService.Controller
 
                         // Aggiorna il record dell'oggetto con la connessione appena aperta
 
-                        Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(ref cmd, Models.AgentiDb.Write, Helpers.DbMessage.Insert, ref insertItem, ref res, true, false);
+                        Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(ref cmd, Models.AgentiDb.Write, Helpers.DbMessage.DB_INSERT, ref insertItem, ref res, true, false);
                         
                         // Salva l'ultimo id ottenuto per le prossime insert...
 
@@ -541,7 +541,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Helpers.RsaException e)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (OdbcException myerr)
@@ -549,7 +549,7 @@ namespace FacileWebApiService.Controller
                 int errorCode = 0;
                 if (myerr.Errors.Count > 0)
                     errorCode = myerr.Errors[0].NativeError;
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (HttpResponseException hre)
@@ -559,7 +559,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception err)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
         }
@@ -611,7 +611,7 @@ namespace FacileWebApiService.Controller
 
 	            // perform the real update on the database (allocate itself the connection)
 
-	            Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.Update, ref updateItem, ref res, true);
+	            Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.DB_UPDATE, ref updateItem, ref res, true);
 
                 // Restituisce l'oggetto aggiornato sullo stream di risposta
 
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Helpers.RsaException e)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (OdbcException myerr)
@@ -631,7 +631,7 @@ namespace FacileWebApiService.Controller
                 int errorCode = 0;
                 if (myerr.Errors.Count > 0)
                     errorCode = myerr.Errors[0].NativeError;
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (HttpResponseException hre)
@@ -641,7 +641,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
 			}
 		}
@@ -705,7 +705,7 @@ namespace FacileWebApiService.Controller
 
 	            // perform the real update on the database (allocate itself the connection)
 
-	            Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.Update, ref updateItem, ref res, true);
+	            Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.DB_UPDATE, ref updateItem, ref res, true);
 
                 // Restituisce l'oggetto aggiornato sullo stream di risposta
 
@@ -717,7 +717,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Helpers.RsaException e)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (OdbcException myerr)
@@ -725,7 +725,7 @@ namespace FacileWebApiService.Controller
 				int errorCode = 0;
 				if (myerr.Errors.Count > 0)
 					errorCode = myerr.Errors[0].NativeError;
-				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+				Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (HttpResponseException hre)
@@ -735,7 +735,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception err)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
         }
@@ -761,18 +761,18 @@ namespace FacileWebApiService.Controller
 
 				object res = null;
 
-				Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.Delete, ref deleted, ref res);
+				Helpers.DbUtils.SqlWrite<Models.AgentiDb, object>(Models.AgentiDb.Write, Helpers.DbMessage.DB_DELETE, ref deleted, ref res);
             }
             catch (Helpers.RsaException e)
             {
                 if (e.ErrorCode == Helpers.RsaException.CancelErr)
                 {
-                    Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                    Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, m);
                 }
                 else
                 {
-                    Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RsaErrorCode, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+                    Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
                 }
             }
@@ -781,7 +781,7 @@ namespace FacileWebApiService.Controller
                 int errorCode = 0;
                 if (myerr.Errors.Count > 0)
                     errorCode = myerr.Errors[0].NativeError;
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.OdbcErrorCode, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, errorCode, myerr.Message, myerr.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
             catch (HttpResponseException hre)
@@ -791,7 +791,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception err)
             {
-                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GenericException, 0, err.Message, err.StackTrace, null, null, null);
+                Helpers.RsaResponse m = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, m);
             }
         }

@@ -23,7 +23,7 @@ namespace FacileWebApiService.Controller
     /// Cross-origin calls are accepted from any origin, with any header and any method.
     /// </summary>
     [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class AllegatiController : EvrerenApiController
+    public class AllegatiController : RsaApiController
     {
         #region snippet
         // GET api/allegati/blank
@@ -36,7 +36,7 @@ namespace FacileWebApiService.Controller
         public FacileJson<AllegatiDb> Blank()
         {
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
@@ -69,10 +69,10 @@ namespace FacileWebApiService.Controller
                     reader.Close();
                     connection.Close();
                 }
-            } catch (EvrerenException eEvreren) {
+            } catch (RsaException eEvreren) {
                 // Application errors carry their own error code and stack trace into the response
                 // body, with status 500.
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 // Database errors are wrapped with type Data and the first native error code, and
@@ -83,7 +83,7 @@ namespace FacileWebApiService.Controller
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 // HttpResponseException already carries its intended status. It is only logged and
@@ -93,7 +93,7 @@ namespace FacileWebApiService.Controller
             } catch (Exception e) {
                 // Any other exception becomes a Generic response with code 0 and status 500. This
                 // catch must stay last.
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -118,7 +118,7 @@ namespace FacileWebApiService.Controller
         public FacileJson<AllegatiDb> Get(short tipo, int numero, bool partial = true)
         {
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
@@ -169,21 +169,21 @@ namespace FacileWebApiService.Controller
                     reader.Close();
                     connection.Close();
                 }
-            } catch (EvrerenException eEvreren) {
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+            } catch (RsaException eEvreren) {
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 int nativeError = 0;
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -208,7 +208,7 @@ namespace FacileWebApiService.Controller
         public FacileJson<AllegatiDb> GetById(int anno, int codice, bool partial = true)
         {
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
@@ -238,21 +238,21 @@ namespace FacileWebApiService.Controller
                     reader.Close();
                     connection.Close();
                 }
-            } catch (EvrerenException eEvreren) {
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+            } catch (RsaException eEvreren) {
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 int nativeError = 0;
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Invalid input value");
             }
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
@@ -368,7 +368,7 @@ namespace FacileWebApiService.Controller
                         object extra = null;
                         // The insert is made with the last flag set to true. Each file becomes its
                         // own record, linked to tipo and num.
-                        DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.Insert, ref rec, ref extra, true);
+                        DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_INSERT, ref rec, ref extra, true);
                         // Read the code back from rec after the write so the next file in the same
                         // request gets the following number. With a maximum of 41 and three files,
                         // the codes are 42, 43 and 44.
@@ -380,21 +380,21 @@ namespace FacileWebApiService.Controller
                     // The connection is closed after all files are processed.
                     connection.Close();
                 }
-            } catch (EvrerenException eEvreren) {
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+            } catch (RsaException eEvreren) {
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 int nativeError = 0;
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non valido");
             }
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 // The body record itself is written and returned. Fields the client leaves out
                 // keep the defaults of a freshly deserialized AllegatiDb.
@@ -517,25 +517,25 @@ namespace FacileWebApiService.Controller
                     rec.all_data = Convert.FromBase64String(Encoding.Default.GetString(rec.all_data));
                 }
                 // The partial flag from the route is passed straight to the write.
-                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.Update, ref rec, ref extra, partial);
+                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extra, partial);
                 if (json.Data == null) json.Data = new List<AllegatiDb>();
                 json.Data.Add(rec);
                 json.RecordsTotal++;
-            } catch (EvrerenException eEvreren) {
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+            } catch (RsaException eEvreren) {
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 int nativeError = 0;
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -628,7 +628,7 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non valido");
             }
             FacileJson<AllegatiDb> json = new FacileJson<AllegatiDb>();
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try {
                 // rec starts empty and is filled by Search. Its values are what the patch is
                 // merged into.
@@ -654,25 +654,25 @@ namespace FacileWebApiService.Controller
                 }
                 // The merged record is written back as an update. The returned record shows the
                 // stored values combined with the patched ones.
-                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.Update, ref rec, ref extra, partial);
+                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extra, partial);
                 if (json.Data == null) json.Data = new List<AllegatiDb>();
                 json.Data.Add(rec);
                 json.RecordsTotal++;
-            } catch (EvrerenException eEvreren) {
-                EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+            } catch (RsaException eEvreren) {
+                RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
             } catch (OdbcException eOdbc) {
                 int nativeError = 0;
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
             return json;
@@ -693,7 +693,7 @@ namespace FacileWebApiService.Controller
         [Route("api/allegati/delete/{anno}/{codice}")]
         public void Delete(int anno, int codice)
         {
-            // Eccezioni gestibili: HttpResponseException, HttpRequestException, EvrerenException, OdbcException, Exception
+            // Eccezioni gestibili: HttpResponseException, HttpRequestException, RsaException, OdbcException, Exception
             try  {
                 AllegatiDb rec = new AllegatiDb();
                 OdbcCommand cmd = null;
@@ -704,18 +704,18 @@ namespace FacileWebApiService.Controller
                 }
                 object extra = null;
                 // The delete is issued with the record found by Search and the last flag false.
-                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.Delete, ref rec, ref extra, false);
-            } catch (EvrerenException eEvreren) {
+                DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_DELETE, ref rec, ref extra, false);
+            } catch (RsaException eEvreren) {
                 // CancelErr means the record cannot be removed. It is reported as 403, matching
-                // "non cancellata a causa di dipendenze". Every other EvrerenException becomes
+                // "non cancellata a causa di dipendenze". Every other RsaException becomes
                 // 500.
-                if (eEvreren.ErrorCode == EvrerenException.CancelErr) {
-                    EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+                if (eEvreren.ErrorCode == RsaException.CancelErr) {
+                    RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, HttpResponse);
                 } else {
                     // Only CancelErr is treated as a dependency refusal. Other application errors
                     // keep status 500.
-                    EvrerenResponse HttpResponse = new EvrerenResponse(ExceptionsType.Evreren, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
+                    RsaResponse HttpResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, eEvreren.GetError(), eEvreren.Message, eEvreren.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, HttpResponse);
                 }
             } catch (OdbcException eOdbc) {
@@ -723,13 +723,13 @@ namespace FacileWebApiService.Controller
                 if (eOdbc.Errors.Count > 0) {
                     nativeError = eOdbc.Errors[0].NativeError;
                 }
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Data, nativeError, eOdbc.Message, eOdbc.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, eOdbc.Message, eOdbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             } catch (HttpResponseException eRHttp) {
                 Log.Error("Generata HttpResponseException non gestita : " + eRHttp.GetType().FullName + ": " + eRHttp.Message + "\n" + eRHttp.StackTrace + "\n\n");
                 throw;
             } catch (Exception e) {
-                EvrerenResponse Response = new EvrerenResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse Response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Response);
             }
         }

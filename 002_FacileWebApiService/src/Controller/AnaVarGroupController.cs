@@ -36,7 +36,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException pexc)
             {
-                var resp = new RsaResponse(ExceptionsType.Rsa, pexc.GetError(), pexc.Message, pexc.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, pexc.GetError(), pexc.Message, pexc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException pexc)
@@ -45,7 +45,7 @@ namespace FacileWebApiService.Controller
                 // no error entries.
                 int code = 0;
                 if (pexc.Errors.Count > 0) code = pexc.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.Odbc, code, pexc.Message, pexc.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, pexc.Message, pexc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException pexc)
@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception pexc)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, pexc.Message, pexc.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, pexc.Message, pexc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -112,7 +112,7 @@ namespace FacileWebApiService.Controller
                     // Insert goes through DbUtils.SqlWrite with its own connection setup, while
                     // the read-back below uses cmd on conn; the record is returned only if that
                     // search finds it.
-                    DbUtils.SqlWrite(AnaVarGrDb.Write, DbMessage.Insert, ref nuovo, ref outParam);
+                    DbUtils.SqlWrite(AnaVarGrDb.Write, DbMessage.DB_INSERT, ref nuovo, ref outParam);
 
                     // Search refreshes nuovo by reference, so the response carries the stored row
                     // rather than the posted values.
@@ -128,14 +128,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException pexc)
             {
-                var resp = new RsaResponse(ExceptionsType.Rsa, pexc.GetError(), pexc.Message, pexc.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, pexc.GetError(), pexc.Message, pexc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException pexc)
             {
                 int code = 0;
                 if (pexc.Errors.Count > 0) code = pexc.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.Odbc, code, pexc.Message, pexc.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, pexc.Message, pexc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException pexc)
@@ -147,7 +147,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception pexc)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, pexc.Message, pexc.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, pexc.Message, pexc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 

@@ -31,7 +31,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -41,7 +41,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -103,7 +103,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -111,7 +111,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -121,7 +121,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -174,7 +174,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -182,7 +182,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -240,7 +240,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -248,7 +248,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -258,7 +258,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -305,7 +305,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -313,7 +313,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -323,7 +323,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -381,7 +381,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -389,7 +389,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -453,18 +453,18 @@ namespace FacileWebApiService.Controller
                         }
                         catch (RsaException exa)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                         }
                         catch (OdbcException exo)
                         {
                             int nativeError = 0;
                             if (exo.Errors.Count > 0)
                                 nativeError = exo.Errors[0].NativeError;
-                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -482,7 +482,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -490,7 +490,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -562,7 +562,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -580,7 +580,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -631,7 +631,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -641,7 +641,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fj;
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exa)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException exo)
@@ -703,7 +703,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -713,7 +713,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fj;
@@ -735,7 +735,7 @@ namespace FacileWebApiService.Controller
                 object extra = null;
                 // The delete is logical: the row is kept and marked through DB_LOGIC_DELETE, so
                 // sync readers can still see it.
-                DbUtils.SqlWrite(ArtTaxonsDb.Write, DbMessage.DB_LOGIC_DELETE, ref n, ref extra, false);
+                DbUtils.SqlWrite(ArtTaxonsDb.Write, DbMessage.DB_DELETE, ref n, ref extra, false);
             }
             catch (RsaException exa)
             {
@@ -743,12 +743,12 @@ namespace FacileWebApiService.Controller
                 // client tell a refused delete apart from a failure.
                 if (exa.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, resp);
                 }
                 else
                 {
-                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_APP, exa.GetError(), exa.Message, exa.GetStackTrace());
+                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exa.GetError(), exa.Message, exa.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -757,7 +757,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if (exo.Errors.Count > 0)
                     nativeError = exo.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_DB, nativeError, exo.Message, exo.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ha)
@@ -767,7 +767,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXC_GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

@@ -40,7 +40,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException)
@@ -60,7 +60,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -166,7 +166,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -177,7 +177,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -187,7 +187,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -230,7 +230,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -314,7 +314,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -325,7 +325,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -485,7 +485,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -496,7 +496,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -617,7 +617,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -628,7 +628,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -638,7 +638,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -834,7 +834,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -845,7 +845,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -855,7 +855,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1061,7 +1061,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1072,7 +1072,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1082,7 +1082,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -1134,7 +1134,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1145,7 +1145,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1155,7 +1155,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1195,11 +1195,11 @@ namespace FacileWebApiService.Controller
 					try
 					{
 						object? extra = null;
-						DbUtils.SqlWrite(ref cmd, ArtAnagDb.Write, DbMessage.Sync, ref anag, ref extra);
+						DbUtils.SqlWrite(ref cmd, ArtAnagDb.Write, DbMessage.DB_BULK_INS, ref anag, ref extra);
 					}
 					catch (RsaException err)
 					{
-						table.ex = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+						table.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 					}
 					catch (OdbcException err)
 					{
@@ -1209,11 +1209,11 @@ namespace FacileWebApiService.Controller
 							nativeErr = err.Errors[0].NativeError;
 						}
 
-						table.ex = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+						table.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 					}
 					catch (Exception err)
 					{
-						table.ex = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+						table.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 					}
 					finally
 					{
@@ -1231,7 +1231,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1242,7 +1242,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1252,7 +1252,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1354,7 +1354,7 @@ namespace FacileWebApiService.Controller
 					}
 
 					object? extra = null;
-					DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Insert, ref anag, ref extra, joined);
+					DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_INSERT, ref anag, ref extra, joined);
 					if (joined)
 					{
 						ArtAnagDb.ReadRelated(ref cmd, ref anag, nazione, deposito, sezione, idxtag, codcol);
@@ -1373,7 +1373,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1384,7 +1384,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1394,7 +1394,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1448,7 +1448,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				object? extra = null;
-				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Edit, ref anag, ref extra, joined);
+				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_UPDATE, ref anag, ref extra, joined);
 				if (joined)
 				{
 					ArtAnagDb.ReadRelated(ref cmd, ref anag, nazione, deposito, sezione, idxtag, codcol);
@@ -1465,7 +1465,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1476,7 +1476,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1486,7 +1486,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1540,7 +1540,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				object? extra = null;
-				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Edit, ref item, ref extra);
+				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_UPDATE, ref item, ref extra);
 				cmd = null;
 				if (!ArtAnagDb.Search(ref cmd, item.ana_codice, ref item, true))
 				{
@@ -1557,7 +1557,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1568,7 +1568,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1578,7 +1578,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 
@@ -1604,18 +1604,18 @@ namespace FacileWebApiService.Controller
 				}
 
 				object? extra = null;
-				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Delete, ref item, ref extra);
+				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_DELETE, ref item, ref extra);
 			}
 			catch (RsaException err)
 			{
 				if (err.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, rsaResponse);
 				}
 				else
 				{
-					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 				}
 			}
@@ -1627,7 +1627,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1637,7 +1637,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -1722,7 +1722,7 @@ namespace FacileWebApiService.Controller
 				nuovo.ana_last_web_update = null;
 				
 				object? extra = null;
-				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Insert, ref nuovo, ref extra, true);
+				DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_INSERT, ref nuovo, ref extra, true);
 				resp.Data.Add(nuovo);
 				resp.RecordsTotal++;
 				
@@ -1755,14 +1755,14 @@ namespace FacileWebApiService.Controller
 						listino.lis_sco5 = itemListino.lis_sco5;
 						listino.lis_sco6 = itemListino.lis_sco6;
 						listino.lis_sco7 = itemListino.lis_sco7;
-						DbUtils.SqlWrite(ListiniDb.Write, DbMessage.Edit, ref listino, ref extra);
+						DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_UPDATE, ref listino, ref extra);
 					}
 					else
 					{
 						ListiniDb listinonew = itemListino;
 						listinonew.lis_last_web_update = null;
 						listinonew.lis_art = nuovo.ana_codice;
-						DbUtils.SqlWrite(ListiniDb.Write, DbMessage.Insert, ref listinonew, ref extra);
+						DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_INSERT, ref listinonew, ref extra);
 					}
 				}
 				
@@ -1770,7 +1770,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Rsa, err.GetError(), err.Message, err.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException err)
@@ -1781,7 +1781,7 @@ namespace FacileWebApiService.Controller
 					nativeErr = err.Errors[0].NativeError;
 				}
 
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, nativeErr, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException error)
@@ -1791,7 +1791,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception err)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, err.Message, err.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 

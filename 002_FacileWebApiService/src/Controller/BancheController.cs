@@ -11,7 +11,7 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class BancheController : RsaApiController {
 
         [HttpGet]
@@ -38,20 +38,20 @@ namespace FacileWebApiService.Controller {
                     return Risposta;
                 }
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -115,20 +115,20 @@ namespace FacileWebApiService.Controller {
                     return Risposta;
                 }
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -149,20 +149,20 @@ namespace FacileWebApiService.Controller {
                 }
                 return Risposta;
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -202,20 +202,20 @@ namespace FacileWebApiService.Controller {
                     return Risposta;
                 }
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -244,17 +244,17 @@ namespace FacileWebApiService.Controller {
                         Sync.codice = Obj.ban_codice;
                         try {
                             object retObj = null;
-                            DbUtils.SqlWrite(ref SqlCommand, BancheDb.Write, DbMessage.UpdateFromSync, ref Obj, ref retObj);
+                            DbUtils.SqlWrite(ref SqlCommand, BancheDb.Write, DbMessage.DB_BULK_INS, ref Obj, ref retObj);
                         } catch (RsaException exr) {
-                            Sync.ex = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                            Sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                         } catch (OdbcException exd) {
                             int err = 0;
                             if (exd.Errors.Count > 0) {
                                 err = exd.Errors[0].NativeError;
                             }
-                            Sync.ex = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                            Sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                         } catch (Exception ex) {
-                            Sync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            Sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         } finally {
                             if (Risposta.Data == null) {
                                 Risposta.Data = new List<TableSync>();
@@ -267,20 +267,20 @@ namespace FacileWebApiService.Controller {
                     return Risposta;
                 }
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -313,7 +313,7 @@ namespace FacileWebApiService.Controller {
                                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                             }
                         } else {
-                            DbUtils.SqlWrite(BancheDb.Write, DbMessage.InsertNew, ref Obj, ref retObj);
+                            DbUtils.SqlWrite(BancheDb.Write, DbMessage.DB_INSERT, ref Obj, ref retObj);
                             id = Obj.ban_codice;
                             if (Risposta.Data == null) {
                                 Risposta.Data = new List<BancheDb>();
@@ -326,20 +326,20 @@ namespace FacileWebApiService.Controller {
                     return Risposta;
                 }
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -368,7 +368,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 object retObj = null;
-                DbUtils.SqlWrite(BancheDb.Write, DbMessage.UpdateFromWeb, ref Obj, ref retObj);
+                DbUtils.SqlWrite(BancheDb.Write, DbMessage.DB_UPDATE, ref Obj, ref retObj);
                 if (Risposta.Data == null) {
                     Risposta.Data = new List<BancheDb>();
                 }
@@ -376,20 +376,20 @@ namespace FacileWebApiService.Controller {
                 Risposta.RecordsTotal++;
                 return Risposta;
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 object retObj = null;
-                DbUtils.SqlWrite(BancheDb.Write, DbMessage.UpdateFromWeb, ref NewObj, ref retObj);
+                DbUtils.SqlWrite(BancheDb.Write, DbMessage.DB_UPDATE, ref NewObj, ref retObj);
                 if (Risposta.Data == null) {
                     Risposta.Data = new List<BancheDb>();
                 }
@@ -431,20 +431,20 @@ namespace FacileWebApiService.Controller {
                 Risposta.RecordsTotal++;
                 return Risposta;
             } catch (RsaException exr) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (OdbcException exd) {
                 int err = 0;
                 if (exd.Errors.Count > 0) {
                     err = exd.Errors[0].NativeError;
                 }
-                RsaResponse er = new RsaResponse(ExceptionsType.Db, err, exd.Message, exd.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse er = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
             }
         }
@@ -457,27 +457,27 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 }
                 object retObj = null;
-                DbUtils.SqlWrite(BancheDb.Write, DbMessage.Delete, ref NewObj, ref retObj);
+                DbUtils.SqlWrite(BancheDb.Write, DbMessage.DB_DELETE, ref NewObj, ref retObj);
             } catch (RsaException exr) {
                 RsaResponse err;
                 if (exr.ErrorCode == RsaException.CancelErr) {
-                    err = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err);
                 }
-                err = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             } catch (OdbcException exd) {
                 int error = 0;
                 if (exd.Errors.Count > 0) {
                     error = exd.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Db, error, exd.Message, exd.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, exd.Message, exd.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             } catch (HttpResponseException exh) {
                 Log.Error("Generata HttpResponseException non gestita : " + exh.GetType().FullName + ": " + exh.Message + "\n" + exh.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

@@ -40,7 +40,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -51,7 +51,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -63,7 +63,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -171,7 +171,7 @@ public class BarcodeController : RsaApiController
       }
       catch (RsaException e)
       {
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (OdbcException e)
@@ -181,7 +181,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (HttpResponseException ex)
@@ -191,7 +191,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -239,7 +239,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -249,7 +249,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -259,7 +259,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -294,7 +294,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -304,7 +304,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -314,7 +314,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -380,7 +380,7 @@ public class BarcodeController : RsaApiController
       }
       catch (RsaException e)
       {
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (OdbcException e)
@@ -390,7 +390,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (HttpResponseException ex)
@@ -400,7 +400,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -449,11 +449,11 @@ public class BarcodeController : RsaApiController
 					{
 						string log = null;
 						// All rows share one command on one connection, opened once for the batch.
-						DbUtils.SqlWrite(ref sqlCmd, BarcodeDb.Write, DbMessage.Sync, ref fill, ref log);
+						DbUtils.SqlWrite(ref sqlCmd, BarcodeDb.Write, DbMessage.DB_BULK_INS, ref fill, ref log);
 					}
 					catch (RsaException e)
 					{
-						keys.ex = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+						keys.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 					}
 					catch (OdbcException e)
 					{
@@ -462,11 +462,11 @@ public class BarcodeController : RsaApiController
 						{
 							code = e.Errors[0].NativeError;
 						}
-						keys.ex = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+						keys.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 					}
 					catch (Exception e)
 					{
-						keys.ex = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+						keys.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 					}
 					if (response.Data == null)
 					{
@@ -480,7 +480,7 @@ public class BarcodeController : RsaApiController
       }
       catch (RsaException e)
       {
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (OdbcException e)
@@ -490,7 +490,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       }
       catch (HttpResponseException ex)
@@ -500,7 +500,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -549,7 +549,7 @@ public class BarcodeController : RsaApiController
 				{
 					// Each valid row is inserted separately. An exception on any row aborts the
 					// rest, and rows already inserted stay written.
-					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Insert, ref fill, ref log, skipUpdateTimestamp: true);
+					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_INSERT, ref fill, ref log, skipUpdateTimestamp: true);
 					if (response.Data == null)
 					{
 						response.Data = new List<BarcodeDb>();
@@ -561,7 +561,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -571,7 +571,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -581,7 +581,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -623,7 +623,7 @@ public class BarcodeController : RsaApiController
 		        	// SqlWrite as the ref argument instead of null.
 		        	newKey = id;
 		        }
-				DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Update, ref fill, ref newKey, skipUpdateTimestamp: true);
+				DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref newKey, skipUpdateTimestamp: true);
 				if (response.Data == null)
 				{
 					response.Data = new List<BarcodeDb>();
@@ -633,7 +633,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -643,7 +643,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -653,7 +653,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -701,7 +701,7 @@ public class BarcodeController : RsaApiController
 	        				throw CreateHttpResponseException (HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 	        		}
 					string log = null;
-					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Update, ref fill, ref log, skipUpdateTimestamp: true);
+					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref log, skipUpdateTimestamp: true);
 					if (response.Data == null)
 					{
 						response.Data = new List<BarcodeDb>();
@@ -712,7 +712,7 @@ public class BarcodeController : RsaApiController
       	}
       	catch (RsaException e)
       	{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (OdbcException e)
@@ -722,7 +722,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -732,7 +732,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
 		return response;
@@ -756,7 +756,7 @@ public class BarcodeController : RsaApiController
 				else
 				{
 					string log = null;
-					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Delete, ref fill, ref log);
+					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_DELETE, ref fill, ref log);
 				}
       	}
       	catch (RsaException e)
@@ -765,12 +765,12 @@ public class BarcodeController : RsaApiController
       		// RsaException becomes a 500.
       		if (e.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 					throw CreateHttpResponseException (HttpStatusCode.Forbidden, rsaResponse);
       			}
 				else
 				{
-					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+					RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 					throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       			}
       	}
@@ -781,7 +781,7 @@ public class BarcodeController : RsaApiController
 			{
 				code = e.Errors[0].NativeError;
 			}
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Odbc, code, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
       	}
       	catch (HttpResponseException ex)
@@ -791,7 +791,7 @@ public class BarcodeController : RsaApiController
         }
 		catch (Exception e)
 		{
-			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+			RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 			throw CreateHttpResponseException (HttpStatusCode.InternalServerError, rsaResponse);
 		}
     }

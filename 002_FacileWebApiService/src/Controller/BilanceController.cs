@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message,
                     ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -60,7 +60,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorNumber = obcex.Errors[0].NativeError;
                 }
-                RsaResponse res = new RsaResponse(ExceptionsType.ODBCException, errorNumber, obcex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorNumber, obcex.Message,
                     obcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -72,7 +72,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,
                     ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -539,7 +539,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message,
                     ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorNumber = obcex.Errors[0].NativeError;
                 }
-                RsaResponse res = new RsaResponse(ExceptionsType.ODBCException, errorNumber, obcex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorNumber, obcex.Message,
                     obcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -562,7 +562,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message,
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,
                     ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }

@@ -65,14 +65,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
                 // The native code of the first ODBC error is reported, or 0 when the exception
                 // carries no error entries.
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -82,7 +82,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -127,12 +127,12 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -142,7 +142,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -165,12 +165,12 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -180,7 +180,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -227,7 +227,7 @@ namespace FacileWebApiService.Controller
                         cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = src.box_tipo;
                         cmd.Parameters.Add("@num", OdbcType.Int).Value = src.box_n_doc;
                         src.box_box = 1 + (int)Convert.ToInt64(cmd.ExecuteScalar());
-                        DbUtils.SqlWrite(BoxDb.Write, DbMessage.Add, ref src1, ref info);
+                        DbUtils.SqlWrite(BoxDb.Write, DbMessage.DB_INSERT, ref src1, ref info);
                         // Carrying the last written code forward keeps codes in the same request
                         // consecutive, without querying the maximum again.
                         maxCodice = src1.box_codice;
@@ -247,12 +247,12 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -288,7 +288,7 @@ namespace FacileWebApiService.Controller
                 if (src.box_codice != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 object info = null;
-                DbUtils.SqlWrite(BoxDb.Write, DbMessage.Set, ref src, ref info);
+                DbUtils.SqlWrite(BoxDb.Write, DbMessage.DB_UPDATE, ref src, ref info);
                 OdbcCommand cmd = null;
                 // Reading back after the write returns the stored values. A 404 here means no row
                 // with that code exists after the write.
@@ -301,12 +301,12 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -316,7 +316,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -347,7 +347,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 
                 object info = null;
-                DbUtils.SqlWrite(BoxDb.Write, DbMessage.Set, ref src, ref info);
+                DbUtils.SqlWrite(BoxDb.Write, DbMessage.DB_UPDATE, ref src, ref info);
                 // The command is reset so Search starts from a fresh command for the read-back.
                 cmd = null;
                 if (!BoxDb.Search(ref cmd, src.box_codice, ref src))
@@ -359,12 +359,12 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -374,7 +374,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             return result;
@@ -392,16 +392,16 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 
                 object info = null;
-                DbUtils.SqlWrite(BoxDb.Write, DbMessage.Delete, ref src, ref info);
+                DbUtils.SqlWrite(BoxDb.Write, DbMessage.DB_DELETE, ref src, ref info);
             }
             catch (RsaException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Odbc, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ex.Errors.Count > 0 ? ex.Errors[0].NativeError : 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException ex)
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }

@@ -53,7 +53,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -63,7 +63,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -73,7 +73,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -162,7 +162,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -172,7 +172,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -221,7 +221,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -295,7 +295,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -334,11 +334,11 @@ namespace FacileWebApiService.Controller
                         {
                             object other = null;
 
-                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.PostSync, ref obj, ref other);
+                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.DB_BULK_INS, ref obj, ref other);
                         }
                         catch (RsaException ex)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -347,11 +347,11 @@ namespace FacileWebApiService.Controller
                             {
                                 el = ex.Errors[0].NativeError;
                             }
-                            ts.ex = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
 
                         if (oRet.Data == null)
@@ -367,7 +367,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -387,7 +387,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -433,7 +433,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.Post, ref obj, ref other);
+                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.DB_INSERT, ref obj, ref other);
 
                             //aggiorno l'id
                             id = obj.can_codice;
@@ -453,7 +453,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -463,7 +463,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -473,7 +473,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(obj.can_desc)) throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.Put, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_UPDATE, ref obj, ref other);
 
                 if (oRet.Data == null)
                     oRet.Data = new List<CanaliDb>();
@@ -517,7 +517,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -527,7 +527,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -537,7 +537,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -575,7 +575,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(obj.can_desc)) throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.Put, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_UPDATE, ref obj, ref other);
 
                 if (oRet.Data == null)
                     oRet.Data = new List<CanaliDb>();
@@ -586,7 +586,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException ex)
@@ -596,7 +596,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -606,7 +606,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -623,18 +623,18 @@ namespace FacileWebApiService.Controller
 
                 object other = null;
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.Delete, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_DELETE, ref obj, ref other);
             }
             catch (RsaException ex)
             {
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.Forbidden, ret);
                 }
                 else
                 {
-                    var ret = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    var ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
                 }
             }
@@ -645,7 +645,7 @@ namespace FacileWebApiService.Controller
                 {
                     el = ex.Errors[0].NativeError;
                 }
-                var ret = new RsaResponse(ExceptionsType.Db, (int)el, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, (int)el, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException ex)
@@ -655,7 +655,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var ret = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                var ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, ret);
             }
         }

@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -158,7 +158,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -178,7 +178,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -208,7 +208,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -228,7 +228,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -294,7 +294,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -304,7 +304,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -314,7 +314,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -362,11 +362,11 @@ namespace FacileWebApiService.Controller
                         {
                             // write
                             object wr = null;
-                            DbUtils.SqlWrite(ref cmd, CapiAreaDb.Write, DbMessage.Upsert, ref record, ref wr);
+                            DbUtils.SqlWrite(ref cmd, CapiAreaDb.Write, DbMessage.DB_BULK_INS, ref record, ref wr);
                         }
                         catch (RsaException dbex)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                         }
                         catch (OdbcException dbex)
                         {
@@ -375,11 +375,11 @@ namespace FacileWebApiService.Controller
                             {
                                 npgErr = dbex.Errors[0].NativeError;
                             }
-                            sync.ex = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -395,7 +395,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -405,7 +405,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = ex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -415,7 +415,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -478,7 +478,7 @@ namespace FacileWebApiService.Controller
                         }
 
                         // write
-                        DbUtils.SqlWrite(ref cmd, CapiAreaDb.Write, DbMessage.Insert, ref record, ref wr);
+                        DbUtils.SqlWrite(ref cmd, CapiAreaDb.Write, DbMessage.DB_INSERT, ref record, ref wr);
 
                         lid = record.cpr_codice;
 
@@ -494,7 +494,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -504,7 +504,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -514,7 +514,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -559,7 +559,7 @@ namespace FacileWebApiService.Controller
 
                 // write
                 object wr = null;
-                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.Update, ref record, ref wr);
+                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.DB_UPDATE, ref record, ref wr);
 
                 if (fj.Data == null)
                 {
@@ -571,7 +571,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -581,7 +581,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -591,7 +591,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -646,7 +646,7 @@ namespace FacileWebApiService.Controller
 
                 // write
                 object wr = null;
-                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.Update, ref sv, ref wr);
+                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.DB_UPDATE, ref sv, ref wr);
 
                 if (fj.Data == null)
                 {
@@ -658,7 +658,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException dbex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrRsa, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, dbex.GetError(), dbex.Message, dbex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -668,7 +668,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -678,7 +678,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -700,18 +700,18 @@ namespace FacileWebApiService.Controller
 
                 // write
                 object wr = null;
-                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.Delete, ref record, ref wr);
+                DbUtils.SqlWrite(CapiAreaDb.Write, DbMessage.DB_DELETE, ref record, ref wr);
             }
             catch (RsaException rsaex)
             {
                 RsaResponse response;
                 if (rsaex.ErrorCode == RsaException.CancelErr)
                 {
-                    response = new RsaResponse(ExceptionsType.ErrRsa, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                    response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
                 // else
-                response = new RsaResponse(ExceptionsType.ErrRsa, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException dbex)
@@ -721,7 +721,7 @@ namespace FacileWebApiService.Controller
                 {
                     npgErr = dbex.Errors[0].NativeError;
                 }
-                var response = new RsaResponse(ExceptionsType.Odbc, npgErr, dbex.Message, dbex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, npgErr, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -731,7 +731,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.ErrGeneric, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

@@ -53,7 +53,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -63,7 +63,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -73,7 +73,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			if (json.RecordsTotal == 0)
@@ -104,7 +104,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -114,7 +114,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -124,7 +124,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			if (json.RecordsTotal == 0)
@@ -389,7 +389,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -409,7 +409,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			if (json.RecordsTotal == 0)
@@ -530,7 +530,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -540,7 +540,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 		}
@@ -700,7 +700,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -710,7 +710,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -720,7 +720,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			if (json.RecordsTotal == 0)
@@ -842,7 +842,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -852,7 +852,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -862,7 +862,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			if (json.RecordsTotal == 0)
@@ -984,7 +984,7 @@ namespace FacileWebApiService.Controller
 
 								// Write Doc
 								RegistroCronologico data = entry;
-								DbUtils.SqlWrite(ref cmd, RegistroCronologico.Write, DbMessage.Insert, ref data, ref result, true);
+								DbUtils.SqlWrite(ref cmd, RegistroCronologico.Write, DbMessage.DB_INSERT, ref data, ref result, true);
 								if (json.Data == null) json.Data = new List<RegistroCronologico>();
 								json.Data.Add(data);
 								json.RecordsTotal++;
@@ -996,7 +996,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1006,7 +1006,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1016,7 +1016,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1045,7 +1045,7 @@ namespace FacileWebApiService.Controller
 					object result = null;
 					/* Add movement sql */
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.InserRow, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_INSERT, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1053,7 +1053,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1063,7 +1063,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1073,7 +1073,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1163,7 +1163,7 @@ namespace FacileWebApiService.Controller
 								}
 							}
 
-							DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.Insert, ref art, ref result);
+							DbUtils.SqlWrite(ArtAnagDb.Write, DbMessage.DB_INSERT, ref art, ref result);
 						}
 
 						// Inserisci lotto se indicato
@@ -1182,7 +1182,7 @@ namespace FacileWebApiService.Controller
 								lot.lot_lotto = data.mov.mov_lotto;
 								lot.lot_scadenza = data.mov.mov_scadenza;
 								lot.lot_start = DateTime.Now;
-								DbUtils.SqlWrite(LottiDb.Write, DbMessage.Insert, ref lot, ref result);
+								DbUtils.SqlWrite(LottiDb.Write, DbMessage.DB_INSERT, ref lot, ref result);
 							}
 						}
 
@@ -1199,7 +1199,7 @@ namespace FacileWebApiService.Controller
 									{
 										string save_result = null;
 										barcode.bar_codart = art.ana_codice;
-										DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Update, ref barcode, ref save_result);
+										DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref barcode, ref save_result);
 									}
 								}
 								else
@@ -1209,7 +1209,7 @@ namespace FacileWebApiService.Controller
 									barcode.bar_barcode = data.bar_barcode;
 									barcode.bar_codart = art.ana_codice;
 									barcode.bar_qta = 1;
-									DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.Insert, ref barcode, ref save_result);
+									DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_INSERT, ref barcode, ref save_result);
 								}
 							}
 						}
@@ -1228,7 +1228,7 @@ namespace FacileWebApiService.Controller
 										SerialsDb sedb = new SerialsDb();
 										sedb.ser_cod_art = art.ana_codice;
 										sedb.ser_serial = seriale.Trim();
-										DbUtils.SqlWrite(SerialsDb.Write, DbMessage.Insert, ref sedb, ref result);
+										DbUtils.SqlWrite(SerialsDb.Write, DbMessage.DB_INSERT, ref sedb, ref result);
 									}
 								}
 							}
@@ -1240,7 +1240,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1250,7 +1250,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1260,7 +1260,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 		}
@@ -1287,7 +1287,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.UpdateRow, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1295,7 +1295,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1305,7 +1305,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1315,7 +1315,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1343,7 +1343,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.UpdateHeader, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1351,7 +1351,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1361,7 +1361,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1371,7 +1371,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1405,7 +1405,7 @@ namespace FacileWebApiService.Controller
 					{
 						object result = null;
 						RegistroCronologico data = entry;
-						DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.Update, ref data, ref result);
+						DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE, ref data, ref result);
 						if (json.Data == null) json.Data = new List<RegistroCronologico>();
 						json.Data.Add(data);
 						json.RecordsTotal++;
@@ -1414,7 +1414,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1424,7 +1424,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1434,7 +1434,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1466,7 +1466,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DeleteRow, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_DELETE, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1474,7 +1474,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1484,7 +1484,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1494,7 +1494,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			return json;
@@ -1517,16 +1517,16 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(System.Net.HttpStatusCode.NotFound, "Risorsa non trovata");
 				}
 				object result = null;
-				DbUtils.SqlWrite(CaricoMerciDb.Write, DbMessage.Cancel, ref head, ref result);
+				DbUtils.SqlWrite(CaricoMerciDb.Write, DbMessage.DB_DELETE, ref head, ref result);
 			}
 			catch (RsaException ex)
 			{
 				if (ex.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse forbidden = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+					RsaResponse forbidden = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, forbidden);
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (OdbcException ex)
@@ -1536,7 +1536,7 @@ namespace FacileWebApiService.Controller
 				{
 					nativeError = ex.Errors[0].NativeError;
 				}
-				RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 			catch (HttpResponseException ex)
@@ -1546,7 +1546,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
 		}

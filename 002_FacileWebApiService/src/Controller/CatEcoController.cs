@@ -55,7 +55,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -65,7 +65,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -77,7 +77,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -162,7 +162,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -174,7 +174,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -203,7 +203,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -289,7 +289,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -299,7 +299,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -311,7 +311,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -350,11 +350,11 @@ namespace FacileWebApiService.Controller
                         {
                             object o = null;
 
-                            DbUtils.SqlWrite<CatEcoDb, object>(ref oCmd, CatEcoDb.Write, DbMessage.CommitSync, ref item, ref o);
+                            DbUtils.SqlWrite<CatEcoDb, object>(ref oCmd, CatEcoDb.Write, DbMessage.DB_BULK_INS, ref item, ref o);
                         }
                         catch (RsaException exrsa)
                         {
-                            Risp.ex = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                            Risp.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
                         }
                         catch (OdbcException exodbc)
                         {
@@ -362,11 +362,11 @@ namespace FacileWebApiService.Controller
 
                             if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                            Risp.ex = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                            Risp.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
                         }
                         catch (Exception ex2)
                         {
-                            Risp.ex = new RsaResponse(ExceptionsType.Other, 0, ex2.Message, ex2.StackTrace);
+                            Risp.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex2.Message, ex2.StackTrace);
                         }
                         finally
                         {
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -405,7 +405,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -450,7 +450,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.CommitNew, ref item, ref o);
+                            DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.DB_INSERT, ref item, ref o);
                             candidato = item.eco_codice;
 
                             if (retVal.Data == null) retVal.Data = new List<CatEcoDb>();
@@ -466,7 +466,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -476,7 +476,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -514,7 +514,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(item.eco_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.CommitUpdate, ref item, ref o);
+                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.DB_UPDATE, ref item, ref o);
 
                 if (retVal.Data == null) retVal.Data = new List<CatEcoDb>();
 
@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -535,7 +535,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -547,7 +547,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(item.eco_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.CommitUpdate, ref item, ref o);
+                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.DB_UPDATE, ref item, ref o);
 
                 if (retVal.Data == null) retVal.Data = new List<CatEcoDb>();
 
@@ -589,7 +589,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exrsa)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -599,7 +599,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -611,7 +611,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -628,19 +628,19 @@ namespace FacileWebApiService.Controller
 
                 if (!CatEcoDb.Search(ref oCmd, id, ref item)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
-                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.CommitDelete, ref item, ref o);
+                DbUtils.SqlWrite(CatEcoDb.Write, DbMessage.DB_DELETE, ref item, ref o);
             }
             catch (RsaException exrsa)
             {
                 RsaResponse res;
                 if (exrsa.ErrorCode == RsaException.CancelErr)
                 {
-                    res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                    res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, res);
                 }
 
-                res = new RsaResponse(ExceptionsType.Rsa, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
+                res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exrsa.GetError(), exrsa.Message, exrsa.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -650,7 +650,7 @@ namespace FacileWebApiService.Controller
 
                 if (exodbc.Errors.Count > 0) nativeCode = exodbc.Errors[0].NativeError;
 
-                RsaResponse res = new RsaResponse(ExceptionsType.Odbc, nativeCode, exodbc.Message, exodbc.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeCode, exodbc.Message, exodbc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
@@ -662,7 +662,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse res = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }

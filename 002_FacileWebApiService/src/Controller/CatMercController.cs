@@ -53,14 +53,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -70,7 +70,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
 
@@ -161,14 +161,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -178,7 +178,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -207,14 +207,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -224,7 +224,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -286,14 +286,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -303,7 +303,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -338,21 +338,21 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object dummy = null;
-                            DbUtils.SqlWrite(ref sqlCmd, CatMercDb.Write, DbMessage.WriteNoUpdate, ref row, ref dummy);
+                            DbUtils.SqlWrite(ref sqlCmd, CatMercDb.Write, DbMessage.DB_BULK_INS, ref row, ref dummy);
                         }
                         catch (RsaException ex)
                         {
-                            rSync.ex = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                            rSync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
                             int code = 0;
                             if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                            rSync.ex = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                            rSync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            rSync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            rSync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -367,14 +367,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -384,7 +384,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -424,7 +424,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite(ref sqlCmd, CatMercDb.Write, DbMessage.WriteIns, ref row, ref dummy);
+                            DbUtils.SqlWrite(ref sqlCmd, CatMercDb.Write, DbMessage.DB_INSERT, ref row, ref dummy);
                             new_codice = row.mer_codice;
 
                             if (ret.Data == null) ret.Data = new List<CatMercDb>();
@@ -438,14 +438,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -482,7 +482,7 @@ namespace FacileWebApiService.Controller
                 if (string.IsNullOrWhiteSpace(row.mer_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object dummy = null;
-                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.WriteUpd, ref row, ref dummy);
+                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.DB_UPDATE, ref row, ref dummy);
                 if (ret.Data == null) ret.Data = new List<CatMercDb>();
                 ret.Data.Add(row);
                 ret.RecordsTotal++;
@@ -490,14 +490,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -507,7 +507,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller
                 if (string.IsNullOrWhiteSpace(row.mer_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object dummy = null;
-                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.WriteUpd, ref row, ref dummy);
+                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.DB_UPDATE, ref row, ref dummy);
                 if (ret.Data == null) ret.Data = new List<CatMercDb>();
                 ret.Data.Add(row);
                 ret.RecordsTotal++;
@@ -546,14 +546,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex)
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -581,18 +581,18 @@ namespace FacileWebApiService.Controller
                 if (!CatMercDb.Search(ref sqlCmd, id, ref row)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object dummy = null;
-                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.WriteDel, ref row, ref dummy);
+                DbUtils.SqlWrite(CatMercDb.Write, DbMessage.DB_DELETE, ref row, ref dummy);
             }
             catch (RsaException ex)
             {
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                    var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err);
                 }
                 else
                 {
-                    var err = new RsaResponse(ExceptionsType.Native, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                    var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
                 }
             }
@@ -600,7 +600,7 @@ namespace FacileWebApiService.Controller
             {
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, code, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -610,7 +610,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

@@ -111,7 +111,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -121,7 +121,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -133,7 +133,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -255,7 +255,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -265,7 +265,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -368,7 +368,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -378,7 +378,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -484,7 +484,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -494,7 +494,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -553,12 +553,12 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object conflitto = null;
-                            SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.CreateSync, ref instance, ref conflitto, false, false);
+                            SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.DB_BULK_INS, ref instance, ref conflitto, false, false);
                         }
                         #region Eccezioni
                         catch (RsaException rsa_expt)
                         {
-                            curr.ex = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                            curr.ex = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                         }
                         catch (OdbcException odbc_expt)
                         {
@@ -567,11 +567,11 @@ namespace FacileWebApiService.Controller
                             {
                                 icode = odbc_expt.Errors[0].NativeError;
                             }
-                            curr.ex = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                            curr.ex = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                         }
                         catch (Exception expt)
                         {
-                            curr.ex = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                            curr.ex = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                         }
                         finally
                         {
@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -598,7 +598,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -610,7 +610,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -668,7 +668,7 @@ namespace FacileWebApiService.Controller
                                 continue;
                             }
                         }
-                        SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.Create, ref instance, ref conf, true, false);
+                        SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.DB_INSERT, ref instance, ref conf, true, false);
                         // Primary key must be set
                         codice = instance.cau_codice;
                         if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
@@ -682,7 +682,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -704,7 +704,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -749,7 +749,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 object conf = null;
-                SqlWrite(CauMagaDb.Write, DbMessage.Modify, ref instance, ref conf, true);
+                SqlWrite(CauMagaDb.Write, DbMessage.DB_UPDATE, ref instance, ref conf, true);
                 if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
                 json.Data.Add(instance);
                 json.RecordsTotal++;
@@ -758,7 +758,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -768,7 +768,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -780,7 +780,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -839,7 +839,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                     }
                     object conf = null;
-                    SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.Modify, ref instance, ref conf, true, false);
+                    SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.DB_UPDATE, ref instance, ref conf, true, false);
                     if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
                     json.Data.Add(instance);
                     json.RecordsTotal++;
@@ -850,7 +850,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -860,7 +860,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -872,7 +872,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -904,7 +904,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     }
                     object conf = null;
-                    SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.Delete, ref instance, ref conf, false, false);
+                    SqlWrite(ref cmd, CauMagaDb.Write, DbMessage.DB_DELETE, ref instance, ref conf, false, false);
                     conn.Close();
                 }
             }
@@ -913,12 +913,12 @@ namespace FacileWebApiService.Controller
             {
                 if (rsa_expt.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                    RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err);
                 }
                 else 
                 {
-                    RsaResponse err = new RsaResponse(type: ExceptionsType.ProgrammErr, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                    RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
                 }
             }
@@ -929,7 +929,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.DatabaseErr, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -941,7 +941,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.IntSrvErr, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni

@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -66,7 +66,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -76,7 +76,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -188,7 +188,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -198,7 +198,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }
@@ -245,7 +245,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -254,7 +254,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -264,7 +264,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -297,7 +297,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -306,7 +306,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -316,7 +316,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -387,7 +387,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -447,11 +447,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object obj = null;
-                            DbUtils.SqlWrite<CauContDb, object>(ref cmd, CauContDb.Write, DbMessage.WR_INSFROMSYNC, ref e, ref obj);
+                            DbUtils.SqlWrite<CauContDb, object>(ref cmd, CauContDb.Write, DbMessage.DB_BULK_INS, ref e, ref obj);
                         }
                         catch (RsaException rsaerr)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                         }
                         catch (OdbcException sqle)
                         {
@@ -459,11 +459,11 @@ namespace FacileWebApiService.Controller
                             if (sqle.Errors.Count > 0)
                                 errcode = sqle.Errors[0].NativeError;
 
-                            ts.ex = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                         }
                         catch (Exception generic)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                         }
                         finally
                         {
@@ -481,7 +481,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -490,7 +490,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -553,7 +553,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.WR_POST, ref e, ref obj);
+                            DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.DB_INSERT, ref e, ref obj);
 
                             maxval = e.cac_codice;
 
@@ -574,7 +574,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -583,7 +583,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -593,7 +593,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -631,7 +631,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object obj = null;
-                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.WR_PUT, ref e, ref obj);
+                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.DB_UPDATE, ref e, ref obj);
 
                 OdbcCommand cmd = null;
                 if (!CauContDb.Search(ref cmd, e.cac_codice, ref e))
@@ -646,7 +646,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -655,7 +655,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -665,7 +665,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -710,7 +710,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object obj = null;
-                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.WR_PUT, ref e, ref obj);
+                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.DB_UPDATE, ref e, ref obj);
 
                 cmd = null;     // Usa transazione corrente se != null
                 if (!CauContDb.Search(ref cmd, e.cac_codice, ref e))
@@ -725,7 +725,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaerr)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -734,7 +734,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -744,7 +744,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -765,17 +765,17 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object obj = null;
-                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.WR_DELETE, ref e, ref obj);
+                DbUtils.SqlWrite<CauContDb, object>(CauContDb.Write, DbMessage.DB_DELETE, ref e, ref obj);
             }
             catch (RsaException rsaerr)
             {
                 if (rsaerr.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse msg1 = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                    RsaResponse msg1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, msg1);
                 }
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.RsaException, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+                RsaResponse msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException sqle)
@@ -784,7 +784,7 @@ namespace FacileWebApiService.Controller
                 if (sqle.Errors.Count > 0)
                     errcode = sqle.Errors[0].NativeError;
 
-                RsaResponse msg = new RsaResponse(ExceptionsType.OdbcException, errcode, sqle.Message, sqle.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, sqle.Message, sqle.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException httpe)
@@ -794,7 +794,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception generic)
             {
-                RsaResponse msg = new RsaResponse(ExceptionsType.GenericException, 0, generic.Message, generic.StackTrace);
+                RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }

@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class CenCostoController : RsaApiController
     {
 
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object o = null;
-                            DbUtils.SqlWrite(ref cm, CenCostoDb.Write, DbMessage.d_insert_sync, ref obj, ref o);
+                            DbUtils.SqlWrite(ref cm, CenCostoDb.Write, DbMessage.DB_BULK_INS, ref obj, ref o);
                         }
                         catch (RsaException ex)
                         {
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.d_insert, ref value2, ref o);
+                            DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.DB_INSERT, ref value2, ref o);
                             codice = value2.cco_codice;
                             ret.Data ??= new List<CenCostoDb>();
                             ret.Data.Add(value2);
@@ -435,7 +435,7 @@ namespace FacileWebApiService.Controller
 
                 var ret = new FacileJson<CenCostoDb>();
                 object o = null;
-                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.d_update, ref value2, ref o);
+                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.DB_UPDATE, ref value2, ref o);
                 ret.Data ??= new List<CenCostoDb>();
                 ret.Data.Add(value2);
                 ret.RecordsTotal++;
@@ -492,7 +492,7 @@ namespace FacileWebApiService.Controller
 
                 var ret = new FacileJson<CenCostoDb>();
                 object o = null;
-                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.d_update, ref value2, ref o);
+                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.DB_UPDATE, ref value2, ref o);
                 ret.Data ??= new List<CenCostoDb>();
                 ret.Data.Add(value2);
                 ret.RecordsTotal++;
@@ -533,7 +533,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object o = null;
-                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.d_delete, ref value, ref o);
+                DbUtils.SqlWrite(CenCostoDb.Write, DbMessage.DB_DELETE, ref value, ref o);
             }
             catch (RsaException ex1)
             {

@@ -16,7 +16,7 @@ namespace FacileWebApiService.Controller
     /// Any origin may call this endpoint from a browser.
     /// </summary>
     [EnableCors(origins: "*", headers: "*", methods: "GET,POST,PUT,DELETE")]
-    public class CercaController : EvrerenApiController
+    public class CercaController : RsaApiController
 	{
 		// GET api/<controller>
 
@@ -136,13 +136,13 @@ namespace FacileWebApiService.Controller
 				}
 
 			}
-			catch (EvrerenException re)
+			catch (RsaException re)
 			{
-				// A EvrerenException keeps its own error code, while ODBC failures report the
+				// A RsaException keeps its own error code, while ODBC failures report the
 				// driver's native error of the first entry, or 0 when none is listed.
 				long err = re.GetError();
-				EvrerenResponse ers = new EvrerenResponse(
-					ExceptionsType.EVREREN,
+				RsaResponse ers = new RsaResponse(
+					ExceptionsType.RSA_EXCEPTION,
 					err,
 					re.Message,
 					re.GetStackTrace(),
@@ -157,8 +157,8 @@ namespace FacileWebApiService.Controller
 				int err = 0;
 				if (oe.Errors.Count > 0)
 					err = oe.Errors[0].NativeError;
-				EvrerenResponse ers = new EvrerenResponse(
-					 ExceptionsType.ODBC,
+				RsaResponse ers = new RsaResponse(
+					 ExceptionsType.ODBC_EXCEPTION,
 					 err,
 					 oe.Message,
 					 oe.StackTrace,
@@ -175,8 +175,8 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception e)
 			{
-				EvrerenResponse ers = new EvrerenResponse(
-					ExceptionsType.GENERIC,
+				RsaResponse ers = new RsaResponse(
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					e.Message,
 					e.StackTrace,

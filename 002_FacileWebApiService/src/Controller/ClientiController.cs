@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -67,7 +67,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -247,7 +247,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -257,7 +257,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 		}
@@ -323,7 +323,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -333,7 +333,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -343,7 +343,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 		}
@@ -416,7 +416,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -426,7 +426,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -436,7 +436,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 		}
@@ -480,7 +480,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -490,7 +490,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -560,7 +560,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -632,7 +632,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -642,7 +642,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -652,7 +652,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -696,11 +696,11 @@ namespace FacileWebApiService.Controller
 						try
 						{
 							object outfieldsm = null;
-							DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.CHANGE_NOCHECK, ref outd, ref outfieldsm);
+							DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.DB_BULK_INS, ref outd, ref outfieldsm);
 						}
 						catch (RsaException ex)
 						{
-							msg.ex = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+							msg.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 						}
 						catch (OdbcException ex)
 						{
@@ -709,11 +709,11 @@ namespace FacileWebApiService.Controller
 							{
 								native = ex.Errors[0].NativeError;
 							}
-							msg.ex = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+							msg.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 						}
 						catch (Exception ex)
 						{
-							msg.ex = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+							msg.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 						}
 						finally
 						{
@@ -730,7 +730,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -740,7 +740,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -750,7 +750,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -885,7 +885,7 @@ namespace FacileWebApiService.Controller
 						}
 
 						object outfieldsm = null;
-						DbUtils.SqlWrite(ClientiDb.Write, DbMessage.INSERT, ref outd, ref outfieldsm, true);
+						DbUtils.SqlWrite(ClientiDb.Write, DbMessage.DB_INSERT, ref outd, ref outfieldsm, true);
 
 						cli_base.cli_codice = outd.cli_codice;
 
@@ -913,7 +913,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -923,7 +923,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -933,7 +933,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1087,7 +1087,7 @@ namespace FacileWebApiService.Controller
 								throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il codice della tessera fidelity è già presente in archivio");
 						}
 
-						DbUtils.SqlWrite(ClientiDb.Write, DbMessage.INSERT, ref outd, ref outfieldsm, false);
+						DbUtils.SqlWrite(ClientiDb.Write, DbMessage.DB_INSERT, ref outd, ref outfieldsm, false);
 
 						cli_base.cli_codice = outd.cli_codice;
 
@@ -1116,7 +1116,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1126,7 +1126,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1136,7 +1136,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1187,7 +1187,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				object outfieldsm = null;
-				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.CHANGE, ref outd, ref outfieldsm, true);
+				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.DB_UPDATE, ref outd, ref outfieldsm, true);
 
 				OdbcCommand cmd = null;
 				if (!ClientiDb.Search(ref cmd, outd.cli_codice, ref outd, true))
@@ -1202,7 +1202,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1212,7 +1212,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1222,7 +1222,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1268,7 +1268,7 @@ namespace FacileWebApiService.Controller
 					}
 
 					object outfieldsm = null;
-					DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.CHANGE, ref outd, ref outfieldsm);
+					DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.DB_UPDATE, ref outd, ref outfieldsm);
 
 					if (!ClientiDb.Search(ref cmd, outd.cli_codice, ref outd))
 						throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -1287,7 +1287,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1297,7 +1297,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1307,7 +1307,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1367,7 +1367,7 @@ namespace FacileWebApiService.Controller
 					if (upd)
 					{
 						object outfieldsm = null;
-						DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.CHANGE, ref outd, ref outfieldsm);
+						DbUtils.SqlWrite(ref cmd, ClientiDb.Write, DbMessage.DB_UPDATE, ref outd, ref outfieldsm);
 
 						if (!ClientiDb.Search(ref cmd, outd.cli_codice, ref outd))
 							throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -1387,7 +1387,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1397,7 +1397,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1407,7 +1407,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1454,7 +1454,7 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ragione Sociale 1 non può essere vuota");
 
 				object outfieldsm = null;
-				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.CHANGE, ref outd, ref outfieldsm, true);
+				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.DB_UPDATE, ref outd, ref outfieldsm, true);
 
 				cmd = null;
 				if (!ClientiDb.Search(ref cmd, outd.cli_codice, ref outd, true))
@@ -1469,7 +1469,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1479,7 +1479,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1489,7 +1489,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -1512,16 +1512,16 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
 				object outfieldsm = null;
-				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.CANCEL, ref outd, ref outfieldsm, false);
+				DbUtils.SqlWrite(ClientiDb.Write, DbMessage.DB_DELETE, ref outd, ref outfieldsm, false);
 			}
 			catch (RsaException ex)
 			{
 				if (ex.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse err1 = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+					RsaResponse err1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, err1);
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.FacileException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -1531,7 +1531,7 @@ namespace FacileWebApiService.Controller
 				{
 					native = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, native, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -1541,7 +1541,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.GeneralException, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 		}

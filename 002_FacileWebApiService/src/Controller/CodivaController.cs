@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -160,7 +160,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -178,7 +178,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -204,7 +204,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -212,7 +212,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -222,7 +222,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -269,7 +269,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -287,7 +287,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -317,21 +317,21 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object DUMMY = null;
-                            DbUtils.SqlWrite(ref command, CodivaDb.Write, DbMessage.WRITE_INSERT_FROMSYNC, ref item, ref DUMMY);
+                            DbUtils.SqlWrite(ref command, CodivaDb.Write, DbMessage.DB_BULK_INS, ref item, ref DUMMY);
                         }
                         catch (RsaException ex)
                         {
-                            ritorno.ex = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                            ritorno.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                         }
                         catch (OdbcException ex)
                         {
                             int code = 0;
                             if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
-                            ritorno.ex = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                            ritorno.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                         }
                         catch (Exception ex)
                         {
-                            ritorno.ex = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                            ritorno.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                         }
                         finally
                         {
@@ -346,7 +346,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -354,7 +354,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -364,7 +364,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
                             if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                             continue;
                         }
-                        DbUtils.SqlWrite(ref command, CodivaDb.Write, DbMessage.WRITE_INSERT_ADD, ref item, ref DUMMY);
+                        DbUtils.SqlWrite(ref command, CodivaDb.Write, DbMessage.DB_INSERT, ref item, ref DUMMY);
                         codice = item.iva_codice;
                         if (ret.Data == null) ret.Data = new List<CodivaDb>();
                         ret.Data.Add(item);
@@ -408,7 +408,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -416,7 +416,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -426,7 +426,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
                 item.iva_desc = (item.iva_desc ?? "").ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(item.iva_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object DUMMY = null;
-                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.WRITE_INSERT_SAVE, ref item, ref DUMMY);
+                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_INSERT, ref item, ref DUMMY);
 
                 if (ret.Data == null) ret.Data = new List<CodivaDb>();
                 ret.Data.Add(item);
@@ -456,7 +456,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -464,7 +464,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -474,7 +474,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -497,7 +497,7 @@ namespace FacileWebApiService.Controller
                 item.iva_desc = (item.iva_desc ?? "").ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(item.iva_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object DUMMY = null;
-                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.WRITE_INSERT_SAVE, ref item, ref DUMMY, false);
+                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_INSERT, ref item, ref DUMMY, false);
 
                 if (ret.Data == null) ret.Data = new List<CodivaDb>();
                 ret.Data.Add(item);
@@ -507,7 +507,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -515,7 +515,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }
@@ -538,17 +538,17 @@ namespace FacileWebApiService.Controller
                 OdbcCommand dbcmd = null;
                 if (!CodivaDb.Search(ref dbcmd, id, ref item)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 object DUMMY = null;
-                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.WRITE_INSERT_DELETE, ref item, ref DUMMY);
+                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_DELETE, ref item, ref DUMMY);
             }
             catch (RsaException ex)
             {
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    var cancelerr = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                    var cancelerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, cancelerr);
                 }
                 
-                var exception = new RsaResponse(ExceptionsType.ERR_RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (OdbcException ex)
@@ -556,7 +556,7 @@ namespace FacileWebApiService.Controller
                 int code = 0;
                 if (ex.Errors.Count > 0) code = ex.Errors[0].NativeError;
 
-                var exception = new RsaResponse(ExceptionsType.ERR_ODBC, code, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
             catch (HttpResponseException e) 
@@ -566,7 +566,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var exception = new RsaResponse(ExceptionsType.ERR_OTHER, 0, ex.Message, ex.StackTrace, null, null, null);
+                var exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, exception);
             }
         }

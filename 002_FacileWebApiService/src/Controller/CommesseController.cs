@@ -12,7 +12,7 @@ using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class CommesseController : RsaApiController
     {
         [HttpGet]
@@ -46,14 +46,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -63,7 +63,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             return resp;
@@ -168,14 +168,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -185,7 +185,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -219,14 +219,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -236,7 +236,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -290,14 +290,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -307,7 +307,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -338,21 +338,21 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object rId=null;
-                            DbUtils.SqlWrite<CommesseDb, object>(ref cmd, CommesseDb.Write, DbMessage.DoSync, ref oIter, ref rId);
+                            DbUtils.SqlWrite<CommesseDb, object>(ref cmd, CommesseDb.Write, DbMessage.DB_BULK_INS, ref oIter, ref rId);
                         }
                         catch (RsaException rex)
                         {
-                            jResp.ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                            jResp.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                         }
                         catch (OdbcException odbce)
                         {
                             int error = 0;
                             if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                            jResp.ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                            jResp.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            jResp.ex = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                            jResp.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -367,14 +367,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -384,7 +384,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
 
@@ -424,7 +424,7 @@ namespace FacileWebApiService.Controller
                             }
                         }else
                         {
-                            DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DoInsert, ref toWrite, ref rId, true);
+                            DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_INSERT, ref toWrite, ref rId, true);
                             lastCode = toWrite.cms_codice;
                             if (retValue.Data == null) { retValue.Data = new(); }
                             retValue.Data.Add(toWrite);
@@ -440,14 +440,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -457,7 +457,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -481,7 +481,7 @@ namespace FacileWebApiService.Controller
                 }else
                 {
                     FacileJson<CommesseDb> toReturn = new FacileJson<CommesseDb>();
-                    DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DoUpdate, ref oToWrite, ref rId, true);
+                    DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_UPDATE, ref oToWrite, ref rId, true);
                     if (toReturn.Data == null) { toReturn.Data = new(); }
                     toReturn.Data.Add(oToWrite);
                     toReturn.RecordsTotal++;
@@ -492,14 +492,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -541,7 +541,7 @@ namespace FacileWebApiService.Controller
                     FacileJson<CommesseDb> toReturn = new FacileJson<CommesseDb>();
 
                     object rId = null;
-					DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DoUpdate, ref oToWrite, ref rId, true);
+					DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_UPDATE, ref oToWrite, ref rId, true);
 					if (toReturn.Data == null) { toReturn.Data = new(); }
                     toReturn.Data.Add(oToWrite);
                     toReturn.RecordsTotal++;
@@ -552,14 +552,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbce)
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -569,7 +569,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
         }
@@ -586,7 +586,7 @@ namespace FacileWebApiService.Controller
                 }else
                 {
 					object rId = null;
-					DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DoDelete, ref oToDel, ref rId);
+					DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_DELETE, ref oToDel, ref rId);
 
 				}
                 
@@ -596,10 +596,10 @@ namespace FacileWebApiService.Controller
                 RsaResponse ex;
                 if (rex.ErrorCode == RsaException.CancelErr)
                 {
-                    ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                    ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, ex);
                 }
-                ex = new RsaResponse(ExceptionsType.Rsa, rex.GetError(), rex.Message, rex.GetStackTrace());
+                ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
 
             }
@@ -607,7 +607,7 @@ namespace FacileWebApiService.Controller
             {
                 int error = 0;
                 if (odbce.Errors.Count > 0) error = odbce.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, error, odbce.Message, odbce.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException hc)
@@ -617,7 +617,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
 

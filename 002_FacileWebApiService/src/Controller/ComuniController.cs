@@ -62,7 +62,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -77,7 +77,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -92,7 +92,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -206,7 +206,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -221,7 +221,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -260,7 +260,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -398,7 +398,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -413,7 +413,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -503,7 +503,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -518,7 +518,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -619,7 +619,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -634,7 +634,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -675,7 +675,7 @@ namespace FacileWebApiService.Controller
                 if (err.ErrorCode == RsaException.CancelErr)
                 {
                     RsaResponse response = new RsaResponse(
-                        Type: ExceptionsType.SOFTWARE,
+                        Type: ExceptionsType.RSA_EXCEPTION,
                         Code: err.GetError(),
                         Message: err.Message,
                         Stack: err.GetStackTrace()
@@ -685,7 +685,7 @@ namespace FacileWebApiService.Controller
                 else
                 {
                     RsaResponse response = new RsaResponse(
-                        Type: ExceptionsType.SOFTWARE,
+                        Type: ExceptionsType.RSA_EXCEPTION,
                         Code: err.GetError(),
                         Message: err.Message,
                         Stack: err.GetStackTrace()
@@ -701,7 +701,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -716,7 +716,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );
@@ -882,7 +882,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.SOFTWARE,
+                    Type: ExceptionsType.RSA_EXCEPTION,
                     Code: err.GetError(),
                     Message: err.Message,
                     Stack: err.GetStackTrace()
@@ -897,7 +897,7 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.DATABASE,
+                    Type: ExceptionsType.ODBC_EXCEPTION,
                     Code: code,
                     Message: err.Message,
                     Stack: err.StackTrace
@@ -912,7 +912,7 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC,
+                    Type: ExceptionsType.GENERIC_EXCEPTION,
                     Message: err.Message,
                     Stack: err.StackTrace
                     );

@@ -95,7 +95,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -105,7 +105,7 @@ namespace FacileWebApiService.Controller
                 // is empty, 0 is sent.
                 if (ex.Errors.Count > 0)
                     err = ex.Errors[0].NativeError;
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.OdbcException, err, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException ex)
@@ -120,7 +120,7 @@ namespace FacileWebApiService.Controller
             {
                 // Any other failure becomes a 500 with error code 0, carrying the message and
                 // stack trace.
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
 
@@ -173,7 +173,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -181,7 +181,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (ex.Errors.Count > 0)
                     err = ex.Errors[0].NativeError;
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.OdbcException, err, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException ex)
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
 

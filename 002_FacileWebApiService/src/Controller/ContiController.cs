@@ -92,7 +92,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -103,7 +103,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -113,7 +113,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -240,7 +240,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
     }
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -339,7 +339,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -349,7 +349,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -417,7 +417,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -438,7 +438,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -519,7 +519,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -567,11 +567,11 @@ namespace FacileWebApiService.Controller
             try
             {
               object oResult = null;
-              DbUtils.SqlWrite( ref cmd, ContiDb.Write, DbMessage.SyncOnly, ref item, ref oResult );
+              DbUtils.SqlWrite( ref cmd, ContiDb.Write, DbMessage.DB_BULK_INS, ref item, ref oResult );
             }
             catch( RsaException rex )
             {
-              sync.ex = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+              sync.ex = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
             }
             catch( OdbcException oex )
             {
@@ -581,11 +581,11 @@ namespace FacileWebApiService.Controller
                 cod = oex.Errors[0].NativeError;
               }
 
-              sync.ex = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+              sync.ex = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
             }
             catch( Exception ex )
             {
-              sync.ex = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+              sync.ex = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
             }
             finally
             {
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -615,7 +615,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -625,7 +625,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -685,7 +685,7 @@ namespace FacileWebApiService.Controller
               }
             }
 
-            DbUtils.SqlWrite( ContiDb.Write, DbMessage.DbInsert, ref item, ref oResult );
+            DbUtils.SqlWrite( ContiDb.Write, DbMessage.DB_INSERT, ref item, ref oResult );
 
             if( ContiDb.Search( ref cmd, item.con_mas, item.con_codice, ref item, true ) )
             {
@@ -704,7 +704,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -715,7 +715,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -725,7 +725,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -772,7 +772,7 @@ namespace FacileWebApiService.Controller
         }
 
         object oResult = null;
-        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DbUpdate, ref item, ref oResult );
+        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DB_UPDATE, ref item, ref oResult );
 
         OdbcCommand cmd = null;
         if( !ContiDb.Search( ref cmd, item.con_mas, item.con_codice, ref item, true ) )
@@ -790,7 +790,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -801,7 +801,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -811,7 +811,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -866,7 +866,7 @@ namespace FacileWebApiService.Controller
         }
 
         object oResult = null;
-        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DbUpdate, ref item, ref oResult );
+        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DB_UPDATE, ref item, ref oResult );
 
         cmd = null;
         if( !ContiDb.Search( ref cmd, item.con_mas, item.con_codice, ref item, true ) )
@@ -884,7 +884,7 @@ namespace FacileWebApiService.Controller
       }
       catch( RsaException rex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+        RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( OdbcException oex )
@@ -895,7 +895,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -905,7 +905,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
 
@@ -926,19 +926,19 @@ namespace FacileWebApiService.Controller
         }
 
         object oResult = null;
-        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DbDelete, ref item, ref oResult );
+        DbUtils.SqlWrite( ContiDb.Write, DbMessage.DB_DELETE, ref item, ref oResult );
       }
       catch( RsaException rex )
       {
         RsaResponse resp;
         if (rex.ErrorCode == RsaException.CancelErr)
         {
-          resp = new RsaResponse( ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace() );
+          resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace() );
           throw CreateHttpResponseException( HttpStatusCode.Forbidden, resp );
         }
         else
         {
-          resp = new RsaResponse(ExceptionsType.RsaException, rex.GetError(), rex.Message, rex.GetStackTrace());
+          resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
         }
       }
@@ -950,7 +950,7 @@ namespace FacileWebApiService.Controller
           cod = oex.Errors[0].NativeError;
         }
 
-        RsaResponse resp = new RsaResponse( ExceptionsType.OdbcException, cod, oex.Message, oex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, cod, oex.Message, oex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
       catch( HttpResponseException hex )
@@ -960,7 +960,7 @@ namespace FacileWebApiService.Controller
       }
       catch( Exception ex )
       {
-        RsaResponse resp = new RsaResponse( ExceptionsType.GenericError, 0, ex.Message, ex.StackTrace );
+        RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
         throw CreateHttpResponseException( HttpStatusCode.InternalServerError, resp );
       }
     }

@@ -50,7 +50,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -68,7 +68,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -176,7 +176,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -186,7 +186,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -259,7 +259,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -269,7 +269,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -299,22 +299,22 @@ namespace FacileWebApiService.Controller {
                     rec.codice = item.dep_codice;
                     try {
                         object log = null;
-                        DbUtils.SqlWrite<DepositiDb, object>(cmd : ref cmd, mywrite : DepositiDb.Write, msg : DbMessage.RecordImport,
+                        DbUtils.SqlWrite<DepositiDb, object>(cmd : ref cmd, mywrite : DepositiDb.Write, msg : DbMessage.DB_BULK_INS,
                             data : ref item, log : ref log, log2 : false, updatePrimaryKey : false);
                     }
                     catch (RsaException ex) {
-                        rec.ex = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                        rec.ex = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                         exstack : ex.GetStackTrace());
                     }
                     catch (OdbcException ex) {
                         int code = 0;
                         if (ex.Errors.Count > 0)
                             code = ex.Errors[0].NativeError;
-                        rec.ex = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                        rec.ex = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                         exstack : ex.StackTrace);
                     }
                     catch (Exception ex) {
-                        rec.ex = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                        rec.ex = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                         exstack : ex.StackTrace);
                     }
                     
@@ -330,7 +330,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -338,7 +338,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -348,7 +348,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -392,7 +392,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -400,7 +400,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -410,7 +410,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -447,7 +447,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -465,7 +465,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -518,7 +518,7 @@ namespace FacileWebApiService.Controller {
                         }
                     }
                     else {
-                        DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.RecordInsert,
+                        DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_INSERT,
                             data : ref item, log : ref log, log2 : true);
                         key = item.dep_codice;
                         if (js.Data == null) { js.Data = new List<DepositiDb>(); }
@@ -530,7 +530,7 @@ namespace FacileWebApiService.Controller {
                 odbcconn.Close();
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -548,7 +548,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -597,7 +597,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Descrizione vuota"); 
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.RecordUpdate,
+                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
                     data : ref item, log : ref log, log2 : true);
                 if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                 js.Data.Add(item: item);
@@ -605,7 +605,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -613,7 +613,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -673,7 +673,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Descrizione vuota"); 
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.RecordUpdate,
+                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
                     data : ref item, log : ref log, log2 : true);
                 if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                 js.Data.Add(item: item);
@@ -681,7 +681,7 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                 exstack : ex.GetStackTrace());
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -689,7 +689,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -699,7 +699,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                 exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }            
@@ -725,18 +725,18 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.NotFound, resperr : "Risorsa non trovata");
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.RecordDelete,
+                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_DELETE,
                     data : ref data, log: ref log, log2: false);
             }
             catch (RsaException ex){
                 RsaResponse rerr;
                 if (ex.ErrorCode == RsaException.CancelErr){
-                    rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                    rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                         exstack : ex.GetStackTrace());
                     throw CreateHttpResponseException(httpStatusCode: HttpStatusCode.Forbidden, resperr: rerr);
                 }
                 else {
-                    rerr = new RsaResponse(type: ExceptionsType.Rsa, errcode : ex.GetError(), message : ex.Message,
+                    rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
                         exstack : ex.GetStackTrace());
                     throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
                 }
@@ -745,7 +745,7 @@ namespace FacileWebApiService.Controller {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.Odbc, errcode : code, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
                     exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }
@@ -755,7 +755,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex){
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.General, errcode : 0, message : ex.Message,
+                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
                     exstack : ex.StackTrace);
                 throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
             }

@@ -41,7 +41,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -119,7 +119,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -127,7 +127,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -135,7 +135,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller {
                 return ret;
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -164,7 +164,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -172,7 +172,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -216,7 +216,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -224,7 +224,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -232,7 +232,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -268,20 +268,20 @@ namespace FacileWebApiService.Controller {
 
                         try {
                             object res = null;
-                            DbUtils.SqlWrite(ref command, DescrizDb.Write, DbMessage.SyncArc, ref row, ref res); 
+                            DbUtils.SqlWrite(ref command, DescrizDb.Write, DbMessage.DB_BULK_INS, ref row, ref res); 
                         }
                         catch (RsaException ex) {
-                            err.ex = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            err.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex) {
                             int native = 0;
                             if (ex.Errors.Count > 0) {
                                 native = ex.Errors[0].NativeError;
                             }
-                            err.ex = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                            err.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex) {
-                            err.ex = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                            err.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally {
                             if (ret.Data == null) { ret.Data = new List<TableSync>(); }
@@ -294,7 +294,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -302,7 +302,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -310,7 +310,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -349,7 +349,7 @@ namespace FacileWebApiService.Controller {
                             }
                         }
                         else {
-                            DbUtils.SqlWrite(ref command, DescrizDb.Write, DbMessage.InsArc, ref row, ref res); 
+                            DbUtils.SqlWrite(ref command, DescrizDb.Write, DbMessage.DB_INSERT, ref row, ref res); 
                             codice = row.des_codice;
                             if (ret.Data == null) { ret.Data = new List<DescrizDb>(); }
                             ret.Data.Add(row);
@@ -361,7 +361,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -369,7 +369,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -408,14 +408,14 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 object res = null;
-                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.UpdArc, ref row, ref res);
+                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.DB_UPDATE, ref row, ref res);
                 if (ret.Data == null) { ret.Data = new List<DescrizDb>(); }
                 ret.Data.Add(row);
                 ret.RecordsTotal++;
                 return ret;
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -431,7 +431,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -468,14 +468,14 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 object res = null;
-                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.UpdArc, ref row, ref res);
+                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.DB_UPDATE, ref row, ref res);
                 if (ret.Data == null) { ret.Data = new List<DescrizDb>(); }
                 ret.Data.Add(row);
                 ret.RecordsTotal++;
                 return ret;
             }
             catch (RsaException ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException ex) {
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -491,7 +491,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -505,15 +505,15 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 }
                 object res = null;
-                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.DelArc, ref row, ref res);
+                DbUtils.SqlWrite(DescrizDb.Write, DbMessage.DB_DELETE, ref row, ref res);
             }
             catch (RsaException ex) {
                 if (ex.ErrorCode == RsaException.CancelErr) {
-                    RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err);
                 }
                 else {
-                    RsaResponse err = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
                 }
             }
@@ -522,7 +522,7 @@ namespace FacileWebApiService.Controller {
                 if (ex.Errors.Count > 0) {
                     native = ex.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.Odbc, native, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex) {
@@ -530,7 +530,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse err = new RsaResponse(ExceptionsType.Other, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

@@ -164,7 +164,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -176,7 +176,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -269,7 +269,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -279,7 +279,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -295,7 +295,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -334,7 +334,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -360,7 +360,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -452,7 +452,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -468,7 +468,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -530,11 +530,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object obj = null;
-                            DbUtils.SqlWrite(ref cm, DestinatariDb.Write, DbMessage.PostFromSync, ref record, ref obj);
+                            DbUtils.SqlWrite(ref cm, DestinatariDb.Write, DbMessage.DB_BULK_INS, ref record, ref obj);
                         }
                         catch (RsaException exr)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                         }
                         catch (OdbcException exo)
                         {
@@ -543,11 +543,11 @@ namespace FacileWebApiService.Controller
                             {
                                 code = exo.Errors[0].NativeError;
                             }
-                            res.ex = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -568,7 +568,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -594,7 +594,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -751,7 +751,7 @@ namespace FacileWebApiService.Controller
                         {
                             // Only written records are returned, and each carries the code
                             // assigned above.
-                            DbUtils.SqlWrite(ref cm, DestinatariDb.Write, DbMessage.Post, ref valu, ref obj);
+                            DbUtils.SqlWrite(ref cm, DestinatariDb.Write, DbMessage.DB_INSERT, ref valu, ref obj);
                             if (ret.Data == null)
                             {
                                 ret.Data = new List<DestinatariDb>();
@@ -767,7 +767,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -777,7 +777,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -793,7 +793,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -854,7 +854,7 @@ namespace FacileWebApiService.Controller
 
                 object obj = null;
                 // This overload takes no command or connection, unlike the one used in Post.
-                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.Put, ref record, ref obj);
+                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.DB_UPDATE, ref record, ref obj);
 
                 if (ret.Data == null)
                 {
@@ -867,7 +867,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -877,7 +877,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -893,7 +893,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -963,7 +963,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object obj = null;
-                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.Put, ref record, ref obj);
+                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.DB_UPDATE, ref record, ref obj);
 
                 if (ret.Data == null)
                 {
@@ -976,7 +976,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exr)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException exo)
@@ -986,7 +986,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -1002,7 +1002,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }
@@ -1029,7 +1029,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object obj = null;
-                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.Delete, ref record, ref obj);
+                DbUtils.SqlWrite(DestinatariDb.Write, DbMessage.DB_DELETE, ref record, ref obj);
             }
             catch (RsaException exr)
             {
@@ -1037,12 +1037,12 @@ namespace FacileWebApiService.Controller
                 // is reported as 403. Every other RsaException becomes 500.
                 if (exr.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse rrc = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    RsaResponse rrc = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rrc);
                 }
                 else
                 {
-                    RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
                 }
             }
@@ -1053,7 +1053,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = exo.Errors[0].NativeError;
                 }
-                RsaResponse ro = new RsaResponse(ExceptionsType.Odbc, code, exo.Message, exo.StackTrace);
+                RsaResponse ro = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ro);
             }
             catch (HttpResponseException e)
@@ -1069,7 +1069,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rn = new RsaResponse(ExceptionsType.Net, 0, ex.Message, ex.StackTrace);
+                RsaResponse rn = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rn);
             }
         }

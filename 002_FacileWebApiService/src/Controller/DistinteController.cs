@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch(RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch(OdbcException ex)
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, code, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch(HttpResponseException ex)
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch(Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			return (retval);
@@ -299,7 +299,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -307,7 +307,7 @@ namespace FacileWebApiService.Controller
 				int code = 0;
 				if (ex.Errors.Count > 0)
 					code = ex.Errors[0].NativeError;
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, code, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -318,7 +318,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			return (retval);
@@ -593,7 +593,7 @@ namespace FacileWebApiService.Controller
 												rig.rig_colli = 0;
 												rig.rig_t_ins = rig.rig_t_ins + new TimeSpan(0, 0, 1);
 												rig.Recalc(ref cmd);
-												DbUtils.SqlWrite(FatRowDb.Write, DbMessage.DB_NONIA, ref rig, ref daticlifor);
+												DbUtils.SqlWrite(FatRowDb.Write, DbMessage.DB_INSERT, ref rig, ref daticlifor);
 												// Ripristino lo status precedente...
 												mode1 = status;
 												if (!FattureDb.Search(ref cmd, item.rig_anno, item.rig_tipo, item.rig_n_doc, ref tes2, false, false))
@@ -789,7 +789,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -799,7 +799,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, code, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -810,7 +810,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			return (retval);
@@ -852,7 +852,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (OdbcException ex)
@@ -862,7 +862,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = ex.Errors[0].NativeError;
 				}
-				RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, code, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			catch (HttpResponseException ex)
@@ -873,7 +873,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse err = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 			return (retval);

@@ -125,7 +125,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException e)
             {
                 var error = new RsaResponse(
-                    ExceptionsType.RSA,
+                    ExceptionsType.RSA_EXCEPTION,
                     e.GetError(),
                     e.Message,
                     e.GetStackTrace());
@@ -137,7 +137,7 @@ namespace FacileWebApiService.Controller
                 int native_error = 0;
                 if (e.Errors.Count > 0) native_error = e.Errors[0].NativeError;
                 var error = new RsaResponse(
-                    ExceptionsType.ODBC,
+                    ExceptionsType.ODBC_EXCEPTION,
                     native_error,
                     e.Message,
                     e.StackTrace);
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             catch (Exception e)
             {
                 var error = new RsaResponse(
-                    ExceptionsType.SYSTEM,
+                    ExceptionsType.GENERIC_EXCEPTION,
                     0,
                     e.Message,
                     e.StackTrace);
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException e)
             {
                 var error = new RsaResponse(
-                    ExceptionsType.RSA,
+                    ExceptionsType.RSA_EXCEPTION,
                     e.GetError(),
                     e.Message,
                     e.GetStackTrace());
@@ -237,7 +237,7 @@ namespace FacileWebApiService.Controller
                 int native_error = 0;
                 if (e.Errors.Count > 0) native_error = e.Errors[0].NativeError;
                 var error = new RsaResponse(
-                    ExceptionsType.ODBC,
+                    ExceptionsType.ODBC_EXCEPTION,
                     native_error,
                     e.Message,
                     e.StackTrace);
@@ -252,7 +252,7 @@ namespace FacileWebApiService.Controller
             catch (Exception e)
             {
                 var error = new RsaResponse(
-                    ExceptionsType.SYSTEM,
+                    ExceptionsType.GENERIC_EXCEPTION,
                     0,
                     e.Message,
                     e.StackTrace);

@@ -94,7 +94,7 @@ namespace FacileWebApiService.Controller
             {
                 // Application errors keep their own error code and stack trace in the response
                 // body.
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -107,7 +107,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -118,7 +118,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -223,7 +223,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -234,7 +234,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -245,7 +245,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -278,7 +278,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -289,7 +289,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -300,7 +300,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -371,7 +371,7 @@ namespace FacileWebApiService.Controller
                         // long before the narrowing to int.
                         rec.itg_codice += (int)Convert.ToInt64(sqlComm.ExecuteScalar());
 
-                        DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.insert, ref rec, ref o);
+                        DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.DB_INSERT, ref rec, ref o);
 
                         if (response.Data == null)
                         {
@@ -386,7 +386,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -397,7 +397,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -408,7 +408,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -458,7 +458,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object o = null;
-                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.update, ref rec, ref o);
+                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.DB_UPDATE, ref rec, ref o);
 
                 if (response.Data == null)
                 {
@@ -470,7 +470,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -481,7 +481,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -492,7 +492,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -555,7 +555,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object o = null;
-                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.update, ref rec, ref o);
+                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.DB_UPDATE, ref rec, ref o);
 
                 if (response.Data == null)
                 {
@@ -567,7 +567,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -589,7 +589,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -618,7 +618,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object o = null;
-                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.delete, ref rec, ref o);
+                DbUtils.SqlWrite(FatIntegrazioniDb.Write, DbMessage.DB_DELETE, ref rec, ref o);
 
             }
             catch (RsaException ex)
@@ -627,11 +627,11 @@ namespace FacileWebApiService.Controller
                 // is reported as 403 instead of 500.
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse rsaResponse1 = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse rsaResponse1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rsaResponse1);
                 }
 
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, (int)ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException ex)
@@ -641,7 +641,7 @@ namespace FacileWebApiService.Controller
                 {
                     hrErr = ex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, hrErr, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, hrErr, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
@@ -652,7 +652,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.SystemException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }

@@ -21,8 +21,8 @@ namespace FacileWebApiService.Controller
     //    [HttpPost] => dal client al server
     // =============================
 
-    [EnableCorsAttribute("*", "*", "*")]
-    public class DocumentiController : EvrerenApiController
+    [EnableCors("*", "*", "*")]
+    public class DocumentiController : RsaApiController
     {
         [HttpGet]
         [Route("api/documenti/getforsync")]
@@ -198,9 +198,9 @@ namespace FacileWebApiService.Controller
             }
             #endregion
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.EVREREN, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = e.Errors[0].NativeError;
                 }
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.ODBC, nativeError, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException e)
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             #endregion
@@ -280,11 +280,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object o = null;
-                            DbUtils.SqlWrite<Documenti, object>(ref comm, Documenti.WriteSync, DbMessage.WriteSyncDocument, ref documento, ref o);
+                            DbUtils.SqlWrite<Documenti, object>(ref comm, Documenti.WriteSync, DbMessage.DB_BULK_INS, ref documento, ref o);
                         }
-                        catch (EvrerenException ex)
+                        catch (RsaException ex)
                         {
-                            ts.ex = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -293,11 +293,11 @@ namespace FacileWebApiService.Controller
                             {
                                 nativeError = ex.Errors[0].NativeError;
                             }
-                            ts.ex = new EvrerenResponse(ExceptionsType.ODBC, nativeError, ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            ts.ex = new EvrerenResponse(ExceptionsType.GENERIC, 0, ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message + String.Format("{0}-{1}-{2}/{3}", documento.header.fat_anno, documento.header.fat_tipo, DbUtils.GetShowedNumDoc(documento.header.fat_n_doc), documento.header.fat_registro), ex.StackTrace);
                         }
                         finally
                         {
@@ -324,9 +324,9 @@ namespace FacileWebApiService.Controller
             }
             #endregion
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.EVREREN, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -336,7 +336,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = e.Errors[0].NativeError;
                 }
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.ODBC, nativeError, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException e)
@@ -346,7 +346,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             #endregion
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller
 
                         // delete row and recalc 
                         row.Recalc(ref comm);
-                        DbUtils.SqlWrite<FatRowDb, SerialParam>(ref comm, FatRowDb.Write, DbMessage.DeleteInterRowDocumentoChiuso, ref row, ref serialParam);
+                        DbUtils.SqlWrite<FatRowDb, SerialParam>(ref comm, FatRowDb.Write, DbMessage.DB_DELETE, ref row, ref serialParam);
                     }
                     foreach (var doc in recalcList)
                     {
@@ -434,7 +434,7 @@ namespace FacileWebApiService.Controller
                         // Read document from DB
                         if (!FattureDb.Search(ref comm, doc.anno, doc.tipo, doc.numero, ref document))
                         {
-                            throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                            throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                         }
                         #endregion
 
@@ -457,9 +457,9 @@ namespace FacileWebApiService.Controller
             }
             #endregion
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.EVREREN, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = e.Errors[0].NativeError;
                 }
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.ODBC, nativeError, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException e)
@@ -479,7 +479,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             #endregion

@@ -18,7 +18,7 @@ using Serilog;
 
 namespace FacileWebApiService.Controller
 {
-    public partial class DocumentiController : EvrerenApiController
+    public partial class DocumentiController : RsaApiController
     {
         [HttpPut]
         [Route("api/documenti/sincronizza")]
@@ -206,10 +206,10 @@ namespace FacileWebApiService.Controller
                                 sync = resp.json.Data[0];
                                 sync_arr.Add(sync);
                             }
-                        } catch (EvrerenException evrerenEx) {
-                            sync.ex = new EvrerenResponse(ExceptionsType.Evreren, evrerenEx.GetError(), "REMOTE : " + evrerenEx.Message, evrerenEx.GetStackTrace());
+                        } catch (RsaException evrerenEx) {
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, evrerenEx.GetError(), "REMOTE : " + evrerenEx.Message, evrerenEx.GetStackTrace());
                         } catch (Exception ex) {
-                            sync.ex = new EvrerenResponse(ExceptionsType.Std, 0, "REMOTE : " + ex.Message, ex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "REMOTE : " + ex.Message, ex.StackTrace);
                         } finally {
                             if (retJson.Data == null) {
                                 retJson.Data = new List<TableSync>();
@@ -242,21 +242,21 @@ namespace FacileWebApiService.Controller
                     connection.Close();
                     return retJson;
                 }
-            } catch (EvrerenException evrerenEx) {
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Evreren, evrerenEx.GetError(), evrerenEx.Message, evrerenEx.GetStackTrace());
+            } catch (RsaException evrerenEx) {
+                var evrerenResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, evrerenEx.GetError(), evrerenEx.Message, evrerenEx.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             } catch (OdbcException odbcEx) {
                 var error = 0; if (odbcEx.Errors.Count > 0) { error = odbcEx.Errors[0].NativeError; }
 
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Odbc, error, odbcEx.Message, odbcEx.StackTrace);
+                var evrerenResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             } catch (HttpResponseException htEx) {
                 Log.Error("Generata HttpResponseException non gestita : " + htEx.GetType().FullName + ": " + htEx.Message + "\n" + htEx.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Std, 0, ex.Message, ex.StackTrace);
+                var evrerenResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             }
@@ -373,21 +373,21 @@ namespace FacileWebApiService.Controller
 
                     return json;
                 }
-            } catch (EvrerenException evrerenEx) {
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Evreren, evrerenEx.GetError(), evrerenEx.Message, evrerenEx.GetStackTrace());
+            } catch (RsaException evrerenEx) {
+                var evrerenResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, evrerenEx.GetError(), evrerenEx.Message, evrerenEx.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             } catch (OdbcException odbcEx) {
                 var error = 0; if (odbcEx.Errors.Count > 0) { error = odbcEx.Errors[0].NativeError; }
 
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Odbc, error, odbcEx.Message, odbcEx.StackTrace);
+                var evrerenResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             } catch (HttpResponseException htEx) {
                 Log.Error("Generata HttpResponseException non gestita : " + htEx.GetType().FullName + ": " + htEx.Message + "\n" + htEx.StackTrace + "\n\n");
                 throw;
             } catch (Exception ex) {
-                var evrerenResp = new EvrerenResponse(ExceptionsType.Std, 0, ex.Message, ex.StackTrace);
+                var evrerenResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResp);
             }

@@ -426,7 +426,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException e)
       {
-        RsaResponse mrResp = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
+        RsaResponse mrResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace(), null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, mrResp);
       }
       catch (OdbcException odbcException)
@@ -436,7 +436,7 @@ namespace FacileWebApiService.Controller
         if (odbcException.Errors.Count > 0)
           iError = odbcException.Errors[0].NativeError;
 
-        RsaResponse mrResp = new RsaResponse(ExceptionsType.ODBC, iError, odbcException.Message, odbcException.StackTrace, null, null, null);
+        RsaResponse mrResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, iError, odbcException.Message, odbcException.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, mrResp);
       }
       catch (HttpResponseException e)
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception e)
       {
-        RsaResponse mrResp = new RsaResponse(ExceptionsType.EXCEPTION, 0, e.Message, e.StackTrace, null, null, null);
+        RsaResponse mrResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, mrResp);
       }
     }

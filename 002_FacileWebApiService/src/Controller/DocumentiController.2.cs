@@ -56,7 +56,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				}
 			}
 			catch (RsaException rex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.rsaex, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (OdbcException oex) {
@@ -64,7 +64,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				if (oex.Errors.Count > 0) {
 					nativeerr = oex.Errors[0].NativeError;
 				}
-				RsaResponse ret = new RsaResponse(ExceptionsType.dbex, nativeerr, oex.Message, oex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeerr, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (HttpResponseException hrex) {
@@ -72,7 +72,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				throw;
 			}
 			catch (Exception ex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			return json;
@@ -104,7 +104,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				}
 			}
 			catch (RsaException rex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.rsaex, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (OdbcException oex) {
@@ -112,7 +112,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				if (oex.Errors.Count > 0) {
 					nativeerr = oex.Errors[0].NativeError;
 				}
-				RsaResponse ret = new RsaResponse(ExceptionsType.dbex, nativeerr, oex.Message, oex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeerr, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (HttpResponseException hrex) {
@@ -120,7 +120,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 				throw;
 			}
 			catch (Exception ex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			return json;
@@ -360,7 +360,7 @@ ORDER BY " + orderby;
 				}
 			}
 			catch (RsaException rex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.rsaex, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (OdbcException oex) {
@@ -368,7 +368,7 @@ ORDER BY " + orderby;
 				if (oex.Errors.Count > 0) {
 					nativeerr = oex.Errors[0].NativeError;
 				}
-				RsaResponse ret = new RsaResponse(ExceptionsType.dbex, nativeerr, oex.Message, oex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeerr, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			catch (HttpResponseException hrex) {
@@ -376,7 +376,7 @@ ORDER BY " + orderby;
 				throw;
 			}
 			catch (Exception ex) {
-				RsaResponse ret = new RsaResponse(ExceptionsType.exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
 			}
 			return json;

@@ -92,7 +92,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -102,7 +102,7 @@ namespace FacileWebApiService.Controller
                 // 0.
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -115,7 +115,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
 
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             // RESTITUISCO I DATI TROVATI
@@ -301,7 +301,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -309,7 +309,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -319,7 +319,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             // RESTITUISCO I DATI TROVATI
@@ -391,7 +391,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -409,7 +409,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             // RESTITUISCO I DATI TROVATI
@@ -458,7 +458,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -466,7 +466,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -476,7 +476,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             return FD;
@@ -541,7 +541,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException Rex)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.RsaException, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
+                RsaResponse Ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Rex.GetError(), Rex.Message, Rex.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (OdbcException Oex)
@@ -549,7 +549,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (Oex.Errors.Count > 0)
                     nativeErr = Oex.Errors[0].NativeError;
-                RsaResponse Ret = new RsaResponse(ExceptionsType.OdbcException, nativeErr, Oex.Message, Oex.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, Oex.Message, Oex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
             catch (HttpResponseException ex)
@@ -559,7 +559,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception E)
             {
-                RsaResponse Ret = new RsaResponse(ExceptionsType.InternalException, 0, E.Message, E.StackTrace);
+                RsaResponse Ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, E.Message, E.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, Ret);
             }
         }

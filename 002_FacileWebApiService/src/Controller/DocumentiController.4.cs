@@ -70,7 +70,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaEx)
             {
-                RsaResponse rer = new RsaResponse(ExceptionsType.Codificata,
+                RsaResponse rer = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                         rsaEx.GetError(),
                                                         rsaEx.Message,
                                                         rsaEx.GetStackTrace());
@@ -84,7 +84,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorCode = odbcEx.Errors[0].NativeError;
 
-                RsaResponse rer = new RsaResponse(ExceptionsType.DataBase,
+                RsaResponse rer = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                                         nativeErrorCode,
                                                         odbcEx.Message,
                                                         odbcEx.StackTrace);
@@ -99,7 +99,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rer = new RsaResponse(ExceptionsType.Generica,
+                RsaResponse rer = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                         0,
                                                         ex.Message,
                                                         ex.StackTrace);

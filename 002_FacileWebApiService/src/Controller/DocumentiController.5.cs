@@ -16,7 +16,7 @@ using FacileWebApiService.Extensions;
 
 namespace FacileWebApiService.Controller
 {
-    public partial class DocumentiController : EvrerenApiController
+    public partial class DocumentiController : RsaApiController
     {
         /// <summary>
         /// This endpoint exports one stored document as a PDF. It picks the template by document
@@ -48,11 +48,11 @@ namespace FacileWebApiService.Controller
                     // Load header
                     var testata = new FattureDb();
 
-                    // A missing document becomes a EvrerenException. The catch below turns it
+                    // A missing document becomes a RsaException. The catch below turns it
                     // into a 500 response carrying the not-found code. Totals are calculated only
                     // for a document that was found.
                     if (!FattureDb.Search(ref cmd, anno, tipo, numdoc, ref testata, loadBinded: false))
-                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                     else
                         FattureExtensions.FatCalcola(testata, cmd);
 
@@ -988,9 +988,9 @@ namespace FacileWebApiService.Controller
                 }
 
             }
-            catch (EvrerenException rsae)
+            catch (RsaException rsae)
             {
-                var evrerenResponse = new EvrerenResponse(ExceptionsType.EVREREN_ERROR, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                var evrerenResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResponse);
             }
             catch (OdbcException odbce)
@@ -1000,7 +1000,7 @@ namespace FacileWebApiService.Controller
                 if (odbce.Errors.Count > 0)
                     nativeError = odbce.Errors[0].NativeError;
                 // Se è un errore legato a SQL, specificarlo, altrimenti è generico di C#
-                var evrerenResponse = new EvrerenResponse(ExceptionsType.SQL_ERROR, nativeError, odbce.Message, odbce.StackTrace);
+                var evrerenResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResponse);
             }
             catch (HttpResponseException hre)
@@ -1014,7 +1014,7 @@ namespace FacileWebApiService.Controller
             {
                 // Any other exception becomes a generic error with code 0 and its own message and
                 // stack.
-                var evrerenResponse = new EvrerenResponse(ExceptionsType.GENERIC_ERROR, 0, ex.Message, ex.StackTrace);
+                var evrerenResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenResponse);
             }
 

@@ -62,7 +62,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.LOGIC, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
 
                 // Logic errors are also sent as 500. The kind of error is carried in
                 // ExceptionsType inside the body, not in the HTTP status.
@@ -78,7 +78,7 @@ namespace FacileWebApiService.Controller
                 if (dbex.Errors.Count > 0)
                     odbcerrCode = dbex.Errors[0].NativeError;
 
-                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -93,7 +93,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 // errori non previsti e non gestiti...
-                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -154,7 +154,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.LOGIC, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -166,7 +166,7 @@ namespace FacileWebApiService.Controller
                 if (dbex.Errors.Count > 0)
                     odbcerrCode = dbex.Errors[0].NativeError;
 
-                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 // errori non previsti e non gestiti...
-                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -384,7 +384,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.LOGIC, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
                 if (dbex.Errors.Count > 0)
                     odbcerrCode = dbex.Errors[0].NativeError;
 
-                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -409,7 +409,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 // errori non previsti e non gestiti...
-                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -481,7 +481,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.LOGIC, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -493,7 +493,7 @@ namespace FacileWebApiService.Controller
                 if (dbex.Errors.Count > 0)
                     odbcerrCode = dbex.Errors[0].NativeError;
 
-                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 // errori non previsti e non gestiti...
-                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -593,7 +593,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.LOGIC, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -605,7 +605,7 @@ namespace FacileWebApiService.Controller
                 if (dbex.Errors.Count > 0)
                     odbcerrCode = dbex.Errors[0].NativeError;
 
-                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcerrCode, dbex.Message, dbex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
@@ -618,7 +618,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 // errori non previsti e non gestiti...
-                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }

@@ -86,7 +86,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.RsaException, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (OdbcException exc)
@@ -95,7 +95,7 @@ namespace FacileWebApiService.Controller
                 if (exc.Errors.Count > 0)
                     code = exc.Errors[0].NativeError;
 
-                RsaResponse rsp = new RsaResponse(ExceptionsType.OdbcException, code, exc.Message, exc.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (HttpResponseException ex)
@@ -106,7 +106,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
 
@@ -178,7 +178,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.RsaException, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (OdbcException exc)
@@ -187,7 +187,7 @@ namespace FacileWebApiService.Controller
                 if (exc.Errors.Count > 0)
                     code = exc.Errors[0].NativeError;
 
-                RsaResponse rsp = new RsaResponse(ExceptionsType.OdbcException, code, exc.Message, exc.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (HttpResponseException ex)
@@ -198,7 +198,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
 
@@ -287,7 +287,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.RsaException, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (OdbcException exc)
@@ -296,7 +296,7 @@ namespace FacileWebApiService.Controller
                 if (exc.Errors.Count > 0)
                     code = exc.Errors[0].NativeError;
 
-                RsaResponse rsp = new RsaResponse(ExceptionsType.OdbcException, code, exc.Message, exc.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
             catch (HttpResponseException ex)
@@ -307,7 +307,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsp);
             }
                 return ret;

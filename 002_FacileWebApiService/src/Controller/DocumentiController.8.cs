@@ -462,7 +462,7 @@ namespace FacileWebApiService.Controller
                             if ( FattureDb.Search( ref cmd_fat, DbUtils.GetImpoOptions( ).dit_anno, value.Data[ 0 ].start_tipo, start_num, ref recNew, false, false ) )
                             {
                                 result = 0;
-                                DbUtils.SqlWrite( ref cmd_fat, FattureDb.Write, DbMessage.Delete, ref recNew, ref result, false, false );
+                                DbUtils.SqlWrite( ref cmd_fat, FattureDb.Write, DbMessage.DB_DELETE, ref recNew, ref result, false, false );
                             }
 
                         conn_new.Close( );
@@ -485,7 +485,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException exc ) // Eccezione applicativa
             {
-                RsaResponse exception = new RsaResponse( ExceptionsType.RsaException, exc.GetError( ), exc.Message, exc.GetStackTrace( ) );
+                RsaResponse exception = new RsaResponse( ExceptionsType.RSA_EXCEPTION, exc.GetError( ), exc.Message, exc.GetStackTrace( ) );
 
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exception );
             }
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
                 if ( exc.Errors.Count > 0 )
                     err = exc.Errors[ 0 ].NativeError;
 
-                RsaResponse exception = new RsaResponse( ExceptionsType.OdbcException, err, exc.Message, exc.StackTrace );
+                RsaResponse exception = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, err, exc.Message, exc.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exception );
             }
             catch ( HttpResponseException exc )
@@ -510,7 +510,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception exc )
             {
-                RsaResponse exception = new RsaResponse( ExceptionsType.GenericException, 0, exc.Message, exc.StackTrace );
+                RsaResponse exception = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exception );
             }
         }

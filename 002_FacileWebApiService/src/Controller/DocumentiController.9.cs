@@ -135,7 +135,7 @@ namespace FacileWebApiService.Controller
                             tok.tok_codice = token.Trim();
                             try {
                                 object my_tok_msg = null;
-                                DbUtils.SqlWrite(ref SqlCmd, TokensDb.Write, DbMessage.Insert, ref tok, ref my_tok_msg, false, false);
+                                DbUtils.SqlWrite(ref SqlCmd, TokensDb.Write, DbMessage.DB_INSERT, ref tok, ref my_tok_msg, false, false);
                             }
                             catch (Exception)
                             {
@@ -255,7 +255,7 @@ namespace FacileWebApiService.Controller
                             Documenti my_doc_add = doc_in;
                             // The item added to the response is my_doc_add as returned by SqlWrite
                             // through ref, not the request object.
-                            DbUtils.SqlWrite(ref SqlCmd, Documenti.Write, DbMessage.Insert, ref my_doc_add, ref my_msg, true, false);
+                            DbUtils.SqlWrite(ref SqlCmd, Documenti.Write, DbMessage.DB_INSERT, ref my_doc_add, ref my_msg, true, false);
                             // Data stays null when nothing is written, so callers must handle a
                             // null list together with RecordsTotal 0.
                             if (my_response_json.Data == null)
@@ -273,7 +273,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse my_response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (OdbcException e)
@@ -283,7 +283,7 @@ namespace FacileWebApiService.Controller
                 int MyErr = 0;
                 if (e.Errors.Count > 0)
                     MyErr = e.Errors[0].NativeError;
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Odbc, MyErr, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, MyErr, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (HttpResponseException e)
@@ -297,7 +297,7 @@ namespace FacileWebApiService.Controller
             catch (Exception e)
             {
                 // Any other failure is returned as 500 with error number 0.
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Standard, 0, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
         }
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller
                         }
                         // This SqlWrite overload does not take SqlCmd. The document is then read
                         // back through SqlCmd, so the response shows the stored state.
-                        DbUtils.SqlWrite(FattureDb.Write, DbMessage.Update, ref doc_wrt, ref dbwrite_error, false);
+                        DbUtils.SqlWrite(FattureDb.Write, DbMessage.DB_UPDATE, ref doc_wrt, ref dbwrite_error, false);
                         // A document that cannot be found again after the update is left out of
                         // the response without an error, so RecordsTotal can be lower than the
                         // number sent.
@@ -400,7 +400,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse my_response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (OdbcException e)
@@ -408,7 +408,7 @@ namespace FacileWebApiService.Controller
                 int MyErr = 0;
                 if (e.Errors.Count > 0)
                     MyErr = e.Errors[0].NativeError;
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Odbc, MyErr, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, MyErr, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (HttpResponseException e)
@@ -418,7 +418,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Standard, 0, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
 
@@ -491,7 +491,7 @@ namespace FacileWebApiService.Controller
                         }
                         // Row values are recalculated before insertion, using the same connection.
                         rig_item_wrt.Recalc(ref SqlCmd);
-                        DbUtils.SqlWrite(FatRowDb.Write, DbMessage.Insert, ref rig_item_wrt, ref my_serial, false);
+                        DbUtils.SqlWrite(FatRowDb.Write, DbMessage.DB_INSERT, ref rig_item_wrt, ref my_serial, false);
                         // The row is found again by year, type, number and insert date and time.
                         // If two rows share those keys, the search can return a different row.
                         if (FatRowDb.Search(ref SqlCmd, rig_item_wrt.rig_anno, rig_item_wrt.rig_tipo, rig_item_wrt.rig_n_doc,
@@ -508,7 +508,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse my_response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (OdbcException e)
@@ -516,7 +516,7 @@ namespace FacileWebApiService.Controller
                 int MyErr = 0;
                 if (e.Errors.Count > 0)
                     MyErr = e.Errors[0].NativeError;
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Odbc, MyErr, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, MyErr, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (HttpResponseException e)
@@ -526,7 +526,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Standard, 0, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
 
@@ -586,7 +586,7 @@ namespace FacileWebApiService.Controller
 
                         // Unlike InsertRows, updated rows are neither recalculated nor checked for
                         // a missing document number.
-                        DbUtils.SqlWrite(FatRowDb.Write, DbMessage.Update, ref rig_item_wrt, ref my_serial, false);
+                        DbUtils.SqlWrite(FatRowDb.Write, DbMessage.DB_UPDATE, ref rig_item_wrt, ref my_serial, false);
                         if (FatRowDb.Search(ref SqlCmd, rig_item_wrt.rig_anno, rig_item_wrt.rig_tipo, rig_item_wrt.rig_n_doc,
                             rig_item_wrt.rig_d_ins, rig_item_wrt.rig_t_ins, ref rig_item_wrt, true, false))
                         {
@@ -601,7 +601,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse my_response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (OdbcException e)
@@ -609,7 +609,7 @@ namespace FacileWebApiService.Controller
                 int MyErr = 0;
                 if (e.Errors.Count > 0)
                     MyErr = e.Errors[0].NativeError;
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Odbc, MyErr, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, MyErr, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (HttpResponseException e)
@@ -619,7 +619,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Standard, 0, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
 
@@ -667,14 +667,14 @@ namespace FacileWebApiService.Controller
                     short del_err = 0;
                     // del_err is not examined after the call. Only exceptions thrown by SqlWrite
                     // reach the client, and on success the call returns no body.
-                    DbUtils.SqlWrite(FattureDb.Write, DbMessage.Delete, ref t_fatture, ref del_err, false);
+                    DbUtils.SqlWrite(FattureDb.Write, DbMessage.DB_DELETE, ref t_fatture, ref del_err, false);
 
                     conn.Close();
                 }
             }
             catch (RsaException e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse my_response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (OdbcException e)
@@ -682,7 +682,7 @@ namespace FacileWebApiService.Controller
                 int MyErr = 0;
                 if (e.Errors.Count > 0)
                     MyErr = e.Errors[0].NativeError;
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Odbc, MyErr, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, MyErr, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
             catch (HttpResponseException e)
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse my_response = new RsaResponse(ExceptionsType.Standard, 0, e.Message, e.StackTrace);
+                RsaResponse my_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, my_response);
             }
         }

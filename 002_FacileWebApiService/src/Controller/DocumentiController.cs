@@ -17,7 +17,7 @@ using Serilog;
 namespace FacileWebApiService.Controller
 {
 	[EnableCors(origins: "*", headers: "*", methods: "*")]
-	public class DocumentiController : EvrerenApiController
+	public class DocumentiController : RsaApiController
 	{
 		/// <summary>
 		/// Validates the header of a document before saving. Returns false on the first missing
@@ -185,7 +185,7 @@ namespace FacileWebApiService.Controller
 				// throws instead of skipping.
 				if (!CauMagaDb.Search(ref cmd, fat.fat_mag, ref cau, false))
 				{
-					throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+					throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 				}
 
 				// A zero value on the warehouse reason disables the stock check for this document.
@@ -232,7 +232,7 @@ namespace FacileWebApiService.Controller
 					if (esi - riga.rig_qta < 0)
 					{
 						if (alert == null) alert = new List<string>();
-						string msg = string.Format("Deposito {0}  Articolo {1} - ", riga.rig_dep, riga.rig_art) + EvrerenException.EsiInsufficienteMsg;
+						string msg = string.Format("Deposito {0}  Articolo {1} - ", riga.rig_dep, riga.rig_art) + RsaException.EsiInsufficienteMsg;
 						alert.Add(msg);
 						// No early return: every short row adds its own message, so the caller
 						// gets the full list of articles lacking stock.
@@ -269,9 +269,9 @@ namespace FacileWebApiService.Controller
 				//restituzione dei dati
 
 			}
-			catch (EvrerenException ex)
+			catch (RsaException ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionEVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException ex)
@@ -281,7 +281,7 @@ namespace FacileWebApiService.Controller
 				// none.
 				if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
 
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionODBC, err, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException ex)
@@ -291,7 +291,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			return myData;
@@ -322,9 +322,9 @@ namespace FacileWebApiService.Controller
 				//restituzione dei dati
 
 			}
-			catch (EvrerenException ex)
+			catch (RsaException ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionEVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException ex)
@@ -332,7 +332,7 @@ namespace FacileWebApiService.Controller
 				int err = 0;
 				if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
 
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionODBC, err, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException ex)
@@ -342,7 +342,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			return myData;
@@ -407,9 +407,9 @@ namespace FacileWebApiService.Controller
 
 
 			}
-			catch (EvrerenException ex)
+			catch (RsaException ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionEVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException ex)
@@ -417,7 +417,7 @@ namespace FacileWebApiService.Controller
 				int err = 0;
 				if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
 
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionODBC, err, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException ex)
@@ -427,14 +427,14 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			return myData;
 		}//NewDoc
 
 		[HttpGet, Route("api/documenti/amigounpaid/{tipo}")]
-		[HttpGet, Route("api/documenti/amigounpaid/{tipo}/{anno}")]
+		[Route("api/documenti/amigounpaid/{tipo}/{anno}")]
 		public GenericJson AmigoUnpaid(short tipo, int anno = 0)
 		{
 			try
@@ -489,9 +489,9 @@ namespace FacileWebApiService.Controller
 					return myData;
 				}
 			}
-			catch (EvrerenException ex)
+			catch (RsaException ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionEVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException ex)
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller
 				int err = 0;
 				if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
 
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionODBC, err, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException ex)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}//AmigoUnpaid
@@ -521,7 +521,7 @@ namespace FacileWebApiService.Controller
 			{
 				// The search text is rejected if it holds reserved SQL words, because it is put
 				// into the query text below instead of being bound as a parameter.
-				if (search.SqlDangerCheck()) throw new EvrerenException(EvrerenException.ReservedWordsMsg, EvrerenException.ReservedWordsErr);
+				if (search.SqlDangerCheck()) throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
@@ -614,9 +614,9 @@ namespace FacileWebApiService.Controller
 					return myData;
 				}
 			}
-			catch (EvrerenException ex)
+			catch (RsaException ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionEVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException ex)
@@ -624,7 +624,7 @@ namespace FacileWebApiService.Controller
 				int err = 0;
 				if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
 
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.ExceptionODBC, err, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException ex)
@@ -634,7 +634,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}//OrdiniProduzione

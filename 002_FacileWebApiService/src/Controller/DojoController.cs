@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
                     // The detail field is serialized back to text so it fits into the message
                     // string. The original Dojo status code is kept on the reply.
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null); 
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null); 
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -163,7 +163,7 @@ namespace FacileWebApiService.Controller
             {
                 // Configuration errors from GetDojoOptions arrive here as RsaException and are
                 // returned as 500 with the error code and stack trace.
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -174,7 +174,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -190,7 +190,7 @@ namespace FacileWebApiService.Controller
             {
                 // Any other failure becomes a 500. This includes JSON parse errors, file errors
                 // and a null value read from the response.
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -232,7 +232,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -248,7 +248,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -258,7 +258,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -268,7 +268,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -311,7 +311,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -327,7 +327,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -337,7 +337,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -347,7 +347,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -382,7 +382,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString);
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 // Wraps the bare JSON array in an object so it binds to the data property of
@@ -401,7 +401,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -421,7 +421,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -504,7 +504,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -514,7 +514,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -561,7 +561,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -614,7 +614,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -624,7 +624,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -669,7 +669,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(res.StatusCode, res.ReasonPhrase);
                     }
                     DojoErrorResponse responseObj = JsonSerializer.Deserialize<DojoErrorResponse>(responseString); //parso stringa di risposta in un oggetto
-                    RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
+                    RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Dojo Error: " + JsonSerializer.Serialize(responseObj.detail), "", null, null, null);
                     throw CreateHttpResponseException(res.StatusCode, response);
                 }
                 
@@ -685,7 +685,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Application, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller
                 {
                     errorCode = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, errorCode, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -705,7 +705,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.DataAccess, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

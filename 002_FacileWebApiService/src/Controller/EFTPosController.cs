@@ -111,7 +111,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -120,7 +120,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, responseBody);
             }
 
@@ -193,7 +193,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -212,7 +212,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -359,7 +359,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -368,7 +368,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -378,7 +378,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -475,7 +475,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -484,7 +484,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -494,7 +494,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -632,7 +632,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -641,7 +641,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -651,7 +651,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -746,7 +746,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -755,7 +755,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -765,7 +765,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -861,7 +861,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -870,7 +870,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -880,7 +880,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -968,7 +968,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -977,7 +977,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -987,7 +987,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -1096,7 +1096,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -1105,7 +1105,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -1115,7 +1115,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -1220,7 +1220,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -1229,7 +1229,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -1239,7 +1239,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -1481,7 +1481,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -1490,7 +1490,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -1500,7 +1500,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }
@@ -1585,7 +1585,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaException)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (OdbcException odbcEx)
@@ -1594,7 +1594,7 @@ namespace FacileWebApiService.Controller
                 if (odbcEx.Errors.Count > 0)
                     nativeErrorOdbc = odbcEx.Errors[0].NativeError;
 
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.OdbcException, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, nativeErrorOdbc, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
             catch (HttpResponseException httpEx)
@@ -1604,7 +1604,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse responseBody = new RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseBody);
             }
         }

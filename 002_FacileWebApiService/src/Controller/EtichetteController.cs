@@ -26,7 +26,7 @@ namespace FacileWebApiService.Controller
     /// Cross-origin calls are accepted from any origin, with any header and any method.
     /// </summary>
     [EnableCors("*", "*", "*")]
-    public class EtichetteController : EvrerenApiController
+    public class EtichetteController : RsaApiController
     {
         /// <summary>
         /// Returns one rendered label per line of stock document anno/numcar. formato selects the
@@ -61,7 +61,7 @@ namespace FacileWebApiService.Controller
                     path += fileName;
                     if (!File.Exists(path))
                     {
-                        throw new EvrerenException(EvrerenException.TemplateFileNotFoundMsg, EvrerenException.TemplateFileNotFoundErr);
+                        throw new RsaException(RsaException.TemplateFileNotFoundMsg, RsaException.TemplateFileNotFoundErr);
                     }
 
                     List<MovimentiDb> movimenti = new List<MovimentiDb>();
@@ -130,9 +130,9 @@ namespace FacileWebApiService.Controller
                     conn.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.EvrerenException, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -144,7 +144,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.OdbcException, nativeError, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return result;
@@ -204,7 +204,7 @@ namespace FacileWebApiService.Controller
                     path += fileName;
                     if (!File.Exists(path))
                     {
-                        throw new EvrerenException(EvrerenException.TemplateFileNotFoundMsg, EvrerenException.TemplateFileNotFoundErr);
+                        throw new RsaException(RsaException.TemplateFileNotFoundMsg, RsaException.TemplateFileNotFoundErr);
                     }
 
                     var template = Mustachio.Parser.Parse(File.ReadAllText(path));
@@ -228,9 +228,9 @@ namespace FacileWebApiService.Controller
                     conn.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.EvrerenException, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -240,7 +240,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.OdbcException, nativeError, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -250,7 +250,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse response = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return result;

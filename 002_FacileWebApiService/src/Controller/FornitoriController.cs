@@ -66,7 +66,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -76,7 +76,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -86,7 +86,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -271,7 +271,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -326,7 +326,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -336,7 +336,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -346,7 +346,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -388,11 +388,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object res = null;
-                            DbUtils.SqlWrite<FornitoriDb, object>(ref cm, FornitoriDb.Write, DbMessage.SYNC, ref a, ref res);
+                            DbUtils.SqlWrite<FornitoriDb, object>(ref cm, FornitoriDb.Write, DbMessage.DB_BULK_INS, ref a, ref res);
                         }
                         catch (RsaException rsaex)
                         {
-                            r.ex = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                            r.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                         }
                         catch (OdbcException dbex)
                         {
@@ -401,11 +401,11 @@ namespace FacileWebApiService.Controller
                             {
                                 sqlError = dbex.Errors[0].NativeError;
                             }
-                            r.ex = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                            r.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            r.ex = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                            r.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -420,7 +420,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -430,7 +430,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
                                 continue;
                         }
 
-                        DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.INSERT, ref a, ref res);
+                        DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.DB_INSERT, ref a, ref res);
                         nextCodiceFornitore = a.for_codice;
 
                         if (FornitoriDb.Search(ref cm, a.for_codice, ref a, true))
@@ -514,7 +514,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -576,7 +576,7 @@ namespace FacileWebApiService.Controller
 
                 #region PROCESSAMENTO DATI SINGOLO RECORD
                 object res = null;
-                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.UPDATE, ref a, ref res);
+                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.DB_UPDATE, ref a, ref res);
                 OdbcCommand cm = null;
                 if (FornitoriDb.Search(ref cm, a.for_codice, ref a, true))
                 {
@@ -593,7 +593,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -603,7 +603,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -613,7 +613,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -661,7 +661,7 @@ namespace FacileWebApiService.Controller
 
                 #region PROCESSAMENTO DATI SINGOLO RECORD
                 object res = null;
-                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.UPDATE, ref a, ref res);
+                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.DB_UPDATE, ref a, ref res);
                 cm = null;
                 if (FornitoriDb.Search(ref cm, a.for_codice, ref a, true))
                 {
@@ -678,7 +678,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -688,7 +688,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -698,7 +698,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return x;
@@ -715,12 +715,12 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 }
                 object res = null;
-                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.DELETE, ref a, ref res);
+                DbUtils.SqlWrite<FornitoriDb, object>(FornitoriDb.Write, DbMessage.DB_DELETE, ref a, ref res);
 
             }
             catch (RsaException rsaex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EX, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException dbex)
@@ -730,7 +730,7 @@ namespace FacileWebApiService.Controller
                 {
                     sqlError = dbex.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EX, sqlError, dbex.Message, dbex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlError, dbex.Message, dbex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException httpex)
@@ -740,7 +740,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }

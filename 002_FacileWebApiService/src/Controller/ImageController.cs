@@ -94,7 +94,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -105,7 +105,7 @@ namespace FacileWebApiService.Controller
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -115,7 +115,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return json;
@@ -226,7 +226,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -236,7 +236,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -246,7 +246,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             // RecordsTotal stays 0 only when Search found nothing. The 404 message includes the
@@ -460,7 +460,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                         File.Delete(file.LocalFileName);
 
                         Object? rel = null;
-                        DbUtils.SqlWrite(ArtimagDb.Write, DbMessage.Insert, ref artimag, ref rel, true);
+                        DbUtils.SqlWrite(ArtimagDb.Write, DbMessage.DB_INSERT, ref artimag, ref rel, true);
                         // After the insert, a row must exist at formato + 1 (odd, the thumbnail
                         // slot), otherwise the upload fails as NotFound. A successful Search
                         // overwrites artimag with that odd row, so the response holds the
@@ -485,7 +485,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -495,7 +495,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -505,7 +505,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return json;
@@ -555,14 +555,14 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             try
             {
                 IList<SwapList> val = value.Data;
-                DbUtils.SqlWrite(ArtimagDb.Swap, DbMessage.Insert, ref codice, ref val);
+                DbUtils.SqlWrite(ArtimagDb.Swap, DbMessage.DB_INSERT, ref codice, ref val);
                 // This reuses GetThumbnails, which normalizes the code again (an idempotent step)
                 // and returns an empty result rather than 404 when nothing is left.
                 json = GetThumbnails(codice);
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -572,7 +572,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -582,7 +582,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return json;
@@ -627,7 +627,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 Object? rel = null;
                 // The row read by Search is passed to the delete, so the key used is the stored
                 // one, not the raw request values.
-                DbUtils.SqlWrite(ArtimagDb.Write, DbMessage.Delete, ref item, ref rel);
+                DbUtils.SqlWrite(ArtimagDb.Write, DbMessage.DB_DELETE, ref item, ref rel);
                 json = GetThumbnails(codice);
             }
             catch (RsaException ex)
@@ -637,10 +637,10 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 // 403. Every other RsaException becomes a 500.
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
-                response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -650,7 +650,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -660,7 +660,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return json;

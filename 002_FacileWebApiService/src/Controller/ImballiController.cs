@@ -76,7 +76,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -86,7 +86,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -100,7 +100,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -209,7 +209,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -219,7 +219,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -274,7 +274,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -284,7 +284,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -298,7 +298,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -378,7 +378,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -388,7 +388,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -402,7 +402,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -447,12 +447,12 @@ namespace FacileWebApiService.Controller
                         {
                             // Scrittura del record su DB
                             object dummyWriteRes = null;
-                            DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.FROM_SYNC, ref Item, ref dummyWriteRes);
+                            DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.DB_BULK_INS, ref Item, ref dummyWriteRes);
                         }
                         catch (RsaException RsaEx)
                         {
                             // Inserisco i dati dell'eccezione nella response
-                            Ts.ex = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                            Ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                                 RsaEx.Message, RsaEx.GetStackTrace());
                         }
                         catch (OdbcException OdbcEx)
@@ -460,13 +460,13 @@ namespace FacileWebApiService.Controller
                             int Codice = 0;
                             if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                             // Inserisco i dati dell'eccezione nella response
-                            Ts.ex = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                            Ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                                 OdbcEx.Message, OdbcEx.StackTrace);
                         }
                         catch (Exception Ex)
                         {
                             // Inserisco i dati dell'eccezione nella response
-                            Ts.ex = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                            Ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                                 Ex.StackTrace);
                         }
                         finally
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -512,7 +512,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller
                             else continue;
                         }
                         // Scrittura del record su DB
-                        DbUtils.SqlWrite(ImballiDb.Write, DbMessage.INSERT, ref Item, ref rowRef);
+                        DbUtils.SqlWrite(ImballiDb.Write, DbMessage.DB_INSERT, ref Item, ref rowRef);
 
                         // Incremento il codice utilizzato
                         Codice = Item.imb_codice;
@@ -591,7 +591,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -601,7 +601,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -615,7 +615,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -654,7 +654,7 @@ namespace FacileWebApiService.Controller
 
                 // Scrittura del record su DB
                 object rowRef = null;
-                DbUtils.SqlWrite(ImballiDb.Write, DbMessage.UPDATE, ref Item, ref rowRef);
+                DbUtils.SqlWrite(ImballiDb.Write, DbMessage.DB_UPDATE, ref Item, ref rowRef);
 
                 // Aggiungo l'elemento a quelli ritornati
                 if (Json.Data == null)
@@ -671,7 +671,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -681,7 +681,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -751,7 +751,7 @@ namespace FacileWebApiService.Controller
                     }
 
                     object dummy = null;
-                    DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.UPDATE, ref DbItem, ref dummy);
+                    DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.DB_UPDATE, ref DbItem, ref dummy);
 
                     // Aggiungo l'elemento a quelli ritornati
                     if (Json.Data == null)
@@ -771,7 +771,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException RsaEx)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -781,7 +781,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -795,7 +795,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -828,7 +828,7 @@ namespace FacileWebApiService.Controller
 
                     // Scrittura del record su DB
                     object WriteRes = null;
-                    DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.DELETE, ref Item, ref WriteRes);
+                    DbUtils.SqlWrite(ref Cmd, ImballiDb.Write, DbMessage.DB_DELETE, ref Item, ref WriteRes);
                 }
             }
             // Catch degli errori
@@ -837,13 +837,13 @@ namespace FacileWebApiService.Controller
                 // Inserisco i dati dell'eccezione nella response
                 if (RsaEx.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse ExceptionCanc = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                    RsaResponse ExceptionCanc = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                     // Ritorno il json con i dati dell'errore al client
                     throw (CreateHttpResponseException(HttpStatusCode.Forbidden, ExceptionCanc));
 
                 }
-                RsaResponse Exception = new RsaResponse(ExceptionsType.RSAEXCEPTION, RsaEx.GetError(),
+                RsaResponse Exception = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaEx.GetError(),
                     RsaEx.Message, RsaEx.GetStackTrace());
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -853,7 +853,7 @@ namespace FacileWebApiService.Controller
                 int Codice = 0;
                 if (OdbcEx.Errors.Count > 0) Codice = OdbcEx.Errors[0].NativeError;
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBCEXCEPTION, Codice,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Codice,
                     OdbcEx.Message, OdbcEx.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));
@@ -867,7 +867,7 @@ namespace FacileWebApiService.Controller
             catch (Exception Ex)
             {
                 // Inserisco i dati dell'eccezione nella response
-                RsaResponse Exception = new RsaResponse(ExceptionsType.EXCEPTION, 0, Ex.Message,
+                RsaResponse Exception = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Ex.Message,
                     Ex.StackTrace);
                 // Ritorno il json con i dati dell'errore al client
                 throw (CreateHttpResponseException(HttpStatusCode.InternalServerError, Exception));

@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller
             {
                 RsaResponse errorObj = new RsaResponse
                     (
-                        ExceptionsType.FACILE,
+                        ExceptionsType.RSA_EXCEPTION,
                         code: e.GetError(),
                         message: e.Message,
                         stack: e.GetStackTrace()
@@ -311,7 +311,7 @@ namespace FacileWebApiService.Controller
 
                 RsaResponse errorObj = new RsaResponse
                     (
-                        ExceptionsType.ODBC,
+                        ExceptionsType.ODBC_EXCEPTION,
                         code: nativeErr,
                         message: e.Message,
                         stack: e.StackTrace
@@ -333,7 +333,7 @@ namespace FacileWebApiService.Controller
             {
                 RsaResponse errorObj = new RsaResponse
                     (
-                        ExceptionsType.GENERIC,
+                        ExceptionsType.GENERIC_EXCEPTION,
                         code: 0,
                         message: e.Message,
                         stack: e.StackTrace

@@ -249,7 +249,7 @@ namespace FacileWebApiService.Controller
                             row.inv_sez = DbUtils.GetStartupOptions().Sezione;
                         }
                         /* inserimento nuovo record */
-                        DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.Insert, ref item, ref value2);
+                        DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.DB_INSERT, ref item, ref value2);
                         // maxserial is advanced to the serial just written, so the next row in the
                         // same request continues from it instead of reusing the same key.
                         maxserial = item.inv_serial;
@@ -355,7 +355,7 @@ namespace FacileWebApiService.Controller
                 object value2 = null;
                 // The update is written before the existence check. If no row has this serial, the
                 // write runs first and only the read-back that follows reports 404.
-                DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.Update, ref db, ref value2);
+                DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.DB_UPDATE, ref db, ref value2);
                 OdbcCommand cm = null;
                 // The record is read back into the same object, so the answer shows the stored
                 // values rather than the submitted ones.
@@ -474,7 +474,7 @@ namespace FacileWebApiService.Controller
                     DbUtils.Trim(ref item);
                     DbUtils.ToUpper(ref item);
                     object value2 = null;
-                    DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.Update, ref item, ref value2);
+                    DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.DB_UPDATE, ref item, ref value2);
                     /* rilegge record modificato */
                     if (!InvelettDb.Search(ref cm, item.inv_serial, ref item))
                     {
@@ -548,7 +548,7 @@ namespace FacileWebApiService.Controller
                 /* cancellazione record */
                 object value = null;
                 // Delete returns nothing, so a successful call answers with an empty body.
-                DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.Delete, ref item, ref value);
+                DbUtils.SqlWrite<InvelettDb, object>(InvelettDb.Write, DbMessage.DB_DELETE, ref item, ref value);
             }
             catch (RsaException oex)
             {

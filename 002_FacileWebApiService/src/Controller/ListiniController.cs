@@ -168,7 +168,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -177,7 +177,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -187,7 +187,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -226,7 +226,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -235,7 +235,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -245,7 +245,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -286,7 +286,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -295,7 +295,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -305,7 +305,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -345,7 +345,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -354,7 +354,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -364,7 +364,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
     }
@@ -423,7 +423,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -432,7 +432,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -442,7 +442,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -482,11 +482,11 @@ public class ListiniController : RsaApiController
                         object? data = null;
 
                         // synchronize the new row
-                        DbUtils.SqlWrite(ref command, ListiniDb.Write, DbMessage.MSG_Sync, ref record, ref data);
+                        DbUtils.SqlWrite(ref command, ListiniDb.Write, DbMessage.DB_BULK_INS, ref record, ref data);
                     }
                     catch (RsaException ex)
                     {
-                        sync.ex = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+                        sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     }
                     catch (OdbcException ex)
                     {
@@ -494,11 +494,11 @@ public class ListiniController : RsaApiController
                         if (ex.Errors.Count > 0)
                             err = ex.Errors[0].NativeError;
 
-                        sync.ex = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+                        sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                     }
                     catch (Exception ex)
                     {
-                        sync.ex = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                        sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     }
                     finally
                     {
@@ -514,7 +514,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -523,7 +523,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -533,7 +533,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -574,7 +574,7 @@ public class ListiniController : RsaApiController
                         continue;
                 }
 
-                DbUtils.SqlWrite(ListiniDb.Write, DbMessage.MSG_Insert, ref record, ref data, true);
+                DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_INSERT, ref record, ref data, true);
 
                 if (result.Data == null)
                     result.Data = new List<ListiniDb>();
@@ -584,7 +584,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -593,7 +593,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -603,7 +603,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -661,12 +661,12 @@ public class ListiniController : RsaApiController
                     if (record.new_price == 0)
                     {
                         // elimina la riga esistente
-                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.MSG_Delete, ref varlis, ref data);
+                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.DB_DELETE, ref varlis, ref data);
                     }
                     else
                     {
                         // aggiorna la riga esistente
-                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.MSG_Update, ref varlis, ref data);
+                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.DB_UPDATE, ref varlis, ref data);
 
                         // ricarica per avere l'ultima data di update
                         if (VarlisDb.Search(ref command, varlis.vli_art, varlis.vli_codice, varlis.vli_data, ref varlis) == false)
@@ -691,7 +691,7 @@ public class ListiniController : RsaApiController
                     if (record.new_price != 0)
                     {
                         // inserisce solo una nuova riga se il prezzo e' diverso da zero
-                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.MSG_Insert, ref varlis, ref data);
+                        DbUtils.SqlWrite(VarlisDb.Write, DbMessage.DB_INSERT, ref varlis, ref data);
 
                         // ricarica per avere l'ultima data di update
                         if (VarlisDb.Search(ref command, varlis.vli_art, varlis.vli_codice, varlis.vli_data, ref varlis) == false)
@@ -712,7 +712,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -721,7 +721,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -731,7 +731,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -763,7 +763,7 @@ public class ListiniController : RsaApiController
 
             // Update semplice del record
             object? data = null;
-            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.MSG_Update, ref record, ref data, true);
+            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_UPDATE, ref record, ref data, true);
         
             if (result.Data == null)
                 result.Data = new List<ListiniDb>();
@@ -772,7 +772,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -781,7 +781,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -791,7 +791,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -830,7 +830,7 @@ public class ListiniController : RsaApiController
 
             // Update del record
             object? data = null;
-            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.MSG_Update, ref record, ref data, true);
+            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_UPDATE, ref record, ref data, true);
         
             if (result.Data == null)
                 result.Data = new List<ListiniDb>();
@@ -839,7 +839,7 @@ public class ListiniController : RsaApiController
         }
         catch (RsaException ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (OdbcException ex)
@@ -848,7 +848,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -858,7 +858,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
 
@@ -877,17 +877,17 @@ public class ListiniController : RsaApiController
                 throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
             
 			object? data = null;
-            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.MSG_Delete, ref record, ref data);
+            DbUtils.SqlWrite(ListiniDb.Write, DbMessage.DB_DELETE, ref record, ref data);
         }
         catch (RsaException ex)
         {
             if (ex.ErrorCode == RsaException.CancelErr)
             {
-                var msg = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.Forbidden, msg);
             }
 
-            var msg2 = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace());
+            var msg2 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg2);
         }
         catch (OdbcException ex)
@@ -896,7 +896,7 @@ public class ListiniController : RsaApiController
             if (ex.Errors.Count > 0)
                 err = ex.Errors[0].NativeError;
 
-            var msg = new RsaResponse(ExceptionsType.Database, err, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
         catch (HttpResponseException ex)
@@ -906,7 +906,7 @@ public class ListiniController : RsaApiController
         }
         catch (Exception ex)
         {
-            var msg = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+            var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
         }
     }

@@ -13,7 +13,7 @@ using System.Web.Http.Cors;
 namespace FacileWebApiService.Controller
 {
 	[EnableCors(origins: "*", headers: "*", methods: "*")]
-	public class LottiController : EvrerenApiController
+	public class LottiController : RsaApiController
 	{
 		// GET: api/lotti
 		/// <summary>
@@ -55,9 +55,9 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
@@ -66,7 +66,7 @@ namespace FacileWebApiService.Controller
 				// Only the first ODBC error's native code is reported, and it is 0 when the driver
 				// supplies none.
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -76,7 +76,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;
@@ -120,16 +120,16 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
 			{
 				int innerErr = 0;
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -139,7 +139,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;
@@ -178,16 +178,16 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
 			{
 				int innerErr = 0;
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -197,7 +197,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;
@@ -297,16 +297,16 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
 			{
 				int innerErr = 0;
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -316,7 +316,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;
@@ -385,16 +385,16 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
 			{
 				int innerErr = 0;
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -404,7 +404,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;
@@ -449,21 +449,21 @@ namespace FacileWebApiService.Controller
 						try
 						{
 							object tmp = null;
-							DbUtils.SqlWrite(ref com, LottiDb.Write, DbMessage.DuplicateKeyUpdating, ref dbo, ref tmp, false, false);
+							DbUtils.SqlWrite(ref com, LottiDb.Write, DbMessage.DB_BULK_INS, ref dbo, ref tmp, false, false);
 						}
-						catch (EvrerenException rex)
+						catch (RsaException rex)
 						{
-							tb.ex = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+							tb.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 						}
 						catch (OdbcException odbcEx)
 						{
 							int innerErr = 0;
 							if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-							tb.ex = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+							tb.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 						}
 						catch (Exception exc)
 						{
-							tb.ex = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+							tb.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 						}
 						finally
 						{
@@ -478,16 +478,16 @@ namespace FacileWebApiService.Controller
 					con.Close();
 				}
 			}
-			catch (EvrerenException rex)
+			catch (RsaException rex)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.EvrerenException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				RsaResponse rm = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (OdbcException odbcEx)
 			{
 				int innerErr = 0;
 				if (odbcEx.Errors.Count > 0) innerErr = odbcEx.Errors[0].NativeError;
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.OdbcException, innerErr, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, innerErr, odbcEx.Message, odbcEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			catch (System.Web.Http.HttpResponseException hrex)
@@ -497,7 +497,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				EvrerenResponse rm = new EvrerenResponse(ExceptionsType.SystemException, 0, exc.Message, exc.StackTrace);
+				RsaResponse rm = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rm);
 			}
 			return res;

@@ -13,7 +13,7 @@ using FacileWebApiService.Helpers;
 namespace FacileWebApiService.Controller
 {
     [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class MastriController : EvrerenApiController
+    public class MastriController : RsaApiController
     {
         [HttpGet]
         public FacileJson<MastriDb> Blank()
@@ -49,9 +49,9 @@ namespace FacileWebApiService.Controller
                     dbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -61,7 +61,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -71,7 +71,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -169,9 +169,9 @@ namespace FacileWebApiService.Controller
                     return reply;
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -181,7 +181,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -217,9 +217,9 @@ namespace FacileWebApiService.Controller
 
                 return reply;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -229,7 +229,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -239,7 +239,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -290,9 +290,9 @@ namespace FacileWebApiService.Controller
                     dbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -302,7 +302,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -359,11 +359,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object extra = null;
-                            DbUtils.SqlWrite(ref dbCmd, MastriDb.Write, DbMessage.FromSync, ref c, ref extra);
+                            DbUtils.SqlWrite(ref dbCmd, MastriDb.Write, DbMessage.DB_BULK_INS, ref c, ref extra);
                         }
-                        catch (EvrerenException ex)
+                        catch (RsaException ex)
                         {
-                            ts.ex = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -372,11 +372,11 @@ namespace FacileWebApiService.Controller
                             {
                                 errore = ex.Errors[0].NativeError;
                             }
-                            ts.ex = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            ts.ex = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                         }
                         finally
                         {
@@ -388,9 +388,9 @@ namespace FacileWebApiService.Controller
                     dbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -400,7 +400,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -410,7 +410,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -463,7 +463,7 @@ namespace FacileWebApiService.Controller
                             continue;
                         }
 
-                        DbUtils.SqlWrite(MastriDb.Write, DbMessage.ADD, ref c, ref extra);
+                        DbUtils.SqlWrite(MastriDb.Write, DbMessage.DB_INSERT, ref c, ref extra);
                         prossimo = c.mas_codice;
 
                         if (MastriDb.Search(ref dbCmd, c.mas_codice, ref c))
@@ -477,9 +477,9 @@ namespace FacileWebApiService.Controller
                     dbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -489,7 +489,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -545,7 +545,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object extra = null;
-                DbUtils.SqlWrite(MastriDb.Write, DbMessage.MOD, ref c, ref extra);
+                DbUtils.SqlWrite(MastriDb.Write, DbMessage.DB_UPDATE, ref c, ref extra);
 
                 OdbcCommand dbCmd = null;
                 if (!MastriDb.Search(ref dbCmd, c.mas_codice, ref c))
@@ -556,9 +556,9 @@ namespace FacileWebApiService.Controller
                 reply.Data.Add(c);
                 reply.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -568,7 +568,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -630,7 +630,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object extra = null;
-                DbUtils.SqlWrite(MastriDb.Write, DbMessage.MOD, ref c, ref extra);
+                DbUtils.SqlWrite(MastriDb.Write, DbMessage.DB_UPDATE, ref c, ref extra);
 
                 dbCmd = null;
                 if (!MastriDb.Search(ref dbCmd, c.mas_codice, ref c))
@@ -641,9 +641,9 @@ namespace FacileWebApiService.Controller
                 reply.Data.Add(c);
                 reply.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -653,7 +653,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -663,7 +663,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -684,17 +684,17 @@ namespace FacileWebApiService.Controller
                 }
 
                 object extra = null;
-                DbUtils.SqlWrite(MastriDb.Write, DbMessage.DEL, ref c, ref extra);
+                DbUtils.SqlWrite(MastriDb.Write, DbMessage.DB_DELETE, ref c, ref extra);
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse resp;
-                if (ex.ErrorCode == EvrerenException.CancelErr)
+                RsaResponse resp;
+                if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                    resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, resp);
                 }
-                resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
+                resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), $"{ex.Message}", ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -704,7 +704,7 @@ namespace FacileWebApiService.Controller
                 {
                     errore = ex.Errors[0].NativeError;
                 }
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Db, errore, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -714,7 +714,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                EvrerenResponse resp = new EvrerenResponse(ExceptionsType.Message, 0, $"{ex.Message}", ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"{ex.Message}", ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

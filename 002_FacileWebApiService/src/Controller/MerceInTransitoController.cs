@@ -118,7 +118,7 @@ namespace FacileWebApiService.Controller
 			{
 				RsaResponse rsaResponse = new RsaResponse
 				(
-					ExceptionsType.GENERIC_FACILE_EXCEPTION,
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					ex.Message,
 					ex.StackTrace
@@ -224,7 +224,7 @@ namespace FacileWebApiService.Controller
 			{
 				RsaResponse rsaResponse = new RsaResponse
 				(
-					ExceptionsType.GENERIC_FACILE_EXCEPTION,
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					ex.Message,
 					ex.StackTrace
@@ -338,7 +338,7 @@ namespace FacileWebApiService.Controller
 			{
 				RsaResponse rsaResponse = new RsaResponse
 				(
-					ExceptionsType.GENERIC_FACILE_EXCEPTION,
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					ex.Message,
 					ex.StackTrace
@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller
 			{
 				RsaResponse rsaResponse = new RsaResponse
 				(
-					ExceptionsType.GENERIC_FACILE_EXCEPTION,
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					ex.Message,
 					ex.StackTrace
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller
 			{
 				RsaResponse rsaResponse = new RsaResponse
 				(
-					ExceptionsType.GENERIC_FACILE_EXCEPTION,
+					ExceptionsType.GENERIC_EXCEPTION,
 					0,
 					ex.Message,
 					ex.StackTrace

@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -149,7 +149,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -159,7 +159,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -169,7 +169,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice1 = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice1, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice1, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -270,7 +270,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -280,7 +280,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -326,11 +326,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object _cmdorig = null;
-                            DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.WR_DEPRECATE, ref _MisureDb, ref _cmdorig);
+                            DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.DB_BULK_INS, ref _MisureDb, ref _cmdorig);
                         }
                         catch (RsaException ex)
                         {
-                            r.ex = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            r.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -339,11 +339,11 @@ namespace FacileWebApiService.Controller
                             {
                                 codice = ex.Errors[0].NativeError;
                             }
-                            r.ex = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                            r.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            r.ex = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                            r.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
 
                         // Aggiunge record di ritorno
@@ -357,7 +357,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -367,7 +367,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -421,7 +421,7 @@ namespace FacileWebApiService.Controller
                                 continue;
                         }
 
-                        DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.WR_INSERT, ref _MisureDb, ref _cmdorig);
+                        DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.DB_INSERT, ref _MisureDb, ref _cmdorig);
 
                         // Incrementa record inseriti
                         id = _MisureDb.mis_codice;
@@ -436,7 +436,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -456,7 +456,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -486,7 +486,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object _cmdorig = null;
-                DbUtils.SqlWrite(MisureDb.Write, DbMessage.WR_UPDATE, ref _MisureDb, ref _cmdorig);
+                DbUtils.SqlWrite(MisureDb.Write, DbMessage.DB_UPDATE, ref _MisureDb, ref _cmdorig);
 
                 if (fjr.Data == null)
                     fjr.Data = new List<MisureDb>();
@@ -496,7 +496,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -516,7 +516,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -558,7 +558,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object _cmdorig = null;
-                    DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.WR_UPDATE, ref _MisureDb, ref _cmdorig);
+                    DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.DB_UPDATE, ref _MisureDb, ref _cmdorig);
 
                     if (fjr.Data == null) fjr.Data = new List<MisureDb>();
                     fjr.Data.Add(_MisureDb);
@@ -569,7 +569,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -579,7 +579,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -589,7 +589,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -610,7 +610,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object _cmdorig = null;
-                    DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.WR_DELETE, ref _MisureDb, ref _cmdorig);
+                    DbUtils.SqlWrite(ref cmd, MisureDb.Write, DbMessage.DB_DELETE, ref _MisureDb, ref _cmdorig);
                     conn.Close();
                 }
             }
@@ -619,12 +619,12 @@ namespace FacileWebApiService.Controller
                 // Ritorna messaggio o generica cancellazione non consentita
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
                 else
                 {
-                    RsaResponse response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
                 }
             }
@@ -635,7 +635,7 @@ namespace FacileWebApiService.Controller
                 {
                     codice = ex.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.OdbcException, codice, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -645,7 +645,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.UnknownException, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

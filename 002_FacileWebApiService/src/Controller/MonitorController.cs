@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				// Application errors are also answered with 500. The RsaResponse body carries the
 				// error code to tell them apart.
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -223,7 +223,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -413,7 +413,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -426,7 +426,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -486,7 +486,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -513,7 +513,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -590,7 +590,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -617,7 +617,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -679,7 +679,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -693,7 +693,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -706,7 +706,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			}
@@ -780,7 +780,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -794,7 +794,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -807,7 +807,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -875,13 +875,13 @@ namespace FacileWebApiService.Controller
 							object fkeyValue = null;
 
 							// scrittura su database
-							DbUtils.SqlWrite(ref up_cmd, new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.SyncCodeToLocal, ref data, ref fkeyValue);
+							DbUtils.SqlWrite(ref up_cmd, new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.DB_BULK_INS, ref data, ref fkeyValue);
 							}
 
 						catch (RsaException rex)
 							{
 							// errore specifico applicazione
-							sync.ex = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+							sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 							}
 						catch (OdbcException oex)
 							{
@@ -892,13 +892,13 @@ namespace FacileWebApiService.Controller
 								rcode = oex.Errors[0].NativeError;
 								}
 
-							sync.ex = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+							sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 							}
 
 						catch (Exception ex)
 							{
 							// errore generico
-							sync.ex = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+							sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 							}
 
 						finally
@@ -921,7 +921,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -935,7 +935,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -948,7 +948,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			return response;
@@ -1009,7 +1009,7 @@ namespace FacileWebApiService.Controller
 							}
 
 						// scrittura su database
-						DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.Insert, ref mon, ref fkeyValue);
+						DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.DB_INSERT, ref mon, ref fkeyValue);
 
 						// verifica nuovo monitor
 						if (MonitorDb.Search(ref up_cmd, mon.mon_cli, mon.mon_cod_pv, mon.mon_cassa, mon.mon_operation, ref mon))
@@ -1033,7 +1033,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1047,7 +1047,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1060,7 +1060,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			return response;
@@ -1138,7 +1138,7 @@ namespace FacileWebApiService.Controller
 				object fkeyValue = null;
 
 				// scrittura su database
-				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.Update, ref mon, ref fkeyValue);
+				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.DB_UPDATE, ref mon, ref fkeyValue);
 
 				// restituisce il monitor modificato
 				if (response.Data == null)
@@ -1153,7 +1153,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1167,7 +1167,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1180,7 +1180,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1238,7 +1238,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1252,7 +1252,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1265,7 +1265,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			}
@@ -1318,7 +1318,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1332,7 +1332,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1345,7 +1345,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			}
@@ -1430,7 +1430,7 @@ namespace FacileWebApiService.Controller
 				object fkeyValue = null;
 
 				// scrittura su database
-				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.Update, ref newmon, ref fkeyValue);
+				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.DB_UPDATE, ref newmon, ref fkeyValue);
 
 				// restituisce il monitor modificato
 				if (response.Data == null)
@@ -1445,7 +1445,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rex)
 				{
 				// errore specifico applicazione
-				var jres = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1459,7 +1459,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1472,7 +1472,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1507,7 +1507,7 @@ namespace FacileWebApiService.Controller
 				object fkeyValue = null;
 
 				// scrittura su database
-				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.Delete, ref mon, ref fkeyValue);
+				DbUtils.SqlWrite(new WriteDel<MonitorDb, object>(MonitorDb.Write), DbMessage.DB_DELETE, ref mon, ref fkeyValue);
 				}
 
 			catch (RsaException rex)
@@ -1515,11 +1515,11 @@ namespace FacileWebApiService.Controller
 				// errore specifico applicazione
 				if (rex.ErrorCode == RsaException.CancelErr)
 					{
-					var jr1 = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+					var jr1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, jr1);
 					}
 
-				var jr2 = new RsaResponse(ExceptionsType.UserException, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var jr2 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jr2);
 				}
 
@@ -1533,7 +1533,7 @@ namespace FacileWebApiService.Controller
 					rcode = oex.Errors[0].NativeError;
 					}
 
-				var jres = new RsaResponse(ExceptionsType.DatabaseError, rcode, oex.Message, oex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, rcode, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 
@@ -1546,7 +1546,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception ex)
 				{
 				// errore generico
-				var jres = new RsaResponse(ExceptionsType.ServerError, 0, ex.Message, ex.StackTrace);
+				var jres = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, jres);
 				}
 			}

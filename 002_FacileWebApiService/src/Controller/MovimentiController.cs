@@ -19,7 +19,7 @@ using System.Text.Json.Serialization;
 namespace FacileWebApiService.Controller
 {
     [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class MovimentiController : EvrerenApiController
+    public class MovimentiController : RsaApiController
     {
         [HttpGet
         , Route("api/movimenti/blank")]
@@ -38,9 +38,9 @@ namespace FacileWebApiService.Controller
                 jsonRet.Data.Add(mov);
                 jsonRet.RecordsTotal = 1;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 
@@ -175,9 +175,9 @@ namespace FacileWebApiService.Controller
                     return jsonRet;
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -185,7 +185,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
         }
@@ -234,9 +234,9 @@ namespace FacileWebApiService.Controller
                     return jsonRet;
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -244,7 +244,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -254,7 +254,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
         }
@@ -315,9 +315,9 @@ namespace FacileWebApiService.Controller
                     conn.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -325,7 +325,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 
@@ -395,7 +395,7 @@ namespace FacileWebApiService.Controller
                         if (String.IsNullOrWhiteSpace(rec.mov_codice))
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice Articolo Assente");
 
-                        DbUtils.SqlWrite(ref cmd, MovimentiDb.Write, DbMessage.Create, ref rec, ref serial);
+                        DbUtils.SqlWrite(ref cmd, MovimentiDb.Write, DbMessage.DB_INSERT, ref rec, ref serial);
                         if (MovimentiDb.Search(ref cmd, rec.mov_anno, rec.mov_serial, ref rec, true))
                         {
                             if (jsonRet.Data == null) jsonRet.Data = new List<MovimentiDb>();
@@ -410,9 +410,9 @@ namespace FacileWebApiService.Controller
                 }
 
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -420,7 +420,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -430,7 +430,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 
@@ -477,7 +477,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Manca il codice articolo");
 
                 SerialParam serialPar = null;
-                DbUtils.SqlWrite(MovimentiDb.Write, DbMessage.Update, ref rec, ref serialPar);
+                DbUtils.SqlWrite(MovimentiDb.Write, DbMessage.DB_UPDATE, ref rec, ref serialPar);
 
                 OdbcCommand cmd = null;
                 if (!MovimentiDb.Search(ref cmd, rec.mov_anno, rec.mov_serial, ref rec, true))
@@ -489,9 +489,9 @@ namespace FacileWebApiService.Controller
                 jsonRet.Data.Add(rec);
                 jsonRet.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 
@@ -551,7 +551,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Manca il codice articolo");
 
                 SerialParam serialPar = null;
-                DbUtils.SqlWrite(MovimentiDb.Write, DbMessage.Update, ref rec, ref serialPar);
+                DbUtils.SqlWrite(MovimentiDb.Write, DbMessage.DB_UPDATE, ref rec, ref serialPar);
 
                 cmd = null;
                 if (!MovimentiDb.Search(ref cmd, rec.mov_anno, rec.mov_serial, ref rec, true))
@@ -563,9 +563,9 @@ namespace FacileWebApiService.Controller
                 jsonRet.Data.Add(rec);
                 jsonRet.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (OdbcException ex)
@@ -573,7 +573,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -583,7 +583,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 
@@ -614,21 +614,21 @@ namespace FacileWebApiService.Controller
                     }
 
                     SerialParam serial = null;
-                    DbUtils.SqlWrite(ref cmd, MovimentiDb.Write, DbMessage.Delete, ref rec, ref serial, false);
+                    DbUtils.SqlWrite(ref cmd, MovimentiDb.Write, DbMessage.DB_DELETE, ref rec, ref serial, false);
 
                     conn.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                if (ex.ErrorCode == EvrerenException.CancelErr)
+                if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    EvrerenResponse evrerenEx = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse evrerenEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, evrerenEx);
                 }
                 else
                 {
-                    EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse evrerenRet = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
                 }
             }
@@ -637,7 +637,7 @@ namespace FacileWebApiService.Controller
                 int errNum = 0;
                 if (ex.Errors.Count > 0)
                     errNum = ex.Errors[0].NativeError;
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Odbc, errNum, ex.Message, ex.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNum, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
             catch (HttpResponseException e)
@@ -647,7 +647,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse evrerenRet = new EvrerenResponse(ExceptionsType.Other, 0, e.Message, e.StackTrace);
+                RsaResponse evrerenRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evrerenRet);
             }
 

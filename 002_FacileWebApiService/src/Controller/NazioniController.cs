@@ -14,7 +14,7 @@ namespace FacileWebApiService.Controller
     /// <summary>
     /// Definizione dell'Api manager per la classe NazioniController.
     /// </summary>
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class NazioniController : RsaApiController
     {
 
@@ -35,14 +35,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -52,7 +52,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             return resp;
@@ -118,14 +118,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -135,7 +135,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -163,14 +163,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -180,7 +180,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }    /// <summary>
@@ -231,14 +231,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -248,7 +248,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -280,21 +280,21 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object? output = null;
-                            DbUtils.SqlWrite<NazioniDb, object?>(ref command, new WriteDel<NazioniDb, object?>(NazioniDb.Write), DbMessage.InsertOrUpdate, ref record, ref output, false, false);
+                            DbUtils.SqlWrite<NazioniDb, object?>(ref command, new WriteDel<NazioniDb, object?>(NazioniDb.Write), DbMessage.DB_BULK_INS, ref record, ref output, false, false);
                         }
                         catch (RsaException rsa)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                         }
                         catch (OdbcException odbce)
                         {
                             int errNo = 0;
                             if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                            res.ex = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -309,14 +309,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -326,7 +326,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -363,7 +363,7 @@ namespace FacileWebApiService.Controller
                             if (value.Data.Count == 1) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                             continue;
                         }
-                        DbUtils.SqlWrite<NazioniDb, object?>(ref command, new WriteDel<NazioniDb, object?>(NazioniDb.Write), DbMessage.Insert, ref record, ref output, false, false);
+                        DbUtils.SqlWrite<NazioniDb, object?>(ref command, new WriteDel<NazioniDb, object?>(NazioniDb.Write), DbMessage.DB_INSERT, ref record, ref output, false, false);
                         if (resp.Data == null) resp.Data = new List<NazioniDb>();
                         resp.Data.Add(record);
                         resp.RecordsTotal++;
@@ -374,14 +374,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -391,7 +391,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -415,7 +415,7 @@ namespace FacileWebApiService.Controller
                 record.naz_desc = record.naz_desc.ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.naz_desc)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                 object? output = null;
-                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.Update, ref record, ref output, false);
+                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.DB_UPDATE, ref record, ref output, false);
                 if (resp.Data == null) resp.Data = new List<NazioniDb>();
                 resp.Data.Add(record);
                 resp.RecordsTotal++;
@@ -423,14 +423,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -467,7 +467,7 @@ namespace FacileWebApiService.Controller
                 record.naz_desc = record.naz_desc.ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.naz_desc)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                 object? output = null;
-                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.Update, ref record, ref output, false);
+                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.DB_UPDATE, ref record, ref output, false);
                 if (resp.Data == null) resp.Data = new List<NazioniDb>();
                 resp.Data.Add(record);
                 resp.RecordsTotal++;
@@ -475,14 +475,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsa)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -492,7 +492,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }
@@ -508,23 +508,23 @@ namespace FacileWebApiService.Controller
                 OdbcCommand command = null;
                 if (!NazioniDb.Search(ref command, id, ref record, false)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.NotFound, "Risorsa non trovata");
                 object? output = null;
-                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.Delete, ref record, ref output, false);
+                DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.DB_DELETE, ref record, ref output, false);
             }
             catch (RsaException rsa)
             {
                 if (rsa.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse frbd = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                    RsaResponse frbd = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                     throw this.CreateHttpResponseException(System.Net.HttpStatusCode.Forbidden, frbd);
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbce)
             {
                 int errNo = 0;
                 if (odbce.Errors.Count > 0) errNo = odbce.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.OdbcException, errNo, odbce.Message, odbce.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errNo, odbce.Message, odbce.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpe)
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, err);
             }
         }

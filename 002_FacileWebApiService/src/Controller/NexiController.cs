@@ -16,7 +16,7 @@ namespace FacileWebApiService.Controller
     using System.Web.Http;
     using System.Web.Http.Cors;
 
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class NexiController : RsaApiController
     {
         [HttpPost]
@@ -73,7 +73,7 @@ namespace FacileWebApiService.Controller
 
                 if (!res.IsSuccessStatusCode)
                 {
-                    ExceptionsType type = ExceptionsType.omp_exc;
+                    ExceptionsType type = ExceptionsType.GENERIC_EXCEPTION;
                     var message = "Sumup Error: " + strRes;
                     RsaResponse rsaResponse = new RsaResponse(type, 0, message, "");
                     throw this.CreateHttpResponseException(res.StatusCode, rsaResponse);
@@ -147,7 +147,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException re)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.rsa_exc, re.GetError(), re.Message, re.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, re.GetError(), re.Message, re.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException oe)
@@ -157,7 +157,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.odbc_exc, nativeError, oe.Message, oe.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, oe.Message, oe.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hre)
@@ -167,7 +167,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.omp_exc, 0, e.Message, e.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller
 
                 if (!res.IsSuccessStatusCode)
                 {
-                    ExceptionsType type = ExceptionsType.omp_exc;
+                    ExceptionsType type = ExceptionsType.GENERIC_EXCEPTION;
                     var message = "Sumup Error: " + strRes;
                     RsaResponse rsaResponse = new RsaResponse(type, 0, message, "");
                     throw this.CreateHttpResponseException(res.StatusCode, rsaResponse);
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException re)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.rsa_exc, re.GetError(), re.Message, re.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, re.GetError(), re.Message, re.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException oe)
@@ -230,7 +230,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.odbc_exc, nativeError, oe.Message, oe.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, oe.Message, oe.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hre)
@@ -240,7 +240,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.omp_exc, 0, e.Message, e.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -276,7 +276,7 @@ namespace FacileWebApiService.Controller
 
                 if (!res.IsSuccessStatusCode)
                 {
-                    ExceptionsType type = ExceptionsType.omp_exc;
+                    ExceptionsType type = ExceptionsType.GENERIC_EXCEPTION;
                     var message = "Sumup Error: " + strRes;
                     RsaResponse rsaResponse = new RsaResponse(type, 0, message, "");
                     throw this.CreateHttpResponseException(res.StatusCode, rsaResponse);
@@ -293,7 +293,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException re)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.rsa_exc, re.GetError(), re.Message, re.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, re.GetError(), re.Message, re.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException oe)
@@ -303,7 +303,7 @@ namespace FacileWebApiService.Controller
                 {
                     nativeError = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.odbc_exc, nativeError, oe.Message, oe.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, oe.Message, oe.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hre)
@@ -313,7 +313,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.omp_exc, 0, e.Message, e.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }

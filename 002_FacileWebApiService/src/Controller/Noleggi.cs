@@ -476,7 +476,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var RsaResp = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+                var RsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaResp);
             }
             catch (OdbcException ex)
@@ -487,7 +487,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     iEx = ex.Errors[0].NativeError;
 
-                var RsaResp = new RsaResponse(ExceptionsType.ODBC, iEx, ex.Message, ex.StackTrace, null, null, null);
+                var RsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, iEx, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaResp);
             }
             catch (HttpResponseException httpEx)
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var RsaResp = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace, null, null, null);
+                var RsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaResp);
             }
         }

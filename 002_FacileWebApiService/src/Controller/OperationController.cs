@@ -60,7 +60,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException ex1)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Private, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex2)
@@ -72,7 +72,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex2.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex2.Message, odbcex2.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex2.Message, odbcex2.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException ex)
@@ -82,7 +82,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex3)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex3.Message, ex3.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex3.Message, ex3.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
     }
@@ -124,7 +124,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException ex1)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Private, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.NotImplemented, response);
       }
       catch (OdbcException odbcex2)
@@ -136,7 +136,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex2.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex2.Message, odbcex2.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex2.Message, odbcex2.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.BadGateway, response);
       }
       catch (HttpResponseException ex)
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex3)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex3.Message, ex3.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex3.Message, ex3.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.ServiceUnavailable, response);
       }
     }
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
 
             // The extra true argument is passed only on this insert; the record is passed by ref,
             // so the returned list holds whatever SqlWrite leaves in it.
-            DbUtils.SqlWrite(ref odbcCmd, OperationDb.Write, DbMessage.INSERT, ref record, ref param, true);
+            DbUtils.SqlWrite(ref odbcCmd, OperationDb.Write, DbMessage.DB_BULK_INS, ref record, ref param, true);
 
             if (result.Data == null)
             {
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException ex1)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Private, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.NotImplemented, response);
       }
       catch (OdbcException odbcex2)
@@ -223,7 +223,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex2.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex2.Message, odbcex2.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex2.Message, odbcex2.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.BadGateway, response);
       }
       catch (HttpResponseException ex)
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex3)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex3.Message, ex3.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex3.Message, ex3.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.ServiceUnavailable, response);
       }
     }
@@ -264,7 +264,7 @@ namespace FacileWebApiService.Controller
 
           object param = null;
 
-          DbUtils.SqlWrite(ref odbcCmd, OperationDb.Write, DbMessage.DELETE, ref record, ref param);
+          DbUtils.SqlWrite(ref odbcCmd, OperationDb.Write, DbMessage.DB_DELETE, ref record, ref param);
 
           odbcCon.Close();
         }
@@ -275,12 +275,12 @@ namespace FacileWebApiService.Controller
         // gives 500.
         if (rsex.ErrorCode == RsaException.CancelErr)
         {
-          RsaResponse r2 = new RsaResponse(ExceptionsType.Private, rsex.GetError(), rsex.Message, rsex.GetStackTrace());
+          RsaResponse r2 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsex.GetError(), rsex.Message, rsex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.Forbidden, r2);
         }
         else
         {
-          RsaResponse r2 = new RsaResponse(ExceptionsType.Private, rsex.GetError(), rsex.Message, rsex.GetStackTrace());
+          RsaResponse r2 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsex.GetError(), rsex.Message, rsex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r2);
 
         }
@@ -294,7 +294,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex.Message, odbcex.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex.Message, odbcex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException ex)
@@ -304,7 +304,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
     }

@@ -66,7 +66,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RsaHandlerException, error : rsae.GetError(),
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
 					description : rsae.Message, context : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -77,7 +77,7 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.DbmsException, error : nativeError,
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
 					description : ex.Message, context:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -88,7 +88,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GenericException, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -120,7 +120,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RsaHandlerException, error : rsae.GetError(),
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
 					description : rsae.Message, context : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -129,7 +129,7 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.DbmsException, error : nativeError,
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
 					description : ex.Message, context:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -140,7 +140,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GenericException, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RsaHandlerException, error : rsae.GetError(),
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
 					description : rsae.Message, context : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -209,7 +209,7 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.DbmsException, error : nativeError,
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
 					description : ex.Message, context:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GenericException, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RsaHandlerException, error: rsae.GetError(), 
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error: rsae.GetError(), 
 					description: rsae.Message, context: rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -301,7 +301,7 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.DbmsException, error: nativeError, 
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error: nativeError, 
 					description: ex.Message, context: ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GenericException, error: 0, description: ex.Message, context: ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error: 0, description: ex.Message, context: ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 

@@ -19,7 +19,7 @@ using FacileWebApiService.Models;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class PNotaAllegatiController : RsaApiController
     {
         #region MET
@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -68,7 +68,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -78,7 +78,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -127,7 +127,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -136,7 +136,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -204,7 +204,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -214,7 +214,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller
                         File.Delete(file.LocalFileName);
 
                         object data = null;
-                        DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.ADD, ref m, ref data, true);
+                        DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_INSERT, ref m, ref data, true);
 
                         nextval = m.pat_codice;
 
@@ -289,7 +289,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -298,7 +298,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -308,7 +308,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -340,7 +340,7 @@ namespace FacileWebApiService.Controller
                 if (m.pat_data != null && m.pat_data.Length > 0)
                     m.pat_data = Convert.FromBase64String(System.Text.Encoding.Default.GetString(m.pat_data));
 
-                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.MODIFY, ref m, ref data, partial);
+                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_UPDATE, ref m, ref data, partial);
 
                 if (json.Data == null) json.Data = new List<PNotaAllegatiDb>();
                 json.Data.Add(m);
@@ -348,7 +348,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -357,7 +357,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -367,7 +367,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller
                 if (m.pat_data != null)
                     m.pat_data = Convert.FromBase64String(System.Text.Encoding.Default.GetString(m.pat_data));
 
-                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.MODIFY, ref m, ref data, partial);
+                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_UPDATE, ref m, ref data, partial);
 
                 if (json.Data == null) json.Data = new List<PNotaAllegatiDb>();
                 json.Data.Add(m);
@@ -414,7 +414,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.General, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -433,7 +433,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -453,17 +453,17 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object data = null;
-                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DELETE, ref m, ref data, false);
+                DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_DELETE, ref m, ref data, false);
             }
             catch (RsaException ce)
             {
                 if (ce.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse pres = new RsaResponse(ExceptionsType.General, ce.GetError(), ce.Message, ce.GetStackTrace());
+                    RsaResponse pres = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ce.GetError(), ce.Message, ce.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, pres);
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.General, ce.GetError(), ce.Message, ce.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ce.GetError(), ce.Message, ce.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException e)
@@ -472,7 +472,7 @@ namespace FacileWebApiService.Controller
                 if (e.Errors.Count > 0)
                     errCode = e.Errors[0].NativeError;
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException he)
@@ -482,7 +482,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

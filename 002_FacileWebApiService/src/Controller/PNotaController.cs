@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -71,7 +71,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -207,7 +207,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -231,7 +231,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -268,7 +268,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -279,7 +279,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -475,7 +475,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -486,7 +486,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -565,7 +565,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -576,7 +576,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
 								PNotaDb.RecalcPNota(ref cmd, ref xObj, true, 0, 0, 0, 0);
 							}
 
-							DbUtils.SqlWrite(ref cmd, PNotaDb.Write, DbMessage.Insert, ref xObj, ref iObj, true);
+							DbUtils.SqlWrite(ref cmd, PNotaDb.Write, DbMessage.DB_INSERT, ref xObj, ref iObj, true);
 
 							cnt = xObj.pno_codice;
 
@@ -1117,7 +1117,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1128,7 +1128,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1141,7 +1141,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1292,7 +1292,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1303,7 +1303,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1316,7 +1316,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1372,7 +1372,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1383,7 +1383,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1396,7 +1396,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1450,7 +1450,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1461,7 +1461,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1474,7 +1474,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1526,7 +1526,7 @@ namespace FacileWebApiService.Controller
 				}
 				object iObj = null;
 
-				DbUtils.SqlWrite(PNotaDb.Write, DbMessage.Update, ref obj, ref iObj, true);
+				DbUtils.SqlWrite(PNotaDb.Write, DbMessage.DB_UPDATE, ref obj, ref iObj, true);
 
 				ret.Data ??= new List<PNotaDb>();
 				ret.Data.Add(obj);
@@ -1534,7 +1534,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1545,7 +1545,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1558,7 +1558,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1615,7 +1615,7 @@ namespace FacileWebApiService.Controller
 
 				object iObj = null;
 
-				DbUtils.SqlWrite(PNotaDb.Write, DbMessage.Update, ref obj, ref iObj, true);
+				DbUtils.SqlWrite(PNotaDb.Write, DbMessage.DB_UPDATE, ref obj, ref iObj, true);
 
 				ret.Data ??= new List<PNotaDb>();
 				ret.Data.Add(obj);
@@ -1623,7 +1623,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1634,7 +1634,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1647,7 +1647,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 
@@ -1675,7 +1675,7 @@ namespace FacileWebApiService.Controller
 
 					object iObj = null;
 
-					DbUtils.SqlWrite(ref cmd, PNotaDb.Write, DbMessage.Delete, ref obj, ref iObj);
+					DbUtils.SqlWrite(ref cmd, PNotaDb.Write, DbMessage.DB_DELETE, ref obj, ref iObj);
 
 					cn.Close();
 				}
@@ -1684,11 +1684,11 @@ namespace FacileWebApiService.Controller
 			{
 				if (ex.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse er1 = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+					RsaResponse er1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, er1);
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Generic, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (OdbcException ex)
@@ -1699,7 +1699,7 @@ namespace FacileWebApiService.Controller
 					nativeError = ex.Errors[0].NativeError;
 				}
 
-				RsaResponse er = new RsaResponse(ExceptionsType.Database, nativeError, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 			catch (HttpResponseException ex)
@@ -1712,7 +1712,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse er = new RsaResponse(ExceptionsType.GenericBug, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse er = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, er);
 			}
 		}

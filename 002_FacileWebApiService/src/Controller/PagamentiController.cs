@@ -167,7 +167,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -177,7 +177,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -187,7 +187,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -235,7 +235,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -295,7 +295,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -305,7 +305,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             return fault;
@@ -346,11 +346,11 @@ namespace FacileWebApiService.Controller
                         {
                             // Write
                             object rData = null;
-                            DbUtils.SqlWrite<PagamentiDb, object>(ref cmd, PagamentiDb.Write, DbMessage.OprSync, ref uItem, ref rData);
+                            DbUtils.SqlWrite<PagamentiDb, object>(ref cmd, PagamentiDb.Write, DbMessage.DB_BULK_INS, ref uItem, ref rData);
                         }
                         catch (RsaException rExc)
                         {
-                            reply.ex = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                            reply.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                         }
                         catch (OdbcException sqlExc)
                         {
@@ -359,11 +359,11 @@ namespace FacileWebApiService.Controller
                             {
                                 code = sqlExc.Errors[0].NativeError;
                             }
-                            reply.ex = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                            reply.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                         }
                         catch (Exception exc)
                         {
-                            reply.ex = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                            reply.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                         }
                         finally
                         {
@@ -379,7 +379,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -389,7 +389,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller
                             continue;
                         }
 
-                        DbUtils.SqlWrite<PagamentiDb, object>(ref cmd, PagamentiDb.Write, DbMessage.OprIns, ref nItem, ref rData);
+                        DbUtils.SqlWrite<PagamentiDb, object>(ref cmd, PagamentiDb.Write, DbMessage.DB_INSERT, ref nItem, ref rData);
                         maxCodice = nItem.pag_codice;
 
                         // save fault
@@ -464,7 +464,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -474,7 +474,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -484,7 +484,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
-                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.OprMod, ref nItem, ref rData);
+                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.DB_UPDATE, ref nItem, ref rData);
 
                 // save fault
                 if (fault.Data == null)
@@ -537,7 +537,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -547,7 +547,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -557,7 +557,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -607,7 +607,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
-                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.OprMod, ref nItem, ref rData);
+                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.DB_UPDATE, ref nItem, ref rData);
 
                 // save fault
                 if (fault.Data == null)
@@ -619,7 +619,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rExc)
             {
-                var r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -629,7 +629,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -639,7 +639,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                var r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }
@@ -660,16 +660,16 @@ namespace FacileWebApiService.Controller
                 }
                 // Delete
                 object rData = null;
-                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.OprDel, ref nItem, ref rData);
+                DbUtils.SqlWrite<PagamentiDb, object>(PagamentiDb.Write, DbMessage.DB_DELETE, ref nItem, ref rData);
             }
             catch (RsaException rExc)
             {
                 if (rExc.ErrorCode == RsaException.CancelErr)
                 {
-                    var r1 = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                    var r1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, r1);
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.RSA, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
+                RsaResponse r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rExc.GetError(), rExc.Message, rExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (OdbcException sqlExc)
@@ -679,7 +679,7 @@ namespace FacileWebApiService.Controller
                 {
                     code = sqlExc.Errors[0].NativeError;
                 }
-                RsaResponse r = new RsaResponse(ExceptionsType.SQL, code, sqlExc.Message, sqlExc.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, sqlExc.Message, sqlExc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
             catch (HttpResponseException ex)
@@ -689,7 +689,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                RsaResponse r = new RsaResponse(ExceptionsType.Other, 0, exc.Message, exc.StackTrace);
+                RsaResponse r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, r);
             }
         }

@@ -105,7 +105,7 @@ namespace FacileWebApiService.Controller
 
 			catch (RsaException rex)
 			{
-				var err = new RsaResponse(ExceptionsType.RSAEXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -113,7 +113,7 @@ namespace FacileWebApiService.Controller
 			{
 				int engineError = 0;
 				if (oex.Errors.Count > 0) engineError = oex.Errors[0].NativeError;
-				var err = new RsaResponse(ExceptionsType.ODBCEXCEPTION, engineError, oex.Message, oex.StackTrace);
+				var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, engineError, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -127,7 +127,7 @@ namespace FacileWebApiService.Controller
 
 			catch (Exception ioex)
 			{
-				var err = new RsaResponse(ExceptionsType.EXCEPTION, 0, ioex.Message, ioex.StackTrace);
+				var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ioex.Message, ioex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -174,24 +174,24 @@ namespace FacileWebApiService.Controller
 						try
 						{
 							object keyOut = null;       // non usata in uscita
-							DbUtils.SqlWrite<PanieriDb, object>(ref cmd, PanieriDb.Write, DbMessage.WRITE, ref toScrivi, ref keyOut);
+							DbUtils.SqlWrite<PanieriDb, object>(ref cmd, PanieriDb.Write, DbMessage.DB_BULK_INS, ref toScrivi, ref keyOut);
 						}
 
 						catch (RsaException rex)
 						{
-							lascia.ex = new RsaResponse(ExceptionsType.RSAEXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
+							lascia.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 						}
 
 						catch (OdbcException oex)
 						{
 							int engineError = 0;
 							if (oex.Errors.Count > 0) engineError = oex.Errors[0].NativeError;
-							lascia.ex = new RsaResponse(ExceptionsType.ODBCEXCEPTION, engineError, oex.Message, oex.StackTrace);
+							lascia.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, engineError, oex.Message, oex.StackTrace);
 						}
 
 						catch (Exception ex)
 						{
-							lascia.ex = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+							lascia.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 						}
 
 						finally
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller
 			{
 				// Only failures outside the per-row handling end the whole request with status
 				// 500.
-				var err = new RsaResponse(ExceptionsType.RSAEXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
+				var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -221,7 +221,7 @@ namespace FacileWebApiService.Controller
 			{
 				int engineError = 0;
 				if (oex.Errors.Count > 0) engineError = oex.Errors[0].NativeError;
-				var err = new RsaResponse(ExceptionsType.ODBCEXCEPTION, engineError, oex.Message, oex.StackTrace);
+				var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, engineError, oex.Message, oex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Controller
 
 			catch (Exception ioex)
 			{
-				var err = new RsaResponse(ExceptionsType.EXCEPTION, 0, ioex.Message, ioex.StackTrace);
+				var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ioex.Message, ioex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
 			}
 

@@ -84,7 +84,7 @@ namespace FacileWebApiService.Controller
                 {
                     var paypalError = System.Text.Json.JsonSerializer.Deserialize<PaypalErrorResponse>(responseString);
 
-                    var errorResp = new RsaResponse(ExceptionsType.Generic, 0, "Paypal Error: " + paypalError.message, "");
+                    var errorResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Paypal Error: " + paypalError.message, "");
 
                     throw CreateHttpResponseException(res.StatusCode, errorResp);
                 }
@@ -160,7 +160,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var error = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -171,7 +171,7 @@ namespace FacileWebApiService.Controller
                     error = ex.Errors[0].NativeError;
                 }
 
-                var err = new RsaResponse(ExceptionsType.Database, error, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -181,7 +181,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var error = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -222,7 +222,7 @@ namespace FacileWebApiService.Controller
                 {
                     var paypalError = System.Text.Json.JsonSerializer.Deserialize<PaypalErrorResponse>(responseString);
 
-                    var errorResp = new RsaResponse(ExceptionsType.Generic, 0, "Paypal Error: " + paypalError.message, "");
+                    var errorResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Paypal Error: " + paypalError.message, "");
 
                     throw CreateHttpResponseException(res.StatusCode, errorResp);
                 }
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var error = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -252,7 +252,7 @@ namespace FacileWebApiService.Controller
                     error = ex.Errors[0].NativeError;
                 }
 
-                var err = new RsaResponse(ExceptionsType.Database, error, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var error = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -305,7 +305,7 @@ namespace FacileWebApiService.Controller
                 {
                     var paypalError = System.Text.Json.JsonSerializer.Deserialize<PaypalErrorResponse>(responseString);
 
-                    var errorResp = new RsaResponse(ExceptionsType.Generic, 0, "Paypal Error: " + paypalError.message, "");
+                    var errorResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Paypal Error: " + paypalError.message, "");
 
                     throw CreateHttpResponseException(res.StatusCode, errorResp);
                 }
@@ -324,7 +324,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var error = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller
                     error = ex.Errors[0].NativeError;
                 }
 
-                var err = new RsaResponse(ExceptionsType.Database, error, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -345,7 +345,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var error = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var error = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -407,7 +407,7 @@ namespace FacileWebApiService.Controller
                     error = ex.Errors[0].NativeError;
                 }
 
-                var err = new RsaResponse(ExceptionsType.Database, error, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException ex)
@@ -417,7 +417,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var error = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }

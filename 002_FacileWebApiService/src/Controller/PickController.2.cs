@@ -15,7 +15,7 @@ namespace  FacileWebApiService.Controller
   /// Handles posted stock withdrawals. Each endpoint writes value.Data[0] through DbUtils.SqlWrite
   /// and returns the record in a new envelope.
   /// </summary>
-  public class PickController : EvrerenApiController
+  public class PickController : RsaApiController
   {
     [EnableCors(origins: "*", headers: "*", methods: "*")]
     [HttpPost]
@@ -56,10 +56,10 @@ namespace  FacileWebApiService.Controller
         return out_value;
 
       }
-      catch (EvrerenException rsaex)
+      catch (RsaException rsaex)
       {
         // Library errors keep their own error code and stack trace in the 500 body.
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.EvrerenException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex)
@@ -67,7 +67,7 @@ namespace  FacileWebApiService.Controller
         // An OdbcException can carry an empty Errors collection. In that case the code sent is 0.
         int errore = 0;
         if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.OdbcException, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException httpex)
@@ -81,7 +81,7 @@ namespace  FacileWebApiService.Controller
       catch (Exception ex)
       {
         // Any other failure is reported with error code 0.
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
     }
@@ -118,16 +118,16 @@ namespace  FacileWebApiService.Controller
         return out_value;
 
       }
-      catch (EvrerenException rsaex)
+      catch (RsaException rsaex)
       {
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.EvrerenException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex)
       {
         int errore = 0;
         if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.OdbcException, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException httpex)
@@ -137,7 +137,7 @@ namespace  FacileWebApiService.Controller
       }
       catch (Exception ex)
       {
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
     }
@@ -173,16 +173,16 @@ namespace  FacileWebApiService.Controller
         return out_value;
 
       }
-      catch (EvrerenException rsaex)
+      catch (RsaException rsaex)
       {
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.EvrerenException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex)
       {
         int errore = 0;
         if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.OdbcException, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException httpex)
@@ -192,7 +192,7 @@ namespace  FacileWebApiService.Controller
       }
       catch (Exception ex)
       {
-        EvrerenResponse response = new EvrerenResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace, null, null, null);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
     }

@@ -12,7 +12,7 @@ using System.Web.Http.Cors;
 namespace FacileWebApiService.Controller
 {
     [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class PickingController : EvrerenApiController
+    public class PickingController : RsaApiController
     {
         // GET api/picking/blank
         [HttpGet]
@@ -74,7 +74,7 @@ namespace FacileWebApiService.Controller
                     dbOdbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -147,7 +147,7 @@ namespace FacileWebApiService.Controller
                     dbOdbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -223,7 +223,7 @@ namespace FacileWebApiService.Controller
                     dbOdbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -281,7 +281,7 @@ namespace FacileWebApiService.Controller
                     output.RecordsTotal++;
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller
                             object pReturn = null;
                             DbUtils.Trim<PickingDb>(ref obj);
                             DbUtils.ToUpper<PickingDb>(ref obj);
-                            DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.Update, ref obj, ref pReturn, false);
+                            DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_UPDATE, ref obj, ref pReturn, false);
                         }
                         else
                         {
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
                             // Errore di Verifica
                             if (verifyOk == false)
                             {
-                                throw new EvrerenException(EvrerenException.ArticoloMsg, EvrerenException.ArticoloErr);
+                                throw new RsaException(RsaException.ArticoloMsg, RsaException.ArticoloErr);
                             }
                             // Aggiungo il record alla risposta
                             object pReturn = null;
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Controller
                             obj.pic_unused = "";
                             DbUtils.Trim<PickingDb>(ref obj);
                             DbUtils.ToUpper<PickingDb>(ref obj);
-                            DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.Insert, ref obj, ref pReturn, false);
+                            DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_INSERT, ref obj, ref pReturn, false);
                             newId = obj.pic_codice;
                         }
 
@@ -474,9 +474,9 @@ namespace FacileWebApiService.Controller
                     dbOdbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
-                var resp = new EvrerenResponse(ExceptionsType.Evreren, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -486,7 +486,7 @@ namespace FacileWebApiService.Controller
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                var resp = new EvrerenResponse(ExceptionsType.OdbcError, err, ex.Message, ex.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -496,7 +496,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var resp = new EvrerenResponse(ExceptionsType.Info, 0, ex.Message, ex.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             finally
@@ -552,7 +552,7 @@ namespace FacileWebApiService.Controller
                 DbUtils.Trim<PickingDb>(ref obj);
                 DbUtils.ToUpper<PickingDb>(ref obj);
                 object pReturn = null;
-                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.Update, ref obj, ref pReturn, false);
+                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_UPDATE, ref obj, ref pReturn, false);
 
                 // Leggo il valore inserito/aggiornato
                 OdbcCommand cmd = null;
@@ -572,7 +572,7 @@ namespace FacileWebApiService.Controller
                 output.RecordsTotal++;
 
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -671,7 +671,7 @@ namespace FacileWebApiService.Controller
                     DbUtils.Trim<PickingDb>(ref obj);
                     DbUtils.ToUpper<PickingDb>(ref obj);
                     object pReturn = null;
-                    DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.Update, ref obj, ref pReturn, false);
+                    DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_UPDATE, ref obj, ref pReturn, false);
 
                     // Leggo il valore inserito/aggiornato
                     if (PickingDb.Search(ref cmd, obj.pic_codice, ref obj, false) == false)
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
                     dbOdbc.Close();
                 }
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -750,7 +750,7 @@ namespace FacileWebApiService.Controller
 
                 // Elimino il dato
                 object pReturn = null;
-                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.Delete, ref obj, ref pReturn, false);
+                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_DELETE, ref obj, ref pReturn, false);
 
                 // Aggiungo il record alla risposta
                 if (output.Data == null)
@@ -760,7 +760,7 @@ namespace FacileWebApiService.Controller
                 output.Data.Add(obj);
                 output.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;
@@ -810,10 +810,10 @@ namespace FacileWebApiService.Controller
                 var obj = new PickingDb();
                 obj.pic_pal_cod = id;
                 object pReturn = null;
-                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DeletePalmare, ref obj, ref pReturn, false);
+                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_DELETE, ref obj, ref pReturn, false);
                 output.RecordsTotal++;
             }
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
                 var err = new ErrorJson<int>();
                 err.Description = ex.Message;

@@ -36,14 +36,14 @@ namespace FacileWebApiService.Controller {
                 } catch (RsaException ex) {
                     // RsaException carries its own error code and stack trace, and is reported
                     // with the NETWORK type.
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     // The native code of the first driver error goes into the response, or 0 when
                     // the driver gives none.
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     // The response is logged and rethrown unchanged.
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller {
                     throw;
                 } catch (Exception ex) {
                     // Any other failure becomes a 500 with the GENERIC type and error code 0.
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -84,18 +84,18 @@ namespace FacileWebApiService.Controller {
                         return risultato;
                     }
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -140,18 +140,18 @@ namespace FacileWebApiService.Controller {
                         return risultato;
                     }
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -171,18 +171,18 @@ namespace FacileWebApiService.Controller {
                     }
                     return risultato;
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -236,7 +236,7 @@ namespace FacileWebApiService.Controller {
                                 if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice Articolo vuoto");
                             } else {
                                 // scrivi
-                                DbUtils.SqlWrite(ref dbCmd, PrelieviBoxDb.Write, DbMessage.New, ref row, ref oRet);
+                                DbUtils.SqlWrite(ref dbCmd, PrelieviBoxDb.Write, DbMessage.DB_INSERT, ref row, ref oRet);
                                 // iNew follows the code of the row as it is after the write, so
                                 // the next record in the batch continues from it. Skipped records
                                 // do not move iNew, so no code is used up by a blank entry.
@@ -253,18 +253,18 @@ namespace FacileWebApiService.Controller {
                         return risultato;
                     }
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
 
@@ -298,7 +298,7 @@ namespace FacileWebApiService.Controller {
                     object oRet = null;
                     // Put writes the row as sent. No lookup is done first, unlike in Patch and
                     // Delete.
-                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.Change, ref row, ref oRet);
+                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.DB_UPDATE, ref row, ref oRet);
 
                     // aggiungi al risultato
                     if (risultato.Data == null) risultato.Data = new List<PrelieviBoxDb>();
@@ -306,18 +306,18 @@ namespace FacileWebApiService.Controller {
                     risultato.RecordsTotal += 1;
                     return risultato;
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -352,7 +352,7 @@ namespace FacileWebApiService.Controller {
 
                     // scrivi
                     object oRet = null;
-                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.Change, ref row, ref oRet);
+                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.DB_UPDATE, ref row, ref oRet);
 
                     // leggi
                     dbCmd = null;
@@ -366,18 +366,18 @@ namespace FacileWebApiService.Controller {
                     risultato.RecordsTotal += 1;
                     return risultato;
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -390,20 +390,20 @@ namespace FacileWebApiService.Controller {
                     // Deleting a missing id answers 404 instead of succeeding silently.
                     if (!PrelieviBoxDb.Search(ref dbCmd, id, ref row)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     object oRet = null;
-                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.Delete, ref row, ref oRet);
+                    DbUtils.SqlWrite(PrelieviBoxDb.Write, DbMessage.DB_DELETE, ref row, ref oRet);
                 } catch (RsaException ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.NETWORK, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (OdbcException ex) {
                     int iCodice = 0;
                     if (ex.Errors.Count > 0) iCodice = ex.Errors[0].NativeError;
-                    RsaResponse resp = new RsaResponse( ExceptionsType.DATABASE, iCodice, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, iCodice, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 } catch (HttpResponseException ex) {
                     Serilog.Log.Error("Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace + "\n\n");
                     throw;
                 } catch (Exception ex) {
-                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                    RsaResponse resp = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }

@@ -107,7 +107,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException RsaExc)
 			{
-				var re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+				var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (OdbcException OdbcExc)
@@ -117,7 +117,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = OdbcExc.Errors[0].NativeError;
 				}
-				var re = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (HttpResponseException Http)
@@ -127,7 +127,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception Exc)
 			{
-				var re = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			return ret;
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException RsaExc)
 			{
-				var re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+				var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (OdbcException OdbcExc)
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = OdbcExc.Errors[0].NativeError;
 				}
-				var re = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (HttpResponseException Http)
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception Exc)
 			{
-				var re = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			return ret;
@@ -343,7 +343,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException RsaExc)
 			{
-				var re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+				var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (OdbcException OdbcExc)
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = OdbcExc.Errors[0].NativeError;
 				}
-				var re = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (HttpResponseException Http)
@@ -363,7 +363,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception Exc)
 			{
-				var re = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			return ret;
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Controller
 						try
 						{
 						object wr = null;
-						DbUtils.SqlWrite(ref nonQueryCommand, ViewModel.Promozioni.Write, DbMessage.DbInsert, ref row1, ref wr);
+						DbUtils.SqlWrite(ref nonQueryCommand, ViewModel.Promozioni.Write, DbMessage.DB_BULK_INS, ref row1, ref wr);
 						if (row1.rows != null)
 						{
 							var i = 1;
@@ -431,7 +431,7 @@ namespace FacileWebApiService.Controller
 								{
 									try
 									{
-										DbUtils.SqlWrite(ref nonQueryCommand, PromoRowDb.Write, DbMessage.DbInsert, ref reg1, ref wr);
+										DbUtils.SqlWrite(ref nonQueryCommand, PromoRowDb.Write, DbMessage.DB_BULK_INS, ref reg1, ref wr);
 										break;
 									}
 									catch (OdbcException OdbcExc)
@@ -453,7 +453,7 @@ namespace FacileWebApiService.Controller
 					}
 					catch (RsaException RsaExc)
 					{
-							data.ex = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+							data.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 					}
 					catch (OdbcException OdbcExc)
 					{
@@ -462,11 +462,11 @@ namespace FacileWebApiService.Controller
 						{
 							code = OdbcExc.Errors[0].NativeError;
 						}
-							data.ex = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+							data.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 					}
 					catch (Exception Exc)
 					{
-							data.ex = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+							data.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 					}
 					finally
 					{
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException RsaExc)
 			{
-				var re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+				var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (OdbcException OdbcExc)
@@ -493,7 +493,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = OdbcExc.Errors[0].NativeError;
 				}
-				var re = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (HttpResponseException Http)
@@ -503,7 +503,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception Exc)
 			{
-				var re = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			return ret;
@@ -527,19 +527,19 @@ namespace FacileWebApiService.Controller
 					throw this.CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 				}
 				object wr = null;
-				DbUtils.SqlWrite(PromoTesDb.Write, DbMessage.DbDelete, ref data, ref wr);
+				DbUtils.SqlWrite(PromoTesDb.Write, DbMessage.DB_DELETE, ref data, ref wr);
 			}
 			catch (RsaException RsaExc)
 			{
 				RsaResponse re;
 				if (RsaExc.ErrorCode == RsaException.CancelErr)
 				{
-					re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+					re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 					throw this.CreateHttpResponseException(HttpStatusCode.Forbidden, re);
 				}
 				else
 				{
-					re = new RsaResponse(ExceptionsType.RSA_EXC, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+					re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			}
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
 				{
 					code = OdbcExc.Errors[0].NativeError;
 				}
-				var re = new RsaResponse(ExceptionsType.ODBC_EXC, code, OdbcExc.Message, OdbcExc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, OdbcExc.Message, OdbcExc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 			catch (HttpResponseException Http)
@@ -560,7 +560,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception Exc)
 			{
-				var re = new RsaResponse(ExceptionsType.GEN_EXC, 0, Exc.Message, Exc.StackTrace);
+				var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, Exc.Message, Exc.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
 			}
 		}

@@ -68,7 +68,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -89,7 +89,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -254,7 +254,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -265,7 +265,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -345,7 +345,7 @@ namespace FacileWebApiService.Controller
 
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -356,7 +356,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -421,11 +421,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object aux = null;
-                            DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.AddFromSync, ref row, ref aux);
+                            DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.DB_BULK_INS, ref row, ref aux);
                         }
                         catch (RsaException ex1)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.ExternalInternal, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
                         }
                         catch (OdbcException ex2)
                         {
@@ -435,11 +435,11 @@ namespace FacileWebApiService.Controller
                                 nativeError = ex2.Errors[0].NativeError;
                             }
 
-                            res.ex = new RsaResponse(ExceptionsType.Odbc, nativeError, ex2.Message, ex2.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex2.Message, ex2.StackTrace);
                         }
                         catch (Exception ex3)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.Internal, 0, ex3.Message, ex3.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex3.Message, ex3.StackTrace);
                         }
                         finally
                         {
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -470,7 +470,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -480,7 +480,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
                     {
                         object aux = null;
                         Models.ProvvigioniDb row = reg;
-                        DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.Add, ref row, ref aux, true);
+                        DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.DB_INSERT, ref row, ref aux, true);
 
                         if (retValue.Data == null)
                         {
@@ -541,7 +541,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -552,7 +552,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -562,7 +562,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object aux = null;
-                DbUtils.SqlWrite(Models.ProvvigioniDb.Write, Helpers.DbMessage.Update, ref row, ref aux, true);
+                DbUtils.SqlWrite(Models.ProvvigioniDb.Write, Helpers.DbMessage.DB_UPDATE, ref row, ref aux, true);
 
                 if (retValue.Data == null)
                 {
@@ -616,7 +616,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException ex)
@@ -627,7 +627,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -637,7 +637,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
 
@@ -669,7 +669,7 @@ namespace FacileWebApiService.Controller
                     }
 
                     object aux = null;
-                    DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.Delete, ref row, ref aux, false);
+                    DbUtils.SqlWrite(ref conn_cmd, Models.ProvvigioniDb.Write, Helpers.DbMessage.DB_DELETE, ref row, ref aux, false);
 
                     // close connection
                     conn.Close();
@@ -680,12 +680,12 @@ namespace FacileWebApiService.Controller
                 RsaResponse response;
                 if (ex.ErrorCode == RsaException.CancelErr)     // CONFLICT
                 {
-                    response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
                 else
                 {
-                    response = new RsaResponse(ExceptionsType.ExternalInternal, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
                 }
             }
@@ -697,7 +697,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                RsaResponse response = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -707,7 +707,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.Internal, 0, ex.Message, ex.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

@@ -250,7 +250,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException ex)
             {
                 RsaResponse resp = new RsaResponse(
-                    ExceptionsType.RSA_VALIDATION_ERROR,
+                    ExceptionsType.RSA_EXCEPTION,
                     ex.GetError(),
                     ex.Message,
                     ex.GetStackTrace(),
@@ -270,7 +270,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 RsaResponse resp = new RsaResponse(
-                    ExceptionsType.RSA_SYSTEM_ERROR,
+                    ExceptionsType.ODBC_EXCEPTION,
                     retCode,
                     ex.Message,
                     ex.StackTrace,

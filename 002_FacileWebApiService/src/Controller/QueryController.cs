@@ -108,7 +108,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message,
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message,
                     ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
@@ -121,7 +121,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                var response = new RsaResponse(ExceptionsType.OdbcException, nativeError, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -135,7 +135,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                var response = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message,
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message,
                     ex.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller
                     nativeError = ex.Errors[0].NativeError;
                 }
 
-                var response = new RsaResponse(ExceptionsType.OdbcException, nativeError, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -219,7 +219,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var response = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }

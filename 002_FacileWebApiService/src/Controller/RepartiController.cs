@@ -15,7 +15,7 @@ namespace FacileWebApiService.Controller
     /// RepartiController
     /// </summary>
     [EnableCors(origins: "*", headers: "*", methods: "*") ]
-    public class RepartiController : EvrerenApiController
+    public class RepartiController : RsaApiController
     {
         #region IHtpp
         /// <summary>
@@ -55,9 +55,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -67,7 +67,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -77,7 +77,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -179,9 +179,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -239,9 +239,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -327,9 +327,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -339,7 +339,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -349,7 +349,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -401,13 +401,13 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object extraSqlArgs = null;
-                            DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.Sync, ref rec, ref extraSqlArgs);
+                            DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.DB_BULK_INS, ref rec, ref extraSqlArgs);
                         }
 
                         #region CatchSinc
-                        catch (EvrerenException e)
+                        catch (RsaException e)
                         {
-                            synRes.ex = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                            synRes.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                         }
                         catch (OdbcException e)
                         {
@@ -416,11 +416,11 @@ namespace FacileWebApiService.Controller
                             {
                                 errCode = e.Errors[0].NativeError;
                             }
-                            synRes.ex = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                            synRes.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            synRes.ex = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                            synRes.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         #endregion CatchSinc
                         finally
@@ -440,9 +440,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -452,7 +452,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -462,7 +462,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -529,7 +529,7 @@ namespace FacileWebApiService.Controller
 
 
 
-                        DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.Insert, ref rec, ref extraSqlArgs);
+                        DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.DB_INSERT, ref rec, ref extraSqlArgs);
                         lastRepCodice = rec.rep_codice;
 
                         if (json.Data == null)
@@ -546,9 +546,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -558,7 +558,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -568,7 +568,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -621,7 +621,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 object extraSqlArgs = null;
-                DbUtils.SqlWrite(RepartiDb.Write, DbMessage.Update, ref rec, ref extraSqlArgs);
+                DbUtils.SqlWrite(RepartiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extraSqlArgs);
 
                 if (json.Data == null)
                 {
@@ -634,9 +634,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -646,7 +646,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -656,7 +656,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -723,7 +723,7 @@ namespace FacileWebApiService.Controller
                     }
 
                     object extraSqlArgs = null;
-                    DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.Update, ref rec, ref extraSqlArgs);
+                    DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extraSqlArgs);
 
                     if (json.Data == null)
                     {
@@ -738,9 +738,9 @@ namespace FacileWebApiService.Controller
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -750,7 +750,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -760,7 +760,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch
@@ -791,21 +791,21 @@ namespace FacileWebApiService.Controller
                     }
 
                     object extraSqlArgs = null;
-                    DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.Delete, ref rec, ref extraSqlArgs);
+                    DbUtils.SqlWrite(ref cmd, RepartiDb.Write, DbMessage.DB_DELETE, ref rec, ref extraSqlArgs);
 
                     conn.Close();
                 }
             }
 
             #region catch
-            catch (EvrerenException e)
+            catch (RsaException e)
             {
-                if (e.ErrorCode == EvrerenException.CancelErr)
+                if (e.ErrorCode == RsaException.CancelErr)
                 {
-                    EvrerenResponse crf = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse crf = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, crf);
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.EvrerenException, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse cr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (OdbcException e)
@@ -815,7 +815,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = e.Errors[0].NativeError;
                 }
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.SqlException, errCode, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             catch (HttpResponseException e)
@@ -825,7 +825,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                EvrerenResponse cr = new EvrerenResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+                RsaResponse cr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, cr);
             }
             #endregion catch

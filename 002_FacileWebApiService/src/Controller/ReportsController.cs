@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException h)
             {
-                RsaResponse e = new(ExceptionsType.DB, h.GetError(), h.Message, h.GetStackTrace(), null, null, null);
+                RsaResponse e = new(ExceptionsType.RSA_EXCEPTION, h.GetError(), h.Message, h.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException o)
@@ -162,7 +162,7 @@ namespace FacileWebApiService.Controller
                 {
                     errCode = o.Errors[0].NativeError;
                 }
-                RsaResponse e = new(ExceptionsType.OleDB, errCode, o.Message, o.StackTrace, null, null, null);
+                RsaResponse e = new(ExceptionsType.ODBC_EXCEPTION, errCode, o.Message, o.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException x)
@@ -172,7 +172,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse f = new(ExceptionsType.SYSTEM, 0, e.Message, e.StackTrace, null, null, null);
+                RsaResponse f = new(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, f);
             }
         }

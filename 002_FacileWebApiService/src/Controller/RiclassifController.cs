@@ -74,7 +74,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException ex1)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Private, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex1.GetError(), ex1.Message, ex1.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex2)
@@ -88,7 +88,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex2.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex2.Message, odbcex2.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex2.Message, odbcex2.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException ex)
@@ -99,7 +99,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex3)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex3.Message, ex3.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex3.Message, ex3.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
 
@@ -154,11 +154,11 @@ namespace FacileWebApiService.Controller
             {
               object param = null;
 
-              DbUtils.SqlWrite(ref odbcCmd, RiclassifDb.Write, DbMessage.INSERT, ref record, ref param);
+              DbUtils.SqlWrite(ref odbcCmd, RiclassifDb.Write, DbMessage.DB_BULK_INS, ref record, ref param);
             }
             catch (RsaException ex)
             {
-              sync.ex = new RsaResponse(ExceptionsType.Private, ex.GetError(), ex.Message, ex.GetStackTrace());
+              sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             }
             catch (OdbcException odbcex)
             {
@@ -169,11 +169,11 @@ namespace FacileWebApiService.Controller
                 codErr = (int)odbcex.Errors[0].NativeError;
               }
 
-              sync.ex = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex.Message, odbcex.StackTrace);
+              sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex.Message, odbcex.StackTrace);
             }
             catch (Exception ex)
             {
-              sync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+              sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             }
             finally
             {
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
       }
       catch (RsaException ex)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Private, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (OdbcException odbcex)
@@ -207,7 +207,7 @@ namespace FacileWebApiService.Controller
           codErr = (int)odbcex.Errors[0].NativeError;
         }
 
-        RsaResponse response = new RsaResponse(ExceptionsType.Odbc, codErr, odbcex.Message, odbcex.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codErr, odbcex.Message, odbcex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
       catch (HttpResponseException ex)
@@ -217,7 +217,7 @@ namespace FacileWebApiService.Controller
       }
       catch (Exception ex)
       {
-        RsaResponse response = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
       }
 

@@ -94,7 +94,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = System.Text.Json.JsonSerializer.Deserialize<SatispayErrorResponse>(responseBody);
-                    RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, "Satispay Error: " + error.message);
+                    RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Satispay Error: " + error.message);
                     throw CreateHttpResponseException(res.StatusCode, risposta);
                 }
 
@@ -174,7 +174,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (OdbcException exc)
@@ -184,7 +184,7 @@ namespace FacileWebApiService.Controller
                 {
                     ErrNo = exc.Errors[0].NativeError;
                 }
-                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC, ErrNo, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ErrNo, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (HttpResponseException exc)
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
         }
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = System.Text.Json.JsonSerializer.Deserialize<SatispayErrorResponse>(responseBody);
-                    RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, "Satispay Error: " + error?.message);
+                    RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Satispay Error: " + error?.message);
                     throw CreateHttpResponseException(res.StatusCode, risposta);
                 }
 
@@ -278,7 +278,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (OdbcException exc)
@@ -288,7 +288,7 @@ namespace FacileWebApiService.Controller
                 {
                     ErrNo = exc.Errors[0].NativeError;
                 }
-                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC, ErrNo, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ErrNo, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (HttpResponseException exc)
@@ -299,7 +299,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
         }
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = System.Text.Json.JsonSerializer.Deserialize<SatispayErrorResponse>(responseBody);
-                    RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, "Satispay Error: " + error?.message);
+                    RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Satispay Error: " + error?.message);
                     throw CreateHttpResponseException(res.StatusCode, risposta);
                 }
 
@@ -369,7 +369,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (OdbcException exc)
@@ -379,7 +379,7 @@ namespace FacileWebApiService.Controller
                 {
                     ErrNo = exc.Errors[0].NativeError;
                 }
-                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC, ErrNo, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ErrNo, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (HttpResponseException exc)
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
         }
@@ -435,7 +435,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = System.Text.Json.JsonSerializer.Deserialize<SatispayErrorResponse>(responseBody);
-                    RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, "Satispay Error: " + error.message);
+                    RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Satispay Error: " + error.message);
                     throw CreateHttpResponseException(res.StatusCode, risposta);
                 }
 
@@ -450,7 +450,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA, exc.GetError(), exc.Message, exc.GetStackTrace());
+                RsaResponse risposta = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace());
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (OdbcException exc)
@@ -460,7 +460,7 @@ namespace FacileWebApiService.Controller
                 {
                     ErrNo = exc.Errors[0].NativeError;
                 }
-                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC, ErrNo, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ErrNo, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
             catch (HttpResponseException exc)
@@ -471,7 +471,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception exc)
             {
-                RsaResponse risposta = new RsaResponse(ExceptionsType.UNRECOGNIZED, 0, exc.Message, exc.StackTrace);
+                RsaResponse risposta = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, risposta));
             }
         }

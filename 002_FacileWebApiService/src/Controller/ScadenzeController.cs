@@ -17,7 +17,7 @@ using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller
 {
-	[EnableCorsAttribute("*", "*", "*")]
+	[EnableCors("*", "*", "*")]
 	public class ScadenzeController : RsaApiController
 	{
 		#region READ
@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -68,7 +68,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -212,7 +212,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -271,7 +271,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -346,7 +346,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -356,7 +356,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		} /* fine action method Attive */
@@ -424,7 +424,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -434,7 +434,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -444,7 +444,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		} /* fine action method Saldo */
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -560,7 +560,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -819,7 +819,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -829,7 +829,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -839,7 +839,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -897,7 +897,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -907,7 +907,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -917,7 +917,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -959,11 +959,11 @@ namespace FacileWebApiService.Controller
 						{
 							Object psqlexc = null;
 
-							DbUtils.SqlWrite(ref sqlComm, ScadenzeDb.Write, DbMessage.Sync, ref frec, ref psqlexc, false);
+							DbUtils.SqlWrite(ref sqlComm, ScadenzeDb.Write, DbMessage.DB_BULK_INS, ref frec, ref psqlexc, false);
 						}
 						catch (RsaException rsaerr)
 						{
-							item.ex = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+							item.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 						}
 						catch (OdbcException odbcerr)
 						{
@@ -972,11 +972,11 @@ namespace FacileWebApiService.Controller
 							if (odbcerr.Errors.Count > 0)
 								err = odbcerr.Errors[0].NativeError;
 
-							item.ex = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+							item.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 						}
 						catch (Exception exerr)
 						{
-							item.ex = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+							item.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 						}
 						finally
 						{
@@ -992,7 +992,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1002,7 +1002,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1012,7 +1012,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -1115,7 +1115,7 @@ namespace FacileWebApiService.Controller
 
 						rec.sca_num = trec.sca_num;
 
-						DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.Insert, ref rec, ref psqlexc, true);
+						DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.DB_INSERT, ref rec, ref psqlexc, true);
 
 
 						if (obj.Data == null)
@@ -1130,7 +1130,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1140,7 +1140,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1150,7 +1150,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -1209,7 +1209,7 @@ namespace FacileWebApiService.Controller
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Fornitore Giro Obbligatorio");
 				}
 
-				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.Update, ref rec, ref psqlexc, true);
+				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.DB_UPDATE, ref rec, ref psqlexc, true);
 
 				if (obj.Data == null)
 					obj.Data = new List<ScadenzeDb>();
@@ -1219,7 +1219,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1229,7 +1229,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1239,7 +1239,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -1305,7 +1305,7 @@ namespace FacileWebApiService.Controller
 
 				Object psqlexc = null;
 
-				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.Update, ref rec, ref psqlexc, true);
+				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.DB_UPDATE, ref rec, ref psqlexc, true);
 
 
 				if (obj.Data == null)
@@ -1316,7 +1316,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1326,7 +1326,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1336,7 +1336,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -1416,7 +1416,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1426,7 +1426,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1436,7 +1436,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -1455,18 +1455,18 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
 				Object psqlexc = null;
-				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.Delete, ref rec, ref psqlexc);
+				DbUtils.SqlWrite(ScadenzeDb.Write, DbMessage.DB_DELETE, ref rec, ref psqlexc);
 			}
 			catch (RsaException rsaerr)
 			{
 				if (rsaerr.ErrorCode == RsaException.CancelErr)
 				{
-					var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+					var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, resp);
 				}
 				else
 				{
-					var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+					var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 				}
 			}
@@ -1477,7 +1477,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1487,7 +1487,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -1641,7 +1641,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1651,7 +1651,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1661,7 +1661,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -1757,7 +1757,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1767,7 +1767,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1777,7 +1777,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -1859,7 +1859,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1869,7 +1869,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -1879,7 +1879,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -1988,7 +1988,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -1998,7 +1998,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -2008,7 +2008,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -2377,7 +2377,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -2387,7 +2387,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -2397,7 +2397,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -2554,7 +2554,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (OdbcException odbcerr)
@@ -2564,7 +2564,7 @@ namespace FacileWebApiService.Controller
 				if (odbcerr.Errors.Count > 0)
 					err = odbcerr.Errors[0].NativeError;
 
-				var resp = new RsaResponse(ExceptionsType.Odbc, err, odbcerr.Message, odbcerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			catch (HttpResponseException httperr)
@@ -2574,7 +2574,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exerr)
 			{
-				var resp = new RsaResponse(ExceptionsType.Generic, 0, exerr.Message, exerr.StackTrace);
+				var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exerr.Message, exerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}

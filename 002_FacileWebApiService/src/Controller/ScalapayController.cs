@@ -114,7 +114,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = JsonSerializer.Deserialize<ScalapayErrorResponse>(responseBody);
-                    var resp = new RsaResponse(ExceptionsType.Exception, 0, $"Scalapay Error: {error.message}", "");
+                    var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"Scalapay Error: {error.message}", "");
                     throw CreateHttpResponseException(res.StatusCode, resp);
                 }
 
@@ -163,7 +163,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException xe)
             {
-                var resp = new RsaResponse(ExceptionsType.RsaException, xe.GetError(), xe.Message, xe.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, xe.GetError(), xe.Message, xe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException xe)
@@ -171,7 +171,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (xe.Errors.Count > 0)
                     nativeErr = xe.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException xe)
@@ -181,7 +181,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception xe)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = JsonSerializer.Deserialize<ScalapayErrorResponse>(responseBody);
-                    var resp = new RsaResponse(ExceptionsType.Exception, 0, $"Scalapay Error: {error.message}", "");
+                    var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"Scalapay Error: {error.message}", "");
                     throw CreateHttpResponseException(res.StatusCode, resp);
                 }
 
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException xe)
             {
-                var resp = new RsaResponse(ExceptionsType.RsaException, xe.GetError(), xe.Message, xe.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, xe.GetError(), xe.Message, xe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException xe)
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (xe.Errors.Count > 0)
                     nativeErr = xe.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException xe)
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception xe)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -326,7 +326,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = JsonSerializer.Deserialize<ScalapayErrorResponse>(responseBody);
-                    var resp = new RsaResponse(ExceptionsType.Exception, 0, $"Scalapay Error: {error.message}", "");
+                    var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"Scalapay Error: {error.message}", "");
                     throw CreateHttpResponseException(res.StatusCode, resp);
                 }
 
@@ -342,7 +342,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException xe)
             {
-                var resp = new RsaResponse(ExceptionsType.RsaException, xe.GetError(), xe.Message, xe.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, xe.GetError(), xe.Message, xe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException xe)
@@ -350,7 +350,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (xe.Errors.Count > 0)
                     nativeErr = xe.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException xe)
@@ -360,7 +360,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception xe)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -403,7 +403,7 @@ namespace FacileWebApiService.Controller
                 if (!res.IsSuccessStatusCode)
                 {
                     var error = JsonSerializer.Deserialize<ScalapayErrorResponse>(responseBody);
-                    var resp = new RsaResponse(ExceptionsType.Exception, 0, $"Scalapay Error: {error.message}", "");
+                    var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, $"Scalapay Error: {error.message}", "");
                     throw CreateHttpResponseException(res.StatusCode, resp);
                 }
 
@@ -419,7 +419,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException xe)
             {
-                var resp = new RsaResponse(ExceptionsType.RsaException, xe.GetError(), xe.Message, xe.GetStackTrace());
+                var resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, xe.GetError(), xe.Message, xe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException xe)
@@ -427,7 +427,7 @@ namespace FacileWebApiService.Controller
                 int nativeErr = 0;
                 if (xe.Errors.Count > 0)
                     nativeErr = xe.Errors[0].NativeError;
-                var resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException xe)
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception xe)
             {
-                var resp = new RsaResponse(ExceptionsType.Exception, 0, xe.Message, xe.StackTrace);
+                var resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, xe.Message, xe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

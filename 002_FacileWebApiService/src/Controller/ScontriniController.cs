@@ -83,14 +83,14 @@ namespace FacileWebApiService.Controller
                 connection.Close();
             }
             catch (RsaException d) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, d.GetError(), d.Message, d.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, d.GetError(), d.Message, d.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException d) {
                 int errore = 0;
                 if (d.Errors.Count > 0)
                     errore = d.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, d.Message, d.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, d.Message, d.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -98,7 +98,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             return conn;
@@ -153,19 +153,19 @@ namespace FacileWebApiService.Controller
                     }
                     try {
                         object? obj = null;
-                        DbUtils.SqlWrite(ref command, ScontriniDb.Write, DbMessage.INSERT_OVERWRITE, ref scon, ref obj, false, true);
+                        DbUtils.SqlWrite(ref command, ScontriniDb.Write, DbMessage.DB_BULK_INS, ref scon, ref obj, false, true);
                     }
                     catch (RsaException d) {
-                        sync.ex = new RsaResponse(ExceptionsType.RSA, d.GetError(), d.Message, d.GetStackTrace());
+                        sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, d.GetError(), d.Message, d.GetStackTrace());
                     }
                     catch (OdbcException d) {
                         int errore = 0;
                         if (d.Errors.Count > 0)
                             errore = d.Errors[0].NativeError;
-                        sync.ex = new RsaResponse(ExceptionsType.ODBC, errore, d.Message + $"Scontrino : {scon.sco_anno}-{DbUtils.GetShowedNumDoc(scon.sco_num)}/{scon.sco_registro}", d.StackTrace);
+                        sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, d.Message + $"Scontrino : {scon.sco_anno}-{DbUtils.GetShowedNumDoc(scon.sco_num)}/{scon.sco_registro}", d.StackTrace);
                     }
                     catch (Exception e) {
-                        sync.ex = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                        sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                     }
                     finally {
                         if (conn.Data is null)
@@ -177,14 +177,14 @@ namespace FacileWebApiService.Controller
                 connection.Close();
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             return conn;
@@ -348,10 +348,10 @@ namespace FacileWebApiService.Controller
                             }
                         }
                         catch (RsaException e) {
-                            sync.ex = new RsaResponse(ExceptionsType.RSA, e.GetError(), "REMOTE : " + e.Message, e.GetStackTrace());
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), "REMOTE : " + e.Message, e.GetStackTrace());
                         }
                         catch (Exception e) {
-                            sync.ex = new RsaResponse(ExceptionsType.ALTRO, 0, "REMOTE : " + e.Message, e.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "REMOTE : " + e.Message, e.StackTrace);
                         }
                         finally {
                             if (json.Data is null)
@@ -376,14 +376,14 @@ namespace FacileWebApiService.Controller
                 }
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -391,7 +391,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             return json;
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller
                             ScontriniDb scont = new ScontriniDb();
                             if (ScontriniDb.Search(ref command, sync.anno, sync.codice, ref scont, false, false) == true) {
                                 object? obj = null;
-                                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.UPDATE_SYNC, ref scont, ref obj, false);
+                                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DB_BULK_INS, ref scont, ref obj, false);
                             }
                         }
                         else {
@@ -437,14 +437,14 @@ namespace FacileWebApiService.Controller
                 }
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -452,7 +452,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             return value!;
@@ -501,7 +501,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e)
@@ -519,7 +519,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
 
@@ -648,7 +648,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e)
@@ -656,7 +656,7 @@ namespace FacileWebApiService.Controller
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e)
@@ -666,7 +666,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             return conn;
@@ -726,7 +726,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e)
@@ -734,7 +734,7 @@ namespace FacileWebApiService.Controller
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e)
@@ -744,7 +744,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -848,14 +848,14 @@ namespace FacileWebApiService.Controller
                 }
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -863,7 +863,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
 
@@ -943,7 +943,7 @@ namespace FacileWebApiService.Controller
 					else
 						rec.sco_num = reg_min + 1;
 
-                    DbUtils.SqlWrite(ref command, ScontriniDb.Write, DbMessage.INSERT, ref anno, ref data, true, false);
+                    DbUtils.SqlWrite(ref command, ScontriniDb.Write, DbMessage.DB_INSERT, ref anno, ref data, true, false);
 
                     // leggo le righe del documento appena creato per il calcolo dei totali
                     string sql = MovimentiDb.GetJoinQuery() + " WHERE mov_anno = ? AND mov_num_car = ? AND mov_tipo = 1";
@@ -972,14 +972,14 @@ namespace FacileWebApiService.Controller
                 return conn;
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -987,7 +987,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -1023,7 +1023,7 @@ namespace FacileWebApiService.Controller
 
                 object? data = null;
 
-                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.UPDATE, ref recano, ref data, true);
+                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DB_UPDATE, ref recano, ref data, true);
 
                 if (conn.Data is null)
                     conn.Data = new List<ScontriniDb>();
@@ -1033,14 +1033,14 @@ namespace FacileWebApiService.Controller
                 return conn;
             }
             catch (RsaException e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e) {
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e) {
@@ -1048,7 +1048,7 @@ namespace FacileWebApiService.Controller
                 throw;
             }
             catch (Exception e) {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -1066,15 +1066,15 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object data = null;
-                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DELETE, ref ana, ref data, false);
+                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DB_DELETE, ref ana, ref data, false);
             }
             catch (RsaException e)
             {
                 if (e.ErrorCode == RsaException.CancelErr) {
-                    RsaResponse err1 = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse err1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err1);
                 }
-                RsaResponse err = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException e)
@@ -1082,7 +1082,7 @@ namespace FacileWebApiService.Controller
                 int errore = 0;
                 if (e.Errors.Count > 0)
                     errore = e.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ExceptionsType.ODBC, errore, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException e)
@@ -1092,7 +1092,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception e)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.ALTRO, 0, e.Message, e.StackTrace);
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

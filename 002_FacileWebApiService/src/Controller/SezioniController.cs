@@ -55,7 +55,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException odbcex)
@@ -65,7 +65,7 @@ namespace FacileWebApiService.Controller
 				{
 					NativeError = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException hrex)
@@ -75,7 +75,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -175,7 +175,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcex)
@@ -185,7 +185,7 @@ namespace FacileWebApiService.Controller
                 {
                     NativeError = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hrex)
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -228,7 +228,7 @@ namespace FacileWebApiService.Controller
             }
               catch (RsaException rsaex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcex)
@@ -238,7 +238,7 @@ namespace FacileWebApiService.Controller
                 {
                     NativeError = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hrex)
@@ -248,7 +248,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -311,7 +311,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException odbcex)
@@ -321,7 +321,7 @@ namespace FacileWebApiService.Controller
 				{
 					NativeError = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException hrex)
@@ -331,7 +331,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -374,11 +374,11 @@ namespace FacileWebApiService.Controller
 						try
 						{
 							Object infoAddizionali = null;
-							DbUtils.SqlWrite<SezioniDb, Object>(ref command, SezioniDb.Write, DbMessage.RecordSync, ref datoWork, ref infoAddizionali, false, false);
+							DbUtils.SqlWrite<SezioniDb, Object>(ref command, SezioniDb.Write, DbMessage.DB_BULK_INS, ref datoWork, ref infoAddizionali, false, false);
 						}
 						catch (RsaException rsaex)
 						{
-							dt.ex = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+							dt.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 						}
 						catch (OdbcException odbcex)
 						{
@@ -387,11 +387,11 @@ namespace FacileWebApiService.Controller
 							{
 								NativeError = odbcex.Errors[0].NativeError;
 							}
-							dt.ex = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+							dt.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
 						}
 						catch (Exception ex)
 						{
-							dt.ex = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+							dt.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 						}
 						finally
 						{
@@ -410,7 +410,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException odbcex)
@@ -420,7 +420,7 @@ namespace FacileWebApiService.Controller
 				{
 					NativeError = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException hrex)
@@ -430,7 +430,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -484,7 +484,7 @@ namespace FacileWebApiService.Controller
                             continue;
                         }
 
-                        DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.RecordCreated, ref datoWork, ref infoAddizionali, false);
+                        DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.DB_INSERT, ref datoWork, ref infoAddizionali, false);
                         codice = datoWork.sez_codice;
                         if (risultato.Data == null)
                         {
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller
             }
             catch(RsaException rsaex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch(OdbcException odbcex)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller
                 {
                     NativeError = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch(HttpResponseException hrex)
@@ -519,7 +519,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -560,7 +560,7 @@ namespace FacileWebApiService.Controller
 
                 Object infoAddizionali = null;
 
-                DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.RecordModified, ref datoWork, ref infoAddizionali, false);
+                DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.DB_UPDATE, ref datoWork, ref infoAddizionali, false);
 
                 if (risultato.Data == null)
                 {
@@ -573,7 +573,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rsaex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcex)
@@ -583,7 +583,7 @@ namespace FacileWebApiService.Controller
                 {
                     NativeError = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hrex)
@@ -593,7 +593,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }
@@ -642,7 +642,7 @@ namespace FacileWebApiService.Controller
 
 				Object infoAddizionali = null;
 
-				DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.RecordModified, ref datoWork, ref infoAddizionali, false);
+				DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.DB_UPDATE, ref datoWork, ref infoAddizionali, false);
 
 				if (risultato.Data == null)
 				{
@@ -655,7 +655,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException odbcex)
@@ -665,7 +665,7 @@ namespace FacileWebApiService.Controller
 				{
 					NativeError = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (HttpResponseException hrex)
@@ -675,7 +675,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+				RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}
@@ -699,18 +699,18 @@ namespace FacileWebApiService.Controller
 
                 Object infoAddizionali = null;
 
-                DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.RecordDeleted, ref datoWork, ref infoAddizionali, false);
+                DbUtils.SqlWrite<SezioniDb, Object>(SezioniDb.Write, DbMessage.DB_DELETE, ref datoWork, ref infoAddizionali, false);
             }
             catch (RsaException rsaex)
             {
                 if (rsaex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                    RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rsaResponse);
                 }
                 else
                 {
-                    RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                    RsaResponse rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
                 }
             }
@@ -721,7 +721,7 @@ namespace FacileWebApiService.Controller
                 {
                     NativeError = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.OdbcException, NativeError, odbcex.Message, odbcex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, NativeError, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException hrex)
@@ -731,7 +731,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
         }

@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -87,7 +87,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -97,7 +97,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -207,7 +207,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -329,7 +329,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -337,7 +337,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -347,7 +347,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
 
@@ -431,7 +431,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -439,7 +439,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -491,22 +491,22 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object dummy = null;
-                            DbUtils.SqlWrite(ref command, SotconDb.Write, DbMessage.SaveSync, ref sotdata, ref dummy, false, false);
+                            DbUtils.SqlWrite(ref command, SotconDb.Write, DbMessage.DB_BULK_INS, ref sotdata, ref dummy, false, false);
                         }
                         catch (RsaException ex)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
                             int native_err = 0;
                             if (ex.Errors.Count > 0)
                                 native_err = ex.Errors[0].NativeError;
-                            sync.ex = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -542,7 +542,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -594,7 +594,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite(SotconDb.Write, DbMessage.Save, ref sotdata, ref dummy);
+                            DbUtils.SqlWrite(SotconDb.Write, DbMessage.DB_INSERT, ref sotdata, ref dummy);
                             if (SotconDb.Search(ref command, sotdata.sot_mas, sotdata.sot_con, sotdata.sot_codice, ref sotdata, true))
                             {
                                 if (fjson.Data == null)
@@ -612,7 +612,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -620,7 +620,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -630,7 +630,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -666,7 +666,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object dummy = null;
-                DbUtils.SqlWrite(SotconDb.Write, DbMessage.Modify, ref data, ref dummy);
+                DbUtils.SqlWrite(SotconDb.Write, DbMessage.DB_UPDATE, ref data, ref dummy);
 
                 OdbcCommand command = null;
                 if (!SotconDb.Search(ref command, data.sot_mas, data.sot_con, data.sot_codice, ref data, true))
@@ -681,7 +681,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -689,7 +689,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -699,7 +699,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -744,7 +744,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object dummy = null;
-                DbUtils.SqlWrite(SotconDb.Write, DbMessage.Modify, ref data, ref dummy);
+                DbUtils.SqlWrite(SotconDb.Write, DbMessage.DB_UPDATE, ref data, ref dummy);
 
                 command = null;
                 if (!SotconDb.Search(ref command, data.sot_mas, data.sot_con, data.sot_codice, ref data, true))
@@ -759,7 +759,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException ex)
@@ -767,7 +767,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -777,7 +777,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return fjson;
@@ -804,18 +804,18 @@ namespace FacileWebApiService.Controller
 
                 // Remove
                 object dummy = null;
-                DbUtils.SqlWrite(SotconDb.Write, DbMessage.Delete, ref data, ref dummy);
+                DbUtils.SqlWrite(SotconDb.Write, DbMessage.DB_DELETE, ref data, ref dummy);
             }
             catch (RsaException ex)
             {
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse response = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
                 else
                 {
-                    RsaResponse resp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -824,7 +824,7 @@ namespace FacileWebApiService.Controller
                 int native_err = 0;
                 if (ex.Errors.Count > 0)
                     native_err = ex.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.Odbc, native_err, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException ex)
@@ -834,7 +834,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

@@ -53,14 +53,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -70,7 +70,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return toReturn;
@@ -93,14 +93,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -110,7 +110,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             if (toReturn.RecordsTotal == 0)
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller
 							}
 							else continue;
 						}
-						DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.INSERT, ref spedizione2, ref dart);
+						DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.DB_INSERT, ref spedizione2, ref dart);
                         lastRead = spedizione2.spd_codice;
                         if (SpedizioDb.Search(ref cmdLoad, spedizione2.spd_codice, ref spedizione2))
                         {
@@ -160,14 +160,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -177,7 +177,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return toReturn;
@@ -197,7 +197,7 @@ namespace FacileWebApiService.Controller
                 if (spedizione.spd_codice != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				if (spedizione.spd_data == null) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Data Obbligatoria");
 				object dart = null;
-                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.UPDATE, ref spedizione, ref dart);
+                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.DB_UPDATE, ref spedizione, ref dart);
                 OdbcCommand cmdLoad = null;
                 if (!SpedizioDb.Search(ref cmdLoad, spedizione.spd_codice, ref spedizione)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 if (toReturn.Data == null) toReturn.Data = new List<SpedizioDb>();
@@ -206,14 +206,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -223,7 +223,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return toReturn;
@@ -247,7 +247,7 @@ namespace FacileWebApiService.Controller
                 if (spedizione.spd_codice != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 if (spedizione.spd_data == null) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Data Obbligatoria");
                 object dart = null;
-                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.UPDATE, ref spedizione, ref dart);
+                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.DB_UPDATE, ref spedizione, ref dart);
                 cmdLoad = null;
                 if (!SpedizioDb.Search(ref cmdLoad, spedizione.spd_codice, ref spedizione)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 if (toReturn.Data == null) toReturn.Data = new List<SpedizioDb>();
@@ -256,14 +256,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -273,7 +273,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             return toReturn;
@@ -288,18 +288,18 @@ namespace FacileWebApiService.Controller
                 SpedizioDb Spedizione = new SpedizioDb();
                 if (!SpedizioDb.Search(ref cmdLoad, id, ref Spedizione)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 object dart = null;
-                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.DELETE, ref Spedizione, ref dart);
+                DbUtils.SqlWrite(SpedizioDb.Write, DbMessage.DB_DELETE, ref Spedizione, ref dart);
             }
             catch (RsaException ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RsaException, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (OdbcException oe)
             {
                 int nativeErr = 0;
                 if (oe.Errors.Count > 0) nativeErr = oe.Errors[0].NativeError;
-                RsaResponse resp = new RsaResponse(ExceptionsType.OdbcException, nativeErr, oe.Message, oe.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErr, oe.Message, oe.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
             catch (HttpResponseException he)
@@ -309,7 +309,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

@@ -66,7 +66,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
                 {
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: "+ JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: "+ JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupResponse>(res);
@@ -135,7 +135,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -145,7 +145,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -155,7 +155,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupResponse>(res);
@@ -206,7 +206,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -216,7 +216,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -226,7 +226,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -263,7 +263,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var json = new FacileJson<SumupResponse>();
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -287,7 +287,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -297,7 +297,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
                 {
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupGetReadersResponse>(res);
@@ -343,7 +343,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -363,7 +363,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -394,7 +394,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				
@@ -410,7 +410,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -420,7 +420,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -430,7 +430,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				
@@ -485,7 +485,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch(RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -495,7 +495,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -505,7 +505,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -548,7 +548,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupReaderResponse>(res);
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -573,7 +573,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -583,7 +583,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -614,7 +614,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				
@@ -629,7 +629,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -639,7 +639,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -649,7 +649,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -700,7 +700,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupCheckoutResponse>(res);
@@ -728,7 +728,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -738,7 +738,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -748,7 +748,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -781,7 +781,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				
@@ -796,7 +796,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -806,7 +806,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -816,7 +816,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -847,7 +847,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
                 {
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var resObj = JsonSerializer.Deserialize<SumupGetTransactionResponse>(res);
@@ -862,7 +862,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -872,7 +872,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -882,7 +882,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -913,7 +913,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 
@@ -929,7 +929,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -939,7 +939,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -949,7 +949,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}
@@ -991,7 +991,7 @@ namespace FacileWebApiService.Controller
 				if(!response.IsSuccessStatusCode)
 				{
 					SumupErrorResponse resErr = JsonSerializer.Deserialize<SumupErrorResponse>(res);
-					RsaResponse err = new RsaResponse(ExceptionsType.ExceptionsNet, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
+					RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, "Sumup Error: " + JsonSerializer.Serialize(resErr.message), "", null, null, null);
 					throw CreateHttpResponseException(response.StatusCode, err);
 				}
 				var json = new FacileJson<string>();
@@ -1005,7 +1005,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.RsaExceptions, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace(), null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (OdbcException exDb)
@@ -1015,7 +1015,7 @@ namespace FacileWebApiService.Controller
 				{
 					err = exDb.Errors[0].NativeError;
 				}
-				RsaResponse res = new RsaResponse(ExceptionsType.OdbcExceptions, err, exDb.Message, exDb.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exDb.Message, exDb.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 			catch (HttpResponseException ex)
@@ -1025,7 +1025,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse res = new RsaResponse(ExceptionsType.ExceptionsNet, 0, ex.Message, ex.StackTrace, null, null, null);
+				RsaResponse res = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
 			}
 		}

@@ -34,14 +34,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -119,14 +119,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -136,7 +136,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -183,14 +183,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -226,14 +226,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch (OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -243,7 +243,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -296,14 +296,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -313,7 +313,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -348,23 +348,23 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object dummy = null;
-                            DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.DataToRow, ref rec, ref dummy, false, false );
+                            DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.DB_BULK_INS, ref rec, ref dummy, false, false );
                         }
                         catch ( RsaException genex )
                         {
-                            var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                            var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                             row.ex = exf;
                         }
                         catch ( OdbcException dbex )
                         {
                             var sqlErr = 0;
                             if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                            var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                            var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                             row.ex = exn;
                         }
                         catch ( Exception ex )
                         {
-                            var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                            var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                             row.ex = err;
                         }
                         finally
@@ -380,14 +380,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -397,7 +397,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -438,7 +438,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.AddRow, ref rec, ref dummy, false, false );
+                            DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.DB_INSERT, ref rec, ref dummy, false, false );
                             nid = rec.tab_codice;
                             if ( response.Data == null ) response.Data = new List<TabelleDb>();
                             response.Data.Add( rec );
@@ -451,14 +451,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -468,7 +468,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller
                         Connection = cnn
                     };
                     object dummy = null;
-                    DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.UpdateRow, ref rec, ref dummy, false, false );
+                    DbUtils.SqlWrite( ref cmd, TabelleDb.Write, DbMessage.DB_UPDATE, ref rec, ref dummy, false, false );
                     var response = new FacileJson<TabelleDb>();
                     if ( response.Data == null ) response.Data = new List<TabelleDb>();
                     response.Data.Add( rec );
@@ -509,14 +509,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -526,7 +526,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -554,7 +554,7 @@ namespace FacileWebApiService.Controller
                 rec.tab_desc = rec.tab_desc?.ToUpper().Trim();
                 if ( string.IsNullOrWhiteSpace( rec.tab_desc ) ) throw CreateHttpResponseException( HttpStatusCode.BadRequest, "Descrizione vuota" );
                 object dummy = null;
-                DbUtils.SqlWrite( TabelleDb.Write, DbMessage.UpdateRow, ref rec, ref dummy, false );
+                DbUtils.SqlWrite( TabelleDb.Write, DbMessage.DB_UPDATE, ref rec, ref dummy, false );
                 if ( rsp.Data == null ) rsp.Data = new List<TabelleDb>();
                 rsp.Data.Add( rec );
                 rsp.RecordsTotal++;
@@ -562,14 +562,14 @@ namespace FacileWebApiService.Controller
             }
             catch ( RsaException genex )
             {
-                var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exf );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -579,7 +579,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -602,7 +602,7 @@ namespace FacileWebApiService.Controller
                     var rec = new TabelleDb();
                     if ( !TabelleDb.Search( ref cmd2, tipo, id, ref rec ) ) throw CreateHttpResponseException( HttpStatusCode.NotFound, "Risorsa non trovata" );
                     object dummy = null;
-                    DbUtils.SqlWrite( ref cmd2, TabelleDb.Write, DbMessage.RemoveRow, ref rec, ref dummy );
+                    DbUtils.SqlWrite( ref cmd2, TabelleDb.Write, DbMessage.DB_DELETE, ref rec, ref dummy );
                     cnn.Close();
                 }
             }
@@ -610,17 +610,17 @@ namespace FacileWebApiService.Controller
             {
                 if ( genex.ErrorCode == RsaException.CancelErr )
                 {
-                    var exf = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                    var exf = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                     throw CreateHttpResponseException( HttpStatusCode.Forbidden, exf );
                 }
-                var exe = new RsaResponse( ExceptionsType.MyMessage, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
+                var exe = new RsaResponse( ExceptionsType.RSA_EXCEPTION, genex.GetError(), genex.Message, genex.GetStackTrace(), null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exe );
             }
             catch ( OdbcException dbex )
             {
                 var sqlErr = 0;
                 if ( dbex.Errors.Count > 0 ) sqlErr = dbex.Errors[0].NativeError;
-                var exn = new RsaResponse( ExceptionsType.Database, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
+                var exn = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, sqlErr, dbex.Message, dbex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, exn );
             }
             catch ( HttpResponseException hex )
@@ -630,7 +630,7 @@ namespace FacileWebApiService.Controller
             }
             catch ( Exception ex )
             {
-                var err = new RsaResponse( ExceptionsType.Generic, 0, ex.Message, ex.StackTrace, null, null, null );
+                var err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }

@@ -126,7 +126,7 @@ namespace FacileWebApiService.Controller
         }
 
         /// <summary>
-        /// Writes every descendant of txn depth-first with DbMessage.Add on the shared command.
+        /// Writes every descendant of txn depth-first with DbMessage.DB_INSERT on the shared command.
         /// Each child is written before its own children, and the written object is stored back
         /// into the list so values set during the write are kept in the returned tree.
         /// </summary>
@@ -140,7 +140,7 @@ namespace FacileWebApiService.Controller
                     var tx = txn.txn_sons[i];
                     // The object passed by ref may be replaced or updated by the write, which is
                     // why it is assigned back to txn_sons[i] below.
-                    SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.Add, ref tx, ref oid);
+                    SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.DB_INSERT, ref tx, ref oid);
                     WriteSons(ref cmd, ref tx);
                     txn.txn_sons[i] = tx;
                 }
@@ -230,7 +230,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Rsa,
+                    new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                     rex.GetError(),
                                     rex.Message,
                                     rex.GetStackTrace(),
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -268,7 +268,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,
@@ -319,7 +319,7 @@ namespace FacileWebApiService.Controller
                         // The write uses DbMessage.CorrectData and does not receive the command
                         // opened above, so it runs outside this connection. Only after it do the
                         // reads below rebuild the branch the client sees.
-                        SqlWrite(TaxonsDb.Write, DbMessage.CorrectData, ref val, ref oid);
+                        SqlWrite(TaxonsDb.Write, DbMessage.DB_UPDATE, ref val, ref oid);
 
                         // For a root-level entry the whole taxonomy (or all taxonomies when
                         // txn_tax_cod is also 0) is reread; otherwise the entry's parent taxon is
@@ -419,7 +419,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Rsa,
+                    new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                     rex.GetError(),
                                     rex.Message,
                                     rex.GetStackTrace(),
@@ -438,7 +438,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,
@@ -529,7 +529,7 @@ namespace FacileWebApiService.Controller
                     tax.tax_web_id = val.txn_web_id;
                     tax.tax_last_web_update = val.txn_last_web_update;
                     tax.tax_position = val.txn_position;
-                    SqlWrite(TaxonomiesDb.Write, DbMessage.Add, ref tax, ref oid);
+                    SqlWrite(TaxonomiesDb.Write, DbMessage.DB_INSERT, ref tax, ref oid);
 
                     // Values set during the write, such as the code of a new row, are copied back
                     // so the response carries what was stored.
@@ -549,7 +549,7 @@ namespace FacileWebApiService.Controller
                 else
                 {
                     // Unlike PutAll, only the single entry is written; its txn_sons are not saved.
-                    SqlWrite(TaxonsDb.Write, DbMessage.Add, ref val, ref oid);
+                    SqlWrite(TaxonsDb.Write, DbMessage.DB_INSERT, ref val, ref oid);
                 }
 
                 if (newvalue.Data == null)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Rsa,
+                    new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                     rex.GetError(),
                                     rex.Message,
                                     rex.GetStackTrace(),
@@ -582,7 +582,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -599,7 +599,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,
@@ -666,7 +666,7 @@ namespace FacileWebApiService.Controller
                             tax.tax_web_id = val.txn_web_id;
                             tax.tax_last_web_update = val.txn_last_web_update;
                             tax.tax_position = val.txn_position;
-                            SqlWrite(ref cmd, TaxonomiesDb.Write, DbMessage.Add, ref tax, ref oid);
+                            SqlWrite(ref cmd, TaxonomiesDb.Write, DbMessage.DB_INSERT, ref tax, ref oid);
 
                             val.txn_codice = tax.tax_codice;
                             val.txn_desc = tax.tax_desc;
@@ -687,7 +687,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.Add, ref val, ref oid);
+                            SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.DB_INSERT, ref val, ref oid);
                             WriteSons(ref cmd, ref val);
                         }
 
@@ -705,7 +705,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Rsa,
+                    new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                     rex.GetError(),
                                     rex.Message,
                                     rex.GetStackTrace(),
@@ -724,7 +724,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -741,7 +741,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,
@@ -768,7 +768,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 }
                 object oid = null;
-                SqlWrite(TaxonomiesDb.Write, DbMessage.Delete, ref val, ref oid);
+                SqlWrite(TaxonomiesDb.Write, DbMessage.DB_DELETE, ref val, ref oid);
             }
             catch (RsaException rex)
             {
@@ -777,7 +777,7 @@ namespace FacileWebApiService.Controller
                 if (rex.ErrorCode == RsaException.CancelErr)
                 {
                     var resp =
-                        new RsaResponse(ExceptionsType.Rsa,
+                        new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                         rex.GetError(),
                                         rex.Message,
                                         rex.GetStackTrace(),
@@ -789,7 +789,7 @@ namespace FacileWebApiService.Controller
                 else
                 {
                     var resp =
-                        new RsaResponse(ExceptionsType.Rsa,
+                        new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                         rex.GetError(),
                                         rex.Message,
                                         rex.GetStackTrace(),
@@ -809,7 +809,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -826,7 +826,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,
@@ -862,7 +862,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     }
                     object oid = null;
-                    SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.Delete, ref txn, ref oid);
+                    SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.DB_DELETE, ref txn, ref oid);
 
                     // txn still holds the deleted row's fields here, so its parent and taxonomy
                     // codes decide which branch to reload.
@@ -926,7 +926,7 @@ namespace FacileWebApiService.Controller
                 if (rex.ErrorCode == RsaException.CancelErr)
                 {
                     var respCanc =
-                        new RsaResponse(ExceptionsType.Rsa,
+                        new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                         rex.GetError(),
                                         rex.Message,
                                         rex.GetStackTrace(),
@@ -938,7 +938,7 @@ namespace FacileWebApiService.Controller
                 else
                 {
                     var resp =
-                        new RsaResponse(ExceptionsType.Rsa,
+                        new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                         rex.GetError(),
                                         rex.Message,
                                         rex.GetStackTrace(),
@@ -958,7 +958,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 var resp =
-                    new RsaResponse(ExceptionsType.Odbc,
+                    new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     errorCode,
                                     ex2.Message,
                                     ex2.StackTrace,
@@ -975,7 +975,7 @@ namespace FacileWebApiService.Controller
             catch (Exception ex)
             {
                 var resp =
-                    new RsaResponse(ExceptionsType.Generic,
+                    new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                     0,
                                     ex.Message,
                                     ex.StackTrace,

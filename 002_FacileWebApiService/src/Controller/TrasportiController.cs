@@ -11,7 +11,7 @@ using System.Net;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class TrasportiController : RsaApiController
 	{
         [HttpGet]
@@ -47,14 +47,14 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
             {
                 int err = 0;
                 if (odbcEx.Errors.Count > 0) err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -64,7 +64,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -134,7 +134,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -142,7 +142,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -178,7 +178,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -186,7 +186,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -196,7 +196,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -250,7 +250,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -258,7 +258,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -268,7 +268,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -302,22 +302,22 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object att = null;
-                            DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.AddFromSync, ref item, ref att);
+                            DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.DB_BULK_INS, ref item, ref att);
                         }
                         catch (RsaException fe)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                         }
                         catch (OdbcException odbcEx)
                         {
                             int err = 0;
                             if (odbcEx.Errors.Count > 0)
                                 err = odbcEx.Errors[0].NativeError;
-                            sync.ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -336,7 +336,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -354,7 +354,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.Add, ref item, ref pescere);
+                            DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.DB_INSERT, ref item, ref pescere);
                             codice = item.tra_codice;
                             if (ret.Data == null)
                                 ret.Data = new List<TrasportiDb>();
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -419,7 +419,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -429,7 +429,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -457,7 +457,7 @@ namespace FacileWebApiService.Controller
                 if (string.IsNullOrWhiteSpace(item.tra_desc))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object j = null;
-                DbUtils.SqlWrite<TrasportiDb, object>(TrasportiDb.Write, DbMessage.Update, ref item, ref j);
+                DbUtils.SqlWrite<TrasportiDb, object>(TrasportiDb.Write, DbMessage.DB_UPDATE, ref item, ref j);
                 if (ret.Data == null)
                     ret.Data = new List<TrasportiDb>();
                 ret.Data.Add(item);
@@ -467,7 +467,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -475,7 +475,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -485,7 +485,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -523,7 +523,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object k = null;
-                    DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.Update, ref item, ref k);
+                    DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.DB_UPDATE, ref item, ref k);
                     if (ret.Data == null)
                         ret.Data = new List<TrasportiDb>();
                     ret.Data.Add(item);
@@ -536,7 +536,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException fe)
             {
-                RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, fe.GetError(), fe.Message, fe.GetStackTrace());
+                RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, fe.GetError(), fe.Message, fe.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (OdbcException odbcEx)
@@ -544,7 +544,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -554,7 +554,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }
@@ -576,7 +576,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object l = null;
-                    DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.Cancel, ref item, ref l);
+                    DbUtils.SqlWrite<TrasportiDb, object>(ref cmd, TrasportiDb.Write, DbMessage.DB_DELETE, ref item, ref l);
 
                     conn.Close();
                 }
@@ -585,12 +585,12 @@ namespace FacileWebApiService.Controller
             {
                 if (e.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse ex = new RsaResponse(ExceptionsType.Controlled, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, ex);
                 }
                 else
                 {
-                    RsaResponse resp = new RsaResponse(ExceptionsType.Controlled, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
                 }
             }
@@ -599,7 +599,7 @@ namespace FacileWebApiService.Controller
                 int err = 0;
                 if (odbcEx.Errors.Count > 0)
                     err = odbcEx.Errors[0].NativeError;
-                RsaResponse ex = new RsaResponse(ExceptionsType.Odbc, err, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ex);
             }
             catch (HttpResponseException respEx)
@@ -609,7 +609,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
         }

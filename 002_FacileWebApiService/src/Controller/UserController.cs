@@ -321,7 +321,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				var resp = new Helpers.RsaResponse(Helpers.ExceptionsType.OTHER_EXCEPTION, 0, ex.Message, ex.StackTrace);
+				var resp = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 			if (json.RecordsTotal == 0) throw CreateHttpResponseException(HttpStatusCode.Unauthorized, "Utente o password non validi");
@@ -402,7 +402,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				var resp = new Helpers.RsaResponse(Helpers.ExceptionsType.OTHER_EXCEPTION, 0, ex.Message, ex.StackTrace);
+				var resp = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 

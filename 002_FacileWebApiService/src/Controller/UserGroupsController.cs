@@ -54,7 +54,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -62,7 +62,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -72,7 +72,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
 
@@ -199,7 +199,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -207,7 +207,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -217,7 +217,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -300,7 +300,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -356,7 +356,7 @@ namespace FacileWebApiService.Controller
                         }
 
                         // Invocazione della procedura di inserimento e lettura della response
-                        DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.Insert, ref row, ref adapter, true );
+                        DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.DB_INSERT, ref row, ref adapter, true );
 
                         // Aggiornamento del massimo codice
                         maxCodice = row.usg_codice;
@@ -372,7 +372,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -380,7 +380,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -433,7 +433,7 @@ namespace FacileWebApiService.Controller
 
                     // Invocazione della procedura di aggioranemto
                     object adapter = null;
-                    DbUtils.SqlWrite( ref cm, UserGroupsDb.Write, DbMessage.Update, ref row, ref adapter, true, false );
+                    DbUtils.SqlWrite( ref cm, UserGroupsDb.Write, DbMessage.DB_UPDATE, ref row, ref adapter, true, false );
 
                     if( response.Data == null )
                         response.Data = new List<UserGroupsDb>();
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -454,7 +454,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -464,7 +464,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }
@@ -510,7 +510,7 @@ namespace FacileWebApiService.Controller
 
                 // Invocazione della procedura di aggioranemto
                 object adapter = null;
-                DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.Update, ref row, ref adapter, false );
+                DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.DB_UPDATE, ref row, ref adapter, false );
 
                 // Chiamata alla procedura di lettura dell'elemento
                 rd = null;
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
             }
             catch( RsaException ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( OdbcException ex )
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -542,7 +542,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
 
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException( HttpStatusCode.NotFound, "Risorsa non trovata" );
 
                     object adapter = null;
-                    DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.Delete, ref row, ref adapter, false );
+                    DbUtils.SqlWrite( UserGroupsDb.Write, DbMessage.DB_DELETE, ref row, ref adapter, false );
 
                     cn.Close();
                 }
@@ -579,11 +579,11 @@ namespace FacileWebApiService.Controller
             {
                 if( ex.ErrorCode == RsaException.CancelErr )
                 {
-                    RsaResponse err1 = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                    RsaResponse err1 = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                     throw CreateHttpResponseException( HttpStatusCode.Forbidden, err1 );
                 }
 
-                RsaResponse err2 = new RsaResponse( ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace() );
+                RsaResponse err2 = new RsaResponse( ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace() );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err2 );
             }
             catch( OdbcException ex )
@@ -591,7 +591,7 @@ namespace FacileWebApiService.Controller
                 int nativeError = 0;
                 if( ex.Errors.Count > 0 )
                     nativeError = ex.Errors[ 0 ].NativeError;
-                RsaResponse err = new RsaResponse( ExceptionsType.ODBC, nativeError, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
             catch( HttpResponseException ex )
@@ -601,7 +601,7 @@ namespace FacileWebApiService.Controller
             }
             catch( Exception ex )
             {
-                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace );
+                RsaResponse err = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace );
                 throw CreateHttpResponseException( HttpStatusCode.InternalServerError, err );
             }
         }

@@ -67,7 +67,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -93,7 +93,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -356,7 +356,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -370,7 +370,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -436,7 +436,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -448,7 +448,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -462,7 +462,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -530,7 +530,7 @@ namespace FacileWebApiService.Controller {
 
 							// gestione salvataggio record
 
-							DbUtils.SqlWrite( UtentiDb.Write, DbMessage.Add, ref clip, ref recInput, true );
+							DbUtils.SqlWrite( UtentiDb.Write, DbMessage.DB_INSERT, ref clip, ref recInput, true );
 
 							if ( facileResult.Data == null ) {
 								facileResult.Data = new List<UtentiDb>();
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -562,7 +562,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -576,7 +576,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -631,7 +631,7 @@ namespace FacileWebApiService.Controller {
 
 				object recInput = null;
 
-				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.Update, ref record, ref recInput, true );
+				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.DB_UPDATE, ref record, ref recInput, true );
 
 				if ( facileResult.Data == null ) {
 					facileResult.Data = new List<UtentiDb>();
@@ -643,7 +643,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -655,7 +655,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -669,7 +669,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -735,7 +735,7 @@ namespace FacileWebApiService.Controller {
 
 				object recInput = null;
 
-				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.Update, ref record, ref recInput, true );
+				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.DB_UPDATE, ref record, ref recInput, true );
 
 				record.items = new List<UtentiGrDb>();
 
@@ -799,7 +799,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -811,7 +811,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -825,7 +825,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -854,20 +854,20 @@ namespace FacileWebApiService.Controller {
 
 				object recInput = null;
 
-				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.Delete, ref recordDB, ref recInput, false );
+				DbUtils.SqlWrite( UtentiDb.Write, DbMessage.DB_DELETE, ref recordDB, ref recInput, false );
 
 			}
 			catch ( RsaException rsaErr ) {
 
 				if ( rsaErr.ErrorCode == RsaException.CancelErr ) {
 
-					RsaResponse cancelResponse = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+					RsaResponse cancelResponse = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 					throw CreateHttpResponseException( HttpStatusCode.Forbidden, cancelResponse );
 
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -879,7 +879,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -893,7 +893,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1048,7 +1048,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1060,7 +1060,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1074,7 +1074,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1233,14 +1233,14 @@ namespace FacileWebApiService.Controller {
 
 					string debugHost = Request.Headers.Referrer?.ToString() ?? "";
 
-					DbUtils.SqlWrite( ref command, TokenDb.Write, DbMessage.Add, ref tokenDB, ref debugHost, false, false );
+					DbUtils.SqlWrite( ref command, TokenDb.Write, DbMessage.DB_INSERT, ref tokenDB, ref debugHost, false, false );
 
 				}
 
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1252,7 +1252,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1266,7 +1266,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1392,7 +1392,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1404,7 +1404,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1418,7 +1418,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1527,7 +1527,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1539,7 +1539,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1553,7 +1553,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1633,7 +1633,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( RsaException rsaErr ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Rsa, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
+				RsaResponse response = new RsaResponse( ExceptionsType.RSA_EXCEPTION, rsaErr.GetError(), rsaErr.Message, rsaErr.GetStackTrace() );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1645,7 +1645,7 @@ namespace FacileWebApiService.Controller {
 					odbcError = odbcErr.Errors[ 0 ].NativeError;
 				}
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Odbc, odbcError, odbcErr.Message, odbcErr.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.ODBC_EXCEPTION, odbcError, odbcErr.Message, odbcErr.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 
@@ -1659,7 +1659,7 @@ namespace FacileWebApiService.Controller {
 			}
 			catch ( Exception err ) {
 
-				RsaResponse response = new RsaResponse( ExceptionsType.Generic, 0, err.Message, err.StackTrace );
+				RsaResponse response = new RsaResponse( ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace );
 
 				throw CreateHttpResponseException( HttpStatusCode.InternalServerError, response );
 

@@ -13,7 +13,7 @@ using FacileWebApiService.Extensions;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCorsAttribute("*", "*", "*")] //Enable external request
+    [EnableCors("*", "*", "*")] //Enable external request
     public class VariaCodiciController : RsaApiController
     {
         [HttpGet]
@@ -46,7 +46,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -54,7 +54,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -64,7 +64,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -160,7 +160,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -170,7 +170,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -203,7 +203,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -221,7 +221,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -284,7 +284,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -302,7 +302,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -346,22 +346,22 @@ namespace FacileWebApiService.Controller
                         {
                             object cnt = null;
 
-                            DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.PostFromSync, ref dbItem, ref cnt, useTransaction: false);
+                            DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.DB_BULK_INS, ref dbItem, ref cnt, useTransaction: false);
                         }
                         catch (RsaException sex)
                         {
-                            dataRes.ex = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                            dataRes.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                         }
                         catch (OdbcException oex)
                         {
                             int nativeErrorCode = 0;
                             if (oex.Errors.Count > 0)
                                 nativeErrorCode = oex.Errors[0].NativeError;
-                            dataRes.ex = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                            dataRes.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            dataRes.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            dataRes.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -380,7 +380,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -388,7 +388,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -398,7 +398,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -445,7 +445,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite<VariaCodiciDb, object>(VariaCodiciDb.Write, DbMessage.Post, ref dbItem, ref cnt);
+                            DbUtils.SqlWrite<VariaCodiciDb, object>(VariaCodiciDb.Write, DbMessage.DB_INSERT, ref dbItem, ref cnt);
 
                             maxCode = dbItem.vco_codice;
 
@@ -464,7 +464,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -472,7 +472,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -482,7 +482,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
                     {
                         object cnt = null;
 
-                        DbUtils.SqlWrite<VariaCodiciDb, object>(VariaCodiciDb.Write, DbMessage.Put, ref dbItem, ref cnt);
+                        DbUtils.SqlWrite<VariaCodiciDb, object>(VariaCodiciDb.Write, DbMessage.DB_UPDATE, ref dbItem, ref cnt);
 
                         if (dataJson.Data == null)
                             dataJson.Data = new List<VariaCodiciDb>();
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -546,7 +546,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -556,7 +556,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -611,7 +611,7 @@ namespace FacileWebApiService.Controller
                     {
                         object cnt = null;
 
-                        DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.Put, ref dbItem, ref cnt);
+                        DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.DB_UPDATE, ref dbItem, ref cnt);
 
                         if (dataJson.Data == null)
                             dataJson.Data = new List<VariaCodiciDb>();
@@ -629,7 +629,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -637,7 +637,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -647,7 +647,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -671,19 +671,19 @@ namespace FacileWebApiService.Controller
 
                     object cnt = null;
 
-                    DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.Delete, ref dbItem, ref cnt);
+                    DbUtils.SqlWrite<VariaCodiciDb, object>(ref dbcmd, VariaCodiciDb.Write, DbMessage.DB_DELETE, ref dbItem, ref cnt);
                 }
             }
             catch (RsaException sex)
             {
                 if (sex.ErrorCode == RsaException.CancelErr)
                 {
-                    var perr = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                    var perr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, perr);
                 }
                 else
                 {
-                    var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                    var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
                 }
             }
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -702,7 +702,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -770,7 +770,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException sex)
             {
-                var err = new RsaResponse(ExceptionsType.Rsa, sex.GetError(), sex.Message, sex.GetStackTrace());
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, sex.GetError(), sex.Message, sex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException oex)
@@ -778,7 +778,7 @@ namespace FacileWebApiService.Controller
                 int nativeErrorCode = 0;
                 if (oex.Errors.Count > 0)
                     nativeErrorCode = oex.Errors[0].NativeError;
-                var err = new RsaResponse(ExceptionsType.Odbc, nativeErrorCode, oex.Message, oex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeErrorCode, oex.Message, oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException hex)
@@ -788,7 +788,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                var err = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

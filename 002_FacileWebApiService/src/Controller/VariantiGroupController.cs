@@ -71,7 +71,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rsaex)
             {
                 // Messaggio di "errore" gestito
-                RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 // Errors raised by the application layer are returned as 500 with their localized
                 // code and message.
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
@@ -86,7 +86,7 @@ namespace FacileWebApiService.Controller
                     // exception carries none.
                     odbcErrorCode = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+                RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
             }
             catch (HttpResponseException httpex)
@@ -101,7 +101,7 @@ namespace FacileWebApiService.Controller
             catch (Exception generalex)
             {
                 // Messaggio di "errore" generico
-                RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+                RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
             }
 
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller
             catch (RsaException rsaex)
             {
                 // Messaggio di "errore" gestito
-                RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+                RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
             }
             catch (OdbcException odbcex)
@@ -206,7 +206,7 @@ namespace FacileWebApiService.Controller
                 {
                     odbcErrorCode = odbcex.Errors[0].NativeError;
                 }
-                RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+                RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
             }
             catch (HttpResponseException httpex)
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Controller
             catch (Exception generalex)
             {
                 // Messaggio di "errore" generico
-                RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+                RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
             }
 
@@ -257,7 +257,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rsaex)
 			{
 				// Messaggio di "errore" gestito
-				RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (OdbcException odbcex)
@@ -268,7 +268,7 @@ namespace FacileWebApiService.Controller
 				{
 					odbcErrorCode = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (HttpResponseException httpex)
@@ -280,7 +280,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception generalex)
 			{
 				// Messaggio di "errore" generico
-				RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 
@@ -372,7 +372,7 @@ namespace FacileWebApiService.Controller
 						else
 						{
 							// Inserimento dei dati
-							DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.SaveNewRec, ref field, ref objDummy);
+							DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.DB_INSERT, ref field, ref objDummy);
 							// Carrying the written code forward makes each following record one
 							// higher. With a stored maximum of 7, three records get 8, 9 and 10. A
 							// skipped record does not advance the counter, so the next valid one
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rsaex)
 			{
 				// Messaggio di "errore" gestito
-				RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (OdbcException odbcex)
@@ -417,7 +417,7 @@ namespace FacileWebApiService.Controller
 				{
 					odbcErrorCode = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (HttpResponseException httpex)
@@ -429,7 +429,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception generalex)
 			{
 				// Messaggio di "errore" generico
-				RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 
@@ -490,7 +490,7 @@ namespace FacileWebApiService.Controller
 
 				// Aggiorna il dato e lo ricerca
 				object objDummy = null;
-				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.UpdRec, ref field, ref objDummy);
+				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.DB_UPDATE, ref field, ref objDummy);
 				OdbcCommand odcDummy = null;
 				// Reading the row back returns what the database now holds. A row missing after
 				// the write gives 404.
@@ -513,7 +513,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rsaex)
 			{
 				// Messaggio di "errore" gestito
-				RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (OdbcException odbcex)
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller
 				{
 					odbcErrorCode = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (HttpResponseException httpex)
@@ -536,7 +536,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception generalex)
 			{
 				// Messaggio di "errore" generico
-				RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 
@@ -605,7 +605,7 @@ namespace FacileWebApiService.Controller
 
 				// Aggiorna il dato e lo ricerca
 				object objDummy = null;
-				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.UpdRec, ref field, ref objDummy);
+				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.DB_UPDATE, ref field, ref objDummy);
 				odc = null;
 				if (!VariantiGroup.Search(ref odc, field.group.vag_codice, ref field))
 				{
@@ -626,7 +626,7 @@ namespace FacileWebApiService.Controller
 			catch (RsaException rsaex)
 			{
 				// Messaggio di "errore" gestito
-				RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+				RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (OdbcException odbcex)
@@ -637,7 +637,7 @@ namespace FacileWebApiService.Controller
 				{
 					odbcErrorCode = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (HttpResponseException httpex)
@@ -649,7 +649,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception generalex)
 			{
 				// Messaggio di "errore" generico
-				RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 
@@ -678,20 +678,20 @@ namespace FacileWebApiService.Controller
 
 				// Cancella il record
 				object objDummy = null;
-				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.DelRec, ref field, ref objDummy);
+				DbUtils.SqlWrite<VariantiGroup, object>(VariantiGroup.Write, DbMessage.DB_DELETE, ref field, ref objDummy);
 			}
 			catch (RsaException rsaex)
 			{
 				// CancelErr becomes 403. Every other RsaException stays a 500.
 				if (rsaex.ErrorCode == RsaException.CancelErr)
 				{
-					RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+					RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, objError);
 
                 }
                 else
                 {
-					RsaResponse objError = new RsaResponse(ExceptionsType.Localized, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
+					RsaResponse objError = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace());
 					throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 				}
 			}
@@ -703,7 +703,7 @@ namespace FacileWebApiService.Controller
 				{
 					odbcErrorCode = odbcex.Errors[0].NativeError;
 				}
-				RsaResponse objError = new RsaResponse(ExceptionsType.OdbcException, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcErrorCode, odbcex.Message, odbcex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 			catch (HttpResponseException httpex)
@@ -715,7 +715,7 @@ namespace FacileWebApiService.Controller
 			catch (Exception generalex)
 			{
 				// Messaggio di "errore" generico
-				RsaResponse objError = new RsaResponse(ExceptionsType.GenericException, 0, generalex.Message, generalex.StackTrace);
+				RsaResponse objError = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generalex.Message, generalex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, objError);
 			}
 		}

@@ -44,7 +44,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -54,7 +54,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -64,7 +64,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             return rsaJson;
@@ -98,7 +98,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -106,7 +106,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -116,7 +116,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             return rsaJson;
@@ -138,7 +138,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             // This check sits after the try so the 404 does not pass through the
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller {
                         }
                         else {
                             // Scrivo il record
-                            DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.Insert, ref rsaRec, ref rsaKey);
+                            DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.DB_INSERT, ref rsaRec, ref rsaKey);
                             // intKey only advances after a successful write, so a skipped blank
                             // record does not consume a code and the next record reuses it.
                             intKey = rsaRec.vat_codice;
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Controller {
                 }
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             return rsaJson;
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller {
                 object rsaKey = null;
                 // The write happens before the existence check, so an Update on an absent code is
                 // only detected by the re-read that follows.
-                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.Update, ref rsaItem, ref rsaKey);
+                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.DB_UPDATE, ref rsaItem, ref rsaKey);
                 // Rileggo il record appena scritto
                 OdbcCommand odbcCmd = null;
                 bool exists = VariantiTYpeDb.Search(ref odbcCmd, rsaItem.vat_codice, ref rsaItem);
@@ -304,7 +304,7 @@ namespace FacileWebApiService.Controller {
                 rsaJson.RecordsTotal++;
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -322,7 +322,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             return rsaJson;
@@ -365,7 +365,7 @@ namespace FacileWebApiService.Controller {
                 }
                 // Scrivo il record
                 object rsaKey = null;
-                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.Update, ref rsaItem, ref rsaKey);
+                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.DB_UPDATE, ref rsaItem, ref rsaKey);
                 // Rileggo il record appena scritto
                 odbcCmd = null;
                 exists = VariantiTYpeDb.Search(ref odbcCmd, rsaItem.vat_codice, ref rsaItem);
@@ -379,7 +379,7 @@ namespace FacileWebApiService.Controller {
                 rsaJson.RecordsTotal++;
             }
             catch (RsaException rsaEx) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -387,7 +387,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -397,7 +397,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             return rsaJson;
@@ -415,16 +415,16 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, $"Risorsa non trovata");
                 }
                 object rsaKey = null;
-                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.Delete, ref rsaItem, ref rsaKey);
+                DbUtils.SqlWrite<VariantiTYpeDb, object>(VariantiTYpeDb.Write, DbMessage.DB_DELETE, ref rsaItem, ref rsaKey);
             }
             catch (RsaException rsaEx) {
                 // A CancelErr from the delete maps to 403 so clients can tell a refused delete
                 // apart from a server failure.
                 if (rsaEx.ErrorCode == RsaException.CancelErr) {
-                    RsaResponse rsaResp1 = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                    RsaResponse rsaResp1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rsaResp1);
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException odbcEx) {
@@ -432,7 +432,7 @@ namespace FacileWebApiService.Controller {
                 if (odbcEx.Errors.Count > 0) {
                     nativeError = odbcEx.Errors[0].NativeError;
                 }
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Db, nativeError, odbcEx.Message, odbcEx.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, odbcEx.Message, odbcEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (HttpResponseException exp) {
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception exp) {
-                RsaResponse rsaResp = new RsaResponse(ExceptionsType.Generic, 0, exp.Message, exp.StackTrace);
+                RsaResponse rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exp.Message, exp.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
         }

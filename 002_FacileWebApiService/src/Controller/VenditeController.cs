@@ -214,7 +214,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region RsaException
 
-				RsaResponse error = new RsaResponse(ExceptionsType.RSA, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -229,7 +229,7 @@ namespace FacileWebApiService.Controller
 				if (dbEx.Errors.Count > 0)
 					errorCode = dbEx.Errors[0].NativeError;
 
-				RsaResponse error = new RsaResponse(ExceptionsType.SQL, errorCode, dbEx.Message, dbEx.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, dbEx.Message, dbEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -247,7 +247,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region Exception
 
-				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -394,7 +394,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region RsaException
 
-				RsaResponse error = new RsaResponse(ExceptionsType.RSA, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -407,7 +407,7 @@ namespace FacileWebApiService.Controller
 				if (dbEx.Errors.Count > 0)
 					errorCode = dbEx.Errors[0].NativeError;
 
-				RsaResponse error = new RsaResponse(ExceptionsType.SQL, errorCode, dbEx.Message, dbEx.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, dbEx.Message, dbEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -425,7 +425,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region Exception
 
-				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -561,7 +561,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region RsaException
 
-				RsaResponse error = new RsaResponse(ExceptionsType.RSA, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -574,7 +574,7 @@ namespace FacileWebApiService.Controller
 				if (dbEx.Errors.Count > 0)
 					errorCode = dbEx.Errors[0].NativeError;
 
-				RsaResponse error = new RsaResponse(ExceptionsType.SQL, errorCode, dbEx.Message, dbEx.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errorCode, dbEx.Message, dbEx.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion
@@ -592,7 +592,7 @@ namespace FacileWebApiService.Controller
 			{
 				#region Exception
 
-				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+				RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
 				#endregion

@@ -75,7 +75,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -84,7 +84,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -94,7 +94,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -199,7 +199,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -208,7 +208,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -252,7 +252,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -261,7 +261,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -271,7 +271,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -338,7 +338,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -347,7 +347,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -357,7 +357,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -404,11 +404,11 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object custom = null;
-                            DbUtils.SqlWrite(ref cmd, FacileWebApiService.Models.VettoriDb.Write, DbMessage.SiFastWrite, ref val, ref custom);
+                            DbUtils.SqlWrite(ref cmd, FacileWebApiService.Models.VettoriDb.Write, DbMessage.DB_BULK_INS, ref val, ref custom);
                         }
                         catch (RsaException ex)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -416,11 +416,11 @@ namespace FacileWebApiService.Controller
                             if (ex.Errors.Count > 0)
                                 code = ex.Errors[0].NativeError;
 
-                            res.ex = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -527,7 +527,7 @@ namespace FacileWebApiService.Controller
 
                         #endregion
 
-                        DbUtils.SqlWrite(ref cmd, FacileWebApiService.Models.VettoriDb.Write, DbMessage.InsertNoCheck, ref val, ref custom);
+                        DbUtils.SqlWrite(ref cmd, FacileWebApiService.Models.VettoriDb.Write, DbMessage.DB_INSERT, ref val, ref custom);
                         newInternalId = val.vet_codice;        // Aggiorna il contatore in caso di autonumber;
 
                         if (resp.Data == null) { resp.Data = new List<VettoriDb>(); }
@@ -545,7 +545,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -554,7 +554,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -564,7 +564,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -612,7 +612,7 @@ namespace FacileWebApiService.Controller
                 #endregion
 
                 object custom = null;
-                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.Update, ref val, ref custom);
+                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.DB_UPDATE, ref val, ref custom);
 
                 if (resp.Data == null) { resp.Data = new List<VettoriDb>(); }
                 resp.Data.Add(val);
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -632,7 +632,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -642,7 +642,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -693,7 +693,7 @@ namespace FacileWebApiService.Controller
                 #endregion
 
                 object custom = null;
-                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.Update, ref val, ref custom);
+                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.DB_UPDATE, ref val, ref custom);
 
                 if (resp.Data == null) { resp.Data = new List<VettoriDb>(); }
                 resp.Data.Add(val);
@@ -704,7 +704,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException ex)
@@ -713,7 +713,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -723,7 +723,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -744,18 +744,18 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object custom = null;
-                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.Delete, ref val, ref custom);
+                DbUtils.SqlWrite(FacileWebApiService.Models.VettoriDb.Write, DbMessage.DB_DELETE, ref val, ref custom);
             }
             catch (RsaException ex)
             {
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, error);
                 }
                 else
                 {
-                    RsaResponse error = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
                 }
             }
@@ -765,7 +765,7 @@ namespace FacileWebApiService.Controller
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
 
-                RsaResponse error = new RsaResponse(ExceptionsType.ODBC, code, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException ex)
@@ -775,7 +775,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }

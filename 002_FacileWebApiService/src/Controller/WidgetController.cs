@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -140,7 +140,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -151,7 +151,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -228,7 +228,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -239,7 +239,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -307,7 +307,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -317,7 +317,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -395,7 +395,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -405,7 +405,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -416,7 +416,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -557,7 +557,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -567,7 +567,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -653,7 +653,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -663,7 +663,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -674,7 +674,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -773,7 +773,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -783,7 +783,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -794,7 +794,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -948,7 +948,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -958,7 +958,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -969,7 +969,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1121,7 +1121,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1131,7 +1131,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1142,7 +1142,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1267,7 +1267,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.RsaException,
+				RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
 					ex.GetError(), ex.Message, ex.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1277,7 +1277,7 @@ namespace FacileWebApiService.Controller
 				if (ex.Errors.Count > 0)
 					errCode = ex.Errors[0].NativeError;
 
-				RsaResponse response = new RsaResponse(ExceptionsType.DatabaseException,
+				RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
 					errCode, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}
@@ -1288,7 +1288,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse response = new RsaResponse(ExceptionsType.GenericException,
+				RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
 					0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
 			}

@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -67,7 +67,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -231,7 +231,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -241,7 +241,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -253,7 +253,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -295,7 +295,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -307,7 +307,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -376,7 +376,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -388,7 +388,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 
@@ -441,12 +441,12 @@ namespace FacileWebApiService.Controller
 						{
 							//qui scrivere i dati ricevuti --------
 							object outError = null;
-							DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.Import, ref elem, ref outError);
+							DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.DB_BULK_INS, ref elem, ref outError);
 
 						}
 						catch (RsaException rsaEx)
 						{
-							t.ex = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+							t.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 						}
 						catch (OdbcException odbcEx)
 						{
@@ -454,12 +454,12 @@ namespace FacileWebApiService.Controller
 
 							if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-							t.ex = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+							t.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 						}
 						catch (Exception exc)
 						{
-							t.ex = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+							t.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 						}
 						finally
@@ -478,7 +478,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -556,7 +556,7 @@ namespace FacileWebApiService.Controller
 						elem.zon_codice = 1 + (int)lastId;
 						DbUtils.Trim(ref elem);
 						DbUtils.ToUpper(ref elem);
-						DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.Insert, ref elem, ref outError);
+						DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.DB_INSERT, ref elem, ref outError);
 
 						lastId = elem.zon_codice;
 
@@ -578,7 +578,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -600,7 +600,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -658,7 +658,7 @@ namespace FacileWebApiService.Controller
 					DbUtils.Trim(ref elem);
 					DbUtils.ToUpper(ref elem);
 					object outError = null;
-					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.Update, ref elem, ref outError);
+					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.DB_UPDATE, ref elem, ref outError);
 
 					FacileJson<ZoneDb> result = new FacileJson<ZoneDb>();
 
@@ -673,7 +673,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -683,7 +683,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -752,7 +752,7 @@ namespace FacileWebApiService.Controller
 					DbUtils.Trim(ref item);
 					DbUtils.ToUpper(ref item);
 					object outError = null;
-					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.Update, ref item, ref outError);
+					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.DB_UPDATE, ref item, ref outError);
 
 					if (result.Data == null) result.Data = new List<ZoneDb>();
 					result.Data.Add(item);
@@ -765,7 +765,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsaEx)
 			{
-				var error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				var error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -775,7 +775,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -787,7 +787,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -813,7 +813,7 @@ namespace FacileWebApiService.Controller
 
 
 					object outError = null;
-					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.Delete, ref item, ref outError);
+					DbUtils.SqlWrite(ref cm, ZoneDb.Write, DbMessage.DB_DELETE, ref item, ref outError);
 					cn.Close();
 				}
 			}
@@ -823,12 +823,12 @@ namespace FacileWebApiService.Controller
 
 				if (rsaEx.ErrorCode == RsaException.CancelErr)
 				{
-					error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+					error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, error);
 				}
 
-				error = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+				error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}
@@ -838,7 +838,7 @@ namespace FacileWebApiService.Controller
 
 				if (odbcEx.Errors.Count > 0) error = odbcEx.Errors[0].NativeError;
 
-				var rr = new RsaResponse(ExceptionsType.Db, error, odbcEx.Message, odbcEx.StackTrace);
+				var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
@@ -850,7 +850,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception exc)
 			{
-				var error = new RsaResponse(ExceptionsType.Generic, 0, exc.Message, exc.StackTrace);
+				var error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
 
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
 			}

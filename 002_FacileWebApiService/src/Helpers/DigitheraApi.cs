@@ -120,21 +120,21 @@ namespace FacileWebApiService.Helpers
 
             if (resp == null)
             {
-                throw new EvrerenException(EvrerenException.DigitheraLoginMsg + " - No Response", EvrerenException.DigitheraLoginErr);
+                throw new RsaException(RsaException.DigitheraLoginMsg + " - No Response", RsaException.DigitheraLoginErr);
             }
 
             if (resp.StatusCode != 200)
             {
                 int _code = resp.StatusCode;
                 resp.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraLoginMsg + $" - Response status code = {_code}", EvrerenException.DigitheraLoginErr);
+                throw new RsaException(RsaException.DigitheraLoginMsg + $" - Response status code = {_code}", RsaException.DigitheraLoginErr);
             }
 
             JsonObject retObj = new JsonObject();
             if (!retObj.Load(resp.BodyStr))
             {
                 resp.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraLoginMsg + " - Impossibile caricare il file json", EvrerenException.DigitheraLoginErr);
+                throw new RsaException(RsaException.DigitheraLoginMsg + " - Impossibile caricare il file json", RsaException.DigitheraLoginErr);
             }
 
             resp.Dispose();
@@ -151,7 +151,7 @@ namespace FacileWebApiService.Helpers
             if (string.Compare(resultCode, "SUCCESS", StringComparison.CurrentCulture) != 0
                 || String.IsNullOrWhiteSpace(resultData))
             {
-                throw new EvrerenException(EvrerenException.DigitheraLoginMsg + " - Result Code : " + resultCode + "   Result Data : " + resultData , EvrerenException.DigitheraLoginErr);
+                throw new RsaException(RsaException.DigitheraLoginMsg + " - Result Code : " + resultCode + "   Result Data : " + resultData , RsaException.DigitheraLoginErr);
             }
         }
 
@@ -166,7 +166,7 @@ namespace FacileWebApiService.Helpers
             if (!ckStr.loadFile(filePath, "utf-8"))
             {
                 // Errore lettura file
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Impossibile leggere il file", EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Impossibile leggere il file", RsaException.DigitheraUploadInvoiceErr);
             }
 
             // The file content is replaced in place by its base64 form, which is what goes into
@@ -191,8 +191,8 @@ namespace FacileWebApiService.Helpers
 
                     if (!NazioniDb.FullSearch(ref cmd, DbUtils.GetImpoOptions().dit_naz, ref nazione))
                     {
-                        throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Codice Nazione Ditta non valido!",
-                            EvrerenException.DigitheraUploadInvoiceErr);
+                        throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Codice Nazione Ditta non valido!",
+                            RsaException.DigitheraUploadInvoiceErr);
                     }
                     
                     cn.Close();
@@ -201,8 +201,8 @@ namespace FacileWebApiService.Helpers
 
             if (String.IsNullOrWhiteSpace(nazione.naz_codalpha2))
             {
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Codice ISO ALPHA 2 Nazione Ditta non valido!",
-                    EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Codice ISO ALPHA 2 Nazione Ditta non valido!",
+                    RsaException.DigitheraUploadInvoiceErr);
             }
 
             // The VAT code sent is the alpha-2 prefix plus the VAT number, e.g. "IT" +
@@ -234,21 +234,21 @@ namespace FacileWebApiService.Helpers
 
             if (resp == null)
             {
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Mancata risposta dal server!",EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Mancata risposta dal server!",RsaException.DigitheraUploadInvoiceErr);
             }
 
             if (resp.StatusCode != 200)
             {
                 int _code = resp.StatusCode;
                 resp.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + $" - Response status code = {_code}!", EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + $" - Response status code = {_code}!", RsaException.DigitheraUploadInvoiceErr);
             }
 
             JsonObject respObj = new JsonObject();
             if (!respObj.Load(resp.BodyStr))
             {
                 resp.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Impossibile caricare il file json!", EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Impossibile caricare il file json!", RsaException.DigitheraUploadInvoiceErr);
             }
 
             resp.Dispose();
@@ -269,7 +269,7 @@ namespace FacileWebApiService.Helpers
             if (!ckStr.saveToFile(filePathDig, "utf-8"))
             {
                 respObj.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Impossibile salvare il file json!", EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Impossibile salvare il file json!", RsaException.DigitheraUploadInvoiceErr);
             }
 
             string resultCode = respObj.StringOf("resultCode").Trim().ToUpper();
@@ -277,8 +277,8 @@ namespace FacileWebApiService.Helpers
             if (string.Compare(resultCode, "SUCCESS", StringComparison.CurrentCulture) != 0)
             {
                 respObj.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Result Code : " + resultCode,
-                    EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Result Code : " + resultCode,
+                    RsaException.DigitheraUploadInvoiceErr);
             }
 
             JsonObject resultData = respObj.ObjectOf("resultData");
@@ -286,8 +286,8 @@ namespace FacileWebApiService.Helpers
             if (resultData == null)
             {
                 respObj.Dispose();
-                throw new EvrerenException(EvrerenException.DigitheraUploadInvoiceMsg + " - Errore sul json ricevuto : resultData non trovato!",
-                    EvrerenException.DigitheraUploadInvoiceErr);
+                throw new RsaException(RsaException.DigitheraUploadInvoiceMsg + " - Errore sul json ricevuto : resultData non trovato!",
+                    RsaException.DigitheraUploadInvoiceErr);
             }
 
             string invoiceFileName = resultData.StringOf("invoiceFileName");

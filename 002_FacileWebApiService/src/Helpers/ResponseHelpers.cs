@@ -120,7 +120,7 @@ namespace FacileWebApiService.Helpers
     ///	]
     ///}
     /// </example>
-    public class EvrerenResponse
+    public class RsaResponse
     {
         /// <summary>
         /// <see cref="ExceptionsType"/>
@@ -137,7 +137,7 @@ namespace FacileWebApiService.Helpers
         /// <summary>
         /// Defaults to a generic exception with empty text and null lists.
         /// </summary>
-        public EvrerenResponse()
+        public RsaResponse()
         {
             type = ExceptionsType.GENERIC_EXCEPTION;
             type_desc = "GENERIC EXCEPTION";
@@ -148,7 +148,7 @@ namespace FacileWebApiService.Helpers
             block_list = null;
             user_list = null;
         }
-        public EvrerenResponse(ExceptionsType tp, int err, string msg, string stack = "",
+        public RsaResponse(ExceptionsType tp, int err, string msg, string stack = "",
             List<string> alert = null, List<string> block = null, List<string> user = null)
         {
             type = tp;
@@ -156,8 +156,8 @@ namespace FacileWebApiService.Helpers
             // type_desc follows type; values without a case get "GENERIC EXCEPTION".
             switch (tp)
             {
-                case ExceptionsType.EVREREN_EXCEPTION:
-                    type_desc = "EVREREN EXCEPTION";
+                case ExceptionsType.RSA_EXCEPTION:
+                    type_desc = "RSA EXCEPTION";
                     break;
                 case ExceptionsType.ODBC_EXCEPTION:
                     type_desc = "ODBC EXCEPTION";
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Helpers
 
         public ResponseHttpError error { get; set; }
         
-        public EvrerenResponse evreren_response { get; set; }
+        public RsaResponse evreren_response { get; set; }
     }
 
     /// <summary>
@@ -259,9 +259,9 @@ namespace FacileWebApiService.Helpers
 
                     try
                     {
-                        // The same error body is parsed both as EvrerenResponse and as
+                        // The same error body is parsed both as RsaResponse and as
                         // ResponseHttpError, because the server may send either shape.
-                        response.evreren_response = System.Text.Json.JsonSerializer.Deserialize<EvrerenResponse>(json);
+                        response.evreren_response = System.Text.Json.JsonSerializer.Deserialize<RsaResponse>(json);
                     }
                     catch (System.Text.Json.JsonException)
                     {

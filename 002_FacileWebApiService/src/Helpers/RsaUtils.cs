@@ -1,11 +1,9 @@
 using System.Data.Odbc;
 using System.Dynamic;
 using System.Xml.Serialization;
-using Chilkat;
 using FacileWebApi.Helpers;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Models;
-using Mustachio;
 using Newtonsoft.Json;
 
 namespace FacileWebApiService.Helpers

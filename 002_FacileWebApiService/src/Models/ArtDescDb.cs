@@ -157,13 +157,13 @@ namespace FacileWebApiService.Models
 				// can change the row between the check and the write.
 				if (!Search(ref cmd, ard.ard_codart, ard.ard_codnaz, ref ard_val, writeLock: true))
 				{
-					throw new EvrerenException(EvrerenException.DeletedMsg, EvrerenException.DeletedErr);
+					throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
 				}
 				// Optimistic check: the caller must send back the ard_last_update it read; any
 				// difference, including null against a value, rejects the write.
 				if (ard_val.ard_last_update != ard.ard_last_update)
 				{
-					throw new EvrerenException(EvrerenException.ModifiedMsg, EvrerenException.ModifiedErr);
+					throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
 				}
 			}
 			// Writing
@@ -182,7 +182,7 @@ namespace FacileWebApiService.Models
 						{
 							if (DbUtils.IsDupKeyErr(e))
 							{
-								throw new EvrerenException(EvrerenException.DuplicateMsg, EvrerenException.DuplicateErr);
+								throw new RsaException(RsaException.DuplicateMsg, RsaException.DuplicateErr);
 							}
 							else throw;
 						}

@@ -156,8 +156,8 @@ namespace FacileWebApiService.Models
 				ArtTaxonsDb atx_val = new ArtTaxonsDb();
 				// Locked read of the stored row: it must precede the timestamp comparison so the
 				// row cannot change in between.
-				if (!Search(ref cmd, atx.atx_art_cod, atx.atx_txn_cod, ref atx_val, false, true)) throw new EvrerenException(EvrerenException.DeletedMsg, EvrerenException.DeletedErr);
-				if (atx_val.atx_last_update != atx.atx_last_update) throw new EvrerenException(EvrerenException.ModifiedMsg, EvrerenException.ModifiedErr);
+				if (!Search(ref cmd, atx.atx_art_cod, atx.atx_txn_cod, ref atx_val, false, true)) throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
+				if (atx_val.atx_last_update != atx.atx_last_update) throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
 			}
 
 			// Controlli di integrità referenziale
@@ -167,11 +167,11 @@ namespace FacileWebApiService.Models
 				ArtAnagDb ana = null;
 				// The article must exist before insert, update or bulk insert; a blank code fails
 				// here instead of reaching the search, which would otherwise report a match.
-				if (String.IsNullOrWhiteSpace(atx.atx_art_cod) || !ArtAnagDb.Search(ref cmd, atx.atx_art_cod, ref ana)) throw new EvrerenException(EvrerenException.ArticoloMsg + $" ({atx.atx_art_cod})", EvrerenException.ArticoloErr);
+				if (String.IsNullOrWhiteSpace(atx.atx_art_cod) || !ArtAnagDb.Search(ref cmd, atx.atx_art_cod, ref ana)) throw new RsaException(RsaException.ArticoloMsg + $" ({atx.atx_art_cod})", RsaException.ArticoloErr);
 				// Check dell'esistenca del taxon
 				TaxonsDb txn = null;
 				// Taxon code 0 is treated as missing and rejected without a query.
-				if (atx.atx_txn_cod == 0 || !TaxonsDb.Search(ref cmd, atx.atx_txn_cod, ref txn)) throw new EvrerenException(EvrerenException.TaxonsMsg + $" ({atx.atx_txn_cod})", EvrerenException.TaxonsErr);
+				if (atx.atx_txn_cod == 0 || !TaxonsDb.Search(ref cmd, atx.atx_txn_cod, ref txn)) throw new RsaException(RsaException.TaxonsMsg + $" ({atx.atx_txn_cod})", RsaException.TaxonsErr);
 			}
 			// Writing
 			switch (msg)
@@ -209,7 +209,7 @@ namespace FacileWebApiService.Models
 									if (DbUtils.IsDupKeyErr(exc))
 									{
 										// Aggiungo in coda all'eccezione il codice del record duppicato
-										throw new EvrerenException(EvrerenException.DuplicateMsg + $" ({atx.atx_art_cod} - {atx.atx_txn_cod})", EvrerenException.DuplicateErr);
+										throw new RsaException(RsaException.DuplicateMsg + $" ({atx.atx_art_cod} - {atx.atx_txn_cod})", RsaException.DuplicateErr);
 									}
 									throw;
 								}
@@ -233,7 +233,7 @@ namespace FacileWebApiService.Models
 							if (DbUtils.IsDupKeyErr(e))
 							{
 								// Aggiungo in coda all'eccezione il codice del record duppicato
-								throw new EvrerenException(EvrerenException.DuplicateMsg + $" ({atx.atx_art_cod} - {atx.atx_txn_cod})", EvrerenException.DuplicateErr);
+								throw new RsaException(RsaException.DuplicateMsg + $" ({atx.atx_art_cod} - {atx.atx_txn_cod})", RsaException.DuplicateErr);
 							}
 							else throw;
 						}
@@ -272,7 +272,7 @@ namespace FacileWebApiService.Models
 			// replaced by what the database holds; a missing row is reported as deleted.
 			if (!Search(ref cmd, atx.atx_art_cod, atx.atx_txn_cod, ref atx, joined))
 			{
-				throw new EvrerenException(EvrerenException.DeletedMsg, EvrerenException.DeletedErr);
+				throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
 			}
 		}
 

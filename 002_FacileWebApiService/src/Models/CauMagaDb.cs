@@ -150,7 +150,7 @@ namespace FacileWebApiService.Models
 			if (cmd == null)
 			{
 				bool state;
-				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.DB_SELECT, false)))
+				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
 				{
 					conn.Open();
 

@@ -200,23 +200,23 @@ namespace FacileWebApiService.Models
                 // compared; naz1 gets the stored row, naz keeps the caller's copy.
                 NazioniDb naz1 = new NazioniDb();
                 if (!Search(ref cmd, naz.naz_codice, ref naz1, true))
-                    throw new EvrerenException(EvrerenException.DeletedMsg, EvrerenException.DeletedErr);
+                    throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
                 // Optimistic concurrency: the timestamp the caller read must still match the
                 // stored one, otherwise someone else changed the row in between and the write is
                 // refused.
                 if (naz1.naz_last_update != naz.naz_last_update)
                 {
-                    throw new EvrerenException(EvrerenException.ModifiedMsg, EvrerenException.ModifiedErr);
+                    throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
                 }
             }
             if ((msg == DbMessage.DB_INSERT) || (msg == DbMessage.DB_UPDATE) || (msg == DbMessage.DB_BULK_INS))
             {
                 if (String.IsNullOrWhiteSpace(naz.naz_codice))
-                    throw new EvrerenException(EvrerenException.CampoObbligatorioMsg + " (" + naz.naz_codice + ") : desc",
-                                           EvrerenException.CampoObbligatorioErr);
+                    throw new RsaException(RsaException.CampoObbligatorioMsg + " (" + naz.naz_codice + ") : desc",
+                                           RsaException.CampoObbligatorioErr);
                 if (String.IsNullOrWhiteSpace(naz.naz_desc))
-                    throw new EvrerenException(EvrerenException.CampoObbligatorioMsg + " (" + naz.naz_codice + ") : desc",
-                                           EvrerenException.CampoObbligatorioErr);
+                    throw new RsaException(RsaException.CampoObbligatorioMsg + " (" + naz.naz_codice + ") : desc",
+                                           RsaException.CampoObbligatorioErr);
             }
             switch (msg)
             {
@@ -262,8 +262,8 @@ namespace FacileWebApiService.Models
                                 // duplicate of this code; any other error propagates unchanged.
                                 if (DbUtils.IsDupKeyErr(upd))
                                 {
-                                    throw new EvrerenException(EvrerenException.DuplicateMsg + " (" + naz.naz_codice + ")",
-                                                           EvrerenException.DuplicateErr);
+                                    throw new RsaException(RsaException.DuplicateMsg + " (" + naz.naz_codice + ")",
+                                                           RsaException.DuplicateErr);
                                 }
                                 throw;
                             }
@@ -283,16 +283,16 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.VarChar).Value = naz.naz_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new EvrerenException(EvrerenException.CancelMsg,
-                                               EvrerenException.CancelErr);
+                        throw new RsaException(RsaException.CancelMsg,
+                                               RsaException.CancelErr);
                     }
                     cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) FROM " + "admin" + ".artnote WHERE txa_codnaz = ?");
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("@codice", OdbcType.VarChar).Value = naz.naz_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new EvrerenException(EvrerenException.CancelMsg,
-                                               EvrerenException.CancelErr);
+                        throw new RsaException(RsaException.CancelMsg,
+                                               RsaException.CancelErr);
                     }
                     // The code is bound twice because each ? placeholder takes its own positional
                     // ODBC parameter.
@@ -302,8 +302,8 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@cod2", OdbcType.VarChar).Value = naz.naz_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new EvrerenException(EvrerenException.CancelMsg,
-                                               EvrerenException.CancelErr);
+                        throw new RsaException(RsaException.CancelMsg,
+                                               RsaException.CancelErr);
                     }
                     cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) FROM " + "admin" + ".fornito1 WHERE for_naz = ? OR for_naz_doc = ?");
                     cmd.Parameters.Clear();
@@ -311,8 +311,8 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@cod2", OdbcType.VarChar).Value = naz.naz_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new EvrerenException(EvrerenException.CancelMsg,
-                                               EvrerenException.CancelErr);
+                        throw new RsaException(RsaException.CancelMsg,
+                                               RsaException.CancelErr);
                     }
                     cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM " + "admin" + ".nazioni1 WHERE naz_codice = ?");
                     cmd.Parameters.Clear();
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Models
         public static void Reload(ref OdbcCommand cmd, ref NazioniDb naz)
         {
             if (!Search(ref cmd, naz.naz_codice, ref naz))
-                throw new EvrerenException(EvrerenException.DeletedMsg, EvrerenException.DeletedErr);
+                throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
         }
     }
 }

@@ -113,14 +113,14 @@ namespace FacileWebApiService.Models
             PNotaAllegatiDb original = new PNotaAllegatiDb();
             // Reads the stored row partially under lock; only pat_last_update is needed for the
             // comparison.
-            if( !Search( ref cmd, pat.pat_codice, ref original, true, true ) ) throw new EvrerenException( EvrerenException.DeletedMsg, EvrerenException.DeletedErr );
-            if( original.pat_last_update != pat.pat_last_update ) throw new EvrerenException( EvrerenException.ModifiedMsg, EvrerenException.ModifiedErr );
+            if( !Search( ref cmd, pat.pat_codice, ref original, true, true ) ) throw new RsaException( RsaException.DeletedMsg, RsaException.DeletedErr );
+            if( original.pat_last_update != pat.pat_last_update ) throw new RsaException( RsaException.ModifiedMsg, RsaException.ModifiedErr );
           }
           if( ( msg == DbMessage.DB_INSERT ) || ( msg == DbMessage.DB_UPDATE ) )
           {
             PNotaDb pno = null;
             // An insert or update needs an existing journal entry pat_pno.
-            if( !PNotaDb.Search( ref cmd, pat.pat_pno, ref pno, false ) ) throw new EvrerenException( EvrerenException.PNotaMsg, EvrerenException.PNotaErr );
+            if( !PNotaDb.Search( ref cmd, pat.pat_pno, ref pno, false ) ) throw new RsaException( RsaException.PNotaMsg, RsaException.PNotaErr );
           }
           // Recomputes the size only when bytes are present, so a partial object keeps its stored
           // size. pat_data must not be null here.
@@ -170,7 +170,7 @@ namespace FacileWebApiService.Models
         /// </summary>
         public static void Reload( ref OdbcCommand cmd, ref PNotaAllegatiDb pat, bool partial )
         {
-          if( !Search( ref cmd, pat.pat_codice, ref pat, partial ) ) throw new EvrerenException( EvrerenException.DeletedMsg, EvrerenException.DeletedErr );
+          if( !Search( ref cmd, pat.pat_codice, ref pat, partial ) ) throw new RsaException( RsaException.DeletedMsg, RsaException.DeletedErr );
         }
         
         public int                      pat_codice              { get; set; }                   // Chiave univoca

@@ -73,17 +73,17 @@ namespace FacileWebApiService.Models
       {
         PickingDb original = new PickingDb();
         if( !Search( ref cmd, pic.pic_codice, ref original, true ) )
-          throw new EvrerenException( EvrerenException.DeletedMsg, EvrerenException.DeletedErr );
+          throw new RsaException( RsaException.DeletedMsg, RsaException.DeletedErr );
         if( original.pic_last_update != pic.pic_last_update )
-          throw new EvrerenException( EvrerenException.ModifiedMsg, EvrerenException.ModifiedErr );
+          throw new RsaException( RsaException.ModifiedMsg, RsaException.ModifiedErr );
       }
       // Only insert and update check required fields and the operator; rewrite skips these checks.
       if( ( msg == DbMessage.DB_INSERT ) || ( msg == DbMessage.DB_UPDATE ) )
       {
-        if( pic.pic_pal_cod == 0 ) throw new EvrerenException( EvrerenException.CampoObbligatorioMsg + " : pal_cod", EvrerenException.CampoObbligatorioErr );
-        if( string.IsNullOrWhiteSpace( pic.pic_pal_desc ) ) throw new EvrerenException( EvrerenException.CampoObbligatorioMsg + " : pal_desc", EvrerenException.CampoObbligatorioErr );
+        if( pic.pic_pal_cod == 0 ) throw new RsaException( RsaException.CampoObbligatorioMsg + " : pal_cod", RsaException.CampoObbligatorioErr );
+        if( string.IsNullOrWhiteSpace( pic.pic_pal_desc ) ) throw new RsaException( RsaException.CampoObbligatorioMsg + " : pal_desc", RsaException.CampoObbligatorioErr );
         TabelleDb tab = null;
-        if( !TabelleDb.Search( ref cmd, pic.pic_tab_ope, pic.pic_cod_ope, ref tab ) ) throw new EvrerenException( EvrerenException.OperatoreMsg, EvrerenException.OperatoreErr );
+        if( !TabelleDb.Search( ref cmd, pic.pic_tab_ope, pic.pic_cod_ope, ref tab ) ) throw new RsaException( RsaException.OperatoreMsg, RsaException.OperatoreErr );
       }
       switch( msg )
       {

@@ -198,7 +198,7 @@ namespace FacileWebApiService.Models
                 SezioniDb recOrig = new SezioniDb();
                 if (!SezioniDb.Search(ref cmd, sez.sez_codice, ref recOrig, true))
                 {
-                    throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.DeletedMsg, FacileWebapi.EvrerenException.DeletedErr);
+                    throw new FacileWebapi.RsaException(FacileWebapi.RsaException.DeletedMsg, FacileWebapi.RsaException.DeletedErr);
                 }
                 // If the caller's sez_last_update differs from the stored one, the record was
                 // changed after the caller read it, and the edit is refused. Reload after each
@@ -206,7 +206,7 @@ namespace FacileWebApiService.Models
                 // passes this check.
                 if (recOrig.sez_last_update != sez.sez_last_update)
                 {
-                    throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.ModifiedMsg, FacileWebapi.EvrerenException.ModifiedErr);
+                    throw new FacileWebapi.RsaException(FacileWebapi.RsaException.ModifiedMsg, FacileWebapi.RsaException.ModifiedErr);
                 }
             }
 
@@ -219,7 +219,7 @@ namespace FacileWebApiService.Models
                 // clear skip this check.
                 if (string.IsNullOrWhiteSpace(sez.sez_desc))
                 {
-                    throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CampoObbligatorioMsg + $" ({sez.sez_codice}) : desc", FacileWebapi.EvrerenException.CampoObbligatorioErr);
+                    throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CampoObbligatorioMsg + $" ({sez.sez_codice}) : desc", FacileWebapi.RsaException.CampoObbligatorioErr);
                 }
             }
 
@@ -251,7 +251,7 @@ namespace FacileWebApiService.Models
                             {
                                 if (FacileWebapi.DbUtils.IsDupKeyErr(e1))
                                 {
-                                    throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.DuplicateMsg + $" ({sez.sez_codice})", FacileWebapi.EvrerenException.DuplicateErr);
+                                    throw new FacileWebapi.RsaException(FacileWebapi.RsaException.DuplicateMsg + $" ({sez.sez_codice})", FacileWebapi.RsaException.DuplicateErr);
                                 }
                                 throw;
                             }
@@ -321,7 +321,7 @@ namespace FacileWebApiService.Models
                     // as different numeric types depending on the driver.
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
 
                     // Scadenze
@@ -330,7 +330,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
 
                     // Fatture
@@ -339,7 +339,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Causali Contabili
@@ -348,7 +348,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Scadenze Partitarie
@@ -357,7 +357,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate Corrispettivi Iva
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate Corrispettivi
@@ -375,7 +375,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate Documenti
@@ -384,7 +384,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Movimenti Magazzino
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Storico Movimenti Magazzino
@@ -402,7 +402,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Inventari
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     cmd.CommandText = FacileWebapi.DbUtils.QueryAdapt("SELECT COUNT(*) FROM admin.scontri1 WHERE sco_sez = ?");
@@ -419,7 +419,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate Corrispettivi Emesse
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate Corrispettivi Incassate
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Testate FE Ricevute
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                 
                     // Azioni Automatiche produzione
@@ -455,7 +455,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = sez.sez_codice;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0)
                     {
-                        throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.CancelMsg, FacileWebapi.EvrerenException.CancelErr);
+                        throw new FacileWebapi.RsaException(FacileWebapi.RsaException.CancelMsg, FacileWebapi.RsaException.CancelErr);
                     }
                     
                     // DELETE
@@ -475,7 +475,7 @@ namespace FacileWebApiService.Models
         {
             if (!SezioniDb.Search(ref cmd, sez.sez_codice, ref sez))
             {
-                throw new FacileWebapi.EvrerenException(FacileWebapi.EvrerenException.DeletedMsg, FacileWebapi.EvrerenException.DeletedErr);
+                throw new FacileWebapi.RsaException(FacileWebapi.RsaException.DeletedMsg, FacileWebapi.RsaException.DeletedErr);
             }
         }
     }

@@ -44,7 +44,7 @@ namespace FacileWebApiService.ViewModel
                     if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref preDoc))
                     {
                         //ERRORE
-                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                     }
                 }
 
@@ -60,7 +60,7 @@ namespace FacileWebApiService.ViewModel
             if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
             {
                 //ERRORE
-                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
             }
 
             if(doc.rows != null)
@@ -89,7 +89,7 @@ namespace FacileWebApiService.ViewModel
             if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
             {
                 //ERRORE
-                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
             }
 
             if (fat_status == 1)
@@ -109,7 +109,7 @@ namespace FacileWebApiService.ViewModel
                 if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
                 {
                     //ERRORE
-                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                 }
 
                 val = 3; // SOPPIAMO
@@ -119,7 +119,7 @@ namespace FacileWebApiService.ViewModel
                 if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
                 {
                     //ERRORE
-                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                 }
             }
 
@@ -132,7 +132,7 @@ namespace FacileWebApiService.ViewModel
                 if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
                 {
                     //ERRORE
-                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                 }
 
                 val = 4; // SALDIAMO
@@ -142,7 +142,7 @@ namespace FacileWebApiService.ViewModel
                 if (!FattureDb.Search(ref cmd, doc.header.fat_anno, doc.header.fat_tipo, doc.header.fat_n_doc, ref doc.header))
                 {
                     //ERRORE
-                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                 }
             }
 
@@ -167,7 +167,7 @@ namespace FacileWebApiService.ViewModel
             // the per-character checks, so lowercase input is accepted.
             if (string.IsNullOrWhiteSpace(val.header.fat_registro) || val.header.fat_registro.Trim().Length > 2)
             {
-                throw new EvrerenException(EvrerenException.InvalidRegistroMsg, EvrerenException.InvalidRegistroErr);
+                throw new RsaException(RsaException.InvalidRegistroMsg, RsaException.InvalidRegistroErr);
             }
 
             if (val.header.fat_anno == 0)
@@ -178,23 +178,23 @@ namespace FacileWebApiService.ViewModel
             // from the company settings, so a date from another year is rejected.
             if (dataDoc.Year != val.header.fat_anno)
             {
-                throw new EvrerenException(EvrerenException.InvalidAnnoMsg, EvrerenException.InvalidAnnoErr);
+                throw new RsaException(RsaException.InvalidAnnoMsg, RsaException.InvalidAnnoErr);
             }
 
             val.header.fat_registro = val.header.fat_registro?.Trim().ToUpper();
             if (string.IsNullOrWhiteSpace(val.header.fat_registro))
             {
-                throw new EvrerenException(EvrerenException.InvalidRegistroMsg, EvrerenException.InvalidRegistroErr);
+                throw new RsaException(RsaException.InvalidRegistroMsg, RsaException.InvalidRegistroErr);
             }
             if (val.header.fat_registro[0] < 'A' || val.header.fat_registro[0] > 'Z')
             {
-                throw new EvrerenException(EvrerenException.InvalidRegistroMsg, EvrerenException.InvalidRegistroErr);
+                throw new RsaException(RsaException.InvalidRegistroMsg, RsaException.InvalidRegistroErr);
             }
             if (val.header.fat_registro.Length > 1)
             {
                 if (val.header.fat_registro[1] < 'A' || val.header.fat_registro[1] > 'Z')
                 {
-                    throw new EvrerenException(EvrerenException.InvalidRegistroMsg, EvrerenException.InvalidRegistroErr);
+                    throw new RsaException(RsaException.InvalidRegistroMsg, RsaException.InvalidRegistroErr);
                 }
             }
 
@@ -203,7 +203,7 @@ namespace FacileWebApiService.ViewModel
             // CONTROLLO STATUS DEL DOCUMENTO
             if (val.header.fat_status != 0 && val.header.fat_status != 1)
             {
-                throw new EvrerenException(EvrerenException.InvalidDocStatusMsg, EvrerenException.InvalidDocStatusErr);
+                throw new RsaException(RsaException.InvalidDocStatusMsg, RsaException.InvalidDocStatusErr);
             }
 
             // CONTROLLO TIPI DI DOCUMENTO GESTITI DAL PROGRAMMA
@@ -214,7 +214,7 @@ namespace FacileWebApiService.ViewModel
             }
             if (!tipoValido)
             {
-                throw new EvrerenException(EvrerenException.InvalidTipoDocMsg, EvrerenException.InvalidTipoDocErr);
+                throw new RsaException(RsaException.InvalidTipoDocMsg, RsaException.InvalidTipoDocErr);
             }
 
 
@@ -361,7 +361,7 @@ namespace FacileWebApiService.ViewModel
                             {
                                 if (!FattureDb.Search(ref cmd1, val.header.fat_anno - 1, 9, numDoc, ref fatture, false, true))
                                 {
-                                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
 
                                 inAnnoPrec = true;
@@ -371,7 +371,7 @@ namespace FacileWebApiService.ViewModel
                             // whole write.
                             if (fatture.fat_status != 1 && fatture.fat_status != 4)
                             {
-                                throw new EvrerenException(EvrerenException.InvalidDocStatusMsg, EvrerenException.InvalidDocStatusErr);
+                                throw new RsaException(RsaException.InvalidDocStatusMsg, RsaException.InvalidDocStatusErr);
                             }
 
                             // An order with status 1 is updated twice with status 2, with a reload
@@ -386,14 +386,14 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
 
                                     FattureDb.Write(ref cmd1, DbMessage.DB_UPDATE, ref fatture, ref status);
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                                 else
@@ -402,14 +402,14 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
 
                                     FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref fatture, ref status);
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                             }
@@ -423,7 +423,7 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                                 else
@@ -432,7 +432,7 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                             }
@@ -449,7 +449,7 @@ namespace FacileWebApiService.ViewModel
                             {
                                 if (!FattureDb.Search(ref cmd1, val.header.fat_anno - 1, 7, numDoc, ref fatture, false, true))
                                 {
-                                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
 
                                 annoPrec = true;
@@ -457,7 +457,7 @@ namespace FacileWebApiService.ViewModel
 
                             if (fatture.fat_status != 1 && fatture.fat_status != 4)
                             {
-                                throw new EvrerenException(EvrerenException.InvalidDocStatusMsg, EvrerenException.InvalidDocStatusErr);
+                                throw new RsaException(RsaException.InvalidDocStatusMsg, RsaException.InvalidDocStatusErr);
                             }
 
                             if (fatture.fat_status == 1)
@@ -470,14 +470,14 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
 
                                     FattureDb.Write(ref cmd1, DbMessage.DB_UPDATE, ref fatture, ref status);
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                                 else
@@ -486,14 +486,14 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
 
                                     FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref fatture, ref status);
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                             }
@@ -507,7 +507,7 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd1, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                                 else
@@ -516,7 +516,7 @@ namespace FacileWebApiService.ViewModel
 
                                     if (!FattureDb.Search(ref cmd, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                                     {
-                                        throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                        throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                     }
                                 }
                             }
@@ -543,7 +543,7 @@ namespace FacileWebApiService.ViewModel
                             // A row year of 0 falls back to the document year.
                             if (!FatRowDb.Search(ref cmd1, riga.rig_anno == 0 ? val.header.fat_anno : riga.rig_anno, riga.rig_tipo, riga.rig_n_doc, riga.rig_d_ins, riga.rig_t_ins, ref evasiIn, false, false, true))
                             {
-                                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                             }
                             evasiIn.rig_qevasa += riga.rig_qta;
                             FatRowDb.Write(ref cmd1, DbMessage.DB_UPDATE, ref evasiIn, ref serials);
@@ -552,7 +552,7 @@ namespace FacileWebApiService.ViewModel
                         {
                             if (!FatRowDb.Search(ref cmd, riga.rig_anno == 0 ? val.header.fat_anno : riga.rig_anno, riga.rig_tipo, riga.rig_n_doc, riga.rig_d_ins, riga.rig_t_ins, ref evasiIn, false, false, true))
                             {
-                                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                             }
                             evasiIn.rig_qevasa += riga.rig_qta;
                             FatRowDb.Write(ref cmd, DbMessage.DB_UPDATE, ref evasiIn, ref serials);
@@ -572,7 +572,7 @@ namespace FacileWebApiService.ViewModel
                             {
                                 if (!FattureDb.Search(ref cmd1, DbUtils.GetImpoOptions().dit_anno - 1, 9, numDoc, ref fatture, false, true))
                                 {
-                                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
 
                                 inAnnoPrec = true;
@@ -590,7 +590,7 @@ namespace FacileWebApiService.ViewModel
 
                             if (!FattureDb.Search(ref cmdDoc, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                             {
-                                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                             }
 
                             // The order is marked fulfilled (3) only when every line has qevasa >=
@@ -651,7 +651,7 @@ namespace FacileWebApiService.ViewModel
                             {
                                 if (!FattureDb.Search(ref cmd1, DbUtils.GetImpoOptions().dit_anno - 1, 7, numDoc, ref fatture, false, true))
                                 {
-                                    throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                    throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
 
                                 inAnnoPrec = true;
@@ -667,7 +667,7 @@ namespace FacileWebApiService.ViewModel
 
                             if (!FattureDb.Search(ref cmdDoc, fatture.fat_anno, fatture.fat_tipo, fatture.fat_n_doc, ref fatture))
                             {
-                                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                             }
 
                             bool evasoTotale = true;
@@ -945,12 +945,12 @@ namespace FacileWebApiService.ViewModel
             // record, 1 a supplier record.
             if (val.header.fat_inte == 0 && val.header.fat_rel == 0)
             {
-                throw new EvrerenException(EvrerenException.ClientiMsg, EvrerenException.ClientiErr);
+                throw new RsaException(RsaException.ClientiMsg, RsaException.ClientiErr);
             }
 
             if (val.header.fat_inte == 0 && val.header.fat_rel == 1)
             {
-                throw new EvrerenException(EvrerenException.FornitoriMsg, EvrerenException.FornitoriErr);
+                throw new RsaException(RsaException.FornitoriMsg, RsaException.FornitoriErr);
             }
 
             if (val.header.fat_rel == 0)
@@ -959,7 +959,7 @@ namespace FacileWebApiService.ViewModel
 
                 if (!ClientiDb.Search(ref cmd, val.header.fat_inte, ref clientiDb))
                 {
-                    throw new EvrerenException(EvrerenException.ClientiMsg, EvrerenException.ClientiErr);
+                    throw new RsaException(RsaException.ClientiMsg, RsaException.ClientiErr);
                 }
 
                 if (clientiDb.cli_iva != 0)
@@ -983,7 +983,7 @@ namespace FacileWebApiService.ViewModel
 
                 if (!FornitoriDb.Search(ref cmd, val.header.fat_inte, ref fornitoriDb))
                 {
-                    throw new EvrerenException(EvrerenException.FornitoriMsg, EvrerenException.FornitoriErr);
+                    throw new RsaException(RsaException.FornitoriMsg, RsaException.FornitoriErr);
                 }
 
                 if (val.header.fat_pag == 0)
@@ -1020,12 +1020,12 @@ namespace FacileWebApiService.ViewModel
 
                     if (riga.rig_dep == 0)
                     {
-                        throw new EvrerenException(EvrerenException.InvalidDepositoMsg + String.Format("N. riga : {0}", numRiga), EvrerenException.InvalidDepositoErr);
+                        throw new RsaException(RsaException.InvalidDepositoMsg + String.Format("N. riga : {0}", numRiga), RsaException.InvalidDepositoErr);
                     }
 
                     if (!DepositiDb.Search(ref cmd, riga.rig_dep, ref deposito))
                     {
-                        throw new EvrerenException(EvrerenException.DepositoMsg + String.Format("N. riga : {0}", numRiga), EvrerenException.DepositoErr);
+                        throw new RsaException(RsaException.DepositoMsg + String.Format("N. riga : {0}", numRiga), RsaException.DepositoErr);
                     }
 
                     // An article row takes its description, VAT, unit and weight from the article
@@ -1036,7 +1036,7 @@ namespace FacileWebApiService.ViewModel
                         var artAnagDb = new ArtAnagDb();
                         if (!ArtAnagDb.Search(ref cmd, riga.rig_art, ref artAnagDb))
                         {
-                            throw new EvrerenException(EvrerenException.ArticoloMsg + String.Format("N. riga : {0}", numRiga), EvrerenException.ArticoloErr);
+                            throw new RsaException(RsaException.ArticoloMsg + String.Format("N. riga : {0}", numRiga), RsaException.ArticoloErr);
                         }
 
                         if (string.IsNullOrWhiteSpace(riga.rig_newdes))
@@ -1068,7 +1068,7 @@ namespace FacileWebApiService.ViewModel
                     {
                         if (string.IsNullOrWhiteSpace(riga.rig_newdes))
                         {
-                            throw new EvrerenException($"Descrizione articolo obbligatoria in assenza del codice! " + String.Format("N. riga : {0}", numRiga), EvrerenException.ArticoloErr);
+                            throw new RsaException($"Descrizione articolo obbligatoria in assenza del codice! " + String.Format("N. riga : {0}", numRiga), RsaException.ArticoloErr);
                         }
 
                         riga.rig_dep = 0;
@@ -1097,9 +1097,9 @@ namespace FacileWebApiService.ViewModel
                 {
                     FattureDb.Write(ref cmd, DbMessage.DB_INSERT, ref val.header, ref status);
                 }
-                catch (EvrerenException ex)
+                catch (RsaException ex)
                 {
-                    if (ex.ErrorCode == EvrerenException.DuplicateErr)
+                    if (ex.ErrorCode == RsaException.DuplicateErr)
                     {
                         // The rows are stamped with fat_n_doc only later, so a number bumped here
                         // is still the one they receive.
@@ -1181,7 +1181,7 @@ namespace FacileWebApiService.ViewModel
             // them. The update then restores the status the caller asked for.
             if( FattureDb.Search(ref cmd, val.header.fat_anno, val.header.fat_tipo, val.header.fat_n_doc, ref val.header) == false)
             {
-                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
             }
             FattureExtensions.FatCalcola(val.header, cmd);
 
@@ -1189,7 +1189,7 @@ namespace FacileWebApiService.ViewModel
             FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref val.header, ref status);
             if (FattureDb.Search(ref cmd, val.header.fat_anno, val.header.fat_tipo, val.header.fat_n_doc, ref val.header, joined, false) == false)
             {
-                throw new EvrerenException(EvrerenException.NotFoundMsg, EvrerenException.NotFoundErr);
+                throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
             }
         }
 

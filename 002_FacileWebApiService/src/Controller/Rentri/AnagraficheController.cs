@@ -188,7 +188,7 @@ namespace FacileWebApiService.Controller.Rentri
                 // Errors raised by this service's own checks, such as a body that does not load as
                 // a JSON array, reach the caller as a 500 of type RsaDriver with the code the
                 // exception carries.
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -235,7 +235,7 @@ namespace FacileWebApiService.Controller.Rentri
             {
                 // Everything else becomes a 500 of type NetGeneric with code 0. That includes the
                 // unsupported-key InvalidOperationException and network failures from GetAsync.
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri
             {
                 // A body that failed to load as a JSON array lands here, with the code carried by
                 // the RsaException.
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -441,7 +441,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller.Rentri
             {
                 // Network failures and an unsupported key type end up here as a 500 of type
                 // NetGeneric with code 0.
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -640,7 +640,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -651,7 +651,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -675,7 +675,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -845,7 +845,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -856,7 +856,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -880,7 +880,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1047,7 +1047,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1058,7 +1058,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -1082,7 +1082,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1249,7 +1249,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1260,7 +1260,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -1284,7 +1284,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1602,7 +1602,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1613,7 +1613,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -1637,7 +1637,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1808,7 +1808,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -1819,7 +1819,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -1843,7 +1843,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2010,7 +2010,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2021,7 +2021,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -2045,7 +2045,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2211,7 +2211,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2222,7 +2222,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -2246,7 +2246,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2412,7 +2412,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2423,7 +2423,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -2447,7 +2447,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2617,7 +2617,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2628,7 +2628,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -2652,7 +2652,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2819,7 +2819,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -2830,7 +2830,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -2854,7 +2854,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -3019,7 +3019,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -3030,7 +3030,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -3054,7 +3054,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -3222,7 +3222,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (RsaException err_driver)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.RsaDriver, err_driver.GetError(), err_driver.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err_driver.GetError(), err_driver.Message,
                     err_driver.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
@@ -3233,7 +3233,7 @@ namespace FacileWebApiService.Controller.Rentri
                 {
                     native_error = err_odbc.Errors[0].NativeError;
                 }
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.OdbcLibrary, native_error, err_odbc.Message, err_odbc.StackTrace);
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, err_odbc.Message, err_odbc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }
             catch (System.Security.Cryptography.CryptographicException err_crittog)
@@ -3257,7 +3257,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception err_generic)
             {
-                RsaResponse err_resp = new RsaResponse(ExceptionsType.NetGeneric, 0, err_generic.Message,
+                RsaResponse err_resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err_generic.Message,
                     err_generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_resp);
             }

@@ -98,7 +98,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -108,7 +108,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (CryptographicException cryptexp)
@@ -131,7 +131,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -215,7 +215,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -249,7 +249,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -326,7 +326,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -336,7 +336,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -361,7 +361,7 @@ namespace FacileWebApiService.Controller.Rentri
 
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -447,7 +447,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -471,7 +471,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -547,7 +547,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -557,7 +557,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -581,7 +581,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -661,7 +661,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -671,7 +671,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -775,7 +775,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -785,7 +785,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -809,7 +809,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1014,7 +1014,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1024,7 +1024,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -1036,7 +1036,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1228,7 +1228,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1238,7 +1238,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -1250,7 +1250,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1385,7 +1385,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1395,7 +1395,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -1415,7 +1415,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1543,7 +1543,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1553,7 +1553,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (CryptographicException)
@@ -1572,7 +1572,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1656,7 +1656,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1666,7 +1666,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -1690,7 +1690,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -1855,7 +1855,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -1865,7 +1865,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -1877,7 +1877,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}
@@ -2033,7 +2033,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Helpers.RsaException rsaerr)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSAERR, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.RSA_EXCEPTION, rsaerr.GetError(), rsaerr.Message, rsaerr.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 			catch (OdbcException odbcerr)
@@ -2043,7 +2043,7 @@ namespace FacileWebApiService.Controller.Rentri
 				{
 					err_num = odbcerr.Errors[0].NativeError;
 				}
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBCERR, err_num, odbcerr.Message, odbcerr.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.ODBC_EXCEPTION, err_num, odbcerr.Message, odbcerr.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 
@@ -2055,7 +2055,7 @@ namespace FacileWebApiService.Controller.Rentri
 			}
 			catch (Exception generalExcp)
 			{
-				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERALERR, 0, generalExcp.Message, generalExcp.StackTrace);
+				Helpers.RsaResponse err_res = new Helpers.RsaResponse(Helpers.ExceptionsType.GENERIC_EXCEPTION, 0, generalExcp.Message, generalExcp.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err_res);
 			}
 		}

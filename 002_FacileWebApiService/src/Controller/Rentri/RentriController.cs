@@ -124,7 +124,7 @@ namespace FacileWebApiService.Controller.Rentri
 
             catch (RsaException rsa_exception)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsa_exception.GetError(), rsa_exception.Message, rsa_exception.GetStackTrace());
+                var rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa_exception.GetError(), rsa_exception.Message, rsa_exception.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcException)
@@ -136,7 +136,7 @@ namespace FacileWebApiService.Controller.Rentri
                 }
 
 
-                var rsaResponse = new RsaResponse(ExceptionsType.OdbcException, odbcCode, odbcException.Message, odbcException.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcCode, odbcException.Message, odbcException.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException rsaHttpResponseException)
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
 
@@ -253,7 +253,7 @@ namespace FacileWebApiService.Controller.Rentri
 
             catch (RsaException rsa_exception)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsa_exception.GetError(), rsa_exception.Message, rsa_exception.GetStackTrace());
+                var rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa_exception.GetError(), rsa_exception.Message, rsa_exception.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcException)
@@ -265,7 +265,7 @@ namespace FacileWebApiService.Controller.Rentri
                 }
 
 
-                var rsaResponse = new RsaResponse(ExceptionsType.OdbcException, odbcCode, odbcException.Message, odbcException.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcCode, odbcException.Message, odbcException.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (HttpResponseException rsaHttpResponseException)
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
 

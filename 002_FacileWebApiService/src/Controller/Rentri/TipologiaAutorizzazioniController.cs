@@ -60,7 +60,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -70,7 +70,7 @@ namespace FacileWebApiService.Controller.Rentri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb> ret = new FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb>();
 
@@ -166,7 +166,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -227,7 +227,7 @@ namespace FacileWebApiService.Controller.Rentri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb> ret = new FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb>();
 
@@ -287,7 +287,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -309,7 +309,7 @@ namespace FacileWebApiService.Controller.Rentri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
                     OdbcCommand cm = new OdbcCommand { Connection = cn };
@@ -326,7 +326,7 @@ namespace FacileWebApiService.Controller.Rentri
                         try
                         {
                             object extra = null;
-                            DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.SYNC, ref row, ref extra, false, false);
+                            DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DB_BULK_INS, ref row, ref extra, false, false);
                         }
                         catch (RsaException rsaex)
                         {
@@ -342,7 +342,7 @@ namespace FacileWebApiService.Controller.Rentri
                         }
                         catch (Exception ex)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -379,7 +379,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller.Rentri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
                     OdbcCommand cm = new OdbcCommand();
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri
                         }
                         else
                         {
-                            DbUtils.SqlWrite(FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.INSERT, ref row, ref extra, false);
+                            DbUtils.SqlWrite(FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DB_INSERT, ref row, ref extra, false);
 
                             if (ret.Data == null)
                                 ret.Data = new List<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb>();
@@ -463,7 +463,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -503,7 +503,7 @@ namespace FacileWebApiService.Controller.Rentri
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object extra = null;
-                DbUtils.SqlWrite(FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.UPDATE, ref newValue, ref extra, false);
+                DbUtils.SqlWrite(FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DB_UPDATE, ref newValue, ref extra, false);
 
                 if (ret.Data == null)
                     ret.Data = new List<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb>();
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -557,7 +557,7 @@ namespace FacileWebApiService.Controller.Rentri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
                     OdbcCommand cm = new OdbcCommand { Connection = cn };
@@ -583,7 +583,7 @@ namespace FacileWebApiService.Controller.Rentri
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object extra = null;
-                    DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.UPDATE, ref item, ref extra, false, false);
+                    DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DB_UPDATE, ref item, ref extra, false, false);
 
 
                     if (ret.Data == null)
@@ -619,7 +619,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -630,7 +630,7 @@ namespace FacileWebApiService.Controller.Rentri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbMessage.INSERT)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
                     OdbcCommand cm = new OdbcCommand { Connection = cn };
@@ -640,7 +640,7 @@ namespace FacileWebApiService.Controller.Rentri
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object extra = null;
-                    DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DELETE, ref item, ref extra, false, false);
+                    DbUtils.SqlWrite(ref cm, FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb.Write, DbMessage.DB_DELETE, ref item, ref extra, false, false);
 
                 }
 
@@ -673,7 +673,7 @@ namespace FacileWebApiService.Controller.Rentri
             }
             catch (Exception ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.EXCEPTION, 0, ex.Message, ex.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }

@@ -94,7 +94,7 @@ namespace FacileWebApiService.Models.Rentri
                 if (prv_tmp.prv_last_update != prv.prv_last_update) { throw new RsaException(ModifiedMsg, ModifiedErr); }
             }
 
-            if (msg == DbMessage.DB_WRITE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
+            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
             {
                 // Checked after trimming, so blank-only values fail.
                 if (string.IsNullOrWhiteSpace(prv.prv_code)) { throw new RsaException(CampoObbligatorioMsg, CampoObbligatorioErr); }

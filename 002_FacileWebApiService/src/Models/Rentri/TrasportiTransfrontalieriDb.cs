@@ -95,7 +95,7 @@ namespace FacileWebApiService.Models.Rentri
                 if (ttt_tmp.ttt_last_update != ttt.ttt_last_update) { throw new RsaException(ModifiedMsg, ModifiedErr); }
             }
 
-            if (msg == DbMessage.DB_WRITE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
+            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
             {
                 // Required fields are checked after trimming, so values made only of blanks are
                 // rejected too.

@@ -30,14 +30,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -134,14 +134,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -151,7 +151,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -185,14 +185,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -250,14 +250,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -296,21 +296,21 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                         try
                         {
                             object other = null;
-                            DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.SYNC_INSERT, ref theRow, ref other);
+                            DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.DB_BULK_INS, ref theRow, ref other);
                         }
                         catch (RsaException exr)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                         }
                         catch (OdbcException exo)
                         {
                             int err = 0;
                             if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                            res.ex = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         finally
                         {
@@ -325,14 +325,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -342,7 +342,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -381,7 +381,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                             continue;
                         }
 
-                        DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.INSERT, ref theRow, ref other, true);
+                        DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.DB_INSERT, ref theRow, ref other, true);
                         if (result.Data == null) result.Data = new List<RegistriDb>();
                         result.Data.Add(row);
                         result.RecordsTotal++;
@@ -392,14 +392,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -409,7 +409,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -434,7 +434,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                 if (string.IsNullOrWhiteSpace(theRow.rre_descrizione)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object other = null;
-                DbUtils.SqlWrite(RegistriDb.Write, DbMessage.UPDATE, ref theRow, ref other, true);
+                DbUtils.SqlWrite(RegistriDb.Write, DbMessage.DB_UPDATE, ref theRow, ref other, true);
                 if (result.Data == null) result.Data = new List<RegistriDb>();
                 result.Data.Add(theRow);
                 result.RecordsTotal++;
@@ -442,14 +442,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -493,7 +493,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                     if (string.IsNullOrWhiteSpace(row.rre_descrizione)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object other = null;
-                    DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.UPDATE, ref row, ref other, true);
+                    DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.DB_UPDATE, ref row, ref other, true);
                     if (result.Data == null) result.Data = new List<RegistriDb>();
                     result.Data.Add(row);
                     result.RecordsTotal++;
@@ -503,14 +503,14 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (RsaException exr)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -520,7 +520,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -539,24 +539,24 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                     RegistriDb row = new RegistriDb();
                     if (!RegistriDb.Search(ref command, id, ref row, false)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     object other = null;
-                    DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.DELETE, ref row, ref other);
+                    DbUtils.SqlWrite(ref command, RegistriDb.Write, DbMessage.DB_DELETE, ref row, ref other);
                 }
             }
             catch (RsaException exr)
             {
                 if (exr.ErrorCode == RsaException.CancelErr)    // cancellazione proibita
                 {
-                    var r = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, r);
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.RSA, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exo)
             {
                 int err = 0;
                 if (exo.Errors.Count > 0) err = exo.Errors[0].NativeError;
-                RsaResponse response = new RsaResponse(ExceptionsType.ODBC, err, exo.Message, exo.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -566,7 +566,7 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
             }
             catch (Exception e)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

@@ -32,14 +32,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -49,7 +49,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -127,14 +127,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -144,7 +144,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -178,14 +178,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -195,7 +195,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -252,14 +252,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -269,7 +269,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -302,21 +302,21 @@ public class UnitaLocaliController : RsaApiController
                 try
                 {
                     object extra = null;
-                    DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.WRITE, ref unst, ref extra, false);
+                    DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.DB_BULK_INS, ref unst, ref extra, false);
                 }
                 catch (RsaException err)
                 {
-                    sync.ex = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+                    sync.ex = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 }
                 catch (OdbcException err)
                 {
                     int sqlerr = 0;
                     if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-                    sync.ex = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+                    sync.ex = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
                 }
                 catch (Exception err)
                 {
-                    sync.ex = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+                    sync.ex = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 }
                 finally
                 {
@@ -332,14 +332,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -349,7 +349,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -391,7 +391,7 @@ public class UnitaLocaliController : RsaApiController
                     continue;
                 }
 
-                DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.CREATE, ref unst, ref extra, true);
+                DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.DB_INSERT, ref unst, ref extra, true);
 
                 retValue.Data ??= [];
                 retValue.Data.Add(unst);
@@ -404,14 +404,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -421,7 +421,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -446,7 +446,7 @@ public class UnitaLocaliController : RsaApiController
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_operatore)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Iscrizione Operatore vuoto");
 
             object extra = null;
-            DbUtils.SqlWrite(UnitaLocaliDb.Write, DbMessage.UPDATE, ref unst, ref extra, true);
+            DbUtils.SqlWrite(UnitaLocaliDb.Write, DbMessage.DB_UPDATE, ref unst, ref extra, true);
 
             retValue.Data ??= [];
             retValue.Data.Add(unst);
@@ -456,14 +456,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -473,7 +473,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -511,7 +511,7 @@ public class UnitaLocaliController : RsaApiController
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_operatore)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Iscrizione Operatore vuoto");
 
             object extra = null;
-            DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.UPDATE, ref unst, ref extra, true);
+            DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.DB_UPDATE, ref unst, ref extra, true);
 
             retValue.Data ??= [];
             retValue.Data.Add(unst);
@@ -523,14 +523,14 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (RsaException err)
         {
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -540,7 +540,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }
@@ -564,24 +564,24 @@ public class UnitaLocaliController : RsaApiController
             if (!UnitaLocaliDb.Search(ref cmd, id, ref item)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
             object extra = null;
-            DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.DELETE, ref item, ref extra, false);
+            DbUtils.SqlWrite(ref cmd, UnitaLocaliDb.Write, DbMessage.DB_DELETE, ref item, ref extra, false);
         }
         catch (RsaException err)
         {
             if (err.ErrorCode == RsaException.CancelErr)
             {
-                RsaResponse forbidden = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse forbidden = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.Forbidden, forbidden);
             }
 
-            RsaResponse response = new(ExceptionsType.RSAEXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
+            RsaResponse response = new(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (OdbcException err)
         {
             int sqlerr = 0;
             if (err.Errors.Count > 0) sqlerr = err.Errors[0].NativeError;
-            RsaResponse response = new(ExceptionsType.ODBCEXCEPTION, sqlerr, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.ODBC_EXCEPTION, sqlerr, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
         catch (HttpResponseException err)
@@ -591,7 +591,7 @@ public class UnitaLocaliController : RsaApiController
         }
         catch (Exception err)
         {
-            RsaResponse response = new(ExceptionsType.GENERICEXCEPTION, 0, err.Message, err.StackTrace);
+            RsaResponse response = new(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
             throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
         }
     }

@@ -40,7 +40,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -137,7 +137,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -145,7 +145,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -155,7 +155,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -186,7 +186,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -194,7 +194,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -204,7 +204,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -270,7 +270,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -280,7 +280,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -321,22 +321,22 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             try
             {
               object id = null;
-              DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.INSERT_FROM_SYNC, ref dato, ref id);
+              DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.DB_BULK_INS, ref dato, ref id);
             }
             catch (RsaException ex)
             {
-              ret.ex = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+              ret.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             }
             catch (OdbcException ex)
             {
               int error = 0;
               if (ex.Errors.Count > 0)
                 error = ex.Errors[0].NativeError;
-              ret.ex = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+              ret.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
             }
             catch (Exception ex)
             {
-              ret.ex = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+              ret.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             }
             finally
             {
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -361,7 +361,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -371,7 +371,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 continue;
             }
 
-            DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.INSERT, ref dato, ref id);
+            DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.DB_INSERT, ref dato, ref id);
 
             if (rsp.Data == null)
               rsp.Data = new List<AttivitaDb>();
@@ -438,7 +438,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -456,7 +456,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -495,7 +495,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
           throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
         object idd = null;
-        DbUtils.SqlWrite(AttivitaDb.Write, DbMessage.UPDATE, ref dato, ref idd);
+        DbUtils.SqlWrite(AttivitaDb.Write, DbMessage.DB_UPDATE, ref dato, ref idd);
 
         if (rsp.Data == null)
           rsp.Data = new List<AttivitaDb>();
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -514,7 +514,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
 
@@ -574,7 +574,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
           object idd = null;
-          DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.UPDATE, ref aDb, ref idd);
+          DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.DB_UPDATE, ref aDb, ref idd);
 
           if (rsp.Data == null)
             rsp.Data = new List<AttivitaDb>();
@@ -587,7 +587,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (RsaException ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (OdbcException ex)
@@ -595,7 +595,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -605,7 +605,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }
@@ -632,19 +632,19 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
           object idd = null;
-          DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.DELETE, ref dato, ref idd);
+          DbUtils.SqlWrite(ref cmd, AttivitaDb.Write, DbMessage.DB_DELETE, ref dato, ref idd);
         }
       }
       catch (RsaException ex)
       {
         if (ex.ErrorCode == RsaException.CancelErr)
         {
-          RsaResponse rspe = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+          RsaResponse rspe = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.Forbidden, rspe);
         }
         else
         {
-          RsaResponse rspe = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+          RsaResponse rspe = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rspe);
         }
       }
@@ -653,7 +653,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int error = 0;
         if (ex.Errors.Count > 0)
           error = ex.Errors[0].NativeError;
-        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC, error, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
       catch (HttpResponseException ex)
@@ -663,7 +663,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       catch (Exception ex)
       {
-        RsaResponse ret = new RsaResponse(ExceptionsType.MICROSERVICE, 0, ex.Message, ex.StackTrace);
+        RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
       }
     }

@@ -39,14 +39,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -56,7 +56,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -134,14 +134,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -151,7 +151,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -185,14 +185,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -259,14 +259,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -276,7 +276,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -316,21 +316,21 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object stub = null;
-                            DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.Fromsync, ref o, ref stub, false);
+                            DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.DB_BULK_INS, ref o, ref stub, false);
                         }
                         catch (RsaException e)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                         }
                         catch (OdbcException e)
                         {
                             int e1 = 0;
                             if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                            ts.ex = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
 
                         finally
@@ -348,14 +348,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -365,7 +365,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -418,7 +418,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             continue;
                         }
 
-                        DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.Add, ref o, ref stub);
+                        DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.DB_INSERT, ref o, ref stub);
                         
                         if (jrc.Data == null) jrc.Data = new List<CaratteristicheDb>();
                         jrc.Data.Add(o);
@@ -432,14 +432,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -495,7 +495,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
                 object stub = null;
                 
-                DbUtils.SqlWrite(CaratteristicheDb.Write, DbMessage.Modify, ref o, ref stub);
+                DbUtils.SqlWrite(CaratteristicheDb.Write, DbMessage.DB_UPDATE, ref o, ref stub);
 
                 if (jrc.Data == null) jrc.Data = new List<CaratteristicheDb>();
 
@@ -506,14 +506,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -523,7 +523,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -582,7 +582,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object stub = null;
-                    DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.Modify, ref o1, ref stub);
+                    DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.DB_UPDATE, ref o1, ref stub);
 
                     if (jrc.Data == null) jrc.Data = new List<CaratteristicheDb>();
                     jrc.Data.Add(o1);
@@ -595,14 +595,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -612,7 +612,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -639,25 +639,25 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object stub = null;
-                    DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.Cancel, ref o, ref stub);
+                    DbUtils.SqlWrite(ref cmd, CaratteristicheDb.Write, DbMessage.DB_DELETE, ref o, ref stub);
                 }
             }
             catch (RsaException e)
             {
                 if (e.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse rry = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse rry = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rry);
                 }
 
-                RsaResponse rr = new RsaResponse(ExceptionsType.Rsa, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException e)
             {
                 int e1 = 0;
                 if (e.Errors.Count > 0) e1 = e.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(ExceptionsType.OdbcSql, e1, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, e1, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException e)
@@ -667,7 +667,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse rr = new RsaResponse(ExceptionsType.System, 0, e.Message, e.StackTrace);
+                RsaResponse rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }

@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message,ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -133,7 +133,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message,ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -175,7 +175,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message,ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -239,7 +239,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -271,7 +271,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     try
                     {
                         object temp = null;
-                        DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.REC_INSERT_SYNC, ref data, ref temp, false, false);
+                        DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.DB_BULK_INS, ref data, ref temp, false, false);
                     }
                     catch (RsaException ex)
                     {
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     }
                     catch (Exception ex)
                     {
-                        tableSync.ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message,ex.StackTrace);
+                        tableSync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message,ex.StackTrace);
                     }
                     finally
                     {
@@ -316,7 +316,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
 		}
@@ -356,7 +356,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     }
                     else
                     {
-                        DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.REC_INSERT, ref data, ref temp,
+                        DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.DB_INSERT, ref data, ref temp,
                                             false, false);
                         jsonData.Data ??= new List<CausaliOperazioniDb>();
                         jsonData.Data.Add(data);
@@ -385,7 +385,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
 		}
@@ -421,7 +421,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
-                DbUtils.SqlWrite(CausaliOperazioniDb.Write, DbMessage.REC_UPDATE, ref data, ref temp);
+                DbUtils.SqlWrite(CausaliOperazioniDb.Write, DbMessage.DB_UPDATE, ref data, ref temp);
                 jsonData.Data ??= new List<CausaliOperazioniDb>();
                 jsonData.Data.Add(data);
                 jsonData.RecordsTotal++;
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -487,7 +487,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
-                DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.REC_UPDATE, ref data, ref temp,false, false);
+                DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.DB_UPDATE, ref data, ref temp,false, false);
                 jsonData.Data ??= new List<CausaliOperazioniDb>();
                 jsonData.Data.Add(data);
                 jsonData.RecordsTotal++;
@@ -513,7 +513,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (!CausaliOperazioniDb.Search(ref cmd, id, ref data))
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                 object temp = null;
-                DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.REC_DELETE, ref data, ref temp, false, false);
+                DbUtils.SqlWrite(ref cmd, CausaliOperazioniDb.Write, DbMessage.DB_DELETE, ref data, ref temp, false, false);
             }
             catch (RsaException ex)
             {
@@ -559,7 +559,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 			}
 			catch (Exception ex)
             {
-                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC, 0, ex.Message, ex.StackTrace);
+                RsaResponse Ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Ex);
             }
         }

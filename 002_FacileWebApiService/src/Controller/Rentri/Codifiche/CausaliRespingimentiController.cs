@@ -13,7 +13,7 @@ using Serilog;
 
 namespace FacileWebApiService.Controller.Rentri.Codifiche
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class CausaliRespingimentiController : RsaApiController
     {
         /// <summary>
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -59,7 +59,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }      
@@ -195,7 +195,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -203,7 +203,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }
@@ -264,7 +264,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -272,7 +272,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -385,7 +385,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -395,7 +395,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }        
@@ -462,22 +462,22 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object pk = null;
-                            DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.Sync, ref causale, ref pk, false);
+                            DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_BULK_INS, ref causale, ref pk, false);
                         }
                         catch (RsaException exr)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                            sync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                         }
                         catch (OdbcException exo)
                         {
                             int error_num = 0;
                             if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                            sync.ex = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            sync.ex = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                            sync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
 
                         if (output.Data == null) output.Data = new List<TableSync>();
@@ -491,7 +491,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }
@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             else continue;
                         }
 
-                        DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.Create, ref pk, ref id);
+                        DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_INSERT, ref pk, ref id);
 
                         if (output.Data == null) output.Data = new List<CausaliRespingimentiDb>();
                         output.Data.Add(pk);
@@ -601,7 +601,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -609,7 +609,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -619,7 +619,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }		
@@ -682,7 +682,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (string.IsNullOrWhiteSpace(causale.crs_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 if (string.IsNullOrWhiteSpace(causale.crs_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object id2 = null;
-                DbUtils.SqlWrite(CausaliRespingimentiDb.Write, DbMessage.Update, ref causale, ref id2, check_rows: false);
+                DbUtils.SqlWrite(CausaliRespingimentiDb.Write, DbMessage.DB_UPDATE, ref causale, ref id2, check_rows: false);
 
                 if (output.Data == null) output.Data = new List<CausaliRespingimentiDb>();
                 output.Data.Add(causale);
@@ -693,7 +693,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -701,7 +701,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -711,7 +711,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }        
@@ -789,7 +789,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (string.IsNullOrWhiteSpace(codice.crs_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                     if (string.IsNullOrWhiteSpace(codice.crs_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                     object id2 = null;
-                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.Update, ref codice, ref id2);
+                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_UPDATE, ref codice, ref id2);
 
                     if (output.Data == null) output.Data = new List<CausaliRespingimentiDb>();
                     output.Data.Add(codice);
@@ -801,7 +801,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException exr)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (OdbcException exo)
@@ -809,7 +809,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -819,7 +819,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }
@@ -868,19 +868,19 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object id2 = null;
-                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.Delete, ref codice, ref id2, check_rows: false);
+                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_DELETE, ref codice, ref id2, check_rows: false);
                 }
             }
             catch (RsaException exr)
             {
                 if (exr.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, errok);
                 }
                 else
                 {
-                    RsaResponse errok = new RsaResponse(ExceptionsType.RsaException, exr.GetError(), exr.Message, exr.GetStackTrace());
+                    RsaResponse errok = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exr.GetError(), exr.Message, exr.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
                 }
             }
@@ -889,7 +889,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int error_num = 0;
                 if (exo.Errors.Count > 0) error_num = exo.Errors[0].NativeError;
 
-                RsaResponse errok = new RsaResponse(ExceptionsType.OdbcException, error_num, exo.Message, exo.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_num, exo.Message, exo.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
             catch (HttpResponseException hre)
@@ -899,7 +899,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                RsaResponse errok = new RsaResponse(ExceptionsType.GenericException, 0, e.Message, e.StackTrace);
+                RsaResponse errok = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errok);
             }
         }

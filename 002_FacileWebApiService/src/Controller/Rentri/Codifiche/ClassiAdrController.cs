@@ -40,7 +40,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -134,7 +134,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -142,7 +142,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -182,7 +182,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -190,7 +190,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -254,7 +254,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -272,7 +272,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -314,22 +314,22 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object key = null;
-                            DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.MSG_REPLACE, ref r, ref key);
+                            DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.DB_BULK_INS, ref r, ref key);
                         }
                         catch (RsaException ex)
                         {
-                            tableSync.ex = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                            tableSync.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
                             int nativeError = 0;
                             if (ex.Errors.Count > 0)
                                 nativeError = ex.Errors[0].NativeError;
-                            tableSync.ex = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                            tableSync.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            tableSync.ex = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                            tableSync.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -345,7 +345,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -363,7 +363,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -413,7 +413,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         }
                         else
                         {
-                            DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.MSG_INSERT, ref r, ref key);
+                            DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.DB_INSERT, ref r, ref key);
 
                             if (response.Data == null)
                                 response.Data = new List<ClassiAdrDb>();
@@ -427,7 +427,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -435,7 +435,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -445,7 +445,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object key = null;
-                DbUtils.SqlWrite<ClassiAdrDb, object>(ClassiAdrDb.Write, DbMessage.MSG_UPDATE, ref r, ref key);
+                DbUtils.SqlWrite<ClassiAdrDb, object>(ClassiAdrDb.Write, DbMessage.DB_UPDATE, ref r, ref key);
 
                 if (response.Data == null)
                     response.Data = new List<ClassiAdrDb>();
@@ -493,7 +493,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -501,7 +501,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -511,7 +511,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -562,7 +562,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object key = null;
-                    DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.MSG_UPDATE, ref r, ref key);
+                    DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.DB_UPDATE, ref r, ref key);
 
                     if (response.Data == null)
                         response.Data = new List<ClassiAdrDb>();
@@ -574,7 +574,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -582,7 +582,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -592,7 +592,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -620,7 +620,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object key = null;
-                    DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.MSG_DELETE, ref r, ref key);
+                    DbUtils.SqlWrite<ClassiAdrDb, object>(ref cmd, ClassiAdrDb.Write, DbMessage.DB_DELETE, ref r, ref key);
                 }
             }
             catch (RsaException ex)
@@ -628,10 +628,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 RsaResponse e;
                 if (ex.ErrorCode == RsaException.CancelErr)
                 {
-                    e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                    e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, e);
                 }
-                e = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException ex)
@@ -639,7 +639,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int nativeError = 0;
                 if (ex.Errors.Count > 0)
                     nativeError = ex.Errors[0].NativeError;
-                RsaResponse e = new RsaResponse(ExceptionsType.Odbc, nativeError, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException ex)
@@ -649,7 +649,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse e = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                RsaResponse e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }

@@ -13,7 +13,7 @@ using System.Web.Http.Cors;
 namespace FacileWebApiService.Controller.Rentri.Codifiche
 {
   [EnableCors(origins: "*", headers: "*", methods: "*")]
-  public class CodiciEerController : EvrerenApiController
+  public class CodiciEerController : RsaApiController
   {
     #region Metodi di utilità
 
@@ -38,10 +38,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -50,7 +50,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -62,7 +62,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -181,10 +181,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -193,7 +193,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -243,10 +243,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -255,7 +255,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -350,10 +350,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -362,7 +362,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -374,7 +374,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -428,14 +428,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
               object param = null;
 
               // Eseguo la scrittura del dato
-              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.SYNC, ref data, ref param, validate: false, fidelity: false);
+              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_BULK_INS, ref data, ref param, validate: false, fidelity: false);
             }
             #region catch
 
-            catch (EvrerenException ex)
+            catch (RsaException ex)
             {
               // Errore generico
-              resData.ex = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+              resData.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
             }
             catch (OdbcException ex)
             {
@@ -443,12 +443,12 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
               int nativeError = 0;
               if (ex.Errors.Count > 0)
                 nativeError = ex.Errors[0].NativeError;
-              resData.ex = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+              resData.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
             }
             catch (Exception ex)
             {
               // Errore generico di tipo exception
-              resData.ex = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+              resData.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
             }
             finally
             {
@@ -471,10 +471,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -495,7 +495,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -565,7 +565,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             else
             {
               // Eseguo la scrittura del dato
-              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.ADD, ref data, ref param);
+              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_INSERT, ref data, ref param);
 
               // Aggiungo al json
               if (result.Data == null)
@@ -584,10 +584,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -596,7 +596,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -608,7 +608,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -658,7 +658,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
         // Eseguo la scrittura del dato
         object param = null;
-        DbUtils.SqlWrite(CodiciEerDb.Write, DbMessage.EDIT, ref data, ref param);
+        DbUtils.SqlWrite(CodiciEerDb.Write, DbMessage.DB_UPDATE, ref data, ref param);
 
         // Aggiungo al json
         if (result.Data == null)
@@ -671,10 +671,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -683,7 +683,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -695,7 +695,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -761,7 +761,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
           // Eseguo la scrittura del dato
           object param = null;
-          DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.EDIT, ref data, ref param);
+          DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_UPDATE, ref data, ref param);
 
           // Chiudo connessione
           sql.Close();
@@ -778,10 +778,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore generico
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -790,7 +790,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -802,7 +802,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 
@@ -834,22 +834,22 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
           object param = null;
 
           // Eseguo la scrittura del dato
-          DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DELETE, ref data, ref param);
+          DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_DELETE, ref data, ref param);
         }
       }
       #region catch
 
-      catch (EvrerenException ex)
+      catch (RsaException ex)
       {
         // Errore personalizzato applicazione
-        if (ex.ErrorCode == EvrerenException.CancelErr)
+        if (ex.ErrorCode == RsaException.CancelErr)
         {
-          EvrerenResponse rs = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+          RsaResponse rs = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.Forbidden, rs);
         }
 
         // Ritorno il fallimento
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.EVREREN, ex.GetError(), ex.Message, ex.GetStackTrace());
+        RsaResponse evreren = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (OdbcException ex)
@@ -858,7 +858,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         int nativeError = 0;
         if (ex.Errors.Count > 0)
           nativeError = ex.Errors[0].NativeError;
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.DATABASE, nativeError, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, nativeError, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
       catch (HttpResponseException ex)
@@ -870,7 +870,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
       catch (Exception ex)
       {
         // Errore generico di tipo exception
-        EvrerenResponse evreren = new EvrerenResponse(ExceptionsType.SYSTEM, 0, ex.Message, ex.StackTrace);
+        RsaResponse evreren = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
         throw CreateHttpResponseException(HttpStatusCode.InternalServerError, evreren);
       }
 

@@ -61,7 +61,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -70,7 +70,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -81,7 +81,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -162,7 +162,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -171,7 +171,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -182,7 +182,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -231,7 +231,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -301,7 +301,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -349,11 +349,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             Object obj = null;
-                            DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.SyncIns, ref wrow, ref obj);
+                            DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.DB_BULK_INS, ref wrow, ref obj);
                         }
                         catch (RsaException ee)
                         {
-                            rval.ex = new RsaResponse(ExceptionsType.Rsa,
+                            rval.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                                 ee.GetError(), ee.Message, ee.GetStackTrace());
                         }
                         catch (OdbcException ee)
@@ -361,12 +361,12 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             int err = 0;
                             if (ee.Errors.Count > 0)
                                 err = ee.Errors[0].NativeError;
-                            rval.ex = new RsaResponse(ExceptionsType.Database,
+                            rval.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                                 err, ee.Message, ee.StackTrace);
                         }
                         catch (Exception ee)
                         {
-                            rval.ex = new RsaResponse(ExceptionsType.Net,
+                            rval.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                 0, ee.Message, ee.StackTrace);
                         }
                         finally
@@ -384,7 +384,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -404,7 +404,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -454,7 +454,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             continue; // salta il record
                         }
 
-                        DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.InsertRq, ref wrow, ref obj);
+                        DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.DB_INSERT, ref wrow, ref obj);
 
                         if (json.Data == null)
                             json.Data = new List<MaterialiDb>();
@@ -468,7 +468,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -477,7 +477,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -488,7 +488,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -528,7 +528,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
                 Object obj = null;
-                DbUtils.SqlWrite<MaterialiDb, Object>(MaterialiDb.Write, DbMessage.EditRq, ref wrow, ref obj);
+                DbUtils.SqlWrite<MaterialiDb, Object>(MaterialiDb.Write, DbMessage.DB_UPDATE, ref wrow, ref obj);
 
                 if (rval.Data == null)
                     rval.Data = new List<MaterialiDb>();
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -547,7 +547,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -558,7 +558,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -612,7 +612,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                     }
                     Object obj = null;
-                    DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.EditRq, ref old, ref obj);
+                    DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.DB_UPDATE, ref old, ref obj);
 
                     if (rval.Data == null)
                         rval.Data = new List<MaterialiDb>();
@@ -625,7 +625,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                     ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -634,7 +634,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -645,7 +645,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -671,19 +671,19 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     Object obj = null;
-                    DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.DeleteRq, ref old, ref obj);
+                    DbUtils.SqlWrite<MaterialiDb, Object>(ref cm, MaterialiDb.Write, DbMessage.DB_DELETE, ref old, ref obj);
                 }
             }
             catch (RsaException ee)
             {
                 if (ee.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse aerr = new RsaResponse(ExceptionsType.Rsa,
+                    RsaResponse aerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                         ee.GetError(), ee.Message, ee.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, aerr);
                 }
 
-                RsaResponse err = new RsaResponse(ExceptionsType.Rsa,
+                RsaResponse err = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                                         ee.GetError(), ee.Message, ee.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 int err = 0;
                 if (ee.Errors.Count > 0)
                     err = ee.Errors[0].NativeError;
-                RsaResponse errr = new RsaResponse(ExceptionsType.Database,
+                RsaResponse errr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                     err, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errr);
             }
@@ -703,7 +703,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ee)
             {
-                RsaResponse err = new RsaResponse(ExceptionsType.Net,
+                RsaResponse err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                                     0, ee.Message, ee.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }

@@ -50,14 +50,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -67,7 +67,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -136,14 +136,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -153,7 +153,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -184,14 +184,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -260,14 +260,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -320,21 +320,21 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object op = null;
-                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.SyncUpload, ref data, ref op);
+                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
                         }
                         catch (RsaException err)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                            res.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                         }
                         catch (OdbcException err)
                         {
                             int i = 0;
                             if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                            res.ex = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                         }
                         catch (Exception err)
                         {
-                            res.ex = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                            res.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                         }
                         finally
                         {
@@ -349,14 +349,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -409,7 +409,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         else if(String.IsNullOrWhiteSpace(data.opr_name)) { if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota"); }
                         else
                         {
-                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.InsertNoSync, ref data, ref op);
+                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
 
                             if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                             Out.Data.Add(data);
@@ -422,14 +422,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -439,7 +439,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -470,7 +470,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object op = null;
-                DbUtils.SqlWrite<OperazioniRecuperoDb, object>(OperazioniRecuperoDb.Write, DbMessage.UpdateNoSync, ref data, ref op);
+                DbUtils.SqlWrite<OperazioniRecuperoDb, object>(OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
 
                 if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                 Out.Data.Add(data);
@@ -481,14 +481,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -498,7 +498,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object op = null;
-                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.UpdateNoSync, ref data, ref op);
+                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
 
                     if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                     Out.Data.Add(data);
@@ -550,14 +550,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -567,7 +567,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
 
@@ -593,24 +593,24 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (!OperazioniRecuperoDb.Search(ref cmm, id, ref data)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object op = null;
-                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DeleteNoSync, ref data, ref op);
+                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_DELETE, ref data, ref op);
                 }
             }
             catch (RsaException err)
             {
                 if (err.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse ret1 = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                    RsaResponse ret1 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, ret1);
                 }
-                RsaResponse ret = new RsaResponse(ExceptionsType.RsaException, err.GetError(), err.Message, err.GetStackTrace());
+                RsaResponse ret = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err.GetError(), err.Message, err.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (OdbcException err)
             {
                 int i = 0;
                 if (err.Errors.Count > 0) i = err.Errors[0].NativeError;
-                RsaResponse ret = new RsaResponse(ExceptionsType.OdbcException, i, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
             catch (HttpResponseException err)
@@ -620,7 +620,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception err)
             {
-                RsaResponse ret = new RsaResponse(ExceptionsType.GenericException, 0, err.Message, err.StackTrace);
+                RsaResponse ret = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, err.Message, err.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, ret);
             }
         }

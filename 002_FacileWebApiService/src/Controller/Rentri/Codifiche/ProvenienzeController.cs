@@ -36,7 +36,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -60,7 +60,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -149,7 +149,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -160,7 +160,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -173,7 +173,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -212,7 +212,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -276,7 +276,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -287,7 +287,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -300,7 +300,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -334,11 +334,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         };
                         try
                         {
-                            SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.syncing, ref item, ref oo);
+                            SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.DB_BULK_INS, ref item, ref oo);
                         }
                         catch (RsaException rsaEx)
                         {
-                            retVal.ex = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                            retVal.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                         }
                         catch (OdbcException myEx)
                         {
@@ -347,11 +347,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             {
                                 code = myEx.Errors[0].NativeError;
                             }
-                            retVal.ex = new RsaResponse(ExceptionsType.sql, code, myEx.Message, myEx.StackTrace);
+                            retVal.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, myEx.Message, myEx.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            retVal.ex = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                            retVal.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
             catch (OdbcException myEx)
@@ -376,7 +376,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code, myEx.Message, myEx.StackTrace);
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
             catch (HttpResponseException throwEx)
@@ -388,7 +388,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -431,7 +431,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                             continue;
                         }
-                        SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.inserting, ref item, ref oo);
+                        SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.DB_INSERT, ref item, ref oo);
                         if (answer.Data == null) answer.Data = new List<ProvenienzeDb>();
                         answer.Data.Add(item);
                         answer.RecordsTotal++;
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
             catch (OdbcException myEx)
@@ -452,7 +452,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code, myEx.Message, myEx.StackTrace);
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
             catch (HttpResponseException throwEx)
@@ -464,7 +464,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -499,7 +499,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object oo = null;
-                SqlWrite(ProvenienzeDb.Write, DbMessage.updating, ref item, ref oo);
+                SqlWrite(ProvenienzeDb.Write, DbMessage.DB_UPDATE, ref item, ref oo);
 
                 if (answer.Data == null) answer.Data = new List<ProvenienzeDb>();
                 answer.Data.Add(item);
@@ -508,7 +508,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -519,7 +519,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -574,7 +574,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object oo = null;
-                    SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.updating, ref item, ref oo);
+                    SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.DB_UPDATE, ref item, ref oo);
 
                     if (answer.Data == null) answer.Data = new List<ProvenienzeDb>();
                     answer.Data.Add(item);
@@ -585,7 +585,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
@@ -596,7 +596,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -609,7 +609,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }
@@ -631,20 +631,20 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     var result = ProvenienzeDb.Search(ref cmd, id, ref item);
                     if (result == false) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     object oo = null;
-                    SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.deleting, ref item, ref oo);
+                    SqlWrite(ref cmd, ProvenienzeDb.Write, DbMessage.DB_DELETE, ref item, ref oo);
                 }
             }
             catch (RsaException rsaEx)
             {
                 if (rsaEx.ErrorCode == RsaException.CancelErr)
                 {
-                    var forwardEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                    var forwardEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                         rsaEx.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, forwardEx);
                 }
                 else
                 {
-                    var responseEx = new RsaResponse(ExceptionsType.rsa, rsaEx.GetError(), rsaEx.Message,
+                    var responseEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                         rsaEx.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
                 }
@@ -656,7 +656,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     code = myEx.Errors[0].NativeError;
                 }
-                var sqlResponseEx = new RsaResponse(ExceptionsType.sql, code,
+                var sqlResponseEx = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code,
                     myEx.Message, myEx.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, sqlResponseEx);
             }
@@ -669,7 +669,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var responseEx = new RsaResponse(ExceptionsType.generic, 0, ex.Message, ex.StackTrace);
+                var responseEx = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, responseEx);
             }
         }

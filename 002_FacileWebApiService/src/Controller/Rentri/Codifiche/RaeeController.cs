@@ -13,7 +13,7 @@ using Serilog;
 
 namespace FacileWebApiService.Controller.Rentri.Codifiche
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public class RaeeController : RsaApiController
     {
         [HttpGet]
@@ -32,14 +32,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -107,14 +107,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -124,7 +124,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -148,14 +148,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -165,7 +165,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -211,14 +211,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -228,7 +228,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -255,21 +255,21 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         result1.codice = item.rae_id;
                         try
                         {
-                            DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.SyncWriteRecord, ref item, ref xres);
+                            DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_BULK_INS, ref item, ref xres);
                         }
                         catch (RsaException e1)
                         {
-                            result1.ex = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                            result1.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                         }
                         catch (OdbcException e2)
                         {
                             var code = 0;
                             if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                            result1.ex = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                            result1.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                         }
                         catch (Exception e3)
                         {
-                            result1.ex = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                            result1.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                         }
                         finally
                         {
@@ -284,14 +284,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -301,7 +301,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                             continue;
                         }
-                        DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.Write, ref item, ref xres);
+                        DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_UPDATE, ref item, ref xres);
                         if (result.Data == null) result.Data = new List<RaeeDb>();
                         result.Data.Add(item);
                         result.RecordsTotal++;
@@ -346,14 +346,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -363,7 +363,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -386,7 +386,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (string.IsNullOrWhiteSpace(item.rae_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 if (string.IsNullOrWhiteSpace(item.rae_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object xres = null;
-                DbUtils.SqlWrite(RaeeDb.Write, DbMessage.Update, ref item, ref xres);
+                DbUtils.SqlWrite(RaeeDb.Write, DbMessage.DB_UPDATE, ref item, ref xres);
                 if (result.Data == null) result.Data = new List<RaeeDb>();
                 result.Data.Add(item);
                 result.RecordsTotal++;
@@ -394,14 +394,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -411,7 +411,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (string.IsNullOrWhiteSpace(item.rae_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                     if (string.IsNullOrWhiteSpace(item.rae_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                     object xres = null;
-                    DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.Update, ref item, ref xres);
+                    DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_UPDATE, ref item, ref xres);
                     if (result.Data == null) result.Data = new List<RaeeDb>();
                     result.Data.Add(item);
                     result.RecordsTotal++;
@@ -450,14 +450,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException e1)
             {
-                var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -467,7 +467,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }
@@ -485,24 +485,24 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     var item = new RaeeDb();
                     if (!RaeeDb.Search(ref cmd, id, ref item)) throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     object xres = null;
-                    DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.Delete, ref item, ref xres);
+                    DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_DELETE, ref item, ref xres);
                 }
             }
             catch (RsaException e1)
             {
                 if (e1.ErrorCode == RsaException.CancelErr)
                 {
-                    var e = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                    var e = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, e);
                 }
-                var e4 = new RsaResponse(ExceptionsType.Rsa, e1.GetError(), e1.Message, e1.GetStackTrace());
+                var e4 = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e1.GetError(), e1.Message, e1.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e4);
             }
             catch (OdbcException e2)
             {
                 var code = 0;
                 if (e2.Errors.Count > 0) code = e2.Errors[0].NativeError;
-                var e = new RsaResponse(ExceptionsType.Odbc, code, e2.Message, e2.StackTrace);
+                var e = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e2.Message, e2.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
             catch (HttpResponseException er)
@@ -512,7 +512,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e3)
             {
-                var e = new RsaResponse(ExceptionsType.Generic, 0, e3.Message, e3.StackTrace);
+                var e = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e3.Message, e3.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, e);
             }
         }

@@ -43,7 +43,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -62,7 +62,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -144,7 +144,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -163,7 +163,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -194,7 +194,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -280,7 +280,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -288,7 +288,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -299,7 +299,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -338,22 +338,22 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object codice = null;
-                            DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.OP_SYNC, ref record2, ref codice);
+                            DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.DB_BULK_INS, ref record2, ref codice);
                         }
                         catch (RsaException rex)
                         {
-                            sinc.ex = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                            sinc.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                                 rex.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
                             int err = 0;
                             if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                            sinc.ex = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                            sinc.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            sinc.ex = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                            sinc.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -369,7 +369,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message,
                     ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -388,7 +388,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             continue;
                         }
 
-                        DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.OP_INSERT, ref record2, ref codice);
+                        DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.DB_INSERT, ref record2, ref codice);
 
                         // ha successo
                         if (ret.Data == null) ret.Data = new List<StatoFisicoDb>();
@@ -451,7 +451,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -470,7 +470,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -509,7 +509,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (string.IsNullOrWhiteSpace(record.stf_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object codice = null;
-                DbUtils.SqlWrite(StatoFisicoDb.Write, DbMessage.OP_UPDATE, ref record, ref codice);
+                DbUtils.SqlWrite(StatoFisicoDb.Write, DbMessage.DB_UPDATE, ref record, ref codice);
 
                 if (ret.Data == null) ret.Data = new List<StatoFisicoDb>();
                 ret.Data.Add(record);
@@ -519,7 +519,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -527,7 +527,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -585,7 +585,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
                     // execute
                     object codice = null;
-                    DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.OP_UPDATE, ref record, ref codice);
+                    DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.DB_UPDATE, ref record, ref codice);
 
                     // ha successo
                     if (ret.Data == null) ret.Data = new List<StatoFisicoDb>();
@@ -598,7 +598,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                RsaResponse message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -606,7 +606,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -617,7 +617,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }
@@ -644,7 +644,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
                     // exec
                     object codice = null;
-                    DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.OP_DELETE, ref record, ref codice);
+                    DbUtils.SqlWrite(ref command, StatoFisicoDb.Write, DbMessage.DB_DELETE, ref record, ref codice);
                 }
             }
             catch (RsaException rex)
@@ -652,12 +652,12 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 RsaResponse message;
                 if (rex.ErrorCode == RsaException.CancelErr)
                 {
-                    message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                    message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                         rex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, message);
                 }
 
-                message = new RsaResponse(ExceptionsType.RSA, rex.GetError(), rex.Message,
+                message = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rex.GetError(), rex.Message,
                     rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
@@ -665,7 +665,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 int err = 0;
                 if (ex.Errors.Count > 0) err = ex.Errors[0].NativeError;
-                RsaResponse message = new RsaResponse(ExceptionsType.ODBC, err, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
             catch (HttpResponseException hrx)
@@ -676,7 +676,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                RsaResponse message = new RsaResponse(ExceptionsType.JAVA, 0, ex.Message, ex.StackTrace);
+                RsaResponse message = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, message);
             }
         }

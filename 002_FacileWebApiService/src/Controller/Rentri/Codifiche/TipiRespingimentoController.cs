@@ -13,7 +13,7 @@ using System.Web.Http.Cors;
 namespace FacileWebApiService.Controller.Rentri.Codifiche
 {
 	[EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class TipiRespingimentoController : EvrerenApiController {
+    public class TipiRespingimentoController : RsaApiController {
 
         [HttpGet]
         [Route("api/rentri/codifiche/tipi-respingimento/blank")]
@@ -30,15 +30,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 jsonresult.RecordsTotal += 1;
                 return jsonresult;
             }
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -46,7 +46,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -114,15 +114,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     return jsonresult;
                 }
 			}
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -153,15 +153,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				}
                 return jsonresult;
 			}
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -169,7 +169,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -214,15 +214,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     return jsonresult;
                 }
 			}
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -230,7 +230,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -270,24 +270,24 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
 								ref cmd,
 								TipiRespingimentoDb.Write,
-								DbMessage.MSG_SYNC,
+								DbMessage.DB_BULK_INS,
 								ref row,
 								ref p,
 								false,
 								false
 							);
 						}
-						catch (EvrerenException rex) {
-			                outrow.ex = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+						catch (RsaException rex) {
+			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
 						}
 						catch (OdbcException oex) {
 							int odbcErrCode = 0;
 							if (oex.Errors.Count > 0)
 								odbcErrCode = oex.Errors[0].NativeError;
-			                outrow.ex = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
 						}
 						catch (Exception ex) {
-			                outrow.ex = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
 						}
 						finally {
 			                if (jsonresult.Data == null)
@@ -302,15 +302,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	                return jsonresult;
 				}
 			}
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
 			catch (HttpResponseException hex) {
@@ -318,7 +318,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -373,7 +373,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
 							ref cmd,
 							TipiRespingimentoDb.Write,
-							DbMessage.MSG_CREATE,
+							DbMessage.DB_INSERT,
 							ref temprow,
 							ref p,
 							false,
@@ -390,15 +390,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	                return jsonresult;
 	            }
 	        }
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
 			catch (HttpResponseException hex) {
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -450,7 +450,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 DbUtils.SqlWrite<TipiRespingimentoDb, object>(
                 	
                 	TipiRespingimentoDb.Write,
-                	DbMessage.MSG_UPDATE,
+                	DbMessage.DB_UPDATE,
                 	ref temprow,
                 	ref p,
                 	false
@@ -462,15 +462,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 jsonresult.RecordsTotal += 1;
                 return jsonresult;
 			}
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -478,7 +478,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	                	
 	                	ref cmd,
 	                	TipiRespingimentoDb.Write,
-	                	DbMessage.MSG_UPDATE,
+	                	DbMessage.DB_UPDATE,
 	                	ref temprow,
 	                	ref p,
 	                	false,
@@ -550,15 +550,15 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	                return jsonresult;
 	            }
 	        }
-            catch (EvrerenException rex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+            catch (RsaException rex) {
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -566,7 +566,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -594,7 +594,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 						
 						ref cmd,
 						TipiRespingimentoDb.Write,
-						DbMessage.MSG_DELETE,
+						DbMessage.DB_DELETE,
 						ref temp,
 						ref o,
 						false,
@@ -602,20 +602,20 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 					);
 	            }
 			}
-            catch (EvrerenException rex) {
-                if (rex.ErrorCode == EvrerenException.CancelErr) {
+            catch (RsaException rex) {
+                if (rex.ErrorCode == RsaException.CancelErr) {
                     // storico o riferimento
-                    EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                    RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rr);
                 } 
-                EvrerenResponse rr2 = new EvrerenResponse(exceptionsType: ExceptionsType.EvrerenException, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr2 = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr2);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.OdbcException, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                EvrerenResponse rr = new EvrerenResponse(exceptionsType: ExceptionsType.Exception, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }

@@ -30,7 +30,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -38,7 +38,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -106,7 +106,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -114,7 +114,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -125,7 +125,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -150,7 +150,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -158,7 +158,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -169,7 +169,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -228,7 +228,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -239,7 +239,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception ex)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, ex.Message, ex.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -267,23 +267,23 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         try
                         {
                             object wBefore = null;
-                            DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.PostFromSynchro,
+                            DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.DB_BULK_INS,
                                 ref x, ref wBefore, false, false);
                         }
                         catch (RsaException rsaEx)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                                 rsaEx.GetStackTrace());
                         }
                         catch (OdbcException odbce)
                         {
                             var code = 0;
                             if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                            ts.ex = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         finally
                         {
@@ -298,7 +298,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -306,7 +306,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -317,7 +317,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -359,7 +359,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             continue;
                         }
 
-                        DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.PostRequest, ref x, ref wBefore, false, false);
+                        DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.DB_INSERT, ref x, ref wBefore, false, false);
                         if (fj.Data == null) fj.Data = new List<TrasportiTransfrontalieriDb>();
                         fj.Data.Add(x);
                         fj.RecordsTotal++;
@@ -370,7 +370,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -378,7 +378,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -389,7 +389,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -418,7 +418,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (string.IsNullOrWhiteSpace(x.ttt_name))
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                 object wBefore = null;
-                DbUtils.SqlWrite(TrasportiTransfrontalieriDb.Write, DbMessage.PutRequest, ref x, ref wBefore);
+                DbUtils.SqlWrite(TrasportiTransfrontalieriDb.Write, DbMessage.DB_UPDATE, ref x, ref wBefore);
                 if (fj.Data == null) fj.Data = new List<TrasportiTransfrontalieriDb>();
                 fj.Data.Add(x);
                 fj.RecordsTotal++;
@@ -426,14 +426,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message, rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException odbce)
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -444,7 +444,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (string.IsNullOrWhiteSpace(item.ttt_name))
                         throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                     object wBefore = null;
-                    DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.PutRequest, ref item, ref wBefore, false, false);
+                    DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.DB_UPDATE, ref item, ref wBefore, false, false);
                     if (fj.Data == null) fj.Data = new List<TrasportiTransfrontalieriDb>();
                     fj.Data.Add(item);
                     fj.RecordsTotal++;
@@ -493,7 +493,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (RsaException rsaEx)
             {
-                var rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                var rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -501,7 +501,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -512,7 +512,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (!search)
                         throw CreateHttpResponseException(System.Net.HttpStatusCode.NotFound, "Risorsa non trovata");
                     object wBefore = null;
-                    DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.DeleteRequest, ref item, ref wBefore);
+                    DbUtils.SqlWrite(ref cmd, TrasportiTransfrontalieriDb.Write, DbMessage.DB_DELETE, ref item, ref wBefore);
                 }
             }
             catch (RsaException rsaEx)
@@ -540,11 +540,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 RsaResponse rr;
                 if (rsaEx.ErrorCode == RsaException.CancelErr)
                 {
-                    rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                    rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                         rsaEx.GetStackTrace());
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.Forbidden, rr);
                 }
-                rr = new RsaResponse(ExceptionsType.Rsa, rsaEx.GetError(), rsaEx.Message,
+                rr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaEx.GetError(), rsaEx.Message,
                     rsaEx.GetStackTrace());
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
@@ -552,7 +552,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             {
                 var code = 0;
                 if (odbce.Errors.Count > 0) code = odbce.Errors[0].NativeError;
-                var rr = new RsaResponse(ExceptionsType.Db, code, odbce.Message, odbce.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, odbce.Message, odbce.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
             catch (HttpResponseException httpex)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             }
             catch (Exception e)
             {
-                var rr = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                var rr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, rr);
             }
         }

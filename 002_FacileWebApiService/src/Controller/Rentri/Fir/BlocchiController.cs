@@ -48,7 +48,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -155,7 +155,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -167,7 +167,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -196,7 +196,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -205,7 +205,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -217,7 +217,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -286,7 +286,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -298,7 +298,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -340,22 +340,22 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 						try
 						{
 							object id = null;
-							DbUtils.SqlWrite(ref odbc, FirBlocchiDb.Write, DbMessage.DB_FROM_SYNC, ref record, ref id);
+							DbUtils.SqlWrite(ref odbc, FirBlocchiDb.Write, DbMessage.DB_BULK_INS, ref record, ref id);
 						}
 						catch (RsaException ex)
 						{
-							recEs.ex = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+							recEs.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
 						}
 						catch (OdbcException ex)
 						{
 							int Error = 0;
 							if (ex.Errors.Count > 0)
 								Error = ex.Errors[0].NativeError;
-							recEs.ex = new RsaResponse(ExceptionsType.ODBC, Error, ex.Message, ex.StackTrace);
+							recEs.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, ex.Message, ex.StackTrace);
 						}
 						catch (Exception ex)
 						{
-							recEs.ex = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+							recEs.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 						}
 						finally
 						{
@@ -372,7 +372,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -381,7 +381,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -462,7 +462,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -471,7 +471,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -543,7 +543,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -555,7 +555,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -621,7 +621,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -630,7 +630,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -642,7 +642,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -674,7 +674,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				if (exResp.ErrorCode == RsaException.CancelErr)
 					throw CreateHttpResponseException(HttpStatusCode.Forbidden, resp);
 				else
@@ -686,7 +686,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -698,7 +698,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}
@@ -865,7 +865,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException exResp)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.RSA, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
+				RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exResp.GetError(), exResp.Message, exResp.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -874,7 +874,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				int Error = 0;
 				if (exOdbc.Errors.Count > 0)
 					Error = exOdbc.Errors[0].NativeError;
-				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC, Error, exOdbc.Message, exOdbc.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, Error, exOdbc.Message, exOdbc.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 
@@ -886,7 +886,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
 			catch (Exception ex)
 			{
-				RsaResponse resp = new RsaResponse(ExceptionsType.NETEXCEPTION, 0, ex.Message, ex.StackTrace);
+				RsaResponse resp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
 			}
 		}

@@ -156,14 +156,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -173,7 +173,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -273,14 +273,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -341,14 +341,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;  
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -358,7 +358,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -425,14 +425,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -476,21 +476,21 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         try
                         {
                             object message = null;
-                            DbUtils.SqlWrite(ref cmd, FirCartaceoDb.Write, DbMessage.DB_INSERORUPDATE, ref rec, ref message);
+                            DbUtils.SqlWrite(ref cmd, FirCartaceoDb.Write, DbMessage.DB_BULK_INS, ref rec, ref message);
                         }
                         catch (RsaException e)
                         {
-                            log.ex = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                            log.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                         }
                         catch (OdbcException e)
                         {
                             int codice = 0;  
                             if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                            log.ex = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                            log.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            log.ex = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                            log.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         finally
                         {
@@ -505,14 +505,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -522,7 +522,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -583,14 +583,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -600,7 +600,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -636,14 +636,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -653,7 +653,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -694,14 +694,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -711,7 +711,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -748,12 +748,12 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             {
                 if (e.ErrorCode == CancelErr)
                 {
-                    RsaResponse warning = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse warning = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, warning);
                 }
                 else
                 {
-                    RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                    RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
                 }
             }
@@ -761,7 +761,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (HttpResponseException e)
@@ -771,7 +771,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -879,14 +879,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -906,7 +906,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -1360,14 +1360,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codice = 0;
                 if (e.Errors.Count > 0) codice = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codice, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codice, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -1387,7 +1387,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -1531,14 +1531,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -1558,7 +1558,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -1655,14 +1655,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;  
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -1682,7 +1682,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -1780,14 +1780,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;  
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -1807,7 +1807,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -1935,14 +1935,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;  
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -1962,7 +1962,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }
@@ -2077,14 +2077,14 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Business, e.GetError(), e.Message, e.GetStackTrace());
+                RsaResponse error = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (OdbcException e)
             {
                 int codiceErrore = 0;  
                 if (e.Errors.Count > 0) codiceErrore = e.Errors[0].NativeError;
-                RsaResponse error = new RsaResponse(ExceptionsType.Database, codiceErrore, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, codiceErrore, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
             catch (CryptographicException e)
@@ -2104,7 +2104,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception e)
             {
-                RsaResponse error = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse error = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error);
             }
         }

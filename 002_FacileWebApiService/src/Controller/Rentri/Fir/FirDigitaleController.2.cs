@@ -513,7 +513,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			}
 			catch (RsaException mm)
 			{
-				RsaResponse RP = new RsaResponse(ExceptionsType.RSA_ERROR, mm.GetError(), mm.Message, mm.GetStackTrace());
+				RsaResponse RP = new RsaResponse(ExceptionsType.RSA_EXCEPTION, mm.GetError(), mm.Message, mm.GetStackTrace());
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, RP);
 			}
 			catch (OdbcException odbcEx)
@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 				{
 					k = odbcEx.Errors[0].NativeError;
 				}
-				RsaResponse RP = new RsaResponse(ExceptionsType.DATABASE_ERROR, k, odbcEx.Message, odbcEx.StackTrace);
+				RsaResponse RP = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, k, odbcEx.Message, odbcEx.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, RP);
 			}
 			catch (HttpResponseException ex)
@@ -540,7 +540,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 			{
 				// Any other failure, such as a network error or a missing JSON member, is reported
 				// as a 500 with the exception message.
-				RsaResponse RP = new RsaResponse(ExceptionsType.FACILE_ERROR, 0, ex.Message, ex.StackTrace);
+				RsaResponse RP = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
 				throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, RP);
 			}
 		}

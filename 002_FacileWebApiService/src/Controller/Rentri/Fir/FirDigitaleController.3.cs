@@ -369,7 +369,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException ex)
             {
-                var r = new RsaResponse(ExceptionsType.RsaDxcException,
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                             ex.GetError(),
                             ex.Message,
                             ex.GetStackTrace());
@@ -380,7 +380,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 // The native error of the first ODBC error is returned when present, otherwise 0.
                 int myErr = 0;
                 if (ex.Errors.Count > 0) myErr = ex.Errors[0].NativeError;
-                var r = new RsaResponse(ExceptionsType.OdbcException,
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                             myErr,
                             ex.Message,
                             ex.StackTrace);
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                var r = new RsaResponse(ExceptionsType.Generic,
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                             0,
                             ex.Message,
                             ex.StackTrace);

@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 // The local record is written only after the registry call and the result fetch
                 // both succeeded and errore was not true. A failure at any earlier step leaves the
                 // database untouched.
-                DbUtils.SqlWrite<FirDigitaleDb, object>(FirDigitaleDb.Write, DbMessage.Update, ref frd, ref obj, true);
+                DbUtils.SqlWrite<FirDigitaleDb, object>(FirDigitaleDb.Write, DbMessage.DB_UPDATE, ref frd, ref obj, true);
                 if (json.Data == null)
                 {
                     json.Data = new List<FirDigitaleDb>();
@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             catch (RsaException e)
             {
                 // Application errors keep their own code and stack trace inside the 500 body.
-                var err = new RsaResponse(ExceptionsType.RsaException, e.GetError(), e.Message,
+                var err = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message,
                     e.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -618,7 +618,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     error = e.Errors[0].NativeError;
                 }
 
-                var err = new RsaResponse(ExceptionsType.OdbcException, error, e.Message,
+                var err = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, e.Message,
                     e.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
@@ -636,7 +636,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             {
                 // Anything else, including certificate loading and network failures, becomes a 500
                 // with code 0.
-                var err = new RsaResponse(ExceptionsType.Exception, 0, e.Message,
+                var err = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message,
                     e.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }

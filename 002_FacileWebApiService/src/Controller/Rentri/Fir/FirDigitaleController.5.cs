@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException ec)
             {
-                var response = new RsaResponse(ExceptionsType.Rsa, ec.GetError(), ec.Message, ec.GetStackTrace(), null, null, null);
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ec.GetError(), ec.Message, ec.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException odbcEx)
@@ -279,7 +279,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     error = odbcEx.Errors[0].NativeError;
                 }
 
-                var response = new RsaResponse(ExceptionsType.Sql, error, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -291,7 +291,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             {
                 // Any other failure becomes a 500 with error code 0. This includes a certificate
                 // that cannot be loaded and a key type other than RSA or ECC.
-                var response = new RsaResponse(ExceptionsType.Unknow, 0, ex2.Message, ex2.StackTrace, null, null, null);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex2.Message, ex2.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }
@@ -542,7 +542,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException ec)
             {
-                var response = new RsaResponse(ExceptionsType.Rsa, ec.GetError(), ec.Message, ec.GetStackTrace(), null, null, null);
+                var response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ec.GetError(), ec.Message, ec.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException odbcEx)
@@ -553,7 +553,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     error = odbcEx.Errors[0].NativeError;
                 }
 
-                var response = new RsaResponse(ExceptionsType.Sql, error, odbcEx.Message, odbcEx.StackTrace, null, null, null);
+                var response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error, odbcEx.Message, odbcEx.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             catch (HttpResponseException ex)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex2)
             {
-                var response = new RsaResponse(ExceptionsType.Unknow, 0, ex2.Message, ex2.StackTrace, null, null, null);
+                var response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex2.Message, ex2.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
         }

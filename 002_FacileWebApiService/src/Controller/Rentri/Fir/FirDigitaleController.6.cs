@@ -284,7 +284,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException exc)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceRsa, exc.GetError(), exc.Message, exc.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exc)
@@ -294,7 +294,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     err = exc.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceDb, err, exc.Message, exc.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exc.Message, exc.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
             catch (System.Web.Http.HttpResponseException exc)
@@ -304,7 +304,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (System.Exception exc)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceGen, 0, exc.Message, exc.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
         }
@@ -412,7 +412,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException exc)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceRsa, exc.GetError(), exc.Message, exc.GetStackTrace(), null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, exc.GetError(), exc.Message, exc.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
             catch (OdbcException exc)
@@ -422,7 +422,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     err = exc.Errors[0].NativeError;
                 }
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceDb, err, exc.Message, exc.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, exc.Message, exc.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
             catch (System.Security.Cryptography.CryptographicException exc)
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (System.Exception exc)
             {
-                RsaResponse response = new RsaResponse(ExceptionsType.ExceGen, 0, exc.Message, exc.StackTrace, null, null, null);
+                RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace, null, null, null);
                 throw CreateHttpResponseException(System.Net.HttpStatusCode.InternalServerError, response);
             }
         }

@@ -134,7 +134,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 return json_response;
             } catch (RsaException notUsed) {
                 RsaResponse error_response = new RsaResponse(
-                    ExceptionsType.RsaException, 
+                    ExceptionsType.RSA_EXCEPTION, 
                     notUsed.GetError(), 
                     notUsed.Message, 
                     notUsed.GetStackTrace()
@@ -148,7 +148,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 if (db_exc.Errors.Count > 0)
                     native_error = db_exc.Errors[0].NativeError;
 
-                RsaResponse error_response = new RsaResponse(ExceptionsType.DbException, native_error, db_exc.Message, db_exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, db_exc.Message, db_exc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
@@ -158,7 +158,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 throw;
             } 
             catch (Exception exc) {
-                RsaResponse error_response = new RsaResponse(ExceptionsType.Exception, 0, exc.Message, exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
         }
@@ -310,7 +310,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 #endregion
             } catch (RsaException notUsed) {
                 RsaResponse error_response = new RsaResponse(
-                    ExceptionsType.RsaException, 
+                    ExceptionsType.RSA_EXCEPTION, 
                     notUsed.GetError(), 
                     notUsed.Message, notUsed.GetStackTrace()
                 );
@@ -321,7 +321,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 if (db_exc.Errors.Count > 0)
                     native_error = db_exc.Errors[0].NativeError;
 
-                RsaResponse error_response = new RsaResponse(ExceptionsType.DbException, native_error, db_exc.Message, db_exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, db_exc.Message, db_exc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
@@ -331,7 +331,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 throw;
             }
             catch (Exception exc) {
-                RsaResponse error_response = new RsaResponse(ExceptionsType.Exception, 0, exc.Message, exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
         }
@@ -441,7 +441,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 #endregion
             } catch (RsaException notUsed) {
                 RsaResponse error_response = new RsaResponse(
-                    ExceptionsType.RsaException, 
+                    ExceptionsType.RSA_EXCEPTION, 
                     notUsed.GetError(), 
                     notUsed.Message, 
                     notUsed.GetStackTrace()
@@ -453,7 +453,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 if (db_exc.Errors.Count > 0)
                     native_error = db_exc.Errors[0].NativeError;
 
-                RsaResponse error_response = new RsaResponse(ExceptionsType.DbException, native_error, db_exc.Message, db_exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, db_exc.Message, db_exc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
@@ -463,7 +463,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 throw;
             }
             catch (Exception exc) {
-                RsaResponse error_response = new RsaResponse(ExceptionsType.Exception, 0, exc.Message, exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
         }
@@ -577,7 +577,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 #endregion
             } catch (RsaException notUsed) {
                 RsaResponse error_response = new RsaResponse(
-                    ExceptionsType.RsaException, 
+                    ExceptionsType.RSA_EXCEPTION, 
                     notUsed.GetError(), 
                     notUsed.Message, 
                     notUsed.GetStackTrace()
@@ -589,7 +589,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 if (db_exc.Errors.Count > 0)
                     native_error = db_exc.Errors[0].NativeError;
 
-                RsaResponse error_response = new RsaResponse(ExceptionsType.DbException, native_error, db_exc.Message, db_exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, native_error, db_exc.Message, db_exc.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
@@ -599,7 +599,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 throw;
             }
             catch (Exception exc) {
-                RsaResponse error_response = new RsaResponse(ExceptionsType.Exception, 0, exc.Message, exc.StackTrace);
+                RsaResponse error_response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exc.Message, exc.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, error_response);
             }
         }

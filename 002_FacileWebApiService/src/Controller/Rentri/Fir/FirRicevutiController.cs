@@ -138,7 +138,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -148,7 +148,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -158,7 +158,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -292,7 +292,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -302,7 +302,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -354,7 +354,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -364,7 +364,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -438,7 +438,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -448,7 +448,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -491,12 +491,12 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         try
                         {
                             object t = null;
-                            DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.ADD, 
+                            DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.DB_BULK_INS, 
                                 ref fir, ref t, false);
                         }
                         catch (RsaException Excp)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                         }
                         catch (OdbcException ex)
                         {
@@ -505,11 +505,11 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                             {
                                 sqlerr = ex.Errors[0].NativeError;
                             }
-                            ts.ex = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                         }
                         catch (Exception ex)
                         {
-                            ts.ex = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                         }
                         finally
                         {
@@ -528,7 +528,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -538,7 +538,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -548,7 +548,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -595,7 +595,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         object t = null;
                         FirRicevutiDb fir = v;
                         fir.rfi_id = 1 + nextval;
-                        DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.OK,
+                        DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.DB_INSERT,
                             ref fir, ref t, true);
                         nextval = fir.rfi_id;
 
@@ -613,7 +613,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -633,7 +633,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -670,7 +670,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 }
 
                 object t = null;
-                DbUtils.SqlWrite<FirRicevutiDb, object>(FirRicevutiDb.Write, DbMessage.UPD, 
+                DbUtils.SqlWrite<FirRicevutiDb, object>(FirRicevutiDb.Write, DbMessage.DB_UPDATE, 
                     ref fir, ref t, true);
                 if (H.Data == null)
                 {
@@ -683,7 +683,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -693,7 +693,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -703,7 +703,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -747,7 +747,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 }
 
                 object t = null;
-                DbUtils.SqlWrite<FirRicevutiDb, object>(FirRicevutiDb.Write, DbMessage.UPD, 
+                DbUtils.SqlWrite<FirRicevutiDb, object>(FirRicevutiDb.Write, DbMessage.DB_UPDATE, 
                     ref fir, ref t, true);
                 if (H.Data == null)
                 {
@@ -760,7 +760,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -770,7 +770,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -780,7 +780,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -808,7 +808,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     }
 
                     object t = null;
-                    DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.DEL,
+                    DbUtils.SqlWrite<FirRicevutiDb, object>(ref cm, FirRicevutiDb.Write, DbMessage.DB_DELETE,
                         ref fir, ref t, false);
                     cn.Close();                    
                 }
@@ -818,12 +818,12 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 RsaResponse Rsp;
                 if (Excp.ErrorCode == RsaException.CancelErr)
                 {
-                    Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                    Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, Rsp);
                 }
                 else
                 {
-                    Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                    Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
                 }
             }
@@ -834,7 +834,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (HttpResponseException hex)
@@ -844,7 +844,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }
@@ -942,7 +942,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (RsaException Excp)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.ResultWithDescr, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, Excp.GetError(), Excp.Message, Excp.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (OdbcException ex)
@@ -952,7 +952,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 {
                     sqlerr = ex.Errors[0].NativeError;
                 }
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.SqlException, sqlerr, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, sqlerr, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
             catch (CryptographicException cex)
@@ -972,7 +972,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
             }
             catch (Exception ex)
             {
-                RsaResponse Rsp = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                RsaResponse Rsp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, Rsp);
             }
         }

@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException ex)
@@ -69,7 +69,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = ex.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, ex.Message, ex.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ex.Message, ex.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -79,7 +79,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, ex.Message, ex.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException e)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -200,7 +200,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -264,7 +264,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException e)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -285,7 +285,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -353,7 +353,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     }
 
                     // Faccio l'insert
-                    DbUtils.SqlWrite(MovIntegrazioniDb.Write, DbMessage.Insert, ref tipo, ref d);
+                    DbUtils.SqlWrite(MovIntegrazioniDb.Write, DbMessage.DB_INSERT, ref tipo, ref d);
                     id = tipo.mif_id; // aggiorno l'id
                     ret.Data ??= new List<MovIntegrazioniDb>();
                     ret.Data.Add(tipo);
@@ -365,7 +365,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException e)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -376,7 +376,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -386,7 +386,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 }
 
                 // Faccio l'update
-                DbUtils.SqlWrite(MovIntegrazioniDb.Write, DbMessage.Update, ref tipo, ref d);
+                DbUtils.SqlWrite(MovIntegrazioniDb.Write, DbMessage.DB_UPDATE, ref tipo, ref d);
                 ret.Data ??= new List<MovIntegrazioniDb>();
                 ret.Data.Add(tipo);
                 ret.RecordsTotal++;
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException e)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -460,7 +460,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -470,7 +470,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -537,7 +537,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                 // Faccio l'update
                 object? d = null;
-                DbUtils.SqlWrite(ref sql, MovIntegrazioniDb.Write, DbMessage.Update, ref tipo, ref d);
+                DbUtils.SqlWrite(ref sql, MovIntegrazioniDb.Write, DbMessage.DB_UPDATE, ref tipo, ref d);
 
                 ret.Data ??= new List<MovIntegrazioniDb>();
                 ret.Data.Add(tipo);
@@ -549,7 +549,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException e)
             {
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -560,7 +560,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -570,7 +570,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }
@@ -600,17 +600,17 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                 // Faccio la delete
                 object? d = null;
-                DbUtils.SqlWrite(ref sql, MovIntegrazioniDb.Write, DbMessage.Delete, ref tipo, ref d);
+                DbUtils.SqlWrite(ref sql, MovIntegrazioniDb.Write, DbMessage.DB_DELETE, ref tipo, ref d);
             }
             catch (RsaException e)
             {
                 if (e.ErrorCode == RsaException.CancelErr)
                 {
-                    var reEx = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                    var reEx = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                     throw this.CreateHttpResponseException(HttpStatusCode.Forbidden, reEx);
                 }
 
-                var re = new RsaResponse(ExceptionsType.FacileWebApi, e.GetError(), e.Message, e.GetStackTrace());
+                var re = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (OdbcException e)
@@ -621,7 +621,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     errCode = e.Errors[0].NativeError;
                 }
 
-                var re = new RsaResponse(ExceptionsType.Db, errCode, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
             catch (HttpResponseException ex)
@@ -631,7 +631,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                var re = new RsaResponse(ExceptionsType.ASP, 0, e.Message, e.StackTrace);
+                var re = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw this.CreateHttpResponseException(HttpStatusCode.InternalServerError, re);
             }
         }

@@ -146,7 +146,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                             object descriptor = null;
                             // The last argument differs from Put's, where it is true; its effect
                             // is inside SqlWrite.
-                            DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.InsertOrUpdate, ref x, ref descriptor, false);
+                            DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.DB_BULK_INS, ref x, ref descriptor, false);
                         }
                         catch (RsaException e)
                         {
@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         // gives codice 42.
                         x.rcs_codice = 1 + (int)codice;
 
-                        DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.Insert, ref x, ref descriptor);
+                        DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.DB_INSERT, ref x, ref descriptor);
 
 
 
@@ -343,7 +343,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 object descriptor = null;
                 // Unlike the other methods this opens no connection here; SqlWrite is called
                 // without a command and handles the update itself.
-                DbUtils.SqlWrite(RegistroCarScaDb.Write, DbMessage.Update, ref x, ref descriptor, true);
+                DbUtils.SqlWrite(RegistroCarScaDb.Write, DbMessage.DB_UPDATE, ref x, ref descriptor, true);
 
                 if (m.Data == null) m.Data = new System.Collections.Generic.List<RegistroCarScaDb>();
                 m.Data.Add(x);
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                     FacileJson<RegistroCarScaDb> m = new FacileJson<RegistroCarScaDb>();
                     object descriptor = null;
-                    DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.Insert, ref x, ref descriptor);
+                    DbUtils.SqlWrite(ref cmd, RegistroCarScaDb.Write, DbMessage.DB_INSERT, ref x, ref descriptor);
 
                     if (m.Data == null) m.Data = new System.Collections.Generic.List<RegistroCarScaDb>();
                     m.Data.Add(x);

@@ -71,7 +71,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     // then reused to build the corrected copy.
                     reg_car_sca.rcs_rettificato = true;
 
-                    DbUtils.SqlWrite<RegistroCarScaDb,object>(ref db_cmd, RegistroCarScaDb.Write, DbMessage.UpdateWrite, ref reg_car_sca, ref dummy);
+                    DbUtils.SqlWrite<RegistroCarScaDb,object>(ref db_cmd, RegistroCarScaDb.Write, DbMessage.DB_UPDATE, ref reg_car_sca, ref dummy);
 
                     FacileJson<RegistroCarScaDb> result = new FacileJson<RegistroCarScaDb>();
 
@@ -107,7 +107,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     reg_car_sca.rcs_rettifica_anno = v_anno;
                     reg_car_sca.rcs_rettifica_codice = v_rentri_codice;
 
-                    DbUtils.SqlWrite<RegistroCarScaDb, object>(ref db_cmd, RegistroCarScaDb.Write, DbMessage.InsertWrite, ref reg_car_sca, ref dummy);
+                    DbUtils.SqlWrite<RegistroCarScaDb, object>(ref db_cmd, RegistroCarScaDb.Write, DbMessage.DB_INSERT, ref reg_car_sca, ref dummy);
 
                     result.Data.Add(reg_car_sca);
                     result.RecordsTotal++;
@@ -119,7 +119,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException RsaExc)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RsaException, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (OdbcException e)
@@ -129,7 +129,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 int ofex_code = 0;
                 if (e.Errors.Count > 0)
                     ofex_code = e.Errors[0].NativeError;
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.OdbcException, ofex_code, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ofex_code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (HttpResponseException e)
@@ -141,7 +141,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
         }
@@ -192,7 +192,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 }
                 object dummy = null;
 
-                DbUtils.SqlWrite<RegistroCarScaDb,object>(RegistroCarScaDb.Write, DbMessage.UpdateWrite, ref reg_car_sca, ref dummy);
+                DbUtils.SqlWrite<RegistroCarScaDb,object>(RegistroCarScaDb.Write, DbMessage.DB_UPDATE, ref reg_car_sca, ref dummy);
 
                 if (result.Data == null)
                     result.Data = new List<RegistroCarScaDb>();
@@ -203,7 +203,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException RsaExc)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RsaException, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (OdbcException e)
@@ -212,7 +212,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 int ofex_code = 0;
                 if (e.Errors.Count > 0)
                     ofex_code = e.Errors[0].NativeError;
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.OdbcException, ofex_code, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ofex_code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (HttpResponseException e)
@@ -222,7 +222,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
         }
@@ -244,7 +244,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                 object dummy = null;
 
-                DbUtils.SqlWrite<RegistroCarScaDb, object>(RegistroCarScaDb.Write, DbMessage.DeleteWrite, ref reg_car_sca, ref dummy, false);
+                DbUtils.SqlWrite<RegistroCarScaDb, object>(RegistroCarScaDb.Write, DbMessage.DB_DELETE, ref reg_car_sca, ref dummy, false);
             }
             catch (RsaException RsaExc)
             {
@@ -252,12 +252,12 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 // becomes 500.
                 if (RsaExc.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse RsaResCancel = new RsaResponse(ExceptionsType.RsaException, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+                    RsaResponse RsaResCancel = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, RsaResCancel);
                 }
                 else
                 {
-                    RsaResponse RsaRes = new RsaResponse(ExceptionsType.RsaException, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+                    RsaResponse RsaRes = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
                 }
             }
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 int ofex_code = 0;
                 if (e.Errors.Count > 0)
                     ofex_code = e.Errors[0].NativeError;
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.OdbcException, ofex_code, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ofex_code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (HttpResponseException e)
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
         }
@@ -374,7 +374,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException RsaExc)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RsaException, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.RSA_EXCEPTION, RsaExc.GetError(), RsaExc.Message, RsaExc.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (OdbcException e)
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 int ofex_code = 0;
                 if (e.Errors.Count > 0)
                     ofex_code = e.Errors[0].NativeError;
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.OdbcException, ofex_code, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, ofex_code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
             catch (CryptographicException)
@@ -401,7 +401,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse RsaRes = new RsaResponse(ExceptionsType.Generic, 0, e.Message, e.StackTrace);
+                RsaResponse RsaRes = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, RsaRes);
             }
         }

@@ -1384,7 +1384,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 			{
 				// Validation errors are returned as status 500, with their own error code and
 				// message in the body.
-				var rsaResponse = new RsaResponse(ExceptionsType.Odbc, e.GetError(), e.Message, e.GetStackTrace());
+				var rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (OdbcException e)
@@ -1396,7 +1396,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 				{
 					error_code = e.Errors[0].NativeError;
 				}
-				var rsaResponse = new RsaResponse(ExceptionsType.OdbcException, error_code, e.Message, e.StackTrace);
+				var rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error_code, e.Message, e.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 			catch (CryptographicException)
@@ -1416,7 +1416,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 			}
 			catch (Exception e)
 			{
-				var rsaResponse = new RsaResponse(ExceptionsType.Exception, 0, e.Message, e.StackTrace);
+				var rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
 			}
 		}

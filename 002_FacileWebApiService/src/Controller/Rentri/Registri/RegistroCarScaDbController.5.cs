@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (OdbcException e)
@@ -139,7 +139,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 // none.
                 int code = 0;
                 if (e.Errors.Count > 0) code = e.Errors[0].NativeError;
-                RsaResponse rsa = new RsaResponse(ExceptionsType.DB_DRIVER, code, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (CryptographicException)
@@ -161,7 +161,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -414,14 +414,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (OdbcException e)
             {
                 int code = 0;
                 if (e.Errors.Count > 0) code = e.Errors[0].NativeError;
-                RsaResponse rsa = new RsaResponse(ExceptionsType.DB_DRIVER, code, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (CryptographicException)
@@ -439,7 +439,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }
@@ -690,14 +690,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA, ex.GetError(), ex.Message, ex.GetStackTrace());
+                RsaResponse rsa = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (OdbcException e)
             {
                 int code = 0;
                 if (e.Errors.Count > 0) code = e.Errors[0].NativeError;
-                RsaResponse rsa = new RsaResponse(ExceptionsType.DB_DRIVER, code, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, code, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
             catch (CryptographicException)
@@ -715,7 +715,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC, 0, e.Message, e.StackTrace);
+                RsaResponse rsa = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsa);
             }
         }

@@ -216,12 +216,12 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         extra = null;
                         // The register entry is inserted first because its year and progressive
                         // are what the form update below stores as the link.
-                        DbUtils.SqlWrite<RegistroCarScaDb, object>(ref cmd, new WriteDel<RegistroCarScaDb, object>(RegistroCarScaDb.Write), DbMessage.Insert, ref row, ref extra, true, false);
+                        DbUtils.SqlWrite<RegistroCarScaDb, object>(ref cmd, new WriteDel<RegistroCarScaDb, object>(RegistroCarScaDb.Write), DbMessage.DB_INSERT, ref row, ref extra, true, false);
                         fir.fir_anno_rcs = row.rcs_anno;
                         fir.fir_codice_rcs = row.rcs_codice;
                         // This update writes the link from the form to the new entry. The same
                         // command object and its connection are reused for both writes.
-                        DbUtils.SqlWrite<FirCartaceoDb, object>(ref cmd, new WriteDel<FirCartaceoDb, object>(FirCartaceoDb.Write), DbMessage.Update, ref fir, ref extra, true, false);
+                        DbUtils.SqlWrite<FirCartaceoDb, object>(ref cmd, new WriteDel<FirCartaceoDb, object>(FirCartaceoDb.Write), DbMessage.DB_UPDATE, ref fir, ref extra, true, false);
                     }
                     conn.Close();
 
@@ -240,7 +240,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                var rsaResp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException ex)
@@ -252,7 +252,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                var rsaResp = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (CryptographicException)
@@ -275,7 +275,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             catch (Exception ex)
             {
                 // Any other exception becomes a 500 with error code 0 and the original message.
-                var rsaResp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
         }
@@ -412,10 +412,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         extra = null;
                         // The entry is inserted before the form update, which stores the entry's
                         // year and progressive as the link.
-                        DbUtils.SqlWrite<RegistroCarScaDb, object>(ref cmd, new WriteDel<RegistroCarScaDb, object>(RegistroCarScaDb.Write), DbMessage.Insert, ref row, ref extra, true, false);
+                        DbUtils.SqlWrite<RegistroCarScaDb, object>(ref cmd, new WriteDel<RegistroCarScaDb, object>(RegistroCarScaDb.Write), DbMessage.DB_INSERT, ref row, ref extra, true, false);
                         fir.rfi_anno_rcs = row.rcs_anno;
                         fir.rfi_codice_rcs = row.rcs_codice;
-                        DbUtils.SqlWrite<FirRicevutiDb, object>(ref cmd, new WriteDel<FirRicevutiDb, object>(FirRicevutiDb.Write), DbMessage.Update, ref fir, ref extra, true, false);
+                        DbUtils.SqlWrite<FirRicevutiDb, object>(ref cmd, new WriteDel<FirRicevutiDb, object>(FirRicevutiDb.Write), DbMessage.DB_UPDATE, ref fir, ref extra, true, false);
                     }
                     conn.Close();
 
@@ -431,7 +431,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                var rsaResp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException ex)
@@ -441,7 +441,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                var rsaResp = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (CryptographicException)
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var rsaResp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
         }
@@ -522,7 +522,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException ex)
             {
-                var rsaResp = new RsaResponse(ExceptionsType.Rsa, ex.GetError(), ex.Message, ex.GetStackTrace());
+                var rsaResp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, ex.GetError(), ex.Message, ex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (OdbcException ex)
@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     err = ex.Errors[0].NativeError;
                 }
-                var rsaResp = new RsaResponse(ExceptionsType.Odbc, err, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
             catch (CryptographicException)
@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var rsaResp = new RsaResponse(ExceptionsType.Exception, 0, ex.Message, ex.StackTrace);
+                var rsaResp = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResp);
             }
         }

@@ -1901,7 +1901,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             {
                 // Application errors keep their own code and stack trace, and are sent as a 500
                 // with a structured body.
-                var r = new RsaResponse(ExceptionsType.Custom,
+                var r = new RsaResponse(ExceptionsType.RSA_EXCEPTION,
                                               e.GetError(),
                                               e.Message,
                                               e.GetStackTrace(),
@@ -1919,7 +1919,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     erc = e.Errors[0].NativeError;
                 }
-                var r = new RsaResponse(ExceptionsType.Database,
+                var r = new RsaResponse(ExceptionsType.ODBC_EXCEPTION,
                                         erc,
                                         e.Message,
                                         e.StackTrace,
@@ -1949,7 +1949,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             catch (Exception e)
             {
                 // Any other failure becomes a 500 with a generic type and error code 0.
-                var r = new RsaResponse(ExceptionsType.Generic,
+                var r = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION,
                                         0,
                                         e.Message,
                                         e.StackTrace,

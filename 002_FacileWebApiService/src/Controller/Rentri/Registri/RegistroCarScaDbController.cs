@@ -28,7 +28,7 @@ using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller.Rentri.Registri
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     public partial class RegistroCarScaDbController : RsaApiController
     {
         private const float Xoffset = 0;
@@ -95,7 +95,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     errcode = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsr = new RsaResponse(ExceptionsType.Odbc, errcode, oe.Message, oe.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, oe.Message, oe.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
 
@@ -289,7 +289,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     errcode = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsr = new RsaResponse(ExceptionsType.Odbc, errcode, oe.Message, oe.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, oe.Message, oe.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
 
@@ -448,7 +448,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     errcode = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsr = new RsaResponse(ExceptionsType.Odbc, errcode, oe.Message, oe.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, oe.Message, oe.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -508,7 +508,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 {
                     errcode = oe.Errors[0].NativeError;
                 }
-                RsaResponse rsr = new RsaResponse(ExceptionsType.Odbc, errcode, oe.Message, oe.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errcode, oe.Message, oe.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }

@@ -71,13 +71,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -87,7 +87,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -162,13 +162,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -178,7 +178,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -213,13 +213,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -229,7 +229,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -275,7 +275,7 @@ try
      if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Registro non indicato");
      continue;
     }
-    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.Write, ref rcr, ref result, true);
+    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
     rcr_codice = rcr.rcr_codice;
     if (lstrspost.Data == null)
      lstrspost.Data = new List<RegistroCronologicoDb>();
@@ -289,13 +289,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -305,7 +305,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -334,7 +334,7 @@ try
  if (string.IsNullOrWhiteSpace(rcr.rcr_registro))
   throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Registro non indicato");
  object result = null;
- DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.Update, ref rcr, ref result, true);
+ DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
  if (rspost.Data == null) rspost.Data = new List<RegistroCronologicoDb>();
  rspost.Data.Add(rcr);
  rspost.RecordsTotal++;
@@ -342,13 +342,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -358,7 +358,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -392,7 +392,7 @@ try
  if (string.IsNullOrWhiteSpace(rcr.rcr_registro))
   throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Registro non indicato");
  object result = null;
- DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.Update, ref rcr, ref result, true);
+ DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
  if (rspost.Data == null) rspost.Data = new List<RegistroCronologicoDb>();
  rspost.Data.Add(rcr);
  rspost.RecordsTotal++;
@@ -400,13 +400,13 @@ try
 }
 catch (RsaException e)
 {
- var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -416,7 +416,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -433,23 +433,23 @@ try
  if (!RegistroCronologicoDb.Search(ref cmd, codice, ref rcr, false))
   throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
  object result = null;
- DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.Delete, ref rcr, ref result, false);
+ DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.DB_DELETE, ref rcr, ref result, false);
 }
 catch (RsaException e)
 {
  RsaResponse json;
  if (e.ErrorCode == RsaException.CancelErr)
  {
-  json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+  json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
   throw CreateHttpResponseException(HttpStatusCode.Forbidden, json);
  }
- json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+ json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (OdbcException e)
 {
  var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
- var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 catch (HttpResponseException e)
@@ -459,7 +459,7 @@ catch (HttpResponseException e)
 }
 catch (Exception e)
 {
- var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+ var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
  throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
 }
 }
@@ -921,7 +921,7 @@ catch (Exception e)
            rcr.rcr_stato = 0; // SALVATO
            rcr.rcr_digest = digest;
            object result = null;
-           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.Write, ref rcr, ref result, false);
+           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, false);
            
            // Chiude la connessione e restituisce il risultato
            connection.Close();
@@ -934,13 +934,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (CryptographicException)
@@ -958,7 +958,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }
@@ -1060,7 +1060,7 @@ catch (Exception e)
           rcr.rcr_stato = 1;
           rcr.rcr_transaction_id = obj.StringOf("transazione_id");
           object result = null;
-          DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.Update, ref rcr, ref result, true);
+          DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
           if (json.Data == null) json.Data = new List<RegistroCronologicoDb>();
           json.Data.Add(rcr);
           json.RecordsTotal = 1;
@@ -1068,13 +1068,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (HttpResponseException e)
@@ -1084,7 +1084,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }
@@ -1185,7 +1185,7 @@ catch (Exception e)
           else
            rcr.rcr_stato = 2; // VALIDATO
           object result = null;
-          DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.Update, ref rcr, ref result, true);
+          DbUtils.SqlWrite(RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
           
           // Restituisce il risultato
           var json = new FacileJson<RegistroCronologicoDb>();
@@ -1196,13 +1196,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (HttpResponseException e)
@@ -1212,7 +1212,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }
@@ -1261,13 +1261,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (HttpResponseException e)
@@ -1277,7 +1277,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }
@@ -1322,13 +1322,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (HttpResponseException e)
@@ -1338,7 +1338,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }
@@ -1492,7 +1492,7 @@ catch (Exception e)
            // 4. Aggiorna lo stato del registro
            rcr.rcr_stato = (int)RegStatus.ToConservation;
            object result2 = null;
-           DbUtils.SqlWrite(ref cmd,RegistroCronologicoDb.Write, DbMessage.Update, ref rcr, ref result2, true);
+           DbUtils.SqlWrite(ref cmd,RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result2, true);
            var json = new FacileJson<RegistroCronologicoDb>();
            if (json.Data == null) json.Data = new List<RegistroCronologicoDb>();
            json.Data.Add(rcr);
@@ -1503,13 +1503,13 @@ catch (Exception e)
          }
          catch (RsaException e)
          {
-          var json = new RsaResponse(ExceptionsType.RSA, e.GetError(), e.Message, e.GetStackTrace());
+          var json = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (OdbcException e)
          {
           var i = 0; if (e.Errors.Count > 0) i = e.Errors[0].NativeError;
-          var json = new RsaResponse(ExceptionsType.DbError, i, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, i, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
          catch (HttpResponseException e)
@@ -1519,7 +1519,7 @@ catch (Exception e)
          }
          catch (Exception e)
          {
-          var json = new RsaResponse(ExceptionsType.OtherError, 0, e.Message, e.StackTrace);
+          var json = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
           throw CreateHttpResponseException(HttpStatusCode.InternalServerError, json);
          }
         }

@@ -157,7 +157,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
 
             catch (RsaException rsaException)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace());
+                var rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcException)
@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
                     odbcCode = odbcException.Errors[0].NativeError;
                 }
 
-                var rsaResponse = new RsaResponse(ExceptionsType.OdbcException, odbcCode, odbcException.Message, odbcException.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcCode, odbcException.Message, odbcException.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (CryptographicException cryptographicException)
@@ -188,7 +188,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
             }
             catch (Exception ex)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
 
@@ -333,7 +333,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
 
             catch (RsaException rsaException)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.RsaException, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace());
+                var rsaResponse = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaException.GetError(), rsaException.Message, rsaException.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (OdbcException odbcException)
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
                     odbcCode = odbcException.Errors[0].NativeError;
                 }
 
-                var rsaResponse = new RsaResponse(ExceptionsType.OdbcException, odbcCode, odbcException.Message, odbcException.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, odbcCode, odbcException.Message, odbcException.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
             catch (CryptographicException cryptographicException)
@@ -364,7 +364,7 @@ namespace FacileWebApiService.Controller.Rentri.Vidimazione
             }
             catch (Exception ex)
             {
-                var rsaResponse = new RsaResponse(ExceptionsType.GenericException, 0, ex.Message, ex.StackTrace);
+                var rsaResponse = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaResponse);
             }
 

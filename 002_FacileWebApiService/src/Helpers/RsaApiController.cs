@@ -11,13 +11,13 @@ namespace FacileWebApiService.Helpers
     /// <summary>
     /// Base class for all EVREREN api controllers.
     /// </summary>
-    public class EvrerenApiController : ApiController
+    public class RsaApiController : ApiController
     {
 
         /// <summary>
         /// Logger tagged with this controller type as its source context.
         /// </summary>
-        private static readonly ILogger Log = Serilog.Log.ForContext<EvrerenApiController>();
+        private static readonly ILogger Log = Serilog.Log.ForContext<RsaApiController>();
         /// <summary>
         /// Logs the error and builds the exception for the caller to throw; it never throws itself.
         /// </summary>

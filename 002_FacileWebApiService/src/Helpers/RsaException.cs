@@ -1,0 +1,403 @@
+using System;
+
+namespace FacileWebApiService.Helpers
+{
+    /// <summary>
+    /// Application error raised by models and controllers: a user message plus an int code
+    /// (one of the <c>XxxErr</c> constants), optionally with the place it was raised.
+    /// Controllers turn it into an <c>RsaResponse</c> (RSA_EXCEPTION) with an HTTP 500.
+    /// </summary>
+    public class RsaException : Exception
+    {
+        /// <summary>Error code given by the thrower (an <c>XxxErr</c> constant, 0 if none).</summary>
+        public int ErrorCode { get; }
+        /// <summary>Source line/position number given by the thrower (0 if none).</summary>
+        public int Line { get; }
+        /// <summary>Source file given by the thrower (empty if none).</summary>
+        public string FileName { get; }
+        /// <summary>Method name given by the thrower (empty if none).</summary>
+        public string MethodName { get; }
+
+        public RsaException(string message) : this(message, 0) { }
+
+        public RsaException(string message, int errorCode) : this(message, errorCode, 0) { }
+
+        public RsaException(string message, int errorCode, int line) : this(message, errorCode, line, "", "") { }
+
+        public RsaException(string message, int errorCode, int line, string fileName, string methodName)
+            : base(message)
+        {
+            ErrorCode = errorCode;
+            Line = line;
+            FileName = fileName ?? "";
+            MethodName = methodName ?? "";
+        }
+
+        /// <summary>The error code (same as <see cref="ErrorCode"/>).</summary>
+        public int GetError() => ErrorCode;
+
+        /// <summary>The stack trace, or an empty string when the exception was never thrown.</summary>
+        public string GetStackTrace() => StackTrace ?? "";
+
+        // Messages (Italian, shown to the user; callers often append details).
+        public const string AgentiMsg = "Agente inesistente";
+        public const string AnnoEnasarcoMsg = "Anno Enasarco non coerente con il codice IVA";
+        public const string AnnoMovimentoMsg = "Anno del movimento da rettificare mancante";
+        public const string AnnotazioniMsg = "Annotazioni mancanti";
+        public const string ArtDuplicateMsg = "Codice articolo mancante";
+        public const string ArticoloMsg = "Articolo inesistente";
+        public const string ArticoloRegaloMsg = "Articolo regalo inesistente";
+        public const string ArticoloStandardMsg = "L'articolo non è un articolo standard";
+        public const string ArticoloVariantiMsg = "L'articolo non è un articolo a varianti";
+        public const string AttivitaMsg = "Attività inesistente";
+        public const string BancheMsg = "Banca inesistente";
+        public const string BlocchiFirMsg = "Blocco formulari inesistente o non valido";
+        public const string BoxMsg = "Box inesistente";
+        public const string CambioCliMsg = "Impossibile cambiare il cliente: il documento ha scadenze pagate";
+        public const string CambioDstMsg = "Impossibile cambiare la destinazione: il documento ha scadenze pagate";
+        public const string CampoObbligatorioMsg = "Campo obbligatorio mancante";
+        public const string CancelMsg = "Impossibile cancellare: il record è utilizzato";
+        public const string CapoAreaMsg = "Capo area inesistente";
+        public const string CaratteristichePericoloMsg = "Caratteristica di pericolo inesistente";
+        public const string CaricoMsg = "Carico inesistente";
+        public const string CatEcoMsg = "Categoria economica inesistente";
+        public const string CauCarForMsg = "Causale non valida per il carico da fornitore";
+        public const string CauContMsg = "Causale contabile inesistente";
+        public const string CauIncMsg = "Causale contabile degli incassi inesistente";
+        public const string CauMsg = "Causale non valida";
+        public const string CauPagMsg = "Causale contabile dei pagamenti inesistente";
+        public const string CaucontIvalMsg = "La causale prevede l'IVA: indicare almeno un codice IVA";
+        public const string CaucontNoIvalMsg = "La causale non prevede l'IVA: codici IVA non ammessi";
+        public const string CaucontRelMsg = "Relazione della causale contabile non valida";
+        public const string CaumagaMsg = "Causale di magazzino inesistente";
+        public const string CausaleRespingimentoMsg = "Causale di respingimento inesistente";
+        public const string CausaliOperazioniMsg = "Causale operazione inesistente";
+        public const string CenCostoMsg = "Centro di costo inesistente";
+        public const string ChilkatInvalidMsg = "Licenza Chilkat non valida";
+        public const string CliAlboMsg = "Numero di iscrizione all'albo gestori ambientali mancante";
+        public const string CliAutorizzazioneMsg = "Numero di autorizzazione mancante";
+        public const string CliCodfisMsg = "Codice fiscale del cliente mancante";
+        public const string CliIndirizzoMsg = "Indirizzo del cliente mancante";
+        public const string ClientiMsg = "Cliente inesistente";
+        public const string CodProdNazMsg = "Codice produttore nazionale fuori limite";
+        public const string CodProduttoreMsg = "Codice produttore fuori limite";
+        public const string CodeEerMsg = "Codice EER mancante";
+        public const string CodeStfMsg = "Codice stato fisico mancante";
+        public const string CodfisMissedMsg = "Codice fiscale mancante";
+        public const string CodiciEerMsg = "Codice EER inesistente";
+        public const string CodivaMsg = "Codice IVA mancante";
+        public const string ColoreMsg = "Colore inesistente";
+        public const string CommessaMsg = "Commessa inesistente";
+        public const string ComuniIstatMsg = "Codice ISTAT del comune mancante";
+        public const string ComuniMsg = "Comune inesistente";
+        public const string ContenutoMsg = "Contenuto mancante";
+        public const string ContoMsg = "Conto inesistente";
+        public const string ConversioneJsonMsg = "Errore nella conversione JSON";
+        public const string DataFineTrasportoMsg = "Data di fine trasporto mancante";
+        public const string DataInizioMaggioreDataFineMsg = "La data di inizio è successiva alla data di fine";
+        public const string DataInizioTrasportoMsg = "Data di inizio trasporto mancante";
+        public const string DataPagIngMsg = "Data di pagamento mancante";
+        public const string DateStartMsg = "Data di inizio non consecutiva al periodo precedente";
+        public const string DeletedMsg = "Record cancellato da un altro utente";
+        public const string DepositoMsg = "Deposito inesistente";
+        public const string DescNullMsg = "Descrizione mancante";
+        public const string DescrizioneEerMsg = "Descrizione del codice EER mancante";
+        public const string DescrizioniMsg = "Descrizione inesistente";
+        public const string DestinMsg = "Destinazione inesistente";
+        public const string DestinatarioMsg = "Destinatario mancante";
+        public const string DigitheraLoginMsg = "Errore di accesso a Digithera";
+        public const string DigitheraUploadInvoiceMsg = "Errore nell'invio della fattura a Digithera";
+        public const string DocLockedMsg = "Documento bloccato";
+        public const string DocumentoMsg = "Documento inesistente";
+        public const string DuplicateMsg = "Codice già presente";
+        public const string EndpointMsg = "Endpoint inesistente";
+        public const string EsiInsufficienteMsg = "Esistenza insufficiente";
+        public const string ForGiroMsg = "Fornitore di giroconto inesistente";
+        public const string FornitoriMsg = "Fornitore inesistente";
+        public const string ImgDisallineateMsg = "Immagini disallineate";
+        public const string ImpoMasCliMsg = "Mastro clienti non impostato";
+        public const string ImpoMasForMsg = "Mastro fornitori non impostato";
+        public const string ImpoMasUgualeMsg = "Mastro clienti e mastro fornitori coincidono";
+        public const string IntermediarioMsg = "Intermediario mancante";
+        public const string InvalidAnnoMsg = "Anno del documento diverso dall'anno di esercizio";
+        public const string InvalidDataEmissioneMsg = "Data di emissione non valida";
+        public const string InvalidDataMsg = "Data non valida";
+        public const string InvalidDepositoMsg = "Deposito mancante - ";
+        public const string InvalidDocStatusMsg = "Stato del documento non valido";
+        public const string InvalidPathMsg = "Percorso del programma non valido";
+        public const string InvalidRegistroMsg = "Registro non valido";
+        public const string InvalidTipoDocMsg = "Tipo documento non valido";
+        public const string InvalidWeightMsg = "Peso non valido";
+        public const string IvaBolliMsg = "Codice IVA dei bolli non valido";
+        public const string IvaBolliRibaMsg = "Codice IVA dei bolli sulle RiBa non impostato";
+        public const string IvaBolliTratteMsg = "Codice IVA dei bolli sulle tratte non impostato";
+        public const string IvaEsenteMsg = "Codice IVA esente non impostato";
+        public const string IvaZeroMsg = "Codice IVA mancante sulla riga";
+        public const string LicenzeMsg = "Licenza inesistente";
+        public const string ListiniMsg = "Listino inesistente";
+        public const string LottoMsg = "Lotto inesistente";
+        public const string LuogoProduzioneMsg = "Luogo di produzione mancante";
+        public const string MasclfoMsg = "Conto non ammesso nel mastro clienti/fornitori";
+        public const string MastroMsg = "Mastro inesistente";
+        public const string MaterialeMsg = "Materiale inesistente";
+        public const string MaterialiDescMsg = "Descrizione del materiale mancante";
+        public const string MaterialiMsg = "Materiale mancante";
+        public const string MatricolaMsg = "Matricola inesistente";
+        public const string MaxUsersMsg = "Raggiunto il numero massimo di utenti della licenza";
+        public const string MethodNotAllowedMsg = "Operazione non consentita";
+        public const string MisuraMsg = "Misura inesistente";
+        public const string MixedMsg = "Righe con e senza IVA inclusa nello stesso documento";
+        public const string ModifiedMsg = "Record modificato da un altro utente";
+        public const string NatureMsg = "Natura inesistente";
+        public const string NazDocMsg = "Nazione del documento inesistente";
+        public const string NazioniAlfa2Msg = "Codice alfa-2 della nazione mancante";
+        public const string NazioniMsg = "Nazione inesistente";
+        public const string NessunPrelievoMsg = "Nessun prelievo da elaborare";
+        public const string NoIvaMsg = "La causale non deve prevedere l'IVA";
+        public const string NoRivMsg = "La causale non deve prevedere il rivenditore";
+        public const string NoTagliaMsg = "Pagamento inesistente";
+        public const string NotFoundMsg = "Record non trovato";
+        public const string NullValueMsg = "Valore nullo non ammesso";
+        public const string NumAutorizzazioneMsg = "Numero di autorizzazione mancante";
+        public const string NumeroFirMsg = "Numero del formulario mancante";
+        public const string NumeroMovimentoMsg = "Numero del movimento da rettificare mancante";
+        public const string OperatoreMsg = "Operatore inesistente";
+        public const string OperazioneRecuperoMsg = "Operazione di recupero mancante";
+        public const string OperazioniRecuperoMsg = "Operazione di recupero inesistente";
+        public const string PNotaMsg = "Riga di prima nota inesistente";
+        public const string PagamentiMsg = "Pagamento inesistente";
+        public const string PaniereMsg = "Paniere non valido";
+        public const string ParameterTypeMsg = "Tipo di parametro non gestito";
+        public const string PartitaInvalidMsg = "Partita non valida";
+        public const string PartitaMissedMsg = "Partita mancante";
+        public const string PreSaveCheckMsg = "Controlli prima del salvataggio non superati";
+        public const string PrefissoNazioneMsg = "Prefisso nazione non valido";
+        public const string ProduttoreMsg = "Produttore mancante";
+        public const string PromozioneMsg = "Promozione inesistente";
+        public const string ProvenienzaMsg = "Provenienza inesistente";
+        public const string QuantitaMsg = "Quantità non valida";
+        public const string RaeeMsg = "Categoria RAEE inesistente";
+        public const string RegistroCarScaMsg = "Registro di carico e scarico inesistente";
+        public const string RegistroChiusoMsg = "Registro chiuso";
+        public const string RegistroLocaleMsg = "Registro ad uso locale";
+        public const string RegistroProgressivoMsg = "Progressivo RENTRI del movimento mancante";
+        public const string Registro_1Msg = "La causale non è del registro 1";
+        public const string RelCliMsg = "La causale non è relativa ai clienti";
+        public const string RelForMsg = "La causale non è relativa ai fornitori";
+        public const string RelazMsg = "Relazione della causale non valida";
+        public const string ReservedWordsMsg = "La ricerca contiene parole riservate";
+        public const string RiclassifMsg = "Riclassificazione inesistente";
+        public const string RiferimentiOperazioniMsg = "Riferimenti alle operazioni mancanti";
+        public const string RipartizioneMsg = "Il totale della ripartizione non corrisponde";
+        public const string RivenditoriMsg = "Rivenditore inesistente";
+        public const string RowsEmptyMsg = "Righe mancanti";
+        public const string SendMailMsg = "Errore nell'invio della mail";
+        public const string SezioneMsg = "Sezione inesistente";
+        public const string SmtpPasswordInvalidMsg = "Password SMTP non impostata";
+        public const string SmtpPortInvalidMsg = "Porta SMTP non impostata";
+        public const string SmtpServerInvalidMsg = "Server SMTP non impostato";
+        public const string SmtpUserInvalidMsg = "Utente SMTP non impostato";
+        public const string SotconMsg = "Sottoconto inesistente";
+        public const string StatoFisicoMsg = "Stato fisico inesistente";
+        public const string StatusMsg = "Stato del documento non modificabile";
+        public const string TassonomiaMsg = "Tassonomia inesistente";
+        public const string TaxonsMsg = "Categoria padre inesistente";
+        public const string TaxonsParentMsg = "Tassonomia e categoria padre mancanti";
+        public const string TemplateFileNotFoundMsg = "File del modello non trovato";
+        public const string TemplateRegistroMsg = "Modello del registro non trovato";
+        public const string TicketsRestaurantMsg = "Ticket restaurant inesistente";
+        public const string TipoAutorizzazioneMsg = "Tipo di autorizzazione inesistente";
+        public const string TipoRespingimentoMsg = "Tipo di respingimento inesistente";
+        public const string TipoTrasportoTransfrontalieroMsg = "Tipo di trasporto transfrontaliero mancante";
+        public const string ToListInvalidMsg = "Destinatari della mail mancanti";
+        public const string TrasportatoreMsg = "Trasportatore mancante";
+        public const string TrasportiTransfontalieriMsg = "Trasporto transfrontaliero inesistente";
+        public const string TroppiMsg = "Troppi codici IVA nel documento";
+        public const string UmMsg = "Unità di misura mancante";
+        public const string UserGroupsMsg = "Gruppo utenti inesistente";
+        public const string VarTerminiMsg = "Termine di variante inesistente";
+        public const string VariantiTypeMsg = "Tipo variante inesistente";
+        public const string VetAlboMsg = "Numero di iscrizione all'albo del trasportatore mancante";
+        public const string VettoriMsg = "Vettore inesistente";
+        public const string XmlInvalidMsg = "XML non valido";
+        public const string ZoneMsg = "Zona inesistente";
+
+        // Error codes, one distinct value each, numbered in alphabetical order.
+        public const int AgentiErr = 1000;
+        public const int AnnoEnasarcoErr = 1001;
+        public const int AnnoMovimentoErr = 1002;
+        public const int AnnotazioniErr = 1003;
+        public const int ArticoloErr = 1004;
+        public const int ArticoloRegaloErr = 1005;
+        public const int ArticoloStandardErr = 1006;
+        public const int ArticoloVariantiErr = 1007;
+        public const int AttivitaErr = 1008;
+        public const int BancheErr = 1009;
+        public const int BlocchiFirErr = 1010;
+        public const int BoxErr = 1011;
+        public const int CambioCliErr = 1012;
+        public const int CambioDstErr = 1013;
+        public const int CampoObbligatorioErr = 1014;
+        public const int CancelErr = 1015;
+        public const int CapoAreaErr = 1016;
+        public const int CaratteristichePericoloErr = 1017;
+        public const int CaricoErr = 1018;
+        public const int CatEcoErr = 1019;
+        public const int CauCarForErr = 1020;
+        public const int CauContErr = 1021;
+        public const int CauErr = 1022;
+        public const int CauIncErr = 1023;
+        public const int CauPagErr = 1024;
+        public const int CaucontIvaErr = 1025;
+        public const int CaucontNoIvaErr = 1026;
+        public const int CaucontRelErr = 1027;
+        public const int CaumagaErr = 1028;
+        public const int CausaleRespingimentoErr = 1029;
+        public const int CausaliOperazioniErr = 1030;
+        public const int CenCostoErr = 1031;
+        public const int ChilkatInvalidErr = 1032;
+        public const int CliAlboErr = 1033;
+        public const int CliCodfisErr = 1034;
+        public const int CliIndirizzoErr = 1035;
+        public const int ClientiErr = 1036;
+        public const int CodProdNazErr = 1037;
+        public const int CodProduttoreErr = 1038;
+        public const int CodeEerErr = 1039;
+        public const int CodeStfErr = 1040;
+        public const int CodfisMissedErr = 1041;
+        public const int CodiciEerErr = 1042;
+        public const int CodivaErr = 1043;
+        public const int ColoreErr = 1044;
+        public const int CommessaErr = 1045;
+        public const int ComuniErr = 1046;
+        public const int ComuniIstatErr = 1047;
+        public const int ContenutoErr = 1048;
+        public const int ContoErr = 1049;
+        public const int ConversioneJsonErr = 1050;
+        public const int DataFineTrasportoErr = 1051;
+        public const int DataInizioMaggioreDataFineErr = 1052;
+        public const int DataInizioTrasportoErr = 1053;
+        public const int DataPagInErr = 1054;
+        public const int DateStartErr = 1055;
+        public const int DeletedErr = 1056;
+        public const int DepositoErr = 1057;
+        public const int DescNullErr = 1058;
+        public const int DescrizioneEerErr = 1059;
+        public const int DescrizioniErr = 1060;
+        public const int DestinErr = 1061;
+        public const int DestinatarioErr = 1062;
+        public const int DigitheraLoginErr = 1063;
+        public const int DigitheraUploadInvoiceErr = 1064;
+        public const int DocLockedErr = 1065;
+        public const int DocumentoErr = 1066;
+        public const int DuplicateErr = 1067;
+        public const int EndpointErr = 1068;
+        public const int ForGiroErr = 1069;
+        public const int FornitoriErr = 1070;
+        public const int ImgDisallineateErr = 1071;
+        public const int ImpoMasCliErr = 1072;
+        public const int ImpoMasForErr = 1073;
+        public const int ImpoMasUgualeErr = 1074;
+        public const int IncassiErr = 1075;
+        public const int IntermediarioErr = 1076;
+        public const int InvalidAnnoErr = 1077;
+        public const int InvalidDataEmissioneErr = 1078;
+        public const int InvalidDataErr = 1079;
+        public const int InvalidDepositoErr = 1080;
+        public const int InvalidDocStatusErr = 1081;
+        public const int InvalidPortErr = 1082;
+        public const int InvalidRegistroErr = 1083;
+        public const int InvalidTipoDocErr = 1084;
+        public const int InvalidWeightErr = 1085;
+        public const int IvaBolliErr = 1086;
+        public const int IvaBolliRibaErr = 1087;
+        public const int IvaBolliTratteErr = 1088;
+        public const int IvaEsenteErr = 1089;
+        public const int IvaZeroErr = 1090;
+        public const int LicenzeErr = 1091;
+        public const int ListiniErr = 1092;
+        public const int LottoErr = 1093;
+        public const int LuogoProduzioneErr = 1094;
+        public const int MasclfoErr = 1095;
+        public const int MastroErr = 1096;
+        public const int MaterialeErr = 1097;
+        public const int MaterialiDescErr = 1098;
+        public const int MaterialiErr = 1099;
+        public const int MatricolaErr = 1100;
+        public const int MaxUsersErr = 1101;
+        public const int MisuraErr = 1102;
+        public const int MixedErr = 1103;
+        public const int ModifiedErr = 1104;
+        public const int NatureErr = 1105;
+        public const int NazDocErr = 1106;
+        public const int NazioniAlfa2Err = 1107;
+        public const int NazioniErr = 1108;
+        public const int NessunPrelievoErr = 1109;
+        public const int NoIvaErr = 1110;
+        public const int NoRivErr = 1111;
+        public const int NotFoundErr = 1112;
+        public const int NullValueErr = 1113;
+        public const int NumAutorizzazioneErr = 1114;
+        public const int NumeroFirErr = 1115;
+        public const int NumeroMovimentoErr = 1116;
+        public const int OperatoreErr = 1117;
+        public const int OperazioneRecuperoErr = 1118;
+        public const int OperazioniRecuperoErr = 1119;
+        public const int PNotaErr = 1120;
+        public const int PagamentiErr = 1121;
+        public const int PaniereErr = 1122;
+        public const int PartitaInvalidErr = 1123;
+        public const int PartitaMissedErr = 1124;
+        public const int PreSaveCheckErr = 1125;
+        public const int PrefissoNazioneErr = 1126;
+        public const int ProduttoreErr = 1127;
+        public const int PromozioneErr = 1128;
+        public const int ProvenienzaErr = 1129;
+        public const int QuantitaErr = 1130;
+        public const int RaeeErr = 1131;
+        public const int RegistroCarScaErr = 1132;
+        public const int RegistroChiusoErr = 1133;
+        public const int RegistroLocaleErr = 1134;
+        public const int RegistroProgressivoErr = 1135;
+        public const int Registro_1Err = 1136;
+        public const int RelCliErr = 1137;
+        public const int RelForErr = 1138;
+        public const int RelazErr = 1139;
+        public const int ReservedWordsErr = 1140;
+        public const int RiclassifErr = 1141;
+        public const int RiferimentiOperazioniErr = 1142;
+        public const int RipartizioneErr = 1143;
+        public const int RivenditoriErr = 1144;
+        public const int RowsEmptyErr = 1145;
+        public const int SendMailErr = 1146;
+        public const int SezioneErr = 1147;
+        public const int SmtpPasswordInvalidErr = 1148;
+        public const int SmtpPortInvalidErr = 1149;
+        public const int SmtpServerInvalidErr = 1150;
+        public const int SmtpUserInvalidErr = 1151;
+        public const int SotconErr = 1152;
+        public const int StatoFisicoErr = 1153;
+        public const int StatusErr = 1154;
+        public const int TassonomiaErr = 1155;
+        public const int TaxonsErr = 1156;
+        public const int TaxonsParentErr = 1157;
+        public const int TemplateFileNotFoundErr = 1158;
+        public const int TemplateRegistroErr = 1159;
+        public const int TicketsRestaurantErr = 1160;
+        public const int TipoAutorizzazioneErr = 1161;
+        public const int TipoRespingimentoErr = 1162;
+        public const int TipoTrasportoTransfrontalieroErr = 1163;
+        public const int ToListInvalidErr = 1164;
+        public const int TrasportatoreErr = 1165;
+        public const int TrasportiTransfontalieriErr = 1166;
+        public const int TroppiErr = 1167;
+        public const int UmErr = 1168;
+        public const int UserGroupsErr = 1169;
+        public const int VarTerminiErr = 1170;
+        public const int VariantiTypeErr = 1171;
+        public const int VetAlboErr = 1172;
+        public const int VettoriErr = 1173;
+        public const int XmlInvalidErr = 1174;
+        public const int ZoneErr = 1175;
+    }
+}
