@@ -200,7 +200,7 @@ namespace FacileWebApiService.Helpers
 
         public ResponseHttpError error { get; set; }
         
-        public RsaResponse evreren_response { get; set; }
+        public RsaResponse rsa_response { get; set; }
     }
 
     /// <summary>
@@ -261,11 +261,11 @@ namespace FacileWebApiService.Helpers
                     {
                         // The same error body is parsed both as RsaResponse and as
                         // ResponseHttpError, because the server may send either shape.
-                        response.evreren_response = System.Text.Json.JsonSerializer.Deserialize<RsaResponse>(json);
+                        response.rsa_response = System.Text.Json.JsonSerializer.Deserialize<RsaResponse>(json);
                     }
                     catch (System.Text.Json.JsonException)
                     {
-                        response.evreren_response = null;
+                        response.rsa_response = null;
                     }
 
                     try
