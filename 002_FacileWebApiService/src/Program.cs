@@ -5,6 +5,11 @@ namespace FacileWebApiService
     static class Program
     {
         /// <summary>
+        /// Company settings as last read (DbUtils.GetImpoOptions).
+        /// </summary>
+        public static Models.DitteDb facile_db_impo;
+
+        /// <summary>
         /// Punto di ingresso principale dell'applicazione.
         /// </summary>
         static void Main()

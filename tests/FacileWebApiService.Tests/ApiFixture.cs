@@ -36,7 +36,7 @@ namespace FacileWebApiService.Tests
             using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
             {
                 conn.Open();
-                string dir = Path.Combine(Path.GetDirectoryName(typeof(ApiFixture).Assembly.Location), "db");
+                string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db");
                 foreach (string file in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
                     Exec(conn, File.ReadAllText(file));
                 Exec(conn, "INSERT INTO admin.ditte (dit_codice, dit_anno) VALUES (1, " + DateTime.Today.Year + ")");

@@ -18,7 +18,6 @@ namespace FacileWebApiService.Helpers
     public static partial class DbUtils
     {
         private static Startup _startup;
-        private static DitteDb _impo;
         private static readonly object _lock = new object();
 
         /// <summary>
@@ -26,7 +25,7 @@ namespace FacileWebApiService.Helpers
         /// </summary>
         public static string GetProgramPath()
         {
-            return Path.GetDirectoryName(typeof(DbUtils).Assembly.Location);
+            return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         /// <summary>
@@ -47,28 +46,21 @@ namespace FacileWebApiService.Helpers
         /// </summary>
         public static DitteDb GetImpoOptions()
         {
-            lock (_lock)
-            {
-                if (_impo != null)
-                    return _impo;
-            }
+            if (Program.facile_db_impo != null)
+                return Program.facile_db_impo;
             var impo = new DitteDb();
             using (var conn = new OdbcConnection(GetConnectionString()))
             {
                 conn.Open();
                 var cmd = new OdbcCommand(QueryAdapt("SELECT * FROM admin.ditte WHERE dit_codice = ?", 1), conn);
                 cmd.Parameters.Add("@codice", OdbcType.Int).Value = GetStartupOptions().Ditta;
-                using (var reader = cmd.ExecuteReader())
-                {
-                    if (!reader.Read())
-                        throw new RsaException(RsaException.NotFoundMsg + " (ditta " + GetStartupOptions().Ditta + ")", RsaException.NotFoundErr);
-                    SqlRead(ref reader, ref impo);
-                }
+                OdbcDataReader reader = cmd.ExecuteReader();
+                if (!reader.Read())
+                    throw new RsaException(RsaException.NotFoundMsg + " (ditta " + GetStartupOptions().Ditta + ")", RsaException.NotFoundErr);
+                SqlRead(ref reader, ref impo);
+                reader.Close();
             }
-            lock (_lock)
-            {
-                _impo = impo;
-            }
+            Program.facile_db_impo = impo;
             return impo;
         }
 
