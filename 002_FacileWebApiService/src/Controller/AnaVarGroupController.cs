@@ -1,5 +1,4 @@
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Interface;
 using FacileWebApiService.Models;
 
 using Serilog;
@@ -79,7 +78,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using var conn = new OdbcConnection(DbUtils.GetConnectionString(CnnType.Application, false));
+                using var conn = new OdbcConnection(DbUtils.GetConnectionString(0, false));
                 conn.Open();
                 var cmd = new OdbcCommand { Connection = conn };
 

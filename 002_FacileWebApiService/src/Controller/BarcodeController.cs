@@ -118,7 +118,7 @@ public class BarcodeController : RsaApiController
 			OdbcCommand sqlCmd = new OdbcCommand();
 			sqlCmd.Connection = conn;
 			int artProg = 0;
-			sqlCmd.CommandText = DbUtils.QueryAdapt($"SELECT * FROM admin.barcode WHERE bar_barcode LIKE {barcodeSrc.SqlQuote(unicode: false, castByte: true, like: true)} ORDER BY bar_barcode DESC", 1, 0);
+			sqlCmd.CommandText = DbUtils.QueryAdapt($"SELECT * FROM admin.barcode WHERE bar_barcode LIKE {barcodeSrc.SqlQuote(percentBefore: false, percentAfter: true, escapeWildcards: true)} ORDER BY bar_barcode DESC", 1, 0);
 			OdbcDataReader dataReader = sqlCmd.ExecuteReader();
 			while (dataReader.Read())
 			{
@@ -549,7 +549,7 @@ public class BarcodeController : RsaApiController
 				{
 					// Each valid row is inserted separately. An exception on any row aborts the
 					// rest, and rows already inserted stay written.
-					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_INSERT, ref fill, ref log, skipUpdateTimestamp: true);
+					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_INSERT, ref fill, ref log, joined: true);
 					if (response.Data == null)
 					{
 						response.Data = new List<BarcodeDb>();
@@ -623,7 +623,7 @@ public class BarcodeController : RsaApiController
 		        	// SqlWrite as the ref argument instead of null.
 		        	newKey = id;
 		        }
-				DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref newKey, skipUpdateTimestamp: true);
+				DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref newKey, joined: true);
 				if (response.Data == null)
 				{
 					response.Data = new List<BarcodeDb>();
@@ -701,7 +701,7 @@ public class BarcodeController : RsaApiController
 	        				throw CreateHttpResponseException (HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 	        		}
 					string log = null;
-					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref log, skipUpdateTimestamp: true);
+					DbUtils.SqlWrite(BarcodeDb.Write, DbMessage.DB_UPDATE, ref fill, ref log, joined: true);
 					if (response.Data == null)
 					{
 						response.Data = new List<BarcodeDb>();

@@ -111,7 +111,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -121,7 +121,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -133,7 +133,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -196,7 +196,7 @@ namespace FacileWebApiService.Controller
                         Connection = conn
                     };
                     // search sql string
-                    string sqlsrc = string.IsNullOrWhiteSpace(search) ? "" : FacileWebApiService.Extensions.StringExtensions.SqlQuote(str: search.ToUpper(), decorate: true, quote: true, like: true);
+                    string sqlsrc = string.IsNullOrWhiteSpace(search) ? "" : FacileWebApiService.Extensions.StringExtensions.SqlQuote(s: search.ToUpper(), percentBefore: true, percentAfter: true, escapeWildcards: true);
                     String count_query, var_query;
                     // Count query (to be optionally used later)
                     long count_res = 0;
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller
                             count_query += @" AND (cau_desc LIKE " + sqlsrc +
                                 @" OR TRIM(CAST(cau_codice AS VARCHAR(15))) LIKE " + sqlsrc + ")";
                         }
-                        cmd.CommandText = DbUtils.QueryAdapt(query: count_query);
+                        cmd.CommandText = DbUtils.QueryAdapt(sql: count_query);
                         count_res = Convert.ToInt64(cmd.ExecuteScalar());
                     }
                     // Query building
@@ -231,13 +231,13 @@ namespace FacileWebApiService.Controller
                     // ordinamento
                     if (String.IsNullOrWhiteSpace(orderby)) { var_query += " ORDER BY cau_codice"; }
                     else { var_query += " ORDER BY " + orderby; }
-                    cmd.CommandText = DbUtils.QueryAdapt(query: var_query, limit: top, offset: skip);
+                    cmd.CommandText = DbUtils.QueryAdapt(sql: var_query, top: top, skip: skip);
                     OdbcDataReader reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
                         CauMagaDb instance = new CauMagaDb();
                         // leggo gli eventuali campi di join
-                        SqlRead(reader: ref reader, instance: ref instance, exclude_fields: (joined == true) ? null : CauMagaDb.GetJoinExcludeFields());
+                        SqlRead(reader: ref reader, obj: ref instance, exclude: (joined == true) ? null : CauMagaDb.GetJoinExcludeFields());
                         if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
                         json.Data.Add(instance);
                         json.RecordsTotal++;
@@ -255,7 +255,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -265,7 +265,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -277,7 +277,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -357,7 +357,7 @@ namespace FacileWebApiService.Controller
                 FacileJson<CauMagaDb> json = new FacileJson<CauMagaDb>();
                 CauMagaDb instance = new CauMagaDb();
                 OdbcCommand cmd = null;
-                if (CauMagaDb.Search(ref cmd, codice: codice, instance: ref instance, joined: joined) == true)
+                if (CauMagaDb.Search(ref cmd, codice: codice, cau: ref instance, joined: joined) == true)
                 {
                     if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
                     json.Data.Add(instance);
@@ -368,7 +368,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -378,7 +378,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -457,21 +457,21 @@ namespace FacileWebApiService.Controller
                     };
                     if (data.HasValue)
                     {
-                        cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT * FROM admin.caumaga1 WHERE cau_last_update >= ? ORDER BY cau_last_update",
-                                                             limit: limit, offset: offset);
+                        cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT * FROM admin.caumaga1 WHERE cau_last_update >= ? ORDER BY cau_last_update",
+                                                             top: limit, skip: offset);
                         cmd.Parameters.Clear();
                         cmd.Parameters.Add("data", OdbcType.DateTime).Value = data.Value;
                     }
                     else
                     {
-                        cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT * FROM admin.caumaga1 ORDER BY cau_codice", limit: limit, offset: offset);
+                        cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT * FROM admin.caumaga1 ORDER BY cau_codice", top: limit, skip: offset);
                         cmd.Parameters.Clear();
                     }
                     OdbcDataReader reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
                         CauMagaDb instance = new CauMagaDb();
-                        SqlRead(reader: ref reader, instance: ref instance, exclude_fields: CauMagaDb.GetJoinExcludeFields());
+                        SqlRead(reader: ref reader, obj: ref instance, exclude: CauMagaDb.GetJoinExcludeFields());
                         if (json.Data == null) { json.Data = new List<CauMagaDb>(); }
                         json.Data.Add(instance);
                         json.RecordsTotal++;
@@ -484,7 +484,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -494,7 +494,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -558,7 +558,7 @@ namespace FacileWebApiService.Controller
                         #region Eccezioni
                         catch (RsaException rsa_expt)
                         {
-                            curr.ex = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                            curr.ex = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                         }
                         catch (OdbcException odbc_expt)
                         {
@@ -567,11 +567,11 @@ namespace FacileWebApiService.Controller
                             {
                                 icode = odbc_expt.Errors[0].NativeError;
                             }
-                            curr.ex = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                            curr.ex = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                         }
                         catch (Exception expt)
                         {
-                            curr.ex = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                            curr.ex = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                         }
                         finally
                         {
@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -598,7 +598,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -610,7 +610,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -646,7 +646,7 @@ namespace FacileWebApiService.Controller
                         Connection = conn
                     };
                     // Getting next avalaible codice
-                    cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT COALESCE(MAX(cau_codice),0) FROM admin.caumaga1");
+                    cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT COALESCE(MAX(cau_codice),0) FROM admin.caumaga1");
                     long codice = Convert.ToInt64(cmd.ExecuteScalar());
                     foreach (var item in value.Data)
                     {
@@ -682,7 +682,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -692,7 +692,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -704,7 +704,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -758,7 +758,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -768,7 +768,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -780,7 +780,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -821,12 +821,12 @@ namespace FacileWebApiService.Controller
                     };
                     FacileJson<CauMagaDb> json = new FacileJson<CauMagaDb>();
                     CauMagaDb instance = new CauMagaDb();
-                    if (CauMagaDb.Search(cmd: ref cmd, codice: id, instance: ref instance, check: false, joined: false) == false)
+                    if (CauMagaDb.Search(cmd: ref cmd, codice: id, cau: ref instance, writeLock: false, joined: false) == false)
                     {
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     }
                     // Reading partial changes
-                    MapField(obj: ref instance, bag: value.Data[0]);
+                    MapField(obj: ref instance, source: value.Data[0]);
 
                     if (instance.cau_codice != id)
                     {
@@ -850,7 +850,7 @@ namespace FacileWebApiService.Controller
             #region Eccezioni
             catch (RsaException rsa_expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbc_expt)
@@ -860,7 +860,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -872,7 +872,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni
@@ -899,7 +899,7 @@ namespace FacileWebApiService.Controller
                         Connection = conn
                     };
                     CauMagaDb instance = new CauMagaDb();
-                    if (CauMagaDb.Search(cmd: ref cmd, codice: id, instance: ref instance, check: false, joined: false) == false)
+                    if (CauMagaDb.Search(cmd: ref cmd, codice: id, cau: ref instance, writeLock: false, joined: false) == false)
                     {
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     }
@@ -913,12 +913,12 @@ namespace FacileWebApiService.Controller
             {
                 if (rsa_expt.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                    RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err);
                 }
                 else 
                 {
-                    RsaResponse err = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, code: rsa_expt.GetError(), error_message: rsa_expt.Message, stack_trace: rsa_expt.GetStackTrace());
+                    RsaResponse err = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rsa_expt.GetError(), msg: rsa_expt.Message, stack: rsa_expt.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
                 }
             }
@@ -929,7 +929,7 @@ namespace FacileWebApiService.Controller
                 {
                     icode = odbc_expt.Errors[0].NativeError;
                 }
-                RsaResponse err = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, code: icode, error_message: odbc_expt.Message, stack_trace: odbc_expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: icode, msg: odbc_expt.Message, stack: odbc_expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException expt)
@@ -941,7 +941,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception expt)
             {
-                RsaResponse err = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, code: 0, error_message: expt.Message, stack_trace: expt.StackTrace);
+                RsaResponse err = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: expt.Message, stack: expt.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             #endregion // Eccezioni

@@ -293,8 +293,8 @@ namespace FacileWebApiService.Controller
                 RsaResponse errorObj = new RsaResponse
                     (
                         ExceptionsType.RSA_EXCEPTION,
-                        code: e.GetError(),
-                        message: e.Message,
+                        err: e.GetError(),
+                        msg: e.Message,
                         stack: e.GetStackTrace()
                     );
                 // Every handled failure, including article not found, reaches the client as 500
@@ -312,8 +312,8 @@ namespace FacileWebApiService.Controller
                 RsaResponse errorObj = new RsaResponse
                     (
                         ExceptionsType.ODBC_EXCEPTION,
-                        code: nativeErr,
-                        message: e.Message,
+                        err: nativeErr,
+                        msg: e.Message,
                         stack: e.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errorObj);
@@ -334,8 +334,8 @@ namespace FacileWebApiService.Controller
                 RsaResponse errorObj = new RsaResponse
                     (
                         ExceptionsType.GENERIC_EXCEPTION,
-                        code: 0,
-                        message: e.Message,
+                        err: 0,
+                        msg: e.Message,
                         stack: e.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errorObj);

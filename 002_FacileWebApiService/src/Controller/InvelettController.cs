@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Cors;
 

@@ -262,7 +262,7 @@ namespace FacileWebApiService.Controller
 					// engines use movimen2. Replace changes every occurrence in the text, so all
 					// three subqueries switch together, and any new use of "storico1" in this
 					// query will switch too.
-					if (DbUtils.GetStartupOptions().DbType != DbTypeEnum.Advantage) cmd = cmd.Replace("storico1", "movimen2");
+					if (DbUtils.GetStartupOptions().DbType != (int)RsaDbType.FAIRCOM_DB) cmd = cmd.Replace("storico1", "movimen2");
 					com.CommandText = DbUtils.QueryAdapt(cmd);
 					// The ODBC placeholders are positional, so these four parameters must be added
 					// in the order the question marks appear: the three deposit filters of

@@ -7,7 +7,6 @@ using System.Web.Http.Cors;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Text.Json;
-using System.ServiceModel.Channels;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using FacileWebApiService.Extensions;
@@ -32,7 +31,7 @@ namespace FacileWebApiService.Controller
                 OdbcCommand cmd = null;
                 MovimentiDb mov = new MovimentiDb();
 
-                MovimentiDb.Blank(ref cmd, ref mov);
+                MovimentiDb.Blank(ref cmd, ref mov, true);
 
                 if (jsonRet.Data == null) jsonRet.Data = new List<MovimentiDb>();
                 jsonRet.Data.Add(mov);

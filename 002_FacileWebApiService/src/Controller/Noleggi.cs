@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (var uCon = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ConnectionType.MAGAPP)))
+                using (var uCon = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     uCon.Open();
 

@@ -66,8 +66,8 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
-					description : rsae.Message, context : rsae.GetStackTrace());
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err : rsae.GetError(),
+					msg : rsae.Message, stack : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (OdbcException ex)
@@ -77,8 +77,8 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
-					description : ex.Message, context:ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err : nativeError,
+					msg : ex.Message, stack:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (HttpResponseException ex)
@@ -88,7 +88,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message, stack : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -120,8 +120,8 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
-					description : rsae.Message, context : rsae.GetStackTrace());
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err : rsae.GetError(),
+					msg : rsae.Message, stack : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (OdbcException ex)
@@ -129,8 +129,8 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
-					description : ex.Message, context:ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err : nativeError,
+					msg : ex.Message, stack:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (HttpResponseException ex)
@@ -140,7 +140,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message, stack : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -200,8 +200,8 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error : rsae.GetError(),
-					description : rsae.Message, context : rsae.GetStackTrace());
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err : rsae.GetError(),
+					msg : rsae.Message, stack : rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (OdbcException ex)
@@ -209,8 +209,8 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error : nativeError,
-					description : ex.Message, context:ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err : nativeError,
+					msg : ex.Message, stack:ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (HttpResponseException ex)
@@ -220,7 +220,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error : 0, description : ex.Message, context : ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message, stack : ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 
@@ -292,8 +292,8 @@ namespace FacileWebApiService.Controller
 			}
 			catch (RsaException rsae)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, error: rsae.GetError(), 
-					description: rsae.Message, context: rsae.GetStackTrace());
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, err: rsae.GetError(), 
+					msg: rsae.Message, stack: rsae.GetStackTrace());
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (OdbcException ex)
@@ -301,8 +301,8 @@ namespace FacileWebApiService.Controller
 				int nativeError = 0;
 				if (ex.Errors.Count > 0)
 					nativeError = ex.Errors[0].NativeError;
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, error: nativeError, 
-					description: ex.Message, context: ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, err: nativeError, 
+					msg: ex.Message, stack: ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 			catch (HttpResponseException ex)
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller
 			}
 			catch (Exception ex)
 			{
-				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, error: 0, description: ex.Message, context: ex.StackTrace);
+				RsaResponse rsaerr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
 				throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsaerr);
 			}
 

@@ -46,7 +46,7 @@ namespace  FacileWebApiService.Controller
         // record is passed by ref, so the response carries whatever SqlWrite leaves in it, not
         // necessarily the object that was posted.
         PrelieviInfo record = value.Data[0];
-        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.None, ref record, ref op, false);
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
         // This covers an envelope whose constructor leaves Data null.
         if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
         out_value.Data.Add(record);
@@ -111,7 +111,7 @@ namespace  FacileWebApiService.Controller
         // same.
         short op = 0;
         PrelieviInfo record = value.Data[0];
-        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.None, ref record, ref op, false);
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
         if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
         out_value.Data.Add(record);
         out_value.RecordsTotal++;
@@ -166,7 +166,7 @@ namespace  FacileWebApiService.Controller
         // op differs from PostDdt (2) and PostFat (0). Everything else in this method is the same.
         short op = 13;
         PrelieviInfo record = value.Data[0];
-        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.None, ref record, ref op, false);
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
         if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
         out_value.Data.Add(record);
         out_value.RecordsTotal++;

@@ -92,8 +92,8 @@ namespace FacileWebApiService.Controller
 					data.header.dep_desc = dep.dep_desc;
 					data.header.prt_alldep = true;
 					var tab = new TabelleDb();
-					TabelleDb.Search(ref nonQueryCommand, (short)TabellePrezzi.Listino, DbUtils.GetImpoOptions().dit_listino, ref tab);
-					data.header.prt_tab_lis = (short)TabellePrezzi.Listino;
+					TabelleDb.Search(ref nonQueryCommand, (short)TabTipo.TAB_LIS, DbUtils.GetImpoOptions().dit_listino, ref tab);
+					data.header.prt_tab_lis = (short)TabTipo.TAB_LIS;
 					data.header.prt_cod_lis = tab.tab_codice;
 					data.header.lis_desc = tab.tab_desc;
 					if (ret.Data == null)

@@ -53,7 +53,7 @@ namespace FacileWebApiService.Controller
 			FacileJson<SerialsDb> ret = new FacileJson<SerialsDb>();
 			try
 			{
-				using (var conn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbName.ABSTRACTSQL)))
+				using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					conn.Open();
 					var cmd = new OdbcCommand
@@ -174,7 +174,7 @@ namespace FacileWebApiService.Controller
 			{
 
 				// prendo connessione di DEFAULT nella classe Utils di db
-				using (var dscn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbName.ABSTRACTSQL)))
+				using (var dscn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 
 					dscn.Open();

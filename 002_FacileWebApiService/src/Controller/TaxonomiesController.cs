@@ -33,7 +33,7 @@ namespace FacileWebApiService.Controller
                 // How a missing parent is stored depends on the database type: with the Odbc type
                 // top-level taxons carry parent 0, otherwise the column is NULL. Both branches
                 // must stay in step or roots will appear empty on one backend.
-                if (DbUtils.GetStartupOptions().DbType == DbTypes.Odbc)
+                if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.POSTGRESQL_DB)
                 {
                     // disabled = true means "include disabled entries": no filter is applied. When
                     // false, only rows with txn_disabled = false are returned.
@@ -93,7 +93,7 @@ namespace FacileWebApiService.Controller
             while (reader.Read())
             {
                 var txn = new TaxonsDb();
-                SqlRead(ref reader, ref txn, excludes: TaxonsDb.GetJoinExcludeFields());
+                SqlRead(ref reader, ref txn, exclude: TaxonsDb.GetJoinExcludeFields());
 
                 if (txx.txn_sons == null)
                 {
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller
                             while (reader.Read())
                             {
                                 var txn = new TaxonsDb();
-                                SqlRead(ref reader, ref txn, excludes: TaxonsDb.GetJoinExcludeFields());
+                                SqlRead(ref reader, ref txn, exclude: TaxonsDb.GetJoinExcludeFields());
 
                                 if (newvalue.Data == null)
                                 {

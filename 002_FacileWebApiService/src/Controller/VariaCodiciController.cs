@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
-using Syncfusion.Licensing;
 using FacileWebApiService.Extensions;
 
 namespace FacileWebApiService.Controller

@@ -93,9 +93,9 @@ namespace FacileWebApiService.Models
                 // different value means another writer changed the row after it was loaded.
                 if (chk.avg_last_update != avg.avg_last_update) throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
             }
-            // Field and product checks run for NONE and DB_UPDATE only; inserts, rewrites, deletes
-            // and clears skip them.
-            if (msg == DbMessage.NONE || msg == DbMessage.DB_UPDATE)
+            // Field and product checks run for DB_INSERT and DB_UPDATE only; rewrites, deletes and
+            // clears skip them.
+            if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE)
             {
                 if (string.IsNullOrWhiteSpace(avg.avg_cod_art_conf)) throw new RsaException(RsaException.CampoObbligatorioMsg + " : Codice articolo con varianti", RsaException.CampoObbligatorioErr);
                 if (string.IsNullOrWhiteSpace(avg.avg_cod_art_semp)) throw new RsaException(RsaException.CampoObbligatorioMsg + " : Codice articolo semplice", RsaException.CampoObbligatorioErr);

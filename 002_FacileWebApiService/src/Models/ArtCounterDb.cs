@@ -4,7 +4,6 @@ using System.Data.Odbc;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using static FacileWebApiService.Helpers.DbUtils;
-using static FacileWebApiService.Helpers.LooseConvert;
 using static FacileWebApiService.Extensions.StringExtensions;
 
 namespace FacileWebApiService.Models
@@ -38,7 +37,7 @@ namespace FacileWebApiService.Models
 			{
 				// With no command given, a private connection is opened and closed here, so any
 				// lock taken by writeLock is released when this call returns.
-				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(Snc.None)))
+				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					conn.Open();
 					OdbcCommand cmd2 = new OdbcCommand { Connection = conn };
@@ -86,7 +85,7 @@ namespace FacileWebApiService.Models
 			// Si appoggia a se stessa
 			if (cmd == null)
 			{
-				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(Snc.None)))
+				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					conn.Open();
 					OdbcCommand cmd2 = new OdbcCommand { Connection = conn };
@@ -161,7 +160,7 @@ namespace FacileWebApiService.Models
 			// Si appoggia a se stessa
 			if (cmd == null)
 			{
-				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(Snc.None)))
+				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					conn.Open();
 					OdbcCommand cmd2 = new OdbcCommand { Connection = conn };

@@ -30,7 +30,7 @@ namespace FacileWebApiService.Models
       // search recurses with a command bound to it.
       if( cmd == null )
       {
-        string cString = DbUtils.GetConnectionString( DbUtils.Databases.DB_PRINCIPALE );
+        string cString = DbUtils.GetConnectionString( 0 );
         using( OdbcConnection conn = new OdbcConnection( cString ) )
         {
           conn.Open();

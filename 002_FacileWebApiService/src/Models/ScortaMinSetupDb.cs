@@ -115,7 +115,7 @@ namespace FacileWebApiService.Models
 			// the connection closes right after the read.
 			if (writeLock) sqlCommand += DbUtils.GetSearchLockString();
 
-			cmd.CommandText = DbUtils.QueryAdapt(sqlCommand, OdbcQueryMode.SE_NULLS);
+			cmd.CommandText = DbUtils.QueryAdapt(sqlCommand);
 
 			cmd.Parameters.Clear();
 

@@ -65,7 +65,7 @@ namespace FacileWebApiService.Models
 
             if (writeLock) sqlCommand += DbUtils.GetSearchLockString();
 
-            cmd.CommandText = DbUtils.QueryAdapt(sqlCommand, OdbcQueryMode.SE_NULLS);
+            cmd.CommandText = DbUtils.QueryAdapt(sqlCommand);
 
             cmd.Parameters.Clear();
 

@@ -2,7 +2,6 @@ using System;
 using System.Data.Odbc;
 using System.Collections.Generic;
 using System.Web.Http;
-using FacileWebApiService.Data;
 using FacileWebApiService.Helpers;
 
 namespace FacileWebApiService.Models

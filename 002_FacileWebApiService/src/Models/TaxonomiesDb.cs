@@ -2,9 +2,7 @@ using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using System;
 using System.ComponentModel.DataAnnotations;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Odbc;
-using System.Transactions;
 
 namespace FacileWebApiService.Models
 {

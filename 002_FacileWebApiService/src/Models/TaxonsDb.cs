@@ -559,7 +559,7 @@ namespace FacileWebApiService.Models
                         {
                             // A missing top-level parent is stored as 0 on MariaDB and as NULL on
                             // other databases, so the sibling filter depends on the database type.
-                            if( DbUtils.GetStartupOptions().DbType == DbType.MariaDB)
+                            if( DbUtils.GetStartupOptions().DbType == (int)RsaDbType.MARIA_DB)
                                 cmd.CommandText = DbUtils.QueryAdapt("UPDATE admin.taxons SET txn_position = txn_position -1, txn_last_update = Now() WHERE txn_parent_cod = 0 AND txn_tax_cod = ? AND txn_position > ?");
                             else
                                 cmd.CommandText = DbUtils.QueryAdapt("UPDATE admin.taxons SET txn_position = txn_position -1, txn_last_update = Now() WHERE txn_parent_cod IS NULL AND txn_tax_cod = ? AND txn_position > ?");

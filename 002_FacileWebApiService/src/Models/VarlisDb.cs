@@ -92,7 +92,7 @@ namespace FacileWebApiService.Models
             // Does the caller want us to open our own connection/cmd...
             if (cmd == null)
             {
-                var connStr = DbUtils.GetConnectionString(DbConnectionType.DB_ADMIN);
+                var connStr = DbUtils.GetConnectionString(0);
 
                 using (OdbcConnection conn = new OdbcConnection(connStr))
                 {
