@@ -733,8 +733,6 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object extra = null;
-                // The delete is logical: the row is kept and marked through DB_LOGIC_DELETE, so
-                // sync readers can still see it.
                 DbUtils.SqlWrite(ArtTaxonsDb.Write, DbMessage.DB_DELETE, ref n, ref extra, false);
             }
             catch (RsaException exa)

@@ -1045,7 +1045,7 @@ namespace FacileWebApiService.Controller
 					object result = null;
 					/* Add movement sql */
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_INSERT, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_ADD_MOV, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1287,7 +1287,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE_MOV, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1343,7 +1343,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_UPDATE_HEAD, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;
@@ -1466,7 +1466,7 @@ namespace FacileWebApiService.Controller
 				{
 					object result = null;
 					RegistroCronologico data = entry;
-					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_DELETE, ref data, ref result, true);
+					DbUtils.SqlWrite(RegistroCronologico.Write, DbMessage.DB_DELETE_MOV, ref data, ref result, true);
 					if (json.Data == null) json.Data = new List<RegistroCronologico>();
 					json.Data.Add(data);
 					json.RecordsTotal++;

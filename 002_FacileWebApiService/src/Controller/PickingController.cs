@@ -810,7 +810,7 @@ namespace FacileWebApiService.Controller
                 var obj = new PickingDb();
                 obj.pic_pal_cod = id;
                 object pReturn = null;
-                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_DELETE, ref obj, ref pReturn, false);
+                DbUtils.SqlWrite<PickingDb, object>(PickingDb.Write, DbMessage.DB_DELETE_ALL, ref obj, ref pReturn, false);
                 output.RecordsTotal++;
             }
             catch (RsaException ex)
