@@ -310,7 +310,7 @@ namespace FacileWebApiService.Models
 				"UPDATE admin.artfor SET afo_codart = ? WHERE afo_codart = ?",
 				"UPDATE admin.artdesc SET ard_codart = ? WHERE ard_codart = ?",
 				"UPDATE admin.artubica SET ubi_art = ? WHERE ubi_art = ?",
-				"UPDATE admin.lotti SET lot_codice = ? WHERE lot_codice = ?",
+				"UPDATE admin.lotti1 SET lot_codice = ? WHERE lot_codice = ?",
 				"UPDATE admin.movimen2 SET mov_codice = ? WHERE mov_codice = ?"
 			};
 
