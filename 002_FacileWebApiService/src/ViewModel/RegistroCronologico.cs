@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
-using static FacileWebApiService.Models.DwcDb;
 
 namespace FacileWebApiService.ViewModel
 {

@@ -11,7 +11,6 @@ using FacileWebApiService.Extensions;
 using Serilog;
 using System.Linq.Expressions;
 using Newtonsoft.Json;
-using FacileWebApiService.Lib;
 
 namespace FacileWebApiService.Controller.Rentri
 {

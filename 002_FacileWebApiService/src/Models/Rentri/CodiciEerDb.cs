@@ -2,8 +2,6 @@ using System;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
 using System.Net.Http;
-using FacileWebApiService.Logics.Rentri;
-using FacileWebApiService.Logics;
 using RestSharp;
 using System.Security.Policy;
 

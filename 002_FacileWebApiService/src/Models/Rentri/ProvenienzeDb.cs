@@ -75,8 +75,7 @@ namespace FacileWebApiService.Models.Rentri
         /// <summary>
         /// Applies msg to the row. Update, delete, clear and rewrite first re-read the stored row
         /// under lock and refuse if it is missing or its last-update stamp no longer matches, so
-        /// changes made since the caller read it are not lost. DB_LOAD only trims and writes
-        /// nothing.
+        /// changes made since the caller read it are not lost.
         /// </summary>
         public static void Write(ref OdbcCommand cmd, DbMessage msg, ref ProvenienzeDb prv, ref object obj, Boolean joined = false)
         {
@@ -94,7 +93,7 @@ namespace FacileWebApiService.Models.Rentri
                 if (prv_tmp.prv_last_update != prv.prv_last_update) { throw new RsaException(ModifiedMsg, ModifiedErr); }
             }
 
-            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
+            if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
             {
                 // Checked after trimming, so blank-only values fail.
                 if (string.IsNullOrWhiteSpace(prv.prv_code)) { throw new RsaException(CampoObbligatorioMsg, CampoObbligatorioErr); }
@@ -106,7 +105,6 @@ namespace FacileWebApiService.Models.Rentri
 
             switch (msg)
             {
-                case DbMessage.DB_LOAD: break;
 
                 // Upsert: a duplicate key on insert turns into an update by id; a duplicate key on
                 // that update means another row holds the same values and becomes DuplicateErr.

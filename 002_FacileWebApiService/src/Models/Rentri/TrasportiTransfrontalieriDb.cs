@@ -76,8 +76,7 @@ namespace FacileWebApiService.Models.Rentri
         /// <summary>
         /// Applies msg to the row. Update, delete, clear and rewrite first re-read the stored row
         /// under lock and refuse if it is gone or if its last-update stamp differs from the
-        /// caller's copy, so a stale copy cannot overwrite or remove newer data. DB_LOAD only trims
-        /// and writes nothing.
+        /// caller's copy, so a stale copy cannot overwrite or remove newer data.
         /// </summary>
         public static void Write(ref OdbcCommand cmd, DbMessage msg, ref TrasportiTransfrontalieriDb ttt, ref object obj, Boolean joined = false)
         {
@@ -95,7 +94,7 @@ namespace FacileWebApiService.Models.Rentri
                 if (ttt_tmp.ttt_last_update != ttt.ttt_last_update) { throw new RsaException(ModifiedMsg, ModifiedErr); }
             }
 
-            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
+            if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
             {
                 // Required fields are checked after trimming, so values made only of blanks are
                 // rejected too.
@@ -108,7 +107,6 @@ namespace FacileWebApiService.Models.Rentri
 
             switch (msg)
             {
-                case DbMessage.DB_LOAD: break;
 
                 // Upsert for bulk loads: insert first and, on a duplicate key, update the row with
                 // the same id. A duplicate key raised by that update means the values clash with

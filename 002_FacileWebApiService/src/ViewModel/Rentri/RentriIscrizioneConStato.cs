@@ -1,4 +1,3 @@
-using FacileWebApiService.Model;
 using System;
 using System.Collections.Generic;
 namespace FacileWebApiService.ViewModel.Rentri

@@ -1,4 +1,3 @@
-using FacileWebApiService.Model;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

@@ -2,7 +2,6 @@ using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using FacileWebApiService.Models.Rentri.Anagrafiche;
-using FacileWebApiService.Services;
 using System;
 using System.Data.Odbc;
 using System.Net;

@@ -6,7 +6,6 @@ using FacileWebApiService.Models.Rentri;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using FacileWebApiService.Extensions;
-using FacileWebApiService.Attributes;
 using System.Net;
 using System.Web.Http.Cors;
 using Serilog;

@@ -74,7 +74,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Risultato usato
           FacileJson<CodiciEerDb> result = new FacileJson<CodiciEerDb>();
@@ -286,7 +286,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Risultato usato
           FacileJson<CodiciEerDb> result = new FacileJson<CodiciEerDb>();
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -723,7 +723,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -814,7 +814,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design.Serialization;
 using System.Data.Odbc;
-using System.IdentityModel.Selectors;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;

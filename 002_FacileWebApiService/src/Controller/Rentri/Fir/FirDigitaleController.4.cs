@@ -17,19 +17,15 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using Chilkat;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Models.Anagraph;
 using FacileWebApiService.Models.Rentri.Fir;
-using FacileWebApiService.ViewModel.Clienti;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
-using TestSerilogClasslibrary;
 
 namespace FacileWebApiService.Controller.Rentri.Fir
 {
 
     // NOTA: è possibile utilizzare il comando "Rinomina" del menu "Refactoring" per modificare il nome di classe "FirDigitale" nel codice e nel file di configurazione contemporaneamente.
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class FirDigitaleController : RsaApiController
+    public partial class FirDigitaleController : RsaApiController
     {
         // PUT api/fir/fir-digitale/put/5
         [HttpPut]

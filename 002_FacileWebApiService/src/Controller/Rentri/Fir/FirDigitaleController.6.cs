@@ -16,7 +16,6 @@ using Microsoft.IdentityModel.Tokens;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Serilog;
 using FacileWebApiService.ViewModel.Rentri;
-using FacileWebApiService.Entities;
 using System.IO;
 using System.Security.Cryptography;
 

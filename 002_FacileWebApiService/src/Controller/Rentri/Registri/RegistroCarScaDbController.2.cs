@@ -12,8 +12,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
     /// <summary>
     /// Cross-origin calls are allowed from any origin, header and method.
     /// </summary>
-    [EnableCors("*", "*", "*")]
-    public class RegistroCarScaDbController : RsaApiController
+    public partial class RegistroCarScaDbController : RsaApiController
     {
 
         [HttpGet]
@@ -26,7 +25,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -121,7 +120,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -219,7 +218,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -382,7 +381,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()

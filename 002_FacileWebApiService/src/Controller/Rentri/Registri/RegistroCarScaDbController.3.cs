@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using FacileWebApiService.Attributes;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using Newtonsoft.Json.Linq;
@@ -26,7 +25,6 @@ using System.Security.Cryptography;
 namespace FacileWebApiService.Controller.Rentri.Registri
 {
     using Models.Rentri.Registri;
-    using Models.Tabelle;
     using Models.Rentri;
 
     public partial class RegistroCarScaDbController : RsaApiController

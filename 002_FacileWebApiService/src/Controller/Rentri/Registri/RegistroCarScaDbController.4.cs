@@ -1,11 +1,8 @@
 using Chilkat;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
-using FacileWebApiService.Models.Cer;
 using FacileWebApiService.Models.Rentri;
 using FacileWebApiService.Models.Rentri.Registri;
-using FacileWebApiService.Models.View;
-using FacileWebApiService.Security;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Serilog;

@@ -1,13 +1,10 @@
-using FacileWebApiService.Controller.Rentri.Entities;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using FacileWebApiService.Models.Rentri;
 using FacileWebApiService.Models.Rentri.Anagrafiche;
 using FacileWebApiService.Models.Rentri.Fir;
-using FacileWebApiService.Models.Rentri.OperazioniPeriodo;
 using FacileWebApiService.Models.Rentri.Registri;
-using FacileWebApiService.Models.Rentri.Richieste;
 using FacileWebApiService.ViewModel;
 using Serilog;
 using System;

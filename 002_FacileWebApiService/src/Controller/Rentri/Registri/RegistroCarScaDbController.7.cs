@@ -300,7 +300,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     // The row count sets how many movement pages the document gets. It uses the
                     // same filter as the printing query, so the pages match the rows that are
                     // drawn.
-                    cmd.CommandText = ("SELECT COUNT(*) FROM admin.regcarsca " + where).QueryAdapt();
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) FROM admin.regcarsca " + where);
                     cmd.Parameters.Add("registro", OdbcType.VarChar).Value = registro.Trim();
                     cmd.Parameters.Add("start", OdbcType.DateTime).Value = start.Value;
                     cmd.Parameters.Add("atop", OdbcType.DateTime).Value = atop;
@@ -315,8 +315,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     // Only the last row read is kept. With ascending order this row holds the
                     // lowest code number and its date, which go in the "from" fields of the cover
                     // page.
-                    cmd.CommandText = ("SELECT rcs_codice_rentri, rcs_data FROM admin.regcarsca " + where +
-                                       " ORDER BY rcs_codice_rentri").QueryAdapt(1);
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT rcs_codice_rentri, rcs_data FROM admin.regcarsca " + where +
+                                       " ORDER BY rcs_codice_rentri", 1);
                     cmd.Parameters.Add("registro", OdbcType.VarChar).Value = registro.Trim();
                     cmd.Parameters.Add("start", OdbcType.DateTime).Value = start.Value;
                     cmd.Parameters.Add("atop", OdbcType.DateTime).Value = atop;
@@ -332,8 +332,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     cmd.Parameters.Clear();
                     // The same query in descending order gives the highest code number and its
                     // date, for the "to" fields of the cover page.
-                    cmd.CommandText = ("SELECT rcs_codice_rentri, rcs_data FROM admin.regcarsca " + where +
-                                       " ORDER BY rcs_codice_rentri DESC").QueryAdapt(1);
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT rcs_codice_rentri, rcs_data FROM admin.regcarsca " + where +
+                                       " ORDER BY rcs_codice_rentri DESC", 1);
                     cmd.Parameters.Add("registro", OdbcType.VarChar).Value = registro.Trim();
                     cmd.Parameters.Add("start", OdbcType.DateTime).Value = start.Value;
                     cmd.Parameters.Add("atop", OdbcType.DateTime).Value = atop;
@@ -471,9 +471,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                                                                   ConvertMmToPoints(5)), anagLeftFormat);
                     UnitaLocaliDb ul = new UnitaLocaliDb();
                     cmd.Parameters.Clear();
-                    cmd.CommandText = ("SELECT * FROM admin.unita_locali " +
-                                        "WHERE rul_num_iscr_sito = ?")
-                                           .QueryAdapt(1);
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.unita_locali " +
+                                        "WHERE rul_num_iscr_sito = ?", 1);
                     // The site is looked up by the registry site number from the startup options.
                     // When that option is null, DBNull is sent and no row is expected, so ul keeps
                     // its default values.
@@ -492,9 +491,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     if (String.IsNullOrWhiteSpace(ul.rul_comune_id) == false)
                     {
                         cmd.Parameters.Clear();
-                        cmd.CommandText = ("SELECT * FROM admin.comuni1 " +
-                                            "WHERE com_cod_istat = ?")
-                                               .QueryAdapt(1);
+                        cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.comuni1 " +
+                                            "WHERE com_cod_istat = ?", 1);
                         cmd.Parameters.Add("@istat", OdbcType.VarChar).Value = ul.rul_comune_id;
                         dr = cmd.ExecuteReader();
                         while (dr.Read())
@@ -708,7 +706,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     cmd.Parameters.Clear();
                     // Movements print in year, register code and date order. Paging assumes this
                     // reader returns the same rows that COUNT(*) counted.
-                    cmd.CommandText = (RegistroCarScaDb.GetJoinQuery() + " " + where + " ORDER BY rcs_anno, rcs_codice_rentri, rcs_data").QueryAdapt();
+                    cmd.CommandText = DbUtils.QueryAdapt(RegistroCarScaDb.GetJoinQuery() + " " + where + " ORDER BY rcs_anno, rcs_codice_rentri, rcs_data");
                     cmd.Parameters.Add("registro", OdbcType.VarChar).Value = registro.Trim();
                     cmd.Parameters.Add("start", OdbcType.DateTime).Value = start.Value;
                     cmd.Parameters.Add("atop", OdbcType.DateTime).Value = atop;
@@ -764,10 +762,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         // The three parameters must be added in that order because the
                         // placeholders are positional.
                         cmd1.Parameters.Clear();
-                        cmd1.CommandText = (MovRiferimentiDb.GetJoinQuery() + " WHERE mri_registro = ?"
+                        cmd1.CommandText = DbUtils.QueryAdapt(MovRiferimentiDb.GetJoinQuery() + " WHERE mri_registro = ?"
                                                                             + " AND mri_anno = ?"
                                                                             + " AND mri_codice = ?"
-                                                                            + " ORDER BY mri_id").QueryAdapt();
+                                                                            + " ORDER BY mri_id");
                         cmd1.Parameters.Add("@registro", OdbcType.VarChar).Value = item.rcs_registro;
                         cmd1.Parameters.Add("@anno", OdbcType.Int).Value = item.rcs_anno;
                         cmd1.Parameters.Add("@codice", OdbcType.Int).Value = item.rcs_codice;
@@ -780,10 +778,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
                         dr1.Close();
                         cmd1.Parameters.Clear();
-                        cmd1.CommandText = (MovIntermediariDb.GetJoinQuery() + " WHERE min_registro = ?"
+                        cmd1.CommandText = DbUtils.QueryAdapt(MovIntermediariDb.GetJoinQuery() + " WHERE min_registro = ?"
                                                                              + " AND min_anno = ?"
                                                                              + " AND min_codice = ?"
-                                                                             + " ORDER BY min_id").QueryAdapt();
+                                                                             + " ORDER BY min_id");
                         cmd1.Parameters.Add("@registro", OdbcType.VarChar).Value = item.rcs_registro;
                         cmd1.Parameters.Add("@anno", OdbcType.Int).Value = item.rcs_anno;
                         cmd1.Parameters.Add("@codice", OdbcType.Int).Value = item.rcs_codice;
@@ -796,10 +794,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
                         dr1.Close();
                         cmd1.Parameters.Clear();
-                        cmd1.CommandText = (MovCarPericoloDb.GetJoinQuery() + " WHERE mcp_registro = ?"
+                        cmd1.CommandText = DbUtils.QueryAdapt(MovCarPericoloDb.GetJoinQuery() + " WHERE mcp_registro = ?"
                                                                             + " AND mcp_anno = ?"
                                                                             + " AND mcp_codice = ?"
-                                                                            + " ORDER BY mcp_id").QueryAdapt();
+                                                                            + " ORDER BY mcp_id");
                         cmd1.Parameters.Add("@registro", OdbcType.VarChar).Value = item.rcs_registro;
                         cmd1.Parameters.Add("@anno", OdbcType.Int).Value = item.rcs_anno;
                         cmd1.Parameters.Add("@codice", OdbcType.Int).Value = item.rcs_codice;
@@ -812,10 +810,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
                         dr1.Close();
                         cmd1.Parameters.Clear();
-                        cmd1.CommandText = (MovRaeeDb.GetJoinQuery() + " WHERE mra_registro = ?"
+                        cmd1.CommandText = DbUtils.QueryAdapt(MovRaeeDb.GetJoinQuery() + " WHERE mra_registro = ?"
                                                                      + " AND mra_anno = ?"
                                                                      + " AND mra_codice = ?"
-                                                                     + " ORDER BY mra_id").QueryAdapt();
+                                                                     + " ORDER BY mra_id");
                         cmd1.Parameters.Add("@registro", OdbcType.VarChar).Value = item.rcs_registro;
                         cmd1.Parameters.Add("@anno", OdbcType.Int).Value = item.rcs_anno;
                         cmd1.Parameters.Add("@codice", OdbcType.Int).Value = item.rcs_codice;

@@ -6,20 +6,14 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using FacileWebApiService.Dao.Connections;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Helpers.ChilkatProxy;
-using FacileWebApiService.Properties;
 using FacileWebApiService.ViewModel;
-using FacileWebApiService.ViewModel.Adapters.Rentri;
-using FacileWebApiService.ViewModel.Rentri.Registri;
 using Newtonsoft.Json;
 using Serilog;
 
 namespace FacileWebApiService.Controller.Rentri.Registri
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class RegistroCarScaDbController : RsaApiController
+    public partial class RegistroCarScaDbController : RsaApiController
     {
         private static string _codiceFiscale = string.Empty;
 

@@ -1,6 +1,5 @@
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;

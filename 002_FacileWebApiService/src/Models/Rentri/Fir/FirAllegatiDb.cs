@@ -1,6 +1,4 @@
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Models.DataTable;
-using FacileWebApiService.Models.Gen;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;

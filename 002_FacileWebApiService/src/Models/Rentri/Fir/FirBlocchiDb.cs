@@ -153,7 +153,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 					{
 						// Insert is tried first; only a duplicate-key error falls through to an
 						// update of the existing row.
-						cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref blo, "admin.firblocchi", ExcludeFieldsIns: ExcludeFields);
+						cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref blo, "admin.firblocchi", exclude: ExcludeFields);
 						cmd.ExecuteNonQuery();
 					}
 					catch (OdbcException ex)
@@ -167,7 +167,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 																 ref blo,
 																 "admin.firblocchi",
 																 "WHERE blo_blocco = ?",
-																 ExcludeFieldsIns: ExcludeFields);
+																 exclude: ExcludeFields);
 							// Binds the key for the WHERE placeholder; it must be added after
 							// SqlCommand has added the column values.
 							cmd.Parameters.Add("@numero", OdbcType.Char).Value = blo.blo_blocco;
@@ -191,7 +191,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 															 DbMessage.DB_INSERT,
 															 ref blo,
 															 "admin.firblocchi",
-															 ExcludeFieldsIns: ExcludeFields);
+															 exclude: ExcludeFields);
 						cmd.ExecuteNonQuery();
 						// Reloads after the insert so the caller gets values the database filled
 						// in.
@@ -213,7 +213,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 														 ref blo,
 														 "admin.firblocchi",
 														 "WHERE blo_blocco = ?",
-														 ExcludeFieldsIns: ExcludeFields);
+														 exclude: ExcludeFields);
 					cmd.Parameters.Add("@numero", OdbcType.Char).Value = blo.blo_blocco;
 					cmd.ExecuteNonQuery();
 					Reload(ref cmd, ref blo, joined);

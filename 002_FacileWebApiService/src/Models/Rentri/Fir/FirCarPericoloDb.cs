@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
 using CrystalDecisions.Shared;
-using FacileWebApiService.Models.Numerazioni;
 using System.Text.Json.Serialization;
 
 namespace FacileWebApiService.Models.Rentri.Fir

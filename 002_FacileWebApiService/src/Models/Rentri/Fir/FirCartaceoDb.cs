@@ -1026,7 +1026,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 
 							// Only PostgreSQL is capped, at 1000 tries. On other drivers the loop
 							// repeats for as long as inserts keep failing with a duplicate key.
-							if (DbUtils.GetStartupOptions().DbType == DbDriver.POSTGRESQL)
+							if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.POSTGRESQL_DB)
 							{
 								if (++tries >= 1000)
 								{

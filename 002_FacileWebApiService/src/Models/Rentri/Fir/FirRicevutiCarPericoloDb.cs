@@ -146,7 +146,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 															 DbMessage.DB_INSERT,
 															 ref rcp,
 															 "admin.rficarpericolo",
-															 ExcludeFieldsIns: ExcludeFields);
+															 exclude: ExcludeFields);
 						cmd.ExecuteNonQuery();
 					}
 					catch (OdbcException ex)
@@ -188,7 +188,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 																 DbMessage.DB_INSERT,
 																 ref rcp,
 																 "admin.rficarpericolo",
-																 ExcludeFieldsIns: ExcludeFields);
+																 exclude: ExcludeFields);
 							cmd.ExecuteNonQuery();
 							// Reloads by the id finally used, which may differ from the one passed
 							// in.

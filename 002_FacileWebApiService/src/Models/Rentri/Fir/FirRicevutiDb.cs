@@ -387,7 +387,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 				cmd.CommandText = DbUtils.QueryAdapt("SELECT " + AllegatiDb.GetPartialFields() + " FROM admin.allegati WHERE all_tab_tipo = ? AND all_tab_codice = ? ORDER BY all_anno, all_codice");
 				// Generic attachments are shared across tables. The table type keeps this form's
 				// rows apart from other tables that have the same numeric id.
-				cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)RfiTable.FIR_RICEVUTI;
+				cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)AllegatiTipo.ALLEGATI_TYPE_FIR_RICEVUTI;
 				cmd.Parameters.Add("@codice", OdbcType.Int).Value = rfi.rfi_id;
 
 				cr = cmd.ExecuteReader();
@@ -512,7 +512,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 				// recupera gli allegati standard
 				cmd.Parameters.Clear();
 				cmd.CommandText = DbUtils.QueryAdapt("SELECT " + AllegatiDb.GetPartialFields() + " FROM admin.allegati WHERE all_tab_tipo = ? AND all_tab_codice = ? ORDER BY all_anno, all_codice");
-				cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)RfiTable.FIR_RICEVUTI;
+				cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)AllegatiTipo.ALLEGATI_TYPE_FIR_RICEVUTI;
 				cmd.Parameters.Add("@codice", OdbcType.Int).Value = rfi.rfi_id;
 
 				cr = cmd.ExecuteReader();
@@ -875,7 +875,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 					// before the form itself is deleted. Delete and clear behave the same way in
 					// this block. The child rows were already removed above.
 					cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.allegati WHERE all_tab_tipo = ? AND all_tab_codice = ?");
-					cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)RfiTable.FIR_RICEVUTI;
+					cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)AllegatiTipo.ALLEGATI_TYPE_FIR_RICEVUTI;
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = rfi.rfi_id;
 					cmd.ExecuteNonQuery();
 

@@ -160,7 +160,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							MovIntegrazioniDb.Reload(ref cmd, ref mif, joined);
 							break;
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					break;
 				case DbMessage.DB_UPDATE:
 				case DbMessage.DB_REWRITE:
-					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields, false);
+					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields);
 					// Added after the SET parameters built by SqlCommand, to match the WHERE
 					// placeholder that comes last.
 					cmd.Parameters.Add("@numero", OdbcType.Int).Value = mif.mif_id;
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							break;
 						}
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							{
 								try
 								{
-									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields, false);
+									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields);
 									cmd.Parameters.Add("@numero", OdbcType.Int).Value = mif.mif_id;
 									cmd.ExecuteNonQuery();
 									break;

@@ -158,7 +158,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref min, "admin.movintermediari", null, MovIntermediariDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref min, "admin.movintermediari", null, MovIntermediariDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							// Reload refreshes min from the stored row, so the caller sees the
 							// final id and any values the database set.
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					break;
 				case DbMessage.DB_UPDATE:
 				case DbMessage.DB_REWRITE:
-					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref min, "admin.movintermediari", "WHERE min_id = ?", MovIntermediariDb.ExcludeFields, false);
+					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref min, "admin.movintermediari", "WHERE min_id = ?", MovIntermediariDb.ExcludeFields);
 					// The key parameter is added after SqlCommand has bound the SET values, so it
 					// lines up with the trailing WHERE placeholder.
 					cmd.Parameters.Add("@numero", OdbcType.Int).Value = min.min_id;
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref min, "admin.movintermediari", null, MovIntermediariDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref min, "admin.movintermediari", null, MovIntermediariDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							break;
 						}
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							{
 								try
 								{
-									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref min, "admin.movintermediari", "WHERE min_id = ?", MovIntermediariDb.ExcludeFields, false);
+									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref min, "admin.movintermediari", "WHERE min_id = ?", MovIntermediariDb.ExcludeFields);
 									cmd.Parameters.Add("@numero", OdbcType.Int).Value = min.min_id;
 									cmd.ExecuteNonQuery();
 									break;

@@ -139,7 +139,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mri, "admin.movriferimenti", null, MovRiferimentiDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mri, "admin.movriferimenti", null, MovRiferimentiDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							MovRiferimentiDb.Reload(ref cmd, ref mri, joined);
 							break;
@@ -158,7 +158,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					break;
 				case DbMessage.DB_UPDATE:
 				case DbMessage.DB_REWRITE:
-					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mri, "admin.movriferimenti", "WHERE mri_id = ?", MovRiferimentiDb.ExcludeFields, false);
+					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mri, "admin.movriferimenti", "WHERE mri_id = ?", MovRiferimentiDb.ExcludeFields);
 					// The id parameter goes last, after the SET values, to match the WHERE
 					// clause's placeholder.
 					cmd.Parameters.Add("@numero", OdbcType.Int).Value = mri.mri_id;
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mri, "admin.movriferimenti", null, MovRiferimentiDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mri, "admin.movriferimenti", null, MovRiferimentiDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							break;
 						}
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							{
 								try
 								{
-									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mri, "admin.movriferimenti", "WHERE mri_id = ?", MovRiferimentiDb.ExcludeFields, false);
+									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mri, "admin.movriferimenti", "WHERE mri_id = ?", MovRiferimentiDb.ExcludeFields);
 									cmd.Parameters.Add("@numero", OdbcType.Int).Value = mri.mri_id;
 									cmd.ExecuteNonQuery();
 									break;

@@ -388,7 +388,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 			// Outside PostgreSQL every selected entry is first written back with number 0 before
 			// the numbering pass. Write reloads the record through ref, so the same object carries
 			// the new rcs_last_update into the next loop and passes the concurrency check.
-			if (DbUtils.GetStartupOptions().DbType != DbType.PostgreSQL)
+			if (DbUtils.GetStartupOptions().DbType != (int)RsaDbType.POSTGRESQL_DB)
 			{
 				foreach (RegistroCarScaDb record in records) // Responsabilità inserimenti manuali
 				{

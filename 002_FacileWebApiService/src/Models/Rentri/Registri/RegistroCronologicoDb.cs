@@ -1,6 +1,5 @@
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Interfaces;
 using FacileWebApiService.Models.Rentri.Anagrafiche;
 using System;
 using System.Collections.Generic;
