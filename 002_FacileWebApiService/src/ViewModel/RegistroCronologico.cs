@@ -452,7 +452,7 @@ namespace FacileWebApiService.ViewModel
                                 sp.sheet = 0;
                                 sp.row = 0;
                                 sp.qta = 0;
-                                sp.gest = (int)cau.cau_gest_seriali;
+                                sp.gest = (short)cau.cau_gest_seriali;
 
                                 foreach (string serial in mov.serials)
                                 {
@@ -581,7 +581,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -710,7 +710,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -823,7 +823,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -998,7 +998,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {

@@ -78,7 +78,7 @@ namespace FacileWebApiService.Controller.Rentri
 
                     string searchquery = string.IsNullOrWhiteSpace(search) ?
                         "" :
-                        search.ToUpper().SqlQuote(addIlike: true, skipEscapeString: true, doDoubleQuote: true);
+                        search.ToUpper().SqlQuote(percentBefore: true, percentAfter: true, escapeWildcards: true);
 
                     long recordsTotal = 0;
 

@@ -154,4 +154,18 @@ namespace FacileWebApiService.ViewModel.Rentri
         public string identificativo_soggetto { get; set; }
         public string data_creazione { get; set; }
     }
+    /// <summary>
+    /// Answer of the signature-hash request of a form: the token to send back with the signature
+    /// and the base64 digest to sign.
+    /// </summary>
+    public class FirHashResponse
+    {
+        public FirHashEsito esito { get; set; }
+    }
+    public class FirHashEsito
+    {
+        public string token { get; set; }
+        public string hash_algorithm { get; set; }
+        public string digest_to_sign { get; set; }
+    }
 }

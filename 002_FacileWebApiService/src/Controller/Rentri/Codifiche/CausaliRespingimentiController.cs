@@ -123,7 +123,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<CausaliRespingimentiDb> output = new FacileJson<CausaliRespingimentiDb>();
                     
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<CausaliRespingimentiDb> output = new FacileJson<CausaliRespingimentiDb>();
 
@@ -442,7 +442,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {                    
                     conn.Open();                    
 
@@ -557,7 +557,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     conn.Open();                    
 
@@ -681,7 +681,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (string.IsNullOrWhiteSpace(causale.crs_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 if (string.IsNullOrWhiteSpace(causale.crs_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object id2 = null;
-                DbUtils.SqlWrite(CausaliRespingimentiDb.Write, DbMessage.DB_UPDATE, ref causale, ref id2, check_rows: false);
+                DbUtils.SqlWrite(CausaliRespingimentiDb.Write, DbMessage.DB_UPDATE, ref causale, ref id2, joined: false);
 
                 if (output.Data == null) output.Data = new List<CausaliRespingimentiDb>();
                 output.Data.Add(causale);
@@ -764,7 +764,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     conn.Open();
 
@@ -853,7 +853,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(TipiDb.RENTRI_REGISTRO_ADMIN_DB)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     conn.Open();
 
@@ -867,7 +867,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                     object id2 = null;
-                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_DELETE, ref codice, ref id2, check_rows: false);
+                    DbUtils.SqlWrite(ref comm, CausaliRespingimentiDb.Write, DbMessage.DB_DELETE, ref codice, ref id2, joined: false);
                 }
             }
             catch (RsaException exr)

@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
               object param = null;
 
               // Eseguo la scrittura del dato
-              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_BULK_INS, ref data, ref param, validate: false, fidelity: false);
+              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_BULK_INS, ref data, ref param, joined: false, useTransaction: false);
             }
             #region catch
 

@@ -31,14 +31,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 return jsonresult;
             }
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -46,7 +46,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -115,14 +115,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 }
 			}
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -154,14 +154,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 return jsonresult;
 			}
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -169,7 +169,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -215,14 +215,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 }
 			}
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -230,7 +230,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -278,16 +278,16 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 							);
 						}
 						catch (RsaException rex) {
-			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+			                outrow.ex = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
 						}
 						catch (OdbcException oex) {
 							int odbcErrCode = 0;
 							if (oex.Errors.Count > 0)
 								odbcErrCode = oex.Errors[0].NativeError;
-			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+			                outrow.ex = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
 						}
 						catch (Exception ex) {
-			                outrow.ex = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+			                outrow.ex = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
 						}
 						finally {
 			                if (jsonresult.Data == null)
@@ -303,14 +303,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				}
 			}
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
 			catch (HttpResponseException hex) {
@@ -318,7 +318,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -391,14 +391,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	            }
 	        }
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
 			catch (HttpResponseException hex) {
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -463,14 +463,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 return jsonresult;
 			}
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -478,7 +478,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -551,14 +551,14 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	            }
 	        }
             catch (RsaException rex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -566,7 +566,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }
@@ -605,17 +605,17 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             catch (RsaException rex) {
                 if (rex.ErrorCode == RsaException.CancelErr) {
                     // storico o riferimento
-                    RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                    RsaResponse rr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, rr);
                 } 
-                RsaResponse rr2 = new RsaResponse(exceptionsType: ExceptionsType.RSA_EXCEPTION, evrerenErrorCode: rex.GetError(), evrerenExceptionMessage: rex.Message, evrerenStackTrace: rex.GetStackTrace());
+                RsaResponse rr2 = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: rex.GetError(), msg: rex.Message, stack: rex.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr2);
             }
             catch (OdbcException oex) {
                 int odbcErrCode = 0;
                 if (oex.Errors.Count > 0)
                     odbcErrCode = oex.Errors[0].NativeError;
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.ODBC_EXCEPTION, evrerenErrorCode: odbcErrCode, evrerenExceptionMessage: oex.Message, evrerenStackTrace: oex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: odbcErrCode, msg: oex.Message, stack: oex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
 			}
             catch (HttpResponseException hex) {
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 				throw;
 			}
             catch (Exception ex) {
-                RsaResponse rr = new RsaResponse(exceptionsType: ExceptionsType.GENERIC_EXCEPTION, evrerenErrorCode: 0, evrerenExceptionMessage: ex.Message, evrerenStackTrace: ex.StackTrace);
+                RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
         }

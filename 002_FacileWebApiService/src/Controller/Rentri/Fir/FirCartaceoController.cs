@@ -2,6 +2,7 @@ using Chilkat;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
+using FacileWebApiService.Models.Rentri;
 using FacileWebApiService.Models.Rentri.Fir;
 using FacileWebApiService.ViewModel;
 using Microsoft.IdentityModel.JsonWebTokens;

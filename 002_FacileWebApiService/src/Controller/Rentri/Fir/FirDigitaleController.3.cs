@@ -359,7 +359,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 // The local record is written only after the registry has accepted the signature;
                 // a database failure here leaves the form signed remotely but not recorded
                 // locally.
-                DbUtils.SqlWrite(FirDigitaleDb.Write, DbMessage.ScritturaSingola, ref frd, ref obj, true);
+                DbUtils.SqlWrite(FirDigitaleDb.Write, DbMessage.DB_REWRITE, ref frd, ref obj, true);
 
                 if (rnc.Data == null) rnc.Data = new List<FirDigitaleDb>();
                 rnc.Data.Add(frd);

@@ -75,7 +75,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
@@ -84,7 +84,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 // The first ODBC error's native code is passed on to the client; 0 when the driver
                 // reports none.
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -94,7 +94,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -149,17 +149,17 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
                         catch (RsaException e)
                         {
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_RsaException, e.GetError(), e.Message, e.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                         }
                         catch (OdbcException e)
                         {
                             int errCode = 0;
                             if (e.Errors.Count > 0) errCode = e.Errors[0].NativeError;
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_Exception, 0, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         finally
                         {
@@ -177,14 +177,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -194,7 +194,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }
@@ -277,14 +277,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -294,7 +294,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }
@@ -352,14 +352,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -369,7 +369,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -441,14 +441,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -458,7 +458,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }

@@ -82,7 +82,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -105,7 +105,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -276,7 +276,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -299,7 +299,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -435,7 +435,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -457,7 +457,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -495,7 +495,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -517,7 +517,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }

@@ -1381,7 +1381,7 @@ catch (Exception e)
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Data generazione file assente!");
            // Permetto l'invio multiplo in modo da seguire il processo di caricamento pratica
            // Nella pagina gestione mostro un errore se il file è già presente
-           if(!force && rcr.rcr_stato==(int)RegStatus.ToConservation)
+           if(!force && rcr.rcr_stato==(int)StatoRegistroCronologico.IN_CONSERVAZIONE)
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il file è già stato inviato in conservazione!");
            // Controlla se il file reg_xml esiste
            if (!File.Exists(file_path))
@@ -1490,7 +1490,7 @@ catch (Exception e)
            ftp2.Disconnect();
            
            // 4. Aggiorna lo stato del registro
-           rcr.rcr_stato = (int)RegStatus.ToConservation;
+           rcr.rcr_stato = (short)StatoRegistroCronologico.IN_CONSERVAZIONE;
            object result2 = null;
            DbUtils.SqlWrite(ref cmd,RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result2, true);
            var json = new FacileJson<RegistroCronologicoDb>();
