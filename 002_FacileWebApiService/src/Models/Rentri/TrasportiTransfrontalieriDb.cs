@@ -195,7 +195,7 @@ namespace FacileWebApiService.Models.Rentri
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0) { throw new RsaException(CancelMsg + " (REGCARSCA) ", CancelErr); }
 
                     cmd.Parameters.Clear();
-                    cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) FROM admin.movintegrazioni WHERE mfi_ttt = ?");
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) FROM admin.movintegrazioni WHERE mif_ttt = ?");
                     cmd.Parameters.Add("@cod1", OdbcType.Int).Value = ttt.ttt_id;
                     if (Convert.ToInt64(cmd.ExecuteScalar()) > 0) { throw new RsaException(CancelMsg + " (MOVINTEGRAZIONI) ", CancelErr); }
 

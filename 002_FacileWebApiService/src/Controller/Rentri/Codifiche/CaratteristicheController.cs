@@ -236,7 +236,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     }
                     else
                     {
-                        cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.caratter ORDER BY cap_codice", limit, offset);
+                        cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.caratter ORDER BY cap_id", limit, offset);
                         cmd.Parameters.Clear();
                     }
 

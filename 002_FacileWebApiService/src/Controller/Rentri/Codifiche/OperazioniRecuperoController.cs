@@ -408,7 +408,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         else if(String.IsNullOrWhiteSpace(data.opr_name)) { if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota"); }
                         else
                         {
-                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
+                            DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_INSERT, ref data, ref op);
 
                             if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                             Out.Data.Add(data);
@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                 object op = null;
-                DbUtils.SqlWrite<OperazioniRecuperoDb, object>(OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
+                DbUtils.SqlWrite<OperazioniRecuperoDb, object>(OperazioniRecuperoDb.Write, DbMessage.DB_UPDATE, ref data, ref op);
 
                 if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                 Out.Data.Add(data);
@@ -537,7 +537,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
                     object op = null;
-                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_BULK_INS, ref data, ref op);
+                    DbUtils.SqlWrite<OperazioniRecuperoDb, object>(ref cmm, OperazioniRecuperoDb.Write, DbMessage.DB_UPDATE, ref data, ref op);
 
                     if (Out.Data == null) Out.Data = new List<OperazioniRecuperoDb>();
                     Out.Data.Add(data);

@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                             if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                             continue;
                         }
-                        DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_UPDATE, ref item, ref xres);
+                        DbUtils.SqlWrite(ref cmd, RaeeDb.Write, DbMessage.DB_INSERT, ref item, ref xres);
                         if (result.Data == null) result.Data = new List<RaeeDb>();
                         result.Data.Add(item);
                         result.RecordsTotal++;

@@ -275,7 +275,7 @@ try
      if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Registro non indicato");
      continue;
     }
-    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
+    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_INSERT, ref rcr, ref result, true);
     rcr_codice = rcr.rcr_codice;
     if (lstrspost.Data == null)
      lstrspost.Data = new List<RegistroCronologicoDb>();
@@ -921,7 +921,7 @@ catch (Exception e)
            rcr.rcr_stato = 0; // SALVATO
            rcr.rcr_digest = digest;
            object result = null;
-           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, false);
+           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_INSERT, ref rcr, ref result, false);
            
            // Chiude la connessione e restituisce il risultato
            connection.Close();

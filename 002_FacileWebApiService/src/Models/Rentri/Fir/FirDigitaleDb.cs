@@ -265,11 +265,11 @@ namespace FacileWebApiService.Models.Rentri.Fir
             string query;
             if (!joined)
             {
-                query = "SELECT * FROM admin.firdigitale WHERE frd_numero = ?";
+                query = "SELECT * FROM admin.firdigitale WHERE frd_numero_fir = ?";
             }
             else
             {
-                query = GetJoinQuery() + " WHERE frd_numero = ?";
+                query = GetJoinQuery() + " WHERE frd_numero_fir = ?";
             }
             // The lock clause is added only to the plain single-table query, never to the joined
             // one.
@@ -663,7 +663,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
                         {
                             try
                             {
-                                cmd.CommandText = DbUtils.SqlCommand<FirDigitaleDb>(ref cmd, DbMessage.DB_UPDATE, ref frd, "admin.firdigitale", "WHERE frd_numero = ?", ExcludeFields);
+                                cmd.CommandText = DbUtils.SqlCommand<FirDigitaleDb>(ref cmd, DbMessage.DB_UPDATE, ref frd, "admin.firdigitale", "WHERE frd_numero_fir = ?", ExcludeFields);
                                 // The update command built above leaves one placeholder for this
                                 // WHERE value. It must be added after SqlCommand has filled the
                                 // column parameters, so that it lines up as the last positional

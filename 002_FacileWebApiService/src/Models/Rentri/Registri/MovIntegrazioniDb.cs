@@ -34,12 +34,12 @@ namespace FacileWebApiService.Models.Rentri.Registri
 		public DateTime? mif_last_update { get; set; }
 
 		/// <summary>
-		/// Not filled by the join, which returns ttt_name and ttt_code instead, so these keep their
-		/// initialized values.
+		/// Filled by the joined read from trasp_transf; left out of the plain read and of every
+		/// write.
 		/// </summary>
-		public string rae_name { get; set; }
+		public string ttt_name { get; set; }
 
-		public string rae_code { get; set; }
+		public string ttt_code { get; set; }
 
 		public MovIntegrazioniDb()
 		{
