@@ -15,7 +15,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.IdentityModel.Tokens;
 using System.Text.Json;
 using Microsoft.IdentityModel.JsonWebTokens;
-using CrystalDecisions.Shared;
 using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller.Rentri

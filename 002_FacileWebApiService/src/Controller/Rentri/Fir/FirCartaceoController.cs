@@ -7,7 +7,6 @@ using FacileWebApiService.Models.Rentri.Fir;
 using FacileWebApiService.ViewModel;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
-using Mustachio;
 using Newtonsoft.Json;
 using Serilog;
 using Syncfusion.Pdf;

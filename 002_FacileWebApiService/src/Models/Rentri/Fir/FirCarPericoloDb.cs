@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
-using CrystalDecisions.Shared;
 using System.Text.Json.Serialization;
 
 namespace FacileWebApiService.Models.Rentri.Fir
