@@ -55,7 +55,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (var odbcConn = new OdbcConnection(DbUtils.GetConnectionString(ConnectionDbParam.Facile8, false)))
+                using (var odbcConn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     odbcConn.Open();
 
@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (var odbcConn = new OdbcConnection(DbUtils.GetConnectionString(ConnectionDbParam.Facile8, false)))
+                using (var odbcConn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     odbcConn.Open();
 

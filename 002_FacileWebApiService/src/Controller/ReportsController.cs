@@ -119,10 +119,10 @@ namespace FacileWebApiService.Controller
                                 rep.CryDoubleParam(var.name, var.subreport, (double)var.pVal);
                                 break;
                             case "DATE":
-                                rep.CryTimeParam(var.name, var.subreport, (DateTime)var.pVal);
+                                rep.CryDateParam(var.name, var.subreport, (DateTime)var.pVal);
                                 break;
                             case "TIME":
-                                rep.CryDateParam(var.name, var.subreport, (DateTime)var.pVal);
+                                rep.CryTimeParam(var.name, var.subreport, (DateTime)var.pVal);
                                 break;
                             case "LONG":
                                 rep.CryLongParam(var.name, var.subreport, (long)var.pVal);

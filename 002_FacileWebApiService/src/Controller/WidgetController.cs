@@ -31,7 +31,7 @@ namespace FacileWebApiService.Controller
 					FacileJson<MovimentiRegistri> instance = new FacileJson<MovimentiRegistri>();
 
 					string query;
-					if (DbUtils.GetStartupOptions().DbType == StartupOptions.FACILE_VFP)
+					if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 						query = @"
 						SELECT rre_identificativo, rre_descrizione, COUNT(*) AS mov_tot ,
 								COUNT(CASE WHEN rcs_transaction_id = '' THEN 1 END) AS mov_non_inviati,
@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller
 					FacileJson<FirCartaceiEmessi> instance = new FacileJson<FirCartaceiEmessi>();
 
 					string query;
-					if (DbUtils.GetStartupOptions().DbType == StartupOptions.FACILE_VFP)
+					if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 						query = @"
 						SELECT fir_blocco, blo_descrizione, COUNT(*) AS fir_totali,
 							COUNT(CASE WHEN fir_transaction_id = '' AND fir_numero = '' THEN 1 END) AS fir_da_vidimare,
@@ -483,7 +483,7 @@ namespace FacileWebApiService.Controller
 					reader.Close();
 
 					// mancati rientri
-					if (DbUtils.GetStartupOptions().DbType == StartupOptions.FACILE_VFP)
+					if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 						query = String.Format(@"
 						SELECT ris_flotta, ris_tipologia, COUNT(*) AS ris_mancati_rientri
 						FROM admin.risorse r

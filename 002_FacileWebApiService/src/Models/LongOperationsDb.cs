@@ -32,7 +32,7 @@ namespace FacileWebApiService.Models
 
             if (cmd is null)
             {
-                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(DbConnection.DEFAULT)))
+                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cnn.Open();
                     OdbcCommand cmdTmp = new OdbcCommand { Connection = cnn };
