@@ -57,14 +57,6 @@ namespace FacileWebApiService.Helpers
             return JsonConvert.DeserializeObject<ExpandoObject>(json.Emit(), new ExpandoObjectConverter());
         }
 
-        /// <summary>
-        /// True for the Italian nation code ("IT") and for a blank one, which stands for Italy.
-        /// </summary>
-        public static bool IsItalian(string naz)
-        {
-            return string.IsNullOrWhiteSpace(naz) || naz.Trim().ToUpper() == "IT";
-        }
-
         #endregion
 
         #region Register numbering
