@@ -24,3 +24,13 @@ CREATE TABLE admin.banche1 (
     PRIMARY KEY (ban_codice)
 );
 
+-- The given SQL, written for FairCom, stores and compares flags as 1 and 0: on PostgreSQL an
+-- integer goes into a boolean column, and a boolean compares with an integer.
+UPDATE pg_catalog.pg_cast SET castcontext = 'a'
+ WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
+CREATE FUNCTION public.bool_eq_int(boolean, integer) RETURNS boolean
+    AS 'SELECT $1 = ($2 <> 0)' LANGUAGE sql IMMUTABLE;
+CREATE FUNCTION public.bool_ne_int(boolean, integer) RETURNS boolean
+    AS 'SELECT $1 <> ($2 <> 0)' LANGUAGE sql IMMUTABLE;
+CREATE OPERATOR public.= (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = public.bool_eq_int);
+CREATE OPERATOR public.<> (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = public.bool_ne_int);
