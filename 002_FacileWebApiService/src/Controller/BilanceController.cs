@@ -378,10 +378,9 @@ namespace FacileWebApiService.Controller
                                     }
 
                                     Chilkat.Socket socket=new Chilkat.Socket();
-                                    // The weight is read from this fixed address and port, not
-                                    // from the configured entry, so bil.remote_ip and bil.com_port
-                                    // play no part for this scale type.
-                                    success=socket.Connect("192.168.2.62",8081,false,20000);
+                                    // The weight is read over the network from the configured
+                                    // address and port, bil.remote_ip and bil.remote_port.
+                                    success=socket.Connect(bil.remote_ip,bil.remote_port,false,20000);
                                     if (!success)
                                     {
                                         throw new RsaException(RsaException.InvalidWeightMsg,

@@ -38,7 +38,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Inserire un importo maggiore o uguale a 5 euro");
 
                 var channels = new List<string>();
-                if (!string.IsNullOrWhiteSpace(value.phoneNumber) && value.tipoMsg == (int)ScalapayMessageType.SMS)
+                if (!string.IsNullOrWhiteSpace(value.phoneNumber) && value.tipoMsg == (int)MsgType.SMS)
                     channels.Add("sms");
                 if (!string.IsNullOrWhiteSpace(value.email))
                     channels.Add("email");
@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller
                         { "channels", channels }
                     };
 
-                if (!string.IsNullOrEmpty(value.phoneNumber) && value.tipoMsg == (int)ScalapayMessageType.SMS)
+                if (!string.IsNullOrEmpty(value.phoneNumber) && value.tipoMsg == (int)MsgType.SMS)
                 {
                     notification.Add("phoneCountryCode", "+39");
                     notification.Add("phoneNumber", value.phoneNumber);
@@ -120,7 +120,7 @@ namespace FacileWebApiService.Controller
 
                 var response = JsonSerializer.Deserialize<PayByLinkResponse>(responseBody);
 
-                if (!string.IsNullOrWhiteSpace(value.phoneNumber) && value.tipoMsg == (int)ScalapayMessageType.WhatSappe)
+                if (!string.IsNullOrWhiteSpace(value.phoneNumber) && value.tipoMsg == (int)MsgType.WHATSAPP)
                 {
                     dataContent = new StringContent(
                         JsonSerializer.Serialize(new MessaggiDb()

@@ -238,7 +238,7 @@ namespace FacileWebApiService.Controller
 
                     string sql;
                     // spedire solo gli scontrini che non sono stati bloccati
-                    if (DbUtils.GetStartupOptions().DbType == DbType.SQLSERVER)
+                    if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
                     {
                         sql = @"
 						SELECT *
@@ -248,7 +248,7 @@ namespace FacileWebApiService.Controller
 						AND (sco_sync_time IS NULL OR sco_sync_num < 3) AND sco_data >= '2025-11-28'
 						"; 
                     }
-                    else if (DbUtils.GetStartupOptions().DbType == DbType.MYSQL)
+                    else if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.POSTGRESQL_DB)
                     {
                         sql = @"
 						SELECT *
@@ -331,7 +331,7 @@ namespace FacileWebApiService.Controller
 
                             FacileJson<ScontriniDb> dataReq = new FacileJson<ScontriniDb>();
                             if (dataReq.Data is null)
-                                dataReq.Data = new();
+                                dataReq.Data = new List<ScontriniDb>();
                             dataReq.Data.Add(scont);
                             dataReq.RecordsTotal++;
 
@@ -423,7 +423,7 @@ namespace FacileWebApiService.Controller
                             ScontriniDb scont = new ScontriniDb();
                             if (ScontriniDb.Search(ref command, sync.anno, sync.codice, ref scont, false, false) == true) {
                                 object? obj = null;
-                                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DB_BULK_INS, ref scont, ref obj, false);
+                                DbUtils.SqlWrite(ScontriniDb.Write, DbMessage.DB_CHIUDI, ref scont, ref obj, false);
                             }
                         }
                         else {

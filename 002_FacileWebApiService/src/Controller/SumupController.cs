@@ -10,7 +10,6 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Models;
-using FacileWebApiService.Fm;
 using FacileWebApiService.Helpers;
 using Serilog;
 using System.Net.Http;

@@ -49,6 +49,7 @@ namespace FacileWebApiService.Models
         /// </summary>
         public double amount { get; set; }
         public bool extended_res { get; set; }
+        public bool force_new_report { get; set; }
     }
 
     /// <summary>

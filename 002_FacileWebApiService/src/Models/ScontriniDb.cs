@@ -473,7 +473,7 @@ namespace FacileWebApiService.Models
 
 				ScadenzeDb sca = new ScadenzeDb();
 				DbUtils.Initialize(ref sca);
-				ScadenzeDb.Blank(ref cmd, ref sca);
+				ScadenzeDb.Blank(ref cmd, ref sca, 0);
 				sca.sca_tipo_pag = pag.pag_tipo_pag;
 				sca.sca_anno = sco.sco_anno;
 				sca.sca_tipo_fat = 100;

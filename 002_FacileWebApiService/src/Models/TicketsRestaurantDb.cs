@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
-using static FacileWebApiService.Globals;
-using static FacileWebApiService.Helpers.Utility;
 using static FacileWebApiService.Helpers.RsaException;
 using static FacileWebApiService.Helpers.DbUtils;
 

@@ -49,7 +49,7 @@ namespace FacileWebApiService.Controller.EnAuditEnergy
 
                 // Uri.EscapeDataString throws on null, so a missing value is sent as an empty
                 // parameter instead.
-                string url = "https://energy.enaudit.cloud/api/plants/" + plantID + "/data?start=" + Uri.EscapeDataString(start ?? string.Empty) + "&stop=" + Uri.EscapeDataString(stop ?? string.Empty) + "&granularity=" + Uri.EscapeDataString(granularity ?? string.Empty);
+                string url = GetEnAuditOptions().EnAuditUrl + "/api/plants/" + plantID + "/data?start=" + Uri.EscapeDataString(start ?? string.Empty) + "&stop=" + Uri.EscapeDataString(stop ?? string.Empty) + "&granularity=" + Uri.EscapeDataString(granularity ?? string.Empty);
                 string strGet = http.QuickGetStr(url);
 
                 // The caller gets the remote status code instead of a 500.
@@ -82,6 +82,22 @@ namespace FacileWebApiService.Controller.EnAuditEnergy
                 var objRet = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, exgen.Message, exgen.StackTrace);
                 throw new HttpResponseException(Request.CreateResponse(HttpStatusCode.InternalServerError, objRet));
             }
+        }
+
+        /// <summary>
+        /// Reads cfg\enaudit.json under the program path: the base address of the EnAudit service.
+        /// </summary>
+        public static EnAuditOptions GetEnAuditOptions()
+        {
+            string file = DbUtils.GetProgramPath() + "\\cfg\\enaudit.json";
+            EnAuditOptions options = new EnAuditOptions();
+            if (System.IO.File.Exists(file))
+            {
+                options = Newtonsoft.Json.JsonConvert.DeserializeObject<EnAuditOptions>(System.IO.File.ReadAllText(file));
+            }
+            if (string.IsNullOrWhiteSpace(options.EnAuditUrl))
+                throw new RsaException("L'url API di EnAudit non è presente nel file di configurazione");
+            return options;
         }
     }
 }
