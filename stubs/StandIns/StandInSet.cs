@@ -1,0 +1,181 @@
+// The stand-ins of the receipts and payments part, built from the settings the service reads
+// (cfg/*.json): each listens on the 127.0.0.1 port its setting names. Tests start them in their
+// own process with StandInSet.Start(cfgDir); Program starts them for a service run by hand.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json.Linq;
+using StandIns.Dojo;
+using StandIns.EftPos;
+using StandIns.EnAudit;
+using StandIns.Http;
+using StandIns.Nexi;
+using StandIns.Paypal;
+using StandIns.Satispay;
+using StandIns.Scalapay;
+using StandIns.Scales;
+using StandIns.Sumup;
+
+namespace StandIns
+{
+    public class StandInSet : IDisposable
+    {
+        /// <summary>Token and plant the EnAudit controller sends (they are written in its code).</summary>
+        public const string EnAuditToken = "YOUR_ENAUDIT_API_TOKEN";
+        public const string EnAuditPlant = "PLANT.00000000-0000-0000-0000-000000000000";
+        /// <summary>Terminal of the Dojo account.</summary>
+        public const string DojoTerminal = "T1000001";
+        /// <summary>Port of the control server (POS and scales settings for tests run by hand).</summary>
+        public const int ControlPort = 18100;
+
+        public NexiStandIn Nexi { get; private set; }
+        public DojoStandIn Dojo { get; private set; }
+        public SumupStandIn Sumup { get; private set; }
+        public SatispayStandIn Satispay { get; private set; }
+        public ScalapayStandIn Scalapay { get; private set; }
+        public PaypalStandIn Paypal { get; private set; }
+        public EnAuditStandIn EnAudit { get; private set; }
+        public List<EftPosStandIn> Pos { get; } = new List<EftPosStandIn>();
+        public Dictionary<int, Scale> TpwpScales { get; } = new Dictionary<int, Scale>();
+        public Dictionary<int, Scale> RemoteScales { get; } = new Dictionary<int, Scale>();
+        public ControlStandIn Control { get; private set; }
+
+        private readonly List<Action> _stops = new List<Action>();
+
+        private static JToken Read(string dir, string file)
+        {
+            string path = Path.Combine(dir, file);
+            return File.Exists(path) ? JToken.Parse(File.ReadAllText(path)) : null;
+        }
+
+        private static int PortOf(string url)
+        {
+            if (!url.Contains("://"))
+                url = "https://" + url;
+            return new Uri(url).Port;
+        }
+
+        private void Run(HttpStandIn s)
+        {
+            s.Start();
+            _stops.Add(s.Stop);
+        }
+
+        /// <summary>Starts a stand-in for every setting file found in cfgDir.</summary>
+        public static StandInSet Start(string cfgDir, bool control = false)
+        {
+            var set = new StandInSet();
+            string here = Path.GetDirectoryName(typeof(StandInSet).Assembly.Location);
+
+            var nexi = Read(cfgDir, "nexi.json");
+            if (nexi != null)
+                set.Run(set.Nexi = new NexiStandIn(PortOf((string)nexi["NexiUrl"]), (string)nexi["NexiApiToken"]));
+
+            var dojo = Read(cfgDir, "dojo.json");
+            if (dojo != null)
+                set.Run(set.Dojo = new DojoStandIn(PortOf((string)dojo["DojoUrl"]), (string)dojo["DojoApiToken"], DojoTerminal));
+
+            var sumup = Read(cfgDir, "sumup.json");
+            if (sumup != null)
+                set.Run(set.Sumup = new SumupStandIn(PortOf((string)sumup["SumupUrl"]), (string)sumup["SumupApiToken"], (string)sumup["SumupMerchantCode"]));
+
+            var satispay = Read(cfgDir, "satispay.json");
+            if (satispay != null)
+            {
+                var cert = new X509Certificate2(Path.Combine(here, "Satispay", "standin-cert.pfx"), "", X509KeyStorageFlags.Exportable);
+                set.Run(set.Satispay = new SatispayStandIn(PortOf((string)satispay["SatispayUrl"]), cert, (string)satispay["SatispayKeyId"], (string)satispay["SatispayPrivateKey"]));
+            }
+
+            var scalapay = Read(cfgDir, "scalapay.json");
+            if (scalapay != null)
+                set.Run(set.Scalapay = new ScalapayStandIn(PortOf((string)scalapay["ScalapayUrl"]), (string)scalapay["ScalapayApiToken"]));
+
+            var paypal = Read(cfgDir, "paypal.json");
+            if (paypal != null)
+                set.Run(set.Paypal = new PaypalStandIn(PortOf((string)paypal["PaypalUrl"]), (string)paypal["PaypalClientId"], (string)paypal["PaypalClientSecret"]));
+
+            var enaudit = Read(cfgDir, "enaudit.json");
+            if (enaudit != null)
+                set.Run(set.EnAudit = new EnAuditStandIn(PortOf((string)enaudit["EnAuditUrl"]), EnAuditToken, EnAuditPlant));
+
+            var eftpos = Read(cfgDir, "eftpos.json");
+            foreach (var pos in (eftpos?["EftPos"] as JArray) ?? new JArray())
+            {
+                var p = new EftPosStandIn((int)pos["tcp_port"], (string)pos["terminal_id"]);
+                p.Start();
+                set._stops.Add(p.Stop);
+                set.Pos.Add(p);
+            }
+
+            var bilance = Read(cfgDir, "bilance.json") as JArray;
+            var apis = new Dictionary<int, (string user, string password)>();
+            foreach (var bil in bilance ?? new JArray())
+            {
+                int con = (int)bil["con_type"], type = (int)bil["bil_type"], port = (int?)bil["remote_port"] ?? 0;
+                if (con == 0 && type == 4 && port > 0 && !set.TpwpScales.ContainsKey(port))
+                {
+                    var scale = new Scale();
+                    var tpwp = new TpwpScaleStandIn(port, scale);
+                    tpwp.Start();
+                    set._stops.Add(tpwp.Stop);
+                    set.TpwpScales[port] = scale;
+                }
+                if (con == 2 && port > 0)
+                {
+                    apis[port] = ((string)bil["remote_user"], (string)bil["remote_password"]);
+                    set.RemoteScales[(int)bil["remote_codice"]] = new Scale();
+                }
+            }
+            foreach (var api in apis)
+                set.Run(new RemoteScaleApiStandIn(api.Key, api.Value.user, api.Value.password, set.RemoteScales));
+
+            if (control)
+                set.Run(set.Control = new ControlStandIn(ControlPort, set));
+            return set;
+        }
+
+        public void Dispose()
+        {
+            foreach (var stop in _stops)
+                stop();
+        }
+    }
+
+    /// <summary>
+    /// Control server for a run by hand: POST /_standin/eftpos/approve?on=true|false (cards
+    /// accepted or refused by every POS) and POST /_standin/tpwp/{port}?kg=&amp;status= (weight on a
+    /// transpallet scale). The payment stand-ins take their own /_standin calls.
+    /// </summary>
+    public class ControlStandIn : HttpStandIn
+    {
+        private readonly StandInSet _set;
+
+        public ControlStandIn(int port, StandInSet set) : base("control", port)
+        {
+            _set = set;
+        }
+
+        protected override StandInResponse Handle(StandInRequest request)
+        {
+            var seg = request.Segments();
+            if (request.Method == "POST" && seg.Length == 3 && seg[0] == "_standin" && seg[1] == "eftpos" && seg[2] == "approve")
+            {
+                bool on = !request.Query.TryGetValue("on", out var v) || v != "false";
+                foreach (var p in _set.Pos)
+                    p.Approve = on;
+                return StandInResponse.Json(200, new { approve = on });
+            }
+            if (request.Method == "POST" && seg.Length == 3 && seg[0] == "_standin" && seg[1] == "tpwp"
+                && int.TryParse(seg[2], out int port) && _set.TpwpScales.TryGetValue(port, out var scale)
+                && request.Query.TryGetValue("kg", out var kg)
+                && double.TryParse(kg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value))
+            {
+                scale.Put(value, request.Query.TryGetValue("status", out var st) ? st : "ST");
+                return StandInResponse.Json(200, new { port, kg = value, status = scale.Status });
+            }
+            return StandInResponse.Json(404, new { error = "unknown control " + request.Method + " " + request.Path });
+        }
+    }
+}
