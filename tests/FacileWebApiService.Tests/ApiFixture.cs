@@ -20,7 +20,10 @@ namespace FacileWebApiService.Tests
     /// </summary>
     public class ApiFixture : IDisposable
     {
-        public const string Database = "facile_test";
+        /// <summary>
+        /// The test database: facile_test, or the name in FACILE_TEST_DB.
+        /// </summary>
+        public static readonly string Database = Environment.GetEnvironmentVariable("FACILE_TEST_DB") ?? "facile_test";
         public HttpClient Client { get; }
 
         public ApiFixture()
