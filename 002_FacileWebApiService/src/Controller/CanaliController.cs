@@ -334,7 +334,7 @@ namespace FacileWebApiService.Controller
                         {
                             object other = null;
 
-                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.DB_BULK_INS, ref obj, ref other);
+                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, DbMessage.DB_BULK_INS, ref obj, ref other);
                         }
                         catch (RsaException ex)
                         {
@@ -433,7 +433,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, (short)DbMessage.DB_INSERT, ref obj, ref other);
+                            DbUtils.SqlWrite<CanaliDb, object>(ref cmd, CanaliDb.Write, DbMessage.DB_INSERT, ref obj, ref other);
 
                             //aggiorno l'id
                             id = obj.can_codice;
@@ -506,7 +506,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(obj.can_desc)) throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_UPDATE, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, DbMessage.DB_UPDATE, ref obj, ref other);
 
                 if (oRet.Data == null)
                     oRet.Data = new List<CanaliDb>();
@@ -575,7 +575,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(obj.can_desc)) throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_UPDATE, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, DbMessage.DB_UPDATE, ref obj, ref other);
 
                 if (oRet.Data == null)
                     oRet.Data = new List<CanaliDb>();
@@ -623,7 +623,7 @@ namespace FacileWebApiService.Controller
 
                 object other = null;
 
-                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, (short)DbMessage.DB_DELETE, ref obj, ref other);
+                DbUtils.SqlWrite<CanaliDb, object>(CanaliDb.Write, DbMessage.DB_DELETE, ref obj, ref other);
             }
             catch (RsaException ex)
             {

@@ -24,7 +24,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(Tenants.DATA)))
+                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     dbConn.Open();
 
@@ -92,7 +92,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(Tenants.DATA)))
+                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<CatMercDb>();
 
@@ -246,7 +246,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(Tenants.DATA)))
+                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     dbConn.Open();
 
@@ -322,7 +322,7 @@ namespace FacileWebApiService.Controller
             if (value.Data.Count != value.RecordsTotal) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non corrispondente");
             try
             {
-                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(Tenants.DATA)))
+                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     dbConn.Open();
                     OdbcCommand sqlCmd = new OdbcCommand
@@ -401,7 +401,7 @@ namespace FacileWebApiService.Controller
             if (value.Data.Count != value.RecordsTotal) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non corrispondente");
             try
             {
-                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(Tenants.DATA)))
+                using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     dbConn.Open();
                     OdbcCommand sqlCmd = new OdbcCommand

@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -55,7 +55,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -65,7 +65,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -129,7 +129,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -137,7 +137,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -147,7 +147,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -171,7 +171,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -239,7 +239,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -247,7 +247,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -257,7 +257,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -294,18 +294,18 @@ namespace FacileWebApiService.Controller
                         }
                         catch (RsaException ex)
                         {
-                            objR.ex = new RsaResponse(error: ex.GetError(), detail: ex.Message, stack: ex.GetStackTrace());  // Genera eccezione di tipo 0
+                            objR.ex = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex.GetError(), msg: ex.Message, stack: ex.GetStackTrace());  // Genera eccezione di tipo 0
                         }
                         catch (System.Data.Odbc.OdbcException ex)
                         {
                             var e = 0;
                             if (ex.Errors.Count > 0)
                                 e = ex.Errors[0].NativeError;
-                            objR.ex = new RsaResponse(error: e, detail: ex.Message, stack: ex.StackTrace);        // Genera eccezione di tipo 1
+                            objR.ex = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex.Message, stack: ex.StackTrace);        // Genera eccezione di tipo 1
                         }
                         catch (Exception ex)
                         {
-                            objR.ex = new RsaResponse(error: 0, detail: ex.Message, stack: ex.StackTrace);        // Genera eccezione di tipo 2
+                            objR.ex = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);        // Genera eccezione di tipo 2
                         }
                         finally
                         {
@@ -320,7 +320,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -328,7 +328,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -338,7 +338,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -398,7 +398,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -408,7 +408,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -443,7 +443,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -451,7 +451,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -461,7 +461,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -500,7 +500,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException ex1)
             {
-                var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (System.Data.Odbc.OdbcException ex2)
@@ -508,7 +508,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -518,7 +518,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }
@@ -539,12 +539,12 @@ namespace FacileWebApiService.Controller
             {
                 if (ex1.ErrorCode == RsaException.CancelErr)
                 {
-                    var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                    var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, errInfo);
                 }
                 else
                 {
-                    var errInfo = new RsaResponse(error: ex1.GetError(), detail: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
+                    var errInfo = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err: ex1.GetError(), msg: ex1.Message, stack: ex1.GetStackTrace());  // Genera eccezione di tipo 0
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
                 }
             }
@@ -553,7 +553,7 @@ namespace FacileWebApiService.Controller
                 var e = 0;
                 if (ex2.Errors.Count > 0)
                     e = ex2.Errors[0].NativeError;
-                var errInfo = new RsaResponse(error: e, detail: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
+                var errInfo = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err: e, msg: ex2.Message, stack: ex2.StackTrace); // Genera eccezione di tipo 1
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
             catch (HttpResponseException ex3)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex4)
             {
-                var errInfo = new RsaResponse(error: 0, detail: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
+                var errInfo = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex4.Message, stack: ex4.StackTrace);       // Genera eccezione di tipo 2
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, errInfo);
             }
         }

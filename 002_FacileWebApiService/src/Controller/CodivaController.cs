@@ -24,7 +24,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString((short)AliasProject.ALIAS_ADMIN)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     conn.Open();
 
@@ -37,7 +37,7 @@ namespace FacileWebApiService.Controller
                     while (r.Read())
                     {
                         var item = new CodivaDb();
-                        item.iva_tip = (short)TipoIva.VENDITA;
+                        item.iva_tip = (short)TipoIva.TIPO_IVA_IMPONIBILE;
                         item.iva_rep_cassa =  DbBool.VERO;
                         item.iva_codice = 1 + r.GetInt32(r.GetOrdinal("codice"));
                         if (ret.Data == null) ret.Data = new List<CodivaDb>();
@@ -82,7 +82,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString((short)AliasProject.ALIAS_ADMIN)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<CodivaDb>();
                     conn.Open();
@@ -236,7 +236,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString((short)AliasProject.ALIAS_ADMIN)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<CodivaDb>();
                     conn.Open();
@@ -302,7 +302,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString((short)AliasProject.ALIAS_ADMIN)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<TableSync>();
                     conn.Open();
@@ -377,7 +377,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString((short)AliasProject.ALIAS_ADMIN)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<CodivaDb>();
                     conn.Open();
@@ -446,7 +446,7 @@ namespace FacileWebApiService.Controller
                 item.iva_desc = (item.iva_desc ?? "").ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(item.iva_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object DUMMY = null;
-                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_INSERT, ref item, ref DUMMY);
+                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_UPDATE, ref item, ref DUMMY);
 
                 if (ret.Data == null) ret.Data = new List<CodivaDb>();
                 ret.Data.Add(item);
@@ -497,7 +497,7 @@ namespace FacileWebApiService.Controller
                 item.iva_desc = (item.iva_desc ?? "").ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(item.iva_desc)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object DUMMY = null;
-                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_INSERT, ref item, ref DUMMY, false);
+                DbUtils.SqlWrite(CodivaDb.Write, DbMessage.DB_UPDATE, ref item, ref DUMMY, false);
 
                 if (ret.Data == null) ret.Data = new List<CodivaDb>();
                 ret.Data.Add(item);

@@ -35,7 +35,7 @@ namespace FacileWebApiService.Controller
                             cms_codice = 1 + reader.GetInt32(reader.GetOrdinal("codice"))
                         };
 
-                        if (resp.Data == null) { resp.Data = new(); }
+                        if (resp.Data == null) { resp.Data = new List<CommesseDb>(); }
                         resp.Data.Add(toReturn);
                         resp.RecordsTotal++;
 
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
                     {
                         CommesseDb toReturn = new();
                         DbUtils.SqlRead<CommesseDb>(ref reader,ref toReturn, joined?null: CommesseDb.GetJoinExcludeFields());
-                        if (resp.Data == null) { resp.Data = new(); }
+                        if (resp.Data == null) { resp.Data = new List<CommesseDb>(); }
                         resp.Data.Add(toReturn);
                         resp.RecordsTotal++;
 
@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller
                 OdbcCommand cmd = null;
                 if (CommesseDb.Search(ref cmd, codice, ref toReturn, joined))
                 {
-                    if (resp.Data == null) { resp.Data = new(); }
+                    if (resp.Data == null) { resp.Data = new List<CommesseDb>(); }
                     resp.Data.Add(toReturn);
                     resp.RecordsTotal++;
                 }
@@ -279,7 +279,7 @@ namespace FacileWebApiService.Controller
                     {
 						CommesseDb resp = new CommesseDb();
 						DbUtils.SqlRead<CommesseDb>(ref reader, ref resp);
-						if (toReturn.Data == null) { toReturn.Data = new(); }
+						if (toReturn.Data == null) { toReturn.Data = new List<CommesseDb>(); }
                         toReturn.Data.Add(resp);
                         toReturn.RecordsTotal++;
                     }
@@ -426,7 +426,7 @@ namespace FacileWebApiService.Controller
                         {
                             DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_INSERT, ref toWrite, ref rId, true);
                             lastCode = toWrite.cms_codice;
-                            if (retValue.Data == null) { retValue.Data = new(); }
+                            if (retValue.Data == null) { retValue.Data = new List<CommesseDb>(); }
                             retValue.Data.Add(toWrite);
                             retValue.RecordsTotal++;
                         }
@@ -482,7 +482,7 @@ namespace FacileWebApiService.Controller
                 {
                     FacileJson<CommesseDb> toReturn = new FacileJson<CommesseDb>();
                     DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_UPDATE, ref oToWrite, ref rId, true);
-                    if (toReturn.Data == null) { toReturn.Data = new(); }
+                    if (toReturn.Data == null) { toReturn.Data = new List<CommesseDb>(); }
                     toReturn.Data.Add(oToWrite);
                     toReturn.RecordsTotal++;
                     return toReturn;
@@ -542,7 +542,7 @@ namespace FacileWebApiService.Controller
 
                     object rId = null;
 					DbUtils.SqlWrite<CommesseDb, object>(CommesseDb.Write, DbMessage.DB_UPDATE, ref oToWrite, ref rId, true);
-					if (toReturn.Data == null) { toReturn.Data = new(); }
+					if (toReturn.Data == null) { toReturn.Data = new List<CommesseDb>(); }
                     toReturn.Data.Add(oToWrite);
                     toReturn.RecordsTotal++;
                     return toReturn;

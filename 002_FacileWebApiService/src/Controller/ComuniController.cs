@@ -62,10 +62,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -77,10 +77,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -92,9 +92,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -118,7 +118,7 @@ namespace FacileWebApiService.Controller
                     OdbcCommand cmd = new OdbcCommand();
                     cmd.Connection = conn;
 
-                    string search_text = (String.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote(quote_null: true, like_end: true, trim: true));
+                    string search_text = (String.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote(percentBefore: true, percentAfter: true, escapeWildcards: true));
 
                     string query;
                     long total = 0;
@@ -191,10 +191,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -206,10 +206,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -221,9 +221,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -243,9 +243,9 @@ namespace FacileWebApiService.Controller
                 ComuniDb row = new ComuniDb();
                 OdbcCommand cmd = null;
                 if (ComuniDb.Search(
-                    Cmd: ref cmd,
+                    cmd: ref cmd,
                     codice: codice,
-                    row: ref row
+                    com: ref row
                     ))
                 {
                     if (rows.Data == null)
@@ -260,10 +260,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -275,10 +275,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -290,9 +290,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -348,22 +348,22 @@ namespace FacileWebApiService.Controller
                         }
 
                         DbUtils.SqlWrite(
-                            Cmd: ref cmd,
+                            cmd: ref cmd,
                             write: ComuniDb.Write,
-                            message: DbMessage.DB_INSERT,
-                            row: ref insert,
-                            ret: ref nothing,
-                            import: false,
-                            msg_box: false
+                            msg: DbMessage.DB_INSERT,
+                            rec: ref insert,
+                            obj: ref nothing,
+                            joined: false,
+                            useTransaction: false
                             );
 
                         // Ricavo il numero
                         next_n = insert.com_codice;
 
                         if (ComuniDb.Search(
-                            Cmd: ref cmd,
+                            cmd: ref cmd,
                             codice: insert.com_codice,
-                            row: ref insert
+                            com: ref insert
                             ))
                         {
                             if (rows.Data == null)
@@ -383,10 +383,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -398,10 +398,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -413,9 +413,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -461,17 +461,17 @@ namespace FacileWebApiService.Controller
                 object nothing = null;
                 DbUtils.SqlWrite(
                     write: ComuniDb.Write,
-                    message: DbMessage.DB_UPDATE,
-                    row: ref row,
-                    ret: ref nothing
+                    msg: DbMessage.DB_UPDATE,
+                    rec: ref row,
+                    obj: ref nothing
                     );
 
                 // Ricavo il dato appena salvato
                 OdbcCommand cmd = null;
                 if (!ComuniDb.Search(
-                    Cmd: ref cmd,
+                    cmd: ref cmd,
                     codice: row.com_codice,
-                    row: ref row
+                    com: ref row
                     ))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -488,10 +488,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -503,10 +503,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -518,9 +518,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -557,9 +557,9 @@ namespace FacileWebApiService.Controller
                 ComuniDb row = new ComuniDb();
                 OdbcCommand cmd = null;
                 if (!ComuniDb.Search(
-                    Cmd: ref cmd,
+                    cmd: ref cmd,
                     codice: id,
-                    row: ref row
+                    com: ref row
                     ))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -577,17 +577,17 @@ namespace FacileWebApiService.Controller
                 object nothing = null;
                 DbUtils.SqlWrite(
                     write: ComuniDb.Write,
-                    message: DbMessage.DB_UPDATE,
-                    row: ref row,
-                    ret: ref nothing
+                    msg: DbMessage.DB_UPDATE,
+                    rec: ref row,
+                    obj: ref nothing
                     );
 
                 // Ricavo il dato appena salvato
                 cmd = null;
                 if (!ComuniDb.Search(
-                    Cmd: ref cmd,
+                    cmd: ref cmd,
                     codice: row.com_codice,
-                    row: ref row
+                    com: ref row
                     ))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -604,10 +604,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -619,10 +619,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -634,9 +634,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -655,9 +655,9 @@ namespace FacileWebApiService.Controller
                 ComuniDb row = new ComuniDb();
                 OdbcCommand cmd = null;
                 if (!ComuniDb.Search(
-                    Cmd: ref cmd,
+                    cmd: ref cmd,
                     codice: id,
-                    row: ref row
+                    com: ref row
                     ))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
@@ -665,9 +665,9 @@ namespace FacileWebApiService.Controller
                 object nothing = null;
                 DbUtils.SqlWrite(
                     write: ComuniDb.Write,
-                    message: DbMessage.DB_DELETE,
-                    row: ref row,
-                    ret: ref nothing
+                    msg: DbMessage.DB_DELETE,
+                    rec: ref row,
+                    obj: ref nothing
                     );
             }
             catch (RsaException err)
@@ -675,20 +675,20 @@ namespace FacileWebApiService.Controller
                 if (err.ErrorCode == RsaException.CancelErr)
                 {
                     RsaResponse response = new RsaResponse(
-                        Type: ExceptionsType.RSA_EXCEPTION,
-                        Code: err.GetError(),
-                        Message: err.Message,
-                        Stack: err.GetStackTrace()
+                        tp: ExceptionsType.RSA_EXCEPTION,
+                        err: err.GetError(),
+                        msg: err.Message,
+                        stack: err.GetStackTrace()
                         );
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, response);
                 }
                 else
                 {
                     RsaResponse response = new RsaResponse(
-                        Type: ExceptionsType.RSA_EXCEPTION,
-                        Code: err.GetError(),
-                        Message: err.Message,
-                        Stack: err.GetStackTrace()
+                        tp: ExceptionsType.RSA_EXCEPTION,
+                        err: err.GetError(),
+                        msg: err.Message,
+                        stack: err.GetStackTrace()
                         );
                     throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
                 }
@@ -701,10 +701,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -716,9 +716,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -831,9 +831,9 @@ namespace FacileWebApiService.Controller
                         DbMessage upd_ins = DbMessage.DB_INSERT;
                         ComuniDb comuni = new ComuniDb();
                         if (ComuniDb.Search(
-                            Cmd: ref cmd,
-                            name: json_row.StringOf("name"),
-                            row: ref comuni
+                            cmd: ref cmd,
+                            codice: json_row.StringOf("name"),
+                            com: ref comuni
                             ))
                         {
                             upd_ins = DbMessage.DB_UPDATE;
@@ -859,13 +859,13 @@ namespace FacileWebApiService.Controller
                         comuni.com_cod_istat = json_row.StringOf("id").Trim().ToUpper();
 
                         DbUtils.SqlWrite(
-                            Cmd: ref cmd,
+                            cmd: ref cmd,
                             write: ComuniDb.Write,
-                            message: upd_ins,
-                            row: ref comuni,
-                            ret: ref nothing,
-                            import: false,
-                            msg_box: false
+                            msg: upd_ins,
+                            rec: ref comuni,
+                            obj: ref nothing,
+                            joined: false,
+                            useTransaction: false
                             );
 
                         if (rows.Data == null)
@@ -882,10 +882,10 @@ namespace FacileWebApiService.Controller
             catch (RsaException err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.RSA_EXCEPTION,
-                    Code: err.GetError(),
-                    Message: err.Message,
-                    Stack: err.GetStackTrace()
+                    tp: ExceptionsType.RSA_EXCEPTION,
+                    err: err.GetError(),
+                    msg: err.Message,
+                    stack: err.GetStackTrace()
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -897,10 +897,10 @@ namespace FacileWebApiService.Controller
                     code = err.Errors[0].NativeError;
                 }
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.ODBC_EXCEPTION,
-                    Code: code,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.ODBC_EXCEPTION,
+                    err: code,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
@@ -912,9 +912,9 @@ namespace FacileWebApiService.Controller
             catch (Exception err)
             {
                 RsaResponse response = new RsaResponse(
-                    Type: ExceptionsType.GENERIC_EXCEPTION,
-                    Message: err.Message,
-                    Stack: err.StackTrace
+                    tp: ExceptionsType.GENERIC_EXCEPTION, err: 0,
+                    msg: err.Message,
+                    stack: err.StackTrace
                     );
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }

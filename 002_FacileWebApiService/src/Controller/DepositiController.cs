@@ -32,8 +32,8 @@ namespace FacileWebApiService.Controller {
                 FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
                 odbcconn.Open();
 
-                OdbcCommand cmd = new OdbcCommand(){Connection = odbcconn, CommandText = DbUtils.QueryAdapt(query: "SELECT COALESCE(MAX(dep_codice),0) as codice FROM admin.depositi",
-                limit : 0, offset : 0)};
+                OdbcCommand cmd = new OdbcCommand(){Connection = odbcconn, CommandText = DbUtils.QueryAdapt(sql: "SELECT COALESCE(MAX(dep_codice),0) as codice FROM admin.depositi",
+                top : 0, skip : 0)};
                 OdbcDataReader reader = cmd.ExecuteReader();
                 while(reader.Read()) {
                     DepositiDb data = new DepositiDb();
@@ -50,17 +50,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -68,9 +68,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -117,7 +117,7 @@ namespace FacileWebApiService.Controller {
                     if(!String.IsNullOrWhiteSpace(value: search)) {
                         qry += " AND (dep_desc LIKE " + qs + " OR TRIM(CAST(dep_codice AS VARCHAR(15))) LIKE " + qs + ")";
                     }
-                    cmd.CommandText = DbUtils.QueryAdapt(query: qry, limit: 0, offset: 0);
+                    cmd.CommandText = DbUtils.QueryAdapt(sql: qry, top: 0, skip: 0);
                     recordsTotal = Convert.ToInt64(value: cmd.ExecuteScalar());
                 }
 
@@ -139,13 +139,13 @@ namespace FacileWebApiService.Controller {
                     query += " ORDER BY " + orderby;
                 }
 
-                cmd.CommandText = DbUtils.QueryAdapt(query: query, limit : top, offset : skip);
+                cmd.CommandText = DbUtils.QueryAdapt(sql: query, top : top, skip : skip);
                 OdbcDataReader reader = cmd.ExecuteReader();
 
                 while(reader.Read()) {
                     DepositiDb data = new DepositiDb();
-                    DbUtils.Initialize<DepositiDb>(dataobject : ref data);
-                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, item : ref data, excludefields : DepositiDb.GetJoinExcludeFields());
+                    DbUtils.Initialize<DepositiDb>(obj : ref data);
+                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, obj : ref data, exclude : DepositiDb.GetJoinExcludeFields());
                     if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                     js.Data.Add(item: data);
                     js.RecordsTotal++;
@@ -155,7 +155,7 @@ namespace FacileWebApiService.Controller {
                 if (js.Data != null && joined) {
                     foreach (DepositiDb rec in js.Data) {
                         DepImpoDb recnested = new DepImpoDb();
-                        DepImpoDb.Search(cmd: ref cmd, dim_codice : rec.dep_codice, mydata: ref recnested );
+                        DepImpoDb.Search(cmd: ref cmd, codice : rec.dep_codice, dim: ref recnested );
                         recnested.dim_codice = rec.dep_codice;
                         rec.impo = recnested;
                     }
@@ -168,17 +168,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -186,9 +186,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -226,21 +226,21 @@ namespace FacileWebApiService.Controller {
                 OdbcCommand cmd = new OdbcCommand(){Connection = odbcconn};
 
                 if (data != null) {
-                    cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT * FROM admin.depositi WHERE dep_last_update >= ? " +
-                    "ORDER BY dep_last_update", limit : limit, offset : offset);
+                    cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT * FROM admin.depositi WHERE dep_last_update >= ? " +
+                    "ORDER BY dep_last_update", top : limit, skip : offset);
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("data", OdbcType.DateTime).Value = data.Value;
                 }
                 else {
-                    cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT * FROM admin.depositi " +
-                    "ORDER BY dep_codice", limit : limit, offset : offset);
+                    cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT * FROM admin.depositi " +
+                    "ORDER BY dep_codice", top : limit, skip : offset);
                     cmd.Parameters.Clear();
                 }
 
                 OdbcDataReader reader = cmd.ExecuteReader();
                 while(reader.Read()) {
                     DepositiDb dato = new DepositiDb();
-                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, item : ref dato, excludefields : DepositiDb.GetJoinExcludeFields());
+                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, obj : ref dato, exclude : DepositiDb.GetJoinExcludeFields());
                     if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                     js.Data.Add(item: dato);
                     js.RecordsTotal++;
@@ -251,17 +251,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -269,21 +269,21 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
         [HttpPost()]
         [Route(template: "api/depositi/postfromsync")]
         public FacileJson<TableSync> PostFromSync([FromBody] FacileJson<DepositiDb> value) {
-            if (value == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null input value"); }
-            if (value.Data == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null Data value"); }
-            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non corrispondente"); }
+            if (value == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null input value"); }
+            if (value.Data == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null Data value"); }
+            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non corrispondente"); }
 
             try {
                 using OdbcConnection odbcconn = new OdbcConnection(connectionString : DbUtils.GetConnectionString());
@@ -299,23 +299,23 @@ namespace FacileWebApiService.Controller {
                     rec.codice = item.dep_codice;
                     try {
                         object log = null;
-                        DbUtils.SqlWrite<DepositiDb, object>(cmd : ref cmd, mywrite : DepositiDb.Write, msg : DbMessage.DB_BULK_INS,
-                            data : ref item, log : ref log, log2 : false, updatePrimaryKey : false);
+                        DbUtils.SqlWrite<DepositiDb, object>(cmd : ref cmd, write : DepositiDb.Write, msg : DbMessage.DB_BULK_INS,
+                            rec : ref item, obj : ref log, joined : false, useTransaction : false);
                     }
                     catch (RsaException ex) {
-                        rec.ex = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                        exstack : ex.GetStackTrace());
+                        rec.ex = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                        stack : ex.GetStackTrace());
                     }
                     catch (OdbcException ex) {
                         int code = 0;
                         if (ex.Errors.Count > 0)
                             code = ex.Errors[0].NativeError;
-                        rec.ex = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                        exstack : ex.StackTrace);
+                        rec.ex = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                        stack : ex.StackTrace);
                     }
                     catch (Exception ex) {
-                        rec.ex = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                        exstack : ex.StackTrace);
+                        rec.ex = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                        stack : ex.StackTrace);
                     }
                     
                     finally {
@@ -330,17 +330,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -348,9 +348,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -365,15 +365,15 @@ namespace FacileWebApiService.Controller {
                 FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
                 odbcconn.Open();
                 OdbcCommand readcmd = new OdbcCommand(){Connection = odbcconn};
-                readcmd.CommandText = DbUtils.QueryAdapt(query: "SELECT * FROM admin.depositi WHERE dep_codice > 0 " +
-                "AND dep_noweb = ?", limit : 0, offset : 0);
+                readcmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT * FROM admin.depositi WHERE dep_codice > 0 " +
+                "AND dep_noweb = ?", top : 0, skip : 0);
                 readcmd.Parameters.Clear();
                 readcmd.Parameters.Add("@noweb", OdbcType.Bit).Value = false;
                 OdbcDataReader reader = readcmd.ExecuteReader();
                 while(reader.Read()) {
                     DepositiDb rec = new DepositiDb();
-                    DbUtils.Initialize<DepositiDb>(dataobject : ref rec);
-                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, item : ref rec, excludefields : DepositiDb.GetJoinExcludeFields());
+                    DbUtils.Initialize<DepositiDb>(obj : ref rec);
+                    DbUtils.SqlRead<DepositiDb>(reader : ref reader, obj : ref rec, exclude : DepositiDb.GetJoinExcludeFields());
                     if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                     js.Data.Add(item: rec);
                     js.RecordsTotal++;
@@ -383,7 +383,7 @@ namespace FacileWebApiService.Controller {
                 if (js.Data != null) {
                     foreach(DepositiDb rec in js.Data) {
                         DepImpoDb recnested = new DepImpoDb();
-                        DepImpoDb.Search(cmd: ref readcmd, dim_codice : rec.dep_codice, mydata: ref recnested);
+                        DepImpoDb.Search(cmd: ref readcmd, codice : rec.dep_codice, dim: ref recnested);
                         rec.impo = recnested;
                     }
                 }
@@ -392,17 +392,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -410,9 +410,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -439,7 +439,7 @@ namespace FacileWebApiService.Controller {
 
                 DepositiDb data = new DepositiDb();
                 OdbcCommand cmd = null;
-                if (DepositiDb.Search(cmd: ref cmd, dep_codice : codice, item: ref data, joined: true)) {
+                if (DepositiDb.Search(cmd: ref cmd, codice : codice, dep: ref data, joined: true)) {
                     if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                     js.Data.Add(item: data);
                     js.RecordsTotal++;
@@ -447,17 +447,17 @@ namespace FacileWebApiService.Controller {
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -465,9 +465,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -488,12 +488,12 @@ namespace FacileWebApiService.Controller {
         /// The dep_codice of each record is overwrited by the calculated next code.
         /// </remarks>
         public FacileJson<DepositiDb> Post([FromBody] FacileJson<DepositiDb> value) {
-            if (value == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null input value"); }
-            if (value.Data == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null Data value"); }
-            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non corrispondente"); }            
+            if (value == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null input value"); }
+            if (value.Data == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null Data value"); }
+            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non corrispondente"); }            
 
             FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
 
@@ -505,7 +505,7 @@ namespace FacileWebApiService.Controller {
                 long key;
                 OdbcCommand cmd = new OdbcCommand();
                 cmd.Connection = odbcconn;
-                cmd.CommandText = DbUtils.QueryAdapt(query: "SELECT COALESCE(MAX(dep_codice),0) FROM admin.depositi", limit : 0, offset : 0);
+                cmd.CommandText = DbUtils.QueryAdapt(sql: "SELECT COALESCE(MAX(dep_codice),0) FROM admin.depositi", top : 0, skip : 0);
                 key = Convert.ToInt64(value: cmd.ExecuteScalar());
                 foreach(DepositiDb ritem in value.Data) {
                     object log = null;
@@ -514,12 +514,12 @@ namespace FacileWebApiService.Controller {
                     item.dep_desc = item.dep_desc.ToUpper().Trim();
                     if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
                         if (value.Data.Count == 1){
-                            throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Descrizione vuota"); 
+                            throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
                         }
                     }
                     else {
-                        DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_INSERT,
-                            data : ref item, log : ref log, log2 : true);
+                        DbUtils.SqlWrite<DepositiDb, object>(write : DepositiDb.Write, msg : DbMessage.DB_INSERT,
+                            rec : ref item, obj : ref log, joined : true);
                         key = item.dep_codice;
                         if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                         js.Data.Add(item: item);
@@ -530,17 +530,17 @@ namespace FacileWebApiService.Controller {
                 odbcconn.Close();
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -548,9 +548,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
 
             return js;
@@ -576,46 +576,46 @@ namespace FacileWebApiService.Controller {
         /// The value.Data[0].dep_codice must equal to request parameter id.
         /// </remarks>
         public FacileJson<DepositiDb> Put(int id, [FromBody] FacileJson<DepositiDb> value) {
-            if (value == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null input value"); }
-            if (value.Data == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null Data value"); }
-            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non corrispondente"); }
-            if (value.Data.Count != 1) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non valido"); }
+            if (value == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null input value"); }
+            if (value.Data == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null Data value"); }
+            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non corrispondente"); }
+            if (value.Data.Count != 1) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non valido"); }
             
             try {
                 FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
                 DepositiDb item = value.Data[0];
                 if (item.dep_codice != id){
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                    resperr : "Id risorsa non corrisponde all'id dei dati");
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                    responseObj : "Id risorsa non corrisponde all'id dei dati");
                 }
                 item.dep_desc = item.dep_desc.ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Descrizione vuota"); 
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
-                    data : ref item, log : ref log, log2 : true);
+                DbUtils.SqlWrite<DepositiDb, object>(write : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
+                    rec : ref item, obj : ref log, joined : true);
                 if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                 js.Data.Add(item: item);
                 js.RecordsTotal++;
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -623,9 +623,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
 
@@ -648,50 +648,50 @@ namespace FacileWebApiService.Controller {
         /// value.Data[0].dep_codice must be present and must equal to request parameter id.
         /// </remarks>
         public FacileJson<DepositiDb> Patch(int id, [FromBody] GenericJson value) {
-            if (value == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Null input value"); }
-            if (value.Data == null) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Null Data value"); }
-            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non corrispondente"); }
-            if (value.Data.Count != 1) { throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                resperr : "Il numero di record non valido"); }
+            if (value == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Null input value"); }
+            if (value.Data == null) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Null Data value"); }
+            if (value.Data.Count != value.RecordsTotal) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non corrispondente"); }
+            if (value.Data.Count != 1) { throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                responseObj : "Il numero di record non valido"); }
             
             try {
                 FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
                 DepositiDb item = new DepositiDb();
                 OdbcCommand cmd = null;
-                if (!DepositiDb.Search(cmd: ref cmd, dep_codice: id, item: ref item, joined: false)) {
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.NotFound, resperr : "Risorsa non trovata");
+                if (!DepositiDb.Search(cmd: ref cmd, codice: id, dep: ref item, joined: false)) {
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.NotFound, responseObj : "Risorsa non trovata");
                 }
-                DbUtils.MapField<DepositiDb>(mydata : ref item, srcdata : value.Data[0]);
+                DbUtils.MapField<DepositiDb>(obj : ref item, source : value.Data[0]);
                 if (item.dep_codice != id){
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest,
-                    resperr : "Id risorsa non corrisponde all'id dei dati");
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
+                    responseObj : "Id risorsa non corrisponde all'id dei dati");
                 }
                 item.dep_desc = item.dep_desc.ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.BadRequest, resperr : "Descrizione vuota"); 
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
-                    data : ref item, log : ref log, log2 : true);
+                DbUtils.SqlWrite<DepositiDb, object>(write : DepositiDb.Write, msg : DbMessage.DB_UPDATE,
+                    rec : ref item, obj : ref log, joined : true);
                 if (js.Data == null) { js.Data = new List<DepositiDb>(); }
                 js.Data.Add(item: item);
                 js.RecordsTotal++;
                 return js;
             }
             catch (RsaException ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                exstack : ex.GetStackTrace());
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                stack : ex.GetStackTrace());
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (OdbcException ex) {
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex) {
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": "
@@ -699,9 +699,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex) {
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }            
         }
 
@@ -721,33 +721,33 @@ namespace FacileWebApiService.Controller {
             try {
                 DepositiDb data = new DepositiDb();
                 OdbcCommand cmd = null;
-                if (!DepositiDb.Search(cmd: ref cmd, dep_codice : id, item: ref data, joined: false)) {
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.NotFound, resperr : "Risorsa non trovata");
+                if (!DepositiDb.Search(cmd: ref cmd, codice : id, dep: ref data, joined: false)) {
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.NotFound, responseObj : "Risorsa non trovata");
                 }
                 object log = null;
-                DbUtils.SqlWrite<DepositiDb, object>(mywrite : DepositiDb.Write, msg : DbMessage.DB_DELETE,
-                    data : ref data, log: ref log, log2: false);
+                DbUtils.SqlWrite<DepositiDb, object>(write : DepositiDb.Write, msg : DbMessage.DB_DELETE,
+                    rec : ref data, obj: ref log, joined: false);
             }
             catch (RsaException ex){
                 RsaResponse rerr;
                 if (ex.ErrorCode == RsaException.CancelErr){
-                    rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                        exstack : ex.GetStackTrace());
-                    throw CreateHttpResponseException(httpStatusCode: HttpStatusCode.Forbidden, resperr: rerr);
+                    rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                        stack : ex.GetStackTrace());
+                    throw CreateHttpResponseException(statusCode: HttpStatusCode.Forbidden, responseObj: rerr);
                 }
                 else {
-                    rerr = new RsaResponse(type: ExceptionsType.RSA_EXCEPTION, errcode : ex.GetError(), message : ex.Message,
-                        exstack : ex.GetStackTrace());
-                    throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                    rerr = new RsaResponse(tp: ExceptionsType.RSA_EXCEPTION, err : ex.GetError(), msg : ex.Message,
+                        stack : ex.GetStackTrace());
+                    throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
                 }
             }
             catch (OdbcException ex){
                 int code = 0;
                 if (ex.Errors.Count > 0)
                     code = ex.Errors[0].NativeError;
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.ODBC_EXCEPTION, errcode : code, message : ex.Message,
-                    exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.ODBC_EXCEPTION, err : code, msg : ex.Message,
+                    stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
             catch (HttpResponseException ex){
                 Log.Error(messageTemplate: "Generata HttpResponseException non gestita : " + ex.GetType().FullName + ": " +
@@ -755,9 +755,9 @@ namespace FacileWebApiService.Controller {
                 throw;
             }
             catch (Exception ex){
-                RsaResponse rerr = new RsaResponse(type: ExceptionsType.GENERIC_EXCEPTION, errcode : 0, message : ex.Message,
-                    exstack : ex.StackTrace);
-                throw CreateHttpResponseException(httpStatusCode : HttpStatusCode.InternalServerError, resperr : rerr);
+                RsaResponse rerr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err : 0, msg : ex.Message,
+                    stack : ex.StackTrace);
+                throw CreateHttpResponseException(statusCode : HttpStatusCode.InternalServerError, responseObj : rerr);
             }
         }
     }

@@ -29,7 +29,7 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     // Json di ritorno
                     FacileJson<ImballiDb> Json = new FacileJson<ImballiDb>();
@@ -121,7 +121,7 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     // Json di ritorno
                     FacileJson<ImballiDb> Json = new FacileJson<ImballiDb>();
@@ -320,7 +320,7 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     // Json di ritorno
                     FacileJson<ImballiDb> Json = new FacileJson<ImballiDb>();
@@ -424,7 +424,7 @@ namespace FacileWebApiService.Controller
             // Gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     //===================
                     //Fase di connessione
@@ -533,7 +533,7 @@ namespace FacileWebApiService.Controller
             // Gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     //===================
                     //Fase di connessione
@@ -717,7 +717,7 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     //===================
                     //Fase di connessione
@@ -809,7 +809,7 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
-                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString((int)DbSetStringTypes.GENERAL, false)))
+                using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     //===================
                     //Fase di connessione

@@ -20,7 +20,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
 
@@ -80,7 +80,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     FacileJson<MisureDb> fj = new FacileJson<MisureDb>();
                     conn.Open();
@@ -231,7 +231,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();
@@ -312,7 +312,7 @@ namespace FacileWebApiService.Controller
                 // Ritorno
                 FacileJson<TableSync> fjr = new FacileJson<TableSync>();
 
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();
@@ -394,7 +394,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();
@@ -535,7 +535,7 @@ namespace FacileWebApiService.Controller
 
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();
@@ -599,7 +599,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(ExternalResourcesType.NONE, false)))
+                using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();

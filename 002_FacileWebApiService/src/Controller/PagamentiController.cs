@@ -10,7 +10,6 @@ using System.Web.Http.Cors;
 
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.LogModels;
 using FacileWebApiService.Models;
 using Newtonsoft.Json;
 using Serilog;

@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller
 			FacileJson<PanieriDb> ret = new FacileJson<PanieriDb>();
 			try
 			{
-				using (var conn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbName.ABSTRACTSQL)))
+				using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					conn.Open();
 					var cmd = new OdbcCommand
@@ -153,7 +153,7 @@ namespace FacileWebApiService.Controller
 			{
 
 				// prendo connessione di DEFAULT nella classe Utils di db
-				using (var dscn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbName.ABSTRACTSQL)))
+				using (var dscn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 
 					dscn.Open();

@@ -50,7 +50,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -58,7 +58,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -68,7 +68,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -130,7 +130,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -138,7 +138,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -148,7 +148,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -171,7 +171,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -189,7 +189,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -237,7 +237,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -245,7 +245,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -255,7 +255,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -287,22 +287,22 @@ namespace FacileWebApiService.Controller
                         try
                         {
                             object o = null;
-                            SqlWrite(ref cmd, StagioniDb.Write, synchronization, ref w, ref o);
+                            SqlWrite(ref cmd, StagioniDb.Write, DB_BULK_INS, ref w, ref o);
                         }
                         catch (RsaException rex)
                         {
-                            s.ex = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                            s.ex = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                         }
                         catch (OdbcException odbcex)
                         {
                             int num = 0;
                             if (odbcex.Errors.Count > 0)
                                 num = odbcex.Errors[0].NativeError;
-                            s.ex = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                            s.ex = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                         }
                         catch (Exception ex)
                         {
-                            s.ex = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                            s.ex = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                         }
                         finally
                         {
@@ -317,7 +317,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -325,7 +325,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -335,7 +335,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -372,7 +372,7 @@ namespace FacileWebApiService.Controller
                         }
                         else
                         {
-                            SqlWrite(ref cmd, StagioniDb.Write, insert, ref w, ref o);
+                            SqlWrite(ref cmd, StagioniDb.Write, DB_INSERT, ref w, ref o);
                             num = w.sta_codice;
                             l.Data ??= new List<StagioniDb>();
                             l.Data.Add(w);
@@ -385,7 +385,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -393,7 +393,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -403,7 +403,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -427,7 +427,7 @@ namespace FacileWebApiService.Controller
                 if (string.IsNullOrWhiteSpace(s.sta_desc))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object o = null;
-                SqlWrite(StagioniDb.Write, update, ref s, ref o);
+                SqlWrite(StagioniDb.Write, DB_UPDATE, ref s, ref o);
                 l.Data ??= new List<StagioniDb>();
                 l.Data.Add(s);
                 l.RecordsTotal += 1;
@@ -435,7 +435,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -443,7 +443,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -453,7 +453,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -487,7 +487,7 @@ namespace FacileWebApiService.Controller
                     if (string.IsNullOrWhiteSpace(db.sta_desc))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                     object o = null;
-                    SqlWrite(ref cmd, StagioniDb.Write, update, ref db, ref o);
+                    SqlWrite(ref cmd, StagioniDb.Write, DB_UPDATE, ref db, ref o);
                     l.Data ??= new List<StagioniDb>();
                     l.Data.Add(db);
                     l.RecordsTotal += 1;
@@ -497,7 +497,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException rex)
             {
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -505,7 +505,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -515,7 +515,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }
@@ -534,7 +534,7 @@ namespace FacileWebApiService.Controller
                     if (!StagioniDb.Search(ref l, id, ref s))
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     object o = null;
-                    SqlWrite(ref l, StagioniDb.Write, delete, ref s, ref o);
+                    SqlWrite(ref l, StagioniDb.Write, DB_DELETE, ref s, ref o);
                     con.Close();
                 }
             }
@@ -542,10 +542,10 @@ namespace FacileWebApiService.Controller
             {
                 if (rex.ErrorCode == RsaException.CancelErr)
                 {
-                    RsaResponse err1 = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                    RsaResponse err1 = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                     throw CreateHttpResponseException(HttpStatusCode.Forbidden, err1);
                 }
-                RsaResponse err = new RsaResponse(dbErr, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
+                RsaResponse err = new RsaResponse(RSA_EXCEPTION, rex.GetError(), rex.Message, rex.GetStackTrace(), null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (OdbcException odbcex)
@@ -553,7 +553,7 @@ namespace FacileWebApiService.Controller
                 int num = 0;
                 if (odbcex.Errors.Count > 0)
                     num = odbcex.Errors[0].NativeError;
-                RsaResponse err = new RsaResponse(ErrDb, num, odbcex.Message, odbcex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(ODBC_EXCEPTION, num, odbcex.Message, odbcex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
             catch (HttpResponseException httpex)
@@ -563,7 +563,7 @@ namespace FacileWebApiService.Controller
             }
             catch (Exception ex)
             {
-                RsaResponse err = new RsaResponse(error, 0, ex.Message, ex.StackTrace, null, null, null);
+                RsaResponse err = new RsaResponse(GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, err);
             }
         }

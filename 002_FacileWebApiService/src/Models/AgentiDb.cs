@@ -80,7 +80,7 @@ namespace FacileWebApiService.Models
         {
             string joinQuery;
 
-            if (DbUtils.GetStartupOptions().DbType == DbUtils.DbType.PERVASIVE)
+            if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
             {
                 // The image key is "_age" plus the code left-padded with zeros to ten digits plus
                 // "_", so code 42 matches "_age0000000042_". Only rows with img_formato = 1 are
@@ -136,7 +136,7 @@ namespace FacileWebApiService.Models
             {
                 using (var cnn = new OdbcConnection
                        {
-                           ConnectionString = DbUtils.GetConnectionString(DbUtils.DbType.PERVASIVE)
+                           ConnectionString = DbUtils.GetConnectionString(0)
                        })
                 {
                     cnn.Open();
@@ -218,7 +218,7 @@ namespace FacileWebApiService.Models
             {
                 using (var cnn = new OdbcConnection
                 {
-                    ConnectionString = DbUtils.GetConnectionString(DbUtils.DbType.PERVASIVE)
+                    ConnectionString = DbUtils.GetConnectionString(0)
                 })
                 {
                     cnn.Open();

@@ -79,7 +79,7 @@ namespace FacileWebApiService.Models
             {
                 // With no command given, a connection is opened just for this lookup and closed on
                 // return; a write lock taken here ends with it.
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(sqlMode: false)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(traceMode: false)))
                 {
                     conn.Open();
 

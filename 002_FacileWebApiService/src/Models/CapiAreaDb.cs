@@ -72,7 +72,7 @@ namespace FacileWebApiService.Models
             {
                 // Lookup without a command opens and closes its own connection, so any lock lasts
                 // only for this call.
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(sqlMode: false)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(traceMode: false)))
                 {
                     conn.Open();
 

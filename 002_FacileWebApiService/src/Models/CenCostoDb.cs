@@ -92,7 +92,7 @@ namespace FacileWebApiService.Models
                 }
             }
             // Verifico i campi obbligatori
-            if (msg == DbMessage.NONE || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
+            if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_BULK_INS)
             {
                 if (string.IsNullOrWhiteSpace(cco.cco_desc))
                     throw new RsaException(RsaException.CampoObbligatorioMsg + $" ({cco.cco_codice}) : desc", RsaException.CampoObbligatorioErr);

@@ -157,7 +157,6 @@ namespace FacileWebApiService.Models
 			switch (msg)
 			{
 
-				case DbMessage.DB_SKIP:
 				default:
 					break;
 

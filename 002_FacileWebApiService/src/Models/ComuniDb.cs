@@ -182,7 +182,6 @@ namespace FacileWebApiService.Models
 			//switch messaggio richiesta
 			switch (msg)
 			{
-				case DbMessage.DB_SKIP:
 				default:
 					break;
 				case DbMessage.DB_INSERT:

@@ -44,7 +44,7 @@ namespace FacileWebApiService.Models
 
             if (cmd is null)
             {
-                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(DbConnection.DEFAULT)))
+                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cnn.Open();
                     OdbcCommand cmdTmp = new OdbcCommand { Connection = cnn };
@@ -105,7 +105,7 @@ namespace FacileWebApiService.Models
                         }
                         catch (OdbcException ex)
                         {
-                            if (ex.IsDupKeyErr()) throw new RsaException(RsaException.DuplicateMsg + String.Format(" ({0})", dim.dim_codice), RsaException.DuplicateErr);
+                            if (DbUtils.IsDupKeyErr(ex)) throw new RsaException(RsaException.DuplicateMsg + String.Format(" ({0})", dim.dim_codice), RsaException.DuplicateErr);
                             else throw;
                         }
 
@@ -142,7 +142,7 @@ namespace FacileWebApiService.Models
 
                             try
                             {
-                                if (ex.IsDupKeyErr())
+                                if (DbUtils.IsDupKeyErr(ex))
                                 {
                                     cmd.CommandText = DbUtils.SqlCommand<DepImpoDb>(ref cmd, DbMessage.DB_UPDATE, ref dim, "admin.depimpo", "WHERE dim_codice = ?");
                                     cmd.Parameters.Add("@numero", OdbcType.Int).Value = dim.dim_codice;
@@ -154,7 +154,7 @@ namespace FacileWebApiService.Models
                             }
                             catch (OdbcException exx)
                             {
-                                if (exx.IsDupKeyErr()) throw new RsaException(RsaException.DuplicateMsg + String.Format(" ({0})", dim.dim_codice), RsaException.DuplicateErr);
+                                if (DbUtils.IsDupKeyErr(exx)) throw new RsaException(RsaException.DuplicateMsg + String.Format(" ({0})", dim.dim_codice), RsaException.DuplicateErr);
                                 else throw;
                             }
 

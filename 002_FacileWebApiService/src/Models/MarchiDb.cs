@@ -1,6 +1,5 @@
 using Serilog;
 using System;
-using FacileWebApiService.Interfaces;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Extensions;

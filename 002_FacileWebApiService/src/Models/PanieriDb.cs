@@ -1,7 +1,6 @@
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using System;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Odbc;
 
 namespace FacileWebApiService.Models

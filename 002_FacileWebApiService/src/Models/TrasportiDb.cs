@@ -85,7 +85,7 @@ namespace FacileWebApiService.Models
 			// so any writeLock requested here locks nothing the caller can rely on.
 			if (cmd == null)
 			{
-				using (OdbcConnection oCon = new OdbcConnection(DbUtils.GetConnectionString(DbOpCode.CONNECTION_RSA_READONLY))) 
+				using (OdbcConnection oCon = new OdbcConnection(DbUtils.GetConnectionString(0))) 
 				{			
 					oCon.Open();
 
