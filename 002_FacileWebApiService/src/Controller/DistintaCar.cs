@@ -1,4 +1,3 @@
-using FacileWebApiService.Dao;
 using FacileWebApiService.Helpers;
 using Serilog;
 using System;

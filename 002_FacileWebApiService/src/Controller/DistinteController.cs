@@ -13,7 +13,6 @@ using System.Data;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Models;
 using FacileWebApiService.ViewModel;
-using Recurso;
 #endregion
 
 namespace FacileWebApiService.Controller
@@ -72,7 +71,7 @@ namespace FacileWebApiService.Controller
 							cmd.CommandText = DbUtils.QueryAdapt(sql);
 							cmd.Parameters.Clear();
 							cmd.Parameters.Add("anno", OdbcType.Int).Value = anno;
-							cmd.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)TipoDocumento.OrdineCliente;
+							cmd.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)DocTipo.TIPO_ORD;
 							cmd.Parameters.Add("ndoc", OdbcType.Int).Value = nDoc;
 							reader = cmd.ExecuteReader();
 							while(reader.Read())
@@ -86,7 +85,7 @@ namespace FacileWebApiService.Controller
 								cmd.CommandText = DbUtils.QueryAdapt(sql);
 								cmd.Parameters.Clear();
 								cmd.Parameters.Add("anno", OdbcType.Int).Value = anno;
-								cmd.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)TipoDocumento.OrdineCliente;
+								cmd.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)DocTipo.TIPO_ORD;
 								cmd.Parameters.Add("ndoc", OdbcType.Int).Value = nDoc;
 								if(Convert.ToInt64(cmd.ExecuteScalar()) > 0)
 								{
@@ -511,8 +510,8 @@ namespace FacileWebApiService.Controller
 						tes.mov_data = tes1.tes_data;
 						tes.mov_dep = tes1.tes_coddep;
 						tes.mov_cau = tes1.tes_cau;
-						tes.mov_rel = (short)MovRelKind.NoEffect;
-						tes.mov_storico = (short)MovStoricoKind.Current;
+						tes.mov_rel = (short)MovRel.REL_NIE;
+						tes.mov_storico = 1;
 						tes.mov_cli_for = tes1.tes_cod_for;
 						tes.mov_num_car = tes1.tes_num;
 						tes.mov_partita = tes1.tes_num;
@@ -526,7 +525,7 @@ namespace FacileWebApiService.Controller
 						tes.mov_cod_ope = tes1.tes_cod_ope;
 						tes.mov_gruppo = tes1.tes_gruppo;
 						tes.mov_note = string.Format("RIF. CARICO N. {0}/{1}", DbUtils.GetShowedNumDoc(tes1.tes_num), tes1.tes_registro);
-						tes.mov_tipo = (short)MovTipoKind.Carico;
+						tes.mov_tipo = (short)MovTipo.CARICO;
 						tes.mov_sco = tes1.tes_sco;
 						tes.mov_cms = 0;
 						tes.mov_cms = tes1.tes_cms;
@@ -562,7 +561,7 @@ namespace FacileWebApiService.Controller
 								FattureDb tes2 = new FattureDb();
 								if (FattureDb.Search(ref cmd, item.rig_anno, item.rig_tipo, item.rig_n_doc, ref tes2, false, false))
 								{
-									if (tes2.fat_status == (short)DocStatKind.ToBeFilled || tes2.fat_status == (short)DocStatKind.InProgress)
+									if (tes2.fat_status == (short)DocStatus.EMESSA || tes2.fat_status == (short)DocStatus.EVASO_PAR)
 									{
 										if (rig.rig_num_car == 0)
 										{
@@ -574,7 +573,7 @@ namespace FacileWebApiService.Controller
 											{
 												// Parziale - Divido la riga....
 												// Documento diventa di tipo modificabile
-												short mode1 = (short)DocStatKind.Editable;
+												short mode1 = (short)DocStatus.SALVATA;
 												DbUtils.SqlWrite(FattureDb.Write, DbMessage.DB_UPDATE, ref tes2, ref mode1);
 												// Rileggo il documento per verifica tipo
 												if (!FattureDb.Search(ref cmd, item.rig_anno, item.rig_tipo, item.rig_n_doc, ref tes2, false, false))
@@ -636,7 +635,7 @@ namespace FacileWebApiService.Controller
 									tes.mov_data = tes1.tes_data;
 									tes.mov_dep = tes1.tes_coddep;
 									tes.mov_cau = DbUtils.GetImpoOptions().dit_cau_scapro;
-									tes.mov_rel = (short)MovRelKind.Download;
+									tes.mov_rel = (short)MovRel.REL_NIE;
 									tes.mov_storico = 1;
 									tes.mov_cli_for = 0;
 									tes.mov_num_car = 0;
@@ -646,7 +645,7 @@ namespace FacileWebApiService.Controller
 									tes.mov_tab_ope = tes1.tes_tab_ope;
 									tes.mov_cod_ope = tes1.tes_cod_ope;
 									tes.mov_gruppo = tes1.tes_gruppo;
-									tes.mov_tipo = (short)MovTipoKind.Scarico;
+									tes.mov_tipo = (short)MovTipo.SCARICO;
 									tes.mov_mis = ana.ana_mis;
 									tes.mov_iva = ana.ana_iva;
 									tes.mov_colli = (rig.colli - rig.dis_colli_rimanenza);
@@ -675,7 +674,7 @@ namespace FacileWebApiService.Controller
 									tes.mov_data = tes1.tes_data;
 									tes.mov_dep = tes1.tes_coddep;
 									tes.mov_cau = DbUtils.GetImpoOptions().dit_cau_sfipro;
-									tes.mov_rel = (short)MovRelKind.Download;
+									tes.mov_rel = (short)MovRel.REL_NIE;
 									tes.mov_storico = 1;
 									tes.mov_cli_for = 0;
 									tes.mov_num_car = 0;
@@ -685,7 +684,7 @@ namespace FacileWebApiService.Controller
 									tes.mov_tab_ope = tes1.tes_tab_ope;
 									tes.mov_cod_ope = tes1.tes_cod_ope;
 									tes.mov_gruppo = tes1.tes_gruppo;
-									tes.mov_tipo = (short)MovTipoKind.Scarico;
+									tes.mov_tipo = (short)MovTipo.SCARICO;
 									tes.mov_mis = ana.ana_mis;
 									tes.mov_iva = ana.ana_iva;
 									tes.mov_quantita = rig.dis_sfrido;
@@ -720,8 +719,8 @@ namespace FacileWebApiService.Controller
 									tes.mov_data = tes1.tes_data;
 									tes.mov_dep = tes1.tes_coddep;
 									tes.mov_cau = tes1.tes_cau;
-									tes.mov_rel = (short)MovRelKind.NoEffect;
-									tes.mov_storico = (short)MovStoricoKind.Current;
+									tes.mov_rel = (short)MovRel.REL_NIE;
+									tes.mov_storico = 1;
 									tes.mov_cli_for = tes1.tes_cod_for;
 									tes.mov_num_car = tes1.tes_num;
 									tes.mov_partita = tes1.tes_num;
@@ -735,7 +734,7 @@ namespace FacileWebApiService.Controller
 									tes.mov_cod_ope = tes1.tes_cod_ope;
 									tes.mov_gruppo = tes1.tes_gruppo;
 									tes.mov_note = string.Format("RIF. CARICO N. {0}/{1}", DbUtils.GetShowedNumDoc(tes1.tes_num), tes1.tes_registro);
-									tes.mov_tipo = (short)MovTipoKind.Carico;
+									tes.mov_tipo = (short)MovTipo.CARICO;
 									tes.mov_sco = tes1.tes_sco;
 									tes.mov_cms = 0;
 									tes.mov_cms = tes1.tes_cms;

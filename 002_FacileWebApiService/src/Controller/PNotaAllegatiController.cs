@@ -395,7 +395,7 @@ namespace FacileWebApiService.Controller
                 // Presi i dati della risorsa da modificare sul DB
                 PNotaAllegatiDb m = new PNotaAllegatiDb();
                 OdbcCommand cmd = null;
-                if (!PNotaAllegatiDb.Search(ref cmd, codice, ref m, true, secure:false))
+                if (!PNotaAllegatiDb.Search(ref cmd, codice, ref m, true, writeLock:false))
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 DbUtils.MapField(ref m, value.Data[0]);
@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller
                 // Presi i dati della risorsa da modificare sul DB
                 PNotaAllegatiDb m = new PNotaAllegatiDb();
                 OdbcCommand cmd = null;
-                if (!PNotaAllegatiDb.Search(ref cmd, codice, ref m, true, secure: false))
+                if (!PNotaAllegatiDb.Search(ref cmd, codice, ref m, true, writeLock: false))
                     throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 
                 object data = null;

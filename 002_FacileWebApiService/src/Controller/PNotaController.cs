@@ -715,7 +715,7 @@ namespace FacileWebApiService.Controller
 										if (pag.pag_rate != 0)
 										{
 											pNotaDb.sca_data = new GenScadenze();
-											if (pNotaDb.pno_rel == (short)TipoClienteFornitore.Cliente)
+											if (pNotaDb.pno_rel == (short)DstRel.REL_CLI)
 											{
 												ClientiDb cli = new ClientiDb();
 
@@ -892,7 +892,7 @@ namespace FacileWebApiService.Controller
 													case 1:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_1, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_1;
 															impofattura += pNotaDb.pno_impo_1 + pNotaDb.pno_imposta_1;
@@ -906,7 +906,7 @@ namespace FacileWebApiService.Controller
 													case 2:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_2, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_2;
 															impofattura += pNotaDb.pno_impo_2 + pNotaDb.pno_imposta_2;
@@ -920,7 +920,7 @@ namespace FacileWebApiService.Controller
 													case 3:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_3, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_3;
 															impofattura += pNotaDb.pno_impo_3 + pNotaDb.pno_imposta_3;
@@ -934,7 +934,7 @@ namespace FacileWebApiService.Controller
 													case 4:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_4, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_4;
 															impofattura += pNotaDb.pno_impo_4 + pNotaDb.pno_imposta_4;
@@ -948,7 +948,7 @@ namespace FacileWebApiService.Controller
 													case 5:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_5, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_5;
 															impofattura += pNotaDb.pno_impo_5 + pNotaDb.pno_imposta_5;
@@ -962,7 +962,7 @@ namespace FacileWebApiService.Controller
 													case 6:
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_6, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_6;
 															impofattura += pNotaDb.pno_impo_6 + pNotaDb.pno_imposta_6;
@@ -977,7 +977,7 @@ namespace FacileWebApiService.Controller
 														//Iva ordinaria o habituale
 														CodivaDb.Search(ref cmd, pNotaDb.pno_iva_0, ref ivadb);
 
-														if (ivadb.iva_tip != (short)TipoAliquotaIva.Reversa)
+														if (ivadb.iva_tip != (short)TipoIva.TIPO_IVA_REVERSE_CHARGE)
 														{
 															impopagare += pNotaDb.pno_imposta_0;
 															impofattura += pNotaDb.pno_impo_0 + pNotaDb.pno_imposta_0;
@@ -1200,7 +1200,7 @@ namespace FacileWebApiService.Controller
 						cc.CryOpen("scheda.rpt", "Scheda Conto");
 					}
 
-					cc.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+					cc.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 					cc.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait);
 
 					//Intestazione della valutazione

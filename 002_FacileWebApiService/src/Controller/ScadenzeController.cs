@@ -1402,7 +1402,7 @@ namespace FacileWebApiService.Controller
 
 					Object psqlexc = null;
 
-					DbUtils.SqlWrite(ref sqlComm, ScadenzeDb.Write, DbMessage.PagInc, ref rec, ref psqlexc, true);
+					DbUtils.SqlWrite(ref sqlComm, ScadenzeDb.Write, DbMessage.DB_CONTAB, ref rec, ref psqlexc, true);
 
 
 					if (obj.Data == null)
@@ -1562,7 +1562,7 @@ namespace FacileWebApiService.Controller
 					cry.CrySetPaper((int)CrystalDecisions.Shared.PaperSize.PaperA4);
 					cry.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Landscape);
 
-					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 					cry.CrySwitchTable("view_scadenze", v_tab);
 
 					String selection = "{scadenze.sca_anno} >= 0";
@@ -1701,10 +1701,10 @@ namespace FacileWebApiService.Controller
 					cry.CrySetPaper((int)CrystalDecisions.Shared.PaperSize.PaperA4);
 					cry.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Landscape);
 
-					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(true), DbUtils.GetDatabase(),
+					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(),
 						DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
-					String selection = $"{{scadenze.sca_relaz}} = {(short)FacileRelaz.cliente} and ({{scadenze.sca_pagato}} = 0 or ({{scadenze.sca_pagato}} <> 0 and {{scadenze.sca_parked}} <> 0))";
+					String selection = $"{{scadenze.sca_relaz}} = {(short)TipoSca.SCAD_CLI} and ({{scadenze.sca_pagato}} = 0 or ({{scadenze.sca_pagato}} <> 0 and {{scadenze.sca_parked}} <> 0))";
 
 					if (codSez != 0)
 					{
@@ -1815,14 +1815,14 @@ namespace FacileWebApiService.Controller
 					cry.CrySetPaper((int)CrystalDecisions.Shared.PaperSize.PaperA4);
 					cry.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait);
 
-					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(true), DbUtils.GetDatabase(),
+					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(),
 						DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
 					/* aggiungo ai parametri statici di selezione anche la sezione
 					 * (perchè io posso accedere ai dati del cliente della sezione
 					 * n. 0 e anche a quelli della sezione confinata n. 2 */
 
-					String selection = $"{{scadenze.sca_relaz}} = {(short)FacileRelaz.cliente} and {{scadenze.sca_pagato}} = 0 AND {{scadenze.sca_cli_for}} = {codice}";
+					String selection = $"{{scadenze.sca_relaz}} = {(short)TipoSca.SCAD_CLI} and {{scadenze.sca_pagato}} = 0 AND {{scadenze.sca_cli_for}} = {codice}";
 					if (codSez != 0)
 					{
 						selection += $" AND {{scadenze.sca_sez}} = {codSez}";
@@ -1917,14 +1917,14 @@ namespace FacileWebApiService.Controller
 					cry.CrySetPaper((int)CrystalDecisions.Shared.PaperSize.PaperA4);
 					cry.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait);
 
-					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(true), DbUtils.GetDatabase(),
+					cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(),
 						DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
 					/* aggiungo ai parametri statici di selezione anche la sezione
 					 * (perchè io posso accedere ai dati del cliente della sezione
 					 * n. 0 e anche a quelli della sezione confinata n. 2 */
 
-					String selection = $"{{scadenze.sca_relaz}} = {(short)FacileRelaz.cliente} and {{scadenze.sca_pagato}} = 0 AND {{scadenze.sca_cli_for}} = {codice}";
+					String selection = $"{{scadenze.sca_relaz}} = {(short)TipoSca.SCAD_CLI} and {{scadenze.sca_pagato}} = 0 AND {{scadenze.sca_cli_for}} = {codice}";
 					if (codSez != 0)
 					{
 						selection += $" AND {{scadenze.sca_sez}} = {codSez}";
@@ -2287,8 +2287,8 @@ namespace FacileWebApiService.Controller
 
 					sqlComm.CommandText = DbUtils.QueryAdapt(B);
 					sqlComm.Parameters.Clear();
-					sqlComm.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)CliDocTypes.ordine;
-					sqlComm.Parameters.Add("stato", OdbcType.Int).Value = (int)TestateStato.attivo;
+					sqlComm.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)DocTipo.TIPO_ORD;
+					sqlComm.Parameters.Add("stato", OdbcType.Int).Value = (int)DocStatus.EMESSA;
 					sqlComm.Parameters.Add("data", OdbcType.Date).Value = DATA_ASS;
 
 					SQLReader = sqlComm.ExecuteReader();
@@ -2324,8 +2324,8 @@ namespace FacileWebApiService.Controller
 
 					sqlComm.CommandText = DbUtils.QueryAdapt(B);
 					sqlComm.Parameters.Clear();
-					sqlComm.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)ForDocTypes.ordine;
-					sqlComm.Parameters.Add("stato", OdbcType.Int).Value = (int)TestateStato.attivo;
+					sqlComm.Parameters.Add("tipo", OdbcType.SmallInt).Value = (short)DocTipo.TIPO_OFO;
+					sqlComm.Parameters.Add("stato", OdbcType.Int).Value = (int)DocStatus.EMESSA;
 					sqlComm.Parameters.Add("data", OdbcType.Date).Value = DATA_ASS;
 
 					SQLReader = sqlComm.ExecuteReader();
@@ -2457,7 +2457,7 @@ namespace FacileWebApiService.Controller
 					sqlComm.Parameters.Add("d5", OdbcType.Date).Value = d3;
 					sqlComm.Parameters.Add("d6", OdbcType.Date).Value = d3;
 					sqlComm.Parameters.Add("d7", OdbcType.Date).Value = d4;
-					sqlComm.Parameters.Add("rel", OdbcType.SmallInt).Value = (short)FacileRelaz.cliente;
+					sqlComm.Parameters.Add("rel", OdbcType.SmallInt).Value = (short)TipoSca.SCAD_CLI;
 					sqlComm.Parameters.Add("d8", OdbcType.Date).Value = data;
 					sqlComm.Parameters.Add("d9", OdbcType.Date).Value = d4;
 
@@ -2492,7 +2492,7 @@ namespace FacileWebApiService.Controller
 					sqlComm.Parameters.Add("d5", OdbcType.Date).Value = d3;
 					sqlComm.Parameters.Add("d6", OdbcType.Date).Value = d3;
 					sqlComm.Parameters.Add("d7", OdbcType.Date).Value = d4;
-					sqlComm.Parameters.Add("rel", OdbcType.SmallInt).Value = (short)FacileRelaz.fornitore;
+					sqlComm.Parameters.Add("rel", OdbcType.SmallInt).Value = (short)TipoSca.SCAD_FOR;
 					sqlComm.Parameters.Add("d8", OdbcType.Date).Value = data;
 					sqlComm.Parameters.Add("d9", OdbcType.Date).Value = d4;
 

@@ -34,7 +34,7 @@ namespace FacileWebApiService.Controller
                 {
                     // Find MAX code
                     OdbcDataReader reader;
-                    using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                    using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                     {
                         connection.Open();
 
@@ -120,7 +120,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
 
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller
                 else
                 {
                     // GET LIST
-                    using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                    using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                     {
                         connection.Open();
 
@@ -390,7 +390,7 @@ namespace FacileWebApiService.Controller
             FacileJson<SotconDb> fjson = new FacileJson<SotconDb>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
 
@@ -473,7 +473,7 @@ namespace FacileWebApiService.Controller
             FacileJson<TableSync> fjson = new FacileJson<TableSync>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
 
@@ -565,7 +565,7 @@ namespace FacileWebApiService.Controller
             FacileJson<SotconDb> fjson = new FacileJson<SotconDb>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbModules.Magazzino)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
 

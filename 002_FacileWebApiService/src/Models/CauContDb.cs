@@ -1,4 +1,3 @@
-using FacileWebApiService.Controllers;
 using FacileWebApiService.Helpers;
 using System;
 using System.Collections.Generic;

@@ -45,7 +45,7 @@ namespace FacileWebApiService.Models
           DbUtils.Initialize<PNotaAllegatiDb>( ref pat );
           if( cmd == null )
           {
-            string cString = DbUtils.GetConnectionString( DbUtils.Databases.DB_PRINCIPALE );
+            string cString = DbUtils.GetConnectionString( 0 );
             using( OdbcConnection conn = new OdbcConnection( cString ) )
             {
               conn.Open();
@@ -73,7 +73,7 @@ namespace FacileWebApiService.Models
           if( codice == 0 ) return true;
           if( cmd == null )
           {
-            string cString = DbUtils.GetConnectionString( DbUtils.Databases.DB_PRINCIPALE );
+            string cString = DbUtils.GetConnectionString( 0 );
             using( OdbcConnection conn = new OdbcConnection( cString ) )
             {
               conn.Open();

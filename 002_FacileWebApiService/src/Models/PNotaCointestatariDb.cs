@@ -28,7 +28,7 @@ namespace FacileWebApiService.Models
       // Without a command, a dedicated connection is opened and closed around a recursive call.
       if( cmd == null )
       {
-        string cString = DbUtils.GetConnectionString( DbUtils.Databases.DB_PRINCIPALE );
+        string cString = DbUtils.GetConnectionString( 0 );
         using( OdbcConnection conn = new OdbcConnection( cString ) )
         {
           conn.Open();

@@ -1635,7 +1635,8 @@ namespace FacileWebApiService.Models
 							row.row_n_doc = row.row_n_doc.Trim();
 							row.row_clfo = row.row_clfo.Trim();
 							row.row_user = row.row_user.Trim();
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref row, "admin.pnotaro2", null, PNotaRowDb.GetJoinExcludeFields());
+							PNotaRowDb rowRef = row;
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref rowRef, "admin.pnotaro2", null, PNotaRowDb.GetJoinExcludeFields());
 							cmd.ExecuteNonQuery();
 							// **********
 							// * Ccost *
@@ -1662,7 +1663,8 @@ namespace FacileWebApiService.Models
 										pco.pco_data = row.row_data;
 										pco.pco_tipo = row.row_tipo;
 										pco.pco_user = pno.pno_user;
-										cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref pco, "admin.pnotacco", null, PNotaCcoDb.GetJoinExcludeFields());
+										PNotaCcoDb pcoRef = pco;
+										cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref pcoRef, "admin.pnotacco", null, PNotaCcoDb.GetJoinExcludeFields());
 										cmd.ExecuteNonQuery();
 									}
 								}
@@ -2001,7 +2003,8 @@ namespace FacileWebApiService.Models
 							row.row_n_doc = row.row_n_doc.Trim();
 							row.row_clfo = row.row_clfo.Trim();
 							row.row_user = row.row_user.Trim();
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref row, "admin.pnotaro2", null, PNotaRowDb.GetJoinExcludeFields());
+							PNotaRowDb rowRef = row;
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref rowRef, "admin.pnotaro2", null, PNotaRowDb.GetJoinExcludeFields());
 							cmd.ExecuteNonQuery();
 							// **********
 							// * Ccost *
@@ -2025,7 +2028,8 @@ namespace FacileWebApiService.Models
 										pco.pco_data = row.row_data;
 										pco.pco_tipo = row.row_tipo;
 										pco.pco_user = pno.pno_user;
-										cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref pco, "admin.pnotacco", null, PNotaCcoDb.GetJoinExcludeFields());
+										PNotaCcoDb pcoRef = pco;
+										cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref pcoRef, "admin.pnotacco", null, PNotaCcoDb.GetJoinExcludeFields());
 										cmd.ExecuteNonQuery();
 									}
 								}

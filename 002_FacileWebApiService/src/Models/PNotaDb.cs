@@ -3,40 +3,13 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Runtime.Remoting.Messaging;
 using System.Web;
-using FacileWebApiService.BindingModels;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Exceptions;
-using FacileWebApiService.PDF;
 
 namespace FacileWebApiService.Models
 {
-    public class PNotaDb
+    public partial class PNotaDb
     {
-        /// <summary>
-        /// These names are columns produced only by JoinQuery, not by pnota1. Reads from the plain
-        /// table must skip them.
-        /// </summary>
-        private static readonly List<string> ExcludeFields = new List<string> { "cli_for", "pag_desc" }; 
-        
-        /// <summary>
-        /// Left joins keep entries whose customer/supplier or payment account has no record in
-        /// anagra1. The two names are built from anag_des1 and anag_des2 and exposed as cli_for and
-        /// pag_desc.
-        /// </summary>
-        private static readonly string JoinQuery = "SELECT P.*, (A.anag_des1 + ' ' +  A.anag_des2) AS cli_for, (B.anag_des1 + ' ' +  B.anag_des2) AS pag_desc FROM admin.pnota1 AS P" +
-                                                    " LEFT OUTER JOIN admin.anagra1 AS A ON P.pno_cli_for = A.anag_conto" +
-                                                    " LEFT OUTER JOIN admin.anagra1 AS B ON P.pno_pag = B.anag_conto";
-
-        /// <summary>
-        /// Uses the same joins as JoinQuery, so a WHERE clause that refers to the A or B aliases
-        /// works with both queries and the counts match the joined listing.
-        /// </summary>
-        private static readonly string CountQuery = "SELECT COUNT(*) FROM admin.pnota1 AS P" +
-                                                     " LEFT OUTER JOIN admin.anagra1 AS A ON P.pno_cli_for = A.anag_conto" +
-                                                     " LEFT OUTER JOIN admin.anagra1 AS B ON P.pno_pag = B.anag_conto";
-
-       
         public static List<string> GetJoinExcludeFields()
         {
             return ExcludeFields;

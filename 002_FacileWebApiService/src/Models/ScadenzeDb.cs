@@ -881,7 +881,7 @@ namespace FacileWebApiService.Models
             sca.sca_tot_fat = fat.fat_tot_fattura;
 
             var num_doc = "";
-            fat.fat_tipo.GetDecoratedNumDoc(fat.fat_n_doc, fat.fat_registro, fat.fat_d_doc, ref num_doc);
+            FattureExtensions.GetDecoratedNumDoc(fat.fat_tipo, fat.fat_n_doc, fat.fat_registro, fat.fat_d_doc, ref num_doc);
             sca.sca_fattura = num_doc;
 
             switch (fat.fat_tipo)

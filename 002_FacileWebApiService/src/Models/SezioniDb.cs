@@ -108,9 +108,9 @@ namespace FacileWebApiService.Models
                 {
                     cn.Open();
                     OdbcCommand _cmd = new OdbcCommand() { Connection = cn };
-                    bool rc = SezioniDb.Check(ref _cmd, codice, type);
+                    bool rc2 = SezioniDb.Check(ref _cmd, codice, type);
                     cn.Close();
-                    return rc;
+                    return rc2;
                 }
             }
 
