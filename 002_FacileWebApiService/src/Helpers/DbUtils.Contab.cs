@@ -10,16 +10,6 @@ namespace FacileWebApiService.Helpers
     public static partial class DbUtils
     {
         /// <summary>
-        /// True for an Italian nation code: blank, "IT" or "ITA" (any case, spaces ignored), as
-        /// FornitoriDb.GetConto reads a nation.
-        /// </summary>
-        public static bool IsItalian(string codnaz)
-        {
-            string naz = (codnaz ?? "").Trim().ToUpper();
-            return naz == "" || naz == "IT" || naz == "ITA";
-        }
-
-        /// <summary>
         /// True when the error says the table or view named does not exist (SQLSTATE 42P01, or the
         /// server's "does not exist" message), as a DROP VIEW of a view not there yet gives.
         /// </summary>
