@@ -44,10 +44,12 @@ namespace FacileWebApiService.Controller
                     // A single command object is reused for the whole request on this open
                     // connection.
                     OdbcCommand cmd = new OdbcCommand { Connection = connection };
-                    if (DbUtils.GetStartupOptions().DbType == DatabaseType.Sqlite) {
+                    if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB) {
                         cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) as codice FROM admin.allegati");
                     } else {
-                        cmd.CommandText =DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati WHERE all_anno = :anno");
+                        cmd.CommandText =DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati WHERE all_anno = ?");
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.Add("anno", OdbcType.Int).Value = DbUtils.GetImpoOptions().dit_anno;
                     }
                     OdbcDataReader reader = cmd.ExecuteReader();
                     // An aggregate without GROUP BY always returns exactly one row. Data therefore
@@ -310,9 +312,9 @@ namespace FacileWebApiService.Controller
                     // LocalFileName.
                     await Request.Content.ReadAsMultipartAsync(provider);
 
-                    // On SQLite the maximum is taken over the whole table. On other databases it
+                    // On FairCom the maximum is taken over the whole table. On other databases it
                     // is taken only within the current year, so codes restart for each year.
-                    if (DbUtils.GetStartupOptions().DbType == DatabaseType.Sqlite) {
+                    if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB) {
                         cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati");
                     } else {
                         // The year parameter is added only in this branch, because only this SQL

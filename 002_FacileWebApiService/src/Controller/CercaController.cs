@@ -140,7 +140,7 @@ namespace FacileWebApiService.Controller
 			{
 				// A RsaException keeps its own error code, while ODBC failures report the
 				// driver's native error of the first entry, or 0 when none is listed.
-				long err = re.GetError();
+				int err = re.GetError();
 				RsaResponse ers = new RsaResponse(
 					ExceptionsType.RSA_EXCEPTION,
 					err,

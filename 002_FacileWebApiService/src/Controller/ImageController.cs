@@ -60,16 +60,16 @@ namespace FacileWebApiService.Controller
             FacileJson<ArtimagDb> json = new FacileJson<ArtimagDb>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.Prag)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
                     OdbcCommand cmd = new OdbcCommand
                     {
                         Connection = connection,
-                        CommandText = ("SELECT * FROM admin.artimag2 "
+                        CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.artimag2 "
                                       + "WHERE img_codice = " + codice.SqlQuote()
                                       + " AND Mod(img_formato, 2) <> 0 "
-                                      + "ORDER BY img_formato, img_codice").QueryAdapt()
+                                      + "ORDER BY img_formato, img_codice")
                     };
                     // Every value is concatenated into CommandText and no parameters are used, so
                     // clearing them only keeps the command free of leftovers.
@@ -132,14 +132,14 @@ namespace FacileWebApiService.Controller
             FacileJson<ImageListJson> json = new FacileJson<ImageListJson>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.Prag)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
                     OdbcCommand cmd = new OdbcCommand
                     {
                         Connection = connection,
-                        CommandText = @"SELECT img_codice, img_tipo, img_formato, IFNULL(img_last_update,'1900-01-01 00:00:00') AS img_last_update 
-FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codice".QueryAdapt()
+                        CommandText = DbUtils.QueryAdapt(@"SELECT img_codice, img_tipo, img_formato, IFNULL(img_last_update,'1900-01-01 00:00:00') AS img_last_update 
+FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codice")
                     };
                     cmd.Parameters.Clear();
                     var reader = cmd.ExecuteReader();
@@ -286,7 +286,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
             FacileJson<ArtimagJson> json = new FacileJson<ArtimagJson>();
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.Prag)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
                     OdbcCommand cmd = new OdbcCommand
@@ -379,7 +379,7 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
 
             try
             {
-                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.Prag)))
+                using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     connection.Open();
                     OdbcCommand cmd = new OdbcCommand
@@ -408,9 +408,9 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                     // The query finds the highest even format already used by this code. COALESCE
                     // turns "no rows" into 0.
                     cmd.CommandText =
-                        ("SELECT COALESCE(CAST(ABS(MAX(img_formato)) AS INT), 0) AS codice "
+                        DbUtils.QueryAdapt("SELECT COALESCE(CAST(ABS(MAX(img_formato)) AS INT), 0) AS codice "
                          + "FROM admin.artimag2 WHERE img_codice = " + codice.SqlQuote()
-                         + " AND Mod(img_formato, 2) = 0").QueryAdapt();
+                         + " AND Mod(img_formato, 2) = 0");
                     cmd.Parameters.Clear();
                     Int64 formato = Convert.ToInt64(cmd.ExecuteScalar());
                     // A result of 0 means either no images or only format 0 in use. Both cases

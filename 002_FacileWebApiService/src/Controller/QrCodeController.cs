@@ -128,8 +128,8 @@ namespace FacileWebApiService.Controller
                             artTitle = new ArtNoteDb();
                             artNota = new ArtNoteDb();
 
-                            ArtNoteDb.Search( ref cmd, NoteType._20_TITOLO_NOTA_WEB, codice, "", ref artTitle, false);
-                            ArtNoteDb.Search( ref cmd, NoteType._40_DESCR_NOTE_WEB, codice, "", ref artNota, false);
+                            ArtNoteDb.Search( ref cmd, (short)NoteTipo.TIPO_ARTNOTA_WEB_BREVE, codice, "", ref artTitle, false);
+                            ArtNoteDb.Search( ref cmd, (short)NoteTipo.TIPO_ARTNOTA_WEB_ESTESA, codice, "", ref artNota, false);
 
                             qrNote.web_title = artTitle.txa_rtf;
                             qrNote.web_desc = artNota.txa_rtf;

@@ -11,7 +11,6 @@ using Chilkat;
 using Serilog;
 using System.Text;
 using System.Web.Http.Results;
-using SelfHostSerilogSample.Helpers;
 using System.Data;
 using RestSharp;
 using FacileWebApiService.Models;

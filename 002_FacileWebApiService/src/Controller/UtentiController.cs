@@ -11,7 +11,6 @@ using System.Web.Http.Cors;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
-using FacileWebApiService.Properties;
 using Serilog;
 
 namespace FacileWebApiService.Controller {

@@ -87,13 +87,17 @@ namespace FacileWebApiService.Models
 				// imposta l'anno in base all'opzione d'impostazioni
 				all.all_anno = DbUtils.GetImpoOptions().dit_anno;
 
-				// per firebird non occorre il parametro di anno
-				if (DbUtils.GetStartupOptions().DbType == DbOptions.DB_FIREBIRD)
+				// per FairCom non occorre il parametro di anno
+				if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 					cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati");
 
 				// mssql e mysql hanno l'anno nella chiave
 				else
-					cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati WHERE all_anno = :anno");
+				{
+					cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(all_codice),0) AS codice FROM admin.allegati WHERE all_anno = ?");
+					cmd.Parameters.Clear();
+					cmd.Parameters.Add("@anno", OdbcType.Int).Value = all.all_anno;
+				}
 
 				// esegue e legge il massimo ritornato
 				var rd = cmd.ExecuteReader();

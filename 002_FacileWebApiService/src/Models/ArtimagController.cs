@@ -7,11 +7,7 @@ using System.Data.Odbc;
 using System.Security.Policy;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Providers;
-using FacileWebApiService.Services;
 using static FacileWebApiService.Helpers.DbUtils;
-using static FacileWebApiService.Helpers.LooseConvert;
-using static FacileWebApiService.Providers.FacileProvider;
 
 
 namespace FacileWebApiService.Models

@@ -149,7 +149,7 @@ namespace FacileWebApiService.Models
         {
             // The two dialects differ only in how the integer code is cast to text before padding.
             // Keep both branches producing the same key.
-            var query = DbUtils.GetStartupOptions().DbType == DbType.SqlServer ?
+            var query = DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB ?
                 "\n\t\tLEFT JOIN admin.artimag2 ON '_for' || LPAD(CONVERT(VARCHAR(10), for_codice), 10, '0') || '_' = img_codice AND img_formato = 1" :
                 "\n\t\tLEFT JOIN admin.artimag2 ON '_for'  || LPAD(CAST(for_codice AS VARCHAR), 10, '0') || '_' = img_codice AND img_formato = 1";
             return JoinQuery + query;

@@ -1,5 +1,4 @@
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Helpers.Logger;
 using System;
 
 namespace FacileWebApiService.Models

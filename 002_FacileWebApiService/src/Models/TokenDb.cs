@@ -38,7 +38,7 @@ namespace FacileWebApiService.Models
 
             if (cmd is null)
             {
-                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(DbConnection.DEFAULT)))
+                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cnn.Open();
                     OdbcCommand cmdTmp = new OdbcCommand { Connection = cnn };
@@ -71,7 +71,7 @@ namespace FacileWebApiService.Models
 
             if (cmd is null)
             {
-                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(DbConnection.DEFAULT)))
+                using (OdbcConnection cnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cnn.Open();
                     OdbcCommand cmdTmp = new OdbcCommand { Connection = cnn };
@@ -163,7 +163,7 @@ namespace FacileWebApiService.Models
                         catch (OdbcException ex)
                         {
                             ++sec;
-                            if (ex.IsDupKeyErr() && sec < 10)
+                            if (DbUtils.IsDupKeyErr(ex) && sec < 10)
                             {
                                 tok.tok_codice++;
                                 continue;
@@ -188,7 +188,7 @@ namespace FacileWebApiService.Models
                         catch (OdbcException ex)
                         {
                             ++sec;
-                            if (ex.IsDupKeyErr() && sec < 10)
+                            if (DbUtils.IsDupKeyErr(ex) && sec < 10)
                             {
                                 tok.tok_codice++;
                                 continue;

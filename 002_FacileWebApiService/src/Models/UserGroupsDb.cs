@@ -209,7 +209,7 @@ namespace FacileWebApiService.Models
 
 			if (cmd == null)
 			{
-				using (OdbcConnection oCon = new OdbcConnection(DbUtils.GetConnectionString(DbOpCode.CONNECTION_RSA_READONLY))) 
+				using (OdbcConnection oCon = new OdbcConnection(DbUtils.GetConnectionString(0))) 
 				{			
 					oCon.Open();
 
