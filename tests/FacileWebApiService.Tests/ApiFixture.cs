@@ -20,7 +20,10 @@ namespace FacileWebApiService.Tests
     /// </summary>
     public class ApiFixture : IDisposable
     {
-        public const string Database = "facile_test";
+        /// <summary>
+        /// The test database: facile_test, or the name in FACILE_TEST_DB.
+        /// </summary>
+        public static readonly string Database = Environment.GetEnvironmentVariable("FACILE_TEST_DB") ?? "facile_test";
         public HttpClient Client { get; }
 
         public ApiFixture()
@@ -36,7 +39,7 @@ namespace FacileWebApiService.Tests
             using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
             {
                 conn.Open();
-                string dir = Path.Combine(Path.GetDirectoryName(typeof(ApiFixture).Assembly.Location), "db");
+                string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db");
                 foreach (string file in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
                     Exec(conn, File.ReadAllText(file));
                 Exec(conn, "INSERT INTO admin.ditte (dit_codice, dit_anno) VALUES (1, " + DateTime.Today.Year + ")");

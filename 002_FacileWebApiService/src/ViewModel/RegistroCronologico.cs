@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
-using static FacileWebApiService.Models.DwcDb;
 
 namespace FacileWebApiService.ViewModel
 {
@@ -453,7 +452,7 @@ namespace FacileWebApiService.ViewModel
                                 sp.sheet = 0;
                                 sp.row = 0;
                                 sp.qta = 0;
-                                sp.gest = (int)cau.cau_gest_seriali;
+                                sp.gest = (short)cau.cau_gest_seriali;
 
                                 foreach (string serial in mov.serials)
                                 {
@@ -582,7 +581,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -711,7 +710,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -824,7 +823,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {
@@ -999,7 +998,7 @@ namespace FacileWebApiService.ViewModel
                                     sp.sheet = 0;
                                     sp.row = 0;
                                     sp.qta = 0;
-                                    sp.gest = (int)cau.cau_gest_seriali;
+                                    sp.gest = (short)cau.cau_gest_seriali;
 
                                     foreach (string serial in mov.serials)
                                     {

@@ -74,7 +74,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Risultato usato
           FacileJson<CodiciEerDb> result = new FacileJson<CodiciEerDb>();
@@ -286,7 +286,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Risultato usato
           FacileJson<CodiciEerDb> result = new FacileJson<CodiciEerDb>();
@@ -399,7 +399,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -428,7 +428,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
               object param = null;
 
               // Eseguo la scrittura del dato
-              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_BULK_INS, ref data, ref param, validate: false, fidelity: false);
+              DbUtils.SqlWrite(ref sqlCmd, CodiciEerDb.Write, DbMessage.DB_BULK_INS, ref data, ref param, joined: false, useTransaction: false);
             }
             #region catch
 
@@ -524,7 +524,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -723,7 +723,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();
@@ -814,7 +814,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
-        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.DbType.Gestionale)))
+        using (OdbcConnection sql = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Apro connessione
           sql.Open();

@@ -12,8 +12,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
     /// <summary>
     /// Cross-origin calls are allowed from any origin, header and method.
     /// </summary>
-    [EnableCors("*", "*", "*")]
-    public class RegistroCarScaDbController : RsaApiController
+    public partial class RegistroCarScaDbController : RsaApiController
     {
 
         [HttpGet]
@@ -26,7 +25,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -76,7 +75,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
@@ -85,7 +84,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 // The first ODBC error's native code is passed on to the client; 0 when the driver
                 // reports none.
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -95,7 +94,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -121,7 +120,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -150,17 +149,17 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
                         catch (RsaException e)
                         {
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_RsaException, e.GetError(), e.Message, e.GetStackTrace());
+                            ts.ex = new RsaResponse(ExceptionsType.RSA_EXCEPTION, e.GetError(), e.Message, e.GetStackTrace());
                         }
                         catch (OdbcException e)
                         {
                             int errCode = 0;
                             if (e.Errors.Count > 0) errCode = e.Errors[0].NativeError;
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, e.Message, e.StackTrace);
                         }
                         catch (Exception e)
                         {
-                            ts.ex = new RsaResponse(RsaResponse.Types.Type_Exception, 0, e.Message, e.StackTrace);
+                            ts.ex = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
                         }
                         finally
                         {
@@ -178,14 +177,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -195,7 +194,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }
@@ -219,7 +218,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -278,14 +277,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -295,7 +294,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }
@@ -353,14 +352,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -370,7 +369,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
 
@@ -382,7 +381,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
         {
             try
             {
-                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.ExternalDbTarget.FacileElsavia, false)))
+                using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     cn.Open();
                     OdbcCommand cmd = new OdbcCommand()
@@ -442,14 +441,14 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsa)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_RsaException, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
+                var msg = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsa.GetError(), rsa.Message, rsa.GetStackTrace());
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (OdbcException ode)
             {
                 int errCode = 0;
                 if (ode.Errors.Count > 0) errCode = ode.Errors[0].NativeError;
-                var msg = new RsaResponse(RsaResponse.Types.Type_OdbcException, errCode, ode.Message, ode.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errCode, ode.Message, ode.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
             catch (HttpResponseException hre)
@@ -459,7 +458,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception ex)
             {
-                var msg = new RsaResponse(RsaResponse.Types.Type_Exception, 0, ex.Message, ex.StackTrace);
+                var msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
         }

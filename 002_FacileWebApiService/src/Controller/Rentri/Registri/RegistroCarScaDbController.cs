@@ -2,12 +2,10 @@ using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models.Rentri;
 using FacileWebApiService.Models.Rentri.Registri;
-using FacileWebApiService.Models.Sedi;
 using FacileWebApiService.ViewModel.Rentri;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using Quic.Filters;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -84,7 +82,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -107,7 +105,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -278,7 +276,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -301,7 +299,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -437,7 +435,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -459,7 +457,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -497,7 +495,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (RsaException rsae)
             {
-                RsaResponse rsr = new RsaResponse(rsae.GetError(), rsae.Message, rsae.GetStackTrace());
+                RsaResponse rsr = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsae.GetError(), rsae.Message, rsae.GetStackTrace());
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }
@@ -519,7 +517,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
             }
             catch (Exception e)
             {
-                RsaResponse rsr = new RsaResponse(0, e.Message, e.StackTrace);
+                RsaResponse rsr = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, e.Message, e.StackTrace);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rsr);
             }

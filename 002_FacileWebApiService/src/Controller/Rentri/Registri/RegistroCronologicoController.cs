@@ -275,7 +275,7 @@ try
      if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Registro non indicato");
      continue;
     }
-    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, true);
+    DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_INSERT, ref rcr, ref result, true);
     rcr_codice = rcr.rcr_codice;
     if (lstrspost.Data == null)
      lstrspost.Data = new List<RegistroCronologicoDb>();
@@ -921,7 +921,7 @@ catch (Exception e)
            rcr.rcr_stato = 0; // SALVATO
            rcr.rcr_digest = digest;
            object result = null;
-           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result, false);
+           DbUtils.SqlWrite(ref cmd, RegistroCronologicoDb.Write, DbMessage.DB_INSERT, ref rcr, ref result, false);
            
            // Chiude la connessione e restituisce il risultato
            connection.Close();
@@ -1381,7 +1381,7 @@ catch (Exception e)
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Data generazione file assente!");
            // Permetto l'invio multiplo in modo da seguire il processo di caricamento pratica
            // Nella pagina gestione mostro un errore se il file è già presente
-           if(!force && rcr.rcr_stato==(int)RegStatus.ToConservation)
+           if(!force && rcr.rcr_stato==(int)StatoRegistroCronologico.IN_CONSERVAZIONE)
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il file è già stato inviato in conservazione!");
            // Controlla se il file reg_xml esiste
            if (!File.Exists(file_path))
@@ -1490,7 +1490,7 @@ catch (Exception e)
            ftp2.Disconnect();
            
            // 4. Aggiorna lo stato del registro
-           rcr.rcr_stato = (int)RegStatus.ToConservation;
+           rcr.rcr_stato = (short)StatoRegistroCronologico.IN_CONSERVAZIONE;
            object result2 = null;
            DbUtils.SqlWrite(ref cmd,RegistroCronologicoDb.Write, DbMessage.DB_UPDATE, ref rcr, ref result2, true);
            var json = new FacileJson<RegistroCronologicoDb>();

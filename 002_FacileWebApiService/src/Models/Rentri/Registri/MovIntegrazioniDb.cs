@@ -34,12 +34,12 @@ namespace FacileWebApiService.Models.Rentri.Registri
 		public DateTime? mif_last_update { get; set; }
 
 		/// <summary>
-		/// Not filled by the join, which returns ttt_name and ttt_code instead, so these keep their
-		/// initialized values.
+		/// Filled by the joined read from trasp_transf; left out of the plain read and of every
+		/// write.
 		/// </summary>
-		public string rae_name { get; set; }
+		public string ttt_name { get; set; }
 
-		public string rae_code { get; set; }
+		public string ttt_code { get; set; }
 
 		public MovIntegrazioniDb()
 		{
@@ -160,7 +160,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							MovIntegrazioniDb.Reload(ref cmd, ref mif, joined);
 							break;
@@ -179,7 +179,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					break;
 				case DbMessage.DB_UPDATE:
 				case DbMessage.DB_REWRITE:
-					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields, false);
+					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields);
 					// Added after the SET parameters built by SqlCommand, to match the WHERE
 					// placeholder that comes last.
 					cmd.Parameters.Add("@numero", OdbcType.Int).Value = mif.mif_id;
@@ -201,7 +201,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields, false);
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref mif, "admin.movintegrazioni", null, MovIntegrazioniDb.ExcludeFields);
 							cmd.ExecuteNonQuery();
 							break;
 						}
@@ -211,7 +211,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							{
 								try
 								{
-									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields, false);
+									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mif, "admin.movintegrazioni", "WHERE mif_id = ?", MovIntegrazioniDb.ExcludeFields);
 									cmd.Parameters.Add("@numero", OdbcType.Int).Value = mif.mif_id;
 									cmd.ExecuteNonQuery();
 									break;
