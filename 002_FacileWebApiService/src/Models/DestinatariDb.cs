@@ -377,7 +377,7 @@ namespace FacileWebApiService.Models
                         throw new RsaException(RsaException.CancelMsg, RsaException.CancelErr);
 
 					/* Verifica Firme Digitali Clienti obbligatori */
-					cmd.CommandText = DbUtils.QueryAdapt($"SELECT COUNT(*) FROM admin.firdigitali WHERE frd_cli_ulo = ?");
+					cmd.CommandText = DbUtils.QueryAdapt($"SELECT COUNT(*) FROM admin.firdigitale WHERE frd_cli_ulo = ?");
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = dst.dst_codice;
 
@@ -385,7 +385,7 @@ namespace FacileWebApiService.Models
                         throw new RsaException(RsaException.CancelMsg, RsaException.CancelErr);
 
 					/* Verifica Firme Digitali Clienti aggiuntivi */
-					cmd.CommandText = DbUtils.QueryAdapt($"SELECT COUNT(*) FROM admin.firdigitali WHERE frd_cli_prd = ?");
+					cmd.CommandText = DbUtils.QueryAdapt($"SELECT COUNT(*) FROM admin.firdigitale WHERE frd_cli_prd = ?");
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = dst.dst_codice;
 
