@@ -12,7 +12,8 @@ using System.Collections;
 using RestSharp;
 using RestSharp.Authenticators;
 using Serilog;
-using FacileServiceManager.Models;
+using FacileWebApiService.Helpers;
+using FacileWebApiService.Models;
 
 namespace FacileServiceManager.Sincro
 {
