@@ -458,8 +458,8 @@ namespace FacileServiceManager.Sincro
               {
                 jsn = response.json;
 
-                ope_cur.ope_read_rec += response.json.RecordsTotal;
-                dsy.ope_read_rec += response.json.RecordsTotal;
+                ope_cur.ope_read_rec += (int)response.json.RecordsTotal;
+                dsy.ope_read_rec += (int)response.json.RecordsTotal;
                 foreach(var js in jsn.Data)
                 {
                   // Each dynamic row is round-tripped through JSON to read it as a TableSync. Rows
@@ -493,7 +493,7 @@ namespace FacileServiceManager.Sincro
                 }
 
                 if (mon != null)
-                  mon.mon_read_rec += response.json.RecordsTotal;
+                  mon.mon_read_rec += (int)response.json.RecordsTotal;
               }
               else
               {
@@ -540,10 +540,10 @@ namespace FacileServiceManager.Sincro
               if (response.json != null && response.json.Data != null && response.json.RecordsTotal > 0)
               {
                 jsn = response.json;
-                ope_cur.ope_read_rec += response.json.RecordsTotal;
-                dsy.ope_read_rec += response.json.RecordsTotal;
+                ope_cur.ope_read_rec += (int)response.json.RecordsTotal;
+                dsy.ope_read_rec += (int)response.json.RecordsTotal;
                 if (mon != null)
-                  mon.mon_read_rec += response.json.RecordsTotal;
+                  mon.mon_read_rec += (int)response.json.RecordsTotal;
               }
               else
               {
