@@ -21,8 +21,7 @@ namespace FacileWebApiService.Controller
     //    [HttpPost] => dal client al server
     // =============================
 
-    [EnableCors("*", "*", "*")]
-    public class DocumentiController : RsaApiController
+    public partial class DocumentiController : RsaApiController
     {
         [HttpGet]
         [Route("api/documenti/getforsync")]

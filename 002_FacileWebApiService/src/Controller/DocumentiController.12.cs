@@ -15,8 +15,7 @@ namespace FacileWebApiService.Controller
   /// <summary>
   /// CORS is open to any origin, header and method for every action here.
   /// </summary>
-  [EnableCors(origins: "*", headers: "*", methods: "*")]
-  public class DocumentiController : RsaApiController
+  public partial class DocumentiController : RsaApiController
   {
     [HttpPost]
     [Route("api/documenti/riepilogo/{tipo}")]

@@ -7,7 +7,6 @@ namespace FacileWebApiService.Controller;
 /// Adds no actions of its own, so it exposes only what RsaApiController provides, with CORS open to
 /// any origin, header and method.
 /// </summary>
-[EnableCors(origins: "*", headers: "*", methods: "*")]
-public class DocumentiController : RsaApiController
+public partial class DocumentiController : RsaApiController
 {
 }

@@ -1,4 +1,3 @@
-using FacileWebApiService.DataAnnotations;
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
@@ -18,7 +17,6 @@ using Newtonsoft.Json;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public partial class DocumentiController : RsaApiController
     {
         /// <summary>

@@ -7,7 +7,6 @@ using System.Web.Http.Cors;
 
 namespace FacileWebApiService.Controller
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
     public partial class DocumentiController : RsaApiController
     {
         /// <summary>

@@ -17,7 +17,7 @@ using Serilog;
 namespace FacileWebApiService.Controller
 {
 	[EnableCors(origins: "*", headers: "*", methods: "*")]
-	public class DocumentiController : RsaApiController
+	public partial class DocumentiController : RsaApiController
 	{
 		/// <summary>
 		/// Validates the header of a document before saving. Returns false on the first missing

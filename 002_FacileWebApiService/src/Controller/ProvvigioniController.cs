@@ -1,6 +1,5 @@
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Resource;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,7 +1,6 @@
 using System;
 using System.Data.Odbc;
 using FacileWebApiService.Helpers;
-using FacileWebApiService.Controllers;
 
 
 namespace FacileWebApiService.Models

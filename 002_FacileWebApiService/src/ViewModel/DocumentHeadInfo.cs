@@ -1,4 +1,3 @@
-using FacileWebApiService.Erp_Services;
 using FacileWebApiService.Models;
 using FacileWebApiService.Helpers;
 using Serilog;

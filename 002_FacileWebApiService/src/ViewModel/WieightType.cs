@@ -1,4 +1,3 @@
-using FacileWebApiService.Models.Database;
 
 namespace FacileWebApiService.ViewModel
 {
