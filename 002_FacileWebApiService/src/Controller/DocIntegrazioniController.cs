@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller
                     // midnight instead of NULL, so its query filters on '00:00:00'.
                     if (dIns == null || tIns == null)
                     {
-                        if (DbUtils.GetStartupOptions().DbType == DbType.Access)
+                        if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
                         {
                             sqlComm.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.fatinteg WHERE itg_anno = ? AND itg_tipo = ? AND itg_n_doc = ? AND itg_t_ins = '00:00:00' ORDER BY itg_anno, itg_codice");
                         }

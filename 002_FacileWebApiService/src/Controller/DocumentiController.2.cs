@@ -193,7 +193,7 @@ ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins")
 							}
 						}
 						if (string.IsNullOrWhiteSpace(search) == false) {
-							if (DbUtils.GetStartupOptions().DbType == Dbms.SQL) {
+							if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB) {
 								query += @" AND (" + (rel == 0 ? "cli_desc" : "for_desc") + " LIKE " + search.SqlQuote(true, true, true) + 
 									" OR age_desc LIKE " + search.SqlQuote(true, true, true) + 
 									" OR pag_desc LIKE " + search.SqlQuote(true, true, true) + @"
@@ -302,7 +302,7 @@ WHERE fat_tipo = {0} AND ({1})", tipo, filter);
 							query += @" AND (((for_desc LIKE " + search.SqlQuote(true, true, true) + @" AND fat_rel = 1) OR (cli_desc LIKE " + search.SqlQuote(true, true, true) + @" AND fat_rel = 0))";
 						}
 						query += @" OR age_desc LIKE " + search.SqlQuote(true, true, true) + @" OR pag_desc LIKE " + search.SqlQuote(true, true, true);
-						if (DbUtils.GetStartupOptions().DbType == Dbms.SQL) {
+						if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB) {
 							query += @"
 							OR TRIM(CONVERT(VARCHAR(20), MOD(MOD(fat_n_doc, 70000000), 2500000))) + '/' + CASE
 							WHEN MOD(fat_n_doc, 70000000) > 2500000 THEN CHAR(65+ CAST(fat_n_doc/70000000 AS int)) + CHAR(64 + CAST(MOD(fat_n_doc, 70000000)/2500000 AS int))

@@ -124,6 +124,44 @@ namespace FacileWebApiService.Controller
             return FD;
         }
 
+
+        /// <summary>
+        /// Last document of the year and type (inside the register's numbers when one is given),
+        /// the answer of GetSucc when no later document exists; Data stays null when there is none.
+        /// </summary>
+        private FacileJson<FattureDb> GetLast(int anno, short tipo, string registro)
+        {
+            FacileJson<FattureDb> FD = new FacileJson<FattureDb>();
+            using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
+            {
+                conn.Open();
+                OdbcCommand cmd = new OdbcCommand { Connection = conn };
+                string sql = "SELECT * FROM admin.fatture2 WHERE fat_anno = ? AND fat_tipo = ?";
+                if (!String.IsNullOrWhiteSpace(registro))
+                    sql += " AND fat_n_doc BETWEEN ? AND ?";
+                cmd.CommandText = DbUtils.QueryAdapt(sql + " ORDER BY fat_anno DESC, fat_tipo DESC, fat_n_doc DESC", 1);
+                cmd.Parameters.Add("@anno", OdbcType.Int).Value = anno;
+                cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = tipo;
+                if (!String.IsNullOrWhiteSpace(registro))
+                {
+                    cmd.Parameters.Add("@min", OdbcType.Int).Value = DbUtils.GetFirstRegNumber(registro);
+                    cmd.Parameters.Add("@max", OdbcType.Int).Value = DbUtils.GetLastRegNumber(registro);
+                }
+                OdbcDataReader sqlReader = cmd.ExecuteReader();
+                while (sqlReader.Read())
+                {
+                    FattureDb record = new FattureDb();
+                    DbUtils.SqlRead(ref sqlReader, ref record, FattureDb.GetJoinExcludeFields());
+                    if (FD.Data == null)
+                        FD.Data = new List<FattureDb>();
+                    FD.Data.Add(record);
+                    FD.RecordsTotal++;
+                }
+                sqlReader.Close();
+                conn.Close();
+            }
+            return FD;
+        }
         /// <summary>
         /// Restituisce l'elenco delle fatture attive pronte per l'inzio dell'infvio verso HUB PA.
         /// </summary>

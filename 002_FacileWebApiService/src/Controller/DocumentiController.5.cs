@@ -37,7 +37,7 @@ namespace FacileWebApiService.Controller
             {
                 // This connection opens with the second argument false. The report connections
                 // below request the string with true.
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(NativeErrCodes.NONE, false)))
+                using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
 
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Controller
                     // A missing document becomes a RsaException. The catch below turns it
                     // into a 500 response carrying the not-found code. Totals are calculated only
                     // for a document that was found.
-                    if (!FattureDb.Search(ref cmd, anno, tipo, numdoc, ref testata, loadBinded: false))
+                    if (!FattureDb.Search(ref cmd, anno, tipo, numdoc, ref testata, joined: false))
                         throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                     else
                         FattureExtensions.FatCalcola(testata, cmd);
@@ -122,7 +122,7 @@ namespace FacileWebApiService.Controller
                                 var file = $"fat{DbUtils.GetImpoOptions().dit_fat_mod:00000}.rpt";
 
                                 crystal.CryOpen(file, "Fattura");
-                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                 // Portrait is set first as the default. The range checks below
                                 // then override it, and their ranges do not overlap, so at most
@@ -332,10 +332,10 @@ namespace FacileWebApiService.Controller
 
                                 // The rows are sorted by type, number, then insertion date and
                                 // time, so they print in the order they were entered.
-                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 break;
                             case 4: // Fattura con dati di trasporto
                                 int ivaCassa_per_nota = 0;
@@ -348,7 +348,7 @@ namespace FacileWebApiService.Controller
                                 var nota = $"fat{DbUtils.GetImpoOptions().dit_acc_mod:00000}.rpt";
 
                                 crystal.CryOpen(nota, "Fattura");
-                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                 crystal.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait); //Reimposta Portrait 
                                 if (DbUtils.GetImpoOptions().dit_acc_mod >= 50000 && DbUtils.GetImpoOptions().dit_acc_mod < 60000)
@@ -506,10 +506,10 @@ namespace FacileWebApiService.Controller
                                     crystal.CryStringParam("CodDst", "", barcodecliente);
                                 }
 
-                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 break;
                             case 2: // Documento di trasporto
                             case 12:
@@ -551,7 +551,7 @@ namespace FacileWebApiService.Controller
                                 }
 
                                 crystal.CryOpen(reportpathdafare, "Documento di Trasporto");
-                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                 // Predisponga per Landscape o Portrait
                                 if (DbUtils.GetImpoOptions().dit_ddt_mod >= 50000 && DbUtils.GetImpoOptions().dit_ddt_mod < 60000)
@@ -732,17 +732,17 @@ namespace FacileWebApiService.Controller
                                     }
                                 }
 
-                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 break;
                             case 6: // Preventivo
                                 {
                                     string templateFullPath = $"pre{DbUtils.GetImpoOptions().dit_pre_mod:00000}.rpt";
 
                                     crystal.CryOpen(templateFullPath, "Preventivo");
-                                    crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                    crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                     if (DbUtils.GetImpoOptions().dit_fat_mod >= 90000 && DbUtils.GetImpoOptions().dit_fat_mod < 100000)
                                     {
@@ -756,10 +756,10 @@ namespace FacileWebApiService.Controller
                                     crystal.CryStringParam("Citta", "", DbUtils.GetImpoOptions().dit_citta);
                                     crystal.CryStringParam("Logo", "", $@"{DbUtils.GetStartupOptions().TemplatePath}\dit{DbUtils.GetImpoOptions().dit_codice:00000}.bmp");
 
-                                    crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                    crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 }
                                 break;
                             case 7: // Ordine cliente
@@ -780,7 +780,7 @@ namespace FacileWebApiService.Controller
 
 
                                     crystal.CryOpen(templatefullpath, "Ordine Cliente");
-                                    crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                    crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
 
                                     if (DbUtils.GetImpoOptions().dit_ord_mod >= 50000 && DbUtils.GetImpoOptions().dit_ord_mod < 60000)
@@ -816,32 +816,32 @@ namespace FacileWebApiService.Controller
                                     crystal.CryStringParam("NumDoc", "", DbUtils.GetDecoratedNumDoc(testata.fat_tipo, testata.fat_n_doc, testata.fat_registro, testata.fat_d_doc));
                                     crystal.CryStringParam("Logo", "", $@"{DbUtils.GetStartupOptions().TemplatePath}\dit{DbUtils.GetImpoOptions().dit_codice:00000}.bmp");
 
-                                    crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                    crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                    crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                    crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 }
                                 break;
                             case 10: // Autofattura - nota di variazione
                                 string cmReprotPath = $"auf{DbUtils.GetImpoOptions().dit_auf_mod:00000}.rpt";
 
                                 crystal.CryOpen(cmReprotPath, "Autofattura - Nota di Variazione");
-                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
+                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                 crystal.CrySelect($"{{fatture.fat_anno}} = {anno} AND {{fatture.fat_tipo}} = {tipo} AND {{fatture.fat_n_doc}} = {numdoc}", "");
 
                                 crystal.CryStringParam("NumDoc", "", DbUtils.GetDecoratedNumDoc(testata.fat_tipo, testata.fat_n_doc, testata.fat_registro, testata.fat_d_doc));
                                 crystal.CryStringParam("Logo", "", $@"{DbUtils.GetStartupOptions().TemplatePath}\dit{DbUtils.GetImpoOptions().dit_codice:00000}.bmp");
 
-                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 break;
                             case 13: // Fattura proforma
                                 crystal.CryOpen($"fpf{DbUtils.GetImpoOptions().dit_fpf_mod:00000}.rpt", "Fattura ProForma");
 
-                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(NativeErrCodes.NONE, true), DbUtils.GetDatabase(),
+                                crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(),
 											    DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
                                 if (DbUtils.GetImpoOptions().dit_fpf_mod >= 50000 && DbUtils.GetImpoOptions().dit_fpf_mod < 60000)
@@ -911,10 +911,10 @@ namespace FacileWebApiService.Controller
                                 crystal.CryStringParam("NumDoc", "", DbUtils.GetDecoratedNumDoc(testata.fat_tipo, testata.fat_n_doc, testata.fat_registro, testata.fat_d_doc));
                                 crystal.CryStringParam("Logo", "", $@"{DbUtils.GetStartupOptions().TemplatePath}\dit{DbUtils.GetImpoOptions().dit_codice:00000}.bmp");
 
-                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
-                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.Ascending);
+                                crystal.CrySort("{fatrow.rig_tipo}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_n_doc}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_d_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
+                                crystal.CrySort("{fatrow.rig_t_ins}", CrystalDecisions.Shared.SortDirection.AscendingOrder);
                                 break;
                         }
 

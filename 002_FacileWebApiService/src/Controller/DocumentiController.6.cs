@@ -42,9 +42,9 @@ namespace FacileWebApiService.Controller
                     {
 
                         FattureDb temp = x;
-                        // The document is read with readonly_ true, and FatCalcola's result is
+                        // The document is read without a write lock, and FatCalcola's result is
                         // only returned, never written here.
-                        if (FattureDb.Search(ref odbcCmd, x.fat_anno, x.fat_tipo, x.fat_n_doc, out temp, readonly_: true))
+                        if (FattureDb.Search(ref odbcCmd, x.fat_anno, x.fat_tipo, x.fat_n_doc, ref temp, writeLock: false))
                         {
                             temp.FatCalcola(odbcCmd);
 
@@ -291,7 +291,7 @@ namespace FacileWebApiService.Controller
                         // warning, and that warning still blocks the save when the status is
                         // acquired.
                         ClientiDb temp = new ClientiDb();
-                        if (!ClientiDb.Search(ref odbcCmd, record.fat_inte, out temp))
+                        if (!ClientiDb.Search(ref odbcCmd, record.fat_inte, ref temp))
                             throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                         else
                             if (temp.cli_data_cessazione != null)
@@ -323,7 +323,7 @@ namespace FacileWebApiService.Controller
                         if ((record.fat_tipo != 6) && (record.fat_tipo != 7) && (record.fat_tipo != 9) && (record.fat_tipo != 11) && (record.fat_tipo != 15))
                         {
                             CauContDb cauCont = new CauContDb();
-                            if (record.fat_con != 0 && CauContDb.Search(ref odbcCmd, record.fat_con, out cauCont))
+                            if (record.fat_con != 0 && CauContDb.Search(ref odbcCmd, record.fat_con, ref cauCont))
                             {
                                 record.fat_split_payment = cauCont.cac_split_payment;
                             }
@@ -338,12 +338,12 @@ namespace FacileWebApiService.Controller
                         if (record.fat_status == DbDefaults.vDocStatusAcquisito && record.fat_rel == 0 && (record.fat_tipo != 6) && (record.fat_tipo != 7) & check )
                         {
                             ClientiDb cl = new ClientiDb();
-                            if (!ClientiDb.Search(ref odbcCmd, record.fat_inte, out cl))
+                            if (!ClientiDb.Search(ref odbcCmd, record.fat_inte, ref cl))
                                 throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 
-                            // The out parameter replaces elencoFido, so it stays null unless this
+                            // elencoFido is passed by reference, so it stays null unless this
                             // call sets it. A non-null list stops the save at the check below.
-                            CheckFidoCliente(ref odbcCmd, cl.cli_codice, cl.cli_scoperto, record.fat_tot_pagare, out elencoFido );
+                            CheckFidoCliente(ref odbcCmd, cl.cli_codice, cl.cli_scoperto, record.fat_tot_pagare, ref elencoFido );
                         }
 
 
@@ -366,7 +366,7 @@ namespace FacileWebApiService.Controller
 
 
                         // rileggo record dopo eventuali trigger oppure passo variabili out as ref .....
-                        if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, out record, true))
+                        if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, ref record, true))
                             throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 
                     } // chiusura fat_status = acquisito
@@ -437,7 +437,7 @@ namespace FacileWebApiService.Controller
                     OdbcCommand odbcCmd = new OdbcCommand() { Connection = cmd };
 
                     FattureDb record = new Models.FattureDb();
-                    if (!FattureDb.Search(ref odbcCmd, anno, tipo, numdoc, out record))
+                    if (!FattureDb.Search(ref odbcCmd, anno, tipo, numdoc, ref record))
                         throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                         
 
@@ -465,7 +465,7 @@ namespace FacileWebApiService.Controller
                     FattureDb.Write(ref odbcCmd, DbMessage.DB_UPDATE, ref record, ref fat_status);
 
                     // rileggo record dopo eventuali trigger oppure passo variabili out as ref .....
-                    if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, out record, true))
+                    if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, ref record, true))
                         throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 
 
@@ -571,7 +571,7 @@ namespace FacileWebApiService.Controller
                             FattureDb.Write(ref odbcCmd, DbMessage.DB_CHIUDI, ref record, ref fat_status);
 
                             // rileggo record dopo eventuali trigger oppure passo variabili out as ref .....
-                            if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, out record))
+                            if (!FattureDb.Search(ref odbcCmd, record.fat_anno, record.fat_tipo, record.fat_n_doc, ref record))
                                 throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 
                             if (json.Data == null)

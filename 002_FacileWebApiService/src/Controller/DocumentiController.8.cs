@@ -213,7 +213,7 @@ namespace FacileWebApiService.Controller
 
                         // The PostgreSQL variant above is the default. It is replaced here for
                         // every other database type.
-                        if ( DbUtils.GetStartupOptions( ).DbType != DbType.postgreSQL )
+                        if ( DbUtils.GetStartupOptions( ).DbType != (int)RsaDbType.POSTGRESQL_DB )
                             cmd_fat.CommandText = DbUtils.QueryAdapt(@"
                                 SELECT * 
                                 FROM admin.fatinteg

@@ -184,7 +184,7 @@ namespace FacileWebApiService.Controller
 						SezioniDb.LoadSezArray(ref cmd, ref sezs);
 						// Stock is read for the selected depot only, for all sections, in the
 						// fiscal year from the company options.
-						ArtCounterDb g = ArtCounterDb.GetArtCounter(ref cmd, anagArt.ana_codice, DbUtils.GetImpoOptions().dit_anno, deps, sezs);
+						ArtCounterDb g = ArtCounterDb.GetArtCounter(ref cmd, anagArt.ana_codice, DbUtils.GetImpoOptions().dit_anno, deps, sezs, 0, 0);
 
 						row.esistenza = g.aco_esist_attuale;
 						// Available stock is on hand minus customer orders minus committed

@@ -1224,7 +1224,7 @@ namespace FacileWebApiService.Models
 				rig.listino1 = ln1.lis_prezzo;
 				rig.listino2 = ln2.lis_prezzo;
 				rig.listino3 = ln3.lis_prezzo;
-				rig.esistenza = ArtCounterDb.GetEsistenza(ref cmd, ana.ana_codice, DbUtils.GetImpoOptions().dit_anno, depVis, secVis);
+				rig.esistenza = ArtCounterDb.GetEsistenza(ref cmd, ana.ana_codice, DbUtils.GetImpoOptions().dit_anno, depVis, secVis, 0, 0);
 
 				rig.ultpracq = ana.ana_ult_pr_acquisto;
 				rig.qxconf = ana.ana_pezzi_conf;
