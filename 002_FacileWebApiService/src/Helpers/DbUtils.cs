@@ -252,7 +252,7 @@ namespace FacileWebApiService.Helpers
         }
 
         /// <summary>
-        /// Builds the INSERT (DB_INSERT) or UPDATE (any other message) statement for the object on
+        /// Builds the INSERT (DB_INSERT, or DB_ADD, DB_INS, DB_ADD_ROW, DB_BULK_INS with no where) or UPDATE statement for the object on
         /// table, with one parameter a writable column; the caller adds the parameters of where
         /// after it. Columns named *_last_update take the database time. Fields marked
         /// [RsaRequired] must not be empty.
@@ -281,7 +281,7 @@ namespace FacileWebApiService.Helpers
                 values.Add("?");
                 AddParameter(cmd, name, p.PropertyType, value);
             }
-            if (msg == DbMessage.DB_INSERT)
+            if (msg == DbMessage.DB_INSERT || (string.IsNullOrWhiteSpace(where) && (msg == DbMessage.DB_ADD || msg == DbMessage.DB_INS || msg == DbMessage.DB_ADD_ROW || msg == DbMessage.DB_BULK_INS)))
                 return "INSERT INTO " + table + " (" + string.Join(", ", names) + ") VALUES (" + string.Join(", ", values) + ")";
             return "UPDATE " + table + " SET " + string.Join(", ", names.Select((n, i) => n + " = " + values[i]))
                 + (string.IsNullOrWhiteSpace(where) ? "" : " " + where.Trim());
