@@ -285,13 +285,13 @@ namespace FacileWebApiService.Models
 		static readonly string JoinQuery =
 			@"
 			SELECT fatture2.*,
-			CASE WHEN fat_rel = 0 THEN cli_desc ELSE for_desc END AS cli_desc,
-			CASE WHEN fat_rel = 0 THEN cli_email ELSE for_email END AS cli_email,
-			CASE WHEN fat_rel = 0 THEN cli_cod_ipa ELSE '' END AS inte_cod_ipa,
-			CASE WHEN fat_rel = 0 THEN cli_cod_destinatario ELSE '' END AS inte_cod_fae,
-			CASE WHEN fat_rel = 0 THEN cli_pec ELSE for_pec END AS inte_pec,
-			CASE WHEN fat_rel = 0 THEN cli_naz_doc ELSE for_naz_doc END AS inte_naz_doc,
-			age_desc, pag_desc
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_desc ELSE fornito1.for_desc END AS cli_desc,
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_email ELSE fornito1.for_email END AS cli_email,
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_cod_ipa ELSE '' END AS inte_cod_ipa,
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_cod_destinatario ELSE '' END AS inte_cod_fae,
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_pec ELSE fornito1.for_pec END AS inte_pec,
+			CASE WHEN fat_rel = 0 THEN clienti1.cli_naz_doc ELSE fornito1.for_naz_doc END AS inte_naz_doc,
+			agenti1.age_desc, pagament.pag_desc
 			FROM admin.fatture2
 			LEFT JOIN admin.clienti1 ON (fat_rel = 0 AND fat_inte = cli_codice)
 			LEFT JOIN admin.fornito1 ON (fat_rel = 1 AND fat_inte = for_codice)
