@@ -9,6 +9,7 @@ namespace FacileWebApiService.Helpers
     {
         public string rep_name { get; set; } = "";
         public string rep_data { get; set; } = "";
+        public bool rep_email_sent { get; set; }
     }
 
     /// <summary>

@@ -21,6 +21,87 @@ namespace FacileWebApiService.Models
             DbUtils.Initialize(ref tab);
         }
 
+        /// <summary>
+        /// Names of the list kinds, as TabTipo describes them.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<int, string> TableNames = new System.Collections.Generic.Dictionary<int, string>
+        {
+            { 1, "GRUPPI MERCEOLOGICI" },
+            { 2, "TIPI ATTIVITA'" },
+            { 3, "NATURE TRANSAZIONI" },
+            { 4, "TIPI CLIENTI" },
+            { 5, "COLORI" },
+            { 6, "FONDI" },
+            { 7, "FAMIGLIE IMBALLAGGI" },
+            { 8, "SETTORI" },
+            { 9, "TOMBOLE" },
+            { 10, "COMMISSIONI OPERATORE" },
+            { 11, "LISTINI" },
+            { 12, "GRUPPI" },
+            { 13, "SOTTOGRUPPI" },
+            { 14, "CODICI GIROCONTO" },
+            { 15, "TABELLA RUBRICHE" },
+            { 16, "ORIGINI PRODOTTI" },
+            { 17, "CATEGORIE SCONTO" },
+            { 18, "CATEGORIE CONTABILI" },
+            { 19, "TABELLA STATI" },
+            { 20, "BANCHE" },
+            { 21, "RIF. OPERAZ.BANCA" },
+            { 22, "FISSO MOVIMENTI" },
+            { 23, "AUTORIZZAZIONI" },
+            { 24, "CEDENTI" },
+            { 25, "LIBERO FORMATO" },
+            { 26, "CESSIONARI" },
+            { 27, "MODALITA' DI PAGAMENTO" },
+            { 28, "CATEGORIA CLIENTE" },
+            { 29, "MARCHE" },
+            { 30, "PIL" },
+            { 31, "MEZZI" },
+            { 32, "RIF. UFFICI FINANZ." },
+            { 33, "TRIBUTI (DITTA)" },
+            { 34, "PERCENTUALI PROVVIGIONE" },
+            { 35, "TABELLA TESTI" },
+            { 36, "PARAMETRI DIFFERIMENTI 730" },
+            { 37, "TABELLA DOCUMENTI" },
+            { 38, "TABELLA FIRMATARI" },
+            { 39, "TAB APPLICAZIONE DOCS." },
+            { 40, "TAB TIPI PROMOZIONI" },
+            { 41, "TAB. RIFIORENTE" },
+            { 42, "TAB. TIPI SERVIZI UTILE" },
+            { 43, "TAB. TIPI TICKET" },
+            { 44, "TAB. STAMPANTI TICKET" },
+            { 45, "LAVORAZIONI APPLICATE" },
+            { 46, "TAB TIPI CODICI TAGLIA" },
+            { 47, "TAB SOTTOCATEGORIE CLI" },
+            { 48, "TAB MOTIVAZ. LIST.SPEC." },
+            { 49, "TAB GIORNI ULTIM.ACQUISTO" },
+            { 50, "TAB TIPI ECCEZ.CONTROL" },
+            { 51, "TAB. CATEGORIE CONTATTO" },
+            { 52, "STAMPANTI COMANDE AMMINISTRATIVE" },
+            { 53, "TAB COLORI-2 (x video & cart)" },
+            { 54, "TAB STAMPTICKET-2 (x video)" },
+            { 55, "TAB STATI DIFFERIBILI - x Promozioni" },
+            { 56, "TAB CANALI TELEMARKETING" },
+            { 57, "TAB MOTIVAZ.INVIO PACCH. PROMO" },
+            { 58, "TAB TERMINALI MAGIC TAG" },
+            { 59, "TAB MIX/MODELLI DI STAMPA" },
+            { 60, "TAB CONFIG. GRAFICHE STAMPE" },
+            { 61, "TAB NOTIFICHE SU PANNELLO SOTTOCASSA" },
+        };
+
+        /// <summary>
+        /// Name of the list kind tipo in the given TabDesFormato: the full description, or for
+        /// DES_TAB_SHORT its abbreviation (the TabTipo member without TAB_); "" for an unknown kind.
+        /// </summary>
+        public static string GetTableName(short tipo, int formato)
+        {
+            if (!TableNames.TryGetValue(tipo, out string name))
+                return "";
+            if (formato == (int)TabDesFormato.DES_TAB_SHORT)
+                return Enum.GetName(typeof(TabTipo), tipo).Substring(4);
+            return name;
+        }
+
         public static string GetTableDescription()
         {
             return "Tabelle";
