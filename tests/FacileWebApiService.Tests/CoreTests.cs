@@ -29,5 +29,12 @@ namespace FacileWebApiService.Tests
             Assert.Equal("SELECT a FROM t LIMIT 5 OFFSET 2", DbUtils.QueryAdapt("SELECT TOP 5 SKIP 2 a FROM t"));
             Assert.Equal("SELECT a FROM t", DbUtils.QueryAdapt("SELECT a FROM t", 0, 0));
         }
+
+        [Fact]
+        public void QueryAdapt_rewrites_faircom_forms_for_postgresql()
+        {
+            Assert.Equal("SELECT a, '' AS note, COALESCE(b, 0) FROM t WHERE c = ? AND d = '00:00:00' AND note = ''",
+                DbUtils.QueryAdapt("SELECT a, note = '', ISNULL(b, 0) FROM t WHERE c = :codice AND d = '00:00:00' AND note = ''"));
+        }
     }
 }

@@ -114,6 +114,7 @@ namespace FacileWebApiService.Helpers
                 m = Regex.Match(sql, @"^\s*SELECT\s+(?:DISTINCT\s+)?", RegexOptions.IgnoreCase);
                 return sql.Insert(m.Length, "TOP " + top + (skip > 0 ? " SKIP " + skip : "") + " ");
             }
+            sql = AdaptToPostgreSql(sql);
             if (top > 0)
                 sql += " LIMIT " + top;
             if (skip > 0)
