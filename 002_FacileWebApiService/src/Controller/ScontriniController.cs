@@ -550,7 +550,7 @@ namespace FacileWebApiService.Controller
 
                 string sql;
                      
-                string search_clip = search.ToUpper().DecodeUri().SqlQuote(true, true);
+                string search_clip = "%" + search.ToUpper().DecodeUri() + "%"; // bound as a parameter, so not quoted
 
                 // per info sulla query usata per le righe con 2 parametri che restituiscono 0 usata con lingua=appoggio per ottere il rowcount di una select per paginazione
                 // https://stackoverflow.com/questions/1552050/is-there-an-alternative-to-count-for-mysql
@@ -763,7 +763,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 ArtAnagDb ana = new ArtAnagDb();
-                if (ArtAnagDb.FullSearch(ref command, art, ref ana, out double cnt) is false) {
+                if (ArtAnagDb.FullSearch(ref command, art, ref ana, out double cnt) is true) {
                     if (start is null)
                         start = DateTime.Now.AddDays(-365);
 
@@ -790,7 +790,7 @@ namespace FacileWebApiService.Controller
                         command.Parameters.Add("@start", OdbcType.Date).Value = start.Value;
                         command.Parameters.Add("@stop", OdbcType.Date).Value = stop.Value;
                         command.Parameters.Add("@codice", OdbcType.VarChar).Value = ana.ana_codice;
-                        TotalRecords = (int)command.ExecuteScalar();
+                        TotalRecords = Convert.ToInt32(command.ExecuteScalar());
                     }
 
                     // non carico il parziale
@@ -946,6 +946,7 @@ namespace FacileWebApiService.Controller
                     DbUtils.SqlWrite(ref command, ScontriniDb.Write, DbMessage.DB_INSERT, ref anno, ref data, true, false);
 
                     // leggo le righe del documento appena creato per il calcolo dei totali
+                    rec.rows = null; // the stored rows replace the posted ones
                     string sql = MovimentiDb.GetJoinQuery() + " WHERE mov_anno = ? AND mov_num_car = ? AND mov_tipo = 1";
                     command.CommandText = DbUtils.QueryAdapt(sql, 0, 0);
                     command.Parameters.Clear();

@@ -15,6 +15,8 @@ namespace FacileWebApiService.Helpers
             new KeyValuePair<Regex, string>(new Regex(@"\b(?:ISNULL|IFNULL|NVL)\s*\(", RegexOptions.IgnoreCase), "COALESCE("),
             // named placeholders (:codice) are bound by position like ?
             new KeyValuePair<Regex, string>(new Regex(@"(?<![:\w'])[:](?=[A-Za-z_])\w+"), "?"),
+            // DATEADD(unit, n, x): a constant count added to a column or Now()
+            new KeyValuePair<Regex, string>(new Regex(@"\bDATEADD\s*\(\s*(\w+)\s*,\s*(-?\d+)\s*,\s*(\w+(?:\(\))?)\s*\)", RegexOptions.IgnoreCase), "($3 + INTERVAL '$2 $1')"),
         };
 
         /// <summary>

@@ -294,8 +294,7 @@ namespace FacileWebApiService.Models
 				cmd.ExecuteNonQuery();
 
 				// This retry loop raises pro_serial until the insert goes through. It only retries
-				// when the first error's SQLState parses to 2. Any other error is rethrown. A
-				// state that does not parse as a number makes int.Parse throw.
+				// on a duplicate key. Any other error is rethrown.
 				while (true)
 				{
 					try
@@ -305,7 +304,7 @@ namespace FacileWebApiService.Models
 					}
 					catch (OdbcException ex)
 					{
-						if (int.Parse(ex.Errors[0].SQLState) == 2)
+						if (DbUtils.IsDupKeyErr(ex))
 						{
 							pro.pro_serial++;
 						}
@@ -441,8 +440,8 @@ namespace FacileWebApiService.Models
 
 				if (cli.cli_pag == 0) return;
 
-				// acc starts as the sum of instalments already paid for this receipt. When no paid
-				// instalment exists, SUM returns NULL, and GetDouble on that NULL throws.
+				// acc starts as the sum of instalments already paid for this receipt (SUM is NULL
+				// when none is paid).
 				double acc = 0.0;
 				cmd.CommandText = DbUtils.QueryAdapt
 				(
@@ -459,7 +458,8 @@ namespace FacileWebApiService.Models
 				OdbcDataReader rs = cmd.ExecuteReader();
 				while (rs.Read())
 				{
-					acc += rs.GetDouble(rs.GetOrdinal("importo"));
+					if (!rs.IsDBNull(rs.GetOrdinal("importo")))
+						acc += rs.GetDouble(rs.GetOrdinal("importo"));
 				}
 				rs.Close();
 
@@ -684,14 +684,13 @@ namespace FacileWebApiService.Models
 						{
 							try
 							{
-								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref sca, "admin.scadenze");
+								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref sca, "admin.scadenze", null, ScadenzeDb.GetJoinExcludeFields());
 								cmd.ExecuteNonQuery();
 							}
 							catch (OdbcException ex)
 							{
-								// On a duplicate key, signalled as SQLState 2, sca_num is raised
-								// and the insert is retried.
-								if (int.Parse(ex.Errors[0].SQLState) == 2)
+								// On a duplicate key sca_num is raised and the insert is retried.
+								if (DbUtils.IsDupKeyErr(ex))
 								{
 									sca.sca_num++;
 								}
@@ -722,12 +721,12 @@ namespace FacileWebApiService.Models
 					{
 						try
 						{
-							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref sca, "admin.scadenze");
+							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref sca, "admin.scadenze", null, ScadenzeDb.GetJoinExcludeFields());
 							cmd.ExecuteNonQuery();
 						}
 						catch (OdbcException ex)
 						{
-							if (int.Parse(ex.Errors[0].SQLState) == 2)
+							if (DbUtils.IsDupKeyErr(ex))
 							{
 								sca.sca_num++;
 							}
