@@ -67,7 +67,7 @@ namespace StandIns
         public static StandInSet Start(string cfgDir, bool control = false)
         {
             var set = new StandInSet();
-            string here = Path.GetDirectoryName(typeof(StandInSet).Assembly.Location);
+            string here = AppDomain.CurrentDomain.BaseDirectory; // the program's folder (tests run from a shadow copy)
 
             var nexi = Read(cfgDir, "nexi.json");
             if (nexi != null)

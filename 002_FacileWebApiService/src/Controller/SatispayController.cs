@@ -21,7 +21,7 @@ namespace FacileWebApiService.Controller
     [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class SatispayController : RsaApiController
     {
-        private const string EmptyBodyDigest = "47DEQpj8HBSa+/TImW+5JCeuQeRkm5NMpJWZG3hSuFU="; // digest del body vuoto
+        private const string EmptyBodyDigest = "SHA-256=47DEQpj8HBSa+/TImW+5JCeuQeRkm5NMpJWZG3hSuFU="; // digest del body vuoto
 
         [HttpPost]
         // POST: api/satispay/createpayment

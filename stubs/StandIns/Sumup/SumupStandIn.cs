@@ -2,7 +2,8 @@
 // merchant's card readers and their checkouts, and the transaction history. A checkout stays
 // PENDING until a test pays it (MarkPaid or POST /_standin/paid/{checkoutId}); a card presented
 // on a reader is declined (FAILED) unless a test lets the reader approve
-// (ApproveReaderPayments or POST /_standin/approve/{readerId}).
+// (ApproveReaderPayments or POST /_standin/approve/{readerId}); a successful transaction can be
+// refunded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -230,6 +231,21 @@ namespace StandIns.Sumup
                 }
                 if (seg.Length == 6 && seg[5] == "terminate" && request.Method == "POST")
                     return StandInResponse.Empty(202);
+            }
+
+            // POST /v0.1/me/refund/{txn_id}: refunds a successful transaction (the amount, or all of it)
+            if (seg.Length == 4 && seg[0] == "v0.1" && seg[1] == "me" && seg[2] == "refund" && request.Method == "POST")
+            {
+                var tx = _transactions.FirstOrDefault(t => (string)t["id"] == seg[3]);
+                if (tx == null)
+                    return Error(404, "NOT_FOUND", "Transaction with the given ID was not found.");
+                if ((string)tx["simple_status"] != "SUCCESSFUL")
+                    return Error(409, "CONFLICT", "The transaction is " + (string)tx["simple_status"] + " and cannot be refunded");
+                double amount = (double?)(request.Json() as JObject)?["amount"] ?? (double)tx["amount"];
+                if (amount <= 0 || amount > (double)tx["amount"] + 0.001)
+                    return Error(400, "INVALID_AMOUNT", "The amount is not valid for this transaction", "amount");
+                tx["simple_status"] = amount < (double)tx["amount"] - 0.001 ? "PARTIALLY_REFUNDED" : "REFUNDED";
+                return StandInResponse.Empty(204);
             }
 
             // /v2.1/merchants/{code}/transaction/history and /transactions?client_transaction_id=
