@@ -91,10 +91,13 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/scontrini/getbyidfulljoin/" + Key(sco));
             Assert.Single(body["Data"][0]["rows"]);
 
-            (status, body) = await _api.Get("api/scontrini/get?search=RICEVUTA UNO&inlinecount=true");
+            (status, body) = await _api.Get("api/scontrini/get?search=RICEVUTA UNO");
             Assert.Equal((int)sco["sco_num"], (int)body["Data"].Single()["sco_num"]);
-            (status, body) = await _api.Get("api/scontrini/getjoined?search=CLIENTE BANCO&top=1&orderby=sco_num DESC");
-            Assert.Equal("CLIENTE BANCO", (string)body["Data"].Single()["cli_desc"]);
+            // A page counts every receipt the filter takes.
+            await Post(Receipt(1f, "RICEVUTA DUE", 9901));
+            (status, body) = await _api.Get("api/scontrini/getjoined?search=CLIENTE BANCO&top=1&skip=1&orderby=sco_num DESC&inlinecount=true");
+            Assert.Equal((int)sco["sco_num"], (int)body["Data"].Single()["sco_num"]);
+            Assert.Equal(Scalar<long>("SELECT COUNT(*) FROM admin.scontri1 WHERE sco_cli = 9901"), (long)body["RecordsTotal"]);
 
             sco = (await _api.Get("api/scontrini/get/" + Key(sco))).Body["Data"][0];
             sco["sco_note"] = "CAMBIATA";

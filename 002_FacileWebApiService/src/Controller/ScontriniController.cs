@@ -549,6 +549,7 @@ namespace FacileWebApiService.Controller
                 command.CommandTimeout = 3600; // prima di andare in timeout aspetta 1 ora
 
                 string sql;
+                long TotalRecords = 0;
                      
                 string search_clip = "%" + search.ToUpper().DecodeUri() + "%"; // bound as a parameter, so not quoted
 
@@ -597,6 +598,7 @@ namespace FacileWebApiService.Controller
                             command.Parameters.Add("clip5", OdbcType.VarChar).Value = search_clip;
                         }
                     }
+                    TotalRecords = Convert.ToInt64(command.ExecuteScalar());
                 }
 
                 if (joined) {
@@ -645,6 +647,10 @@ namespace FacileWebApiService.Controller
                 reader.Close();
 
                 connection.Close();
+
+                // restituisco il valore letto dal command
+                if (inlinecount)
+                    conn.RecordsTotal = TotalRecords;
             }
             catch (RsaException e)
             {
