@@ -28,15 +28,25 @@ namespace FacileWebApiService.Tests
 
         public ApiFixture()
         {
-            var opt = DbUtils.GetStartupOptions();
-            opt.Archivio = Database;
-            using (var conn = new OdbcConnection(DbUtils.GetConnectionString().Replace("Database=" + Database, "Database=postgres")))
+            DbUtils.GetStartupOptions().Archivio = Database;
+            CreateDatabase(Database);
+            var server = new HttpServer(WebApiService.Configure(new HttpConfiguration()));
+            Client = new HttpClient(server) { BaseAddress = new Uri("http://localhost/") };
+        }
+
+        /// <summary>
+        /// Makes the database anew from db/*.sql, with the company row 1 of this year.
+        /// </summary>
+        public static void CreateDatabase(string name)
+        {
+            string current = "Database=" + DbUtils.GetStartupOptions().Archivio + ";";
+            using (var conn = new OdbcConnection(DbUtils.GetConnectionString().Replace(current, "Database=postgres;")))
             {
                 conn.Open();
-                Exec(conn, "DROP DATABASE IF EXISTS " + Database + " WITH (FORCE)");
-                Exec(conn, "CREATE DATABASE " + Database);
+                Exec(conn, "DROP DATABASE IF EXISTS " + name + " WITH (FORCE)");
+                Exec(conn, "CREATE DATABASE " + name);
             }
-            using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
+            using (var conn = new OdbcConnection(DbUtils.GetConnectionString().Replace(current, "Database=" + name + ";")))
             {
                 conn.Open();
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db");
@@ -44,8 +54,6 @@ namespace FacileWebApiService.Tests
                     Exec(conn, File.ReadAllText(file));
                 Exec(conn, "INSERT INTO admin.ditte (dit_codice, dit_anno) VALUES (1, " + DateTime.Today.Year + ")");
             }
-            var server = new HttpServer(WebApiService.Configure(new HttpConfiguration()));
-            Client = new HttpClient(server) { BaseAddress = new Uri("http://localhost/") };
         }
 
         public static void Exec(OdbcConnection conn, string sql)
