@@ -106,5 +106,18 @@ namespace FacileWebApiService.Tests
                 }
             }
         }
+
+        [Fact]
+        public async Task Brands_round_trip_through_getforsync_and_postfromsync()
+        {
+            _api.Sql("INSERT INTO admin.marchi (mar_codice, mar_desc) VALUES (77, 'MARCA')");
+            var (_, page) = await _api.Get("api/marchi/getforsync/10/0");
+            _api.Sql("DELETE FROM admin.marchi");
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/marchi/postfromsync", page);
+            Assert.Equal(200, status);
+            Assert.Equal(JTokenType.Null, body["Data"][0]["ex"].Type);
+            (_, page) = await _api.Get("api/marchi/getforsync/10/0");
+            Assert.Equal("MARCA", (string)page["Data"][0]["mar_desc"]);
+        }
     }
 }
