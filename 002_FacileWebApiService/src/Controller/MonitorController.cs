@@ -88,12 +88,19 @@ namespace FacileWebApiService.Controller
 							cli_desc = reader.GetString(reader.GetOrdinal("cli_desc")).Trim();
 							}
 
-						// A group change closes the current group and moves it into the response
-						// before a new one opens. The last open group is flushed after the loop.
+						// A group change closes the current group, with its last customer, and moves
+						// it into the response before a new one opens. The last open group is flushed
+						// after the loop.
 						if (tab_codice != last_gru)
 							{
 							if (mongru != null)
 								{
+								if (moncli != null)
+									{
+									mongru.clienti.Add(moncli);
+									moncli = null;
+									}
+
 								if (response.Data == null)
 									{
 									response.Data = new List<MonitorGroup>();

@@ -116,7 +116,7 @@ namespace FacileWebApiService.Controller
                                 rep.CryStringParam(var.name, var.subreport, (string)var.pVal);
                                 break;
                             case "NUMBER":
-                                rep.CryDoubleParam(var.name, var.subreport, (double)var.pVal);
+                                rep.CryDoubleParam(var.name, var.subreport, Convert.ToDouble(var.pVal));
                                 break;
                             case "DATE":
                                 rep.CryDateParam(var.name, var.subreport, (DateTime)var.pVal);
@@ -125,7 +125,7 @@ namespace FacileWebApiService.Controller
                                 rep.CryTimeParam(var.name, var.subreport, (DateTime)var.pVal);
                                 break;
                             case "LONG":
-                                rep.CryLongParam(var.name, var.subreport, (long)var.pVal);
+                                rep.CryLongParam(var.name, var.subreport, Convert.ToInt64(var.pVal));
                                 break;
                             default:
                                 throw new RsaException((RsaException.ParameterTypeMsg + "(" + var.type + ")"), RsaException.DeletedErr);

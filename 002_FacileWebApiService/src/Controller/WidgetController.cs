@@ -998,7 +998,7 @@ namespace FacileWebApiService.Controller
 					if (inlinecount)
 					{
 						if (!joined)
-							query = "SELECT COUNT(*) AS numrec FROM admin.storico1";
+							query = "SELECT COUNT(*) AS numrec FROM admin.storico1 LEFT JOIN admin.artanag ON (mov_codice = ana_codice)";
 						else
 							query = @"
 							SELECT COUNT(*) AS numrec, cli_desc, for_desc, ana_desc1, dep_desc, dst_desc, cms_desc
@@ -1047,7 +1047,7 @@ namespace FacileWebApiService.Controller
 					if (joined)
 						query = MovimentiDb.GetJoinQuery().Replace("movimen2", "storico1");
 					else
-						query = "SELECT * FROM admin.storico1";
+						query = "SELECT storico1.* FROM admin.storico1 LEFT JOIN admin.artanag ON (mov_codice = ana_codice)";
 
 					if (String.IsNullOrWhiteSpace(filter))
 						query += " WHERE mov_serial > 0 AND ana_test <> 0";

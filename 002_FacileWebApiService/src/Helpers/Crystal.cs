@@ -18,15 +18,15 @@ namespace FacileWebApiService.Helpers
         public string pdf_file { get; set; } = "";
 
         /// <summary>
-        /// Loads the report file (a name is looked for in Startup.ReportPath) and names the PDF it
-        /// will be exported to. The title goes to the report's title when setTitle is set (reports
+        /// Loads the report file (a name is looked for in Startup.ReportPath, which when relative
+        /// stands beside the program) and names the PDF it will be exported to. The title goes to the report's title when setTitle is set (reports
         /// that print their own title as a parameter leave it out) and to its subject when
         /// setSubject is set.
         /// </summary>
         public void CryOpen(string report, string title, bool setTitle = true, bool setSubject = true)
         {
             CryClose();
-            string file = Path.Combine(DbUtils.GetStartupOptions().ReportPath ?? "", report);
+            string file = Path.Combine(DbUtils.GetProgramPath(), DbUtils.GetStartupOptions().ReportPath ?? "", report);
             _report = new ReportDocument();
             _report.Load(file);
             if (setTitle)

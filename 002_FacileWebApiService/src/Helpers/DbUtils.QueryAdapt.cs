@@ -15,6 +15,8 @@ namespace FacileWebApiService.Helpers
             new KeyValuePair<Regex, string>(new Regex(@"\b(?:ISNULL|IFNULL|NVL)\s*\(", RegexOptions.IgnoreCase), "COALESCE("),
             // named placeholders (:codice) are bound by position like ?
             new KeyValuePair<Regex, string>(new Regex(@"(?<![:\w'])[:](?=[A-Za-z_])\w+"), "?"),
+            // YEAR(d) and MONTH(d): the field of a date
+            new KeyValuePair<Regex, string>(new Regex(@"\b(YEAR|MONTH)\s*\(", RegexOptions.IgnoreCase), "EXTRACT($1 FROM "),
         };
 
         /// <summary>
