@@ -628,7 +628,7 @@ namespace FacileWebApiService.Controller
 						if (!reader.IsDBNull(reader.GetOrdinal("mov_anno")) && !reader.IsDBNull(reader.GetOrdinal("mov_mese")) && !reader.IsDBNull(reader.GetOrdinal("mov_venduto")))
 						{
 							int mov_anno = reader.GetInt32(reader.GetOrdinal("mov_anno"));
-							short mov_mese = reader.GetInt16(reader.GetOrdinal("mov_mese"));
+							short mov_mese = Convert.ToInt16(reader.GetValue(reader.GetOrdinal("mov_mese")));
 							double mov_venduto = reader.GetDouble(reader.GetOrdinal("mov_venduto"));
 
 							if (mov_anno == DbUtils.GetImpoOptions().dit_anno)
@@ -727,7 +727,7 @@ namespace FacileWebApiService.Controller
 								if (!reader.IsDBNull(reader.GetOrdinal("fat_anno")) && !reader.IsDBNull(reader.GetOrdinal("fat_registro")) && !reader.IsDBNull(reader.GetOrdinal("fat_mese")) && !reader.IsDBNull(reader.GetOrdinal("fat_imponibile")))
 								{
 									int fat_anno = reader.GetInt32(reader.GetOrdinal("fat_anno"));
-									short fat_mese = reader.GetInt16(reader.GetOrdinal("fat_mese"));
+									short fat_mese = Convert.ToInt16(reader.GetValue(reader.GetOrdinal("fat_mese")));
 									string fat_reg = reader.GetString(reader.GetOrdinal("fat_registro"));
 									double fat_imp = reader.GetDouble(reader.GetOrdinal("fat_imponibile"));
 
@@ -1217,8 +1217,8 @@ namespace FacileWebApiService.Controller
 					OdbcDataReader reader = cmd.ExecuteReader();
 					while (reader.Read())
 					{
-						int year = reader.GetInt32(reader.GetOrdinal("anno"));
-						int month = reader.GetInt32(reader.GetOrdinal("mese"));
+						int year = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("anno")));
+						int month = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("mese")));
 						double total = reader.GetDouble(reader.GetOrdinal("totale"));
 
 						for (int n = 0; n < 12; n++)
@@ -1240,8 +1240,8 @@ namespace FacileWebApiService.Controller
 					reader = cmd.ExecuteReader();
 					while (reader.Read())
 					{
-						int year = reader.GetInt32(reader.GetOrdinal("anno"));
-						int month = reader.GetInt32(reader.GetOrdinal("mese"));
+						int year = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("anno")));
+						int month = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("mese")));
 						double total = reader.GetDouble(reader.GetOrdinal("totale"));
 
 						for (int n = 0; n < 12; n++)
