@@ -2,21 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using Newtonsoft.Json.Linq;
+using RestSharp;
 using Xunit;
-using StjSerializer = System.Text.Json.JsonSerializer;
-using StjOptions = System.Text.Json.JsonSerializerOptions;
 
 namespace FacileWebApiService.Tests
 {
     /// <summary>
-    /// The operation log and the monitor, with the bodies FacileServiceManager sends: RestSharp's
-    /// AddJsonBody writes them with System.Text.Json (web defaults) and GetResponse reads a 200 with
-    /// System.Text.Json (default options).
+    /// The operation log and the monitor, called as FacileServiceManager calls them: RestSharp's
+    /// AddJsonBody and GetResponse over the program's configuration.
     /// </summary>
     [Collection("api")]
     public class ReportsSyncTests
@@ -24,21 +21,20 @@ namespace FacileWebApiService.Tests
         private readonly ApiFixture _api;
         public ReportsSyncTests(ApiFixture api) { _api = api; }
 
-        private async Task<(int Status, string Text)> PostAsSync<T>(string url, T row)
+        private RestClient Sync() => new RestClient(_api.Client, new RestClientOptions("http://localhost/api/"));
+
+        private async Task<Response<FacileJson<TableSync>>> PostAsSync<T>(string resource, T row)
         {
-            var jsn = new FacileJson<T> { Data = new List<T> { row }, RecordsTotal = 1 };
-            string body = StjSerializer.Serialize(jsn, new StjOptions(System.Text.Json.JsonSerializerDefaults.Web));
-            using (var response = await _api.Client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")))
-                return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+            var request = new RestRequest(resource, Method.Post);
+            request.AddJsonBody(new FacileJson<T> { Data = new List<T> { row }, RecordsTotal = 1 });
+            return (await Sync().ExecuteAsync(request)).GetResponse<FacileJson<TableSync>>();
         }
 
         private async Task<FacileJson<OperationDb>> ReadOperation(string key)
         {
-            using (var response = await _api.Client.GetAsync("api/operation/getbyid/" + key))
-            {
-                Assert.Equal(200, (int)response.StatusCode);
-                return StjSerializer.Deserialize<FacileJson<OperationDb>>(await response.Content.ReadAsStringAsync());
-            }
+            var response = (await Sync().ExecuteAsync(new RestRequest("operation/getbyid/" + key, Method.Get))).GetResponse<FacileJson<OperationDb>>();
+            Assert.True(response.IsSuccessful);
+            return response.json;
         }
 
         [Fact]
@@ -52,16 +48,15 @@ namespace FacileWebApiService.Tests
             // The run starts (WriteOperation with no lastStartRun), then ends with its counters.
             DateTime start = DateTime.Now;
             var ope = new OperationDb { ope_codice = 1, ope_store = 7, ope_cassa = 3, ope_table = 7, ope_desc = "DATA_SYNC - F_BANCHE", ope_last_start_run = start };
-            var (status, text) = await PostAsSync("api/operation/postfromsync", ope);
-            Assert.True(status == 200, text);
-            var echo = StjSerializer.Deserialize<FacileJson<TableSync>>(text);
-            Assert.Equal(1, echo.RecordsTotal);
+            var res = await PostAsSync("operation/postfromsync", ope);
+            Assert.True(res.IsSuccessful, res.error?.Message);
+            Assert.Equal(1, res.json.RecordsTotal);
 
             ope.ope_read_rec = 250;
             ope.ope_write_rec = 248;
             ope.ope_last_end_run = start.AddSeconds(5);
-            (status, text) = await PostAsSync("api/operation/postfromsync", ope);
-            Assert.True(status == 200, text);
+            res = await PostAsSync("operation/postfromsync", ope);
+            Assert.True(res.IsSuccessful, res.error?.Message);
 
             read = await ReadOperation("1/7/3/7");
             Assert.Equal(1, read.RecordsTotal);
@@ -76,7 +71,7 @@ namespace FacileWebApiService.Tests
             var (_, list) = await _api.Get("api/operation/get");
             Assert.Contains(list["Data"], r => (int)r["ope_store"] == 7 && (int)r["ope_table"] == 7);
 
-            (status, _) = await _api.Send(HttpMethod.Delete, "api/operation/delete/1/7/3/7");
+            var (status, _) = await _api.Send(HttpMethod.Delete, "api/operation/delete/1/7/3/7");
             Assert.Equal(204, status);
             Assert.Equal(0, (await ReadOperation("1/7/3/7")).RecordsTotal);
             (status, _) = await _api.Send(HttpMethod.Delete, "api/operation/delete/1/7/3/7");
@@ -100,11 +95,10 @@ namespace FacileWebApiService.Tests
         {
             MonitorDb mon = Mon(901, 1, 1, 1);
             mon.mon_read_rec = 10;
-            var (status, text) = await PostAsSync("api/monitor/postfromsync", mon);
-            Assert.True(status == 200, text);
-            var res = StjSerializer.Deserialize<FacileJson<TableSync>>(text);
-            Assert.Equal(901, res.Data[0].anno);
-            Assert.Null(res.Data[0].ex);
+            var res = await PostAsSync("monitor/postfromsync", mon);
+            Assert.True(res.IsSuccessful, res.error?.Message);
+            Assert.Equal(901, res.json.Data[0].anno);
+            Assert.Null(res.json.Data[0].ex);
 
             var (_, body) = await _api.Send(HttpMethod.Put, "api/monitor/Lock/901/1/1");
             Assert.Equal(1, (int)body["Data"][0]);
@@ -113,8 +107,8 @@ namespace FacileWebApiService.Tests
 
             // A later run's counters are written; the lock set on the server stays.
             mon.mon_read_rec = 20;
-            (status, text) = await PostAsSync("api/monitor/postfromsync", mon);
-            Assert.True(status == 200, text);
+            res = await PostAsSync("monitor/postfromsync", mon);
+            Assert.True(res.IsSuccessful, res.error?.Message);
             (_, body) = await _api.Get("api/monitor/get/901");
             Assert.Equal(20, (int)body["Data"][0]["mon_read_rec"]);
             Assert.True((bool)body["Data"][0]["mon_locked"]);
@@ -129,9 +123,9 @@ namespace FacileWebApiService.Tests
         public async Task Monitor_getforsync_pages_by_key_and_filters_by_change_date()
         {
             DateTime before = DateTime.Now.AddMinutes(-1);
-            var (status, text) = await PostAsSync("api/monitor/postfromsync", Mon(908, 1, 1, 1));
-            Assert.True(status == 200, text);
-            var (_, body) = await _api.Get("api/monitor/getforsync/1000/0");
+            var res = await PostAsSync("monitor/postfromsync", Mon(908, 1, 1, 1));
+            Assert.True(res.IsSuccessful, res.error?.Message);
+            var (status, body) = await _api.Get("api/monitor/getforsync/1000/0");
             Assert.Contains(body["Data"], r => (int)r["mon_cli"] == 908);
             (_, body) = await _api.Get("api/monitor/getforsync/1/0");
             Assert.Equal(1, (int)body["RecordsTotal"]);

@@ -158,6 +158,11 @@ namespace FacileWebApiService.Tests
             Assert.Equal(1, (int)body["type"]);
             (status, _) = await _api.Send(HttpMethod.Post, "api/query/executescalar", null);
             Assert.Equal(400, status);
+            // The placeholder actions of the controller.
+            (status, body) = await _api.Get("api/query/get/5");
+            Assert.Equal("value", (string)body);
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/query/delete/5");
+            Assert.Equal(204, status);
         }
 
         private static object Print(string name, string type = "NUMBER", object value = null) => new
