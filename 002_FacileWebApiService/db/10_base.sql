@@ -461,3 +461,42 @@ CREATE TABLE admin.tabelle (
     PRIMARY KEY (tab_tipo, tab_codice)
 );
 
+
+-- Tables no model of this part owns, read by the deletes' reference counts (only the columns
+-- the code uses).
+CREATE TABLE admin.associaz (
+    asg_age integer,
+    asg_dst integer,
+    asg_pag integer,
+    asg_vet integer
+);
+
+CREATE TABLE admin.fatpro (
+    fpr_age integer
+);
+
+CREATE TABLE admin.fatricor (
+    fri_codice integer,
+    fri_age integer,
+    fri_dst integer,
+    fri_enabled boolean,
+    PRIMARY KEY (fri_codice)
+);
+
+CREATE TABLE admin.contrfor (
+    cfo_can integer
+);
+
+CREATE TABLE admin.textnote (
+    txt_codice integer,
+    PRIMARY KEY (txt_codice)
+);
+
+CREATE TABLE admin.movdis (
+    mdi_dep integer
+);
+
+CREATE TABLE admin.produzio (
+    apr_dep integer,
+    apr_sez integer
+);

@@ -207,7 +207,11 @@ namespace FacileWebApiService.Models
                                 // The reload refreshes dep_last_update and the other stored
                                 // values, so a later update on the same object passes the
                                 // concurrency check in Write instead of failing as modified.
+                                // A joined reload attaches the stored settings: the caller's are
+                                // kept to be written below.
+                                DepImpoDb impo_sent = dep.impo;
                                 Reload(ref cmd, ref dep, joined);  // reload necessario per il prossimo update
+                                dep.impo = impo_sent;
                                 // Linked settings are keyed by the depot code, which may have
                                 // changed through the duplicate-retry loop, so dim_codice is set
                                 // from the final code before writing.
@@ -255,7 +259,9 @@ namespace FacileWebApiService.Models
                         cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref dep, "admin.depositi", "WHERE dep_codice = ?", GetJoinExcludeFields());
                         cmd.Parameters.Add("@numero", OdbcType.Int).Value = dep.dep_codice;
                         cmd.ExecuteNonQuery();
+                        DepImpoDb impo_sent = dep.impo;
                         Reload(ref cmd, ref dep, joined);  // reload necessario per il prossimo update
+                        dep.impo = impo_sent;
                         if (dep.impo != null)
                         {
                             DepImpoDb impo_joined = null;
