@@ -1,5 +1,4 @@
 using System;
-using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -180,22 +179,8 @@ namespace FacileWebApiService.Tests
             Startup opt = DbUtils.GetStartupOptions();
             string main = opt.Archivio, second = ApiFixture.Database + "_sync";
             if (!_syncDbMade)
-            {
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString().Replace("Database=" + main, "Database=postgres")))
-                {
-                    conn.Open();
-                    ApiFixture.Exec(conn, "DROP DATABASE IF EXISTS " + second + " WITH (FORCE)");
-                    ApiFixture.Exec(conn, "CREATE DATABASE " + second);
-                }
-                opt.Archivio = second;
-                using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
-                {
-                    conn.Open();
-                    foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db"), "*.sql").OrderBy(f => f, StringComparer.Ordinal))
-                        ApiFixture.Exec(conn, File.ReadAllText(file));
-                }
-                _syncDbMade = true;
-            }
+                ApiFixture.CreateDatabase(second);
+            _syncDbMade = true;
             opt.Archivio = second;
             try { await action(); }
             finally { opt.Archivio = main; }
@@ -240,6 +225,8 @@ namespace FacileWebApiService.Tests
                 Assert.Equal(JTokenType.Null, made["ex"].Type);
             var (status, page) = await _api.Get($"api/{c}/getforsync/100/0");
             Assert.True(status == 200 && (int)page["RecordsTotal"] > 0, "getforsync " + page);
+            var (_, since) = await _api.Get($"api/{c}/getforsync/100/0/2000-01-01T00:00:00.0000000+01:00");
+            Assert.Equal((int)page["RecordsTotal"], (int)since["RecordsTotal"]);
 
             await OnSecondDatabase(async () =>
             {
@@ -338,6 +325,27 @@ namespace FacileWebApiService.Tests
             // The zone in use by the agent cannot go.
             var (status, _) = await _api.Send(HttpMethod.Delete, $"api/zone/delete/{zone["zon_codice"]}");
             Assert.Equal(403, status);
+
+            // The agent's picture is joined by its padded key; deleting the agent drops it and the totals.
+            int code = (int)age["age_codice"];
+            string img = "_age" + code.ToString("D10") + "_";
+            _api.Sql($"INSERT INTO admin.artimag2 (img_codice, img_formato, img_data) VALUES ('{img}', 1, 'foto')");
+            _api.Sql($"INSERT INTO admin.totage (toa_anno, toa_codice) VALUES (2024, {code})");
+            (_, got) = await _api.Get($"api/agenti/getjoined/{code}");
+            Assert.Equal("foto", (string)got["Data"][0]["img_data"]);
+            (status, _) = await _api.Send(HttpMethod.Delete, $"api/agenti/delete/{code}");
+            Assert.Equal(204, status);
+            Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM admin.artimag2 WHERE img_codice = '{img}'"));
+            Assert.Equal(0L, Scalar($"SELECT COUNT(*) FROM admin.totage WHERE toa_codice = {code}"));
+        }
+
+        private static long Scalar(string sql)
+        {
+            using (var conn = new System.Data.Odbc.OdbcConnection(DbUtils.GetConnectionString()))
+            {
+                conn.Open();
+                return Convert.ToInt64(new System.Data.Odbc.OdbcCommand(sql, conn).ExecuteScalar());
+            }
         }
 
         [Fact]
