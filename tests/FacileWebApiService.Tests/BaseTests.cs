@@ -245,18 +245,19 @@ namespace FacileWebApiService.Tests
         [Fact]
         public async Task Getforsync_pages_and_filters_by_update_time()
         {
-            await Post("api/misure/post", new { mis_desc = "prima" });
+            await Post("api/misure/post", new { mis_desc = "uno" });
+            JToken due = await Post("api/misure/post", new { mis_desc = "due" });
             var (_, all) = await _api.Get("api/misure/getforsync");
             int n = (int)all["RecordsTotal"];
-            JToken second = (await _api.Get("api/misure/getforsync/1/1")).Body["Data"][0];
-            Assert.Equal((int)all["Data"][1]["mis_codice"], (int)second["mis_codice"]);
+            var (_, page) = await _api.Get($"api/misure/getforsync/1/{n - 1}");
+            Assert.Equal("DUE", (string)page["Data"].Single()["mis_desc"]);
 
-            DateTime since = (DateTime)all["Data"][n - 1]["mis_last_update"];
-            await Post("api/misure/post", new { mis_desc = "dopo" });
+            await Post("api/misure/post", new { mis_desc = "tre" });
             // The service manager sends the time as yyyy-MM-ddTHH:mm:ss.fffffffzzz.
-            var (status, body) = await _api.Get("api/misure/getforsync/100/0/" + since.ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz"));
+            string since = ((DateTime)due["mis_last_update"]).ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz");
+            var (status, body) = await _api.Get("api/misure/getforsync/100/0/" + since);
             Assert.True(status == 200, body?.ToString());
-            Assert.Equal(new[] { "PRIMA", "DOPO" }, body["Data"].Select(r => (string)r["mis_desc"]));
+            Assert.Equal(new[] { "DUE", "TRE" }, body["Data"].Select(r => (string)r["mis_desc"]));
         }
 
         [Fact]
@@ -424,7 +425,7 @@ namespace FacileWebApiService.Tests
             string pfx = Path.Combine(Here(), "base-rentri-test.pfx");
             using (var server = new Stubs.RentriComuni.ComuniLookupServer())
             {
-                server.Add("058091", "ROMA");
+                server.Add("058091", "Roma");
                 server.Add("015146", "MILANO E UN NOME DI COMUNE MOLTO LUNGO");
                 opt.RentriUrl = server.BaseUrl;
                 opt.RentriAud = "rentri";
@@ -436,10 +437,10 @@ namespace FacileWebApiService.Tests
                     (status, body) = await _api.Get("api/comuni/download");
                     Assert.True(status == 200 && (int)body["RecordsTotal"] == 2, body?.ToString());
                     Assert.Equal("MILANO E UN NOME DI COMUNE MOL", (string)body["Data"][1]["com_desc"]);
-                    int roma = (int)body["Data"][0]["com_codice"];
-                    // A second download updates the same rows.
+                    int roma = (int)body["Data"][0]["com_codice"], milano = (int)body["Data"][1]["com_codice"];
+                    // A second download updates the same rows, long names too.
                     (status, body) = await _api.Get("api/comuni/download");
-                    Assert.Equal(roma, (int)body["Data"][0]["com_codice"]);
+                    Assert.Equal(new[] { roma, milano }, body["Data"].Select(r => (int)r["com_codice"]));
                     (_, body) = await _api.Get("api/comuni/getjoined?search=ROMA&inlinecount=true");
                     Assert.Equal(1, (int)body["RecordsTotal"]);
                     Assert.Equal("058091", (string)body["Data"][0]["com_cod_istat"]);

@@ -830,9 +830,15 @@ namespace FacileWebApiService.Controller
                         // Ricavo flag update o insert
                         DbMessage upd_ins = DbMessage.DB_INSERT;
                         ComuniDb comuni = new ComuniDb();
+                        // Il comune si cerca col nome come viene salvato (maiuscolo, max 30 caratteri)
+                        string nome = json_row.StringOf("name").Trim().ToUpper();
+                        if (nome.Length > 30)
+                        {
+                            nome = nome.Substring(0, 30);
+                        }
                         if (ComuniDb.Search(
                             cmd: ref cmd,
-                            codice: json_row.StringOf("name"),
+                            codice: nome,
                             com: ref comuni
                             ))
                         {
