@@ -56,14 +56,6 @@ CREATE TABLE admin.longoperation (
 
 -- Recurring invoices: only the columns the code reads (the recurring-invoices widget, and the
 -- reference counts of the agents' and destinations' delete); no model owns this table.
-CREATE TABLE admin.fatricor (
-    fri_codice integer,
-    fri_enabled boolean,
-    fri_age integer,
-    fri_dst integer,
-    PRIMARY KEY (fri_codice)
-);
-
 -- The given SQL rounds double precision totals (ROUND(SUM(x), 2)), as FairCom does; PostgreSQL
 -- rounds to n places only a numeric, so the same call on a double precision gives a double.
 CREATE OR REPLACE FUNCTION public.round(double precision, integer) RETURNS double precision
