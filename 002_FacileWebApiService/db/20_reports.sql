@@ -54,8 +54,6 @@ CREATE TABLE admin.longoperation (
 );
 
 
--- Recurring invoices: only the columns the code reads (the recurring-invoices widget, and the
--- reference counts of the agents' and destinations' delete); no model owns this table.
 -- The given SQL rounds double precision totals (ROUND(SUM(x), 2)), as FairCom does; PostgreSQL
 -- rounds to n places only a numeric, so the same call on a double precision gives a double.
 CREATE OR REPLACE FUNCTION public.round(double precision, integer) RETURNS double precision

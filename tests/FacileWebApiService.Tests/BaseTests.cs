@@ -226,7 +226,8 @@ namespace FacileWebApiService.Tests
             var (status, page) = await _api.Get($"api/{c}/getforsync/100/0");
             Assert.True(status == 200 && (int)page["RecordsTotal"] > 0, "getforsync " + page);
             var (_, since) = await _api.Get($"api/{c}/getforsync/100/0/2000-01-01T00:00:00.0000000+01:00");
-            Assert.Equal((int)page["RecordsTotal"], (int)since["RecordsTotal"]);
+            // Rows other tests put in with SQL have no update time, so the dated page may be shorter.
+            Assert.InRange((int)since["RecordsTotal"], 1, (int)page["RecordsTotal"]);
 
             await OnSecondDatabase(async () =>
             {
