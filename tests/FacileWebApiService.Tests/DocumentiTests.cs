@@ -33,13 +33,14 @@ INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_rag_soc1, cli_piva, cli_co
   VALUES (801, 'CLIENTE DOC', 'CLIENTE DOC', '01234567890', '01234567890', 'VIA ROMA 1', 'ROMA', '00100', 'RM', 'IT', 'ABC1234', 801, 801) ON CONFLICT DO NOTHING;
 INSERT INTO admin.fornito1 (for_codice, for_desc, for_rag_soc1) VALUES (801, 'FORNITORE DOC', 'FORNITORE DOC') ON CONFLICT DO NOTHING;
 INSERT INTO admin.agenti1 (age_codice, age_desc) VALUES (801, 'AGENTE DOC') ON CONFLICT DO NOTHING;
-INSERT INTO admin.pagament (pag_codice, pag_desc) VALUES (801, 'RIMESSA DIRETTA'), (802, 'BONIFICO') ON CONFLICT DO NOTHING;
+INSERT INTO admin.pagament (pag_codice, pag_desc) VALUES (801, 'RIMESSA DIRETTA'), (802, 'BONIFICO'), (1, 'CONTANTI') ON CONFLICT DO NOTHING;
 INSERT INTO admin.caumaga1 (cau_codice, cau_desc, cau_relaz_0, cau_relaz_1) VALUES (801, 'VENDITA DOC', 1, 1) ON CONFLICT DO NOTHING;
 INSERT INTO admin.caucont1 (cac_codice, cac_desc, cac_sez) VALUES (801, 'FATTURA DOC', 1) ON CONFLICT DO NOTHING;
 INSERT INTO admin.codiva (iva_codice, iva_desc, iva_tip, iva_aliq) VALUES (801, 'IVA 22', 1, 22) ON CONFLICT DO NOTHING;
 INSERT INTO admin.depositi (dep_codice, dep_desc) VALUES (801, 'DEPOSITO DOC') ON CONFLICT DO NOTHING;
 INSERT INTO admin.sezioni (sez_codice, sez_desc) VALUES (1, 'SEZIONE 1') ON CONFLICT DO NOTHING;
-INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCART', 'ARTICOLO DOC', 801) ON CONFLICT DO NOTHING;");
+INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCART', 'ARTICOLO DOC', 801), ('DOCKIT', 'KIT DOC', 801) ON CONFLICT DO NOTHING;
+INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'DOCART', 1) ON CONFLICT DO NOTHING;");
                 _seeded = true;
             }
         }
@@ -56,7 +57,7 @@ INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCART', 'AR
             Assert.True(status == 200, body?.ToString());
             JToken fat = body["Data"][0];
             fat["fat_inte"] = inte;
-            fat["fat_mag"] = tipo == 10 || tipo == 9 ? 0 : Cau;
+            fat["fat_mag"] = tipo == 10 || tipo == 9 || tipo == 7 ? 0 : Cau;
             fat["fat_con"] = Cac;
             fat["fat_pag"] = Pag;
             (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/post", ApiFixture.Rows(fat));
@@ -78,6 +79,16 @@ INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCART', 'AR
             rig["rig_qta"] = qta;
             rig["rig_prezzo"] = prezzo;
             (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/insertrows", ApiFixture.Rows(rig));
+            Assert.True(status == 200, body?.ToString());
+            return body["Data"][0];
+        }
+
+        /// <summary>
+        /// Saves the stored header again through documenti/put (totals recalculated).
+        /// </summary>
+        internal async Task<JToken> Save(JToken fat)
+        {
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/put", ApiFixture.Rows((await Read(fat))["header"]));
             Assert.True(status == 200, body?.ToString());
             return body["Data"][0];
         }
@@ -145,6 +156,174 @@ INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCART', 'AR
             Assert.Null(await Read(fat));
             (status, body) = await _api.Send(HttpMethod.Delete, "api/documenti/delete/" + Key(fat));
             Assert.Equal(404, status);
+        }
+
+        [Fact]
+        public async Task Order_closes_and_reopens_only_for_order_types()
+        {
+            JToken ord = await NewDoc(7);
+            await AddRow(ord, 2, 5, "");
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows((await Read(ord))["header"]));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/chiudi_ordine/" + Key(ord), null);
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(3, (int)body["Data"][0]["fat_status"]);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/riapri_ordine/" + Key(ord), null);
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(1, (int)body["Data"][0]["fat_status"]);
+
+            JToken fat = await NewDoc();
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/chiudi_ordine/" + Key(fat), null);
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/riapri_ordine/" + Key(fat), null);
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/documenti/chiudi_ordine/{Anno}/7/99999", null);
+            Assert.Equal(500, status);
+        }
+
+        [Fact]
+        public async Task Next_document_interval_and_new_documents_of_a_register()
+        {
+            JToken a = await NewDoc(3, "B"), b = await NewDoc(3, "B");
+            Assert.Equal((int)a["fat_n_doc"] + 1, (int)b["fat_n_doc"]);
+            var (status, body) = await _api.Get($"api/documenti/getsucc/{Anno}/3/{a["fat_n_doc"]}/B");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal((int)b["fat_n_doc"], (int)body["Data"][0]["fat_n_doc"]);
+            // Past the last one the last one comes back.
+            (status, body) = await _api.Get($"api/documenti/getsucc/{Anno}/3/{b["fat_n_doc"]}/B");
+            Assert.Equal((int)b["fat_n_doc"], (int)body["Data"][0]["fat_n_doc"]);
+            (status, _) = await _api.Get($"api/documenti/getsucc/{Anno}/3/1/b1");
+            Assert.Equal(400, status);
+
+            (status, body) = await _api.Get($"api/documenti/getinterval/{Anno}/3/B");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal((int)a["fat_n_doc"], (int)body["Data"][0]["num_start"]);
+            Assert.Equal((int)b["fat_n_doc"], (int)body["Data"][0]["num_stop"]);
+
+            // newdoc lists the confirmed documents of the type changed since the date.
+            DateTime since = DateTime.Now.AddMinutes(-1);
+            await AddRow(b, 1, 1, "");
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/false", ApiFixture.Rows((await Read(b))["header"]));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get($"api/documenti/newdoc/3/{since:yyyy-MM-ddTHH:mm:ss}");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)b["fat_n_doc"]);
+            Assert.DoesNotContain(body["Data"], d => (int)d["fat_n_doc"] == (int)a["fat_n_doc"]);
+        }
+
+        [Fact]
+        public async Task Payment_change_unlock_recalc_and_calcola()
+        {
+            JToken fat = await NewDoc();
+            await AddRow(fat, 3, 10);
+            var (status, body) = await _api.Send(HttpMethod.Put, $"api/documenti/changepag/{Key(fat)}/802", null);
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(802, (int)body["Data"][0]["fat_pag"]);
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/documenti/changepag/{Key(fat)}/999", null);
+            Assert.Equal(500, status);
+            Assert.Equal(0, (int)body["type"]);
+
+            // A locked document is refused by stampa until unlocked.
+            _api.Sql($"UPDATE admin.fatture2 SET fat_locked = true WHERE fat_anno = {fat["fat_anno"]} AND fat_tipo = 0 AND fat_n_doc = {fat["fat_n_doc"]}");
+            JToken head = (await Read(fat))["header"];
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(head));
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/unlock/" + Key(fat), null);
+            Assert.True(status == 200, body?.ToString());
+            Assert.False((bool)body["Data"][0]["fat_locked"]);
+
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/recalc", ApiFixture.Rows(new { fat_anno = fat["fat_anno"], fat_tipo = 0, fat_n_doc = fat["fat_n_doc"] }));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(36.6, (double)body["Data"][0]["fat_tot_fattura"], 2);
+            head["fat_tot_fattura"] = 0;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/calcola", ApiFixture.Rows(head));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(36.6, (double)body["Data"][0]["fat_tot_fattura"], 2);
+            (status, _) = await _api.Send(HttpMethod.Put, "api/documenti/calcola", null);
+            Assert.Equal(400, status);
+        }
+
+        [Fact]
+        public async Task Production_orders_list_kit_rows_still_to_fulfil()
+        {
+            JToken ord = await NewDoc(7);
+            await AddRow(ord, 4, 5, "DOCKIT");
+            await AddRow(ord, 1, 5);
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows((await Read(ord))["header"]));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get("api/documenti/ordini_produzione?search=CLIENTE");
+            Assert.True(status == 200, body?.ToString());
+            JToken doc = body["Data"].Single(d => (int)d["header"]["fat_n_doc"] == (int)ord["fat_n_doc"]);
+            Assert.Equal("DOCKIT", (string)doc["rows"].Single()["rig_art"]);
+            (status, body) = await _api.Get("api/documenti/ordini_produzione_rows/" + ord["fat_n_doc"]);
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal("DOCKIT", (string)body["Data"].Single()["rig_art"]);
+        }
+
+        [Fact]
+        public async Task Unpaid_and_e_invoice_lists()
+        {
+            JToken fat = await NewDoc();
+            await AddRow(fat, 1, 100, "");
+            var (status, body) = await _api.Send(HttpMethod.Put, $"api/documenti/changepag/{Key(fat)}/1", null);
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get($"api/documenti/amigounpaid/0/{Anno}");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
+
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows((await Read(fat))["header"]));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get("api/documenti/getfordigithub");
+            Assert.True(status == 200, body?.ToString());
+            JToken row = body["Data"].Single(d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
+            Assert.Equal("ABC1234", (string)row["cli_cod_destinatario"]);
+            (status, body) = await _api.Get("api/documenti/getfordigithub/" + Anno);
+            Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
+        }
+
+        [Fact]
+        public async Task Searchart_fills_a_row_from_the_article_and_updaterows_writes_it()
+        {
+            JToken fat = await NewDoc();
+            JToken rig = await AddRow(fat, 1, 1, "");
+            rig["rig_art"] = Art;
+            var (status, body) = await _api.Send(Patch, "api/documenti/searchart", ApiFixture.Rows(rig));
+            Assert.True(status == 200, body?.ToString());
+            rig = body["Data"][0];
+            Assert.Equal("ARTICOLO DOC", (string)rig["rig_newdes"]);
+            rig["rig_qta"] = 5;
+            rig["rig_prezzo"] = 2;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/updaterows", ApiFixture.Rows(rig));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(10.0, (double)body["Data"][0]["rig_importo"], 2);
+            // The stale copy is refused.
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/updaterows", ApiFixture.Rows(rig));
+            Assert.Equal(500, status);
+        }
+
+        [Fact]
+        public async Task Duplicate_copies_rows_and_a_credit_note_adds_the_reference_row()
+        {
+            JToken fat = await NewDoc();
+            await AddRow(fat, 2, 10);
+            await Save(fat);
+            int shown = (int)fat["fat_n_doc"];
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new
+            {
+                start_anno = Anno, start_tipo = 0, start_num = shown, start_reg = "A", end_tipo = 0, end_reg = "A", nota_credito = true
+            }));
+            Assert.True(status == 200, body?.ToString());
+            JToken copy = body["Data"][0];
+            Assert.NotEqual(shown, (int)copy["fat_n_doc"]);
+            Assert.Equal(1, (int)copy["fat_credito"]);
+            JToken doc = await Read(copy);
+            Assert.Equal(2, doc["rows"].Count());
+            Assert.Contains(doc["rows"], r => ((string)r["rig_newdes"]).StartsWith("Riferimento Fattura N. " + shown + "/A"));
+
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new { start_num = shown, start_reg = "1" }));
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new { start_num = 999999, start_reg = "A" }));
+            Assert.Equal(500, status);
         }
     }
 }
