@@ -386,6 +386,7 @@ CREATE TABLE admin.provvig1 (
     pro_tot_maturato double precision,
     pro_tot_maturato_cpr double precision,
     pro_data_ult_incasso timestamp,
+    pro_desc varchar,                   -- read by the search of provvigioni/get; no model property
     PRIMARY KEY (pro_anno, pro_tipo, pro_n_fattura, pro_serial)
 );
 

@@ -147,13 +147,13 @@ namespace FacileWebApiService.Models
             DbUtils.Trim(ref pro);
 
             // Every non-insert first reloads the stored row under a write lock; a missing row
-            // means it was deleted elsewhere.
-            if (msg != DbMessage.DB_INSERT && !Search(ref cmd, pro.pro_anno, pro.pro_tipo, pro.pro_n_fattura, pro.pro_serial, ref old_pro, false, true))
+            // means it was deleted elsewhere. A bulk load replaces the stored row itself below.
+            if (msg != DbMessage.DB_INSERT && msg != DbMessage.DB_BULK_INS && !Search(ref cmd, pro.pro_anno, pro.pro_tipo, pro.pro_n_fattura, pro.pro_serial, ref old_pro, false, true))
                 throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
 
             // Optimistic check: the caller's pro_last_update must equal the stored one, or the row
             // was changed since it was read.
-            if (msg != DbMessage.DB_INSERT && old_pro.pro_last_update != pro.pro_last_update)
+            if (msg != DbMessage.DB_INSERT && msg != DbMessage.DB_BULK_INS && old_pro.pro_last_update != pro.pro_last_update)
                 throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
 
             if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE)
@@ -212,9 +212,9 @@ namespace FacileWebApiService.Models
             switch (msg)
             {
                 case DbMessage.DB_INSERT:
-                    // A failed insert whose SQLState parses to 2 is retried with the next serial,
-                    // so a row with the same key takes serials 0, 1, 2 and so on until one is
-                    // free; any other error is rethrown.
+                    // A failed insert on a duplicate key is retried with the next serial, so a
+                    // row with the same key takes serials 0, 1, 2 and so on until one is free; any
+                    // other error is rethrown.
                     while (true) {
                         try {
 							cmd.CommandText = DbUtils.SqlCommand(ref cmd, msg, ref pro, "admin.provvig1", null, ProvvigioniDb.ExcludeFields);
@@ -222,8 +222,7 @@ namespace FacileWebApiService.Models
                             cmd.ExecuteNonQuery();
                         }
                         catch(OdbcException e) {
-							int code = int.Parse(e.Errors[0].SQLState);
-							if (code == 2) {
+							if (DbUtils.IsDupKeyErr(e)) {
 								pro.pro_serial++;
 								continue;
 							}
