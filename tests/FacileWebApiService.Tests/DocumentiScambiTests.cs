@@ -54,7 +54,12 @@ namespace FacileWebApiService.Tests
             Assert.Equal(2, back["rows"].Count());
             Assert.Equal(24.4 + 4.88, (double)back["header"]["fat_tot_fattura"], 2);
 
-            // A document already further on stays as it is; a count that does not match is refused.
+            // A document already further on stays as it is (status set in SQL: confirming an
+            // article row stops in MovimentiDb.Write, articles part).
+            _api.Sql($"UPDATE admin.fatture2 SET fat_status = 1 WHERE fat_anno = {fat["fat_anno"]} AND fat_tipo = 0 AND fat_n_doc = {fat["fat_n_doc"]}");
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/postfromsync", ApiFixture.Rows(doc));
+            Assert.Equal(JTokenType.Null, body["Data"][0]["ex"].Type);
+            Assert.Equal(1, (int)(await _d.Read(fat))["header"]["fat_status"]);
             (status, _) = await _api.Send(HttpMethod.Post, "api/documenti/postfromsync", new { RecordsTotal = 2, Data = new[] { doc } });
             Assert.Equal(400, status);
             (status, page) = await _api.Get("api/documenti/getforsync/1/0");

@@ -325,5 +325,64 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new { start_num = 999999, start_reg = "A" }));
             Assert.Equal(500, status);
         }
+
+        [Fact]
+        public async Task Post_numbers_past_a_taken_number_and_refuses_a_header_without_holder_or_reasons()
+        {
+            var (status, body) = await _api.Get("api/documenti/blank/0/D");
+            JToken blank = body["Data"][0];
+            blank["fat_inte"] = Cli; blank["fat_mag"] = Cau; blank["fat_con"] = Cac;
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/post", ApiFixture.Rows(blank));
+            int first = (int)body["Data"][0]["fat_n_doc"];
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/post", ApiFixture.Rows(blank));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(first + 1, (int)body["Data"][0]["fat_n_doc"]);
+
+            foreach (string missing in new[] { "fat_inte", "fat_mag", "fat_con" })
+            {
+                JToken bad = blank.DeepClone();
+                bad[missing] = 0;
+                (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/post", ApiFixture.Rows(bad));
+                Assert.Equal(500, status);
+                Assert.Equal(0, (int)body["type"]);
+            }
+            blank["fat_inte"] = 99999;
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/post", ApiFixture.Rows(blank));
+            Assert.Equal(500, status);
+            (status, _) = await _api.Send(HttpMethod.Post, "api/documenti/post", new { RecordsTotal = 2, Data = new[] { blank } });
+            Assert.Equal(400, status);
+        }
+
+        [Fact]
+        public async Task Confirmation_refuses_missing_payment_and_a_credit_limit_overrun()
+        {
+            JToken fat = await NewDoc();
+            await AddRow(fat, 1, 100, "");
+            JToken head = (await Read(fat))["header"];
+            head["fat_pag"] = 0;
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(head));
+            Assert.Equal(500, status);
+            Assert.Equal(0, (int)(await Read(fat))["header"]["fat_status"]);
+
+            // Credit limit 50 against a document of 122.
+            _api.Sql($"UPDATE admin.clienti1 SET cli_scoperto = 50 WHERE cli_codice = {Cli}");
+            try
+            {
+                head = (await Read(fat))["header"];
+                (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(head));
+                Assert.Equal(500, status);
+                // Without the checks the document is confirmed.
+                (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/false", ApiFixture.Rows(head));
+                Assert.True(status == 200, body?.ToString());
+                Assert.Equal(1, (int)body["Data"][0]["fat_status"]);
+            }
+            finally
+            {
+                _api.Sql($"UPDATE admin.clienti1 SET cli_scoperto = 0 WHERE cli_codice = {Cli}");
+            }
+            // A confirmed document takes no more rows.
+            var (st, _) = await _api.Send(HttpMethod.Post, "api/documenti/insertrows", ApiFixture.Rows(new { rig_anno = fat["fat_anno"], rig_tipo = 0, rig_n_doc = fat["fat_n_doc"], rig_newdes = "X", rig_dep = Dep, rig_iva = Iva }));
+            Assert.Equal(500, st);
+        }
     }
 }
