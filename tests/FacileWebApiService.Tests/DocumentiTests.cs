@@ -123,6 +123,10 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             (status, body) = await _api.Get($"api/documenti/getjoined?tipo=0&rel=-1&top=1&orderby=fat_n_doc DESC");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(1, (int)body["RecordsTotal"]);
+            (status, body) = await _api.Get("api/documenti/get?tipo=0&rel=1&inlinecount=true&search=FORNITORE");
+            Assert.True(status == 200, body?.ToString());
+            (status, _) = await _api.Get("api/documenti/get?tipo=0&rel=2");
+            Assert.Equal(500, status);
 
             // Update: the header read back (with its last update) is written with a note.
             JToken head = doc["header"];
