@@ -26,24 +26,24 @@ namespace FacileWebApiService.Tests
             _api = api;
             if (_seeded)
                 return;
-            // Registries of other parts that a receipt names: sale cause 901 (902 is a purchase
-            // cause), section 1, store 1, an article, customers, payment terms in 3 instalments and
+            // Registries of other parts that a receipt names: sale cause 7101 (7102 is a purchase
+            // cause), section 1, store 7101, an article, customers, payment terms in 3 instalments and
             // the accounting cause of credit sales.
-            api.Sql(@"INSERT INTO admin.caumaga1 (cau_codice, cau_desc, cau_relaz_0, cau_relaz_1, cau_relaz_2, cau_tipo_0, cau_tipo_1) VALUES (901, 'VENDITA BANCO', 1, 0, 0, 0, 1), (902, 'CARICO', 0, 1, 0, 1, 0);
+            api.Sql(@"INSERT INTO admin.caumaga1 (cau_codice, cau_desc, cau_relaz_0, cau_relaz_1, cau_relaz_2, cau_tipo_0, cau_tipo_1) VALUES (7101, 'VENDITA BANCO', 1, 0, 0, 0, 1), (7102, 'CARICO BANCO', 0, 1, 0, 1, 0);
                 INSERT INTO admin.sezioni (sez_codice, sez_desc) VALUES (1, 'SEZIONE 1') ON CONFLICT DO NOTHING;
-                INSERT INTO admin.depositi (dep_codice, dep_desc) VALUES (1, 'NEGOZIO') ON CONFLICT DO NOTHING;
+                INSERT INTO admin.depositi (dep_codice, dep_desc) VALUES (7101, 'NEGOZIO BANCO');
                 INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva, ana_gest_lotti, ana_tag) VALUES ('SCO-ART', 'ARTICOLO BANCO', 22, false, 0);
-                INSERT INTO admin.pagament (pag_codice, pag_rate, pag_inizio, pag_periodicita, pag_tipo_scadenza, pag_mese1, pag_mese2, pag_mese3, pag_tratta_0, pag_tratta_1, pag_tipo_pag, pag_tipo)
-                    VALUES (901, 3, 30, 30, 'DATA FATTURA', '', '', '', 0, 0, 1, '');
-                INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_bollini_att, cli_bollini_pre, cli_pag) VALUES (9901, 'CLIENTE BANCO', 0, 0, 0), (9902, 'CLIENTE A CREDITO', 0, 0, 901);
-                INSERT INTO admin.caucont1 (cac_codice, cac_desc, cac_reg, cac_cli_for, cac_iva, cac_riv) VALUES (901, 'VENDITA A CREDITO', 1, 0, 0, 0);
-                INSERT INTO admin.tickrest (tck_codice, tck_desc) VALUES (901, 'BUONO PASTO');
-                UPDATE admin.ditte SET dit_con_cre = 901;");
-            DbUtils.GetImpoOptions().dit_con_cre = 901;
+                INSERT INTO admin.pagament (pag_codice, pag_desc, pag_rate, pag_inizio, pag_periodicita, pag_tipo_scadenza, pag_mese1, pag_mese2, pag_mese3, pag_tratta_0, pag_tratta_1, pag_tipo_pag, pag_tipo)
+                    VALUES (7101, 'TRE RATE', 3, 30, 30, 'DATA FATTURA', '', '', '', 0, 0, 1, '');
+                INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_bollini_att, cli_bollini_pre, cli_pag) VALUES (7101, 'CLIENTE BANCO', 0, 0, 0), (7102, 'CLIENTE A CREDITO', 0, 0, 7101);
+                INSERT INTO admin.caucont1 (cac_codice, cac_desc, cac_reg, cac_cli_for, cac_iva, cac_riv) VALUES (7101, 'VENDITA A CREDITO', 1, 0, 0, 0);
+                INSERT INTO admin.tickrest (tck_codice, tck_desc) VALUES (7101, 'BUONO PASTO');
+                UPDATE admin.ditte SET dit_con_cre = 7101;");
+            DbUtils.GetImpoOptions().dit_con_cre = 7101;
             _seeded = true;
         }
 
-        private static JObject Receipt(float total, string note = "", int cli = 0, int cau = 901) => JObject.FromObject(new
+        private static JObject Receipt(float total, string note = "", int cli = 0, int cau = 7101) => JObject.FromObject(new
         {
             sco_data = DateTime.Today,
             sco_cau = cau,
@@ -51,7 +51,7 @@ namespace FacileWebApiService.Tests
             sco_note = note,
             sco_contanti = total,
             sco_totale_fisc = total,
-            rows = new[] { new { mov_codice = "SCO-ART", mov_dep = 1, mov_quantita = 1.0, mov_prezzo = total } },
+            rows = new[] { new { mov_codice = "SCO-ART", mov_dep = 7101, mov_quantita = 1.0, mov_prezzo = total } },
         });
 
         private async Task<JToken> Post(JObject receipt)
@@ -76,7 +76,7 @@ namespace FacileWebApiService.Tests
         [Fact]
         public async Task Insert_get_list_update_and_delete()
         {
-            JToken sco = await Post(Receipt(12.5f, "RICEVUTA UNO", 9901));
+            JToken sco = await Post(Receipt(12.5f, "RICEVUTA UNO", 7101));
             Assert.Equal(DateTime.Today.Year, (int)sco["sco_anno"]);
             Assert.Equal("A", (string)sco["sco_registro"]);
             JToken row = sco["rows"].Single();
@@ -94,10 +94,10 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/scontrini/get?search=RICEVUTA UNO");
             Assert.Equal((int)sco["sco_num"], (int)body["Data"].Single()["sco_num"]);
             // A page counts every receipt the filter takes.
-            await Post(Receipt(1f, "RICEVUTA DUE", 9901));
+            await Post(Receipt(1f, "RICEVUTA DUE", 7101));
             (status, body) = await _api.Get("api/scontrini/getjoined?search=CLIENTE BANCO&top=1&skip=1&orderby=sco_num DESC&inlinecount=true");
             Assert.Equal((int)sco["sco_num"], (int)body["Data"].Single()["sco_num"]);
-            Assert.Equal(Scalar<long>("SELECT COUNT(*) FROM admin.scontri1 WHERE sco_cli = 9901"), (long)body["RecordsTotal"]);
+            Assert.Equal(Scalar<long>("SELECT COUNT(*) FROM admin.scontri1 WHERE sco_cli = 7101"), (long)body["RecordsTotal"]);
 
             sco = (await _api.Get("api/scontrini/get/" + Key(sco))).Body["Data"][0];
             sco["sco_note"] = "CAMBIATA";
@@ -148,38 +148,38 @@ namespace FacileWebApiService.Tests
                 return (int)body["error"];
             }
             Assert.Equal(RsaException.CaumagaErr, await Refused(Receipt(1f, cau: 777)));
-            Assert.Equal(RsaException.CauErr, await Refused(Receipt(1f, cau: 902)));
+            Assert.Equal(RsaException.CauErr, await Refused(Receipt(1f, cau: 7102)));
             Assert.Equal(RsaException.ClientiErr, await Refused(Receipt(1f, cli: 777)));
             JObject tck = Receipt(1f);
             tck["sco_tck_0"] = 777;
             Assert.Equal(RsaException.TicketsRestaurantErr, await Refused(tck));
-            tck["sco_tck_0"] = 901;
+            tck["sco_tck_0"] = 7101;
             await Post(tck);
         }
 
         [Fact]
         public async Task Customer_points_follow_the_receipt()
         {
-            _api.Sql("UPDATE admin.clienti1 SET cli_bollini_att = 0 WHERE cli_codice = 9901");
-            JObject rec = Receipt(10f, cli: 9901);
+            _api.Sql("UPDATE admin.clienti1 SET cli_bollini_att = 0 WHERE cli_codice = 7101");
+            JObject rec = Receipt(10f, cli: 7101);
             rec["sco_bollini_car"] = 10;
             JToken sco = await Post(rec);
-            Assert.Equal(10, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 9901"));
+            Assert.Equal(10, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 7101"));
 
             sco["sco_bollini_car"] = 4;
             var (status, body) = await _api.Send(HttpMethod.Put, "api/scontrini/put/" + Key(sco), ApiFixture.Rows(sco));
             Assert.True(status == 200, body.ToString());
-            Assert.Equal(4, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 9901"));
+            Assert.Equal(4, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 7101"));
 
             (status, _) = await _api.Send(HttpMethod.Delete, "api/scontrini/delete/" + Key(sco));
             Assert.Equal(204, status);
-            Assert.Equal(0, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 9901"));
+            Assert.Equal(0, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 7101"));
         }
 
         [Fact(Skip = "Waits for TotSezioniDb.Search (accounting): it passes its query through QueryAdapt twice, so LIMIT 1 comes twice and the first-note protocol of a credit sale fails")]
         public async Task Credit_sale_is_split_into_instalments()
         {
-            JObject rec = Receipt(100f, cli: 9902);
+            JObject rec = Receipt(100f, cli: 7102);
             rec["sco_contanti"] = 0f;
             rec["sco_credito"] = 100f;
             JToken sco = await Post(rec);
@@ -197,7 +197,7 @@ namespace FacileWebApiService.Tests
         public async Task Getjoinedbyart_lists_the_receipts_that_sold_the_article()
         {
             JToken sco = await Post(Receipt(3f));
-            var (status, body) = await _api.Get("api/scontrini/getjoinedbyart?art=sco-art&inlinecount=true&dep=1");
+            var (status, body) = await _api.Get("api/scontrini/getjoinedbyart?art=sco-art&inlinecount=true&dep=7101");
             Assert.True(status == 200, body?.ToString());
             Assert.Contains(body["Data"], r => (int)r["sco_num"] == (int)sco["sco_num"]);
             Assert.Equal(body["Data"].Count(), (int)body["RecordsTotal"]);
