@@ -239,7 +239,9 @@ namespace FacileWebApiService.Tests
                     Assert.All(res["Data"], r => Assert.True(r["ex"].Type == JTokenType.Null, r.ToString()));
                 }
                 var (_, copy) = await _api.Get($"api/{c}/getforsync/100/0");
-                Assert.Equal(WithoutStamps(page).ToString(), WithoutStamps(copy).ToString());
+                // The row this test made (the last code) comes back the same; rows other tests
+                // put in with SQL may be completed by the write.
+                Assert.Equal(WithoutStamps(page).Last.ToString(), WithoutStamps(copy).Last.ToString());
             });
         }
 

@@ -101,12 +101,7 @@ namespace FacileWebApiService.Tests
         {
             // Rows make adddoc open the archive of the previous year.
             string archive = ApiFixture.Database + "_" + (DocumentiTests.Anno - 1);
-            using (var conn = new System.Data.Odbc.OdbcConnection(DbUtils.GetConnectionString().Replace("Database=" + ApiFixture.Database + ";", "Database=postgres;")))
-            {
-                conn.Open();
-                ApiFixture.Exec(conn, "DROP DATABASE IF EXISTS " + archive + " WITH (FORCE)");
-                ApiFixture.Exec(conn, "CREATE DATABASE " + archive);
-            }
+            ApiFixture.CreateDatabase(archive);
             var customer = new
             {
                 cli_rag_soc1 = "nuovo cliente srl", cli_pers = "G", cli_piva = "09876543210", cli_indirizzo = "via milano 2",
