@@ -775,7 +775,7 @@ namespace FacileWebApiService.Controller
 					}
 					else if (codfor != 0)
 					{
-						cmd.CommandText = @"SELECT TOP 2 afo_codart FROM admin.artfor WHERE afo_artfor = ? AND afo_forn = ?";
+						cmd.CommandText = DbUtils.QueryAdapt(@"SELECT TOP 2 afo_codart FROM admin.artfor WHERE afo_artfor = ? AND afo_forn = ?");
 						cmd.Parameters.Clear();
 						cmd.Parameters.Add("@artfor", OdbcType.Char).Value = codice2;
 						cmd.Parameters.Add("@codfor", OdbcType.Int).Value = codfor;
@@ -804,7 +804,7 @@ namespace FacileWebApiService.Controller
 					}
 					else
 					{
-						cmd.CommandText = @"SELECT TOP 2 afo_codart FROM admin.artfor WHERE afo_artfor = ?";
+						cmd.CommandText = DbUtils.QueryAdapt(@"SELECT TOP 2 afo_codart FROM admin.artfor WHERE afo_artfor = ?");
 						cmd.Parameters.Clear();
 						cmd.Parameters.Add("@artfor", OdbcType.Char).Value = codice2;
 						List<string> lista = new List<string>();

@@ -106,11 +106,11 @@ public class BarcodeController : RsaApiController
 		{
 			// The search prefix is always seven characters, either 2+5 or 3+4. The LIKE query
 			// below finds existing codes that start with it.
-			barcodeSrc = $"{DbUtils.GetImpoOptions().dit_ean:00}{dit_prg:00000}";
+			barcodeSrc = $"{DbUtils.GetImpoOptions().dit_ean_naz:00}{dit_prg:00000}";
 		}
 		else
 		{
-			barcodeSrc = $"{DbUtils.GetImpoOptions().dit_ean:000}{dit_prg:0000}";
+			barcodeSrc = $"{DbUtils.GetImpoOptions().dit_ean_naz:000}{dit_prg:0000}";
 		}
 		using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 		{

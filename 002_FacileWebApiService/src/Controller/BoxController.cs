@@ -103,7 +103,7 @@ namespace FacileWebApiService.Controller
                     OdbcCommand cmd = new OdbcCommand
                         {
                             Connection = cn,
-                            CommandText = "SELECT TOP 1 * FROM admin.box WHERE box_anno IN (0, ?) AND box_tipo = ? AND box_n_doc = ? ORDER BY box_box DESC"
+                            CommandText = DbUtils.QueryAdapt("SELECT TOP 1 * FROM admin.box WHERE box_anno IN (0, ?) AND box_tipo = ? AND box_n_doc = ? ORDER BY box_box DESC")
                         };
                     // ODBC binds parameters by position, not by name. The Add calls must follow
                     // the order of the ? marks: year, type, document number.

@@ -800,6 +800,7 @@ namespace FacileWebApiService.Controller
 							DbUtils.GetFirstRegNumber(registro), DbUtils.GetLastRegNumber(registro)
 							);
 					}
+					cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
 
 					OdbcDataReader rd = cmd.ExecuteReader();
 					while (rd.Read())

@@ -33,8 +33,8 @@ namespace FacileWebApiService.Controller
         /// template file and defaults to 0.
         /// </summary>
         [HttpGet]
-        [Route("api/etichette/{anno}/{numcar}")]
-        [Route("api/etichette/{anno}/{numcar}/formato")]
+        [Route("api/etichette/{anno:int}/{numcar:int}")]
+        [Route("api/etichette/{anno:int}/{numcar:int}/formato")]
         public FacileJson<string> Get(int anno, int numcar, int formato = 0)
         {
             FacileJson<string> result = new FacileJson<string>();

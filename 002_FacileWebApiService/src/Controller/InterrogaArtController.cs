@@ -44,7 +44,7 @@ namespace FacileWebApiService.Controller
                     };
 
                     // === ricerca articolo principale
-                    cmd.CommandText = "SELECT TOP 1 ana_codice, ana_desc1, ana_desc2 FROM admin.artanag WHERE ana_codice = ?";
+                    cmd.CommandText = DbUtils.QueryAdapt("SELECT TOP 1 ana_codice, ana_desc1, ana_desc2 FROM admin.artanag WHERE ana_codice = ?");
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
                     // Every reader is closed before the command is reused. The ODBC connection
@@ -69,6 +69,7 @@ namespace FacileWebApiService.Controller
                             "FROM admin.barcode " +
                             "INNER JOIN admin.artanag ON bar_codart = ana_codice " +
                             "WHERE bar_barcode = ?";
+                        cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
                         cmd.Parameters.Clear();
                         cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
                         dr = cmd.ExecuteReader();
@@ -125,6 +126,7 @@ namespace FacileWebApiService.Controller
                         // legge le giacenze
                         cmd.CommandText = "SELECT aco_dep, aco_codice, SUM(aco_esist_attuale) AS aco_esist_attuale, SUM(aco_qta_ord_cli) AS aco_qta_ord_cli, SUM(aco_qta_ord_for) AS aco_qta_ord_for " +
                             "FROM " + ArtCounterDb.GetTableName() + " WHERE aco_codice = ? AND aco_anno = ?" + "GROUP BY aco_dep, aco_codice";
+                        cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
                         cmd.Parameters.Clear();
                         // Stock, minimum stock, assortment and movement lookups below bind the raw
                         // id, not ia.codice. When the article was found through its barcode, those

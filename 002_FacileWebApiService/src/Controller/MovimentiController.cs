@@ -117,7 +117,7 @@ namespace FacileWebApiService.Controller
                         }
 
                         // eseguo la query di conta
-                        totCard = (int)(cmd.ExecuteScalar());
+                        totCard = Convert.ToInt32(cmd.ExecuteScalar());
                     }
 
 
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Controller
                     conn.Open();
                     OdbcCommand cmd = new OdbcCommand();
                     cmd.Connection = conn;
-                    cmd.CommandText = strFind;
+                    cmd.CommandText = DbUtils.QueryAdapt(strFind);
 
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add("@codart", OdbcType.Char).Value = id;

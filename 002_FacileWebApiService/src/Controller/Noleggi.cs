@@ -173,6 +173,7 @@ namespace FacileWebApiService.Controller
                                             "LEFT JOIN admin.clienti1 ON nol_cli = cli_codice " +
                                             "LEFT JOIN admin.destina1 ON nol_dst = dst_codice " +
                                             "WHERE nol_tipo_ris = 0 AND nol_cod_ris = ? ORDER BY nol_stop DESC";
+                            cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
 
                             // The single command object is reused for every query, so the
                             // parameters must be cleared each time. Otherwise a stale parameter
@@ -289,7 +290,7 @@ namespace FacileWebApiService.Controller
 
                             Boolean trovato = false;
 
-                            cmd.CommandText = "SELECT TOP 1 * FROM admin.risstato WHERE rst_tipo = 0 AND rst_codice = ? AND rst_data = ?";
+                            cmd.CommandText = DbUtils.QueryAdapt("SELECT TOP 1 * FROM admin.risstato WHERE rst_tipo = 0 AND rst_codice = ? AND rst_data = ?");
                            
                             cmd.Parameters.Clear();
                             cmd.Parameters.Add("@cod", OdbcType.Int).Value = item.rno_codice;
@@ -375,6 +376,7 @@ namespace FacileWebApiService.Controller
                                                           "FROM admin.rispren " +
                                                           "LEFT JOIN admin.clienti1 ON rpn_cli = cli_codice " +
                                                           "WHERE rpr_codice = ?";
+                                        cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
 
                                         cmd.Parameters.Clear();
                                         cmd.Parameters.Add("@cod", OdbcType.Int).Value = tcod;

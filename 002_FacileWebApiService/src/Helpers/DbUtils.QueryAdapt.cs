@@ -15,6 +15,10 @@ namespace FacileWebApiService.Helpers
             new KeyValuePair<Regex, string>(new Regex(@"\b(?:ISNULL|IFNULL|NVL)\s*\(", RegexOptions.IgnoreCase), "COALESCE("),
             // named placeholders (:codice) are bound by position like ?
             new KeyValuePair<Regex, string>(new Regex(@"(?<![:\w'])[:](?=[A-Za-z_])\w+"), "?"),
+            // a placeholder run into the next keyword (?GROUP BY)
+            new KeyValuePair<Regex, string>(new Regex(@"\?(?=[A-Za-z])"), "? "),
+            // SELECT SKIP m without TOP: OFFSET m at the end
+            new KeyValuePair<Regex, string>(new Regex(@"^(\s*SELECT\s+)SKIP\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "$1$3 OFFSET $2"),
         };
 
         /// <summary>

@@ -311,7 +311,9 @@ namespace FacileWebApiService.Models
 				"UPDATE admin.artdesc SET ard_codart = ? WHERE ard_codart = ?",
 				"UPDATE admin.artubica SET ubi_art = ? WHERE ubi_art = ?",
 				"UPDATE admin.lotti1 SET lot_codice = ? WHERE lot_codice = ?",
-				"UPDATE admin.movimen2 SET mov_codice = ? WHERE mov_codice = ?"
+				"UPDATE admin.artcount SET aco_codice = ? WHERE aco_codice = ?",
+				"UPDATE admin.movimen2 SET mov_codice = ? WHERE mov_codice = ?",
+				"UPDATE admin.storico1 SET mov_codice = ? WHERE mov_codice = ?"
 			};
 
 			oldCodice = (oldCodice ?? "").Trim().ToUpper();

@@ -426,7 +426,7 @@ namespace FacileWebApiService.Models
                     {
                         // Update the position of all taxons branch
                         List<TaxonsDb> lst = new List<TaxonsDb>();
-                        string strQuery = $"SELECT * FROM admin.taxons WHERE txn_parent_cod = ? ORDER BY txn_position, txn_codice DESC FOR " + DbUtils.GetLockString(LockType.LOCK_TYPE_WRITE).Trim();
+                        string strQuery = $"SELECT * FROM admin.taxons WHERE txn_parent_cod = ? ORDER BY txn_position, txn_codice DESC " + DbUtils.GetLockString(LockType.LOCK_TYPE_WRITE).Trim();
 
                         cmd.CommandText = DbUtils.QueryAdapt(strQuery);
                         cmd.Parameters.Clear();
@@ -557,9 +557,10 @@ namespace FacileWebApiService.Models
                     {
                         if (txn.txn_tax_cod != 0)
                         {
-                            // A missing top-level parent is stored as 0 on MariaDB and as NULL on
-                            // other databases, so the sibling filter depends on the database type.
-                            if( DbUtils.GetStartupOptions().DbType == (int)RsaDbType.MARIA_DB)
+                            // A missing top-level parent is stored as 0 on MariaDB and PostgreSQL and
+                            // as NULL on other databases, so the sibling filter depends on the
+                            // database type.
+                            if( DbUtils.GetStartupOptions().DbType == (int)RsaDbType.MARIA_DB || DbUtils.GetStartupOptions().DbType == (int)RsaDbType.POSTGRESQL_DB)
                                 cmd.CommandText = DbUtils.QueryAdapt("UPDATE admin.taxons SET txn_position = txn_position -1, txn_last_update = Now() WHERE txn_parent_cod = 0 AND txn_tax_cod = ? AND txn_position > ?");
                             else
                                 cmd.CommandText = DbUtils.QueryAdapt("UPDATE admin.taxons SET txn_position = txn_position -1, txn_last_update = Now() WHERE txn_parent_cod IS NULL AND txn_tax_cod = ? AND txn_position > ?");
