@@ -293,6 +293,7 @@ CREATE TABLE admin.arttaxo1 (
     atx_last_update timestamp,
     atx_disabled boolean,
     atx_user varchar,
+    atx_codice integer,
     PRIMARY KEY (atx_art_cod, atx_txn_cod)
 );
 

@@ -449,7 +449,7 @@ namespace FacileWebApiService.Controller
                             // Only an insert is attempted, with no prior search. A link that
                             // already exists shows up as an error in that record's TableSync, not
                             // as an update.
-                            DbUtils.SqlWrite(ref cmd, ArtTaxonsDb.Write, DbMessage.DB_INSERT, ref n, ref extra, false, false);
+                            DbUtils.SqlWrite(ref cmd, ArtTaxonsDb.Write, DbMessage.DB_BULK_INS, ref n, ref extra, false, false);
                         }
                         catch (RsaException exa)
                         {
@@ -531,7 +531,7 @@ namespace FacileWebApiService.Controller
 
                     foreach (ArtTaxonsDb n1 in value.Data)
                     {
-                        ArtTaxonsDb o = null;
+                        ArtTaxonsDb o = new ArtTaxonsDb();
                         object extra = null;
                         ArtTaxonsDb n = n1;
                         DbMessage msg = DbMessage.DB_INSERT;

@@ -586,7 +586,7 @@ namespace FacileWebApiService.Controller
 				{
 					throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
 				}
-				DbUtils.MapField(ref field, value.Data[0]);
+				DbUtils.MapField(ref field.group, value.Data[0]);
 				// Checked after mapping, because the body may carry its own vag_codice, which
 				// would retarget the update to another group.
 				if (field.group.vag_codice != id)
