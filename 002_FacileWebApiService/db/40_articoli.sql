@@ -1081,6 +1081,7 @@ CREATE TABLE admin.textcar1 (
     txc_anno integer,
     txc_html boolean,
     txc_bytes_size integer,
+    txc_rtf varchar,
     PRIMARY KEY (txc_anno, txc_codice)
 );
 
