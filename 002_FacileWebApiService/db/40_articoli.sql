@@ -41,7 +41,7 @@ CREATE TABLE admin.artanag (
     ana_conto boolean,
     ana_bolli boolean,
     ana_quotazione boolean,
-    ana_no_eti_print boolean,
+    ana_no_eti_print smallint, -- a flag the given SQL reads as a number: ISNULL(ana_no_eti_print, 0)
     ana_esc_statistiche boolean,
     ana_trasf1 boolean,
     ana_trasf2 boolean,

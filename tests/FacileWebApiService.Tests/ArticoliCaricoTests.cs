@@ -60,7 +60,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal(6.0, (double)art["Data"][0]["esistenza"]);
 
             (status, body) = await _api.Get($"api/caricomerci/getbyidfulljoin/{anno}/{num}");
-            Assert.Equal(1, body["Data"][0]["rows"].Count());
+            Assert.Single(body["Data"][0]["rows"]);
             (status, body) = await _api.Get($"api/caricomerci/get?filter=tes_num = {num}&inlinecount=true");
             Assert.Equal(1, (int)body["RecordsTotal"]);
             (status, body) = await _api.Get($"api/caricomerci/getjoined?filter=tes_num = {num}");

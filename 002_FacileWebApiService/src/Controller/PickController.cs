@@ -109,11 +109,11 @@ namespace FacileWebApiService.Controller {
 					prl_partita = dtrd.GetInt32(dtrd.GetOrdinal("prl_partita")),
 					prl_origine = dtrd.GetInt32(dtrd.GetOrdinal("prl_origine")),
 					prl_qta = dtrd.GetDouble(dtrd.GetOrdinal("prl_qta")),
-					prl_colli = dtrd.GetInt32(dtrd.GetOrdinal("prl_colli")),
+					prl_colli = Convert.ToInt32(dtrd.GetValue(dtrd.GetOrdinal("prl_colli"))),
 					prl_tara_imballo = dtrd.GetFloat(dtrd.GetOrdinal("prl_tara_imballo"))
 				};
 
-				int num = dtrd.GetInt32(dtrd.GetOrdinal("numrec"));
+				int num = Convert.ToInt32(dtrd.GetValue(dtrd.GetOrdinal("numrec")));
 
 				if (num > 0) {
 					// The pick query sums tare across the numrec grouped records, so this turns it
