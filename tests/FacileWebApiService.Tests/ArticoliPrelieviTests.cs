@@ -22,8 +22,8 @@ namespace FacileWebApiService.Tests
 
         private void Documento(int tipo, int num, int inte, string art, double qta, int status = 1, int dep = 1)
         {
-            _api.Sql($@"INSERT INTO admin.fatture2 (fat_anno, fat_tipo, fat_n_doc, fat_d_doc, fat_status, fat_rel, fat_rag, fat_inte, fat_dep_origine, fat_sez, fat_mag, fat_in_transito)
-                VALUES ({Anno}, {tipo}, {num}, CURRENT_DATE, {status}, {(tipo == 9 ? 1 : 0)}, 0, {inte}, {dep}, 1, 901, false);
+            _api.Sql($@"INSERT INTO admin.fatture2 (fat_anno, fat_tipo, fat_n_doc, fat_d_doc, fat_status, fat_rel, fat_rag, fat_inte, fat_dep_origine, fat_sez, fat_mag, fat_in_transito, fat_pag)
+                VALUES ({Anno}, {tipo}, {num}, CURRENT_DATE, {status}, {(tipo == 9 ? 1 : 0)}, 0, {inte}, {dep}, 1, 901, false, 1);
                 INSERT INTO admin.fatrow2 (rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins, rig_art, rig_newdes, rig_qta, rig_qevasa, rig_iva, rig_dep, rig_colli, rig_colli_evasi, rig_coef_mol, rig_coef_mol2, rig_tara, rig_prezzo)
                 VALUES ({Anno}, {tipo}, {num}, CURRENT_DATE, '10:00:00', '{art}', 'RIGA {art}', {qta}, 0, 22, {dep}, 0, 0, 1, 1, 0, 3)");
         }
@@ -209,31 +209,43 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/ordini/getdaevadere");
             Assert.True(status == 200, body?.ToString());
             Assert.Contains(body["Data"], o => (int)o["fat_n_doc"] == 5);
+            // post, put and delete of an order are not implemented: they answer with no content
+            (status, _) = await _api.Send(HttpMethod.Post, "api/ordini/post", "x");
+            Assert.Equal(204, status);
+            (status, _) = await _api.Send(HttpMethod.Put, "api/ordini/put/5", "x");
+            Assert.Equal(204, status);
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/ordini/delete/5");
+            Assert.Equal(204, status);
         }
 
         [Fact]
-        public async Task Pick_postddt_turns_the_picked_rows_of_an_order_into_a_ddt()
+        public async Task Pick_turns_the_picked_rows_of_an_order_into_a_ddt_an_invoice_or_a_proforma()
         {
-            await Art.Articolo(_api, "PICKDDT");
-            _api.Sql("INSERT INTO admin.clienti1 (cli_codice, cli_desc) VALUES (41, 'CLIENTE PICK')");
-            Documento(7, 41, 41, "PICKDDT", 2);
-            var (status, body) = await _api.Send(HttpMethod.Post, "api/box/post", ApiFixture.Rows(new { box_anno = Anno, box_tipo = 7, box_n_doc = 41 }));
-            int box = (int)body["Data"][0]["box_codice"];
-            (status, body) = await _api.Send(HttpMethod.Post, "api/prelievibox/post", ApiFixture.Rows(new
+            await Art.Articolo(_api, "PICKDOC");
+            _api.Sql(@"INSERT INTO admin.clienti1 (cli_codice, cli_desc) VALUES (41, 'CLIENTE PICK');
+                INSERT INTO admin.pagament (pag_codice, pag_desc, pag_rate, pag_inizio, pag_periodicita, pag_tipo_scadenza, pag_tipo_pag) VALUES (1, 'RIMESSA DIRETTA', 1, 0, 0, 'DF', 0)");
+            foreach (var (job, num) in new[] { ("postddt", 41), ("postfat", 42), ("postfpf", 43) })
             {
-                prl_anno = Anno, prl_tipo = 7, prl_n_doc = 41, prl_d_ins = DateTime.Today, prl_t_ins = "10:00:00",
-                prl_art = "PICKDDT", prl_desc = "RIGA PICKDDT", prl_lotto = "", prl_qta = 2, prl_box = box
-            }));
-            Assert.True(status == 200, body?.ToString());
-            (status, body) = await _api.Send(HttpMethod.Post, "api/pick/postddt", ApiFixture.Rows(new { doc_anno = Anno, doc_tipo = 7, doc_num = 41, doc_chiudi = 1 }));
-            Assert.True(status == 200, body?.ToString());
-            Assert.Single(body["Data"][0]["doc_desc"]);
-            (_, body) = await _api.Get($"api/prelievibox/getprelievi/{Anno}/7/41/1");
-            Assert.Equal(0, (int)body["RecordsTotal"]);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/pick/postfat", ApiFixture.Rows(new { doc_anno = Anno, doc_tipo = 7, doc_num = 41 }));
-            Assert.Equal(500, status);
-            (status, _) = await _api.Send(HttpMethod.Post, "api/pick/postfpf", new { RecordsTotal = 0, Data = new object[0] });
-            Assert.Equal(400, status);
+                Documento(7, num, 41, "PICKDOC", 2);
+                var (status, body) = await _api.Send(HttpMethod.Post, "api/box/post", ApiFixture.Rows(new { box_anno = Anno, box_tipo = 7, box_n_doc = num }));
+                int box = (int)body["Data"][0]["box_codice"];
+                (status, body) = await _api.Send(HttpMethod.Post, "api/prelievibox/post", ApiFixture.Rows(new
+                {
+                    prl_anno = Anno, prl_tipo = 7, prl_n_doc = num, prl_d_ins = DateTime.Today, prl_t_ins = "10:00:00",
+                    prl_art = "PICKDOC", prl_desc = "RIGA PICKDOC", prl_lotto = "", prl_qta = 2, prl_box = box
+                }));
+                Assert.True(status == 200, body?.ToString());
+                (status, body) = await _api.Send(HttpMethod.Post, $"api/pick/{job}", ApiFixture.Rows(new { doc_anno = Anno, doc_tipo = 7, doc_num = num, doc_chiudi = 1 }));
+                Assert.True(status == 200, job + " " + body);
+                Assert.Single(body["Data"][0]["doc_desc"]);
+                (_, body) = await _api.Get($"api/prelievibox/getprelievi/{Anno}/7/{num}/1");
+                Assert.Equal(0, (int)body["RecordsTotal"]);
+                // the order is closed now
+                (status, body) = await _api.Send(HttpMethod.Post, $"api/pick/{job}", ApiFixture.Rows(new { doc_anno = Anno, doc_tipo = 7, doc_num = num }));
+                Assert.Equal(RsaException.StatusErr, (int)body["error"]);
+            }
+            var (st, _) = await _api.Send(HttpMethod.Post, "api/pick/postfpf", new { RecordsTotal = 0, Data = new object[0] });
+            Assert.Equal(400, st);
         }
 
         [Fact]
