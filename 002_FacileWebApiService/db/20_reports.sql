@@ -53,3 +53,8 @@ CREATE TABLE admin.longoperation (
     PRIMARY KEY (lop_codice)
 );
 
+
+-- The given SQL rounds double precision totals (ROUND(SUM(x), 2)), as FairCom does; PostgreSQL
+-- rounds to n places only a numeric, so the same call on a double precision gives a double.
+CREATE OR REPLACE FUNCTION public.round(double precision, integer) RETURNS double precision
+    AS 'SELECT pg_catalog.round($1::numeric, $2)::double precision' LANGUAGE sql IMMUTABLE;
