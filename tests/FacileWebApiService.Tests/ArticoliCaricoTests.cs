@@ -21,7 +21,7 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, body?.ToString());
             JToken doc = body["Data"][0];
             doc["header"]["tes_cau"] = 901;
-            doc["header"]["tes_coddep"] = 1;
+            doc["header"]["tes_coddep"] = Art.Dep;
             doc["header"]["tes_n_doc"] = "DDT 5";
             (status, body) = await _api.Send(HttpMethod.Post, "api/caricomerci/post", ApiFixture.Rows(doc));
             Assert.True(status == 200, body?.ToString());
@@ -56,7 +56,7 @@ namespace FacileWebApiService.Tests
             JToken row = head["rows"].Single();
             Assert.Equal(901, (int)row["mov_cau"]);
             Assert.Equal(num, (int)row["mov_num_car"]);
-            var (_, art) = await _api.Get("api/articoli/getfulljoinedbyid/CAR1/1");
+            var (_, art) = await _api.Get($"api/articoli/getfulljoinedbyid/CAR1/{Art.Dep}");
             Assert.Equal(6.0, (double)art["Data"][0]["esistenza"]);
 
             (status, body) = await _api.Get($"api/caricomerci/getbyidfulljoin/{anno}/{num}");
@@ -77,7 +77,7 @@ namespace FacileWebApiService.Tests
             ((JObject)upd["header"]).Remove("rows");
             (status, body) = await _api.Send(HttpMethod.Put, "api/caricomerci/updaterow", ApiFixture.Rows(upd));
             Assert.True(status == 200, body?.ToString());
-            (_, art) = await _api.Get("api/articoli/getfulljoinedbyid/CAR1/1");
+            (_, art) = await _api.Get($"api/articoli/getfulljoinedbyid/CAR1/{Art.Dep}");
             Assert.Equal(9.0, (double)art["Data"][0]["esistenza"]);
 
             head = await Get(doc);
@@ -92,7 +92,7 @@ namespace FacileWebApiService.Tests
             upd = new JObject { ["header"] = head.DeepClone(), ["rows"] = new JArray(head["rows"][0]) };
             (status, body) = await _api.Send(HttpMethod.Post, "api/caricomerci/deleterow", ApiFixture.Rows(upd));
             Assert.True(status == 200, body?.ToString());
-            (_, art) = await _api.Get("api/articoli/getfulljoinedbyid/CAR1/1");
+            (_, art) = await _api.Get($"api/articoli/getfulljoinedbyid/CAR1/{Art.Dep}");
             Assert.Equal(0.0, (double)art["Data"][0]["esistenza"]);
 
             head = await Get(doc);
@@ -138,13 +138,13 @@ namespace FacileWebApiService.Tests
             Assert.Equal(400, status);
 
             await Art.Movimento(_api, "NUOVO CAR", 901, 1, 4.5);
-            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/1/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "9990001112223", mov = new { } });
+            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "9990001112223", mov = new { } });
             Assert.True(status == 200, body?.ToString());
             JToken row = body["Data"][0];
             Assert.False((bool)row["ana_new"]);
             Assert.Equal("NUOVO CAR", (string)row["ana_codice"]);
             Assert.Equal("IVA 22", (string)row["iva_desc"]);
-            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/1/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "NONCE", mov = new { } });
+            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "NONCE", mov = new { } });
             Assert.True((bool)body["Data"][0]["ana_new"]);
         }
     }

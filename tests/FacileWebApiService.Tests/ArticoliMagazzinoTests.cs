@@ -14,7 +14,7 @@ namespace FacileWebApiService.Tests
         private readonly ApiFixture _api;
         public ArticoliMagazzinoTests(ApiFixture api) { _api = api; }
 
-        private async Task<double> Esistenza(string codice, int dep = 1)
+        private async Task<double> Esistenza(string codice, int dep = Art.Dep)
         {
             var (status, body) = await _api.Get($"api/articoli/getfulljoinedbyid/{codice}/{dep}");
             Assert.True(status == 200, body?.ToString());
@@ -64,11 +64,11 @@ namespace FacileWebApiService.Tests
         public async Task Movimenti_insert_refuses_unknown_article_reason_or_warehouse()
         {
             await Art.Articolo(_api, "MOV2");
-            var (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "NESSUNO", mov_cau = 901, mov_dep = 1, mov_quantita = 1 }));
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "NESSUNO", mov_cau = 901, mov_dep = Art.Dep, mov_quantita = 1 }));
             Assert.Equal(RsaException.ArticoloErr, (int)body["error"]);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "MOV2", mov_cau = 999, mov_dep = 1, mov_quantita = 1 }));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "MOV2", mov_cau = 999, mov_dep = Art.Dep, mov_quantita = 1 }));
             Assert.Equal(RsaException.CaumagaErr, (int)body["error"]);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "MOV2", mov_cau = 901, mov_dep = 9, mov_quantita = 1 }));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "MOV2", mov_cau = 901, mov_dep = 999, mov_quantita = 1 }));
             Assert.Equal(RsaException.DepositoErr, (int)body["error"]);
             (status, _) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "MOV2", mov_cau = 901, mov_dep = 1 }));
             Assert.Equal(400, status);
@@ -118,11 +118,11 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Put, $"api/caumaga/put/{code}", ApiFixture.Rows(cau));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("RESO CLIENTE", (string)body["Data"][0]["cau_desc"]);
-            (status, body) = await _api.Send(Art.Patch, $"api/caumaga/patch/{code}", ApiFixture.Rows(new { cau_dep = 9 }));
+            (status, body) = await _api.Send(Art.Patch, $"api/caumaga/patch/{code}", ApiFixture.Rows(new { cau_dep = 999 }));
             Assert.Equal(RsaException.DepositoErr, (int)body["error"]);
-            (status, body) = await _api.Send(Art.Patch, $"api/caumaga/patch/{code}", ApiFixture.Rows(new { cau_dep = 2 }));
+            (status, body) = await _api.Send(Art.Patch, $"api/caumaga/patch/{code}", ApiFixture.Rows(new { cau_dep = Art.Dep2 }));
             Assert.True(status == 200, body?.ToString());
-            Assert.Equal(2, (int)body["Data"][0]["cau_dep"]);
+            Assert.Equal(Art.Dep2, (int)body["Data"][0]["cau_dep"]);
 
             (status, _) = await _api.Send(HttpMethod.Delete, $"api/caumaga/delete/{code}");
             Assert.Equal(204, status);
@@ -165,11 +165,11 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/lotti/numinvendita/LOT1");
             Assert.Equal(1, (int)body["Data"][0]["result"]);
 
-            var (_, mov) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "LOT1", mov_cau = 901, mov_dep = 1, mov_quantita = 8, mov_lotto = "L1" }));
+            var (_, mov) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "LOT1", mov_cau = 901, mov_dep = Art.Dep, mov_quantita = 8, mov_lotto = "L1" }));
             Assert.Equal("L1", (string)mov["Data"][0]["mov_lotto"]);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "LOT1", mov_cau = 901, mov_dep = 1, mov_quantita = 8, mov_lotto = "NOLOT" }));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "LOT1", mov_cau = 901, mov_dep = Art.Dep, mov_quantita = 8, mov_lotto = "NOLOT" }));
             Assert.Equal(RsaException.LottoErr, (int)body["error"]);
-            (status, body) = await _api.Get("api/lotti/analisi/1");
+            (status, body) = await _api.Get($"api/lotti/analisi/{Art.Dep}");
             Assert.True(status == 200, body?.ToString());
             JToken l1 = body["Data"].Single(r => (string)r["lot_codice"] == "LOT1");
             Assert.Equal(8.0, (double)l1["qta"]);
@@ -269,18 +269,18 @@ namespace FacileWebApiService.Tests
             await Art.Articolo(_api, "INT1", "interroga");
             await Art.Movimento(_api, "INT1", 901, 10);
             await Art.Movimento(_api, "INT1", 902, 3);
-            await Art.Movimento(_api, "INT1", 901, 1, dep: 2);
-            _api.Sql("INSERT INTO admin.artubica (ubi_dep, ubi_art, ubi_scorta_min) VALUES (1, 'INT1', 5)");
+            await Art.Movimento(_api, "INT1", 901, 1, dep: Art.Dep2);
+            _api.Sql("INSERT INTO admin.artubica (ubi_dep, ubi_art, ubi_scorta_min) VALUES (" + Art.Dep + ", 'INT1', 5)");
             int y = DateTime.Today.Year;
             var (status, body) = await _api.Get($"api/interrogaart/get/INT1/{y}-01-01/{y}-12-31");
             Assert.True(status == 200, body?.ToString());
-            JToken dep1 = body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == 1);
+            JToken dep1 = body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == Art.Dep);
             Assert.Equal("INTERROGA", (string)body["Data"][0]["desc"]);
             Assert.Equal(7.0, (double)dep1["esistenza"]);
             Assert.Equal(2.0, (double)dep1["differenza"]);
             Assert.Equal(10.0, (double)dep1["qta_caricata"]);
             Assert.Equal(3.0, (double)dep1["qta_scaricata"]);
-            Assert.Equal(1.0, (double)body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == 2)["esistenza"]);
+            Assert.Equal(1.0, (double)body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == Art.Dep2)["esistenza"]);
             (status, _) = await _api.Get($"api/interrogaart/get/NESSUNO/{y}-01-01/{y}-12-31");
             Assert.Equal(500, status);
         }
@@ -290,7 +290,7 @@ namespace FacileWebApiService.Tests
         {
             await Art.Articolo(_api, "ETI1", "etichetta");
             await _api.Send(HttpMethod.Post, "api/listini/post", ApiFixture.Rows(new { lis_codice = 1, lis_art = "ETI1", lis_prezzo = 10 }));
-            var (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "ETI1", mov_cau = 901, mov_dep = 1, mov_quantita = 2.1, mov_num_car = 7001 }));
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new { mov_codice = "ETI1", mov_cau = 901, mov_dep = Art.Dep, mov_quantita = 2.1, mov_num_car = 7001 }));
             Assert.True(status == 200, body?.ToString());
             int anno = (int)body["Data"][0]["mov_anno"];
             ArticoliTests.DitteDbSet(d => d.dit_listino = 1);

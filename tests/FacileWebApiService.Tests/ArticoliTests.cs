@@ -16,16 +16,18 @@ namespace FacileWebApiService.Tests
     {
         private static bool _base;
         public static readonly HttpMethod Patch = new HttpMethod("PATCH");
+        /// <summary>Warehouses of these tests (other parts' tests make their own).</summary>
+        public const int Dep = 701, Dep2 = 702;
 
         public static async Task Base(ApiFixture api)
         {
             if (_base)
                 return;
             _base = true;
-            api.Sql(@"INSERT INTO admin.codiva (iva_codice, iva_desc, iva_aliq) VALUES (22, 'IVA 22', 22);
-                INSERT INTO admin.depositi (dep_codice, dep_desc, dep_noweb_query) VALUES (1, 'SEDE', false), (2, 'NEGOZIO', false);
-                INSERT INTO admin.sezioni (sez_codice, sez_desc) VALUES (1, 'SEZIONE 1');
-                INSERT INTO admin.tabelle (tab_tipo, tab_codice, tab_desc) VALUES (11, 1, 'LISTINO 1'), (11, 2, 'LISTINO 2');");
+            api.Sql(@"INSERT INTO admin.codiva (iva_codice, iva_desc, iva_aliq) VALUES (22, 'IVA 22', 22) ON CONFLICT DO NOTHING;
+                INSERT INTO admin.depositi (dep_codice, dep_desc, dep_noweb_query) VALUES (701, 'SEDE', false), (702, 'NEGOZIO', false) ON CONFLICT DO NOTHING;
+                INSERT INTO admin.sezioni (sez_codice, sez_desc) VALUES (1, 'SEZIONE 1') ON CONFLICT DO NOTHING;
+                INSERT INTO admin.tabelle (tab_tipo, tab_codice, tab_desc) VALUES (11, 1, 'LISTINO 1'), (11, 2, 'LISTINO 2') ON CONFLICT DO NOTHING;");
             // a load and a sale reason, as another site's getforsync sends them
             var (status, body) = await api.Send(HttpMethod.Post, "api/caumaga/postfromsync", ApiFixture.Rows(
                 new { cau_codice = 901, cau_desc = "CARICO", cau_tipo_0 = 1, cau_relaz_0 = 1, cau_relaz_1 = 1, cau_relaz_2 = 1, cau_esistenza_1 = 1 },
@@ -46,7 +48,7 @@ namespace FacileWebApiService.Tests
             return body["Data"][0];
         }
 
-        public static async Task<JToken> Movimento(ApiFixture api, string codice, int cau, double qta, double prezzo = 10, int dep = 1)
+        public static async Task<JToken> Movimento(ApiFixture api, string codice, int cau, double qta, double prezzo = 10, int dep = Dep)
         {
             var (status, body) = await api.Send(HttpMethod.Post, "api/movimenti/post", ApiFixture.Rows(new
             {
@@ -140,7 +142,7 @@ namespace FacileWebApiService.Tests
             var (status, body) = await _api.Send(HttpMethod.Post, "api/barcode/post", ApiFixture.Rows(new { bar_barcode = "8000000000017", bar_codart = "STOCK1", bar_qta = 6 }));
             Assert.True(status == 200, body?.ToString());
 
-            (status, body) = await _api.Get("api/articoli/getfulljoinedbyid/STOCK1/1");
+            (status, body) = await _api.Get($"api/articoli/getfulljoinedbyid/STOCK1/{Art.Dep}");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(6.0, (double)body["Data"][0]["esistenza"]);
             (status, body) = await _api.Get("api/articoli/getfulljoinedbyid/8000000000017");
@@ -159,7 +161,7 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/articoli/fullsearch/F-STOCK/0");
             Assert.Equal("STOCK1", (string)body["Data"][0]["ana_codice"]);
 
-            (status, body) = await _api.Get($"api/articoli/movimenti/STOCK1/1/0/{DateTime.Today.Year}-01-01/{DateTime.Today.Year}-12-31");
+            (status, body) = await _api.Get($"api/articoli/movimenti/STOCK1/{Art.Dep}/0/{DateTime.Today.Year}-01-01/{DateTime.Today.Year}-12-31");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(2, (int)body["RecordsTotal"]);
             Assert.Equal(new[] { 1, -1 }, body["Data"].Select(m => (int)m["mov_segno"]).OrderByDescending(x => x));
@@ -181,13 +183,13 @@ namespace FacileWebApiService.Tests
         {
             await Art.Articolo(_api, "FAB1", "fabbisogno", new { ana_esclis = 1 });
             await Art.Movimento(_api, "FAB1", 901, 5);
-            var (status, body) = await _api.Get("api/articoli/getfabbisogno?dep=1&filter=ana_codice = 'FAB1'&inlinecount=true");
+            var (status, body) = await _api.Get($"api/articoli/getfabbisogno?dep={Art.Dep}&filter=ana_codice = 'FAB1'&inlinecount=true");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(5.0, (double)body["Data"][0]["ana_esi_qta"]);
             Assert.Equal(5.0, (double)body["Data"][0]["ana_fab_qta"]);
 
-            _api.Sql("INSERT INTO admin.artubica (ubi_dep, ubi_art, ubi_ubicazione) VALUES (1, 'FAB1', 'A-01')");
-            (status, body) = await _api.Get("api/articoli/getubicazionefas?dep=1&search=A-01&inlinecount=true");
+            _api.Sql("INSERT INTO admin.artubica (ubi_dep, ubi_art, ubi_ubicazione) VALUES (" + Art.Dep + ", 'FAB1', 'A-01')");
+            (status, body) = await _api.Get($"api/articoli/getubicazionefas?dep={Art.Dep}&search=A-01&inlinecount=true");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(1, (int)body["RecordsTotal"]);
             Assert.Equal("A-01", (string)body["Data"][0]["ubi_ubicazione"]);
