@@ -41,7 +41,7 @@ CREATE TABLE admin.artanag (
     ana_conto boolean,
     ana_bolli boolean,
     ana_quotazione boolean,
-    ana_no_eti_print boolean,
+    ana_no_eti_print smallint, -- a flag the given SQL reads as a number: ISNULL(ana_no_eti_print, 0)
     ana_esc_statistiche boolean,
     ana_trasf1 boolean,
     ana_trasf2 boolean,
@@ -293,6 +293,7 @@ CREATE TABLE admin.arttaxo1 (
     atx_last_update timestamp,
     atx_disabled boolean,
     atx_user varchar,
+    atx_codice integer,
     PRIMARY KEY (atx_art_cod, atx_txn_cod)
 );
 
@@ -1080,6 +1081,7 @@ CREATE TABLE admin.textcar1 (
     txc_anno integer,
     txc_html boolean,
     txc_bytes_size integer,
+    txc_rtf varchar,
     PRIMARY KEY (txc_anno, txc_codice)
 );
 
