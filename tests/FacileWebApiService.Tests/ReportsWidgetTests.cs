@@ -121,7 +121,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal("MACCHINA PROVA", (string)body["Data"][0]["ana_desc1"]);
         }
 
-        [Fact(Skip = "admin.risorse and admin.risnolo (db/40_articoli.sql) lack the columns this widget reads: ris_flotta, ris_d_start, ris_d_stop, nol_codice, nol_tipo_nolo, nol_n_ddt_out, nol_d_ddt_out")]
+        [Fact]
         public async Task Rentals_count_resources_rented_and_not_returned()
         {
             _api.Sql("INSERT INTO admin.risorse (ris_codice, ris_tipo, ris_dep, ris_flotta, ris_tipologia, ris_stato, ris_valore, ris_locked) VALUES (9901, 1, 0, 7, 1, 0, 1000, false), (9902, 1, 0, 7, 1, 0, 500, false)");
