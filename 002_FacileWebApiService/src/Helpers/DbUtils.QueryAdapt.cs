@@ -17,6 +17,10 @@ namespace FacileWebApiService.Helpers
             new KeyValuePair<Regex, string>(new Regex(@"(?<![:\w'])[:](?=[A-Za-z_])\w+"), "?"),
             // YEAR(d) and MONTH(d): the field of a date
             new KeyValuePair<Regex, string>(new Regex(@"\b(YEAR|MONTH)\s*\(", RegexOptions.IgnoreCase), "EXTRACT($1 FROM "),
+            // a placeholder run into the next keyword (?GROUP BY)
+            new KeyValuePair<Regex, string>(new Regex(@"\?(?=[A-Za-z])"), "? "),
+            // SELECT SKIP m without TOP: OFFSET m at the end
+            new KeyValuePair<Regex, string>(new Regex(@"^(\s*SELECT\s+)SKIP\s+(\d+)\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline), "$1$3 OFFSET $2"),
             // DATEADD(unit, n, x): a constant count added to a column or Now()
             new KeyValuePair<Regex, string>(new Regex(@"\bDATEADD\s*\(\s*(\w+)\s*,\s*(-?\d+)\s*,\s*(\w+(?:\(\))?)\s*\)", RegexOptions.IgnoreCase), "($3 + INTERVAL '$2 $1')"),
         };
