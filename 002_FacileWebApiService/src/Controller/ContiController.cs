@@ -18,7 +18,7 @@ namespace FacileWebApiService.Controller
   {
     [HttpGet]
     [Route( "api/conti/blank" )]
-    [Route( "api/conti/blank/{cod_mas}" )]
+    [Route( "api/conti/blank/{codMas}" )]
     public FacileJson<ContiDb> Blank( int codMas = 0 )
     {
       var result = new FacileJson<ContiDb>();
@@ -134,7 +134,7 @@ namespace FacileWebApiService.Controller
 
           string qry;
 
-          var cleanSearch = string.IsNullOrWhiteSpace( search ) ? "" : search.ToUpper().SqlQuote();
+          var cleanSearch = string.IsNullOrWhiteSpace( search ) ? "" : search.ToUpper();
           long total = 0;
           if( inlinecount )
           {

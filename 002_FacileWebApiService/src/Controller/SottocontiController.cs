@@ -134,7 +134,7 @@ namespace FacileWebApiService.Controller
                     FacileJson<SotconDb> fjson = new FacileJson<SotconDb>();
                     fjson.Data = new List<SotconDb>();
 
-                    string sch = string.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote(true, true);
+                    string sch = string.IsNullOrWhiteSpace(search) ? "" : "%" + search.ToUpper() + "%";
 
                     long counter = 0;
                     if (inlinecount)
