@@ -23,6 +23,59 @@ namespace FacileWebApiService.Tests
             return body["Data"][0];
         }
 
+        /// <summary>
+        /// The chart of accounts the journal needs, made once through the API: groups of customers,
+        /// suppliers and cash (account 1, sub-accounts 1 cash and 2 bank), a general causal (cash
+        /// to bank), a collection causal (cash to customer) and a payment causal (supplier to
+        /// cash), named in the company row.
+        /// </summary>
+        internal class Ledger
+        {
+            public int Sez, MasCli, MasFor, MasCassa, CauGen, CauInc, CauPag;
+        }
+
+        private static Ledger _ledger;
+
+        internal static async Task<Ledger> GetLedger(ApiFixture api)
+        {
+            if (_ledger != null)
+                return _ledger;
+            var l = new Ledger();
+            l.Sez = (int)(await Post(api, "api/sezioni/post", new { sez_desc = "contabilita" }))["sez_codice"];
+            l.MasCli = (int)(await Post(api, "api/mastri/post", new { mas_desc = "clienti" }))["mas_codice"];
+            l.MasFor = (int)(await Post(api, "api/mastri/post", new { mas_desc = "fornitori" }))["mas_codice"];
+            l.MasCassa = (int)(await Post(api, "api/mastri/post", new { mas_desc = "cassa e banche" }))["mas_codice"];
+            await Post(api, "api/conti/post", new { con_mas = l.MasCli, con_desc = "clienti italia" });
+            await Post(api, "api/conti/post", new { con_mas = l.MasFor, con_desc = "fornitori italia" });
+            await Post(api, "api/conti/post", new { con_mas = l.MasCassa, con_desc = "liquidita" });
+            await Post(api, "api/sottoconti/post", new { sot_mas = l.MasCassa, sot_con = 1, sot_desc1 = "cassa contanti" });
+            await Post(api, "api/sottoconti/post", new { sot_mas = l.MasCassa, sot_con = 1, sot_desc1 = "banca" });
+            l.CauGen = (int)(await Post(api, "api/caucont/post", new
+            {
+                cac_desc = "versamento", cac_reg = 1, cac_cli_for = 2,
+                cac_mas_00 = l.MasCassa, cac_con_00 = 1, cac_sot_00 = 2, cac_tipo_00 = 0,
+                cac_mas_01 = l.MasCassa, cac_con_01 = 1, cac_sot_01 = 1, cac_tipo_01 = 1,
+            }))["cac_codice"];
+            l.CauInc = (int)(await Post(api, "api/caucont/post", new
+            {
+                cac_desc = "incasso", cac_reg = 1, cac_cli_for = 0,
+                cac_mas_00 = l.MasCassa, cac_con_00 = 1, cac_sot_00 = 1, cac_tipo_00 = 0,
+                cac_mas_01 = l.MasCli, cac_con_01 = 1, cac_tipo_01 = 1,
+            }))["cac_codice"];
+            l.CauPag = (int)(await Post(api, "api/caucont/post", new
+            {
+                cac_desc = "pagamento", cac_reg = 1, cac_cli_for = 1,
+                cac_mas_00 = l.MasFor, cac_con_00 = 1, cac_tipo_00 = 0,
+                cac_mas_01 = l.MasCassa, cac_con_01 = 1, cac_sot_01 = 1, cac_tipo_01 = 1,
+            }))["cac_codice"];
+            api.Sql($@"UPDATE admin.ditte SET dit_mas_cli = {l.MasCli}, dit_mas_for = {l.MasFor}, dit_mas_ban = {l.MasCassa},
+                dit_con_ban = 1, dit_con_inc = {l.CauInc}, dit_con_effetti = {l.CauInc}, dit_con_pagam = {l.CauPag}");
+            var dit = Helpers.DbUtils.GetImpoOptions();
+            dit.dit_mas_cli = l.MasCli; dit.dit_mas_for = l.MasFor; dit.dit_mas_ban = l.MasCassa; dit.dit_con_ban = 1;
+            dit.dit_con_inc = dit.dit_con_effetti = l.CauInc; dit.dit_con_pagam = l.CauPag;
+            return _ledger = l;
+        }
+
         [Fact]
         public async Task Mastri_crud_round()
         {

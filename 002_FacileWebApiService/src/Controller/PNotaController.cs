@@ -1606,9 +1606,9 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				}
 
-				obj.pno_desc = obj.pno_desc.ToUpper().Trim();
+				obj.pno_des_cau = obj.pno_des_cau.ToUpper().Trim();
 
-				if (string.IsNullOrWhiteSpace(obj.pno_desc))
+				if (string.IsNullOrWhiteSpace(obj.pno_des_cau))
 				{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 				}

@@ -206,10 +206,7 @@ namespace FacileWebApiService.Models
 						catch (OdbcException ex)
 						{
 							// duplicare chiave primaria 
-							int nativeerror = int.Parse(ex.Errors[0].SQLState);
-							// Any other SQLState text that parses to 2 is treated the same way,
-							// and text that is not a number makes int.Parse throw.
-							if (nativeerror == 2)
+							if (DbUtils.IsDupKeyErr(ex))
 							{
 								// On a collision the code is raised by one and the insert retried.
 								// For example, with codes 5 and 6 taken, a request for 5 ends up

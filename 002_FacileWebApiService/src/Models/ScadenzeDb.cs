@@ -260,7 +260,7 @@ namespace FacileWebApiService.Models
             ScadenzeDb oldSca = new ScadenzeDb();
 
             // Verifiche preliminari
-            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_DELETE || msg == DbMessage.DB_RICREA || msg == DbMessage.DB_CLEAR || msg == DbMessage.DB_REWRITE)
+            if (msg == DbMessage.DB_UPDATE || msg == DbMessage.DB_DELETE || msg == DbMessage.DB_RICREA || msg == DbMessage.DB_CLEAR || msg == DbMessage.DB_REWRITE || msg == DbMessage.DB_CONTAB)
             {
                 // Verifica che la scadenza non sia stata stata cancellata da un altro utente
                 if (!Search(ref cmd, sca.sca_relaz, sca.sca_num, ref oldSca, false, true))
@@ -372,6 +372,27 @@ namespace FacileWebApiService.Models
 
             switch (msg)
             {
+                // Sync: inserts the row under its own number, or on a duplicate key updates it.
+                case DbMessage.DB_BULK_INS:
+                    try
+                    {
+                        cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref sca, "admin.scadenze", null, ExcludeFields);
+                        cmd.ExecuteNonQuery();
+                    }
+                    catch (OdbcException e)
+                    {
+                        if (!DbUtils.IsDupKeyErr(e))
+                        {
+                            throw;
+                        }
+
+                        cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref sca, "admin.scadenze", "WHERE sca_relaz = ? AND sca_num = ?", ExcludeFields);
+                        cmd.Parameters.Add("@rel", OdbcType.SmallInt).Value = sca.sca_relaz;
+                        cmd.Parameters.Add("@num", OdbcType.Int).Value = sca.sca_num;
+                        cmd.ExecuteNonQuery();
+                    }
+                    break;
+
                 case DbMessage.DB_INSERT:
                     while (true)
                     {
@@ -386,7 +407,7 @@ namespace FacileWebApiService.Models
                         catch (OdbcException e)
                         {
                             // Se chiave duplicata aumenta il numero e riprova
-                            if (int.Parse(e.Errors[0].SQLState) != 2)
+                            if (!DbUtils.IsDupKeyErr(e))
                             {
                                 throw;
                             }
@@ -1262,10 +1283,7 @@ namespace FacileWebApiService.Models
                         }
                         catch (OdbcException e)
                         {
-                            // The retry happens only when the first ODBC error's SQLSTATE parses
-                            // to 2, which this code treats as a duplicate key. Any other state is
-                            // rethrown, and int.Parse throws if the state is not numeric.
-                            if (int.Parse(e.Errors[0].SQLState) != 2)
+                            if (!DbUtils.IsDupKeyErr(e))
                             {
                                 throw;
                             }
@@ -1301,7 +1319,7 @@ namespace FacileWebApiService.Models
                     }
                     catch (OdbcException e)
                     {
-                        if (int.Parse(e.Errors[0].SQLState) != 2)
+                        if (!DbUtils.IsDupKeyErr(e))
                         {
                             throw;
                         }

@@ -262,7 +262,7 @@ namespace FacileWebApiService.Models
                     }
                     break;
 
-                // Insert retries with the next code when the driver's first SQLState parses to 2.
+                // Insert retries with the next code on a duplicate key.
                 // For example, code 5 is tried, then 6, until an insert succeeds. The final code
                 // is returned in sez through Reload.
                 case FacileWebapi.DbMessage.DB_INSERT:
@@ -278,9 +278,8 @@ namespace FacileWebApiService.Models
                         }
                         catch (OdbcException e)
                         {
-                            // Only the first error's SQLState is looked at. Any other failure is
-                            // rethrown unchanged.
-                            if (int.Parse(e.Errors[0].SQLState) == 2)
+                            // Any other failure is rethrown unchanged.
+                            if (FacileWebapi.DbUtils.IsDupKeyErr(e))
                             {
                                 ++sez.sez_codice;
                                 continue;
