@@ -69,5 +69,99 @@ namespace FacileWebApiService.Tests
             (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + code);
             Assert.Equal(404, status);
         }
+
+        [Fact]
+        public async Task Scheda_conto_lists_the_rows_with_running_balance_and_prints()
+        {
+            var l = await ContabTests.GetLedger(_api);
+            // The card of a fresh sub-account, so that other tests' entries stay out of it.
+            int sot = (int)(await ContabTests.Post(_api, "api/sottoconti/post", new { sot_mas = l.MasCassa, sot_con = 1, sot_desc1 = "banca scheda" }))["sot_codice"];
+            string day = DateTime.Today.ToString("yyyy-MM-dd");
+            var codes = new System.Collections.Generic.List<int>();
+            foreach (var (imp, tipo) in new[] { (100.0, "D"), (30.0, "A") })
+                codes.Add((int)(await ContabTests.Post(_api, "api/pnota/post", new
+                {
+                    pno_cau = l.CauGen, pno_sez = l.Sez, pno_des_cau = "movimento", pno_data = DateTime.Today,
+                    row_list = new[] { Row(0, l.MasCassa, 1, sot, tipo, imp), Row(1, l.MasCassa, 1, 1, tipo == "D" ? "A" : "D", imp) },
+                }))["pno_codice"]);
+            var (status, body) = await _api.Get($"api/pnota/schedaconto/{l.MasCassa}/1/{sot}/{day}/{day}/false");
+            Assert.True(status == 200, body?.ToString());
+            JToken card = body["Data"][0];
+            Assert.Equal(2, ((JArray)card["rows"]).Count);
+            Assert.Equal(100, (double)card["tot_dare"]);
+            Assert.Equal(30, (double)card["tot_avere"]);
+            Assert.Equal(70, (double)card["tot_saldo"]);
+            // With the opening balance, the rows before the start come in as one balance.
+            string tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+            (status, body) = await _api.Get($"api/pnota/schedaconto/get/{l.MasCassa}/1/{sot}/{tomorrow}/{tomorrow}/true/{l.Sez}");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Empty(body["Data"][0]["rows"]);
+            Assert.Equal(70, (double)body["Data"][0]["tot_saldo"]);
+
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/pnota/schedaexporttopdf/{l.MasCassa}/1/{sot}/{day}/{day}/false");
+            Assert.True(status == 200, body?.ToString());
+            string pdf = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String((string)body["Data"][0]["rep_data"]));
+            Assert.StartsWith("%PDF", pdf);
+
+            // The year's balance of the bank sub-account (the dashboard reads it) follows the
+            // entries, and goes back when one is deleted.
+            Assert.Equal(70, await BankBalance(l, sot));
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + codes[0]);
+            Assert.Equal(204, status);
+            Assert.Equal(-30, await BankBalance(l, sot));
+        }
+
+        private async Task<double> BankBalance(ContabTests.Ledger l, int sot)
+        {
+            var (status, body) = await _api.Get("api/scadenze/cruscotto/0");
+            Assert.True(status == 200, body?.ToString());
+            foreach (JToken row in body["Data"][0]["rows"])
+                if ((int)row["cru_codice"] == sot)
+                    return (double)row["cru_saldo"];
+            throw new Xunit.Sdk.XunitException("sub-account not in the dashboard: " + body);
+        }
+
+        [Fact]
+        public async Task Getprot_gives_the_next_protocol_of_the_register()
+        {
+            var l = await ContabTests.GetLedger(_api);
+            int anno = DateTime.Today.Year;
+            _api.Sql($"DELETE FROM admin.totsez WHERE tse_codice = {l.Sez}");
+            var (status, body) = await _api.Get($"api/pnota/getprot/{l.Sez}/{anno}/2");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(1, (int)body["Data"][0]);
+            _api.Sql($"INSERT INTO admin.totsez (tse_codice, tse_anno, tse_prog_iva_0, tse_prog_iva_3) VALUES ({l.Sez}, {anno}, 7, 40)");
+            (_, body) = await _api.Get($"api/pnota/getprot/{l.Sez}/{anno}/2");
+            Assert.Equal(8, (int)body["Data"][0]);
+            (_, body) = await _api.Get($"api/pnota/getprot/{l.Sez}/{anno}/5");
+            Assert.Equal(41, (int)body["Data"][0]);
+            (_, body) = await _api.Get($"api/pnota/getprot/0/{anno}/2");
+            Assert.Equal(0, (int)body["Data"][0]);
+        }
+
+        [Fact]
+        public async Task Recalc_sets_row_amounts_and_squadratura_checks_the_balance()
+        {
+            var rows = new[]
+            {
+                new { row_idx = 0, row_tipo = "D", row_imputaz = 8, row_importo = 0.0 },
+                new { row_idx = 1, row_tipo = "A", row_imputaz = 9, row_importo = 0.0 },
+                new { row_idx = 2, row_tipo = "D", row_imputaz = 10, row_importo = 0.0 },
+            };
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/recalc/true/50/80/0/0", ApiFixture.Rows(new { row_list = rows }));
+            Assert.True(status == 200, body?.ToString());
+            JToken pno = body["Data"][0];
+            Assert.Equal(50, (double)pno["row_list"][0]["row_importo"]);
+            Assert.Equal(80, (double)pno["row_list"][1]["row_importo"]);
+            // cons - resa is negative: the row goes to the other side.
+            Assert.Equal("A", (string)pno["row_list"][2]["row_tipo"]);
+            Assert.Equal(30, (double)pno["row_list"][2]["row_importo"]);
+            Assert.Equal(-60, (double)pno["pno_tot_squ"]);
+
+            var entry = new { row_list = new[] { new { row_tipo = "D", row_importo = 100.0 }, new { row_tipo = "A", row_importo = 99.99 } } };
+            (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/squadratura", ApiFixture.Rows(entry));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(0.01, (double)body["Data"][0]["pno_tot_squ"]);
+        }
     }
 }

@@ -1326,7 +1326,7 @@ namespace FacileWebApiService.Controller
 
 	[HttpPut]
 	[Route("api/pnota/recalc/{aggiorna}")]
-	[Route("api/pnota/recalc/{aggiorna}/{cau_cons}/{cau_resa}/{bolli}/{art15}")]
+	[Route("api/pnota/recalc/{aggiorna}/{cauCons}/{cauResa}/{bolli}/{art15}")]
 	public FacileJson<PNotaDb> RecalcPNota([FromBody] FacileJson<PNotaDb> value, bool aggiorna, double cauCons = 0, double cauResa = 0, double bolli = 0, double art15 = 0)
 		{
 			if (value == null)
