@@ -498,6 +498,12 @@ namespace FacileWebApiService.Models
 
                                 foreach (PNotaRowDb row in pNota.row_list)
                                 {
+                                    // Le righe senza mastro non sono usate dalla causale
+                                    if (row.row_mas == 0)
+                                    {
+                                        continue;
+                                    }
+
                                     // Rows on the customer or supplier master account get the
                                     // counterpart's own account, with the counterpart code as
                                     // sub-account.
@@ -619,6 +625,12 @@ namespace FacileWebApiService.Models
 
                                 foreach (PNotaRowDb row in pNota.row_list)
                                 {
+                                    // Le righe senza mastro non sono usate dalla causale
+                                    if (row.row_mas == 0)
+                                    {
+                                        continue;
+                                    }
+
                                     if ((row.row_mas == DbUtils.GetImpoOptions().dit_mas_cli) ||
                                          (row.row_mas == DbUtils.GetImpoOptions().dit_mas_for))
                                     {
