@@ -14,6 +14,7 @@ namespace FacileWebApiService.Tests
     public class ContabPNotaTests
     {
         private readonly ApiFixture _api;
+        private static readonly HttpMethod Patch = ContabTests.Patch;
         public ContabPNotaTests(ApiFixture api) { _api = api; }
 
         internal static object Row(int idx, int mas, int con, int sot, string tipo, double importo) => new
@@ -58,7 +59,7 @@ namespace FacileWebApiService.Tests
             pno["pno_des_cau"] = "versamento banca";
             (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/put/" + code, ApiFixture.Rows(pno));
             Assert.True(status == 200, body?.ToString());
-            (status, body) = await _api.Send(ContabTests.Patch, "api/pnota/patch/" + code, ApiFixture.Rows(new { pno_mese_iva = "P" }));
+            (status, body) = await _api.Send(Patch, "api/pnota/patch/" + code, ApiFixture.Rows(new { pno_mese_iva = "P" }));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("VERSAMENTO BANCA", (string)body["Data"][0]["pno_des_cau"]);
 
@@ -162,6 +163,51 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/squadratura", ApiFixture.Rows(entry));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(0.01, (double)body["Data"][0]["pno_tot_squ"]);
+        }
+
+        [Fact]
+        public async Task Attachments_crud_round()
+        {
+            int pno = (int)(await Versamento(10))["pno_codice"];
+            var (status, body) = await _api.Get("api/pnotaallegati/blank");
+            int next = (int)body["Data"][0]["pat_codice"];
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("ricevuta")), "file", "ricevuta.txt");
+            using (var response = await _api.Client.PostAsync("api/pnotaallegati/post/" + pno, form))
+            {
+                body = JToken.Parse(await response.Content.ReadAsStringAsync());
+                Assert.True(response.IsSuccessStatusCode, body.ToString());
+            }
+            JToken pat = body["Data"][0];
+            int code = (int)pat["pat_codice"];
+            Assert.Equal(next, code);
+            Assert.Equal("ricevuta.txt", (string)pat["pat_fname"]);
+            Assert.Equal(8, (int)pat["pat_bytes_size"]);
+            // An attachment of an entry that does not exist is refused.
+            (status, _) = await _api.Send(HttpMethod.Post, "api/pnotaallegati/post/0");
+            Assert.Equal(400, status);
+
+            (status, body) = await _api.Get($"api/pnotaallegati/getbyid/{code}/false");
+            Assert.Equal("ricevuta", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String((string)body["Data"][0]["pat_data"])));
+            (status, body) = await _api.Get("api/pnotaallegati/get/" + pno);
+            Assert.Equal(1, (int)body["RecordsTotal"]);
+            Assert.Equal("", (string)body["Data"][0]["pat_data"]);
+
+            // Without new bytes the update keeps the file; new bytes come as base64 text.
+            pat["pat_desc"] = "scontrino";
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/pnotaallegati/put/{code}/true", ApiFixture.Rows(pat));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(8, (int)body["Data"][0]["pat_bytes_size"]);
+            string twice = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("nuova"))));
+            (status, body) = await _api.Send(Patch, $"api/pnotaallegati/patch/{code}/false", ApiFixture.Rows(new { pat_data = twice }));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal("scontrino", (string)body["Data"][0]["pat_desc"]);
+            Assert.Equal(5, (int)body["Data"][0]["pat_bytes_size"]);
+
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/pnotaallegati/delete/" + code);
+            Assert.Equal(204, status);
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/pnotaallegati/delete/" + code);
+            Assert.Equal(404, status);
         }
     }
 }

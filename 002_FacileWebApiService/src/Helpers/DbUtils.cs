@@ -185,7 +185,7 @@ namespace FacileWebApiService.Helpers
 
         /// <summary>
         /// Sets every column property to its empty value: numbers 0, bool false, nullable and
-        /// dates null, strings "" (or null when emptyStrings is false).
+        /// dates null, strings "" (or null when emptyStrings is false), byte arrays empty.
         /// </summary>
         public static void Initialize<T>(ref T obj, bool emptyStrings = true)
         {
@@ -198,6 +198,8 @@ namespace FacileWebApiService.Helpers
                     p.SetValue(obj, emptyStrings ? "" : null);
                 else if (t == typeof(DateTime))
                     p.SetValue(obj, DateTime.MinValue);
+                else if (t == typeof(byte[]))
+                    p.SetValue(obj, new byte[0]);
                 else if (t.IsValueType && Nullable.GetUnderlyingType(t) == null)
                     p.SetValue(obj, Activator.CreateInstance(t));
                 else
@@ -249,6 +251,8 @@ namespace FacileWebApiService.Helpers
                 return value is DateTime dt ? dt.TimeOfDay : TimeSpan.Parse(Convert.ToString(value));
             if (t == typeof(Guid))
                 return Guid.Parse(Convert.ToString(value));
+            if (t == typeof(byte[]) && value is string b64)
+                return Convert.FromBase64String(b64);
             return Convert.ChangeType(value, t);
         }
 
