@@ -106,7 +106,7 @@ namespace FacileWebApiService.Controller
 							reader = cmd.ExecuteReader();
 							while(reader.Read())
 							{
-								if(reader.GetInt32(reader.GetOrdinal("codice")) > 1)
+								if(!reader.IsDBNull(reader.GetOrdinal("codice")) && reader.GetInt32(reader.GetOrdinal("codice")) > 1)
 								{
 									head.num_car = 1;
 								}
@@ -227,7 +227,7 @@ namespace FacileWebApiService.Controller
 					{
 						Connection = conn
 					};
-					string clip = search.ToUpper().SqlQuote(true, true, false);
+					string clip = "%" + search.ToUpper() + "%";
 					// Carichiamo in retval.RecordsTotal il numero di articoli che soddisfano le richieste
 					long total = 0;
 					if (inlinecount)
@@ -235,7 +235,7 @@ namespace FacileWebApiService.Controller
 						string qinline = @"
 						SELECT COUNT(DISTINCT ana_codice) 
 						FROM admin.artanag
-						INNER JOIN distinta ON ana_codice = dis_master
+						INNER JOIN admin.distinta ON ana_codice = dis_master
 						";
 						if (string.IsNullOrWhiteSpace(filter))
 							qinline += " WHERE ana_codice <> '' AND ana_deleted = 0 ";
@@ -440,7 +440,7 @@ namespace FacileWebApiService.Controller
 							OdbcDataReader reader1 = cmd.ExecuteReader();
 							while (reader1.Read())
 							{
-								if (reader1.GetInt32(reader1.GetOrdinal("codice")) > 1)
+								if (!reader1.IsDBNull(reader1.GetOrdinal("codice")) && reader1.GetInt32(reader1.GetOrdinal("codice")) > 1)
 								{
 									item.num_car = 1;
 								}
