@@ -119,5 +119,26 @@ namespace FacileWebApiService.Tests
             Assert.Equal(400, status);
             DbUtils.GetImpoOptions().dit_cau_sfipro = 94;
         }
+
+        [Fact]
+        public async Task Payment_batches_list_and_get_with_rows()
+        {
+            _api.Sql("INSERT INTO admin.clienti1 (cli_codice, cli_desc) VALUES (9201, 'CLIENTE DISTINTA')");
+            _api.Sql("INSERT INTO admin.scapaghe (dsp_relaz, dsp_codice, dsp_clifor, dsp_totale) VALUES (0, 9201, 9201, 250), (0, 9202, 0, 10)");
+            _api.Sql("INSERT INTO admin.scapagro (dsr_relaz, dsr_codice, dsr_idx) VALUES (0, 9201, 1), (0, 9201, 2)");
+            var (status, body) = await _api.Get("api/distintepag/getjoined?search=DISTINTA&inlinecount=true");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(1, (int)body["RecordsTotal"]);
+            Assert.Equal("CLIENTE DISTINTA", (string)body["Data"][0]["cli_desc"]);
+            (status, body) = await _api.Get("api/distintepag/getjoined?top=1&skip=1&filter=dsp_codice >= 9201");
+            Assert.Equal(9202, (int)body["Data"][0]["dsp_codice"]);
+
+            (status, body) = await _api.Get("api/distintepag/getjoinedbyid/0/9201");
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(250, (double)body["Data"][0]["dsp_totale"]);
+            Assert.Equal(2, ((JArray)body["Data"][0]["dsr_list"]).Count);
+            (status, _) = await _api.Get("api/distintepag/getjoinedbyid/1/9201");
+            Assert.Equal(404, status);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -151,6 +152,9 @@ namespace FacileWebApiService.Tests
             con["con_desc"] = "debiti vari";
             (status, body) = await _api.Send(HttpMethod.Put, $"api/conti/put/{mas}/{code}", ApiFixture.Rows(con));
             Assert.True(status == 200, body?.ToString());
+            // The copy read before that update is stale now.
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/conti/put/{mas}/{code}", ApiFixture.Rows(con));
+            Assert.Equal(500, status);
             (status, body) = await _api.Send(Patch, $"api/conti/patch/{mas}/{code}", ApiFixture.Rows(new { con_saldo_piu_0 = 5.5 }));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("DEBITI VARI", (string)body["Data"][0]["con_desc"]);
@@ -239,6 +243,12 @@ namespace FacileWebApiService.Tests
             Assert.All(body["Data"], r => Assert.True(r["ex"].Type == JTokenType.Null, r.ToString()));
             (_, body) = await _api.Get($"api/{controller}/getforsync/1000/0");
             Assert.Equal(total, (int)body["RecordsTotal"]);
+            // The service manager asks for the rows changed since its last run, in this form.
+            string Since(DateTime d) => d.ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz");
+            (_, body) = await _api.Get($"api/{controller}/getforsync/1000/0/{Since(DateTime.Now.AddDays(-1))}");
+            Assert.Equal(total, (int)body["RecordsTotal"]);
+            (_, body) = await _api.Get($"api/{controller}/getforsync/1000/0/{Since(DateTime.Now.AddDays(1))}");
+            Assert.Equal(0, (int)body["RecordsTotal"]);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace FacileWebApiService.Controller
 
                     if (inlinecount)
                     {
-                        sql_cmd = "SELECT COUNT(*) FROM admin.scapaghe";
+                        sql_cmd = DistintePagDb.GetCountQuery();
                         if (string.IsNullOrWhiteSpace(filter))
                         {
                             sql_cmd += " WHERE dsp_codice > 0";

@@ -259,7 +259,7 @@ namespace FacileWebApiService.Helpers
         /// <summary>
         /// Builds the INSERT (DB_INSERT, or DB_ADD, DB_INS, DB_ADD_ROW, DB_BULK_INS with no where) or UPDATE statement for the object on
         /// table, with one parameter a writable column; the caller adds the parameters of where
-        /// after it. Columns named *_last_update take the database time. Fields marked
+        /// after it. Columns named *_last_update take the database time, writable or not. Fields marked
         /// [RsaRequired] must not be empty.
         /// </summary>
         public static string SqlCommand<T>(ref OdbcCommand cmd, DbMessage msg, ref T obj, string table, string where = null, List<string> exclude = null)
@@ -267,7 +267,7 @@ namespace FacileWebApiService.Helpers
             cmd.Parameters.Clear();
             var names = new List<string>();
             var values = new List<string>();
-            foreach (PropertyInfo p in Fields(obj).Where(IsWritable))
+            foreach (PropertyInfo p in Fields(obj).Where(f => IsWritable(f) || ColumnName(f).EndsWith("_last_update", StringComparison.OrdinalIgnoreCase)))
             {
                 string name = ColumnName(p);
                 if (exclude != null && exclude.Contains(name))

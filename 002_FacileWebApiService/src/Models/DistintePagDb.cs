@@ -71,9 +71,17 @@ namespace FacileWebApiService.Models
 		/// </summary>
 		private static readonly string JoinQuery = "\r\n\t\tSELECT scapaghe.*, cli_desc, dst_desc, age_desc, sez_desc\r\n\t\tFROM admin.scapaghe\r\n\t\tLEFT JOIN admin.clienti1 ON dsp_clifor = cli_codice\r\n\t\tLEFT JOIN admin.destina1 ON dsp_dst = dst_codice\r\n\t\tLEFT JOIN admin.agenti1 ON dsp_age = age_codice\r\n\t\tLEFT JOIN admin.sezioni ON dsp_sez = sez_codice";
 
+		/// <summary>
+		/// Same joins as JoinQuery, so that a count filtered on the descriptions matches the list.
+		/// </summary>
+		private static readonly string CountQuery = "\r\n\t\tSELECT COUNT(*)\r\n\t\tFROM admin.scapaghe\r\n\t\tLEFT JOIN admin.clienti1 ON dsp_clifor = cli_codice\r\n\t\tLEFT JOIN admin.destina1 ON dsp_dst = dst_codice\r\n\t\tLEFT JOIN admin.agenti1 ON dsp_age = age_codice\r\n\t\tLEFT JOIN admin.sezioni ON dsp_sez = sez_codice";
 		public static string GetJoinQuery()
 		{
 			return JoinQuery;
+		}
+		public static string GetCountQuery()
+		{
+			return CountQuery;
 		}
 
 		public static List<string> GetJoinExcludeFields()
