@@ -209,5 +209,39 @@ namespace FacileWebApiService.Tests
             (status, _) = await _api.Send(HttpMethod.Delete, "api/pnotaallegati/delete/" + code);
             Assert.Equal(404, status);
         }
+
+        [Fact]
+        public async Task Post_with_recalc_proposes_the_instalments_of_the_payment_terms()
+        {
+            var l = await ContabTests.GetLedger(_api);
+            _api.Sql("INSERT INTO admin.fornito1 (for_codice, for_desc) VALUES (9301, 'FORNITORE RATE')");
+            _api.Sql(@"INSERT INTO admin.pagament (pag_codice, pag_desc, pag_tipo_pag, pag_rate, pag_inizio, pag_periodicita, pag_tipo_scadenza)
+                VALUES (9301, '30-60 DF', 2, 2, 30, 30, 'DATA FATTURA')");
+            var doc = new DateTime(DateTime.Today.Year, 3, 10);
+            JToken pno = await ContabTests.Post(_api, "api/pnota/post/true", new
+            {
+                pno_cau = l.CauPag, pno_sez = l.Sez, pno_des_cau = "fattura acquisto", pno_data = doc, pno_data_doc = doc,
+                pno_cli_for = 9301, pno_pag = 9301, pno_impo_0 = 100.0,
+                row_list = new[] { Row(0, l.MasFor, 1, 9301, "D", 100), Row(1, l.MasCassa, 1, 1, "A", 100) },
+            });
+            Assert.Equal(100, (double)pno["pno_dare"]);
+            Assert.Equal(0, (double)pno["pno_tot_squ"]);
+            JToken sca = pno["sca_data"];
+            Assert.Equal("PAGAMENTO FATTURA ACQUISTO MERCI", (string)sca["sca_desc"]);
+            Assert.Equal(100, (double)sca["sca_totale"]);
+            // Two instalments of 50, the first pag_inizio days after the document date.
+            Assert.Equal(2, ((JArray)sca["sca_list"]).Count);
+            Assert.Equal(doc.AddDays(30), (DateTime)sca["sca_list"][0]["sca_data"]);
+            Assert.Equal(doc.AddDays(60), (DateTime)sca["sca_list"][1]["sca_data"]);
+            Assert.Equal(50, (double)sca["sca_list"][0]["sca_importo"]);
+            Assert.Equal(50, (double)sca["sca_list"][1]["sca_importo"]);
+            // A supplier entry without its payment terms is refused.
+            var (status, _) = await _api.Send(HttpMethod.Post, "api/pnota/post", ApiFixture.Rows(new
+            {
+                pno_cau = l.CauPag, pno_sez = l.Sez, pno_des_cau = "fattura acquisto", pno_data = doc, pno_cli_for = 9301,
+                row_list = new[] { Row(0, l.MasFor, 1, 9301, "D", 100), Row(1, l.MasCassa, 1, 1, "A", 100) },
+            }));
+            Assert.Equal(500, status);
+        }
     }
 }

@@ -1077,7 +1077,6 @@ namespace FacileWebApiService.Controller
 
 													rif += 1;
 													ri1 += 1;
-													sca.sca_data = sca.sca_data.Value.AddDays(pag.pag_periodicita);
 
 													GenScadenzeList rg = new GenScadenzeList();
 
@@ -1086,6 +1085,7 @@ namespace FacileWebApiService.Controller
 
 													pNotaDb.sca_data.sca_list ??= new List<GenScadenzeList>();
 													pNotaDb.sca_data.sca_list.Add(rg);
+													sca.sca_data = sca.sca_data.Value.AddDays(pag.pag_periodicita);
 
 												}
 
