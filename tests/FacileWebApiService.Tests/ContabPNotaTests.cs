@@ -62,6 +62,8 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(Patch, "api/pnota/patch/" + code, ApiFixture.Rows(new { pno_mese_iva = "P" }));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("VERSAMENTO BANCA", (string)body["Data"][0]["pno_des_cau"]);
+            (status, body) = await _api.Get("api/pnota/get?search=VERSAMENTO BANCA&inlinecount=true");
+            Assert.True(status == 200 && 1 == (int)body["RecordsTotal"], body?.ToString());
 
             (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + code);
             Assert.Equal(204, status);
@@ -105,11 +107,17 @@ namespace FacileWebApiService.Tests
             Assert.StartsWith("%PDF", pdf);
 
             // The year's balance of the bank sub-account (the dashboard reads it) follows the
-            // entries, and goes back when one is deleted.
+            // entries as they are made, changed and deleted.
             Assert.Equal(70, await BankBalance(l, sot));
-            (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + codes[0]);
+            JToken first = (await _api.Get($"api/pnota/get/{codes[0]}/true")).Body["Data"][0];
+            foreach (JToken row in first["row_list"])
+                row["row_importo"] = 120;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/put/" + codes[0], ApiFixture.Rows(first));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(90, await BankBalance(l, sot));
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + codes[1]);
             Assert.Equal(204, status);
-            Assert.Equal(-30, await BankBalance(l, sot));
+            Assert.Equal(120, await BankBalance(l, sot));
         }
 
         private async Task<double> BankBalance(ContabTests.Ledger l, int sot)

@@ -238,6 +238,55 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get($"api/scadenze/sollecito-email/{r.Cli}");
             IsPdf(status, body);
             Assert.False((bool)body["Data"][0]["rep_email_sent"]);
+            // With one, it is sent with the PDF attached.
+            var smtp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            smtp.Start();
+            var opt = Helpers.DbUtils.GetStartupOptions();
+            opt.SmtpServer = "127.0.0.1";
+            opt.SmtpPort = ((System.Net.IPEndPoint)smtp.LocalEndpoint).Port;
+            try
+            {
+                Task<string> mail = SmtpSink(smtp);
+                (status, body) = await _api.Get($"api/scadenze/sollecito-email/{r.Cli}/10");
+                IsPdf(status, body);
+                Assert.True((bool)body["Data"][0]["rep_email_sent"]);
+                string text = await mail;
+                Assert.Contains("Subject: Sollecito di Pagamento", text);
+                Assert.Contains("sollecito.pdf", text);
+            }
+            finally
+            {
+                opt.SmtpServer = "";
+                opt.SmtpPort = 0;
+                smtp.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Takes one mail on the listener, answering the SMTP dialogue, and gives its text.
+        /// </summary>
+        private static async Task<string> SmtpSink(System.Net.Sockets.TcpListener listener)
+        {
+            using (var client = await listener.AcceptTcpClientAsync())
+            using (var reader = new System.IO.StreamReader(client.GetStream()))
+            using (var writer = new System.IO.StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                var data = new System.Text.StringBuilder();
+                bool inData = false;
+                await writer.WriteLineAsync("220 sink");
+                for (string line; (line = await reader.ReadLineAsync()) != null;)
+                {
+                    if (inData)
+                    {
+                        if (line == ".") { inData = false; await writer.WriteLineAsync("250 ok"); }
+                        else data.AppendLine(line);
+                    }
+                    else if (line.StartsWith("DATA")) { inData = true; await writer.WriteLineAsync("354 go"); }
+                    else if (line.StartsWith("QUIT")) { await writer.WriteLineAsync("221 bye"); break; }
+                    else await writer.WriteLineAsync("250 ok");
+                }
+                return data.ToString();
+            }
         }
     }
 }

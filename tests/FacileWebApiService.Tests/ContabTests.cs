@@ -160,6 +160,9 @@ namespace FacileWebApiService.Tests
             Assert.Equal("DEBITI VARI", (string)body["Data"][0]["con_desc"]);
             (status, body) = await _api.Get("api/conti/getjoined/" + mas);
             Assert.True(1 == (int)body["RecordsTotal"], body.ToString());
+            (status, body) = await _api.Get("api/conti/getjoined?search=DEBITI VARI&inlinecount=true&filter=con_mas = " + mas);
+            Assert.True(1 == (int)body["RecordsTotal"], body.ToString());
+            Assert.Equal("PASSIVITA", (string)body["Data"][0]["mas_desc"]);
             (status, _) = await _api.Send(HttpMethod.Delete, $"api/conti/delete/{mas}/{code}");
             Assert.Equal(204, status);
             (status, _) = await _api.Get($"api/conti/get/{mas}/{code}");
@@ -249,6 +252,18 @@ namespace FacileWebApiService.Tests
             Assert.Equal(total, (int)body["RecordsTotal"]);
             (_, body) = await _api.Get($"api/{controller}/getforsync/1000/0/{Since(DateTime.Now.AddDays(1))}");
             Assert.Equal(0, (int)body["RecordsTotal"]);
+        }
+
+        [Fact]
+        public async Task Customer_group_takes_two_accounts_and_no_sub_accounts()
+        {
+            var l = await GetLedger(_api);
+            (int status, JToken body) = await _api.Send(HttpMethod.Post, "api/conti/post", ApiFixture.Rows(new { con_mas = l.MasCli, con_desc = "clienti estero" }));
+            Assert.True(status == 200 && (int)body["Data"][0]["con_codice"] == 2, body?.ToString());
+            (status, body) = await _api.Send(HttpMethod.Post, "api/conti/post", ApiFixture.Rows(new { con_mas = l.MasCli, con_desc = "altri" }));
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/sottoconti/post", ApiFixture.Rows(new { sot_mas = l.MasCli, sot_con = 1, sot_desc1 = "cliente" }));
+            Assert.Equal(500, status);
         }
     }
 }
