@@ -33,7 +33,7 @@ namespace FacileWebApiService.Tests
         private string Product(string code)
         {
             _api.Sql($@"INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_deleted, ana_no_eti_print, ana_ult_pr_acquisto, ana_iva, ana_tag, ana_gest_lotti) VALUES
-                ('{code}', 'PRODOTTO {code}', 0, false, 0, 0, 0, false), ('{code}F', 'FARINA', 0, true, 2, 0, 0, false), ('{code}A', 'ACQUA', 0, true, 0.5, 0, 0, false)");
+                ('{code}', 'PRODOTTO {code}', 0, 0, 0, 0, 0, false), ('{code}F', 'FARINA', 0, 1, 2, 0, 0, false), ('{code}A', 'ACQUA', 0, 1, 0.5, 0, 0, false)");
             _api.Sql($@"INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx, dis_qta, dis_sfrido, dis_qta_prod) VALUES
                 ('{code}', '{code}F', 1, 5, 1, 10), ('{code}', '{code}A', 2, 3, 0, 10)");
             return code;
