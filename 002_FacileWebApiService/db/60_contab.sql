@@ -921,9 +921,3 @@ CREATE TABLE admin.distinta (
     dis_last_update timestamp,
     PRIMARY KEY (dis_master, dis_slave, dis_idx)
 );
-
--- Read by the section delete's reference counts (DepositiDb counts it too).
-CREATE TABLE IF NOT EXISTS admin.produzio (
-    apr_dep integer,
-    apr_sez integer
-);
