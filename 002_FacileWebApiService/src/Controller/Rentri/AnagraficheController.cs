@@ -1551,7 +1551,6 @@ namespace FacileWebApiService.Controller.Rentri
 
                 response_string = await response.Content.ReadAsStringAsync();
 
-                fj_response = new FacileJson<CodiciEerDb>();
 
                 objResponseArr = new Chilkat.JsonArray();
 

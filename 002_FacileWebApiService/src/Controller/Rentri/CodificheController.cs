@@ -1697,7 +1697,6 @@ namespace FacileWebApiService.Controller.Rentri
 
 		[HttpGet]
 		[Route("api/rentri/anagrafiche/unita-locali-download")]
-		[Route("api/rentri/anagrafiche/unita-locali-download/{operatore}")]
 		public async Task<Helpers.FacileJson<Models.Rentri.Anagrafiche.UnitaLocaliDb>> ElencoUnitaLocaliDownload(string operatore = "")
 		{
 			Helpers.DbUtils.RentriSetupCheck(Request);

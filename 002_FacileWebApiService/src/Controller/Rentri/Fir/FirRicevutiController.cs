@@ -851,7 +851,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
         #endregion Standard CRUD WS API
 
         [HttpGet]
-        [Route("api/rentri/fir-cartaceo/disponibili/{codice}")]
+        [Route("api/rentri/fir-ricevuti/disponibili/{codice}")]
         public async Task<FacileJson<string>> Disponibili(string codice)
         {
             DbUtils.RentriSetupCheck(Request);
