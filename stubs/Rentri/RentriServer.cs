@@ -664,7 +664,8 @@ namespace Stubs.Rentri
         }
 
         /// <summary>
-        /// A one-page PDF with the lines of text.
+        /// A PDF of the paper form's three pages (front, back, intermodal annex), the first
+        /// carrying the lines of text.
         /// </summary>
         private static byte[] Pdf(params string[] lines)
         {
@@ -672,26 +673,30 @@ namespace Stubs.Rentri
             foreach (string line in lines)
                 text.Append(" (" + line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") Tj 0 -20 Td");
             text.Append(" ET");
-            var objects = new[]
+            string[] contents = { text.ToString(), "BT /F1 14 Tf 50 780 Td (Pagina 2) Tj ET", "BT /F1 14 Tf 50 780 Td (Allegato intermodale) Tj ET" };
+            var objects = new List<string>
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
-                "<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream",
+                "<< /Type /Pages /Kids [" + string.Join(" ", contents.Select((c, i) => (4 + 2 * i) + " 0 R")) + "] /Count " + contents.Length + " >>",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
             };
+            for (int i = 0; i < contents.Length; i++)
+            {
+                objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (5 + 2 * i) + " 0 R >>");
+                objects.Add("<< /Length " + contents[i].Length + " >>\nstream\n" + contents[i] + "\nendstream");
+            }
             var pdf = new StringBuilder("%PDF-1.4\n");
             var offsets = new List<int>();
-            for (int i = 0; i < objects.Length; i++)
+            for (int i = 0; i < objects.Count; i++)
             {
                 offsets.Add(pdf.Length);
                 pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
             }
             int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objects.Length + 1).Append("\n0000000000 65535 f \n");
+            pdf.Append("xref\n0 ").Append(objects.Count + 1).Append("\n0000000000 65535 f \n");
             foreach (int o in offsets)
                 pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            pdf.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 

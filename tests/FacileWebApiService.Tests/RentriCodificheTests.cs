@@ -66,5 +66,43 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "synced back " + body);
             await _api.Send(HttpMethod.Delete, route + "/delete/" + id);
         }
+    
+        // Registers and local units kept locally, keyed by their RENTRI identifier.
+        [Theory]
+        [InlineData("api/anagrafiche/registri", "rre_identificativo", "rre_descrizione", "rre_num_iscr_sito")]
+        [InlineData("api/rentri/anagrafiche/unita-locali", "rul_num_iscr_sito", "rul_nome", "rul_num_iscr_operatore")]
+        [InlineData("api/fir/fir-blocchi", "blo_blocco", "blo_descrizione", "blo_identificativo_soggetto")]
+        public async Task Registry_crud_round(string route, string key, string desc, string other)
+        {
+            var row = new JObject { [key] = "LOC-0001", [desc] = "uno", [other] = "OP0001" };
+            var (status, body) = await _api.Send(HttpMethod.Post, route + "/post", ApiFixture.Rows(row));
+            Assert.True(status == 200, "post " + body);
+            (status, body) = await _api.Get(route + "/get/LOC-0001");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "get " + body);
+            JToken item = body["Data"][0];
+            (status, body) = await _api.Get(route + "/get?inlinecount=true&filter=" + key + " = 'LOC-0001'");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "list " + body);
+            (status, body) = await _api.Get(route + "/blank");
+            Assert.True(status == 200, "blank " + body);
+            item[desc] = "due";
+            (status, body) = await _api.Send(HttpMethod.Put, route + "/put/LOC-0001", ApiFixture.Rows(item));
+            Assert.True(status == 200, "put " + body);
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), route + "/patch/LOC-0001", ApiFixture.Rows(new JObject { [desc] = "tre" }));
+            Assert.True(status == 200, "patch " + body);
+            Assert.Equal("TRE", ((string)body["Data"][0][desc]).ToUpper().Trim());
+            (status, body) = await _api.Send(HttpMethod.Post, route + "/post", ApiFixture.Rows(new JObject { [key] = " ", [desc] = "x", [other] = "x" }));
+            Assert.Equal(400, status);
+
+            var (_, page) = await _api.Get(route + "/getforsync/100/0");
+            (status, body) = await _api.Send(HttpMethod.Delete, route + "/delete/LOC-0001");
+            Assert.True(status == 204, "delete " + body);
+            (status, body) = await _api.Send(HttpMethod.Delete, route + "/delete/LOC-0001");
+            Assert.Equal(404, status);
+            (status, body) = await _api.Send(HttpMethod.Post, route + "/postfromsync", page);
+            Assert.True(status == 200, "postfromsync " + body);
+            (status, body) = await _api.Get(route + "/get/LOC-0001");
+            Assert.True((int)body["RecordsTotal"] == 1, "synced back " + body);
+            await _api.Send(HttpMethod.Delete, route + "/delete/LOC-0001");
+        }
     }
 }

@@ -45,6 +45,11 @@ namespace FacileWebApiService.Tests
 
         private static RentriServer Start()
         {
+            // Printed forms are kept beside the program by block and number: a new service
+            // numbers from 1 again.
+            string printed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Rentri");
+            if (Directory.Exists(printed))
+                Directory.Delete(printed, true);
             var cert = RentriServer.MakeCertificate(CertPath, "test", Operatore);
             var server = new RentriServer { Audience = "rentrigov.test.api" };
             server.AddOperatore(new
