@@ -321,6 +321,7 @@ CREATE TABLE admin.fircartaceo (
 
 -- FirDigitaleDb
 CREATE TABLE admin.firdigitale (
+    frd_tra integer,
     frd_id integer,
     frd_blocco varchar,
     frd_transaction_id varchar,
@@ -465,8 +466,6 @@ CREATE TABLE admin.rficarpericolo (
     rcp_user varchar,
     rcp_created_at timestamp,
     rcp_last_update timestamp,
-    cap_name varchar,
-    cap_code varchar,
     PRIMARY KEY (rcp_id)
 );
 

@@ -710,16 +710,13 @@ namespace Stubs.Rentri
             if (p.Length == 0 && method == "GET")
             {
                 string sito = query["num_iscr_sito"];
-                return Ok(new JObject
+                return Ok(new JArray(_formulari.Values.Where(f => sito == null || (string)f["num_iscr_sito"] == sito).Select(f => new JObject
                 {
-                    ["data"] = new JArray(_formulari.Values.Where(f => sito == null || (string)f["num_iscr_sito"] == sito).Select(f => new JObject
-                    {
-                        ["numero_fir"] = f["numero_fir"],
-                        ["num_iscr_sito"] = f["num_iscr_sito"],
-                        ["identificativo_soggetto"] = f["dati_partenza"]?["produttore"]?["codice_fiscale"],
-                        ["data_creazione"] = f["data_creazione"]
-                    }))
-                });
+                    ["numero_fir"] = f["numero_fir"],
+                    ["num_iscr_sito"] = f["num_iscr_sito"],
+                    ["identificativo_soggetto"] = f["dati_partenza"]?["produttore"]?["codice_fiscale"],
+                    ["data_creazione"] = ((DateTime)f["data_creazione"]).ToString("o")
+                })));
             }
             if (p.Length == 0 && method == "POST")
                 return Emetti(query["codice_blocco"], ParseBody(body) as JObject);
@@ -763,13 +760,30 @@ namespace Stubs.Rentri
                         string t = (string)sent?["token"];
                         if (t == null || !_hashTokens.TryGetValue(t, out string what) || !what.StartsWith(p[0] + "|"))
                             return new Reply(202, Transazione(Errore("TOKEN_NON_VALIDO", t ?? "")));
+                        // The signature must be the signer certificate's PKCS#1 signature of the
+                        // digest handed out with the token.
+                        X509Certificate2 firmatario;
+                        bool valida;
+                        try
+                        {
+                            firmatario = new X509Certificate2(Convert.FromBase64String((string)sent["certificato"]));
+                            using (RSA rsa = firmatario.GetRSAPublicKey())
+                                valida = rsa.VerifyHash(Convert.FromBase64String(what.Substring(p[0].Length + 1)), Convert.FromBase64String((string)sent["firma"]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        }
+                        catch (Exception ex) when (ex is FormatException || ex is CryptographicException || ex is ArgumentNullException)
+                        {
+                            firmatario = null;
+                            valida = false;
+                        }
+                        if (!valida)
+                            return new Reply(202, Transazione(Errore("FIRMA_NON_VALIDA", p[0])));
                         _hashTokens.Remove(t);
                         fir["dati_partenza"]["dati_firma_produttore"] = new JObject
                         {
                             ["data_firma"] = DateTime.UtcNow,
-                            ["denominazione_firmatario"] = sent["denominazione_firmatario"] ?? fir["dati_partenza"]?["produttore"]?["denominazione"],
-                            ["identificativo_firmatario"] = sent["identificativo_firmatario"] ?? fir["dati_partenza"]?["produttore"]?["codice_fiscale"],
-                            ["credentials_id"] = sent["credentials_id"]
+                            ["denominazione_firmatario"] = fir["dati_partenza"]?["produttore"]?["denominazione"],
+                            ["identificativo_firmatario"] = firmatario.GetNameInfo(X509NameType.SimpleName, false),
+                            ["nome_certificato_ca"] = firmatario.Issuer
                         };
                         fir["stato_formulario"] = "FirmatoProduttore";
                         return new Reply(202, Transazione(new JObject { ["esito"] = new JObject { ["numero_fir"] = p[0], ["stato_formulario"] = fir["stato_formulario"] } }));

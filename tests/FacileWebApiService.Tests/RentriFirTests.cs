@@ -40,31 +40,41 @@ namespace FacileWebApiService.Tests
             Assert.Equal(Rentri.Operatore, ((string)body["Data"][0]["blo_identificativo_soggetto"]).Trim());
         }
 
-        [Fact]
-        public async Task Paper_form_crud_round()
+        // Paper forms issued and received: blank, insert, read, list, change, delete, sync.
+        [Theory]
+        [InlineData("api/fir/fir-cartaceo", "fir")]
+        [InlineData("api/fir/fir-ricevuti", "rfi")]
+        public async Task Paper_form_crud_round(string route, string p)
         {
-            JToken fir = await NuovoCartaceo();
-            int id = (int)fir["fir_id"];
-            var (status, body) = await _api.Get("api/fir/fir-cartaceo/get/" + id);
+            await Blocchi();
+            var (status, body) = await _api.Get(route + "/blank");
+            Assert.True(status == 200, "blank " + body);
+            JToken fir = body["Data"][0];
+            fir[p + "_blocco"] = Rentri.Blocco;
+            (status, body) = await _api.Send(HttpMethod.Post, route + "/post", ApiFixture.Rows(fir));
+            Assert.True(status == 200, "post " + body);
+            int id = (int)body["Data"][0][p + "_id"];
+            (status, body) = await _api.Get(route + "/get/" + id);
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "get " + body);
-            (status, body) = await _api.Get("api/fir/fir-cartaceo/getjoined/" + id);
+            (status, body) = await _api.Get(route + "/getjoined/" + id);
             Assert.True(status == 200, "getjoined " + body);
-            (status, body) = await _api.Get("api/fir/fir-cartaceo/get?inlinecount=true&filter=fir_id = " + id);
+            (status, body) = await _api.Get(route + "/get?inlinecount=true&filter=" + p + "_id = " + id);
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "list " + body);
-            fir = (await _api.Get("api/fir/fir-cartaceo/get/" + id)).Body["Data"][0];
-            fir["fir_note"] = "nota";
-            (status, body) = await _api.Send(HttpMethod.Put, "api/fir/fir-cartaceo/put/" + id, ApiFixture.Rows(fir));
+            fir = (await _api.Get(route + "/get/" + id)).Body["Data"][0];
+            fir[p + "_num_onu"] = "1203";
+            (status, body) = await _api.Send(HttpMethod.Put, route + "/put/" + id, ApiFixture.Rows(fir));
             Assert.True(status == 200, "put " + body);
-            (status, body) = await _api.Send(new HttpMethod("PATCH"), "api/fir/fir-cartaceo/patch/" + id, ApiFixture.Rows(new { fir_peso_verificato = true }));
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), route + "/patch/" + id, ApiFixture.Rows(new JObject { [p + "_alla_rinfusa"] = true }));
             Assert.True(status == 200, "patch " + body);
-            var (_, page) = await _api.Get("api/fir/fir-cartaceo/getforsync/100/0");
-            (status, body) = await _api.Send(HttpMethod.Delete, "api/fir/fir-cartaceo/delete/" + id);
+            Assert.Equal("1203", ((string)body["Data"][0][p + "_num_onu"]).Trim());
+            var (_, page) = await _api.Get(route + "/getforsync/100/0");
+            (status, body) = await _api.Send(HttpMethod.Delete, route + "/delete/" + id);
             Assert.True(status == 204, "delete " + body);
-            (status, body) = await _api.Send(HttpMethod.Delete, "api/fir/fir-cartaceo/delete/" + id);
+            (status, body) = await _api.Send(HttpMethod.Delete, route + "/delete/" + id);
             Assert.Equal(404, status);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-cartaceo/postfromsync", page);
+            (status, body) = await _api.Send(HttpMethod.Post, route + "/postfromsync", page);
             Assert.True(status == 200, "postfromsync " + body);
-            (status, body) = await _api.Get("api/fir/fir-cartaceo/get/" + id);
+            (status, body) = await _api.Get(route + "/get/" + id);
             Assert.Equal(1, (int)body["RecordsTotal"]);
         }
 
@@ -93,6 +103,97 @@ namespace FacileWebApiService.Tests
             Assert.True((bool)body["Data"][0]["fir_annullato"]);
             (status, body) = await _api.Send(HttpMethod.Delete, "api/fir/fir-cartaceo/delete/" + id);
             Assert.Equal(400, status);
+        }
+    
+        private static object Formulario(string eer = "150101")
+        {
+            var indirizzo = new { indirizzo = "VIA ROMA 1", cap = "00100", citta = new { comune_id = "058091" } };
+            return new
+            {
+                dati_partenza = new
+                {
+                    produttore = new { denominazione = "PRODUTTORE SRL", codice_fiscale = "11111111111", indirizzo, autorizzazione = new { tipo = "RecSmalt", numero = "A1" } },
+                    destinatario = new { denominazione = "IMPIANTO SPA", codice_fiscale = "22222222222", indirizzo, attivita = "R13", autorizzazione = new { tipo = "RecSmalt", numero = "B2" } },
+                    trasportatori = new[] { new { denominazione = "DITTA DI PROVA SRL", codice_fiscale = Rentri.Operatore, numero_iscrizione_albo = "RM0001", tipo_trasporto = "Terrestre" } },
+                    rifiuto = new { codice_eer = eer, provenienza = "Speciale", stato_fisico = "SP", quantita = new { valore = 120.5, unita_misura = "kg" } }
+                },
+                dati_trasporto = new[] { new { conducente = new { nome = "MARIO", cognome = "ROSSI" }, targa_automezzo = "AB123CD", data_ora_inizio_trasporto = DateTime.Now } }
+            };
+        }
+
+        private async Task<string> Emetti()
+        {
+            await Blocchi();
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/post/" + Rentri.Blocco, ApiFixture.Rows(Formulario()));
+            Assert.True(status == 200, "post " + body);
+            string sent = Rentri.Server.Requests.FindLast(r => r.StartsWith("GET /formulari/v1.0/" + Rentri.Blocco));
+            return sent.Substring("GET /formulari/v1.0/".Length);
+        }
+
+        [Fact]
+        public async Task Digital_form_is_issued_read_and_listed()
+        {
+            string numero = await Emetti();
+            Assert.Equal("PRODUTTORE SRL", (string)Rentri.Server.Formulario(numero)["dati_partenza"]["produttore"]["denominazione"]);
+            var (status, body) = await _api.Get("api/fir/fir-digitale/getbyid/" + Uri.EscapeDataString(numero));
+            Assert.True(status == 200, "getbyid " + body);
+            Assert.Equal("150101", (string)body["Data"][0]["dati_partenza"]["rifiuto"]["codice_eer"]);
+            (status, body) = await _api.Get("api/fir/fir-digitale/get");
+            Assert.True(status == 200, "get " + body);
+            Assert.Contains(body["Data"], f => (string)f["numero_fir"] == numero);
+            (status, body) = await _api.Get("api/fir/fir-digitale/blank");
+            Assert.True(status == 200, "blank " + body);
+        }
+
+        [Fact]
+        public async Task Digital_form_refused_by_the_service_or_incomplete_is_an_error()
+        {
+            await Blocchi();
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/post/" + Rentri.Blocco, ApiFixture.Rows(Formulario(eer: " ")));
+            Assert.Equal(400, status);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/post/NOBLK", ApiFixture.Rows(Formulario()));
+            Assert.Equal(404, status);
+            (status, body) = await _api.Get("api/fir/fir-digitale/getbyid/XXXXX%20000000%20XX");
+            Assert.Equal(404, status);
+        }
+
+        [Fact]
+        public async Task Digital_form_is_signed_stopped_and_transhipped()
+        {
+            string numero = await Emetti();
+            _api.Sql("INSERT INTO admin.firdigitale (frd_id, frd_numero_fir) VALUES (9001, '" + numero + "')");
+            var (status, body) = await _api.Get("api/fir/fir-digitale/getbyid/" + Uri.EscapeDataString(numero));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/firma/" + Uri.EscapeDataString(numero), ApiFixture.Rows(new { frd_id = 9001, frd_numero_fir = numero }));
+            Assert.True(status == 200, "firma " + body);
+            Assert.Equal(Rentri.Operatore, (string)Rentri.Server.Formulario(numero)["dati_partenza"]["dati_firma_produttore"]["identificativo_firmatario"]);
+
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/sosta-tecnica/" + Uri.EscapeDataString(numero),
+                ApiFixture.Rows(new { luogo_stazionamento = "AREA DI SOSTA", data_ora_sospensione = DateTime.Now, data_ora_ripresa = DateTime.Now.AddHours(2) }));
+            Assert.True(status == 200, "sosta " + body);
+            Assert.Single(Rentri.Server.Formulario(numero)["dati_soste_tecniche"]);
+            var trasportatore = new { denominazione = "ALTRO VETTORE SRL", codice_fiscale = "33333333333" };
+            object totale = ApiFixture.Rows(new { trasportatore, presa_in_carico = new { conducente = new { nome = "LUCA", cognome = "BIANCHI" }, targa_automezzo = "CD456EF", data_ora_inizio_trasporto = DateTime.Now } });
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/trasbordo-parziale/" + Uri.EscapeDataString(numero),
+                ApiFixture.Rows(new { trasportatore = trasportatore, data_ora_trasbordo = DateTime.Now, quantita_residua = new { valore = 20.5, unita_misura = "kg" }, causale = "Guasto" }));
+            Assert.True(status == 200, "trasbordo parziale " + body);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/trasbordo-totale/" + Uri.EscapeDataString(numero), totale);
+            Assert.True(status == 200, "trasbordo totale " + body);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/trasbordo-totale/" + Uri.EscapeDataString(numero), totale);
+            Assert.Equal(500, status);
+        }
+
+        [Fact]
+        public async Task Credentials_and_paper_copies_are_read_from_the_service()
+        {
+            var (status, body) = await _api.Get("api/fir/fir-digitale/getcredentials/" + Rentri.Operatore);
+            Assert.True(status == 200, "credentials " + body);
+            (status, body) = await _api.Get("api/rentri/fir-cartaceo/disponibili/" + Rentri.Operatore);
+            Assert.True(status == 200, "disponibili " + body);
+            (status, body) = await _api.Get("api/rentri/fir-ricevuti/disponibili/" + Rentri.Operatore);
+            Assert.True(status == 200, "ricevuti disponibili " + body);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/vidimazione-formulari/nuovo/" + Rentri.Blocco);
+            Assert.True(status == 200, "nuovo " + body);
+            Assert.Contains("transazione_id", (string)body["Data"][0]);
         }
     }
 }

@@ -4,13 +4,14 @@ namespace FacileWebApiService.ViewModel.Rentri
 {
     /// <summary>
     /// Body of a digital waste form sent to RENTRI (formulari/v1.0): the site, the departure
-    /// section and the departure transport. The snake_case names are the wire fields.
+    /// section and the departure transport. The snake_case names are the wire fields. The
+    /// departure transport starts with an empty driver, which the issuing call fills in.
     /// </summary>
     public class FirDigitaleBody
     {
         public string num_iscr_sito { get; set; }
         public DatiPartenza dati_partenza { get; set; }
-        public DatiTrasportoPartenza dati_trasporto_partenza { get; set; }
+        public DatiTrasportoPartenza dati_trasporto_partenza { get; set; } = new DatiTrasportoPartenza { conducente = new Conducente() };
     }
     /// <summary>
     /// Departure section of a form being sent: the parties, the waste and the optional
