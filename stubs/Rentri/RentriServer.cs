@@ -872,14 +872,11 @@ namespace Stubs.Rentri
             {
                 DateTime da = DateTime.TryParse(query["data_registrazione_da"], out DateTime d1) ? d1 : DateTime.MinValue;
                 DateTime a = DateTime.TryParse(query["data_registrazione_a"], out DateTime d2) ? d2 : DateTime.MaxValue;
-                return Ok(new JObject
+                return Ok(new JArray(held.Where(mv =>
                 {
-                    ["data"] = new JArray(held.Where(mv =>
-                    {
-                        DateTime? when = (DateTime?)mv["riferimenti"]?["data_ora_registrazione"];
-                        return when == null || (when >= da && when <= a);
-                    }))
-                });
+                    DateTime? when = (DateTime?)mv["riferimenti"]?["data_ora_registrazione"];
+                    return when == null || (when >= da && when <= a);
+                })));
             }
             if (p[2] == "movimenti" && method == "POST")
             {

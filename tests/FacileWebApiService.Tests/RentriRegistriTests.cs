@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace FacileWebApiService.Tests
+{
+    [Collection("api")]
+    public class RentriRegistriTests
+    {
+        private readonly ApiFixture _api;
+        public RentriRegistriTests(ApiFixture api) { _api = api; Rentri.Use(); }
+
+        /// <summary>
+        /// A register made on the service (and so locally), with the codes a movement names.
+        /// </summary>
+        private async Task<string> Registro()
+        {
+            await _api.Get("api/rentri/anagrafiche/unita-locali-download");
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/anagrafiche/registri/post",
+                ApiFixture.Rows(new { rre_descrizione = "registro movimenti", rre_produzione = true }));
+            Assert.True(status == 200, "registro " + body);
+            _api.Sql("INSERT INTO admin.codici_eer (eer_id, eer_code, eer_name) VALUES (150101, '150101', 'IMBALLAGGI IN CARTA') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (1, 'NP', 'NUOVO PRODOTTO') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.stfisico (stf_id, stf_code, stf_name) VALUES (1, 'SP', 'SOLIDO POLVERULENTO') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.provenienze (prv_id, prv_code, prv_name) VALUES (1, 'Speciale', 'SPECIALE') ON CONFLICT DO NOTHING");
+            return ((string)body["Data"][0]["rre_identificativo"]).Trim();
+        }
+
+        private async Task<JToken> Movimento(string registro, double quantita = 10)
+        {
+            var (status, body) = await _api.Get("api/rentri/registri/movimenti/blank/" + registro);
+            Assert.True(status == 200, "blank " + body);
+            JToken mov = body["Data"][0];
+            mov["rcs_registro"] = registro;
+            mov["rcs_cop"] = 1;
+            mov["rcs_eer"] = 150101;
+            mov["rcs_prv"] = 1;
+            mov["rcs_stf"] = 1;
+            mov["rcs_quantita"] = quantita;
+            mov["rcs_um"] = "kg";
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/post", ApiFixture.Rows(mov));
+            Assert.True(status == 200, "post " + body);
+            return body["Data"][0];
+        }
+
+        private static string Key(JToken m) => m["rcs_registro"].ToString().Trim() + "/" + m["rcs_anno"] + "/" + m["rcs_codice"];
+
+        [Fact]
+        public async Task Movement_crud_round()
+        {
+            string registro = await Registro();
+            JToken mov = await Movimento(registro);
+            string key = Key(mov);
+            var (status, body) = await _api.Get("api/rentri/registri/movimenti/get/" + key);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "get " + body);
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/getjoined/" + key);
+            Assert.True(status == 200, "getjoined " + body);
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/get?inlinecount=true&filter=rcs_registro = '" + registro + "'");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "list " + body);
+            mov = (await _api.Get("api/rentri/registri/movimenti/get/" + key)).Body["Data"][0];
+            mov["rcs_quantita"] = 12.5;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/put/" + key, ApiFixture.Rows(mov));
+            Assert.True(status == 200, "put " + body);
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), "api/rentri/registri/movimenti/patch/" + key, ApiFixture.Rows(new { rcs_annotazioni = "nota" }));
+            Assert.True(status == 200, "patch " + body);
+            Assert.Equal(12.5, (double)body["Data"][0]["rcs_quantita"]);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/duplica/" + key);
+            Assert.True(status == 200, "duplica " + body);
+            Assert.Equal((int)mov["rcs_codice"] + 1, (int)body["Data"][0]["rcs_codice"]);
+
+            var (_, page) = await _api.Get("api/rentri/registri/movimenti/getforsync/100/0");
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/rentri/registri/movimenti/delete/" + key);
+            Assert.True(status == 204, "delete " + body);
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/rentri/registri/movimenti/delete/" + key);
+            Assert.Equal(404, status);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/postfromsync", page);
+            Assert.True(status == 200, "postfromsync " + body);
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/get/" + key);
+            Assert.Equal(1, (int)body["RecordsTotal"]);
+        }
+
+        [Fact]
+        public async Task Movements_are_sent_and_numbered_by_the_service()
+        {
+            string registro = await Registro();
+            JToken a = await Movimento(registro, 5);
+            JToken b = await Movimento(registro, 7);
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/progressivi/" + registro);
+            Assert.True(status == 200, "progressivi " + body);
+            a = (await _api.Get("api/rentri/registri/movimenti/get/" + Key(a))).Body["Data"][0];
+            b = (await _api.Get("api/rentri/registri/movimenti/get/" + Key(b))).Body["Data"][0];
+            Assert.Equal(new[] { 1, 2 }, new[] { (int)a["rcs_codice_rentri"], (int)b["rcs_codice_rentri"] });
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/send", ApiFixture.Rows(a, b));
+            Assert.True(status == 200, "send " + body);
+            Assert.Equal(2, Rentri.Server.Movimenti(registro).Count);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/result/" + Key(a));
+            Assert.True(status == 200, "result " + body);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/result/" + registro);
+            Assert.True(status == 200, "results " + body);
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/get/" + Key(b));
+            Assert.False(string.IsNullOrWhiteSpace((string)body["Data"][0]["rcs_identificativo"]), body.ToString());
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/ricevuta/" + Key(a));
+            Assert.True(status == 200, "ricevuta " + body);
+            string da = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), a2 = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/getfromrentri/" + registro + "/" + da + "/" + a2);
+            Assert.True(status == 200, "getfromrentri " + body);
+        }
+    }
+}
