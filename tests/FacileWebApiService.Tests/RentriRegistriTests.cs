@@ -102,11 +102,81 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "results " + body);
             (status, body) = await _api.Get("api/rentri/registri/movimenti/get/" + Key(b));
             Assert.False(string.IsNullOrWhiteSpace((string)body["Data"][0]["rcs_identificativo"]), body.ToString());
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(a));
+            Assert.True(status == 200, "rettifica " + body);
+            Assert.Equal((int)a["rcs_codice"], (int)body["Data"][0]["rcs_rettifica_codice"]);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(body["Data"][0]));
+            Assert.Equal(400, status);
             (status, body) = await _api.Get("api/rentri/registri/movimenti/ricevuta/" + Key(a));
             Assert.True(status == 200, "ricevuta " + body);
             string da = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), a2 = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
             (status, body) = await _api.Get("api/rentri/registri/movimenti/getfromrentri/" + registro + "/" + da + "/" + a2);
             Assert.True(status == 200, "getfromrentri " + body);
+        }
+    
+        [Fact]
+        public async Task Movements_are_made_from_issued_and_received_forms()
+        {
+            string registro = await Registro();
+            _api.Sql("INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_codfis) VALUES (501, 'DITTA DI PROVA SRL', '" + Rentri.Operatore + "') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (3, 'T*', 'PRELIEVO'), (9, 'TR', 'TRASPORTO') ON CONFLICT DO NOTHING");
+            var (status, body) = await _api.Get("api/fir/fir-blocchi/download");
+            foreach (var (route, p) in new[] { ("api/fir/fir-cartaceo", "fir"), ("api/fir/fir-ricevuti", "rfi") })
+            {
+                JToken fir = (await _api.Get(route + "/blank")).Body["Data"][0];
+                fir[p + "_blocco"] = Rentri.Blocco;
+                fir[p + "_data_emissione"] = DateTime.Today;
+                fir[p + "_dst_cli"] = p == "rfi" ? 501 : 0;
+                fir[p + "_eer"] = 150101;
+                fir[p + "_quantita"] = 33;
+                fir[p + "_numero"] = "FORM " + p;
+                (status, body) = await _api.Send(HttpMethod.Post, route + "/post", ApiFixture.Rows(fir));
+                Assert.True(status == 200, "form " + body);
+                Assert.Equal(501, (int)body["Data"][0][p + "_vet"]);
+                int id = (int)body["Data"][0][p + "_id"];
+                (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimento-da-" + p + "/" + id + "/" + registro);
+                Assert.True(status == 200, p + " " + body);
+            }
+            (status, body) = await _api.Get("api/rentri/registri/movimenti/get?inlinecount=true&filter=rcs_registro = '" + registro + "'");
+            Assert.Equal(new[] { "FORM fir", "FORM rfi" }, body["Data"].Select(m => ((string)m["rcs_numero_fir"]).Trim()).OrderBy(x => x));
+            Assert.Equal(new[] { 3, 9 }, body["Data"].Select(m => (int)m["rcs_cop"]).OrderBy(x => x));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimento-da-fir/999/" + registro);
+            Assert.Equal(404, status);
+        }
+    
+        [Fact]
+        public async Task Form_integration_of_a_movement_crud_round()
+        {
+            string registro = await Registro();
+            JToken mov = await Movimento(registro);
+            var (status, body) = await _api.Get("api/movimenti-integrazioni/blank");
+            Assert.True(status == 200, "blank " + body);
+            JToken mif = body["Data"][0];
+            mif["mif_registro"] = registro;
+            mif["mif_anno"] = mov["rcs_anno"];
+            mif["mif_codice"] = mov["rcs_codice"];
+            mif["mif_numero_fir"] = "BLKAA 000001 XX";
+            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti-integrazioni/post", ApiFixture.Rows(mif));
+            Assert.True(status == 200, "post " + body);
+            int id = (int)body["Data"][0]["mif_id"];
+            (status, body) = await _api.Get("api/movimenti-integrazioni/get/" + id + "/true");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "get " + body);
+            (status, body) = await _api.Get("api/movimenti-integrazioni/getjoined?filter=mif_id = " + id);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "getjoined " + body);
+            mif = body["Data"][0];
+            mif["mif_numero_fir"] = "BLKAA 000002 XX";
+            (status, body) = await _api.Send(HttpMethod.Put, "api/movimenti-integrazioni/put/" + id, ApiFixture.Rows(mif));
+            Assert.True(status == 200, "put " + body);
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), "api/movimenti-integrazioni/patch/" + id, ApiFixture.Rows(new { mif_trasporto_transfrontaliero = false }));
+            Assert.True(status == 200, "patch " + body);
+            Assert.Equal("BLKAA 000002 XX", ((string)body["Data"][0]["mif_numero_fir"]).Trim());
+            mif["mif_codice"] = 999;
+            (status, body) = await _api.Send(HttpMethod.Post, "api/movimenti-integrazioni/post", ApiFixture.Rows(mif));
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/movimenti-integrazioni/delete/" + id);
+            Assert.True(status == 204, "delete " + body);
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/movimenti-integrazioni/delete/" + id);
+            Assert.Equal(404, status);
         }
     }
 }
