@@ -545,13 +545,7 @@ namespace Stubs.Rentri
             if (!_registri.TryGetValue(p[0], out JObject found))
                 return NotFound("registro " + p[0]);
             if (p.Length == 2 && p[1] == "xml" && method == "GET")
-            {
-                var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Registro identificativo=\"" + p[0] + "\">");
-                foreach (JObject mov in Movimenti(p[0]))
-                    xml.Append("<Movimento>" + SecurityElementEscape(mov.ToString(Formatting.None)) + "</Movimento>");
-                xml.Append("</Registro>");
-                return Ok(new JObject { ["nome_file"] = p[0] + ".xml", ["mime"] = "application/xml", ["content"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(xml.ToString())) });
-            }
+                return Ok(new JObject { ["nome_file"] = p[0] + ".xml", ["mime"] = "application/xml", ["content"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(Vidimazione(found))) });
             switch (method)
             {
                 case "GET":
@@ -572,7 +566,53 @@ namespace Stubs.Rentri
             return NotFound(method + " registro");
         }
 
-        private static string SecurityElementEscape(string s) => System.Security.SecurityElement.Escape(s);
+        private const string RegNs = "urn:it:rentri:registri:1.0";
+        private const string DsNs = "http://www.w3.org/2000/09/xmldsig#";
+        private readonly RSA _chiave = RSA.Create();
+
+        /// <summary>
+        /// The stamping (vidimazione) of a register, as the service issues it: the request's
+        /// identifier and date, the register and its site, enveloped-signed (XML-DSig, RSA-SHA256)
+        /// with the service's key.
+        /// </summary>
+        private string Vidimazione(JObject registro)
+        {
+            var doc = new System.Xml.XmlDocument { PreserveWhitespace = true };
+            var root = doc.AppendChild(doc.CreateElement("reg", "VidimazioneRegistro", RegNs));
+            root.AppendChild(doc.CreateElement("reg", "IdentificativoRichiesta", RegNs)).InnerText = "VID-" + registro["identificativo"];
+            root.AppendChild(doc.CreateElement("reg", "DataRichiesta", RegNs)).InnerText = ((DateTime)registro["data_creazione"]).ToString("o");
+            root.AppendChild(doc.CreateElement("reg", "IdentificativoRegistro", RegNs)).InnerText = (string)registro["identificativo"];
+            root.AppendChild(doc.CreateElement("reg", "NumIscrSito", RegNs)).InnerText = (string)registro["num_iscr_sito"];
+            string digest;
+            using (var sha = SHA256.Create())
+                digest = Convert.ToBase64String(sha.ComputeHash(Canonical(doc)));
+            var sig = (System.Xml.XmlElement)root.AppendChild(doc.CreateElement("ds", "Signature", DsNs));
+            var info = (System.Xml.XmlElement)sig.AppendChild(doc.CreateElement("ds", "SignedInfo", DsNs));
+            ((System.Xml.XmlElement)info.AppendChild(doc.CreateElement("ds", "CanonicalizationMethod", DsNs))).SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            ((System.Xml.XmlElement)info.AppendChild(doc.CreateElement("ds", "SignatureMethod", DsNs))).SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+            var reference = (System.Xml.XmlElement)info.AppendChild(doc.CreateElement("ds", "Reference", DsNs));
+            reference.SetAttribute("URI", "");
+            var transforms = reference.AppendChild(doc.CreateElement("ds", "Transforms", DsNs));
+            ((System.Xml.XmlElement)transforms.AppendChild(doc.CreateElement("ds", "Transform", DsNs))).SetAttribute("Algorithm", "http://www.w3.org/2000/09/xmldsig#enveloped-signature");
+            ((System.Xml.XmlElement)reference.AppendChild(doc.CreateElement("ds", "DigestMethod", DsNs))).SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha256");
+            reference.AppendChild(doc.CreateElement("ds", "DigestValue", DsNs)).InnerText = digest;
+            var signedInfo = new System.Xml.XmlDocument { PreserveWhitespace = true };
+            signedInfo.LoadXml(info.OuterXml);
+            byte[] signature = _chiave.SignData(Canonical(signedInfo), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            sig.AppendChild(doc.CreateElement("ds", "SignatureValue", DsNs)).InnerText = Convert.ToBase64String(signature);
+            return doc.OuterXml;
+        }
+
+        private static byte[] Canonical(System.Xml.XmlDocument doc)
+        {
+            var c14n = new System.Security.Cryptography.Xml.XmlDsigC14NTransform();
+            c14n.LoadInput(doc);
+            using (var ms = new MemoryStream())
+            {
+                ((Stream)c14n.GetOutput(typeof(Stream))).CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
 
         #endregion
 
@@ -909,8 +949,8 @@ namespace Stubs.Rentri
                 try
                 {
                     JToken sent = ParseBody(body);
-                    if (sent?["content"] != null)
-                        xml = Encoding.UTF8.GetString(Convert.FromBase64String((string)sent["content"]));
+                    if (sent?["file_content"] != null)
+                        xml = Encoding.UTF8.GetString(Convert.FromBase64String((string)sent["file_content"]));
                 }
                 catch (JsonException)
                 {

@@ -178,5 +178,84 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Delete, "api/movimenti-integrazioni/delete/" + id);
             Assert.Equal(404, status);
         }
+    
+        [Fact]
+        public async Task Chronological_register_crud_round()
+        {
+            string registro = await Registro();
+            var (status, body) = await _api.Get("api/rentri/registro-cronologico/blank/" + registro);
+            Assert.True(status == 200, "blank " + body);
+            JToken rcr = body["Data"][0];
+            rcr["rcr_filename"] = "registro.xml";
+            rcr["rcr_digest"] = "";
+            rcr["rcr_transaction_id"] = "";
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/post", ApiFixture.Rows(rcr));
+            Assert.True(status == 200, "post " + body);
+            int id = (int)body["Data"][0]["rcr_codice"];
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/get/" + id);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "get " + body);
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/getjoined/" + id);
+            Assert.True(status == 200, "getjoined " + body);
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/get?inlinecount=true&filter=rcr_registro = '" + registro + "'");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "list " + body);
+            rcr = body["Data"][0];
+            rcr["rcr_n_totali"] = 4;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registro-cronologico/put/" + id, ApiFixture.Rows(rcr));
+            Assert.True(status == 200, "put " + body);
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), "api/rentri/registro-cronologico/patch/" + id, ApiFixture.Rows(new { rcr_stato = 1 }));
+            Assert.True(status == 200, "patch " + body);
+            Assert.Equal(4, (int)body["Data"][0]["rcr_n_totali"]);
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/rentri/registro-cronologico/delete/" + id);
+            Assert.True(status == 204, "delete " + body);
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/rentri/registro-cronologico/delete/" + id);
+            Assert.Equal(404, status);
+        }
+
+        [Fact]
+        public async Task Chronological_register_file_is_validated_by_the_service()
+        {
+            string registro = await Registro();
+            JToken a = await Movimento(registro, 5);
+            await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/progressivi/" + registro);
+            a = (await _api.Get("api/rentri/registri/movimenti/get/" + Key(a))).Body["Data"][0];
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/send", ApiFixture.Rows(a));
+            Assert.True(status == 200, "send " + body);
+            string day = DateTime.Today.ToString("yyyy-MM-dd");
+            // The file is signed with an ECDSA key, which Mono's certificates do not give: the
+            // making of it stops with an error answer.
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/xml/" + registro + "/" + day + "/" + day);
+            Assert.Equal(500, status);
+
+            // The file as the xml job leaves it, and its row.
+            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(WebApiService).Assembly.Location), "Rentri", "RegistriCronologiciXml", registro);
+            System.IO.Directory.CreateDirectory(dir);
+            string file = "registro_" + registro + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + DateTime.Today.ToString("yyyyMMdd") + ".xml";
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, file), "<reg:Registro xmlns:reg=\"urn:it:rentri:registri:1.0\"><reg:Registrazioni Anno=\"2026\"/></reg:Registro>");
+            JToken rcr = (await _api.Get("api/rentri/registro-cronologico/blank/" + registro)).Body["Data"][0];
+            rcr["rcr_d_start"] = DateTime.Today;
+            rcr["rcr_d_stop"] = DateTime.Today;
+            rcr["rcr_filename"] = file;
+            rcr["rcr_digest"] = "";
+            rcr["rcr_transaction_id"] = "";
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/post", ApiFixture.Rows(rcr));
+            int id = (int)body["Data"][0]["rcr_codice"];
+
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/valida-xml/" + registro + "/" + id);
+            Assert.True(status == 200, "valida " + body);
+            Assert.Equal(1, (int)body["Data"][0]["rcr_stato"]);
+            string transazione = (string)body["Data"][0]["rcr_transaction_id"];
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/esito/" + id + "/" + transazione);
+            Assert.True(status == 200, "esito " + body);
+            Assert.Equal(2, (int)body["Data"][0]["rcr_stato"]);
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/ricevuta/" + id);
+            Assert.True(status == 200, "ricevuta " + body);
+            Assert.Contains("ValidazioneXml", (string)body["Data"][0]);
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/download/" + registro + "/" + day + "/" + day);
+            Assert.True(status == 200, "download " + body);
+            Assert.Equal(file, (string)body["Data"][0]["rep_name"]);
+            // Keeping sends the file to the e-invoice hub's store, which answers no credit here.
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/conservazione-xml/" + registro + "/" + id);
+            Assert.Equal(500, status);
+        }
     }
 }

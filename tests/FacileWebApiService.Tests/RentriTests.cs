@@ -47,7 +47,7 @@ namespace FacileWebApiService.Tests
         {
             // Printed forms are kept beside the program by block and number: a new service
             // numbers from 1 again.
-            string printed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Rentri");
+            string printed = Path.Combine(Path.GetDirectoryName(typeof(WebApiService).Assembly.Location), "Rentri");
             if (Directory.Exists(printed))
                 Directory.Delete(printed, true);
             var cert = RentriServer.MakeCertificate(CertPath, "test", Operatore);
