@@ -257,5 +257,20 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/conservazione-xml/" + registro + "/" + id);
             Assert.Equal(500, status);
         }
+    
+        [Fact]
+        public async Task Register_is_printed_on_its_form()
+        {
+            string registro = await Registro();
+            await Movimento(registro, 5);
+            await Movimento(registro, 6);
+            await Movimento(registro, 7);
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/registrocarscadb/print?registro=" + registro);
+            Assert.True(status == 200, "print " + body);
+            byte[] pdf = Convert.FromBase64String((string)body["Data"][0]["rep_data"]);
+            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/registrocarscadb/print?registro=NESSUNO");
+            Assert.Equal(500, status);
+        }
     }
 }

@@ -47,9 +47,16 @@ namespace FacileWebApiService.Tests
         {
             // Printed forms are kept beside the program by block and number: a new service
             // numbers from 1 again.
-            string printed = Path.Combine(Path.GetDirectoryName(typeof(WebApiService).Assembly.Location), "Rentri");
+            string program = Path.GetDirectoryName(typeof(WebApiService).Assembly.Location);
+            string printed = Path.Combine(program, "Rentri");
             if (Directory.Exists(printed))
                 Directory.Delete(printed, true);
+            // The register's print form sits beside the program, which the test runner may have
+            // copied elsewhere without it.
+            string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "template", "Format_Registro.pdf");
+            Directory.CreateDirectory(Path.Combine(program, "Template"));
+            if (!File.Exists(Path.Combine(program, "Template", "Format_Registro.pdf")))
+                File.Copy(template, Path.Combine(program, "Template", "Format_Registro.pdf"));
             var cert = RentriServer.MakeCertificate(CertPath, "test", Operatore);
             var server = new RentriServer { Audience = "rentrigov.test.api" };
             server.AddOperatore(new
