@@ -105,6 +105,20 @@ namespace FacileWebApiService.Tests
             Assert.Equal(400, status);
         }
     
+        [Fact]
+        public async Task Scanned_paper_form_is_uploaded()
+        {
+            int id = (int)(await NuovoCartaceo())["fir_id"];
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/fir-cartaceo/carica/" + id);
+            Assert.Equal(400, status);
+            await _api.Send(HttpMethod.Put, "api/rentri/fir-cartaceo/vidimazione/" + id);
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(new byte[] { 37, 80, 68, 70 }), "file", "scansione.pdf");
+            using (var response = await _api.Client.PutAsync("api/rentri/fir-cartaceo/carica/" + id, form))
+                Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            Assert.Contains(Rentri.Server.Requests, r => r == "PUT /formulari/v1.0/caricamenti/" + Rentri.Sito);
+        }
+
         private static object Formulario(string eer = "150101")
         {
             var indirizzo = new { indirizzo = "VIA ROMA 1", cap = "00100", citta = new { comune_id = "058091" } };
@@ -180,6 +194,29 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "trasbordo totale " + body);
             (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/trasbordo-totale/" + Uri.EscapeDataString(numero), totale);
             Assert.Equal(500, status);
+        }
+
+        [Fact]
+        public async Task Digital_form_is_changed_on_the_service_and_locally()
+        {
+            string numero = await Emetti();
+            _api.Sql("INSERT INTO admin.firdigitale (frd_id, frd_numero_fir) VALUES (9002, '" + numero + "')");
+            var frd = new
+            {
+                frd_id = 9002, frd_numero_fir = numero, frd_quantita = 80.0, frd_um = "kg", frd_annotazioni = "cambiato",
+                cli_desc = "PRODUTTORE SRL", cli_codfis = "11111111111", ulo_indirizzo = "VIA ROMA 1", ulo_cod_istat = "058091", ulo_cap = "00100", cli_tau = 1, cli_tau_code = "RecSmalt",
+                dst_desc = "IMPIANTO SPA", dst_codfis = "22222222222", dlo_indirizzo = "VIA MILANO 2", dlo_cod_istat = "058091", dlo_cap = "00100", dst_tau = 1, dst_tau_code = "RecSmalt", opr_code = "R13",
+                fdt_list = new[] { new { fdt_cli = 0, cli_desc = "DITTA DI PROVA SRL", cli_codfis = Rentri.Operatore } },
+                fdi_list = new object[0], fcp_list = new object[0],
+                eer_code = "150101", prv_code = "Speciale", stf_code = "SP"
+            };
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/fir/fir-digitale/put/9002", ApiFixture.Rows(frd));
+            Assert.True(status == 200, "put " + body);
+            JObject held = Rentri.Server.Formulario(numero);
+            Assert.Equal(2, (int)held["versione"]);
+            Assert.Equal(80.0, (double)held["dati_partenza"]["rifiuto"]["quantita"]["valore"]);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/fir/fir-digitale/put/9003", ApiFixture.Rows(frd));
+            Assert.Equal(400, status);
         }
 
         [Fact]

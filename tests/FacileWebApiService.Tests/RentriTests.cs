@@ -205,5 +205,17 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/rentri/anagrafiche/registri/get/" + id);
             Assert.Equal(404, status);
         }
+    
+        [Fact]
+        public async Task Placeholder_calls_fail_cleanly()
+        {
+            // The movements of the literal register OPERATORE_ID: the service answers 404.
+            var (status, body) = await _api.Get("api/rentri/registri/movimenti");
+            Assert.Equal(404, status);
+            // The test calls read a certificate at a fixed path that is not there.
+            (status, body) = await _api.Get("api/rentri/registristatus");
+            Assert.Equal(500, status);
+            Assert.Equal(2, (int)body["type"]);
+        }
     }
 }
