@@ -106,6 +106,30 @@ namespace FacileWebApiService.Tests
         }
     
         [Fact]
+        public async Task Paper_form_rules_date_floor_block_and_single_stamping()
+        {
+            await Blocchi();
+            JToken fir = (await _api.Get("api/fir/fir-cartaceo/blank")).Body["Data"][0];
+            fir["fir_blocco"] = "NOBLK";
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-cartaceo/post", ApiFixture.Rows(fir));
+            Assert.Equal(500, status);
+            // Outside the demo service an emission date before 13/02/2025 is raised to it.
+            fir["fir_blocco"] = Rentri.Blocco;
+            fir["fir_data_emissione"] = new DateTime(2024, 5, 1);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-cartaceo/post", ApiFixture.Rows(fir));
+            Assert.Equal(new DateTime(2025, 2, 13), (DateTime)body["Data"][0]["fir_data_emissione"]);
+            int id = (int)body["Data"][0]["fir_id"];
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/fir-cartaceo/vidimazione/" + id);
+            Assert.True(status == 200, "vidimazione " + body);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/fir-cartaceo/vidimazione/" + id);
+            Assert.Equal(400, status);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/fir-cartaceo/vidimazione/99999");
+            Assert.Equal(404, status);
+            (status, body) = await _api.Get("api/rentri/fir-cartaceo/verifica/XXXXX%20999999%20XX");
+            Assert.Equal(400, status);
+        }
+
+        [Fact]
         public async Task Scanned_paper_form_is_uploaded()
         {
             int id = (int)(await NuovoCartaceo())["fir_id"];

@@ -272,5 +272,45 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Post, "api/registrocarscadb/print?registro=NESSUNO");
             Assert.Equal(500, status);
         }
+    
+        [Fact]
+        public async Task Movement_rules_numbering_by_date_closed_registers_and_stale_copies()
+        {
+            string registro = await Registro();
+            JToken oggi = await Movimento(registro, 5);
+            JToken ieri = await Movimento(registro, 6);
+            ieri["rcs_data"] = DateTime.Today.AddDays(-1);
+            ieri["rcs_dst"] = 501;
+            _api.Sql("INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_codfis) VALUES (501, 'DITTA DI PROVA SRL', '" + Rentri.Operatore + "') ON CONFLICT DO NOTHING");
+            var (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/put/" + Key(ieri), ApiFixture.Rows(ieri));
+            Assert.True(status == 200, "put " + body);
+            // Only unloading to/from another plant (8, 9) keeps a destination.
+            Assert.Equal(0, (int)body["Data"][0]["rcs_dst"]);
+            // The stale copy (old last update) is refused.
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/put/" + Key(ieri), ApiFixture.Rows(ieri));
+            Assert.Equal(500, status);
+            // Progressive numbers follow the dates, then the codes.
+            await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/progressivi/" + registro);
+            Assert.Equal(2, (int)(await _api.Get("api/rentri/registri/movimenti/get/" + Key(oggi))).Body["Data"][0]["rcs_codice_rentri"]);
+            Assert.Equal(1, (int)(await _api.Get("api/rentri/registri/movimenti/get/" + Key(ieri))).Body["Data"][0]["rcs_codice_rentri"]);
+            (status, body) = await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/progressivi/NESSUNO");
+            Assert.Equal(404, status);
+            // A send names one register only.
+            JToken altro = oggi.DeepClone();
+            altro["rcs_registro"] = "ALTRO";
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/send", ApiFixture.Rows(oggi, altro));
+            Assert.Equal(400, status);
+
+            // A closed register or one kept for local use takes no movements.
+            _api.Sql("UPDATE admin.registri_rentri SET rre_data_chiusura = now() WHERE rre_identificativo = '" + registro + "'");
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/post", ApiFixture.Rows(new { rcs_registro = registro, rcs_cop = 1 }));
+            Assert.Equal(500, status);
+            Assert.Contains("chius", ((string)body["message"]).ToLower());
+            _api.Sql("UPDATE admin.registri_rentri SET rre_data_chiusura = NULL, rre_uso_locale = true WHERE rre_identificativo = '" + registro + "'");
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/post", ApiFixture.Rows(new { rcs_registro = registro, rcs_cop = 1 }));
+            Assert.Equal(500, status);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/post", ApiFixture.Rows(new { rcs_registro = "NESSUNO", rcs_cop = 1 }));
+            Assert.Equal(500, status);
+        }
     }
 }
