@@ -221,9 +221,9 @@ namespace FacileWebApiService.Tests
             var (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/send", ApiFixture.Rows(a));
             Assert.True(status == 200, "send " + body);
             string day = DateTime.Today.ToString("yyyy-MM-dd");
-            // The file is signed with an ECDSA key, which Mono's certificates do not give: the
-            // making of it stops with an error answer.
-            (status, body) = await _api.Get("api/rentri/registro-cronologico/xml/" + registro + "/" + day + "/" + day);
+            // The file is built from the service's stamping and movements, then signed with the
+            // certificate's ECDSA key, which Mono's certificates do not give: an error answer.
+            (status, body) = await _api.Get("api/rentri/registro-cronologico/xml/" + registro + "/" + day + "/" + day + "T23:59:59");
             Assert.Equal(500, status);
 
             // The file as the xml job leaves it, and its row.
@@ -253,9 +253,9 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/rentri/registro-cronologico/download/" + registro + "/" + day + "/" + day);
             Assert.True(status == 200, "download " + body);
             Assert.Equal(file, (string)body["Data"][0]["rep_name"]);
-            // Keeping sends the file to the e-invoice hub's store, which answers no credit here.
+            // Keeping zips the file for the hub's FTP store, which the company row does not name.
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/conservazione-xml/" + registro + "/" + id);
-            Assert.Equal(500, status);
+            Assert.True(status == 500, body?.ToString());
         }
     
         [Fact]

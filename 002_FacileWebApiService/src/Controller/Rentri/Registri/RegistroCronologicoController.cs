@@ -629,7 +629,7 @@ catch (Exception e)
            jsonObject.EmitCrLf = true;
            var path_json = upload_path+$"/{registro.Trim()}_{start:yyyyMMdd}_{stop:yyyyMMdd}.json";
            var movimenti = JsonSerializer.Deserialize<MovimentiResponse>(responseretval).data;
-           if (!jsonObject.Load(JsonSerializer.Serialize(movimenti)))
+           if (!jsonObject.Load(JsonSerializer.Serialize(new MovimentiResponse { data = movimenti })))
             throw new RsaException(RsaException.ConversioneJsonMsg, RsaException.ConversioneJsonErr);
            File.WriteAllText(path_json,jsonObject.Emit());
            
