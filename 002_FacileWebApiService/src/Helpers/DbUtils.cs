@@ -185,7 +185,7 @@ namespace FacileWebApiService.Helpers
 
         /// <summary>
         /// Sets every column property to its empty value: numbers 0, bool false, nullable and
-        /// dates null, strings "" (or null when emptyStrings is false).
+        /// dates null, strings "" (or null when emptyStrings is false), byte arrays empty.
         /// </summary>
         public static void Initialize<T>(ref T obj, bool emptyStrings = true)
         {
@@ -198,6 +198,8 @@ namespace FacileWebApiService.Helpers
                     p.SetValue(obj, emptyStrings ? "" : null);
                 else if (t == typeof(DateTime))
                     p.SetValue(obj, DateTime.MinValue);
+                else if (t == typeof(byte[]))
+                    p.SetValue(obj, new byte[0]);
                 else if (t.IsValueType && Nullable.GetUnderlyingType(t) == null)
                     p.SetValue(obj, Activator.CreateInstance(t));
                 else
@@ -249,13 +251,15 @@ namespace FacileWebApiService.Helpers
                 return value is DateTime dt ? dt.TimeOfDay : TimeSpan.Parse(Convert.ToString(value));
             if (t == typeof(Guid))
                 return Guid.Parse(Convert.ToString(value));
+            if (t == typeof(byte[]) && value is string b64)
+                return Convert.FromBase64String(b64);
             return Convert.ChangeType(value, t);
         }
 
         /// <summary>
         /// Builds the INSERT (DB_INSERT, or DB_ADD, DB_INS, DB_ADD_ROW, DB_BULK_INS with no where) or UPDATE statement for the object on
         /// table, with one parameter a writable column; the caller adds the parameters of where
-        /// after it. Columns named *_last_update take the database time. Fields marked
+        /// after it. Columns named *_last_update take the database time, writable or not. Fields marked
         /// [RsaRequired] must not be empty.
         /// </summary>
         public static string SqlCommand<T>(ref OdbcCommand cmd, DbMessage msg, ref T obj, string table, string where = null, List<string> exclude = null)
@@ -263,7 +267,7 @@ namespace FacileWebApiService.Helpers
             cmd.Parameters.Clear();
             var names = new List<string>();
             var values = new List<string>();
-            foreach (PropertyInfo p in Fields(obj).Where(IsWritable))
+            foreach (PropertyInfo p in Fields(obj).Where(f => IsWritable(f) || ColumnName(f).EndsWith("_last_update", StringComparison.OrdinalIgnoreCase)))
             {
                 string name = ColumnName(p);
                 if (exclude != null && exclude.Contains(name))
