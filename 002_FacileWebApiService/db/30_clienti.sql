@@ -53,12 +53,20 @@ CREATE TABLE admin.clienti1 (
     cli_spese smallint,
     cli_bolli smallint,
     cli_esc_fat integer,
+    cli_sco double precision,
+    cli_scoperto double precision,
+    cli_lavorazione double precision,
+    cli_pr1 real,
+    cli_pr2 real,
+    cli_pr3 real,
+    cli_pr4 real,
     cli_bollini_att integer,
     cli_bollini_pre integer,
     cli_sco_mup integer,
     cli_sco_fra integer,
     cli_sco_ski integer,
     cli_last_birthday_sco timestamp,
+    cli_last_birthday_qta double precision,
     cli_data_acquisiz timestamp,
     cli_data_cessazione timestamp,
     cli_luogo_nas varchar,
@@ -72,9 +80,13 @@ CREATE TABLE admin.clienti1 (
     cli_escludi_iva integer,
     cli_esporta integer,
     cli_cod_gesa varchar,
+    cli_saldo_piu double precision,
+    cli_saldo_men double precision,
     cli_aggancio varchar,
     cli_note varchar,
     cli_rifto varchar,
+    cli_latitudine double precision,
+    cli_longitudine double precision,
     cli_web_id integer,
     cli_tab_gru smallint,
     cli_cod_gru integer,
@@ -84,6 +96,7 @@ CREATE TABLE admin.clienti1 (
     cli_cod_att integer,
     cli_prov_uri varchar,
     cli_numero_rea varchar,
+    cli_capitale_sociale double precision,
     cli_socio_unico smallint,
     cli_stato_liquidazione smallint,
     cli_regime_fiscale smallint,
@@ -118,6 +131,7 @@ CREATE TABLE admin.fornito1 (
     for_ban integer,
     for_eco integer,
     for_vet integer,
+    for_sco double precision,
     for_listino integer,
     for_naz varchar,
     for_luogo_nas varchar,
@@ -135,10 +149,14 @@ CREATE TABLE admin.fornito1 (
     for_tel3 varchar,
     for_tel4 varchar,
     for_cod_gesa varchar,
+    for_saldo_piu double precision,
+    for_saldo_men double precision,
+    for_commis double precision,
     for_aggancio varchar,
     for_dest integer,
     for_codcli integer,
     for_nota integer,
+    for_commis2 double precision,
     for_note varchar,
     for_rifto varchar,
     for_email varchar,
@@ -149,6 +167,8 @@ CREATE TABLE admin.fornito1 (
     for_agz integer,
     for_indirizzo varchar,
     for_web varchar,
+    for_latitudine double precision,
+    for_longitudine double precision,
     for_piva varchar,
     for_web_id integer,
     for_ord_tpl integer,
@@ -163,6 +183,7 @@ CREATE TABLE admin.fornito1 (
     for_cac integer,
     for_prov_uri varchar,
     for_numero_rea varchar,
+    for_capitale_sociale double precision,
     for_socio_unico smallint,
     for_stato_liquidazione smallint,
     for_code_0 varchar,
@@ -530,4 +551,26 @@ CREATE TABLE admin.manutenz (
     man_importo double precision,
     man_last_fat_data timestamp,
     man_last_update timestamp
+);
+
+-- Tables no model of this part owns, read or cleared by the deletes of destinations, customers
+-- and suppliers (only the columns the code uses; the base part has the same).
+CREATE TABLE admin.associaz (
+    asg_age integer,
+    asg_dst integer,
+    asg_pag integer,
+    asg_vet integer
+);
+
+CREATE TABLE admin.fatricor (
+    fri_codice integer,
+    fri_age integer,
+    fri_dst integer,
+    fri_enabled boolean,
+    PRIMARY KEY (fri_codice)
+);
+
+CREATE TABLE admin.textnote (
+    txt_codice integer,
+    PRIMARY KEY (txt_codice)
 );

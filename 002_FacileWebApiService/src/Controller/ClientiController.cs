@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
 
 					string st = "";
 					if (!String.IsNullOrWhiteSpace(search))
-						st = search.ToUpper().SqlQuote();
+						st = search.ToUpper();
 
 					long count = 0;
 

@@ -102,7 +102,7 @@ namespace FacileWebApiService.Controller
                 {
                     cn.Open();
                     OdbcCommand cm = new OdbcCommand() { Connection = cn };
-                    string quoted_query = string.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote(true, true);
+                    string quoted_query = string.IsNullOrWhiteSpace(search) ? "" : "%" + search.ToUpper() + "%";
                     long cnt_res = 0;
                     if (inlinecount)
                     {

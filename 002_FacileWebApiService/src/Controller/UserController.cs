@@ -264,7 +264,7 @@ namespace FacileWebApiService.Controller
 						json2.Data.Add(login);
 						json2.RecordsTotal = 1;
 
-						RestClient client = new RestClient(val.dev_mode ? "http://devlogin.example:4050/api" : "https://login.example:4050/api");
+						RestClient client = new RestClient(val.dev_mode ? Helpers.DbUtils.GetStartupOptions().LoginDevUrl : Helpers.DbUtils.GetStartupOptions().LoginUrl);
 						var request = new RestRequest("/endpoints/addlogin", Method.Post);
 
 						request.AddJsonBody(json2);
@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller
 			{
 				var data = new Helpers.FacileJson<UsrLoginDb>();
 
-				RestClient client = new RestClient(devMode ? "http://devlogin.example:4050/api" : "https://login.example:4050/api");
+				RestClient client = new RestClient(devMode ? Helpers.DbUtils.GetStartupOptions().LoginDevUrl : Helpers.DbUtils.GetStartupOptions().LoginUrl);
 				var request = new RestRequest(String.Format("/endpoints/addlogout/{0}", codice), Method.Put);
 				request.AddJsonBody(data);
 				

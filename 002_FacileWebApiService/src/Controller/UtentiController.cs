@@ -136,7 +136,7 @@ namespace FacileWebApiService.Controller {
 					}
 
 					string sql;
-					string filter_search = string.IsNullOrWhiteSpace( search ) ? "" : search.ToUpper().SqlQuote();
+					string filter_search = string.IsNullOrWhiteSpace( search ) ? "" : search.ToUpper();
 
 					long queryCount = 0;
 

@@ -55,7 +55,7 @@ namespace FacileWebApiService.Helpers
             }
             try
             {
-                var client = new RestClient("https://www.umssoft.it");
+                var client = new RestClient(DbUtils.GetStartupOptions().SmsUrl);
 
                 var request = new RestRequest("/script/sendsms.php", Method.Get);
 

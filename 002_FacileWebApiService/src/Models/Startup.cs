@@ -41,6 +41,13 @@ namespace FacileWebApiService.Models
         public string OpenApiKey { get; set; } = "";
         public string WhatsappApiToken { get; set; } = "";
         public string WhatsappNumberId { get; set; } = "";
+        /// <summary>
+        /// Addresses of the SMS gateway (ZallaDexSmS) and of the central login register (api/user,
+        /// LoginDevUrl in developer mode).
+        /// </summary>
+        public string SmsUrl { get; set; } = "";
+        public string LoginUrl { get; set; } = "";
+        public string LoginDevUrl { get; set; } = "";
 
         public int          HttpPort { get; set; }
         public int          HttpsPort { get; set; }
