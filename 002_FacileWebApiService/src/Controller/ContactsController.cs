@@ -127,7 +127,7 @@ namespace FacileWebApiService.Controller
             return contact;
         }
         [HttpGet]
-        [Route("api/contacts/searchbynum/{numero}")]
+        [Route("api/contacts/searchbymail/{email}")]
         public Contact3CxJson<Contact> SearchByMail(string email)
         {
             // Rejects null, empty and whitespace-only input with 400 before connecting.
