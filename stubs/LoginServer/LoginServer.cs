@@ -90,7 +90,9 @@ namespace StandIns.LoginServer
             {
                 if (ctx.Request.HttpMethod == "POST" && path.EndsWith("/endpoints/addlogin"))
                 {
-                    var row = (JObject)JObject.Parse(text)["Data"][0];
+                    // The body is a FacileJson<UsrLoginDb>, its names in any case (the service's
+                    // client writes them camelCase).
+                    var row = (JObject)JObject.Parse(text).GetValue("Data", StringComparison.OrdinalIgnoreCase)[0];
                     int lic = (int?)row["ulo_lic"] ?? 0;
                     if (lic == 0 || !_licences.TryGetValue(lic, out int users))
                     {

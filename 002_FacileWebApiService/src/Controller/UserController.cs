@@ -86,7 +86,7 @@ namespace FacileWebApiService.Controller
 						if (!reader.IsDBNull(reader.GetOrdinal("ute_userid"))) rec.userName = reader.GetString(reader.GetOrdinal("ute_userid")).Trim();
 						if (!reader.IsDBNull(reader.GetOrdinal("ute_desc"))) rec.userDesc = reader.GetString(reader.GetOrdinal("ute_desc")).Trim();
 						if (!reader.IsDBNull(reader.GetOrdinal("ute_email"))) rec.userEmail = reader.GetString(reader.GetOrdinal("ute_email")).Trim();
-						if (!reader.IsDBNull(reader.GetOrdinal("ute_web_admin"))) rec.web_admin = reader.GetInt16(reader.GetOrdinal("ute_web_admin")) != 0;
+						if (!reader.IsDBNull(reader.GetOrdinal("ute_web_admin"))) rec.web_admin = Convert.ToInt16(reader.GetValue(reader.GetOrdinal("ute_web_admin"))) != 0;
 
 						rec.tab_ope = 21;
 						if (!reader.IsDBNull(reader.GetOrdinal("ute_ope"))) rec.cod_ope = reader.GetInt32(reader.GetOrdinal("ute_ope"));
@@ -135,13 +135,13 @@ namespace FacileWebApiService.Controller
 								Models.Permessi rec_ = new Models.Permessi();
 
 								rec_.aut_end = reader.GetInt32(reader.GetOrdinal("aut_cod_end"));
-								rec_.aut_insert = reader.GetInt32(reader.GetOrdinal("aut_insert")) != 0;
-								rec_.aut_update = reader.GetInt32(reader.GetOrdinal("aut_update")) != 0;
-								rec_.aut_delete = reader.GetInt32(reader.GetOrdinal("aut_delete")) != 0;
-								rec_.aut_view = reader.GetInt32(reader.GetOrdinal("aut_view")) != 0;
-								rec_.aut_special1 = reader.GetInt32(reader.GetOrdinal("aut_special1")) != 0;
-								rec_.aut_special2 = reader.GetInt32(reader.GetOrdinal("aut_special2")) != 0;
-								rec_.aut_special3 = reader.GetInt32(reader.GetOrdinal("aut_special3")) != 0;
+								rec_.aut_insert = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_insert"))) != 0;
+								rec_.aut_update = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_update"))) != 0;
+								rec_.aut_delete = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_delete"))) != 0;
+								rec_.aut_view = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_view"))) != 0;
+								rec_.aut_special1 = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_special1"))) != 0;
+								rec_.aut_special2 = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_special2"))) != 0;
+								rec_.aut_special3 = Convert.ToInt32(reader.GetValue(reader.GetOrdinal("aut_special3"))) != 0;
 
 								rec.permessi.Add(rec_);
 							}

@@ -491,7 +491,7 @@ namespace FacileWebApiService.Controller
                 // Chiamata alla procedura di lettura dell'elemento
                 UserGroupsDb row = new UserGroupsDb();
                 OdbcCommand rd = null;
-                if( !UserGroupsDb.Search( ref rd, id, ref row, false ) )
+                if( !UserGroupsDb.Search( ref rd, id, ref row, true ) )
                     throw CreateHttpResponseException( HttpStatusCode.NotFound, "Risorsa non trovata" );
 
                 // STEP I: Lettura del json e mapping su altra istanza

@@ -201,6 +201,7 @@ namespace FacileWebApiService.Models
 		public static bool	Search(ref OdbcCommand cmd, int codice, ref UserGroupsDb usg, bool joined = false, bool writeLock = false)
 		{
 			if (usg != null) {
+				usg.items = null;
 				DbUtils.Initialize(ref usg, false);
 			}
 

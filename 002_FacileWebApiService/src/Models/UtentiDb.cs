@@ -355,7 +355,6 @@ namespace FacileWebApiService.Models
 						{
 							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref ute, "admin.utenti1", null, AllExcludeFields);
 							cmd.ExecuteNonQuery();
-							Reload(ref cmd, ref ute, joined);
 
 							if (ute.items != null)
 							{
@@ -383,6 +382,7 @@ namespace FacileWebApiService.Models
 									position++;
 								}
 							}
+							Reload(ref cmd, ref ute, joined);
 
 						}
 						// Non ho trovato la sintassi corretta per l'autoincrement solo sulla posgreSql
