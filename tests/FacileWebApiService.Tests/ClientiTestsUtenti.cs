@@ -137,6 +137,8 @@ namespace FacileWebApiService.Tests
                 JToken ute = await NewUser("Segreta1");
                 string user = (string)ute["ute_userid"];
                 int code = (int)ute["ute_codice"];
+                var (st, img) = await ClientiAllegatiTests.Upload(_api, "api/image/post/_ute" + code.ToString("D10") + "_", ("avatar.png", ClientiAllegatiTests.Png));
+                Assert.True(st == 200, img?.ToString());
                 var register = ClientiStandIns.Login;
                 // No licence known to the register: the login is refused.
                 var (status, body) = await Login(user, "Segreta1", 41);
@@ -148,6 +150,8 @@ namespace FacileWebApiService.Tests
                 Assert.True(status == 200, body?.ToString());
                 JToken data = body["Data"][0];
                 Assert.Equal(code, (int)data["userId"]);
+                // The avatar comes as its thumbnail, the base64 text the image table keeps.
+                Assert.Equal((string)img["Data"][0]["img_data"], (string)data["img_data"]);
                 int loginId = (int)data["login_id"];
                 Assert.True(loginId > 0);
                 string token = (string)data["token"];

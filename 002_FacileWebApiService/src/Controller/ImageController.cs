@@ -470,9 +470,10 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                             throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                         }
 
-                        // artimag.img_formato is now odd, so adding 2 gives an odd format. For
-                        // example, an insert at 0 reads back 1 and the next file gets 3.
-                        formato = artimag.img_formato + 2;
+                        // artimag.img_formato is now the odd thumbnail format, so the next file
+                        // takes the even format after it. For example, an insert at 0 reads back 1
+                        // and the next file gets 2.
+                        formato = artimag.img_formato + 1;
                         if (json.Data == null)
                         {
                             json.Data = new List<ArtimagDb>();

@@ -97,7 +97,7 @@ namespace FacileWebApiService.Controller
 
 						if (string.IsNullOrWhiteSpace(rec.des_ope)) { rec.cod_ope = 0; rec.tab_ope = 0; }
 
-						if (!reader.IsDBNull(reader.GetOrdinal("img_data"))) rec.img_data = Convert.ToBase64String((byte[])reader.GetValue(reader.GetOrdinal("img_data")));
+						if (!reader.IsDBNull(reader.GetOrdinal("img_data"))) rec.img_data = reader.GetString(reader.GetOrdinal("img_data"));
 
                         rec.ditta = Helpers.DbUtils.GetImpoOptions();
 
