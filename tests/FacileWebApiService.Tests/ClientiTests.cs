@@ -90,6 +90,8 @@ namespace FacileWebApiService.Tests
             Assert.Equal(code, (int)body["Data"][0]["cli_codice"]);
             (status, body) = await _api.Get("api/clienti/getcount/cli_codice = " + code);
             Assert.Equal(1, (int)body["RecordsTotal"]);
+            (status, body) = await _api.Get("api/clienti/getcount");
+            Assert.True((int)body["RecordsTotal"] >= 1);
 
             cli["cli_citta"] = "Roma";
             (status, body) = await _api.Send(HttpMethod.Put, "api/clienti/put/" + code, ApiFixture.Rows(cli));
@@ -132,6 +134,29 @@ namespace FacileWebApiService.Tests
             Assert.Equal(RsaException.BancheErr, (int)body["error"]);
             (status, body) = await _api.Send(HttpMethod.Put, "api/clienti/put/" + (int)cli["cli_codice"] + 1, ApiFixture.Rows(cli));
             Assert.Equal(400, status);
+        }
+
+        [Fact]
+        public async Task Codes_are_taken_inside_the_company_numbering_range()
+        {
+            var impo = DbUtils.GetImpoOptions();
+            impo.dit_cli_start = 50000;
+            impo.dit_cli_stop = 60000;
+            try
+            {
+                var (_, body) = await _api.Get("api/clienti/blank");
+                Assert.Equal(50000, (int)body["Data"][0]["cli_codice"]);
+                var (status, rows) = await _api.Send(HttpMethod.Post, "api/clienti/post", ApiFixture.Rows(new { cli_rag_soc1 = "primo" }, new { cli_rag_soc1 = "secondo" }));
+                Assert.True(status == 200, rows?.ToString());
+                Assert.Equal(new[] { 50000, 50001 }, rows["Data"].Select(c => (int)c["cli_codice"]));
+            }
+            finally
+            {
+                impo.dit_cli_start = 0;
+                impo.dit_cli_stop = 0;
+            }
+            var (_, after) = await _api.Get("api/clienti/blank");
+            Assert.Equal(50002, (int)after["Data"][0]["cli_codice"]);
         }
 
         [Fact]

@@ -151,6 +151,15 @@ namespace FacileWebApiService.Tests
             Assert.Equal(RsaException.ClientiErr, (int)body["error"]);
             (status, _) = await _api.Send(HttpMethod.Post, "api/destinazioni/post", ApiFixture.Rows(new { dst_rel = 0, dst_cli_for = await Customer(), dst_rag_soc1 = " " }));
             Assert.Equal(400, status);
+            // A destination a stall list (banchi1) points at is kept.
+            int cli = await Customer();
+            (status, body) = await _api.Send(HttpMethod.Post, "api/destinazioni/post", ApiFixture.Rows(new { dst_rel = 0, dst_cli_for = cli, dst_rag_soc1 = "banco" }));
+            int code = (int)body["Data"][0]["dst_codice"];
+            _api.Sql("INSERT INTO admin.banchi1 (bci_dst) VALUES (" + code + ")");
+            (status, body) = await _api.Send(HttpMethod.Delete, "api/destinazioni/delete/" + code);
+            _api.Sql("DELETE FROM admin.banchi1 WHERE bci_dst = " + code);
+            Assert.Equal(403, status);
+            Assert.Equal(RsaException.CancelErr, (int)body["error"]);
         }
 
         [Fact]

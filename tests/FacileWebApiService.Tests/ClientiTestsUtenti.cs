@@ -325,6 +325,10 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "" + status + body);
             Assert.StartsWith("FacileWebApiService", (string)body);
             Assert.Contains("Anno : " + DateTime.Today.Year, (string)body);
+            // Pdf sends a fixed file of a Windows machine (c:\zebra-zpl.pdf): where it is missing the
+            // call fails with Web API's own error.
+            (status, body) = await _api.Send(HttpMethod.Post, "api/test/pdf", new { });
+            Assert.Equal(500, status);
         }
     }
 }

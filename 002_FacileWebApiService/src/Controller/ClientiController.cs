@@ -80,7 +80,7 @@ namespace FacileWebApiService.Controller
 		// GET api/clienti/getcount
 		// GET api/clienti/getcount/?filter=[filter]
 		// GET api/clienti/getcount/{query}
-		public FacileJson<ClientiDb> GetCount(string id)
+		public FacileJson<ClientiDb> GetCount(string id = "")
 		{
 			FacileJson<ClientiDb> json = new FacileJson<ClientiDb>();
 
