@@ -107,8 +107,10 @@ namespace FacileWebApiService.Tests
         [Fact]
         public async Task Images_of_a_customer_upload_list_swap_and_delete()
         {
-            string key = "_cli" + 7777.ToString("D10") + "_";
-            var (status, body) = await Upload(_api, "api/image/post/" + key, ("primo.png", Png), ("secondo.png", Png));
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/clienti/post", ApiFixture.Rows(new { cli_rag_soc1 = "con foto" }));
+            int cli = (int)body["Data"][0]["cli_codice"];
+            string key = "_cli" + cli.ToString("D10") + "_";
+            (status, body) = await Upload(_api, "api/image/post/" + key, ("primo.png", Png), ("secondo.png", Png));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(2, (int)body["RecordsTotal"]);
             // Each upload is kept whole (even format) with its thumbnail (odd format) at most 240 wide.
@@ -138,6 +140,13 @@ namespace FacileWebApiService.Tests
             Assert.Equal(1, (int)body["RecordsTotal"]);
             Assert.Equal(1, (int)body["Data"][0]["img_formato"]);
             Assert.Equal(15, (int)body["Data"][0]["img_tipo"]);
+            // The customer read with its joins carries its thumbnail; its delete takes the images.
+            (status, body) = await _api.Get("api/clienti/get/" + cli + "/true");
+            Assert.False(string.IsNullOrEmpty((string)body["Data"][0]["img_data"]));
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/clienti/delete/" + cli);
+            Assert.Equal(204, status);
+            (status, body) = await _api.Get("api/image/getthumbnails/" + key);
+            Assert.Equal(0, (int)body["RecordsTotal"]);
             (status, _) = await _api.Send(HttpMethod.Delete, "api/image/delete/0/NESSUNO");
             Assert.Equal(404, status);
             // An article code must name an article.
