@@ -553,24 +553,3 @@ CREATE TABLE admin.manutenz (
     man_last_update timestamp
 );
 
--- Tables no model of this part owns, read or cleared by the deletes of destinations, customers
--- and suppliers (only the columns the code uses; the base part has the same).
-CREATE TABLE admin.associaz (
-    asg_age integer,
-    asg_dst integer,
-    asg_pag integer,
-    asg_vet integer
-);
-
-CREATE TABLE admin.fatricor (
-    fri_codice integer,
-    fri_age integer,
-    fri_dst integer,
-    fri_enabled boolean,
-    PRIMARY KEY (fri_codice)
-);
-
-CREATE TABLE admin.textnote (
-    txt_codice integer,
-    PRIMARY KEY (txt_codice)
-);
