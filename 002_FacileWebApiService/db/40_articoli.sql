@@ -41,7 +41,7 @@ CREATE TABLE admin.artanag (
     ana_conto boolean,
     ana_bolli boolean,
     ana_quotazione boolean,
-    ana_no_eti_print boolean,
+    ana_no_eti_print smallint, -- a flag the given SQL reads as a number: ISNULL(ana_no_eti_print, 0)
     ana_esc_statistiche boolean,
     ana_trasf1 boolean,
     ana_trasf2 boolean,
@@ -293,6 +293,7 @@ CREATE TABLE admin.arttaxo1 (
     atx_last_update timestamp,
     atx_disabled boolean,
     atx_user varchar,
+    atx_codice integer,
     PRIMARY KEY (atx_art_cod, atx_txn_cod)
 );
 
@@ -1080,6 +1081,7 @@ CREATE TABLE admin.textcar1 (
     txc_anno integer,
     txc_html boolean,
     txc_bytes_size integer,
+    txc_rtf varchar,
     PRIMARY KEY (txc_anno, txc_codice)
 );
 
@@ -1250,6 +1252,9 @@ CREATE TABLE admin.risorse (
     ris_counter_0 double precision,
     ris_valore double precision,
     ris_immatricolazione timestamp,
+    ris_flotta smallint,
+    ris_d_start timestamp,
+    ris_d_stop timestamp,
     ris_user varchar,
     ris_last_update timestamp,
     PRIMARY KEY (ris_codice)
@@ -1260,11 +1265,15 @@ CREATE TABLE admin.risnolo (
     nol_cno integer,
     nol_tipo_ris smallint,
     nol_cod_ris integer,
+    nol_codice integer,
+    nol_tipo_nolo smallint,
     nol_cli integer,
     nol_dst integer,
     nol_stop timestamp,
     nol_n_ddt_in integer,
     nol_d_ddt_in timestamp,
+    nol_n_ddt_out integer,
+    nol_d_ddt_out timestamp,
     nol_user varchar,
     nol_last_update timestamp,
     PRIMARY KEY (nol_anno, nol_cno, nol_tipo_ris, nol_cod_ris)

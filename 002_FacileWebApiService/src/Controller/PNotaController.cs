@@ -1077,7 +1077,6 @@ namespace FacileWebApiService.Controller
 
 													rif += 1;
 													ri1 += 1;
-													sca.sca_data = sca.sca_data.Value.AddDays(pag.pag_periodicita);
 
 													GenScadenzeList rg = new GenScadenzeList();
 
@@ -1086,6 +1085,7 @@ namespace FacileWebApiService.Controller
 
 													pNotaDb.sca_data.sca_list ??= new List<GenScadenzeList>();
 													pNotaDb.sca_data.sca_list.Add(rg);
+													sca.sca_data = sca.sca_data.Value.AddDays(pag.pag_periodicita);
 
 												}
 
@@ -1326,7 +1326,7 @@ namespace FacileWebApiService.Controller
 
 	[HttpPut]
 	[Route("api/pnota/recalc/{aggiorna}")]
-	[Route("api/pnota/recalc/{aggiorna}/{cau_cons}/{cau_resa}/{bolli}/{art15}")]
+	[Route("api/pnota/recalc/{aggiorna}/{cauCons}/{cauResa}/{bolli}/{art15}")]
 	public FacileJson<PNotaDb> RecalcPNota([FromBody] FacileJson<PNotaDb> value, bool aggiorna, double cauCons = 0, double cauResa = 0, double bolli = 0, double art15 = 0)
 		{
 			if (value == null)
@@ -1606,9 +1606,9 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				}
 
-				obj.pno_desc = obj.pno_desc.ToUpper().Trim();
+				obj.pno_des_cau = obj.pno_des_cau.ToUpper().Trim();
 
-				if (string.IsNullOrWhiteSpace(obj.pno_desc))
+				if (string.IsNullOrWhiteSpace(obj.pno_des_cau))
 				{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 				}
