@@ -1,6 +1,6 @@
 // Stand-in for the SMTP server the service mails through (Startup.SmtpServer:SmtpPort, reached by
-// the Chilkat MailMan stand-in): a plain SMTP server on 127.0.0.1 that asks for the account it was
-// given (AUTH LOGIN or PLAIN), takes the messages and keeps them.
+// the Chilkat MailMan stand-in): a plain SMTP server on 127.0.0.1 (on a free port when given 0)
+// that asks for the account it was given (AUTH LOGIN or PLAIN), takes the messages and keeps them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +28,9 @@ namespace StandIns.Smtp
         private volatile bool _running;
 
         public List<SmtpMessage> Messages { get; } = new List<SmtpMessage>();
+
+        /// <summary>The port listened on (known after Start).</summary>
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         public SmtpServer(int port, string user, string password)
         {

@@ -12,8 +12,9 @@ using Xunit;
 namespace FacileWebApiService.Tests
 {
     /// <summary>
-    /// The outside servers of customers and users (SMS gateway, login register, SMTP), started once
-    /// on the 127.0.0.1 ports of cfg/startup.json.
+    /// The outside servers of customers and users, started once on 127.0.0.1: SMS gateway and login
+    /// register on the ports of cfg/startup.json, SMTP on a free port (the shipped settings name no
+    /// mail server; a test points them at it with Mail).
     /// </summary>
     public static class ClientiStandIns
     {
@@ -32,14 +33,25 @@ namespace FacileWebApiService.Tests
         });
         private static readonly Lazy<SmtpServer> _smtp = new Lazy<SmtpServer>(() =>
         {
-            var o = DbUtils.GetStartupOptions();
-            var s = new SmtpServer(o.SmtpPort, o.SmtpUser, o.SmtpPassword);
+            var s = new SmtpServer(0, "facile", "facile-smtp");
             s.Start();
             return s;
         });
         public static SmsGatewayServer Sms => _sms.Value;
         public static LoginServer Login => _login.Value;
         public static SmtpServer Smtp => _smtp.Value;
+
+        /// <summary>
+        /// Runs the action with the mail settings pointing at the SMTP stand-in, then puts them back.
+        /// </summary>
+        public static async Task Mail(Func<Task> action)
+        {
+            var o = DbUtils.GetStartupOptions();
+            var (server, port, user, password) = (o.SmtpServer, o.SmtpPort, o.SmtpUser, o.SmtpPassword);
+            (o.SmtpServer, o.SmtpPort, o.SmtpUser, o.SmtpPassword) = ("127.0.0.1", Smtp.Port, "facile", "facile-smtp");
+            try { await action(); }
+            finally { (o.SmtpServer, o.SmtpPort, o.SmtpUser, o.SmtpPassword) = (server, port, user, password); }
+        }
 
         /// <summary>
         /// Runs the action with the Chilkat licence check switched to accept (the test's own call),

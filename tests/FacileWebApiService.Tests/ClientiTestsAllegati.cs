@@ -58,13 +58,13 @@ namespace FacileWebApiService.Tests
 
             (status, body) = await _api.Get("api/allegati/get/0/" + code);
             Assert.Equal(2, (int)body["RecordsTotal"]);
-            Assert.Equal(JTokenType.Null, body["Data"][0]["all_data"].Type);
+            Assert.Equal("", (string)body["Data"][0]["all_data"]);
             (status, body) = await _api.Get("api/allegati/getbyid/" + anno + "/" + codice + "/false");
             Assert.Equal("AQIDBA==", (string)body["Data"][0]["all_data"]);
 
             all = body["Data"][0];
             all["all_desc"] = "Contratto firmato";
-            all["all_data"] = null;
+            all["all_data"] = "";
             (status, body) = await _api.Send(HttpMethod.Put, "api/allegati/put/" + anno + "/" + codice + "/true", ApiFixture.Rows(all));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("Contratto firmato", (string)body["Data"][0]["all_desc"]);

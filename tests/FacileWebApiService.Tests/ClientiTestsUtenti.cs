@@ -188,7 +188,7 @@ namespace FacileWebApiService.Tests
             opt.EmailTemplate = dir;
             try
             {
-                await ClientiStandIns.Unlocked(async () =>
+                await ClientiStandIns.Mail(() => ClientiStandIns.Unlocked(async () =>
                 {
                     JToken ute = await NewUser("Prima1");
                     int code = (int)ute["ute_codice"];
@@ -229,7 +229,7 @@ namespace FacileWebApiService.Tests
                     // The reset token is spent.
                     (status, _) = await WithToken(HttpMethod.Put, "api/utenti/changepassword", resetToken, ApiFixture.Rows(new { token = resetToken, new_password = "Quarta4" }));
                     Assert.True(status == 404, "" + status + body);
-                });
+                }));
             }
             finally
             {

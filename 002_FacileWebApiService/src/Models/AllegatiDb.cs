@@ -238,7 +238,7 @@ namespace FacileWebApiService.Models
 				all.all_anno = DbUtils.GetImpoOptions().dit_anno;
 
 			// copia la dimensione se sono presenti dati
-			if (all.all_data != null && all.all_data.Length > 0)
+			if (all.all_data.Length > 0)
 				all.all_bytes_size = all.all_data.Length;
 
 			// scrittura record
@@ -279,7 +279,7 @@ namespace FacileWebApiService.Models
 
 					// Without new content the blob column is left out of the SET list, so an
 					// update carrying no data keeps the stored file.
-					cmd.CommandText = DbUtils.SqlCommand<AllegatiDb>(ref cmd, DbMessage.DB_UPDATE, ref all, "admin.allegati", "WHERE all_anno = ? AND all_codice = ?", all.all_data != null && all.all_data.Length > 0 ? null : ExcludeFields);
+					cmd.CommandText = DbUtils.SqlCommand<AllegatiDb>(ref cmd, DbMessage.DB_UPDATE, ref all, "admin.allegati", "WHERE all_anno = ? AND all_codice = ?", all.all_data.Length > 0 ? null : ExcludeFields);
 					cmd.Parameters.Add("@anno", OdbcType.Int).Value = anno;
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = all.all_codice;
 					cmd.ExecuteNonQuery();
