@@ -415,44 +415,26 @@ namespace FacileWebApiService.Tests
             Assert.DoesNotContain(body["Data"], r => (int)r["zon_codice"] == (int)gone["zon_codice"]);
         }
 
-        private static string Here([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(file);
-
         [Fact]
         public async Task Comuni_download_reads_the_towns_from_the_lookup_service()
         {
             Startup opt = DbUtils.GetStartupOptions();
+            opt.RentriUrl = opt.RentriAud = opt.RentriCertIssuer = opt.RentriCertPath = opt.RentriCertPassword = "";
             var (status, body) = await _api.Get("api/comuni/download");
             Assert.True(status == 500 && (int)body["error"] == RsaException.CampoObbligatorioErr, body?.ToString());
 
-            // A self-signed client certificate (password "test") kept beside this file.
-            string pfx = Path.Combine(Here(), "base-rentri-test.pfx");
-            using (var server = new Stubs.RentriComuni.ComuniLookupServer())
-            {
-                server.Add("058091", "Roma");
-                server.Add("015146", "MILANO E UN NOME DI COMUNE MOLTO LUNGO");
-                opt.RentriUrl = server.BaseUrl;
-                opt.RentriAud = "rentri";
-                opt.RentriCertIssuer = "test";
-                opt.RentriCertPath = pfx;
-                opt.RentriCertPassword = "test";
-                try
-                {
-                    (status, body) = await _api.Get("api/comuni/download");
-                    Assert.True(status == 200 && (int)body["RecordsTotal"] == 2, body?.ToString());
-                    Assert.Equal("MILANO E UN NOME DI COMUNE MOL", (string)body["Data"][1]["com_desc"]);
-                    int roma = (int)body["Data"][0]["com_codice"], milano = (int)body["Data"][1]["com_codice"];
-                    // A second download updates the same rows, long names too.
-                    (status, body) = await _api.Get("api/comuni/download");
-                    Assert.Equal(new[] { roma, milano }, body["Data"].Select(r => (int)r["com_codice"]));
-                    (_, body) = await _api.Get("api/comuni/getjoined?search=ROMA&inlinecount=true");
-                    Assert.Equal(1, (int)body["RecordsTotal"]);
-                    Assert.Equal("058091", (string)body["Data"][0]["com_cod_istat"]);
-                }
-                finally
-                {
-                    opt.RentriUrl = opt.RentriAud = opt.RentriCertIssuer = opt.RentriCertPath = opt.RentriCertPassword = "";
-                }
-            }
+            // The towns come from the RENTRI service stand-in, over the signed request.
+            Rentri.Use().AddLookup("comuni", new { id = "058091", name = "Roma" }, new { id = "015146", name = "MILANO E UN NOME DI COMUNE MOLTO LUNGO" });
+            (status, body) = await _api.Get("api/comuni/download");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 2, body?.ToString());
+            Assert.Equal("MILANO E UN NOME DI COMUNE MOL", (string)body["Data"][1]["com_desc"]);
+            int roma = (int)body["Data"][0]["com_codice"], milano = (int)body["Data"][1]["com_codice"];
+            // A second download updates the same rows, long names too.
+            (status, body) = await _api.Get("api/comuni/download");
+            Assert.Equal(new[] { roma, milano }, body["Data"].Select(r => (int)r["com_codice"]));
+            (_, body) = await _api.Get("api/comuni/getjoined?search=ROMA&inlinecount=true");
+            Assert.Equal(1, (int)body["RecordsTotal"]);
+            Assert.Equal("058091", (string)body["Data"][0]["com_cod_istat"]);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace FacileWebApiService.Tests
                 ApiFixture.Rows(new { rre_descrizione = "registro movimenti", rre_produzione = true }));
             Assert.True(status == 200, "registro " + body);
             _api.Sql("INSERT INTO admin.codici_eer (eer_id, eer_code, eer_name) VALUES (150101, '150101', 'IMBALLAGGI IN CARTA') ON CONFLICT DO NOTHING");
-            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (1, 'NP', 'NUOVO PRODOTTO') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (1, 'NP', 'NUOVO PRODOTTO') ON CONFLICT (cop_id) DO UPDATE SET cop_code = EXCLUDED.cop_code, cop_name = EXCLUDED.cop_name");
             _api.Sql("INSERT INTO admin.stfisico (stf_id, stf_code, stf_name) VALUES (1, 'SP', 'SOLIDO POLVERULENTO') ON CONFLICT DO NOTHING");
             _api.Sql("INSERT INTO admin.provenienze (prv_id, prv_code, prv_name) VALUES (1, 'Speciale', 'SPECIALE') ON CONFLICT DO NOTHING");
             return ((string)body["Data"][0]["rre_identificativo"]).Trim();
@@ -119,7 +119,7 @@ namespace FacileWebApiService.Tests
         {
             string registro = await Registro();
             _api.Sql("INSERT INTO admin.clienti1 (cli_codice, cli_desc, cli_codfis) VALUES (501, 'DITTA DI PROVA SRL', '" + Rentri.Operatore + "') ON CONFLICT DO NOTHING");
-            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (3, 'T*', 'PRELIEVO'), (9, 'TR', 'TRASPORTO') ON CONFLICT DO NOTHING");
+            _api.Sql("INSERT INTO admin.cauoperaz (cop_id, cop_code, cop_name) VALUES (3, 'T*', 'PRELIEVO'), (9, 'TR', 'TRASPORTO') ON CONFLICT (cop_id) DO UPDATE SET cop_code = EXCLUDED.cop_code, cop_name = EXCLUDED.cop_name");
             var (status, body) = await _api.Get("api/fir/fir-blocchi/download");
             foreach (var (route, p) in new[] { ("api/fir/fir-cartaceo", "fir"), ("api/fir/fir-ricevuti", "rfi") })
             {
