@@ -80,7 +80,7 @@ namespace FacileWebApiService.Controller
 		// GET api/clienti/getcount
 		// GET api/clienti/getcount/?filter=[filter]
 		// GET api/clienti/getcount/{query}
-		public FacileJson<ClientiDb> GetCount(string id)
+		public FacileJson<ClientiDb> GetCount(string id = "")
 		{
 			FacileJson<ClientiDb> json = new FacileJson<ClientiDb>();
 
@@ -152,7 +152,7 @@ namespace FacileWebApiService.Controller
 
 					string st = "";
 					if (!String.IsNullOrWhiteSpace(search))
-						st = search.ToUpper().SqlQuote();
+						st = search.ToUpper();
 
 					long count = 0;
 
