@@ -99,20 +99,3 @@ CREATE TABLE admin.scarti1 (
     scr_num_sca integer
 );
 CREATE INDEX scarti1_sca ON admin.scarti1 (scr_anno, scr_num_sca);
-
--- Columns of ClientiDb that admin.clienti1 (customers part) lacks: a receipt's points update the
--- customer row through SqlCommand, which writes every property of the model.
-ALTER TABLE admin.clienti1
-    ADD COLUMN IF NOT EXISTS cli_capitale_sociale double precision,
-    ADD COLUMN IF NOT EXISTS cli_last_birthday_qta double precision,
-    ADD COLUMN IF NOT EXISTS cli_latitudine double precision,
-    ADD COLUMN IF NOT EXISTS cli_lavorazione double precision,
-    ADD COLUMN IF NOT EXISTS cli_longitudine double precision,
-    ADD COLUMN IF NOT EXISTS cli_pr1 real,
-    ADD COLUMN IF NOT EXISTS cli_pr2 real,
-    ADD COLUMN IF NOT EXISTS cli_pr3 real,
-    ADD COLUMN IF NOT EXISTS cli_pr4 real,
-    ADD COLUMN IF NOT EXISTS cli_saldo_men double precision,
-    ADD COLUMN IF NOT EXISTS cli_saldo_piu double precision,
-    ADD COLUMN IF NOT EXISTS cli_sco double precision,
-    ADD COLUMN IF NOT EXISTS cli_scoperto double precision;
