@@ -56,6 +56,10 @@ namespace Chilkat
                         contentType = h.Value;
                     else if (string.Equals(h.Key, "Accept", StringComparison.OrdinalIgnoreCase))
                         req.Accept = h.Value;
+                    else if (string.Equals(h.Key, "User-Agent", StringComparison.OrdinalIgnoreCase))
+                        req.UserAgent = h.Value;
+                    else if (string.Equals(h.Key, "Connection", StringComparison.OrdinalIgnoreCase))
+                        req.KeepAlive = h.Value.IndexOf("close", StringComparison.OrdinalIgnoreCase) < 0;
                     else
                         req.Headers[h.Key] = h.Value;
                 }

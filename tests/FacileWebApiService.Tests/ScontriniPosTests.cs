@@ -121,7 +121,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal(RsaException.ChilkatInvalidErr, (int)body["error"]);
         }
 
-        [Fact(Skip = "Waits for the Chilkat stand-in (customers): Http.SetRequestHeader puts User-Agent and Connection in WebHeaderCollection, which refuses them, so every EnAudit call fails with status 0")]
+        [Fact]
         public async Task Energy_audit_readings_behind_the_licence()
         {
             Chilkat.Global.AcceptUnlock = true;

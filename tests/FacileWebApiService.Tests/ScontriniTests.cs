@@ -176,7 +176,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal(0, Scalar<int>("SELECT cli_bollini_att FROM admin.clienti1 WHERE cli_codice = 7101"));
         }
 
-        [Fact(Skip = "Waits for TotSezioniDb.Search (accounting): it passes its query through QueryAdapt twice, so LIMIT 1 comes twice and the first-note protocol of a credit sale fails")]
+        [Fact]
         public async Task Credit_sale_is_split_into_instalments()
         {
             JObject rec = Receipt(100f, cli: 7102);

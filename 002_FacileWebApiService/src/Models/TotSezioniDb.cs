@@ -68,12 +68,10 @@ namespace FacileWebApiService.Models
             }
             else
             {
-                // QueryAdapt is applied here to the base query and again below to the text with
-                // the lock clause added, so the base part passes through it twice.
                 string str = DbUtils.QueryAdapt("SELECT * FROM admin.totsez WHERE tse_codice = ? AND tse_anno = ?", 1, 0);
                 if (writeLock)
                     str = string.Concat(str, DbUtils.GetSearchLockString());
-                cmd.CommandText = DbUtils.QueryAdapt(str, 1, 0);
+                cmd.CommandText = str;
                 cmd.Parameters.Clear();
                 cmd.Parameters.Add("@codice", OdbcType.Int).Value = codice;
                 cmd.Parameters.Add("@anno", OdbcType.Int).Value = anno;
