@@ -78,6 +78,8 @@ namespace Chilkat
         public bool Connect()
         {
             _dir = "";
+            if (string.IsNullOrWhiteSpace(Hostname))
+                return _connected = Done(false, "No hostname.");
             _connected = Run(At(""), WebRequestMethods.Ftp.ListDirectory);
             return _connected;
         }
