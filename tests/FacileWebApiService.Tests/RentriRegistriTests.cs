@@ -312,5 +312,13 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/post", ApiFixture.Rows(new { rcs_registro = "NESSUNO", rcs_cop = 1 }));
             Assert.Equal(500, status);
         }
+
+        [Fact]
+        public async Task Portal_register_request_without_a_signed_in_portal_user_answers_empty()
+        {
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro_car_sca_db", new { utente = "portale" });
+            Assert.Equal(200, status);
+            Assert.Equal(0, (int)body["RecordsTotal"]);
+        }
     }
 }
