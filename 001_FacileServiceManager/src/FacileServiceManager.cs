@@ -165,7 +165,7 @@ namespace FacileServiceManager
             switch (opx)
             {
                 case Operation.DATASYNC:
-                    foreach (var table in GetTables())
+                    foreach (var table in GetTables(setup, ds))
                     {
                         if (_exit)
                             break;
@@ -193,15 +193,26 @@ namespace FacileServiceManager
         }
 
         /// <summary>
-        /// Tables of a DATASYNC run: every table but receipts and documents (their own
-        /// operations), in TableId order.
+        /// Tables of a DATASYNC run: those the setup lists by TableId name, in its order, or with
+        /// no list every table but receipts and documents (their own operations), in TableId order.
         /// </summary>
-        private static List<TableId> GetTables()
+        private static List<TableId> GetTables(Setup setup, DataSync ds)
         {
             var tables = new List<TableId>();
-            foreach (TableId table in Enum.GetValues(typeof(TableId)))
-                if (table != TableId.F_ALL && table != TableId.F_SCONTRINI && table != TableId.F_FATTURE)
+            if (setup.tables == null || setup.tables.Count == 0)
+            {
+                foreach (TableId table in Enum.GetValues(typeof(TableId)))
+                    if (table != TableId.F_ALL && table != TableId.F_SCONTRINI && table != TableId.F_FATTURE)
+                        tables.Add(table);
+                return tables;
+            }
+            foreach (var name in setup.tables)
+            {
+                if (Enum.TryParse(name, true, out TableId table) && Enum.IsDefined(typeof(TableId), table))
                     tables.Add(table);
+                else
+                    ds.WriteLog(setup, $"SyncTable : Tabella non valida {name}");
+            }
             return tables;
         }
 

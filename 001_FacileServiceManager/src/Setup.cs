@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace FacileServiceManager
 {
@@ -42,6 +43,10 @@ namespace FacileServiceManager
         public int max_retries_days { get; set; }
         public int max_overlap_minutes { get; set; }
         public bool varia_codici { get; set; }
+        /// <summary>
+        /// TableId names (F_BANCHE, ...) a DATASYNC copies, in this order; empty: every table.
+        /// </summary>
+        public List<string> tables { get; set; }
 
         /// <summary>
         /// Every string starts empty and start_date_time null, so callers can test for empty or
@@ -82,6 +87,7 @@ namespace FacileServiceManager
             max_retries_days = 2;
             max_overlap_minutes = 30;
             varia_codici = false;
+            tables = new List<string>();
 
         }  
     }
