@@ -21,7 +21,7 @@ namespace FacileWebApiService.Tests
     {
         private readonly ApiFixture _api;
         private readonly DocumentiTests _d;
-        private static DigitHubServer _hub;
+        internal static DigitHubServer _hub;
         private static HttpSelfHostServer _self;
         private const int SelfPort = 18090;
 
@@ -130,7 +130,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal(400, status);
         }
 
-        private static void StartHub()
+        internal static void StartHub()
         {
             lock (typeof(DocumentiScambiTests))
             {

@@ -259,6 +259,69 @@ namespace FacileWebApiService.Tests
         }
     
         [Fact]
+        public async Task Chronological_register_zip_is_kept_on_the_ftp_store()
+        {
+            DocumentiScambiTests.StartHub();
+            string registro = await Registro();
+            string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(WebApiService).Assembly.Location), "Rentri", "RegistriCronologiciXml", registro);
+            System.IO.Directory.CreateDirectory(dir);
+            string file = "registro_" + registro + "_" + DateTime.Today.ToString("yyyyMMdd") + "_" + DateTime.Today.ToString("yyyyMMdd") + ".xml";
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, file), "<reg:Registro xmlns:reg=\"urn:it:rentri:registri:1.0\"/>");
+            JToken rcr = (await _api.Get("api/rentri/registro-cronologico/blank/" + registro)).Body["Data"][0];
+            rcr["rcr_d_start"] = DateTime.Today;
+            rcr["rcr_d_stop"] = DateTime.Today;
+            rcr["rcr_filename"] = file;
+            rcr["rcr_digest"] = "";
+            rcr["rcr_transaction_id"] = "";
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registro-cronologico/post", ApiFixture.Rows(rcr));
+            int id = (int)body["Data"][0]["rcr_codice"];
+
+            // The store of the company row (test account: VAT number @conservazione-test), with
+            // the hub's password; the folders INPUT/SENDER are the store's own.
+            var impo = FacileWebApiService.Helpers.DbUtils.GetImpoOptions();
+            var old = (impo.dit_digithub_server, impo.dit_digithub_port, impo.dit_digithub_passive, impo.dit_piva, impo.dit_naz);
+            string user = "01234567890@conservazione-test.example";
+            using (var refuses = new StandIns.Ftp.FtpServer(0, user, DocumentiScambiTests._hub.Password + "x", "/INPUT/SENDER"))
+            using (var store = new StandIns.Ftp.FtpServer(0, user, DocumentiScambiTests._hub.Password, "/INPUT/SENDER"))
+            {
+                refuses.Start();
+                store.Start();
+                try
+                {
+                    impo.dit_digithub_server = "127.0.0.1";
+                    impo.dit_digithub_port = refuses.Port;
+                    impo.dit_digithub_passive = true;
+                    impo.dit_piva = "01234567890";
+                    impo.dit_naz = "IT";
+                    string url = "api/rentri/registro-cronologico/conservazione-xml/" + registro + "/" + id;
+                    (status, body) = await _api.Send(HttpMethod.Post, url);
+                    Assert.True(status == 500, "refused " + body);
+                    Assert.Contains("connettersi", body.ToString());
+                    Assert.Empty(refuses.Files);
+
+                    impo.dit_digithub_port = store.Port;
+                    (status, body) = await _api.Send(HttpMethod.Post, url);
+                    Assert.True(status == 200, "kept " + body);
+                    Assert.Equal(4, (int)body["Data"][0]["rcr_stato"]);
+                    var zip = store.Files.Single();
+                    Assert.StartsWith("/INPUT/SENDER/Input Conservazione RENTRI/OT_IT01234567890_RENTRIREG_", zip.Key);
+                    // A zip whose directory names the index and the register file.
+                    string names = System.Text.Encoding.ASCII.GetString(zip.Value);
+                    Assert.StartsWith("PK", names);
+                    Assert.Contains("RENTRIREG.csv", names);
+                    Assert.Contains(file, names);
+                    // Kept once; again only when forced.
+                    (status, body) = await _api.Send(HttpMethod.Post, url);
+                    Assert.Equal(400, status);
+                }
+                finally
+                {
+                    (impo.dit_digithub_server, impo.dit_digithub_port, impo.dit_digithub_passive, impo.dit_piva, impo.dit_naz) = old;
+                }
+            }
+        }
+
+        [Fact]
         public async Task Register_is_printed_on_its_form()
         {
             string registro = await Registro();
