@@ -43,7 +43,7 @@ namespace FacileWebApiService.Tests
             _seeded = true;
         }
 
-        private static JObject Receipt(float total, string note = "", int cli = 0, int cau = 7101) => JObject.FromObject(new
+        internal static JObject Receipt(float total, string note = "", int cli = 0, int cau = 7101) => JObject.FromObject(new
         {
             sco_data = DateTime.Today,
             sco_cau = cau,
@@ -54,7 +54,7 @@ namespace FacileWebApiService.Tests
             rows = new[] { new { mov_codice = "SCO-ART", mov_dep = 7101, mov_quantita = 1.0, mov_prezzo = total } },
         });
 
-        private async Task<JToken> Post(JObject receipt)
+        internal async Task<JToken> Post(JObject receipt)
         {
             var (status, body) = await _api.Send(HttpMethod.Post, "api/scontrini/post", ApiFixture.Rows(receipt));
             Assert.True(status == 200, body?.ToString());
