@@ -74,7 +74,7 @@ namespace FacileWebApiService.Tests
         {
             int month = DateTime.Today.Month - 1;
             _api.Sql("INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_test, ana_esc_statistiche, ana_gest_seriali) VALUES ('RPTVEN', 'ARTICOLO VENDUTO', 1, false, false)");
-            _api.Sql("INSERT INTO admin.caumaga1 (cau_codice, cau_ven_flag, cau_vvenduto_1, cau_vvenduto_2) VALUES (901, 1, 1, 0)");
+            _api.Sql("INSERT INTO admin.caumaga1 (cau_codice, cau_ven_flag, cau_vvenduto_1, cau_vvenduto_2) VALUES (901, 1, 1, 0) ON CONFLICT (cau_codice) DO UPDATE SET cau_ven_flag = 1, cau_vvenduto_1 = 1, cau_vvenduto_2 = 0");
             var (_, before) = await _api.Get("api/widget/vendutoultimitreanni");
             _api.Sql($"INSERT INTO admin.storico1 (mov_anno, mov_serial, mov_data, mov_cau, mov_codice, mov_rel, mov_cli_for, mov_totale) VALUES ({Year}, 9901, '{Today}', 901, 'RPTVEN', 0, 0, 12.5)");
             var (status, body) = await _api.Get("api/widget/vendutoultimitreanni");
