@@ -151,20 +151,7 @@ namespace FacileWebApiService.Models
 				ExportError("Indirizzo del cliente mancante");
 
 			// Righe
-			List<FatRowDb> rows = new List<FatRowDb>();
-			cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.fatrow2 WHERE rig_anno = ? AND rig_tipo = ? AND rig_n_doc = ? ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins");
-			cmd.Parameters.Clear();
-			cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
-			cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = fat.fat_tipo;
-			cmd.Parameters.Add("@numdoc", OdbcType.Int).Value = fat.fat_n_doc;
-			OdbcDataReader reader = cmd.ExecuteReader();
-			while (reader.Read())
-			{
-				FatRowDb rig = new FatRowDb();
-				DbUtils.SqlRead(ref reader, ref rig, FatRowDb.GetJoinExcludeFields());
-				rows.Add(rig);
-			}
-			reader.Close();
+			List<FatRowDb> rows = ReadRows(ref cmd, fat);
 			if (rows.Count == 0)
 				ExportError("Documento senza righe");
 

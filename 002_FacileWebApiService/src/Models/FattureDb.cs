@@ -787,20 +787,7 @@ namespace FacileWebApiService.Models
 			if (!CauMagaDb.Search(ref cmd, fat.fat_mag, ref cau))
 				throw new RsaException(RsaException.CaumagaMsg, RsaException.CaumagaErr);
 
-			List<FatRowDb> rows = new List<FatRowDb>();
-			cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.fatrow2 WHERE rig_anno = ? AND rig_tipo = ? AND rig_n_doc = ? ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins");
-			cmd.Parameters.Clear();
-			cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
-			cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = fat.fat_tipo;
-			cmd.Parameters.Add("@numdoc", OdbcType.Int).Value = fat.fat_n_doc;
-			OdbcDataReader reader = cmd.ExecuteReader();
-			while (reader.Read())
-			{
-				FatRowDb rig = new FatRowDb();
-				DbUtils.SqlRead(ref reader, ref rig, FatRowDb.GetJoinExcludeFields());
-				rows.Add(rig);
-			}
-			reader.Close();
+			List<FatRowDb> rows = ReadRows(ref cmd, fat);
 
 			cmd.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(mov_serial), 0) FROM admin.movimen2 WHERE mov_anno = ?");
 			cmd.Parameters.Clear();
@@ -889,6 +876,28 @@ namespace FacileWebApiService.Models
 				MovimentiDb.Recalc(ref mov, false);
 				MovimentiDb.Write(ref cmd, DbMessage.DB_INSERT, ref mov, ref sep);
 			}
+		}
+
+		/// <summary>
+		/// The rows of the document, in insertion order.
+		/// </summary>
+		private static List<FatRowDb> ReadRows(ref OdbcCommand cmd, FattureDb fat)
+		{
+			List<FatRowDb> rows = new List<FatRowDb>();
+			cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.fatrow2 WHERE rig_anno = ? AND rig_tipo = ? AND rig_n_doc = ? ORDER BY rig_anno, rig_tipo, rig_n_doc, rig_d_ins, rig_t_ins");
+			cmd.Parameters.Clear();
+			cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
+			cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = fat.fat_tipo;
+			cmd.Parameters.Add("@numdoc", OdbcType.Int).Value = fat.fat_n_doc;
+			OdbcDataReader reader = cmd.ExecuteReader();
+			while (reader.Read())
+			{
+				FatRowDb rig = new FatRowDb();
+				DbUtils.SqlRead(ref reader, ref rig, FatRowDb.GetJoinExcludeFields());
+				rows.Add(rig);
+			}
+			reader.Close();
+			return rows;
 		}
 
 		private static void UnGenMovimenti(ref OdbcCommand cmd, FattureDb fat)
