@@ -38,6 +38,8 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/movimenti/get?filter=mov_codice = 'MOV1'&inlinecount=true");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(1, (int)body["RecordsTotal"]);
+            (status, body) = await _api.Get($"api/movimenti/get?filter=mov_codice = 'MOV1'&search={serial}");
+            Assert.Equal(serial, (int)body["Data"].Single()["mov_serial"]);
             (status, body) = await _api.Get("api/movimenti/getjoined?filter=mov_codice = 'MOV1'");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(1, (int)body["RecordsTotal"]);

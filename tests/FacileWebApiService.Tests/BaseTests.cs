@@ -123,6 +123,8 @@ namespace FacileWebApiService.Tests
             Assert.Equal(1, (int)body["RecordsTotal"]);
             (_, body) = await _api.Get($"api/tabelle/gettype/7/{code}");
             Assert.Equal("CARTONE", (string)body["Data"][0]["tab_desc"]);
+            (_, body) = await _api.Get("api/tabelle/get?search=cartone&inlinecount=true&filter=tab_tipo = 7");
+            Assert.Equal(code, (int)body["Data"].Single()["tab_codice"]);
 
             ins["tab_desc"] = "cartone grande";
             var (status, put) = await _api.Send(HttpMethod.Put, $"api/tabelle/put/7/{code}", ApiFixture.Rows(ins));

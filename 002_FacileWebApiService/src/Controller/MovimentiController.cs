@@ -82,7 +82,7 @@ namespace FacileWebApiService.Controller
                     cmd.CommandTimeout = 3600;
 
                     String strFind;
-                    String strSearch = search.ToUpper().DecodeUri().SqlQuote();
+                    String strSearch = search.ToUpper().DecodeUri();
                     int totCard = 0;
                     if (inlinecount)
                     {

@@ -73,7 +73,7 @@ namespace FacileWebApiService.Controller
                     var response = new FacileJson<TabelleDb>();
                     //**********
                     string sql;
-                    var par = string.IsNullOrWhiteSpace( search ) ? string.Empty : search.ToUpper().SqlQuote();
+                    var par = string.IsNullOrWhiteSpace( search ) ? string.Empty : search.ToUpper();
                     long conteggio = 0;
                     if ( inlinecount )
                     {
