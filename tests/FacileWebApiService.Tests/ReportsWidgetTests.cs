@@ -111,7 +111,8 @@ namespace FacileWebApiService.Tests
             (_, body) = await _api.Get("api/widget/infoarticolo/NESSUNO");
             Assert.Equal(0, (int)body["RecordsTotal"]);
 
-            _api.Sql($"INSERT INTO admin.storico1 (mov_anno, mov_serial, mov_data, mov_codice, mov_rel, mov_cli_for) VALUES ({Year}, 9911, '{Today}', 'RPTART', 0, 0), ({Year}, 9912, '{Today}', 'RPTART', 0, 0)");
+            _api.Sql("INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_test) VALUES ('RPTALT', 'ALTRA MACCHINA', 1)");
+            _api.Sql($"INSERT INTO admin.storico1 (mov_anno, mov_serial, mov_data, mov_codice, mov_rel, mov_cli_for) VALUES ({Year}, 9911, '{Today}', 'RPTART', 0, 0), ({Year}, 9912, '{Today}', 'RPTART', 0, 0), ({Year}, 9913, '{Today}', 'RPTALT', 0, 0)");
             (status, body) = await _api.Get("api/cyretor/macchinedaconsegnare?search=rptart&inlinecount=true&top=1");
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(2, (int)body["RecordsTotal"]);

@@ -1026,6 +1026,8 @@ namespace FacileWebApiService.Controller
 								query += " GROUP BY mov_codice, cli_desc, for_desc, ana_desc1, dep_desc, dst_desc, cms_desc";
 								query += $" HAVING mov_codice LIKE {ssearch} OR ana_desc1 LIKE {ssearch} OR dep_desc LIKE {ssearch} OR cli_desc LIKE {ssearch} OR for_desc LIKE {ssearch} OR dst_desc LIKE {ssearch} OR cms_desc LIKE {ssearch}";
 							}
+							else
+								query += $" AND (mov_codice LIKE {ssearch})";
 						}
 						else
 						{
