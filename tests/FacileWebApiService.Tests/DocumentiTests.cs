@@ -274,6 +274,8 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             (status, body) = await _api.Get($"api/documenti/amigounpaid/0/{Anno}");
             Assert.True(status == 200, body?.ToString());
             Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
+            (status, body) = await _api.Get("api/documenti/amigounpaid/0");
+            Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
 
             (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows((await Read(fat))["header"]));
             Assert.True(status == 200, body?.ToString());

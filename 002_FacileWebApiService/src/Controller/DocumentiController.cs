@@ -439,8 +439,8 @@ namespace FacileWebApiService.Controller
 		{
 			try
 			{
-				// The year picks the connection; with no year in the route, 0 is passed both to
-				// the connection and to the fat_anno filter.
+				// The year picks the connection; with no year in the route (0) the current
+				// database is opened and the fat_anno filter takes the company's current year.
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(anno)))
 				{
 					conn.Open();
@@ -457,7 +457,7 @@ namespace FacileWebApiService.Controller
 
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("tipo", OdbcType.SmallInt).Value = tipo;
-					cmd.Parameters.Add("anno", OdbcType.SmallInt).Value = anno;
+					cmd.Parameters.Add("anno", OdbcType.SmallInt).Value = anno != 0 ? anno : DbUtils.GetImpoOptions().dit_anno;
 
 
 					OdbcDataReader dtr = cmd.ExecuteReader();
