@@ -305,15 +305,19 @@ namespace FacileWebApiService.Tests
                 Assert.Contains("^FDETI1^FS", eti);
                 Assert.Contains("^PQ3", eti);
                 Assert.Contains(12.2.ToString("C"), eti);
+                (status, body) = await _api.Send(HttpMethod.Post, "api/etichette/post/0", ApiFixture.Rows(new { codice = "ETI1", formato = 0, quantita = 4 }, new { codice = "X", formato = 0, quantita = 1 }));
+                Assert.True(status == 200, body?.ToString());
+                Assert.Equal(2, (int)body["RecordsTotal"]);
+                Assert.Contains("^FDETICHETTA^FS", (string)body["Data"][0]);
+                Assert.Contains("^PQ4", (string)body["Data"][0]);
+                Assert.Contains(12.2.ToString("C"), (string)body["Data"][0]);
+                Assert.Contains("^FDX^FS", (string)body["Data"][1]);
             }
             finally
             {
                 ArticoliTests.DitteDbSet(d => d.dit_listino = 0);
             }
 
-            (status, body) = await _api.Send(HttpMethod.Post, "api/etichette/post/0", ApiFixture.Rows(new { codice = "X", formato = 0, quantita = 1 }));
-            Assert.True(status == 200, body?.ToString());
-            Assert.Contains("^FD8056420112696^FS", (string)body["Data"][0]);
             (status, body) = await _api.Send(HttpMethod.Post, "api/etichette/post/9", ApiFixture.Rows(new { codice = "X" }));
             Assert.Equal(RsaException.TemplateFileNotFoundErr, (int)body["error"]);
         }

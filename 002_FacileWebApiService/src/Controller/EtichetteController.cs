@@ -163,8 +163,8 @@ namespace FacileWebApiService.Controller
         }
 
         /// <summary>
-        /// Renders template id with fixed sample values. The body is only checked for presence and
-        /// record-count consistency.
+        /// Returns one rendered label of template id per row sent, from the row's article
+        /// (description, code, list price with tax) and quantity, as Get does for a load.
         /// </summary>
         public FacileJson<string> Post(int id, [FromBody] FacileJson<Etichette> value)
         {
@@ -209,22 +209,37 @@ namespace FacileWebApiService.Controller
 
                     var template = Mustachio.Parser.Parse(File.ReadAllText(path));
 
-                    dynamic model = new ExpandoObject();
-                    // Sample values are already strings, so no culture formatting or rounding
-                    // applies to this output.
-                    model.num_mov = "200";
-                    model.prezzo = "1.250,00";
-                    model.ean13 = "8056420112696";
-                    model.desc = "SIXPIX WEBCAM CON 6 LED INTEGRATE";
-                    model.qta = "5";
-
-                    var content = template(model);
-                    if (result.Data == null)
+                    foreach (Etichette eti in value.Data)
                     {
-                        result.Data = new List<string>();
+                        ArtAnagDb anag = new ArtAnagDb();
+                        ArtAnagDb.Search(ref cmd, eti.codice, ref anag, false, false);
+
+                        ListiniDb listino = new ListiniDb();
+                        ListiniDb.Search(ref cmd, eti.codice, DbUtils.GetImpoOptions().dit_listino, ref listino, false, false);
+
+                        double prezzo = listino.lis_netto;
+                        if (DbUtils.GetImpoOptions().dit_iva_inc == 0)
+                        {
+                            CodivaDb iva = new CodivaDb();
+                            CodivaDb.Search(ref cmd, anag.ana_iva, ref iva, false);
+                            prezzo *= 1d + iva.iva_aliq / 100d;
+                        }
+                        prezzo = Math.Round(prezzo, 2, MidpointRounding.AwayFromZero);
+
+                        dynamic model = new ExpandoObject();
+                        model.prezzo = prezzo.ToString("C", CultureInfo.CurrentCulture);
+                        model.ean13 = eti.codice;
+                        model.desc = anag.ana_desc1;
+                        model.qta = eti.quantita;
+
+                        var content = template(model);
+                        if (result.Data == null)
+                        {
+                            result.Data = new List<string>();
+                        }
+                        result.Data.Add((string)content);
+                        result.RecordsTotal++;
                     }
-                    result.Data.Add((string)content);
-                    result.RecordsTotal++;
                     conn.Close();
                 }
             }
