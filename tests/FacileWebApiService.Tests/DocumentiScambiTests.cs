@@ -54,8 +54,7 @@ namespace FacileWebApiService.Tests
             Assert.Equal(2, back["rows"].Count());
             Assert.Equal(24.4 + 4.88, (double)back["header"]["fat_tot_fattura"], 2);
 
-            // A document already further on stays as it is (status set in SQL: confirming an
-            // article row stops in MovimentiDb.Write, articles part).
+            // A document already further on stays as it is (status set in SQL).
             _api.Sql($"UPDATE admin.fatture2 SET fat_status = 1 WHERE fat_anno = {fat["fat_anno"]} AND fat_tipo = 0 AND fat_n_doc = {fat["fat_n_doc"]}");
             (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/postfromsync", ApiFixture.Rows(doc));
             Assert.Equal(JTokenType.Null, body["Data"][0]["ex"].Type);

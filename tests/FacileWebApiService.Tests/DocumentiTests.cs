@@ -136,14 +136,13 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             Assert.Equal("consegna al piano", (string)body["Data"][0]["fat_annotaz"]);
             Assert.Equal(24.4, (double)body["Data"][0]["fat_tot_fattura"], 2);
 
-            // The article row goes (deleterows answers the header), a free row takes its place:
-            // confirming an article row stops in MovimentiDb.Write (articles part).
+            // The article row goes (deleterows answers the header), another takes its place.
             (status, body) = await _api.Send(HttpMethod.Delete, "api/documenti/deleterows", ApiFixture.Rows(rig));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal((int)fat["fat_n_doc"], (int)body["Data"][0]["fat_n_doc"]);
-            await AddRow(fat, 1, 50, "");
+            await AddRow(fat, 1, 50);
             (status, body) = await _api.Get($"api/documenti/GetDocumento/{Key(fat)}");
-            Assert.Equal("", (string)body["Data"][0]["rows"].Single()["rig_art"]);
+            Assert.Equal(Art, (string)body["Data"][0]["rows"].Single()["rig_art"]);
 
             // Confirm (stampa): status 1.
             (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(body["Data"][0]["header"]));
