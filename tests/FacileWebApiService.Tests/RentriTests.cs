@@ -212,10 +212,10 @@ namespace FacileWebApiService.Tests
             // The movements of the literal register OPERATORE_ID: the service answers 404.
             var (status, body) = await _api.Get("api/rentri/registri/movimenti");
             Assert.Equal(404, status);
-            // The test calls read a certificate at a fixed path that is not there.
+            // The status call goes with the certificate of the settings to the service they name.
             (status, body) = await _api.Get("api/rentri/registristatus");
-            Assert.Equal(500, status);
-            Assert.Equal(2, (int)body["type"]);
+            Assert.Equal(200, status);
+            Assert.Contains(Rentri.Server.Requests, r => r == "GET /dati-registri/v1.0/status");
         }
     }
 }

@@ -40,7 +40,7 @@ namespace FacileWebApiService.Controller.Rentri
             {
 
                 // Carica il certificato
-                var cert = new X509Certificate2("d:/rentri_certificato/01234567890.p12", "<CERT_PASSWORD>", X509KeyStorageFlags.MachineKeySet);
+                var cert = new X509Certificate2(DbUtils.GetStartupOptions().RentriCertPath, DbUtils.GetStartupOptions().RentriCertPassword, X509KeyStorageFlags.MachineKeySet);
 
                 // Determina l'algoritmo di firma basato sulla chiave pubblica
                 string alg;
@@ -57,7 +57,7 @@ namespace FacileWebApiService.Controller.Rentri
                     throw new InvalidOperationException("Unsupported key algorithm");
                 }
 
-               string api = "https://demoapi.rentri.gov.it/dati-registri/v1.0/operatore/RF0EXAMPLE0/movimenti";
+               string api = DbUtils.GetStartupOptions().RentriUrl + "/dati-registri/v1.0/operatore/RF0EXAMPLE0/movimenti";
 
                 // JTI
                 var jti = Guid.NewGuid().ToString();
@@ -170,7 +170,7 @@ namespace FacileWebApiService.Controller.Rentri
             {
 
                 // Carica il certificato
-                var cert = new X509Certificate2("d:/rentri_certificato/01234567890.p12", "<CERT_PASSWORD>", X509KeyStorageFlags.MachineKeySet);
+                var cert = new X509Certificate2(DbUtils.GetStartupOptions().RentriCertPath, DbUtils.GetStartupOptions().RentriCertPassword, X509KeyStorageFlags.MachineKeySet);
 
                 // Determina l'algoritmo di firma basato sulla chiave pubblica
                 string alg;
@@ -187,7 +187,7 @@ namespace FacileWebApiService.Controller.Rentri
                     throw new InvalidOperationException("Unsupported key algorithm");
                 }
 
-               string api = "https://demoapi.rentri.gov.it/dati-registri/v1.0/status";
+               string api = DbUtils.GetStartupOptions().RentriUrl + "/dati-registri/v1.0/status";
 
                 // JTI
                 var jti = Guid.NewGuid().ToString();
