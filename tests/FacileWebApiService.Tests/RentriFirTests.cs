@@ -141,6 +141,8 @@ namespace FacileWebApiService.Tests
             using (var response = await _api.Client.PutAsync("api/rentri/fir-cartaceo/carica/" + id, form))
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
             Assert.Contains(Rentri.Server.Requests, r => r == "PUT /formulari/v1.0/caricamenti/" + Rentri.Sito);
+            (status, body) = await _api.Get("api/fir/fir-cartaceo/get/" + id);
+            Assert.False((bool)body["Data"][0]["fir_annullato"]);
         }
 
         private static object Formulario(string eer = "150101")

@@ -1920,9 +1920,6 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         throw CreateHttpResponseException(result.StatusCode, result.ReasonPhrase);
                     }
 
-                    fir.fir_annullato = true;
-                    fir.fir_data_annullamento = DateTime.Now;
-
                     object message = null;
                     FirCartaceoDb.Write(ref cmd, DbMessage.DB_REWRITE, ref fir, ref message, true);
 
