@@ -253,7 +253,7 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/rentri/fir-cartaceo/disponibili/" + Rentri.Operatore);
             Assert.True(status == 200, "disponibili " + body);
             (status, body) = await _api.Get("api/rentri/fir-ricevuti/disponibili/" + Rentri.Operatore);
-            Assert.True(status == 200, "ricevuti disponibili " + body);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "ricevuti disponibili " + body);
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/vidimazione-formulari/nuovo/" + Rentri.Blocco);
             Assert.True(status == 200, "nuovo " + body);
             Assert.Contains("transazione_id", (string)body["Data"][0]);

@@ -935,6 +935,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                                 H.Data = new List<string>();
                             }
                             H.Data.Add(json.Emit());
+                            H.RecordsTotal++;
                         }
                         return H;
                     }
