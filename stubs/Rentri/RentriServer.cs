@@ -554,11 +554,11 @@ namespace Stubs.Rentri
                     var reg = ParseBody(body) as JObject;
                     if (reg == null)
                         return BadRequest("registro vuoto");
-                    reg["identificativo"] = p[0];
-                    reg["data_creazione"] = found["data_creazione"];
-                    reg["data_modifica"] = DateTime.UtcNow;
-                    _registri[p[0]] = reg;
-                    return Ok(reg);
+                    foreach (var prop in reg.Properties())
+                        if (prop.Name != "identificativo" && prop.Name != "data_creazione")
+                            found[prop.Name] = prop.Value;
+                    found["data_modifica"] = DateTime.UtcNow;
+                    return Ok(found);
                 case "DELETE":
                     _registri.Remove(p[0]);
                     return new Reply(204, null);
