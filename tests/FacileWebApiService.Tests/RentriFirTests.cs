@@ -141,6 +141,8 @@ namespace FacileWebApiService.Tests
             using (var response = await _api.Client.PutAsync("api/rentri/fir-cartaceo/carica/" + id, form))
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
             Assert.Contains(Rentri.Server.Requests, r => r == "PUT /formulari/v1.0/caricamenti/" + Rentri.Sito);
+            (status, body) = await _api.Get("api/fir/fir-cartaceo/get/" + id);
+            Assert.False((bool)body["Data"][0]["fir_annullato"]);
         }
 
         private static object Formulario(string eer = "150101")
@@ -251,7 +253,7 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/rentri/fir-cartaceo/disponibili/" + Rentri.Operatore);
             Assert.True(status == 200, "disponibili " + body);
             (status, body) = await _api.Get("api/rentri/fir-ricevuti/disponibili/" + Rentri.Operatore);
-            Assert.True(status == 200, "ricevuti disponibili " + body);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "ricevuti disponibili " + body);
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/vidimazione-formulari/nuovo/" + Rentri.Blocco);
             Assert.True(status == 200, "nuovo " + body);
             Assert.Contains("transazione_id", (string)body["Data"][0]);
