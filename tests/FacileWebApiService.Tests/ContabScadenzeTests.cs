@@ -192,6 +192,16 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(0, (int)body["Data"][0]["sca_pagato"]);
             Assert.Equal(JTokenType.Null, body["Data"][0]["sca_data_pag"].Type);
+
+            // A supplier's due date is paid with an entry on the payment causal, with its payment terms.
+            JToken due = await ContabTests.Post(_api, "api/scadenze/post", Sca(1, r.For, r.Sez, r.Pag, 40, "pagamento", DateTime.Today));
+            due["sca_data_pag"] = DateTime.Today;
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/scadenze/paginc/1/{due["sca_num"]}", ApiFixture.Rows(due));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(1, (int)body["Data"][0]["sca_pagato"]);
+            (status, body) = await _api.Get($"api/pnota/getjoined?filter=pno_cli_for = {r.For} AND pno_cau = {l.CauPag}");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, body?.ToString());
+            Assert.Equal(r.Pag, (int)body["Data"][0]["pno_pag"]);
         }
 
         /// <summary>

@@ -491,6 +491,7 @@ namespace FacileWebApiService.Models
                                 pNota.pno_data_doc = sca.sca_data_fattura;
                                 pNota.pno_cli_for = sca.sca_cli_for;
                                 pNota.pno_mese_iva = "C";   // in corso
+                                pNota.pno_pag = sca.sca_pag;
 
                                 // Imposta le righe
                                 var rows = pNota.row_list;
