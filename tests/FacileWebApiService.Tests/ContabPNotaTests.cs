@@ -42,6 +42,7 @@ namespace FacileWebApiService.Tests
             JToken pno = await Versamento(100);
             int code = (int)pno["pno_codice"];
             Assert.Equal(next, code);
+            Assert.Equal(2, ((JArray)pno["row_list"]).Count);
 
             (status, body) = await _api.Get($"api/pnota/get/{code}/true");
             Assert.True(status == 200, body?.ToString());
@@ -59,8 +60,10 @@ namespace FacileWebApiService.Tests
             pno["pno_des_cau"] = "versamento banca";
             (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/put/" + code, ApiFixture.Rows(pno));
             Assert.True(status == 200, body?.ToString());
+            Assert.Equal(2, ((JArray)body["Data"][0]["row_list"]).Count);
             (status, body) = await _api.Send(Patch, "api/pnota/patch/" + code, ApiFixture.Rows(new { pno_mese_iva = "P" }));
             Assert.True(status == 200, body?.ToString());
+            Assert.Equal(2, ((JArray)body["Data"][0]["row_list"]).Count);
             Assert.Equal("VERSAMENTO BANCA", (string)body["Data"][0]["pno_des_cau"]);
             (status, body) = await _api.Get("api/pnota/get?search=VERSAMENTO BANCA&inlinecount=true");
             Assert.True(status == 200 && 1 == (int)body["RecordsTotal"], body?.ToString());

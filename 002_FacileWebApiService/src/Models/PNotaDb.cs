@@ -507,6 +507,8 @@ namespace FacileWebApiService.Models
             // delle righe di ogni registrazione prima nota
             if (pno != null & joined)
             {
+                // The rows are read anew, not added to those the object already holds.
+                pno.row_list = null;
                 query = "SELECT * FROM admin.pnotaro2 WHERE row_codice = ? ORDER BY row_codice, row_idx";
                 cmd.CommandText = DbUtils.QueryAdapt(query);
 
