@@ -354,7 +354,7 @@ namespace FacileWebApiService.Models
             
 
             // controllo se la sezione esiste nel gestionale
-            if (!TotSezioniDb.Search(ref cmd, anno, sez, ref sezIvaDb))
+            if (!TotSezioniDb.Search(ref cmd, sez, anno, ref sezIvaDb))
             {
                 return prot;  // ritorno 1 come numero protocollo
             }
