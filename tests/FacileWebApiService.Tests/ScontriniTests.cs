@@ -177,8 +177,14 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
-        public async Task Credit_sale_is_split_into_instalments()
+        public async Task Credit_sale_is_split_into_instalments_with_its_journal_entry()
         {
+            // The credit cause puts the amount on the customer and on the cash; section 1 has totals.
+            var l = await ContabTests.GetLedger(_api);
+            _api.Sql($@"UPDATE admin.caucont1 SET cac_mas_00 = {l.MasCli}, cac_con_00 = 1, cac_tipo_00 = 0,
+                    cac_mas_01 = {l.MasCassa}, cac_con_01 = 1, cac_sot_01 = 1, cac_tipo_01 = 1 WHERE cac_codice = 7101;
+                INSERT INTO admin.totsez (tse_codice, tse_anno, tse_prog_iva_0) SELECT 1, {DateTime.Today.Year}, 7
+                    WHERE NOT EXISTS (SELECT 1 FROM admin.totsez WHERE tse_codice = 1 AND tse_anno = {DateTime.Today.Year})");
             JObject rec = Receipt(100f, cli: 7102);
             rec["sco_contanti"] = 0f;
             rec["sco_credito"] = 100f;
@@ -188,9 +194,20 @@ namespace FacileWebApiService.Tests
             Assert.Equal(33.34, Scalar<double>("SELECT MAX(sca_importo)" + where), 2);
             Assert.Equal(100.0, Scalar<double>("SELECT SUM(sca_importo)" + where), 2);
 
-            var (status, _) = await _api.Send(HttpMethod.Delete, "api/scontrini/delete/" + Key(sco));
+            int code = (int)sco["sco_num_pnota"];
+            var (status, body) = await _api.Get($"api/pnota/get/{code}/true");
+            Assert.True(status == 200, body?.ToString());
+            JToken pno = body["Data"][0];
+            Assert.Equal(100, (double)pno["pno_avere"]);
+            Assert.Contains(pno["row_list"], x => (int)x["row_mas"] == l.MasCli && (int)x["row_sot"] == 7102 && (string)x["row_tipo"] == "D" && (double)x["row_importo"] == 100);
+            // Register 1 is no VAT register: no protocol.
+            Assert.Equal(0, (int)pno["pno_prot"]);
+
+            (status, _) = await _api.Send(HttpMethod.Delete, "api/scontrini/delete/" + Key(sco));
             Assert.Equal(204, status);
             Assert.Equal(0L, Scalar<long>("SELECT COUNT(*)" + where));
+            (status, _) = await _api.Get("api/pnota/get/" + code);
+            Assert.Equal(404, status);
         }
 
         [Fact]

@@ -778,8 +778,9 @@ namespace FacileWebApiService.Models
 		/// <summary>
 		/// Prepares a first-note entry for a credit sale. The chosen accounting cause must exist,
 		/// use register 1, refer to customers and have no VAT, or an exception is thrown. The
-		/// stored receipt number is reused only when no entry with that number exists. The entry
-		/// built here is filled in but never written.
+		/// stored receipt number is reused only when no entry with that number exists. The entry is
+		/// written with the credit on the customer and on the counterpart of the cause, and its
+		/// number is stored in sco_num_pnota.
 		/// </summary>
 		public static void GenPNota(ref OdbcCommand cmd, ref ScontriniDb sco)
 		{
@@ -839,6 +840,28 @@ namespace FacileWebApiService.Models
 				pno.pno_prot = PNotaDb.GetProt(ref cmd, pno.pno_sez, pno.pno_data.Year, pno.pno_reg);
 				pno.pno_rel = 0;
 				pno.pno_cli_for = sco.sco_cli;
+
+				// Imposta le righe della causale
+				var rows = pno.row_list;
+				PNotaRowDb.Map(cac, ref rows);
+				double credito = Math.Round(sco.sco_credito, 2);
+				foreach (PNotaRowDb row in pno.row_list)
+				{
+					if (row.row_mas == 0) continue;
+					if (row.row_mas == DbUtils.GetImpoOptions().dit_mas_cli)
+					{
+						row.row_con = ClientiDb.GetConto(cli);
+						row.row_sot = pno.pno_cli_for;
+					}
+					row.row_importo = credito;
+					if (row.row_tipo == "D") pno.pno_dare += credito;
+					if (row.row_tipo == "A") pno.pno_avere += credito;
+				}
+				pno.pno_tot_squ = pno.pno_dare - pno.pno_avere;
+
+				object obj = null;
+				PNotaDb.Write(ref cmd, DbMessage.DB_INSERT, ref pno, ref obj);
+				sco.sco_num_pnota = pno.pno_codice;
 			}
 		}
 
