@@ -56,6 +56,10 @@ namespace System.Web.Http.SelfHost
         {
             try
             {
+                // Mono's listener hands on a request it has already refused and answered (a POST or
+                // PUT without Content-Length gets 411): its action is not run.
+                if (context.Response.StatusCode != (int)HttpStatusCode.OK)
+                    return;
                 var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
                 var body = new MemoryStream();
                 await context.Request.InputStream.CopyToAsync(body);
