@@ -11,6 +11,7 @@ using StandIns.Dojo;
 using StandIns.EftPos;
 using StandIns.EnAudit;
 using StandIns.Http;
+using StandIns.Messaggi;
 using StandIns.Nexi;
 using StandIns.Paypal;
 using StandIns.Satispay;
@@ -37,6 +38,7 @@ namespace StandIns
         public ScalapayStandIn Scalapay { get; private set; }
         public PaypalStandIn Paypal { get; private set; }
         public EnAuditStandIn EnAudit { get; private set; }
+        public MessaggiStandIn Messaggi { get; private set; }
         public List<EftPosStandIn> Pos { get; } = new List<EftPosStandIn>();
         public Dictionary<int, Scale> TpwpScales { get; } = new Dictionary<int, Scale>();
         public Dictionary<int, Scale> RemoteScales { get; } = new Dictionary<int, Scale>();
@@ -130,6 +132,10 @@ namespace StandIns
             }
             foreach (var api in apis)
                 set.Run(new RemoteScaleApiStandIn(api.Key, api.Value.user, api.Value.password, set.RemoteScales));
+
+            var startup = Read(cfgDir, "startup.json");
+            if (!string.IsNullOrEmpty((string)startup?["MessaggiUrl"]))
+                set.Run(set.Messaggi = new MessaggiStandIn(PortOf((string)startup["MessaggiUrl"]), (string)startup["MessaggiAuth"]));
 
             if (control)
                 set.Run(set.Control = new ControlStandIn(ControlPort, set));

@@ -70,6 +70,16 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
+        public async Task Link_with_a_phone_number_is_sent_to_the_messaging_service()
+        {
+            int before = _out.Messaggi.Messages.Count;
+            JToken link = (await Ok(HttpMethod.Post, "api/nexi/paybylink", new { amount = 5, phoneNumber = "3331234567", tipoMsg = 0 }))[0];
+            Assert.Equal(before + 1, _out.Messaggi.Messages.Count);
+            Assert.Equal("3331234567", (string)_out.Messaggi.Messages.Last()["msg_numtel"]);
+            Assert.Equal((string)link["link"], (string)_out.Messaggi.Messages.Last()["link"]);
+        }
+
+        [Fact]
         public async Task Dojo_link_and_terminal_session()
         {
             JToken intent = (await Ok(HttpMethod.Post, "api/dojo/paybylink", new { amount = 20 }))[0];

@@ -101,8 +101,8 @@ namespace FacileWebApiService.Controller
                     String json_messaggio = JsonSerializer.Serialize(messaggio);
                     // This request goes to the messaging service, not to Dojo, so it uses its own
                     // client and credentials.
-                    String msg_url = @"http://www.messaging-host.example:4050/api/messaggi/send";
-                    String basicAuthTokenMsg = "Basic <MESSAGING_API_TOKEN>";
+                    String msg_url = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
+                    String basicAuthTokenMsg = "Basic " + DbUtils.GetStartupOptions().MessaggiAuth;
 
                     HttpContent cMessaggio = new StringContent(json_messaggio, Encoding.UTF8, "application/json");
                     httpClient = new HttpClient();

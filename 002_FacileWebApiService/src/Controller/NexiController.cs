@@ -95,8 +95,8 @@ namespace FacileWebApiService.Controller
                     jsonPayload = System.Text.Json.JsonSerializer.Serialize(msgn);
                     jsonContent = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
                     
-                    requestUrl = "http://messaggi.example:4050/api/messaggi/send";
-                    var header = "Basic <BASIC_AUTH_CREDENTIALS>";
+                    requestUrl = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
+                    var header = "Basic " + DbUtils.GetStartupOptions().MessaggiAuth;
                     
                     httpClient.DefaultRequestHeaders.Clear();
                     httpClient.DefaultRequestHeaders.Add("Authorization", header);

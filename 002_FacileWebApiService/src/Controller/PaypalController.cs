@@ -105,8 +105,8 @@ namespace FacileWebApiService.Controller
                     });
 
                     var content1 = new StringContent(jsonBodySms, Encoding.UTF8, "application/json");
-                    url = "http://sms.example:4050/api/messaggi/send";
-                    auth = $"Basic YOUR_SMS_BASIC_AUTH_TOKEN";
+                    url = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
+                    auth = $"Basic {DbUtils.GetStartupOptions().MessaggiAuth}";
 
                     client = new HttpClient()
                     {

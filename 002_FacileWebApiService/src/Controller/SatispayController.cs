@@ -115,10 +115,10 @@ namespace FacileWebApiService.Controller
                     var smscontent = new StringContent(System.Text.Json.JsonSerializer.Serialize(jsonPayload), Encoding.UTF8, "application/json");
 
                     // URL dell'endpoint di invio messaggi
-                    var smsUrl = "http://sms-gateway.example:4050/api/messaggi/send";
+                    var smsUrl = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
 
                     // Configura l'header con le credenziali
-                    var smsAuthorizationHeader = "Basic <SMS_GATEWAY_CREDENTIALS>";
+                    var smsAuthorizationHeader = "Basic " + DbUtils.GetStartupOptions().MessaggiAuth;
 
                     // Configura HttpClient
                     var smshttpClient = new HttpClient

@@ -132,8 +132,8 @@ namespace FacileWebApiService.Controller
                             token = value.token
                         }),
                         Encoding.UTF8, "application/json");
-                    endpoint = "http://messaging.example:4050/api/messaggi/send";
-                    token = "Basic <BASIC_AUTH_CREDENTIALS>";
+                    endpoint = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
+                    token = "Basic " + DbUtils.GetStartupOptions().MessaggiAuth;
 
                     client.DefaultRequestHeaders.Clear();
                     var headers2 = new Dictionary<string, string>

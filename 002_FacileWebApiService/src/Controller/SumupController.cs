@@ -82,8 +82,8 @@ namespace FacileWebApiService.Controller
 
 					var content2 = new StringContent(JsonSerializer.Serialize(messageModel), Encoding.UTF8, "application/json");
 
-					var address2 = "http://sms-gateway.example:4050/api/messaggi/send";
-					var auth2 = "Basic <SMS_GATEWAY_BASIC_AUTH>";
+					var address2 = DbUtils.GetStartupOptions().MessaggiUrl + "/api/messaggi/send";
+					var auth2 = "Basic " + DbUtils.GetStartupOptions().MessaggiAuth;
 
 					HttpClient httpClient2 = new HttpClient();
 					httpClient2.DefaultRequestHeaders.Add("Authorization", auth2);

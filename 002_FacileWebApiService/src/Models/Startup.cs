@@ -48,6 +48,12 @@ namespace FacileWebApiService.Models
         public string SmsUrl { get; set; } = "";
         public string LoginUrl { get; set; } = "";
         public string LoginDevUrl { get; set; } = "";
+        /// <summary>
+        /// Address of the messaging service the payment links' SMS and WhatsApp messages go to
+        /// (api/messaggi/send) and its Basic credentials (base64 of user:password).
+        /// </summary>
+        public string MessaggiUrl { get; set; } = "";
+        public string MessaggiAuth { get; set; } = "";
 
         public int          HttpPort { get; set; }
         public int          HttpsPort { get; set; }
