@@ -1,15 +1,19 @@
 // The stand-ins of the receipts and payments part, built from the settings the service reads
 // (cfg/*.json): each listens on the 127.0.0.1 port its setting names. Tests start them in their
-// own process with StandInSet.Start(cfgDir); Program starts them for a service run by hand.
+// own process with StandInSet.Start(cfgDir); Program starts them for a service run by hand, with
+// the other outside servers (SMS gateway, login register, SMTP, e-invoice hub and its FTP store),
+// which the tests start themselves.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json.Linq;
+using StandIns.DigitHub;
 using StandIns.Dojo;
 using StandIns.EftPos;
 using StandIns.EnAudit;
+using StandIns.Ftp;
 using StandIns.Http;
 using StandIns.Messaggi;
 using StandIns.Nexi;
@@ -17,6 +21,8 @@ using StandIns.Paypal;
 using StandIns.Satispay;
 using StandIns.Scalapay;
 using StandIns.Scales;
+using StandIns.SmsGateway;
+using StandIns.Smtp;
 using StandIns.Sumup;
 
 namespace StandIns
@@ -30,6 +36,11 @@ namespace StandIns
         public const string DojoTerminal = "T1000001";
         /// <summary>Port of the control server (POS and scales settings for tests run by hand).</summary>
         public const int ControlPort = 18100;
+        /// <summary>Account of the company at the SMS gateway (dit_sms_server, dit_sms_password).</summary>
+        public const string SmsLogin = "sms-user", SmsPassword = "sms-pwd";
+        /// <summary>The hub's FTP store: port and the company's VAT number (dit_piva) its account is named by.</summary>
+        public const int StorePort = 18133;
+        public const string StoreVat = "01234567890";
 
         public NexiStandIn Nexi { get; private set; }
         public DojoStandIn Dojo { get; private set; }
@@ -39,6 +50,11 @@ namespace StandIns
         public PaypalStandIn Paypal { get; private set; }
         public EnAuditStandIn EnAudit { get; private set; }
         public MessaggiStandIn Messaggi { get; private set; }
+        public SmsGatewayServer Sms { get; private set; }
+        public LoginServer.LoginServer Login { get; private set; }
+        public SmtpServer Mail { get; private set; }
+        public DigitHubServer Hub { get; private set; }
+        public FtpServer Store { get; private set; }
         public List<EftPosStandIn> Pos { get; } = new List<EftPosStandIn>();
         public Dictionary<int, Scale> TpwpScales { get; } = new Dictionary<int, Scale>();
         public Dictionary<int, Scale> RemoteScales { get; } = new Dictionary<int, Scale>();
@@ -138,8 +154,28 @@ namespace StandIns
                 set.Run(set.Messaggi = new MessaggiStandIn(PortOf((string)startup["MessaggiUrl"]), (string)startup["MessaggiAuth"]));
 
             if (control)
+            {
                 set.Run(set.Control = new ControlStandIn(ControlPort, set));
+                // The hub and the login register start refusing (no credit, no licence); only a
+                // test's own call changes that. The store's password is the hub's.
+                set.Sms = new SmsGatewayServer(PortOf((string)startup["SmsUrl"]), SmsLogin, SmsPassword);
+                set.Login = new LoginServer.LoginServer(PortOf((string)startup["LoginUrl"]));
+                set.Mail = new SmtpServer((int)startup["SmtpPort"], (string)startup["SmtpUser"], (string)startup["SmtpPassword"]);
+                set.Hub = new DigitHubServer(PortOf((string)Read(cfgDir, "digithub.json")["Url"])) { Password = Guid.NewGuid().ToString("N") };
+                set.Store = new FtpServer(StorePort, StoreVat + "@conservazione-test.example", set.Hub.Password, "/INPUT/SENDER");
+                set.Run(set.Sms.Start, set.Sms.Dispose);
+                set.Run(set.Login.Start, set.Login.Dispose);
+                set.Run(set.Mail.Start, set.Mail.Dispose);
+                set.Run(set.Hub.Start, set.Hub.Dispose);
+                set.Run(set.Store.Start, set.Store.Dispose);
+            }
             return set;
+        }
+
+        private void Run(Action start, Action stop)
+        {
+            start();
+            _stops.Add(stop);
         }
 
         public void Dispose()

@@ -13,8 +13,8 @@ namespace FacileWebApiService.Tests
 {
     /// <summary>
     /// The outside servers of customers and users, started once on 127.0.0.1: SMS gateway and login
-    /// register on the ports of cfg/startup.json, SMTP on a free port (the shipped settings name no
-    /// mail server; a test points them at it with Mail).
+    /// register on the ports of cfg/startup.json, SMTP on a free port (the shipped settings name the
+    /// runner's; a test points them at this one with Mail).
     /// </summary>
     public static class ClientiStandIns
     {

@@ -234,7 +234,7 @@ namespace FacileWebApiService.Tests
             IsPdf(status, body);
             (status, body) = await _api.Get($"api/scadenze/sollecito-pdf/{r.Cli}/30");
             IsPdf(status, body);
-            // With no SMTP server set the reminder is made but not sent.
+            // With the SMTP server not answering the reminder is made but not sent.
             (status, body) = await _api.Get($"api/scadenze/sollecito-email/{r.Cli}");
             IsPdf(status, body);
             Assert.False((bool)body["Data"][0]["rep_email_sent"]);
