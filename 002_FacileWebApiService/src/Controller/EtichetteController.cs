@@ -88,32 +88,8 @@ namespace FacileWebApiService.Controller
                     {
                         var template = Mustachio.Parser.Parse(File.ReadAllText(path));
 
-                        ArtAnagDb anag = new ArtAnagDb();
-                        ArtAnagDb.Search(ref cmd, mov.mov_codice, ref anag, false, false);
-
-                        ListiniDb listino = new ListiniDb();
-                        ListiniDb.Search(ref cmd, mov.mov_codice, DbUtils.GetImpoOptions().dit_listino, ref listino, false, false);
-
-                        // The net list price gets tax added only when dit_iva_inc is 0. For
-                        // example, net 10.00 at rate 22 gives 12.20.
-                        double prezzo = listino.lis_netto;
-                        if (DbUtils.GetImpoOptions().dit_iva_inc == 0)
-                        {
-                            CodivaDb iva = new CodivaDb();
-                            CodivaDb.Search(ref cmd, anag.ana_iva, ref iva, false);
-                            prezzo *= 1d + iva.iva_aliq / 100d;
-                        }
-                        // Midpoint values round up in magnitude to two decimals, so 0.125 gives
-                        // 0.13 instead of banker's 0.12.
-                        prezzo = Math.Round(prezzo, 2, MidpointRounding.AwayFromZero);
-
-                        dynamic model = new ExpandoObject();
+                        dynamic model = Articolo(ref cmd, mov.mov_codice);
                         model.num_mov = mov.mov_serial;
-                        // The currency symbol and separators come from the server's current
-                        // culture, not from the caller.
-                        model.prezzo = prezzo.ToString("C", CultureInfo.CurrentCulture);
-                        model.ean13 = mov.mov_codice;
-                        model.desc = anag.ana_desc1;
                         // Fractional quantities are rounded up, so 2.1 gives 3.
                         model.qta = (int)Math.Ceiling(mov.mov_quantita);
 
@@ -160,6 +136,40 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
             }
             return result;
+        }
+
+        /// <summary>
+        /// The label fields of an article: list price (with tax when dit_iva_inc is 0), code as EAN
+        /// and description. The caller adds the quantity.
+        /// </summary>
+        private static dynamic Articolo(ref OdbcCommand cmd, string codice)
+        {
+            ArtAnagDb anag = new ArtAnagDb();
+            ArtAnagDb.Search(ref cmd, codice, ref anag, false, false);
+
+            ListiniDb listino = new ListiniDb();
+            ListiniDb.Search(ref cmd, codice, DbUtils.GetImpoOptions().dit_listino, ref listino, false, false);
+
+            // The net list price gets tax added only when dit_iva_inc is 0. For
+            // example, net 10.00 at rate 22 gives 12.20.
+            double prezzo = listino.lis_netto;
+            if (DbUtils.GetImpoOptions().dit_iva_inc == 0)
+            {
+                CodivaDb iva = new CodivaDb();
+                CodivaDb.Search(ref cmd, anag.ana_iva, ref iva, false);
+                prezzo *= 1d + iva.iva_aliq / 100d;
+            }
+            // Midpoint values round up in magnitude to two decimals, so 0.125 gives
+            // 0.13 instead of banker's 0.12.
+            prezzo = Math.Round(prezzo, 2, MidpointRounding.AwayFromZero);
+
+            dynamic model = new ExpandoObject();
+            // The currency symbol and separators come from the server's current
+            // culture, not from the caller.
+            model.prezzo = prezzo.ToString("C", CultureInfo.CurrentCulture);
+            model.ean13 = codice;
+            model.desc = anag.ana_desc1;
+            return model;
         }
 
         /// <summary>
@@ -211,25 +221,7 @@ namespace FacileWebApiService.Controller
 
                     foreach (Etichette eti in value.Data)
                     {
-                        ArtAnagDb anag = new ArtAnagDb();
-                        ArtAnagDb.Search(ref cmd, eti.codice, ref anag, false, false);
-
-                        ListiniDb listino = new ListiniDb();
-                        ListiniDb.Search(ref cmd, eti.codice, DbUtils.GetImpoOptions().dit_listino, ref listino, false, false);
-
-                        double prezzo = listino.lis_netto;
-                        if (DbUtils.GetImpoOptions().dit_iva_inc == 0)
-                        {
-                            CodivaDb iva = new CodivaDb();
-                            CodivaDb.Search(ref cmd, anag.ana_iva, ref iva, false);
-                            prezzo *= 1d + iva.iva_aliq / 100d;
-                        }
-                        prezzo = Math.Round(prezzo, 2, MidpointRounding.AwayFromZero);
-
-                        dynamic model = new ExpandoObject();
-                        model.prezzo = prezzo.ToString("C", CultureInfo.CurrentCulture);
-                        model.ean13 = eti.codice;
-                        model.desc = anag.ana_desc1;
+                        dynamic model = Articolo(ref cmd, eti.codice);
                         model.qta = eti.quantita;
 
                         var content = template(model);
