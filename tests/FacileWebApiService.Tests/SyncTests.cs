@@ -235,6 +235,18 @@ namespace FacileWebApiService.Tests
             Assert.Equal(0, ds.dsy.ope_read_rec);
         }
 
+        [Fact]
+        public async Task A_log_api_answering_404_gives_a_run_with_no_previous_operation()
+        {
+            Setup setup = await SelfSetup();
+            setup.log_write_path = setup.log_write_path.Replace("/api/", "/none/");
+            var ds = new DataSync(DataSyncType.DATA_SYNC);
+            OperationDb ope = await ds.ReadOperation(setup, TableId.F_MARCHI);
+            Assert.NotNull(ope);
+            Assert.Null(ope.ope_last_start_run);
+            Assert.Equal(0, ds.dsy.ope_read_api_com_err);
+        }
+
         [Theory]
         [InlineData(TableId.F_BANCHE, 250, 248, 0, 0, true)]
         [InlineData(TableId.F_BANCHE, 250, 247, 0, 0, false)]

@@ -42,9 +42,10 @@ namespace FacileServiceManager.Sincro
       ServiceController service = new ServiceController(serviceName);
       TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-      if (service.Status != ServiceControllerStatus.Stopped && service.Status != ServiceControllerStatus.StopPending)
+      if (service.Status != ServiceControllerStatus.Stopped)
       {
-        service.Stop();
+        if (service.Status != ServiceControllerStatus.StopPending)
+          service.Stop();
         service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
       }
 
@@ -148,6 +149,8 @@ namespace FacileServiceManager.Sincro
           }
           else if (response.error.status_code != 404)
             throw new Exception($"Error : {response.error.status_code} - {response.error.Message} {setup.log_write_path}/operation/getbyid/{(int)_type}/{setup.store}/{setup.cassa}/{(int)table}");
+          else
+            ope = new OperationDb();
         }
       }
       catch (Exception ex)
@@ -363,8 +366,7 @@ namespace FacileServiceManager.Sincro
       int retry = 0;
       OperationDb ope = null;
       // Blocks until the operation record can be read. The fifth failure restarts the local web
-      // API service, and retry keeps growing after that, so later failures loop with no delay and
-      // no further restart.
+      // API service; every other failure waits a minute before the next try.
       while (ope == null)
       {
         retry++;
@@ -372,16 +374,20 @@ namespace FacileServiceManager.Sincro
         
         if (ope == null)
         {
-          if (retry <= 5)
+          if (retry == 5)
           {
-            if (retry == 5)
+            WriteLog(setup, $"SyncTable {controller} - ReadOperation : {retry} retries failed, restarting FacileWebApiService");
+            try
             {
-              WriteLog(setup, $"SyncTable {controller} - ReadOperation : {retry} retries failed, restarting FacileWebApiService");
               DataSync.RestartService("FacileWebApiService", 100000);
             }
-            else
-              await Task.Delay(60000);
+            catch (Exception rex)
+            {
+              WriteLog(setup, $"SyncTable {controller} - restart FacileWebApiService : {rex.Message}");
+            }
           }
+          else
+            await Task.Delay(60000);
         }
       }
 
@@ -402,6 +408,7 @@ namespace FacileServiceManager.Sincro
         gap = (setup.max_overlap_minutes > 0 ?setup.max_overlap_minutes : 30) * 60;	
 
       int runIndex = 0;
+      int writeRetry = 0;
       DateTime lastCheckpoint = DateTime.Now;
 			retry = 0;
       while (!FacileServiceManager.GetExitStatus())
@@ -577,7 +584,14 @@ namespace FacileServiceManager.Sincro
 					if (retry == 5)
 					{
             WriteLog(setup, $"SyncTable {controller} - getforsync : {retry} retries failed, restarting FacileWebApiService");
-            DataSync.RestartService("FacileWebApiService", 100000);
+            try
+            {
+              DataSync.RestartService("FacileWebApiService", 100000);
+            }
+            catch (Exception rex)
+            {
+              WriteLog(setup, $"SyncTable {controller} - restart FacileWebApiService : {rex.Message}");
+            }
 						continue;
 					}
 					else
@@ -655,7 +669,7 @@ namespace FacileServiceManager.Sincro
     
               if (response.IsSuccessful)
               {
-								retry = 0;
+								writeRetry = 0;
                 if (response.json != null && response.json.Data != null && response.json.RecordsTotal > 0)
                 {
                   // These exception codes make the loop pause for ten minutes before moving to the
@@ -752,7 +766,7 @@ namespace FacileServiceManager.Sincro
             }
             catch (Exception ex)
             {
-              retry++;
+              writeRetry++;
               ope_cur.ope_write_api_com_err++;
               
               dsy.ope_write_api_com_err++;
@@ -765,10 +779,17 @@ namespace FacileServiceManager.Sincro
 
               WriteLog(setup, $"SyncTable {controller} - POST : " + ex.Message);
 
-					    if (retry == 5)
+					    if (writeRetry == 5)
 					    {
-                WriteLog(setup, $"SyncTable {controller} - postfromsync : {retry} retries failed, restarting FacileWebApiService");
-                DataSync.RestartService("FacileWebApiService", 100000);
+                WriteLog(setup, $"SyncTable {controller} - postfromsync : {writeRetry} retries failed, restarting FacileWebApiService");
+                try
+                {
+                  DataSync.RestartService("FacileWebApiService", 100000);
+                }
+                catch (Exception rex)
+                {
+                  WriteLog(setup, $"SyncTable {controller} - restart FacileWebApiService : {rex.Message}");
+                }
 							  continue;
 					    }
 					    else
