@@ -90,8 +90,8 @@ namespace FacileWebApiService.Controller
                     // Codes are upper-cased and trimmed before the empty checks, so a code of only
                     // spaces counts as empty, and the same normalised values are written and
                     // searched.
-                    nuovo.avg_cod_art_conf = nuovo.avg_cod_art_conf.ToUpper().Trim();
-                    nuovo.avg_cod_art_semp = nuovo.avg_cod_art_semp.ToUpper().Trim();
+                    nuovo.avg_cod_art_conf = (nuovo.avg_cod_art_conf ?? string.Empty).ToUpper().Trim();
+                    nuovo.avg_cod_art_semp = (nuovo.avg_cod_art_semp ?? string.Empty).ToUpper().Trim();
 
                     if (string.IsNullOrWhiteSpace(nuovo.avg_cod_art_conf))
                     {
