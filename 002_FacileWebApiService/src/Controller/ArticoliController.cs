@@ -79,6 +79,11 @@ namespace FacileWebApiService.Controller
 			bool inlinecount = false,
 			bool joined = true)
 		{
+			if (orderby.SqlDangerCheck())
+			{
+				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+			}
+
 			if (search.SqlDangerCheck())
 			{
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
@@ -346,6 +351,11 @@ namespace FacileWebApiService.Controller
 		[Route("api/articoli/getfabbisogno")]
 		public FacileJson<FabbisognoArt?> GetFabbisogno(int dep = 0, int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false)
 		{
+			if (orderby.SqlDangerCheck())
+			{
+				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+			}
+
 			if (search.SqlDangerCheck())
 			{
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
@@ -517,6 +527,11 @@ namespace FacileWebApiService.Controller
 		[Route("api/articoli/getubicazionefas")]
 		public FacileJson<UbicazioneFasArt?> GetUbicazioneFabs(int dep = 0, int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false)
 		{
+			if (orderby.SqlDangerCheck())
+			{
+				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+			}
+
 			if (search.SqlDangerCheck())
 			{
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
