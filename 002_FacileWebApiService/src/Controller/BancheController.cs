@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -93,6 +94,9 @@ namespace FacileWebApiService.Controller {
                     if (string.IsNullOrWhiteSpace(orderby)) {
                         Sql += " ORDER BY ban_codice";
                     } else {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) {
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+                        }
                         Sql += " ORDER BY " + orderby;
                     }
                     SqlCommand.CommandText = DbUtils.QueryAdapt(Sql, top, skip);
