@@ -122,9 +122,8 @@ namespace FacileWebApiService.Controller
                                     byte[] data = new byte[10];
                                     SerialPort port = new SerialPort($"COM{bil.com_port}", 9600, Parity.None, 8, StopBits.One);
                                     port.Handshake = Handshake.None;
-                                    // The timeouts are set after Open. The port is closed only on
-                                    // the success path, so any exception thrown before Close
-                                    // leaves the handle open until it is collected.
+                                    // The timeouts are set after Open. The port is closed once the
+                                    // exchange below ends, whether it succeeds or throws.
                                     port.Open();
                                     port.ReadTimeout = 250;
                                     port.WriteTimeout = 250;
@@ -144,13 +143,20 @@ namespace FacileWebApiService.Controller
                                     data[8] = 0x0D; //TailLsb
                                     data[9] = 0x0A; //TailMsb
                                     //Send
-                                    port.Write(data,0,10); 
-                                    // ReadTo drops the "\r\n" terminator, so the length check
-                                    // below counts only the payload. If no terminator arrives
-                                    // within 250 ms, a TimeoutException ends up in the generic
-                                    // catch as a 500.
-                                    string value = port.ReadTo("\r\n");
-                                    port.Close();
+                                    string value;
+                                    try
+                                    {
+                                        port.Write(data,0,10); 
+                                        // ReadTo drops the "\r\n" terminator, so the length check
+                                        // below counts only the payload. If no terminator arrives
+                                        // within 250 ms, a TimeoutException ends up in the generic
+                                        // catch as a 500.
+                                        value = port.ReadTo("\r\n");
+                                    }
+                                    finally
+                                    {
+                                        port.Close();
+                                    }
                                     // A valid reply is exactly 16 characters long and starts with
                                     // "999". Any other length or prefix is reported as an invalid
                                     // weight rather than parsed.
@@ -199,9 +205,16 @@ namespace FacileWebApiService.Controller
                                     port.ReadTimeout = 2000;
                                     // The scale answers only after this command. ReadLine then
                                     // waits up to 2000 ms for the line terminator.
-                                    port.Write("READ\r\n");
-                                    string value = port.ReadLine();
-                                    port.Close();
+                                    string value;
+                                    try
+                                    {
+                                        port.Write("READ\r\n");
+                                        value = port.ReadLine();
+                                    }
+                                    finally
+                                    {
+                                        port.Close();
+                                    }
                                     // Replies shorter than 17 characters cannot hold the fields
                                     // read below and are rejected. Longer replies are accepted,
                                     // and the fields are taken at fixed offsets from the start.
@@ -244,13 +257,13 @@ namespace FacileWebApiService.Controller
                                             string head = value.Substring(6, 8);
                                             string tail = value.Substring(15, 2);
                                             peso.peso = double.Parse(head, CultureInfo.InvariantCulture);
-                                            switch (tail)
+                                            switch (UnitLetter(tail))
                                             {
                                                 case "G":
-                                                    peso.peso *= 1000.0;
+                                                    peso.peso /= 1000.0;
                                                     break;
                                                 case "T":
-                                                    peso.peso /= 1000.0;
+                                                    peso.peso *= 1000.0;
                                                     break;
                                                 case "L":
                                                     peso.peso *= 0.453592;
@@ -291,8 +304,15 @@ namespace FacileWebApiService.Controller
                                     // No request is sent here, so the scale is expected to send
                                     // frames on its own. The first full frame read within 2000 ms
                                     // is used.
-                                    string value = port.ReadTo("\r\n");
-                                    port.Close();
+                                    string value;
+                                    try
+                                    {
+                                        value = port.ReadTo("\r\n");
+                                    }
+                                    finally
+                                    {
+                                        port.Close();
+                                    }
                                     // This frame is exactly 16 characters. The weight starts one
                                     // position earlier than in the NONIS frame (index 5, unit at
                                     // index 14), so these offsets cannot be shared with that
@@ -330,13 +350,13 @@ namespace FacileWebApiService.Controller
                                             string head = value.Substring(5, 8);
                                             string tail = value.Substring(14, 2);
                                             peso.peso = double.Parse(head, CultureInfo.InvariantCulture);
-                                            switch (tail)
+                                            switch (UnitLetter(tail))
                                             {
                                                 case "G":
-                                                    peso.peso *= 1000.0;
+                                                    peso.peso /= 1000.0;
                                                     break;
                                                 case "T":
-                                                    peso.peso /= 1000.0;
+                                                    peso.peso *= 1000.0;
                                                     break;
                                                 case "L":
                                                     peso.peso *= 0.453592;
@@ -463,13 +483,13 @@ namespace FacileWebApiService.Controller
                                             // letters select the same branch as upper-case ones.
                                             string tail = value.Substring(17, 2).ToUpper();
                                             peso.peso = double.Parse(head, CultureInfo.InvariantCulture);
-                                            switch (tail)
+                                            switch (UnitLetter(tail))
                                             {
                                                 case "G":
-                                                    peso.peso *= 1000.0;
+                                                    peso.peso /= 1000.0;
                                                     break;
                                                 case "T":
-                                                    peso.peso /= 1000.0;
+                                                    peso.peso *= 1000.0;
                                                     break;
                                                 case "L":
                                                     peso.peso *= 0.453592;
@@ -565,6 +585,12 @@ namespace FacileWebApiService.Controller
                     ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, res);
             }
+        }
+
+        private static string UnitLetter(string tail)
+        {
+            string unit = tail.Trim().ToUpperInvariant();
+            return unit.Length > 0 ? unit.Substring(0, 1) : unit;
         }
     }
 }
