@@ -16,6 +16,7 @@ namespace FacileWebApiService.Controller
     [EnableCors(origins: "*", headers: "*", methods: "GET,POST,PUT,DELETE")]
     public class BoxController : RsaApiController
     {
+        private static readonly object BoxCodeLock = new object();
         /// <summary>
         /// Returns one record built by the BoxDb constructor, without touching the database, so
         /// clients can use it as a template for a new box.
@@ -199,6 +200,7 @@ namespace FacileWebApiService.Controller
             var result = new FacileJson<BoxDb>();
             try
             {
+                lock (BoxCodeLock)
                 using (var cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     cn.Open();
