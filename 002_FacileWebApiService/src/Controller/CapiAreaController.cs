@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -15,6 +16,11 @@ namespace FacileWebApiService.Controller
     public class CapiAreaController : RsaApiController
 	{
         #region Read data
+
+        private static bool IsValidOrderBy(string orderby)
+        {
+            return Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*(,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase);
+        }
 
         /// <summary>
         /// Blank Area corrispondenza
@@ -136,6 +142,8 @@ namespace FacileWebApiService.Controller
                         query += $" AND (cpr_desc LIKE {sqlSearch} OR TRIM(CAST(cpr_codice AS VARCHAR(15))) LIKE {sqlSearch})";
                     if (string.IsNullOrWhiteSpace(orderby))
                         query += " ORDER BY cpr_codice";
+                    else if (!IsValidOrderBy(orderby))
+                        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else
                         query += $" ORDER BY {orderby}";
                     cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
