@@ -144,6 +144,14 @@ namespace FacileWebApiService.Tests
             Assert.False((bool)row["ana_new"]);
             Assert.Equal("NUOVO CAR", (string)row["ana_codice"]);
             Assert.Equal("IVA 22", (string)row["iva_desc"]);
+            // the last purchase price is proposed undiscounted with its discounts, or net when no undiscounted one is kept
+            _api.Sql("UPDATE admin.artanag SET ana_ult_pr_acquisto = 8, ana_ult_pr_acq_non_sco = 10, ana_sco_acq2 = 20 WHERE ana_codice = 'NUOVO CAR'");
+            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "NUOVO CAR", mov = new { } });
+            Assert.Equal(10.0, (double)body["Data"][0]["mov"]["mov_prezzo"]);
+            Assert.Equal(20.0, (double)body["Data"][0]["mov"]["mov_sco1"]);
+            _api.Sql("UPDATE admin.artanag SET ana_ult_pr_acq_non_sco = 0 WHERE ana_codice = 'NUOVO CAR'");
+            (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "NUOVO CAR", mov = new { mov_sco = 5 } });
+            Assert.Equal(8.0, (double)body["Data"][0]["mov"]["mov_prezzo"]);
             (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "NONCE", mov = new { } });
             Assert.True((bool)body["Data"][0]["ana_new"]);
         }

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using System.Data.Odbc;
+using System.Text.RegularExpressions;
 using Serilog;
 
 using FacileWebApiService.Helpers;
@@ -300,12 +301,12 @@ namespace FacileWebApiService.Controller
 								DbUtils.SqlRead(ref rd, ref listfor);
 								value.mov.mov_prezzo = listfor.lfo_prezzo;
 								value.mov.mov_sco1 = listfor.lfo_sco1;
-								value.mov.mov_sco1 = listfor.lfo_sco2;
-								value.mov.mov_sco1 = listfor.lfo_sco3;
-								value.mov.mov_sco1 = listfor.lfo_sco4;
-								value.mov.mov_sco1 = listfor.lfo_sco5;
-								value.mov.mov_sco1 = listfor.lfo_sco6;
-								value.mov.mov_sco1 = listfor.lfo_sco7;
+								value.mov.mov_sco2 = (float)listfor.lfo_sco2;
+								value.mov.mov_sco3 = (float)listfor.lfo_sco3;
+								value.mov.mov_sco4 = (float)listfor.lfo_sco4;
+								value.mov.mov_sco5 = (float)listfor.lfo_sco5;
+								value.mov.mov_sco6 = (float)listfor.lfo_sco6;
+								value.mov.mov_sco7 = (float)listfor.lfo_sco7;
 
 								value.price_label = "LISTINO FORNITORE";
 								prezzof = true;
@@ -320,16 +321,16 @@ namespace FacileWebApiService.Controller
 							double prova = value.mov.mov_sco - ana.ana_sco_acq1;
 							if (NumericExtensions.TestIfZero(prova, 5) || NumericExtensions.TestIfZero(ana.ana_sco_acq1, 5))
 							{
-								if (NumericExtensions.TestIfZero(ana.ana_ult_pr_acq_non_sco, 5))
+								if (!NumericExtensions.TestIfZero(ana.ana_ult_pr_acq_non_sco, 5))
 								{
-									value.mov.mov_prezzo = ana.GetPrezzoAcqImponibile(prova, true);
+									value.mov.mov_prezzo = ana.GetPrezzoAcqImponibile(ana.ana_ult_pr_acq_non_sco, true);
 									value.mov.mov_sco1 = ana.ana_sco_acq2;
-									value.mov.mov_sco1 = ana.ana_sco_acq3;
-									value.mov.mov_sco1 = ana.ana_sco_acq4;
-									value.mov.mov_sco1 = ana.ana_sco_acq5;
-									value.mov.mov_sco1 = ana.ana_sco_acq6;
-									value.mov.mov_sco1 = ana.ana_sco_acq7;
-									value.mov.mov_sco1 = ana.ana_sco_acq8;
+									value.mov.mov_sco2 = (float)ana.ana_sco_acq3;
+									value.mov.mov_sco3 = (float)ana.ana_sco_acq4;
+									value.mov.mov_sco4 = (float)ana.ana_sco_acq5;
+									value.mov.mov_sco5 = (float)ana.ana_sco_acq6;
+									value.mov.mov_sco6 = (float)ana.ana_sco_acq7;
+									value.mov.mov_sco7 = (float)ana.ana_sco_acq8;
 								}
 								else
 								{
@@ -368,12 +369,12 @@ namespace FacileWebApiService.Controller
 								DbUtils.SqlRead(ref rd, ref promoacq);
 								value.mov.mov_prezzo = promoacq.pra_prezzo;
 								value.mov.mov_sco1 = promoacq.pra_sco1;
-								value.mov.mov_sco1 = promoacq.pra_sco2;
-								value.mov.mov_sco1 = promoacq.pra_sco3;
-								value.mov.mov_sco1 = promoacq.pra_sco4;
-								value.mov.mov_sco1 = promoacq.pra_sco5;
-								value.mov.mov_sco1 = promoacq.pra_sco6;
-								value.mov.mov_sco1 = promoacq.pra_sco7;
+								value.mov.mov_sco2 = promoacq.pra_sco2;
+								value.mov.mov_sco3 = promoacq.pra_sco3;
+								value.mov.mov_sco4 = promoacq.pra_sco4;
+								value.mov.mov_sco5 = promoacq.pra_sco5;
+								value.mov.mov_sco6 = promoacq.pra_sco6;
+								value.mov.mov_sco7 = promoacq.pra_sco7;
 
 								value.price_label = "PROMO SELLIN " + promoacq.pra_codice;
 							}
@@ -480,6 +481,10 @@ namespace FacileWebApiService.Controller
 					}
 					else
 					{
+						if (!Regex.IsMatch(orderby, @"^[A-Za-z0-9_.,\s]+$"))
+						{
+							throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+						}
 						query = query + " ORDER BY " + orderby;
 					}
 
