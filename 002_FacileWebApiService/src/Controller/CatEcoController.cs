@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -124,6 +125,7 @@ namespace FacileWebApiService.Controller
                     ConditionStr = string.IsNullOrWhiteSpace(filter) ? ConditionStr + " WHERE eco_codice > 0" : ConditionStr + " WHERE eco_codice > 0 AND (" + filter + ")";
                     if (!string.IsNullOrWhiteSpace(search)) ConditionStr += " AND (eco_desc LIKE " + SearchVal + " OR TRIM(CAST(eco_codice AS VARCHAR(15))) LIKE " + SearchVal + ")";
 
+                    if (!string.IsNullOrWhiteSpace(orderby) && !Regex.IsMatch(orderby, @"^[A-Za-z0-9_\.,\s]+$")) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     ConditionStr = string.IsNullOrWhiteSpace(orderby) ? ConditionStr + " ORDER BY eco_codice" : ConditionStr + " ORDER BY " + orderby;
                     oCmd.CommandText = DbUtils.QueryAdapt(ConditionStr, top, skip);
 
