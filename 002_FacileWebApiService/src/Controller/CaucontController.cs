@@ -8,6 +8,7 @@ using System.Data;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -149,7 +150,11 @@ namespace FacileWebApiService.Controller
                     if (string.IsNullOrWhiteSpace(orderby))
                         cmd.CommandText += " ORDER BY cac_codice";
                     else
+                    {
+                        if (!IsValidOrderBy(orderby))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         cmd.CommandText += " ORDER BY " + orderby;
+                    }
 
                     cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText, top, skip);
 
@@ -201,6 +206,12 @@ namespace FacileWebApiService.Controller
                 RsaResponse msg = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, generic.Message, generic.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, msg);
             }
+        }
+
+        // Ammette solo elenchi di colonne con ASC/DESC opzionale
+        private static bool IsValidOrderBy(string orderby)
+        {
+            return Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase);
         }
 
         // GET: api/caucont/getjoined?key1=value&key2=value&...
