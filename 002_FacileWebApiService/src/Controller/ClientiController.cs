@@ -206,6 +206,8 @@ namespace FacileWebApiService.Controller
 					}
 					else
 					{
+						if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+							throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 						query += " ORDER BY " + orderby;
 					}
 					cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
