@@ -93,6 +93,9 @@ namespace FacileWebApiService.Controller
                         ? ""
                         : search.ToUpper().SqlQuote(true, true, true);
 
+                    if (filter.SqlDangerCheck())
+                        throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+
                     long count = 0;
                     if (inlinecount)
                     {
