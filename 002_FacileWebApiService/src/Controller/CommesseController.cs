@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -144,6 +145,7 @@ namespace FacileWebApiService.Controller
                         dataQuery += " ORDER BY cms_codice";
                     } else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*\w[\w.]*(\s+(ASC|DESC))?(\s*,\s*\w[\w.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         dataQuery += " ORDER BY " + orderby;
                     }
                     command.CommandText = DbUtils.QueryAdapt(dataQuery, top, skip);
