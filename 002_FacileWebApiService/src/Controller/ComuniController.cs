@@ -14,6 +14,7 @@ using System.Data.Odbc;
 
 using Serilog;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
@@ -160,6 +161,10 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        {
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+                        }
                         query += @" ORDER BY " + orderby;
                     }
 
