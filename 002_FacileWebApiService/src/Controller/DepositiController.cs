@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -136,6 +137,9 @@ namespace FacileWebApiService.Controller {
                     query += " ORDER BY dep_codice";
                 }
                 else {
+                    if (!Regex.IsMatch(input: orderby, pattern: @"^[A-Za-z0-9_\.\s,]+$")) {
+                        throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Ordinamento non valido");
+                    }
                     query += " ORDER BY " + orderby;
                 }
 
