@@ -78,6 +78,9 @@ namespace FacileWebApiService.Controller {
 
                     string searchString = string.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote(true, true, true);
                     long totalCount = 0;
+                    if (filter.SqlDangerCheck()) {
+                        throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                    }
 
                     if (inlinecount) {
                         // conteggio record totali
