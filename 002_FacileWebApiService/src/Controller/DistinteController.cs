@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http.Cors;
 using System.Data.Odbc;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Data;
 using FacileWebApiService.Extensions;
@@ -218,7 +219,7 @@ namespace FacileWebApiService.Controller
 				if (filter.SqlDangerCheck())
 					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				// Controlliamo la pulizia dell'orderby...
-				if (!string.IsNullOrWhiteSpace(orderby) && orderby.SqlDangerCheck())
+				if (!string.IsNullOrWhiteSpace(orderby) && (orderby.SqlDangerCheck() || !Regex.IsMatch(orderby, @"^\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?(\s*,\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)))
 					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
