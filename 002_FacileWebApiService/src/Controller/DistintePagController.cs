@@ -94,6 +94,7 @@ namespace FacileWebApiService.Controller
                     }
 
                     cmd.CommandText = DbUtils.QueryAdapt(sql_cmd, top, skip);
+                    cmd.Parameters.Clear();
 
                     if (!string.IsNullOrWhiteSpace(search))
                     {
