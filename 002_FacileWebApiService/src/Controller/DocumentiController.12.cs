@@ -237,9 +237,10 @@ namespace FacileWebApiService.Controller
             break;
 
           case 3:
-            // This branch sets no DSN-less connection before the parameters, unlike the others
+            // This branch sets the DSN-less connection before the parameters, like the others
             // that use riepilogk.rpt.
             cry.CryOpen("riepilogk.rpt", "Riepilogo Buoni di Consegna", false, false);
+            cry.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);	//FACILE2
             cry.CryStringParam("Titolo", "", "Riepilogo  Buoni");
             cry.CryStringParam("Cli", "", string.Format("{0:00000} {1}", temp.cod_cli, temp.des_cli));
             cry.CryStringParam("Age", "", string.Format("{0:00000} {1}", temp.cod_age, temp.des_age));
