@@ -284,6 +284,7 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             Assert.Equal("ABC1234", (string)row["cli_cod_destinatario"]);
             (status, body) = await _api.Get("api/documenti/getfordigithub/" + Anno);
             Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
+            Assert.Equal("ABC1234", (string)body["Data"].Single(d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"])["cli_cod_destinatario"]);
         }
 
         [Fact]

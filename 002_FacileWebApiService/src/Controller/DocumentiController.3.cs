@@ -213,11 +213,10 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        // The query filtered by year selects only year, type and number. Only the
-                        // unfiltered query adds the cli_ recipient columns, so the shape of each
-                        // item depends on the route used.
+                        // The query filtered by year selects the same columns as the unfiltered
+                        // query, including the cli_ recipient columns.
                         sqlCmd =  String.Format(@"
-						SELECT fat_anno, fat_tipo, fat_n_doc 
+						SELECT fat_anno, fat_tipo, fat_n_doc, cli_cod_ipa, cli_pec, cli_cod_destinatario
 						FROM admin.fatture2 
 						INNER JOIN admin.clienti1 ON fat_inte = cli_codice
 						WHERE fat_anno = {0} AND fat_tipo = 0 AND fat_status IN(1, 3) AND fat_invio_hub_pa IS NULL ORDER BY fat_anno, fat_tipo, fat_n_doc
