@@ -557,12 +557,12 @@ namespace FacileWebApiService.Controller
                                 if (DbUtils.GetImpoOptions().dit_ddt_mod >= 50000 && DbUtils.GetImpoOptions().dit_ddt_mod < 60000)
                                     crystal.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Landscape); //Imposta Questo Modello Landscape
 
-                                if (DbUtils.GetImpoOptions().dit_fat_mod >= 60000 && DbUtils.GetImpoOptions().dit_fat_mod < 65000)
+                                if (DbUtils.GetImpoOptions().dit_ddt_mod >= 60000 && DbUtils.GetImpoOptions().dit_ddt_mod < 65000)
                                 {
                                     crystal.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait);
                                     crystal.CrySetPaperSize(80, 220);
 
-                                    if (DbUtils.GetImpoOptions().dit_fat_mod == 60000)
+                                    if (DbUtils.GetImpoOptions().dit_ddt_mod == 60000)
                                     {
                                         cmd.CommandText = DbUtils.QueryAdapt("SELECT COUNT(*) AS numrec FROM admin.fatrow2 WHERE rig_anno = ? AND rig_tipo = ? AND rig_n_doc = ?", 0, 0);
                                         cmd.Parameters.Clear();
@@ -744,7 +744,7 @@ namespace FacileWebApiService.Controller
                                     crystal.CryOpen(templateFullPath, "Preventivo");
                                     crystal.CrySetDnsLessConnInfo(DbUtils.GetConnectionString(0, true), DbUtils.GetDatabase(), DbUtils.GetStartupOptions().User, DbUtils.GetStartupOptions().Password);
 
-                                    if (DbUtils.GetImpoOptions().dit_fat_mod >= 90000 && DbUtils.GetImpoOptions().dit_fat_mod < 100000)
+                                    if (DbUtils.GetImpoOptions().dit_pre_mod >= 90000 && DbUtils.GetImpoOptions().dit_pre_mod < 100000)
                                     {
                                         crystal.CrySetOrientation(CrystalDecisions.Shared.PaperOrientation.Portrait);
                                         crystal.CrySetPaperSize(105, 200);
