@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using FacileWebApiService.Helpers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -244,6 +245,7 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             Assert.Equal(36.6, (double)body["Data"][0]["fat_tot_fattura"], 2);
             (status, _) = await _api.Send(HttpMethod.Put, "api/documenti/calcola", null);
             Assert.Equal(400, status);
+
         }
 
         [Fact]
@@ -305,6 +307,7 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             // The stale copy is refused.
             (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/updaterows", ApiFixture.Rows(rig));
             Assert.Equal(500, status);
+
         }
 
         [Fact]
@@ -325,6 +328,14 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             JToken doc = await Read(copy);
             Assert.Equal(2, doc["rows"].Count());
             Assert.Contains(doc["rows"], r => ((string)r["rig_newdes"]).StartsWith("Riferimento Fattura N. " + shown + "/A"));
+            // The copy goes to the register and number asked for.
+            (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new
+            {
+                start_anno = Anno, start_tipo = 0, start_num = shown, start_reg = "A", end_tipo = 0, end_reg = "B", end_num = 777
+            }));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal("B", (string)body["Data"][0]["fat_registro"]);
+            Assert.Equal(DbUtils.GetStoredNumDoc(777, "B"), (int)body["Data"][0]["fat_n_doc"]);
 
             (status, body) = await _api.Send(HttpMethod.Post, "api/documenti/duplica", ApiFixture.Rows(new { start_num = shown, start_reg = "1" }));
             Assert.Equal(500, status);

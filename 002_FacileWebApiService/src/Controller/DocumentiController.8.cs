@@ -47,7 +47,7 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException( HttpStatusCode.BadRequest, "Numero documento da duplicare non valido" );
 
             value.Data[ 0 ].start_reg = value.Data[ 0 ].start_reg.Trim( ).ToUpper( );
-            value.Data[ 0 ].end_reg = value.Data[ 0 ].start_reg.Trim( ).ToUpper( );
+            value.Data[ 0 ].end_reg = value.Data[ 0 ].end_reg.Trim( ).ToUpper( );
 
             // A zero year means the current company year, for both the source and the target.
             if ( value.Data[ 0 ].start_anno == 0 )
@@ -125,13 +125,13 @@ namespace FacileWebApiService.Controller
                         {
                             targetNum = DbUtils.GetStoredNumDoc( value.Data[ 0 ].end_num, value.Data[ 0 ].end_reg.ToUpper( ).Trim( ) );
 
-                            if ( FattureDb.Search( ref cmd_new, DbUtils.GetImpoOptions( ).dit_anno, value.Data[ 0 ].end_tipo, (Int32) targetNum, ref recNew, false, false ) )
+                            if ( FattureDb.Search( ref cmd_new, value.Data[ 0 ].end_anno, value.Data[ 0 ].end_tipo, (Int32) targetNum, ref recNew, false, false ) )
                                 throw new RsaException( RsaException.DuplicateMsg,
                                                         RsaException.DuplicateErr );
 
                             recNew.fat_registro = value.Data[ 0 ].end_reg.ToUpper( ).Trim( );
                             FattureDb.Blank( ref cmd_new, ref recNew, value.Data[ 0 ].end_tipo, value.Data[ 0 ].end_anno );
-                            recFat.fat_n_doc = (Int32) targetNum;
+                            recNew.fat_n_doc = (Int32) targetNum;
                         }
                         else
                         {
@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller
                         // Se richiesto, rimuove il documento originale
                         if ( value.Data[ 0 ].start_remove )
                             // Recupera il documento sorgente per la cancellazione
-                            if ( FattureDb.Search( ref cmd_fat, DbUtils.GetImpoOptions( ).dit_anno, value.Data[ 0 ].start_tipo, start_num, ref recNew, false, false ) )
+                            if ( FattureDb.Search( ref cmd_fat, value.Data[ 0 ].start_anno, value.Data[ 0 ].start_tipo, start_num, ref recNew, false, false ) )
                             {
                                 result = 0;
                                 DbUtils.SqlWrite( ref cmd_fat, FattureDb.Write, DbMessage.DB_DELETE, ref recNew, ref result, false, false );
