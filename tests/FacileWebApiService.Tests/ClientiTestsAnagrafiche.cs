@@ -62,6 +62,25 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
+        public async Task Codes_are_taken_inside_the_company_numbering_range()
+        {
+            var impo = DbUtils.GetImpoOptions();
+            impo.dit_for_start = 70000;
+            impo.dit_for_stop = 80000;
+            try
+            {
+                var (_, body) = await _api.Get("api/fornitori/blank");
+                Assert.Equal(70000, (int)body["Data"][0]["for_codice"]);
+                Assert.Equal(70000, (int)(await Insert(new { for_rag_soc1 = "primo" }))["for_codice"]);
+            }
+            finally
+            {
+                impo.dit_for_start = 0;
+                impo.dit_for_stop = 0;
+            }
+        }
+
+        [Fact]
         public async Task Refusals()
         {
             var (status, _) = await _api.Send(HttpMethod.Post, "api/fornitori/post", ApiFixture.Rows(new { for_rag_soc1 = "" }));

@@ -55,6 +55,8 @@ namespace FacileWebApiService.Controller
                         a.for_listino = 0;
                         a.for_pers = "G";
                         a.for_codice = 1 + dr.GetInt32(dr.GetOrdinal("codice"));
+                        if (a.for_codice < DbUtils.GetImpoOptions().dit_for_start)
+                            a.for_codice = DbUtils.GetImpoOptions().dit_for_start;
                         if (x.Data == null)
                             x.Data = new List<FornitoriDb>();
                         x.Data.Add(a);
@@ -98,6 +100,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     cn.Open();
@@ -482,6 +486,8 @@ namespace FacileWebApiService.Controller
                         cm.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(for_codice),0) as codice FROM admin.fornito1");
                     }
                     long nextCodiceFornitore = Convert.ToInt64(cm.ExecuteScalar());
+                    if (nextCodiceFornitore < DbUtils.GetImpoOptions().dit_for_start)
+                        nextCodiceFornitore = DbUtils.GetImpoOptions().dit_for_start - 1;
                     foreach (FornitoriDb forn in value.Data)
                     {
                         object res = null;
