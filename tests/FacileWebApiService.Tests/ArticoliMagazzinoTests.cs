@@ -283,6 +283,10 @@ namespace FacileWebApiService.Tests
             Assert.Equal(10.0, (double)dep1["qta_caricata"]);
             Assert.Equal(3.0, (double)dep1["qta_scaricata"]);
             Assert.Equal(1.0, (double)body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == Art.Dep2)["esistenza"]);
+            // found through its barcode, the article shows the same stock
+            await _api.Send(HttpMethod.Post, "api/barcode/post", ApiFixture.Rows(new { bar_barcode = "INT1BAR", bar_codart = "INT1" }));
+            (status, body) = await _api.Get($"api/interrogaart/get/INT1BAR/{y}-01-01/{y}-12-31");
+            Assert.Equal(7.0, (double)body["Data"][0]["dep_list"].Single(d => (int)d["dep_cod"] == Art.Dep)["esistenza"]);
             (status, _) = await _api.Get($"api/interrogaart/get/NESSUNO/{y}-01-01/{y}-12-31");
             Assert.Equal(500, status);
         }

@@ -128,10 +128,10 @@ namespace FacileWebApiService.Controller
                             "FROM " + ArtCounterDb.GetTableName() + " WHERE aco_codice = ? AND aco_anno = ?" + "GROUP BY aco_dep, aco_codice";
                         cmd.CommandText = DbUtils.QueryAdapt(cmd.CommandText);
                         cmd.Parameters.Clear();
-                        // Stock, minimum stock, assortment and movement lookups below bind the raw
-                        // id, not ia.codice. When the article was found through its barcode, those
-                        // queries match no rows and every depot keeps its zero defaults.
-                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
+                        // Stock, minimum stock, assortment and movement lookups below bind ia.codice,
+                        // the article code found above. This way an article found through its
+                        // barcode is matched as well.
+                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = ia.codice;
                         // Stock counters are kept per year. Only rows for the current company year
                         // from the import options are summed, so counters for other years are
                         // ignored.
@@ -166,7 +166,7 @@ namespace FacileWebApiService.Controller
                         cmd.CommandText = "SELECT ass_dep, ass_esc " +
                             "FROM admin.assortim WHERE ass_codice = ? AND ass_esc <> 0";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
+                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = ia.codice;
                         dr = cmd.ExecuteReader();
 
                         // legge tutto
@@ -196,7 +196,7 @@ namespace FacileWebApiService.Controller
                             "WHERE ubi_art = ? " +
                             "GROUP BY ubi_dep, ubi_art";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
+                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = ia.codice;
                         dr = cmd.ExecuteReader();
 
                         // legge tutto
@@ -229,7 +229,7 @@ namespace FacileWebApiService.Controller
                             "GROUP BY mov_dep, mov_codice";
 
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = id;
+                        cmd.Parameters.Add("@codice", OdbcType.Char).Value = ia.codice;
                         // Both bounds are inclusive. If stop carries a midnight time, movements
                         // stamped later that same day fall outside the range.
                         cmd.Parameters.Add("@d_start", OdbcType.DateTime).Value = start;
