@@ -346,6 +346,13 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, body?.ToString());
             (status, body) = await _api.Get($"api/listini/getjoined?filter=lis_art = 'LIS1'&data={date}");
             Assert.Equal(150.0, (double)body["Data"][0]["new_price"]);
+            // each list gets its own change
+            (status, body) = await _api.Send(HttpMethod.Post, "api/listini/post", ApiFixture.Rows(new { lis_codice = 2, lis_art = "LIS1", lis_prezzo = 300 }));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/listini/putvarlis/2?id2=LIS1&id3={date}", ApiFixture.Rows(new { lis_codice = 2, lis_art = "LIS1", new_price = 320 }));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get($"api/listini/getjoined?filter=lis_art = 'LIS1'&data={date}");
+            Assert.Equal(new[] { 150.0, 320.0 }, body["Data"].Select(r => (double)r["new_price"]));
 
             (status, _) = await _api.Send(HttpMethod.Delete, "api/listini/delete/1?id2=LIS1");
             Assert.Equal(204, status);

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -76,8 +77,10 @@ public class ListiniController : RsaApiController
 
                 if (string.IsNullOrWhiteSpace(orderby))
                     query += " ORDER BY lis_codice, lis_art";
-                else
+                else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
                     query += " ORDER BY " + orderby;
+                else
+                    throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
                 List<int> codlis = new List<int>();
 
@@ -149,7 +152,7 @@ public class ListiniController : RsaApiController
 
                             foreach(ListiniDb item in result.Data)
                             {
-                                if (item.lis_art != varlis.vli_art) continue;
+                                if (item.lis_art != varlis.vli_art || item.lis_codice != varlis.vli_codice) continue;
 
                                 item.new_price = varlis.vli_netto;
                                 break;
