@@ -405,7 +405,7 @@ namespace FacileWebApiService.Controller
 							// Only documents whose first row has this year are written here.
 							// Because of that, the year of the first row decides which database
 							// holds the whole document.
-							if (r.row_list[0].rig_anno == anno)
+							if (r.row_list != null && r.row_list[0].rig_anno == anno)
 							{
 								object nulld = null;
 								DocumentHeadInfo _dhi = r;
@@ -505,6 +505,7 @@ namespace FacileWebApiService.Controller
 
 
 					int nConsMov = -1;
+					MovimentiDb lastMov = null;
 					foreach (MovimentiDb mov in value.Data)
 					{
 						
@@ -528,13 +529,12 @@ namespace FacileWebApiService.Controller
 						if (!CaricoMerciDb.Search(ref command, mov.mov_anno, mov.mov_num_car, ref Carico, false, false))
 							throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr, 362, "C:\\RSA.NET\\FacileWepApiServices\\FacileWebApiService\\Controller\\MerceInTransitoController.cs", "AddMovToCar");
 
-						// The highest existing row number is read only once, for the first
-						// movement, and later movements keep counting up from it. This assumes
-						// every movement in the request targets the same receipt year and number.
-						// A different receipt later in the batch would keep counting from the
-						// first receipt's maximum.
-						if (nConsMov == -1)
+						// The highest existing row number is read for the first movement and
+						// again whenever the receipt year or number changes. Movements for the
+						// same receipt keep counting up from it.
+						if (nConsMov == -1 || lastMov == null || lastMov.mov_anno != mov.mov_anno || lastMov.mov_num_car != mov.mov_num_car)
 						{
+							lastMov = mov;
 							command.CommandText = "SELECT COALESCE(MAX(mov_row),0) FROM admin.movimen2 WHERE mov_anno = ? AND mov_num_car = ? AND mov_tipo = 0";
 							command.Parameters.Clear();
 							command.Parameters.Add("@anno", OdbcType.Int).Value = mov.mov_anno != 0 ? mov.mov_anno : DbUtils.GetImpoOptions().dit_anno;
