@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -119,8 +120,10 @@ namespace FacileWebApiService.Controller
 
                     if (String.IsNullOrWhiteSpace(orderby))
                         sqlc += " ORDER BY mis_codice";
-                    else
+                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
                         sqlc += " ORDER BY " + orderby;
+                    else
+                        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
                     cmd.CommandText = DbUtils.QueryAdapt(sqlc, top, skip);
 
