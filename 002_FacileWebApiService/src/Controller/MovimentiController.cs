@@ -14,6 +14,7 @@ using System.Data.Odbc;
 using Newtonsoft.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace FacileWebApiService.Controller
 {
@@ -142,7 +143,11 @@ namespace FacileWebApiService.Controller
                     if (String.IsNullOrWhiteSpace(orderby))
                         strFind += " ORDER BY mov_data DESC, mov_serial DESC";
                     else
+                    {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         strFind += " ORDER BY " + orderby;
+                    }
 
                     FacileJson<MovimentiDb> jsonRet = new FacileJson<MovimentiDb>();
 
