@@ -199,7 +199,7 @@ namespace FacileWebApiService.Controller
                                     prev_rientro = reader.GetDateTime(reader.GetOrdinal("nol_stop"));
                                 }
 
-                                cliente = reader.GetString(reader.GetOrdinal("cli_desc")).Trim();
+                                cliente = reader.IsDBNull(reader.GetOrdinal("cli_desc")) ? "" : reader.GetString(reader.GetOrdinal("cli_desc")).Trim();
 
                                 item.rno_ult_cno_codice = reader.GetInt32(reader.GetOrdinal("nol_cno"));
                                 item.rno_ult_cno_anno = reader.GetInt32(reader.GetOrdinal("nol_anno"));
