@@ -97,6 +97,10 @@ namespace FacileWebApiService.Controller
                     OdbcCommand cmd = new OdbcCommand() { Connection = conn };
 
                     string ssearch = String.IsNullOrWhiteSpace(search) ? "" : search.ToUpper().SqlQuote();
+                    if (filter.SqlDangerCheck())
+                    {
+                        throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                    }
                     string sqry;
                     long count = 0;
                     if (inlinecount == true)
