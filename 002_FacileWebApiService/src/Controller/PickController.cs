@@ -254,7 +254,7 @@ namespace FacileWebApiService.Controller {
 
 				FatRowDb rowdoc = new FatRowDb();
 
-				if (!FatRowDb.Search(ref cmd, (row.prl_anno != 0) ? row.prl_anno : DbUtils.GetImpoOptions().dit_anno, row.prl_tipo, row.prl_n_doc, row.prl_d_ins, row.prl_t_ins, ref rowdoc)) {
+				if (!FatRowDb.Search(ref cmd, (row.prl_anno != 0) ? row.prl_anno : info.doc_anno, row.prl_tipo, row.prl_n_doc, row.prl_d_ins, row.prl_t_ins, ref rowdoc)) {
 					throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 				}
 
