@@ -227,7 +227,7 @@ namespace FacileWebApiService.Controller {
                             // description is only trimmed, keeping its case.
                             row.prl_art = row.prl_art.ToUpper().Trim();
                             row.prl_desc = row.prl_desc.Trim();
-                            row.prl_lotto = row.prl_lotto.ToUpper().Trim();
+                            row.prl_lotto = (row.prl_lotto ?? string.Empty).ToUpper().Trim();
 
                             if (string.IsNullOrWhiteSpace(row.prl_art)) {
                                 // A blank article code is rejected with 400 only when a single
