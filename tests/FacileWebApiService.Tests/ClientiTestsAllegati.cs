@@ -182,6 +182,21 @@ namespace FacileWebApiService.Tests
                 Assert.True(status == 200, body?.ToString());
                 Assert.Equal(1, (int)body["RecordsTotal"]);
                 Assert.Equal("CQgH", (string)body["Data"][0]["file_data"]);
+                // A file beside the folder is not served, whatever the path says.
+                string fuori = dir + "-fuori.txt";
+                File.WriteAllText(fuori, "x");
+                (status, body) = await _api.Send(HttpMethod.Post, "api/qrcode/download", ApiFixture.Rows(new { path = fuori }, new { path = dir + "/QR-ART/../../" + Path.GetFileName(fuori) }));
+                File.Delete(fuori);
+                Assert.True(status == 200, body?.ToString());
+                Assert.Equal(0, (int)body["RecordsTotal"]);
+                // A serial's folder is filled for its own serial only.
+                Directory.CreateDirectory(dir + "/QR-ART/MATRICOLA - 7");
+                File.WriteAllBytes(dir + "/QR-ART/MATRICOLA - 7/collaudo.pdf", new byte[] { 1 });
+                (status, body) = await _api.Get("api/qrcode/get?codice=qr-art&matricola=matricola - 7");
+                file = body["Data"][0]["files_list"].Single(f => (string)f["file_name"] == "MATRICOLA - 7");
+                Assert.Equal("collaudo.pdf", (string)file["child_list"].Single()["file_name"]);
+                (status, body) = await _api.Get("api/qrcode/get?codice=qr-art&matricola=m1");
+                Assert.Empty(body["Data"][0]["files_list"].Single(f => (string)f["file_name"] == "MATRICOLA - 7")["child_list"]);
                 (status, _) = await _api.Get("api/qrcode/get");
                 Assert.Equal(400, status);
             }

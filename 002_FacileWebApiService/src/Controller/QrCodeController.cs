@@ -97,6 +97,7 @@ namespace FacileWebApiService.Controller
 
                     while (reader.Read())
                     {
+                        qrp = new QrCode();
                         ArtAnagDb qrs = new ArtAnagDb();
                         DbUtils.SqlRead( ref reader, ref qrs);
 
@@ -177,6 +178,11 @@ namespace FacileWebApiService.Controller
                         {
                             foreach (var qr in json.Data)
                             {
+                                if (!Directory.Exists( dbDir + "\\" + codice.Trim().ToUpper()))
+                                {
+                                    continue;
+                                }
+
                                 string[] subDirEntries = Directory.GetDirectories( (dbDir + "\\" + codice.Trim().ToUpper()));
                                 string[] filesEntries = Directory.GetFiles( dbDir + "\\" + codice.Trim().ToUpper());
 
@@ -206,7 +212,7 @@ namespace FacileWebApiService.Controller
 
                                         if (!string.IsNullOrWhiteSpace( matricola))
                                         {
-                                            if (string.Compare( dbDir + "\\" + codice.Trim().ToUpper() + "\\" + matricola.Trim().ToUpper(), subdir.ToUpper()) == 0)
+                                            if (string.Compare( file.file_name.ToUpper(), matricola.Trim().ToUpper()) == 0)
                                             {
                                                 GetDirEntry( file.child_list, file.file_path);
                                             }
@@ -329,9 +335,11 @@ namespace FacileWebApiService.Controller
 
                 FacileJson<FileDownload> json = new FacileJson<FileDownload>();
 
+                string rootDir = Path.GetFullPath( DbUtils.GetStartupOptions().QrCodePath.Trim()).TrimEnd( Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+
                 foreach (RsaDownloadRequest dwl in value.Data)
                 {
-                    if (File.Exists( dwl.path.Trim()))
+                    if (File.Exists( dwl.path.Trim()) && Path.GetFullPath( dwl.path.Trim()).StartsWith( rootDir, StringComparison.OrdinalIgnoreCase))
                     {
                         FileDownload fd = new FileDownload();
                         fd.file_name = Path.GetFileName( dwl.path.Trim());
@@ -415,6 +423,8 @@ namespace FacileWebApiService.Controller
                     {
                         fileName = fileName.Substring( 0, fileName.Length - 1);
                     }
+
+                    fileName = Path.GetFileName( fileName);
 
                     // Cancella il file se c'è e lo sposta nella sua posizione definitiva
                     string path = upload_path + "/" + fileName;
