@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using Serilog;
@@ -110,6 +111,8 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                     }
                     else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][\w.]*(\s+(ASC|DESC|asc|desc))?(\s*,\s*[A-Za-z_][\w.]*(\s+(ASC|DESC|asc|desc))?)*\s*$"))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         query += $" ORDER BY {orderby}";
                     }
 
