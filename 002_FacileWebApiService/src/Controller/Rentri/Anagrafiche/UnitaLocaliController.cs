@@ -7,6 +7,7 @@ using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -103,7 +104,8 @@ public class UnitaLocaliController : RsaApiController
             }
             if (!string.IsNullOrWhiteSpace(s_search)) query += $" AND (UPPER(rul_num_iscr_operatore) LIKE {s_search} OR UPPER(rul_num_iscr_sito) LIKE {s_search})";
             if (string.IsNullOrWhiteSpace(orderby)) query += " ORDER BY rul_num_iscr_sito";
-            else query += $" ORDER BY {orderby}";
+            else if (IsSafeOrderBy(orderby)) query += $" ORDER BY {orderby}";
+            else throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
             cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
             OdbcDataReader dataReader = cmd.ExecuteReader();
@@ -153,6 +155,11 @@ public class UnitaLocaliController : RsaApiController
     public FacileJson<UnitaLocaliDb> GetJoinedList(int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false, bool joined = true)
     {
         return GetList(top, skip, orderby, search, filter, inlinecount, joined);
+    }
+
+    private static bool IsSafeOrderBy(string orderby)
+    {
+        return Regex.IsMatch(orderby, @"^\s*[A-Za-z_][\w.]*(\s+(ASC|DESC))?\s*(,\s*[A-Za-z_][\w.]*(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase);
     }
 
     [HttpGet]
