@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -112,6 +113,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             sql += " AND (UPPER(rat_name) LIKE " + strSearch + " OR UPPER(rat_code) LIKE " + strSearch + ")";
           if (string.IsNullOrWhiteSpace(orderby))
             sql += " ORDER BY rat_id";
+          else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
           else
             sql += " ORDER BY " + orderby;
           cmd.CommandText = DbUtils.QueryAdapt(sql, top, skip);
