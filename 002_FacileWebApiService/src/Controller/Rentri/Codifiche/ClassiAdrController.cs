@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -111,7 +112,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (string.IsNullOrWhiteSpace(orderby))
                         query += $" ORDER BY adr_id";
                     else
+                    {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Parametro orderby non valido");
                         query += $" ORDER BY {orderby}";
+                    }
                     cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
 
                     OdbcDataReader reader = cmd.ExecuteReader();
