@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -139,9 +140,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
           if (string.IsNullOrWhiteSpace(orderby))
             // Ordinamento di default
             sqlQuery += @" ORDER BY eer_id";
-          else
+          else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
             // Ordinamento passato
             sqlQuery += @" ORDER BY " + orderby;
+          else
+            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
           // Esegui
           SqlCmd.CommandText = DbUtils.QueryAdapt(sqlQuery, top, skip);
