@@ -15,6 +15,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Security.AccessControl;
 using System.Security.Claims;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -112,6 +113,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     else sq += " WHERE opr_id <> 0 AND (" + filter + ")";
                     if (!String.IsNullOrWhiteSpace(ss)) sq += " AND (UPPER(opr_name) LIKE " + ss + " OR UPPER(opr_code) LIKE " + ss + ")";
                     if (String.IsNullOrWhiteSpace(orderby)) sq += " ORDER BY opr_code";
+                    else if (!Regex.IsMatch(orderby, @"^\s*\w+(\.\w+)?(\s+(ASC|DESC))?(\s*,\s*\w+(\.\w+)?(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else sq += " ORDER BY " + orderby;
 
                     cmm.CommandText = DbUtils.QueryAdapt(sq, top, skip);
