@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Helpers;
@@ -88,7 +89,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (string.IsNullOrWhiteSpace(orderby))
                         sql += " ORDER BY rae_id";
                     else
+                    {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         sql += " ORDER BY " + orderby;
+                    }
                     cmd.CommandText = DbUtils.QueryAdapt(sql, top, skip);
                     var rd = cmd.ExecuteReader();
                     while (rd.Read())
