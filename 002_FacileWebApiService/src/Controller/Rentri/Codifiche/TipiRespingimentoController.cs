@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -92,8 +93,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 						sql += " AND (UPPER(trs_name) LIKE " + searchsql + " OR UPPER(trs_code) LIKE " + searchsql + ")";
 					if (String.IsNullOrWhiteSpace(orderby))
 						sql += " ORDER BY trs_id";
-					else
+					else if (IsValidOrderBy(orderby))
 						sql += " ORDER BY " + orderby;
+					else
+						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
 					cmd.CommandText = DbUtils.QueryAdapt(sql, top, skip);
 					OdbcDataReader odr = cmd.ExecuteReader();
@@ -133,6 +136,11 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 RsaResponse rr = new RsaResponse(tp: ExceptionsType.GENERIC_EXCEPTION, err: 0, msg: ex.Message, stack: ex.StackTrace);
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, rr);
             }
+        }
+
+        private static bool IsValidOrderBy(string orderby)
+        {
+            return Regex.IsMatch(orderby, @"^\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?(\s*,\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase);
         }
 
         // GET (record+codice)
