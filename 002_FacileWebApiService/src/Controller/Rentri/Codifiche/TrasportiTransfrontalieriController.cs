@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Extensions;
@@ -85,6 +86,10 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (!string.IsNullOrWhiteSpace(s))
                         sql += " AND (UPPER(ttt_name) LIKE " + s + " OR UPPER(ttt_code) LIKE " + s + ")";
                     if (string.IsNullOrWhiteSpace(orderby)) sql += " ORDER BY ttt_id";
+                    else if (!Regex.IsMatch(orderby,
+                                 @"^\s*[\w.]+(\s+(ASC|DESC))?(\s*,\s*[\w.]+(\s+(ASC|DESC))?)*\s*$",
+                                 RegexOptions.IgnoreCase))
+                        throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else sql += " ORDER BY " + orderby;
                     cmd.CommandText = DbUtils.QueryAdapt(sql, top, skip);
                     var dr = cmd.ExecuteReader();
