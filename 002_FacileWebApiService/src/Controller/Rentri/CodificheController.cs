@@ -1797,7 +1797,7 @@ namespace FacileWebApiService.Controller.Rentri
 							ul.rul_provincia_id = unita.StringOf("provincia_id") != null ? unita.StringOf("provincia_id").Trim() : "";
 							ul.rul_indirizzo = unita.StringOf("indirizzo") != null ? unita.StringOf("indirizzo").Trim() : "";
 							ul.rul_civico = unita.StringOf("civico") != null ? unita.StringOf("civico").Trim() : "";
-							ul.rul_cciaari = unita.StringOf("rul_cciaari") != null ? unita.StringOf("rul_cciaari").Trim() : "";
+							ul.rul_cciaari = unita.StringOf("cciaari") != null ? unita.StringOf("cciaari").Trim() : "";
 							ul.rul_progressivo_ri = unita.IntOf("progressivo_ri");
 							ul.rul_cu_aoo = unita.StringOf("cu_aoo") != null ? unita.StringOf("cu_aoo").Trim() : "";
 							ul.rul_cuu = unita.StringOf("cuu") != null ? unita.StringOf("cuu").Trim() : "";
@@ -1975,7 +1975,7 @@ namespace FacileWebApiService.Controller.Rentri
 							ul.rul_provincia_id = unita.StringOf("provincia_id") != null ? unita.StringOf("provincia_id").Trim() : "";
 							ul.rul_indirizzo = unita.StringOf("indirizzo") != null ? unita.StringOf("indirizzo").Trim() : "";
 							ul.rul_civico = unita.StringOf("civico") != null ? unita.StringOf("civico").Trim() : "";
-							ul.rul_cciaari = unita.StringOf("rul_cciaari") != null ? unita.StringOf("rul_cciaari").Trim() : "";
+							ul.rul_cciaari = unita.StringOf("cciaari") != null ? unita.StringOf("cciaari").Trim() : "";
 							ul.rul_progressivo_ri = unita.IntOf("progressivo_ri");
 							ul.rul_cu_aoo = unita.StringOf("cu_aoo") != null ? unita.StringOf("cu_aoo").Trim() : "";
 							ul.rul_cuu = unita.StringOf("cuu") != null ? unita.StringOf("cuu").Trim() : "";
