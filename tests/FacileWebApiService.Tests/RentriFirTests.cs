@@ -203,6 +203,10 @@ namespace FacileWebApiService.Tests
             string numero = await Emetti();
             _api.Sql("INSERT INTO admin.firdigitale (frd_id, frd_numero_fir) VALUES (9001, '" + numero + "')");
             var (status, body) = await _api.Get("api/fir/fir-digitale/getbyid/" + Uri.EscapeDataString(numero));
+            // The signer certificate, not the one the calls are made with, signs the digest.
+            string firma = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "rentri-firma-" + ApiFixture.Database + ".p12");
+            Stubs.Rentri.RentriServer.MakeCertificate(firma, "test", Rentri.Operatore);
+            FacileWebApiService.Helpers.DbUtils.GetStartupOptions().RentriCertFirmaPath = firma;
             (status, body) = await _api.Send(HttpMethod.Post, "api/fir/fir-digitale/firma/" + Uri.EscapeDataString(numero), ApiFixture.Rows(new { frd_id = 9001, frd_numero_fir = numero }));
             Assert.True(status == 200, "firma " + body);
             Assert.Equal(Rentri.Operatore, (string)Rentri.Server.Formulario(numero)["dati_partenza"]["dati_firma_produttore"]["identificativo_firmatario"]);

@@ -199,11 +199,11 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                 var hashDigest = req.esito.digest_to_sign;
                 var hashDigestBytes = Convert.FromBase64String(hashDigest);
                 byte[] signature;
-                // The digest is signed with the authentication certificate's key, while certFirma
-                // is the certificate declared as signer in the body.
-                if (cert.PublicKey.Oid.FriendlyName == "RSA")
+                // The digest is signed with the key of certFirma, the certificate declared as
+                // signer in the body.
+                if (certFirma.PublicKey.Oid.FriendlyName == "RSA")
                 {
-                    using var rsa = cert.GetRSAPrivateKey();
+                    using var rsa = certFirma.GetRSAPrivateKey();
                      // SignHash signs the given digest as-is without hashing it again, with PKCS#1
                      // v1.5 padding.
                      signature = rsa.SignHash(
@@ -211,9 +211,9 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         HashAlgorithmName.SHA256,
                         RSASignaturePadding.Pkcs1);
                 }
-                else if (cert.PublicKey.Oid.FriendlyName == "ECC")
+                else if (certFirma.PublicKey.Oid.FriendlyName == "ECC")
                 {
-                    using var ecdsa = cert.GetECDsaPrivateKey();
+                    using var ecdsa = certFirma.GetECDsaPrivateKey();
                     // ECDSA SignHash returns the raw r||s form, for example 64 bytes for a P-256
                     // key, not DER.
                     signature = ecdsa.SignHash(
