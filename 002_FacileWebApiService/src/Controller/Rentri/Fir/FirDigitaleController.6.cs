@@ -331,7 +331,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     string alg = cert.PublicKey.Oid.FriendlyName == "RSA" ? "RS256" : cert.PublicKey.Oid.FriendlyName == "ECC" ? "ES256" : throw new InvalidOperationException("Unsupported key algorithm");
                     string algo = alg;
 
-                    string apiUrl = DbUtils.GetStartupOptions().RentriUrl + "/vidimazione-formulari/v1.0//copia-cartacea/conferma/" + DbUtils.GetStartupOptions().RentriCertIssuer;
+                    string apiUrl = DbUtils.GetStartupOptions().RentriUrl + "/vidimazione-formulari/v1.0/copia-cartacea/conferma/" + DbUtils.GetStartupOptions().RentriCertIssuer;
 
                     //API AUTH
 
