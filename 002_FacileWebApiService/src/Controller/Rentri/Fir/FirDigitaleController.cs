@@ -208,13 +208,13 @@ namespace FacileWebApiService.Controller.Rentri.Fir {
                 // 2024-03-01T10:00:00.0000000+01:00 for a local time. A value of unspecified kind
                 // is written with no offset.
                 if (data_creazione_da != null)
-                    api += $"&data_creazione_da={data_creazione_da:O}";
+                    api += "&data_creazione_da=" + HttpUtility.UrlEncode(data_creazione_da.Value.ToString("O"));
                 if (data_creazione_a != null)
-                    api += $"&data_creazione_a={data_creazione_a:O}";
+                    api += "&data_creazione_a=" + HttpUtility.UrlEncode(data_creazione_a.Value.ToString("O"));
                 if (data_emissione_da != null)
-                    api += $"&data_emissione_da={data_emissione_da:O}";
+                    api += "&data_emissione_da=" + HttpUtility.UrlEncode(data_emissione_da.Value.ToString("O"));
                 if (data_emissione_a != null)
-                    api += $"&data_emissione_a={data_emissione_a:O}";
+                    api += "&data_emissione_a=" + HttpUtility.UrlEncode(data_emissione_a.Value.ToString("O"));
                 if (!String.IsNullOrWhiteSpace(numero_fir))
                     api += "&numero_fir=" + HttpUtility.UrlEncode(numero_fir);
                 // The local parameter is stato, but the remote query name is stati.
