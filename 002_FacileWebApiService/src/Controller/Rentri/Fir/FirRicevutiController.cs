@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -252,6 +253,10 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     }
                     else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        {
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Parametro orderby non valido");
+                        }
                         sql += " ORDER BY " + orderby;
                     }
                     cm.CommandText = DbUtils.QueryAdapt(sql, top, skip);
