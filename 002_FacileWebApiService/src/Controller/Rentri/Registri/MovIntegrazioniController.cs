@@ -4,6 +4,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
     using System.Collections.Generic;
     using System.Data.Odbc;
     using System.Net;
+    using System.Text.RegularExpressions;
     using System.Web.Http;
     using System.Web.Http.Cors;
     using FacileWebApiService.Extensions;
@@ -163,6 +164,11 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 }
                 else
                 {
+                    if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    {
+                        throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+                    }
+
                     query += " ORDER BY " + orderby;
                 }
 
