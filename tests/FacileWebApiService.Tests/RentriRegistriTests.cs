@@ -112,6 +112,17 @@ namespace FacileWebApiService.Tests
             string da = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), a2 = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
             (status, body) = await _api.Get("api/rentri/registri/movimenti/getfromrentri/" + registro + "/" + da + "/" + a2);
             Assert.True(status == 200, "getfromrentri " + body);
+
+            // A quantity with decimals goes as a JSON number on an Italian machine too.
+            JToken c = await Movimento(registro, 12.5);
+            await _api.Send(HttpMethod.Put, "api/rentri/registri/movimenti/progressivi/" + registro);
+            c = (await _api.Get("api/rentri/registri/movimenti/get/" + Key(c))).Body["Data"][0];
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("it-IT");
+            try { (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/send", ApiFixture.Rows(c)); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            Assert.True(status == 200, "send " + body);
+            Assert.Equal(12.5m, (decimal)Rentri.Server.Movimenti(registro).Last()["rifiuto"]["quantita"]["valore"]);
         }
     
         [Fact]

@@ -8,6 +8,7 @@ using Microsoft.IdentityModel.Tokens;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Data.Odbc;
 using System.IO;
 using System.Net;
@@ -878,7 +879,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 								// Quantities are written with at most four decimals and no
 								// trailing zeros. For example, 12.5 is written as 12.5 and 3.14159
 								// as 3.1416.
-								data2r1.AddNumberAt(-1, "valore", string.Format("{0:0.####}", record_data.rcs_quantita));
+								data2r1.AddNumberAt(-1, "valore", string.Format(CultureInfo.InvariantCulture, "{0:0.####}", record_data.rcs_quantita));
 								data2r1.AddStringAt(-1, "unita_misura", record_data.rcs_um);
 								if (record_data.rcs_opr != 0)
 								{
@@ -926,13 +927,13 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 								data2m.AddStringAt(-1, "materiale", record_data.mat_code);
 								if (string.Compare(record_data.mat_code, "A", StringComparison.CurrentCultureIgnoreCase) == 0)
 								{
-									string descrizione_mat = record_data.mat_name.Length <= 50 ? record_data.mat_name : record_data.mat_name.Substring(0, 50);
+									string descrizione_mat = record_data.rcs_mat_name.Length <= 50 ? record_data.rcs_mat_name : record_data.rcs_mat_name.Substring(0, 50);
 									data2m.AddStringAt(-1, "descrizione_materiale", descrizione_mat);
 								}
 
 								data2m.AddObjectAt(-1, "quantita");
 								JsonObject data2m1 = data2m.ObjectAt(data2m.Size - 1);
-								data2m1.AddNumberAt(-1, "valore", string.Format("{0:0.####}", record_data.rcs_mat_quantita));
+								data2m1.AddNumberAt(-1, "valore", string.Format(CultureInfo.InvariantCulture, "{0:0.####}", record_data.rcs_mat_quantita));
 								data2m1.AddStringAt(-1, "unita_misura", record_data.rcs_mat_mis);
 
 							}
@@ -995,7 +996,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 								{
 									datae.AddStringAt(-1, "data_fine_trasporto", string.Format("{0:yyyy-MM-ddTHH:mm:ssZ}", record_data.rcs_data_fine_trasporto.Value.Date));
 								}
-								datae.AddNumberAt(-1, "peso_verificato_destino", string.Format("{0:0.####}", record_data.rcs_peso_verificato));
+								datae.AddNumberAt(-1, "peso_verificato_destino", string.Format(CultureInfo.InvariantCulture, "{0:0.####}", record_data.rcs_peso_verificato));
 								if (record_data.rcs_trs != 0)
 								{
 									datae.AddObjectAt(-1, "respingimento");
@@ -1003,7 +1004,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 									datae_r.AddStringAt(-1, "tipo", record_data.trs_code);
 									datae_r.AddObjectAt(-1, "quantita");
 									JsonObject datae_r1 = datae_r.ObjectAt(datae_r.Size - 1);
-									datae_r1.AddNumberAt(-1, "valore", string.Format("{0:0.####}", record_data.rcs_trs_qta));
+									datae_r1.AddNumberAt(-1, "valore", string.Format(CultureInfo.InvariantCulture, "{0:0.####}", record_data.rcs_trs_qta));
 									datae_r1.AddStringAt(-1, "unita_misura", record_data.rcs_trs_mis);
 									datae_r.AddStringAt(-1, "causale", record_data.crs_code);
 									if (string.Compare(record_data.crs_code, "A", StringComparison.CurrentCulture) == 0)
