@@ -370,7 +370,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         }
 
                         // ID == ID
-                        if (string.Compare(result_obj.StringOf("transazione_id").Trim(), rcs.rcs_transaction_id, StringComparison.CurrentCulture) == 0)
+                        if (string.Compare(result_obj.StringOf("transazione_id").Trim(), rcs.rcs_transaction_id.Trim(), StringComparison.CurrentCulture) == 0)
                         {
                             write = true;
                             rcs.rcs_identificativo = identificativo;
@@ -647,7 +647,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                             }
 
                             // ID == ID
-                            if (string.Compare(result_obj.StringOf("transazione_id").Trim(), rcs.rcs_transaction_id, StringComparison.CurrentCulture) == 0)
+                            if (string.Compare(result_obj.StringOf("transazione_id").Trim(), rcs.rcs_transaction_id.Trim(), StringComparison.CurrentCulture) == 0)
                             {
                                 write = true;
                                 rcs.rcs_identificativo = identificativo;
