@@ -18,6 +18,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -68,7 +69,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         var item = new RegistroCarScaDb
                         {
                             rcs_data = DateTime.Now,
-                            rcs_anno = DbUtils.GetImpoOptions().dit_anno,
+                            rcs_anno = anno != 0 ? anno : DbUtils.GetImpoOptions().dit_anno,
                             rcs_codice = 1 + r1.GetInt32(r1.GetOrdinal("codice")),
                         };
                         if (output.Data == null) output.Data = new List<RegistroCarScaDb>();
@@ -191,7 +192,11 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         if (string.IsNullOrWhiteSpace(orderby))
                             cmd += " ORDER BY rcs_codice DESC";
                         else
+                        {
+                            if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                                throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                             cmd += " ORDER BY " + orderby;
+                        }
 
                         command.CommandText = DbUtils.QueryAdapt(cmd, top, skip);
                     }
