@@ -233,9 +233,9 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "send " + body);
             string day = DateTime.Today.ToString("yyyy-MM-dd");
             // The file is built from the service's stamping and movements, then signed with the
-            // certificate's ECDSA key, which Mono's certificates do not give: an error answer.
+            // certificate's key (RSA here).
             (status, body) = await _api.Get("api/rentri/registro-cronologico/xml/" + registro + "/" + day + "/" + day + "T23:59:59");
-            Assert.Equal(500, status);
+            Assert.True(status == 200, "xml " + body);
 
             // The file as the xml job leaves it, and its row.
             string dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(WebApiService).Assembly.Location), "Rentri", "RegistriCronologiciXml", registro);

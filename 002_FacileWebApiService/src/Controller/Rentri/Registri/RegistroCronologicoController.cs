@@ -141,6 +141,8 @@ try
   }
   else
   {
+   if (!System.Text.RegularExpressions.Regex.IsMatch(orderby, @"^[A-Za-z0-9_.,\s]+$"))
+    throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
    query = query + " ORDER BY " + orderby;
   }
   cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
@@ -680,6 +682,7 @@ catch (Exception e)
             Xml rif;
             Xml ele;
             if(movimenti[mov_idx].riferimenti.causale_operazione==null && 
+               movimenti[mov_idx].riferimenti.numero_registrazione_rettifica!=null &&
                movimenti[mov_idx].riferimenti.numero_registrazione_rettifica.anno!=0 &&
                movimenti[mov_idx].riferimenti.numero_registrazione_rettifica.progressivo!=0 &&
                !string.IsNullOrWhiteSpace(movimenti[mov_idx].annotazioni))
@@ -822,7 +825,7 @@ catch (Exception e)
               prod.NewChild2("mov:Denominazione", movimenti[mov_idx].produttore.denominazione);
               prod.NewChild2("mov:CodiceFiscale", movimenti[mov_idx].produttore.codice_fiscale);
               var ind = prod.NewChild("mov:Indirizzo", "");
-              var ind_type = string.IsNullOrWhiteSpace(movimenti[mov_idx].produttore.indirizzo.citta.nazione_id) ? "IndirizzoItaliano" : "IndirizzoEstero";
+              var ind_type = string.IsNullOrWhiteSpace(movimenti[mov_idx].produttore.indirizzo?.citta?.nazione_id) ? "IndirizzoItaliano" : "IndirizzoEstero";
               ind.AddAttribute("xsi:type", $"mov:{ind_type}");
               if (movimenti[mov_idx].produttore.indirizzo!=null)
               {
@@ -889,8 +892,8 @@ catch (Exception e)
            xml_reg.DocumentElement?.PrependChild(xml_reg.ImportNode(file_vidimazione.DocumentElement, true));
            // Firma le parti
            var signed_xml = new SignedXml(xml_reg);
-           signed_xml.SigningKey = cert.GetECDsaPrivateKey();
-           signed_xml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
+           signed_xml.SigningKey = algo=="RS256" ? (AsymmetricAlgorithm)cert.GetRSAPrivateKey() : cert.GetECDsaPrivateKey();
+           signed_xml.SignedInfo.SignatureMethod = algo=="RS256" ? SignedXml.XmlDsigRSASHA256Url : "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
            var reference = new Reference();
            reference.Uri = "";
            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
@@ -1050,6 +1053,8 @@ catch (Exception e)
           client.DefaultRequestHeaders.Add("Agid-JWT-Signature", sing_head.ToString());
           client.DefaultRequestHeaders.Add("Accept","application/json, application/problem+json");
           var response = await client.PostAsync(api, content);
+          if (!response.IsSuccessStatusCode)
+           throw CreateHttpResponseException(response.StatusCode, response.ReasonPhrase);
           var responseretval = await response.Content.ReadAsStringAsync();
           var obj = new JsonObject();
           if(!obj.Load(responseretval))
