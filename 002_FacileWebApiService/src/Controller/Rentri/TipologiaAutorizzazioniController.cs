@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using FacileWebApiService.Extensions;
 using Serilog;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace FacileWebApiService.Controller.Rentri
@@ -114,6 +115,8 @@ namespace FacileWebApiService.Controller.Rentri
 
                     if (string.IsNullOrWhiteSpace(orderby))
                         query = $"{query} ORDER BY tau_id";
+                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z0-9_\.]+(\s+(ASC|DESC))?\s*(,\s*[A-Za-z0-9_\.]+(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase))
+                        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else
                         query = $"{query} ORDER BY {orderby}";
 
