@@ -6,6 +6,7 @@ using System.Web.Http.Cors;
 using System.Net;
 using Serilog;
 using System.Data.Odbc;
+using System.Text.RegularExpressions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Extensions;
 
@@ -149,6 +150,10 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        {
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Campo di ordinamento non valido");
+                        }
                         queryBase += " ORDER BY " + orderby;
                     }
 
