@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO;
 using System.Dynamic;
+using System.Text.RegularExpressions;
 
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
@@ -165,8 +166,10 @@ namespace FacileWebApiService.Controller
 
 					if (string.IsNullOrWhiteSpace(orderby))
 						B += " ORDER BY sca_num DESC";
-					else
+					else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(?i:ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(?i:ASC|DESC))?)*\s*$"))
 						B += " ORDER BY " + orderby;
+					else
+						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Bad input value");
 
 					sqlComm.CommandText = DbUtils.QueryAdapt(B, top, skip);
 
@@ -1716,11 +1719,11 @@ namespace FacileWebApiService.Controller
 					}
 					if (codZon != 0)
 					{
-						selection += $" AND {{clienti.for_zon}} = {codZon}";
+						selection += $" AND {{clienti.cli_zon}} = {codZon}";
 					}
 					if (codEco != 0)
 					{
-						selection += $" AND {{clienti.for_eco}} = {codEco}";
+						selection += $" AND {{clienti.cli_eco}} = {codEco}";
 					}
 
 					FacileJson<Reports> obj = new FacileJson<Reports>();
