@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -145,6 +146,10 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
+                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        {
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+                        }
                         sqlQuery += " ORDER BY " + orderby;
                     }
 
