@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using static FacileWebApiService.Helpers.DbMessage;
@@ -109,8 +110,10 @@ namespace FacileWebApiService.Controller
                         str += $" AND (sta_desc LIKE {search_s} OR TRIM(CAST(sta_codice AS VARCHAR(15))) LIKE {search_s})";
                     if (string.IsNullOrWhiteSpace(orderby))
                         str += " ORDER BY sta_codice";
-                    else
+                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
                         str += " ORDER BY " + orderby;
+                    else
+                        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     cmd.CommandText = QueryAdapt(str, top, skip);
                     OdbcDataReader dar = cmd.ExecuteReader();
                     while (dar.Read())
