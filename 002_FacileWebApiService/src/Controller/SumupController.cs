@@ -673,7 +673,7 @@ namespace FacileWebApiService.Controller
 
 				// amount must be multiply by 100 because Sumup use minor unit
 				var amodel = new Dictionary<string, object>(){
-					{ "value", value.amount * 100.0 },
+					{ "value", (long)Math.Round(value.amount * 100.0, MidpointRounding.AwayFromZero) },
 					{ "currency", "EUR" },
 					{ "minor_unit", 2 }
 				};
