@@ -99,6 +99,7 @@ namespace FacileWebApiService.Controller
                     if ( string.IsNullOrWhiteSpace( orderby ) || !IsSafeOrderBy( orderby ) ) sql += " ORDER BY tab_tipo, tab_codice";
                     else sql += " ORDER BY " + orderby;
                     cmd.CommandText = DbUtils.QueryAdapt( sql, top, skip );
+                    cmd.Parameters.Clear();
                     if ( !string.IsNullOrWhiteSpace( par ) ) cmd.Parameters.Add( "clip1", OdbcType.VarChar ).Value = par;
                     if ( !string.IsNullOrWhiteSpace( par ) ) cmd.Parameters.Add( "clip2", OdbcType.VarChar ).Value = par;
                     var rdr = cmd.ExecuteReader();
@@ -276,7 +277,7 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        cmd.CommandText = DbUtils.QueryAdapt( "SELECT * FROM admin.tabelle ORDER BY tab_codice", limit, offset );
+                        cmd.CommandText = DbUtils.QueryAdapt( "SELECT * FROM admin.tabelle ORDER BY tab_tipo, tab_codice", limit, offset );
                         cmd.Parameters.Clear();
                     }
                     var rdr = cmd.ExecuteReader();
