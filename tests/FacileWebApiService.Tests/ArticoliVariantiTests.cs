@@ -168,6 +168,16 @@ namespace FacileWebApiService.Tests
             (_, body) = await _api.Get("api/taxonomies/get");
             JToken root = body["Data"].Single(t => (int)t["txn_codice"] == tax);
             Assert.Equal("Mare", (string)root["txn_sons"].Single()["txn_sons"].Single()["txn_desc"]);
+            // A new root whose code is taken is stored under the next one, and its sons follow it.
+            (status, body) = await _api.Send(HttpMethod.Put, "api/taxonomies/putall", ApiFixture.Rows(new
+            {
+                txn_codice = tax, txn_desc = "Colori",
+                txn_sons = new[] { new { txn_codice = 203, txn_tax_cod = tax, txn_desc = "Rosso" } }
+            }));
+            Assert.True(status == 200, body?.ToString());
+            int colori = (int)body["Data"][0]["txn_codice"];
+            (_, body) = await _api.Get("api/taxonomies/get");
+            Assert.Equal("Rosso", (string)body["Data"].Single(t => (int)t["txn_codice"] == colori)["txn_sons"].Single()["txn_desc"]);
             (status, body) = await _api.Send(HttpMethod.Put, "api/taxonomies/putall", ApiFixture.Rows(new { txn_codice = 202, txn_tax_cod = 0, txn_parent_cod = 99999, txn_desc = "Orfano" }));
             Assert.Equal(RsaException.TaxonsErr, (int)body["error"]);
         }

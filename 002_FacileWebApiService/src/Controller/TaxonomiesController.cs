@@ -138,6 +138,12 @@ namespace FacileWebApiService.Controller
                 {
                     object oid = null;
                     var tx = txn.txn_sons[i];
+                    // The child takes the stored code of its parent: a taxonomy root is referenced
+                    // through txn_tax_cod, any other parent through txn_parent_cod.
+                    if (txn.txn_tax_cod == 0 && txn.txn_parent_cod == 0)
+                        tx.txn_tax_cod = txn.txn_codice;
+                    else
+                        tx.txn_parent_cod = txn.txn_codice;
                     // The object passed by ref may be replaced or updated by the write, which is
                     // why it is assigned back to txn_sons[i] below.
                     SqlWrite(ref cmd, TaxonsDb.Write, DbMessage.DB_INSERT, ref tx, ref oid);
@@ -397,19 +403,18 @@ namespace FacileWebApiService.Controller
                             reader.Close();
                         }
 
-                        // This runs once per input entry over everything collected so far, so with
-                        // several entries earlier branches are loaded again and txn_sons lists can
-                        // grow with repeated children; RecordsTotal counts every branch added,
-                        // including repeats.
-                        if(newvalue.Data != null)
+                    }
+
+                    // This runs once after all entries are written, over every branch collected;
+                    // RecordsTotal counts every branch added, including repeats.
+                    if(newvalue.Data != null)
+                    {
+                        foreach (var txn in newvalue.Data)
                         {
-                            foreach (var txn in newvalue.Data)
-                            {
-                                var loc_txn = txn;
-                                // disabled: true returns disabled children too, so the client sees
-                                // the full saved branch.
-                                LoadSons(ref cmd, ref loc_txn, disabled: true);
-                            }
+                            var loc_txn = txn;
+                            // disabled: true returns disabled children too, so the client sees
+                            // the full saved branch.
+                            LoadSons(ref cmd, ref loc_txn, disabled: true);
                         }
                     }
 
