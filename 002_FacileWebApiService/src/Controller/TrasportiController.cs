@@ -8,6 +8,7 @@ using System.Data.Odbc;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Extensions;
 using System.Net;
+using System.Text.RegularExpressions;
 
 namespace FacileWebApiService.Controller
 {
@@ -110,7 +111,11 @@ namespace FacileWebApiService.Controller
                     if (string.IsNullOrWhiteSpace(orderby))
                         query = query + " ORDER BY tra_codice";
                     else
+                    {
+                        if (!Regex.IsMatch(orderby, @"^[A-Za-z0-9_.,\s]+$"))
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         query = query + " ORDER BY " + orderby;
+                    }
                     cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);
 
 
