@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Helpers;
@@ -110,6 +111,10 @@ namespace FacileWebApiService.Controller
                 throw CreateHttpResponseException( HttpStatusCode.BadRequest, "Danger search value" );
             }
             if( orderby.SqlDangerCheck() )
+            {
+                throw CreateHttpResponseException( HttpStatusCode.BadRequest, "Danger orderby value" );
+            }
+            if( !string.IsNullOrWhiteSpace( orderby ) && !Regex.IsMatch( orderby, @"^\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?(\s*,\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase ) )
             {
                 throw CreateHttpResponseException( HttpStatusCode.BadRequest, "Danger orderby value" );
             }
