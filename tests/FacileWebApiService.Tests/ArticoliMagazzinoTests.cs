@@ -225,6 +225,12 @@ namespace FacileWebApiService.Tests
             Assert.Equal(204, status);
             (status, _) = await _api.Send(HttpMethod.Delete, $"api/variacodici/delete/{code}");
             Assert.Equal(404, status);
+
+            // A deletion variation has no new code.
+            (status, body) = await _api.Send(HttpMethod.Post, "api/variacodici/post", ApiFixture.Rows(new { vco_old_codice = "dacancellare", vco_new_codice = (string)null }));
+            Assert.True(status == 200, body?.ToString());
+            (status, _) = await _api.Send(HttpMethod.Post, "api/variacodici/post", ApiFixture.Rows(new { vco_old_codice = (string)null, vco_new_codice = "nuovo" }));
+            Assert.Equal(400, status);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Web.Http;
 using System.Net;
+using System.Text.RegularExpressions;
 using Serilog;
 using System.Net.Http;
 using System.Web.Http.Cors;
@@ -118,8 +119,10 @@ namespace FacileWebApiService.Controller
 
                         if (string.IsNullOrWhiteSpace(orderby))
                             stmt += " ORDER BY vco_codice";
-                        else
+                        else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
                             stmt += " ORDER BY " + orderby;
+                        else
+                            throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
                         dbcmd.CommandText = DbUtils.QueryAdapt(stmt, top, skip);
 
@@ -432,8 +435,8 @@ namespace FacileWebApiService.Controller
                         object cnt = null;
                         var dbItem = v;
                         dbItem.vco_codice = 1 + (int)maxCode;
-                        dbItem.vco_old_codice = dbItem.vco_old_codice.ToUpper().Trim();
-                        dbItem.vco_new_codice = dbItem.vco_new_codice.ToUpper().Trim();
+                        dbItem.vco_old_codice = dbItem.vco_old_codice?.ToUpper().Trim();
+                        dbItem.vco_new_codice = dbItem.vco_new_codice?.ToUpper().Trim();
 
                         if (string.IsNullOrWhiteSpace(dbItem.vco_old_codice))
                         {
@@ -512,8 +515,8 @@ namespace FacileWebApiService.Controller
                 {
                     var dataJson = new FacileJson<VariaCodiciDb>();
                     var dbItem = data;
-                    dbItem.vco_old_codice = dbItem.vco_old_codice.ToUpper().Trim();
-                    dbItem.vco_new_codice = dbItem.vco_new_codice.ToUpper().Trim();
+                    dbItem.vco_old_codice = dbItem.vco_old_codice?.ToUpper().Trim();
+                    dbItem.vco_new_codice = dbItem.vco_new_codice?.ToUpper().Trim();
 
                     if (string.IsNullOrWhiteSpace(dbItem.vco_old_codice))
                     {
