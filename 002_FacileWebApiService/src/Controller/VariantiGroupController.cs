@@ -175,7 +175,7 @@ namespace FacileWebApiService.Controller
 
                                 // The type description comes from the joined vartype table and is
                                 // trimmed of padding.
-                                newElement.vat_desc = odrgen.GetString(odrgen.GetOrdinal("vat_desc")).Trim();
+                                newElement.vat_desc = odrgen.IsDBNull(odrgen.GetOrdinal("vat_desc")) ? "" : odrgen.GetString(odrgen.GetOrdinal("vat_desc")).Trim();
 
                                 // grtipo stays null for a group that has no type rows.
                                 if (item.grtipo == null)
