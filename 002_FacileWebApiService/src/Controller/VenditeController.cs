@@ -272,7 +272,7 @@ namespace FacileWebApiService.Controller
 			DateTime adesso = DateTime.Now;
 			DateTime pdp1 = new DateTime(adesso.Year, adesso.Month, 1, 0, 0, 0);
 			DateTime pdp2 = new DateTime(adesso.Year - 1, adesso.Month, 1, 0, 0, 0);
-			DateTime pdp3 = new DateTime(adesso.Year - 1, adesso.Month, adesso.Day, 0, 0, 0);
+			DateTime pdp3 = adesso.Date.AddYears(-1);
 
 			// primo giorno del mese successivo, nell'anno precedente
 			DateTime temp = adesso.Month != 12 ? new DateTime(adesso.Year - 1, adesso.Month + 1, 1, 0, 0, 0) : new DateTime(adesso.Year, 1, 1, 0, 0, 0);
@@ -450,7 +450,7 @@ namespace FacileWebApiService.Controller
 			// January of last year to the same day last year.
 			DateTime pdp1 = new DateTime(adesso.Year, 1, 1, 0, 0, 0);
 			DateTime pdp2 = new DateTime(adesso.Year - 1, 1, 1, 0, 0, 0);
-			DateTime pdp3 = new DateTime(adesso.Year - 1, adesso.Month, adesso.Day, 0, 0, 0);
+			DateTime pdp3 = adesso.Date.AddYears(-1);
 
 			// primo giorno del mese successivo, nell'anno precedente
 			DateTime temp = adesso.Month != 12 ? new DateTime(adesso.Year - 1, adesso.Month + 1, 1, 0, 0, 0) : new DateTime(adesso.Year, 1, 1, 0, 0, 0);
