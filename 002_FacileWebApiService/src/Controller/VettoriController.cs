@@ -168,8 +168,10 @@ namespace FacileWebApiService.Controller
 
                     if (string.IsNullOrWhiteSpace(orderby))
                         sqltxt += " ORDER BY vet_codice";
-                    else
+                    else if (Regex.IsMatch(orderby, @"^\s*[\w.]+(\s+(ASC|DESC))?(\s*,\s*[\w.]+(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
                         sqltxt += " ORDER BY " + orderby;
+                    else
+                        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 
                     cmd.CommandText = DbUtils.QueryAdapt(sqltxt, top, skip);
                     OdbcDataReader reader = cmd.ExecuteReader();
