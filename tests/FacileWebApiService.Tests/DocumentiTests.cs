@@ -246,6 +246,25 @@ INSERT INTO admin.distinta (dis_master, dis_slave, dis_idx) VALUES ('DOCKIT', 'D
             (status, _) = await _api.Send(HttpMethod.Put, "api/documenti/calcola", null);
             Assert.Equal(400, status);
 
+            // A stamp amount kept by hand (no stamp recalculation) is not raised by the fixed duty.
+            JToken esente = await NewDoc();
+            await AddRow(esente, 1, 100);
+            _api.Sql($@"INSERT INTO admin.codiva (iva_codice, iva_desc, iva_tip, iva_aliq) VALUES (802, 'ESENTE', 2, 0) ON CONFLICT DO NOTHING;
+UPDATE admin.fatrow2 SET rig_iva = 802 WHERE rig_anno = {esente["fat_anno"]} AND rig_tipo = 0 AND rig_n_doc = {esente["fat_n_doc"]};
+UPDATE admin.fatture2 SET fat_recalc_bolli = false, fat_bolli_eff = 2 WHERE fat_anno = {esente["fat_anno"]} AND fat_tipo = 0 AND fat_n_doc = {esente["fat_n_doc"]}");
+            double bolli = DbUtils.GetImpoOptions().dit_bolli;
+            DbUtils.GetImpoOptions().dit_bolli = 2;
+            try
+            {
+                (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/recalc", ApiFixture.Rows(new { fat_anno = esente["fat_anno"], fat_tipo = 0, fat_n_doc = esente["fat_n_doc"] }));
+                Assert.True(status == 200, body?.ToString());
+                Assert.Equal(100.0, (double)body["Data"][0]["fat_tot_esente"], 2);
+                Assert.Equal(2.0, (double)body["Data"][0]["fat_bolli_eff"], 2);
+            }
+            finally
+            {
+                DbUtils.GetImpoOptions().dit_bolli = bolli;
+            }
         }
 
         [Fact]

@@ -965,7 +965,7 @@ namespace FacileWebApiService.Extensions
 
                 // A fixed stamp amount from the options is added when the exempt total exceeds
                 // LIMITE_BOLLO. This does not depend on fat_bolli or on the document type.
-                if (fat.fat_tot_esente > LIMITE_BOLLO && !(fat.fat_tot_esente - LIMITE_BOLLO).TestIfZero(2))
+                if (fat.fat_recalc_bolli && fat.fat_tot_esente > LIMITE_BOLLO && !(fat.fat_tot_esente - LIMITE_BOLLO).TestIfZero(2))
                 {
                     fat.fat_bolli_eff += DbUtils.GetImpoOptions().dit_bolli;
                 }
@@ -1762,7 +1762,7 @@ namespace FacileWebApiService.Extensions
                                     }
                                     if (peso_mis == "HG.")
                                     {
-                                        fm = 0.01;
+                                        fm = 0.1;
                                     }
                                     if (peso_mis == "KG.")
                                     {
@@ -1813,7 +1813,7 @@ namespace FacileWebApiService.Extensions
                                         }
                                         if (peso_mis == "HG.")
                                         {
-                                            fm = 0.01;
+                                            fm = 0.1;
                                         }
                                         if (peso_mis == "KG.")
                                         {
