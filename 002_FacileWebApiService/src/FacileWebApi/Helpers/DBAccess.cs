@@ -1128,7 +1128,7 @@ namespace FacileWebApi.Helpers
                 ins += "(" + columns + ") VALUES(" + values + ")";
                 query += ins + " END";
 
-                using (OdbcCommand mycommand = new OdbcCommand(ins, connection))
+                using (OdbcCommand mycommand = new OdbcCommand(query, connection))
                 {
 
                     foreach (PropertyInfo p in obj.GetType().GetProperties())
