@@ -343,9 +343,9 @@ namespace FacileWebApiService.Models
 					}
 					catch (OdbcException e)
 					{
-						// An OdbcException whose first SQLSTATE parses to 2 is reported as a
-						// duplicate key; any other error goes up unchanged.
-						if (int.Parse((e).Errors[0].SQLState) == 2)
+						// An OdbcException for a duplicate key is reported as a duplicate key; any other
+						// error goes up unchanged.
+						if (IsDupKeyErr(e))
 							throw new RsaException(RsaException.DuplicateMsg, RsaException.DuplicateErr);
 						else throw;
 					}
