@@ -171,7 +171,7 @@ namespace FacileWebApiService.Models
 
                         cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref afo, "admin.artfor"
                                                                  , " WHERE afo_artfor = ?"
-                                                                 + " AND afo_forn = ? AND afo_codart = ?");
+                                                                 + " AND afo_forn = ? AND afo_codart = ?", exclude: ExcludeFields);
                         cmd.Parameters.Add("artfor", OdbcType.VarChar).Value = afo.afo_artfor;
                         cmd.Parameters.Add("codfor", OdbcType.Int).Value = afo.afo_forn;
                         cmd.Parameters.Add("codart", OdbcType.VarChar).Value = afo.afo_codart;
