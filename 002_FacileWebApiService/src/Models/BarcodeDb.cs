@@ -282,9 +282,14 @@ namespace FacileWebApiService.Models
 							cmd.Parameters.Add("@trasf1", OdbcType.Bit).Value = true;
 							cmd.Parameters.Add("@user", OdbcType.VarChar).Value = DbUtils.GetUtente() != null ? DbUtils.GetUtente().ute_desc : DbUtils.GetStartupOptions().User;
 							// The flags go on the article the barcode belonged to before the
-							// update.
+							// update, and on its new article when it moved.
 							cmd.Parameters.Add("@codart", OdbcType.VarChar).Value = barOld.bar_codart;
 							cmd.ExecuteNonQuery();
+							if (string.Compare(barOld.bar_codart, bar.bar_codart) != 0)
+							{
+								cmd.Parameters["@codart"].Value = bar.bar_codart;
+								cmd.ExecuteNonQuery();
+							}
 						}
 
 						Reload(ref cmd, ref bar, joined);
