@@ -123,10 +123,10 @@ namespace FacileWebApiService.Models
 						}
 						catch (OdbcException oe)
 						{
-							// On this SQLState the code is taken as already used and the insert is
-							// retried with the next code, until one succeeds or another error
-							// occurs.
-							if (int.Parse(oe.Errors[0].SQLState) == 2)
+							// On a duplicate-key SQLState the code is taken as already used and the
+							// insert is retried with the next code, until one succeeds or another
+							// error occurs.
+							if (DbUtils.IsDupKeyErr(oe))
 							{
 								++box.box_codice;
 								continue;
