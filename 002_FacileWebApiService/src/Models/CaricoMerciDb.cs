@@ -377,8 +377,8 @@ namespace FacileWebApiService.Models
 			if (cmd == null) {
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString())) {
 					conn.Open();
-					cmd = new OdbcCommand { Connection = conn };
-					Blank(ref cmd, ref tes, registro, anno, oro);
+					OdbcCommand cmd2 = new OdbcCommand { Connection = conn };
+					Blank(ref cmd2, ref tes, registro, anno, oro);
 				}
 			} else {
 
