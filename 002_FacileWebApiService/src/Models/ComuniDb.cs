@@ -223,8 +223,8 @@ namespace FacileWebApiService.Models
 
 					//esegue delete se presente
 					cmd.CommandText = "DELETE FROM admin.comuni1 WHERE com_codice = ?";
-					// The parameter list is not cleared first, so this relies on it holding
-					// nothing from the lock search beyond what the driver ignores.
+					// The parameter list is cleared first, dropping what the lock search bound.
+					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = com.com_codice;
 					cmd.ExecuteNonQuery();
 					break;
