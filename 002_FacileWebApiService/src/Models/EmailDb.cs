@@ -39,7 +39,7 @@ namespace FacileWebApiService.Models
                 throw new RsaException(RsaException.SmtpServerInvalidMsg, RsaException.SmtpServerInvalidErr);
             if (String.IsNullOrEmpty(DbUtils.GetStartupOptions().SmtpUser))
                 throw new RsaException(RsaException.SmtpUserInvalidMsg, RsaException.SmtpUserInvalidErr);
-            if (String.IsNullOrEmpty(DbUtils.GetStartupOptions().SmtpUser))
+            if (String.IsNullOrEmpty(DbUtils.GetStartupOptions().SmtpPassword))
                 throw new RsaException(RsaException.SmtpPasswordInvalidMsg, RsaException.SmtpPasswordInvalidErr);
             // Only port 0 is rejected; any other value is passed to the mail client as it stands.
             if (DbUtils.GetStartupOptions().SmtpPort == 0)
