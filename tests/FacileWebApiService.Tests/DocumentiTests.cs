@@ -327,6 +327,18 @@ UPDATE admin.fatture2 SET fat_recalc_bolli = false, fat_bolli_eff = 2 WHERE fat_
             (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/updaterows", ApiFixture.Rows(rig));
             Assert.Equal(500, status);
 
+            // The customer's contract of the latest year applies.
+            _api.Sql($@"
+INSERT INTO admin.artanag (ana_codice, ana_desc1, ana_iva) VALUES ('DOCCON', 'CONTRATTO DOC', 801) ON CONFLICT DO NOTHING;
+INSERT INTO admin.listini1 (lis_codice, lis_art, lis_prezzo, lis_netto) VALUES (1, 'DOCCON', 50, 50) ON CONFLICT DO NOTHING;
+INSERT INTO admin.contrcli (ccl_codice, ccl_cli, ccl_anno, ccl_tipo, ccl_dep, ccl_art, ccl_sconto) VALUES
+  (801, {Cli}, {Anno - 1}, 3, {Dep}, 'DOCCON', 10), (802, {Cli}, {Anno}, 3, {Dep}, 'DOCCON', 20) ON CONFLICT DO NOTHING;");
+            rig = await AddRow(fat, 1, 1, "");
+            rig["rig_art"] = "DOCCON";
+            rig["rig_listino"] = 1;
+            (status, body) = await _api.Send(Patch, "api/documenti/searchart", ApiFixture.Rows(rig));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(20.0, (double)body["Data"][0]["rig_prezzo"], 2);
         }
 
         [Fact]

@@ -180,7 +180,7 @@ namespace FacileWebApiService.Models
 
 		static readonly string	EditQuery = 
 			@"
-			SELECT r.*, dep_desc, l1.lis_netto AS listino1, l2.lis_netto AS listino2, l3.lis_netto AS listino3, ana_ult_pr_acquisto AS ultpracq, ana_pezzi_conf AS qxconf, mis_desc, mis_abbr, iva_desc, cms_desc, cco_desc, , ana_gest_seriali,
+			SELECT r.*, dep_desc, l1.lis_netto AS listino1, l2.lis_netto AS listino2, l3.lis_netto AS listino3, ana_ult_pr_acquisto AS ultpracq, ana_pezzi_conf AS qxconf, mis_desc, mis_abbr, iva_desc, cms_desc, cco_desc, ana_gest_seriali,
 			(
 				SELECT SUM(aco_esist_attuale) 
 				FROM admin.artcount
@@ -608,8 +608,9 @@ namespace FacileWebApiService.Models
 						}
 						dbRead.Close();
 
-						// Every movement overwrites the row, so the last one in the descending
-						// sort wins.
+						// The list is reversed, so every movement overwrites the row and the
+						// most recent one wins.
+						movList.Reverse();
 						foreach (MovimentiDb mov in movList)
 						{
 							rig.rig_prezzo = mov.mov_prezzo;
@@ -682,7 +683,7 @@ namespace FacileWebApiService.Models
 					cmd.Parameters.Add("@d_start", OdbcType.DateTime).Value = fat.fat_d_doc;
 					cmd.Parameters.Add("@d_stop", OdbcType.DateTime).Value = fat.fat_d_doc;
 					dbRead = cmd.ExecuteReader();
-					while (dbRead.Read())
+					if (dbRead.Read())
 					{
 						PromoAcqDb promoAcq = new PromoAcqDb();
 						DbUtils.SqlRead(ref dbRead, ref promoAcq);
@@ -708,7 +709,7 @@ namespace FacileWebApiService.Models
 						// Customer contracts are searched from the most specific to the least:
 						// article, merchandise group, department, sector, usual supplier, brand.
 						// The first level with a match is used. Each query sorts by year
-						// descending and keeps reading to the last row, so the oldest year up to
+						// descending and reads only the first row, so the newest year up to
 						// fat_anno wins.
 						if (listino != 0 && fat.fat_inte != 0)
 						{
@@ -725,7 +726,7 @@ namespace FacileWebApiService.Models
 							cmd.Parameters.Add("@coddep", OdbcType.Int).Value = rig.rig_dep;
 							cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 							OdbcDataReader dbRead = cmd.ExecuteReader();
-							while (dbRead.Read())
+							if (dbRead.Read())
 							{
 								found = true;
 								DbUtils.SqlRead(ref dbRead, ref ccli);
@@ -793,7 +794,7 @@ namespace FacileWebApiService.Models
 									cmd.Parameters.Add("@codmer", OdbcType.Int).Value = ana.ana_mer;
 									cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 									dbRead = cmd.ExecuteReader();
-									while (dbRead.Read())
+									if (dbRead.Read())
 									{
 										found = true;
 										DbUtils.SqlRead(ref dbRead, ref ccli);
@@ -858,7 +859,7 @@ namespace FacileWebApiService.Models
 										cmd.Parameters.Add("@codrep", OdbcType.Int).Value = ana.ana_rep;
 										cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 										dbRead = cmd.ExecuteReader();
-										while (dbRead.Read())
+										if (dbRead.Read())
 										{
 											found = true;
 											DbUtils.SqlRead(ref dbRead, ref ccli);
@@ -923,7 +924,7 @@ namespace FacileWebApiService.Models
 											cmd.Parameters.Add("@codsta", OdbcType.Int).Value = ana.ana_sta;
 											cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 											dbRead = cmd.ExecuteReader();
-											while (dbRead.Read())
+											if (dbRead.Read())
 											{
 												found = true;
 												DbUtils.SqlRead(ref dbRead, ref ccli);
@@ -988,7 +989,7 @@ namespace FacileWebApiService.Models
 												cmd.Parameters.Add("@codfor", OdbcType.Int).Value = ana.ana_for_abituale;
 												cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 												dbRead = cmd.ExecuteReader();
-												while (dbRead.Read())
+												if (dbRead.Read())
 												{
 													found = true;
 													DbUtils.SqlRead(ref dbRead, ref ccli);
@@ -1053,7 +1054,7 @@ namespace FacileWebApiService.Models
 													cmd.Parameters.Add("@codmar", OdbcType.Int).Value = ana.ana_mar;
 													cmd.Parameters.Add("@anno", OdbcType.Int).Value = fat.fat_anno;
 													dbRead = cmd.ExecuteReader();
-													while (dbRead.Read())
+													if (dbRead.Read())
 													{
 														found = true;
 														DbUtils.SqlRead(ref dbRead, ref ccli);
