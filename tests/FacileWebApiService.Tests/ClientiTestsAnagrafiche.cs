@@ -100,6 +100,32 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
+        public async Task Delete_removes_the_suppliers_own_note()
+        {
+            int code = (int)(await Insert(new { for_rag_soc1 = "con nota" }))["for_codice"];
+            int note = 900000 + code;
+            // The supplier's note is the one its for_txt names; another note has the supplier's code.
+            _api.Sql($"INSERT INTO admin.textnote (txt_codice) VALUES ({note}), ({code})");
+            _api.Sql($"UPDATE admin.fornito1 SET for_txt = {note} WHERE for_codice = {code}");
+            var (status, body) = await _api.Send(HttpMethod.Delete, "api/fornitori/delete/" + code);
+            long own = Scalar($"SELECT COUNT(*) FROM admin.textnote WHERE txt_codice = {note}");
+            long other = Scalar($"SELECT COUNT(*) FROM admin.textnote WHERE txt_codice = {code}");
+            _api.Sql($"DELETE FROM admin.textnote WHERE txt_codice IN ({note}, {code})");
+            Assert.True(status == 204, body?.ToString());
+            Assert.Equal(0L, own);
+            Assert.Equal(1L, other);
+        }
+
+        private static long Scalar(string sql)
+        {
+            using (var conn = new System.Data.Odbc.OdbcConnection(DbUtils.GetConnectionString()))
+            {
+                conn.Open();
+                return Convert.ToInt64(new System.Data.Odbc.OdbcCommand(sql, conn).ExecuteScalar());
+            }
+        }
+
+        [Fact]
         public async Task Getforsync_rows_round_trip_through_postfromsync()
         {
             int code = (int)(await Insert(new { for_rag_soc1 = "sincro" }))["for_codice"];

@@ -503,7 +503,7 @@ namespace FacileWebApiService.Models
 					{
 						cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.textnote WHERE txt_codice = ?");
 						cmd.Parameters.Clear();
-						cmd.Parameters.Add("@codice", OdbcType.Int).Value = forn.for_codice;
+						cmd.Parameters.Add("@codice", OdbcType.Int).Value = forn.for_txt;
 						cmd.ExecuteNonQuery();
 					}
 					// The supplier row goes last, after all dependent data has been removed.
