@@ -127,9 +127,9 @@ public class InvelettDb
 				}
 				catch (OdbcException ex)
 				{
-					// On an SQLSTATE that parses as 2 the serial is bumped by one and the insert
-					// retried; any other state, or one that is not numeric, escapes.
-					if ((int.Parse(ex.Errors[0].SQLState) == 2))
+					// On a duplicate key SQLSTATE the serial is bumped by one and the insert
+					// retried; any other state escapes.
+					if (DbUtils.IsDupKeyErr(ex))
 					{
 						++inv.inv_serial;
 						continue;
