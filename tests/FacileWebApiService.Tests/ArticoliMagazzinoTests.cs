@@ -63,6 +63,19 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
+        public async Task Movimenti_of_an_article_with_a_linked_one_move_and_take_back_the_linked_stock()
+        {
+            await Art.Articolo(_api, "MOVC");
+            await Art.Articolo(_api, "MOVA", extra: new { ana_cod_ean_ass = "MOVC", ana_coef_mol = 6 });
+            JToken mov = await Art.Movimento(_api, "MOVA", 901, 2);
+            await Art.Movimento(_api, "MOVA", 901, 1);
+            Assert.Equal(18.0, await Esistenza("MOVC"));
+            var (status, _) = await _api.Send(HttpMethod.Delete, $"api/movimenti/delete/{mov["mov_anno"]}?id2={mov["mov_serial"]}");
+            Assert.Equal(204, status);
+            Assert.Equal(6.0, await Esistenza("MOVC"));
+        }
+
+        [Fact]
         public async Task Movimenti_insert_refuses_unknown_article_reason_or_warehouse()
         {
             await Art.Articolo(_api, "MOV2");

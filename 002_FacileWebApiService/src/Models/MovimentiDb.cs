@@ -1161,7 +1161,7 @@ namespace FacileWebApiService.Models
 			qta_mov = mov.mov_quantita * mov.mov_coef_mol * coefMol;
 
 			// Get the counter of the item, insert it if not found.
-			if (!ArtCounterDb.Search(ref cmd, mov.mov_codice, mov.mov_dep, mov.mov_anno, mov.mov_sez, 0, 0, ref aco_main))
+			if (!ArtCounterDb.Search(ref cmd, ana_arti.ana_codice, mov.mov_dep, mov.mov_anno, mov.mov_sez, 0, 0, ref aco_main))
 			{
 				wr_msg = DbMessage.DB_INSERT;
 				// The counter object is reused from the first item. It is reset before its key is
@@ -1273,25 +1273,25 @@ namespace FacileWebApiService.Models
 				// Update the item only if it is not a service
 				l_changed = true;
 				if (cau.cau_relaz_1 != 0)
-					aco_main.aco_spese -= mov.mov_spese;
+					aco_main.aco_spese += mov.mov_spese;
 
 				if (cau.cau_tipo_0 == 1)
-					aco_main.aco_giacenza -= qta_mov;
-				else
 					aco_main.aco_giacenza += qta_mov;
+				else
+					aco_main.aco_giacenza -= qta_mov;
 
 				if (cau.cau_esistenza_0 != 1)
 				{
 					aco_main.aco_esist_prec = aco_main.aco_esist_attuale;
 					if (cau.cau_esistenza_1 == 1)
 					{
-						aco_main.aco_esist_attuale -= qta_mov;
-						aco_main.aco_colli -= mov.mov_colli;
+						aco_main.aco_esist_attuale += qta_mov;
+						aco_main.aco_colli += mov.mov_colli;
 					}
 					else
 					{
-						aco_main.aco_esist_attuale += qta_mov;
-						aco_main.aco_colli += mov.mov_colli;
+						aco_main.aco_esist_attuale -= qta_mov;
+						aco_main.aco_colli -= mov.mov_colli;
 					}
 				}
 
@@ -1299,22 +1299,22 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_qimpegnata_1 == 1)
 					{
-						aco_main.aco_qta_impegnata -= qta_mov;
+						aco_main.aco_qta_impegnata += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_impegnata += qta_mov;
+						aco_main.aco_qta_impegnata -= qta_mov;
 					}
 				}
 				if (cau.cau_vimpegnato_0 != 1)
 				{
 					if (cau.cau_vimpegnato_1 == 1)
 					{
-						aco_main.aco_val_impegnato -= val_mov;
+						aco_main.aco_val_impegnato += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_impegnato += val_mov;
+						aco_main.aco_val_impegnato -= val_mov;
 					}
 				}
 
@@ -1322,11 +1322,11 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_lavorazione_1 == 1)
 					{
-						aco_main.aco_qta_lavorazione -= qta_mov;
+						aco_main.aco_qta_lavorazione += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_lavorazione += qta_mov;
+						aco_main.aco_qta_lavorazione -= qta_mov;
 					}
 				}
 
@@ -1334,22 +1334,22 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_qacquistata_1 == 1)
 					{
-						aco_main.aco_qta_caricata -= qta_mov;
+						aco_main.aco_qta_caricata += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_caricata += qta_mov;
+						aco_main.aco_qta_caricata -= qta_mov;
 					}
 				}
 				if (cau.cau_vacquistato_0 != 1)
 				{
 					if (cau.cau_vacquistato_1 == 1)
 					{
-						aco_main.aco_val_caricato -= val_mov;
+						aco_main.aco_val_caricato += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_caricato += val_mov;
+						aco_main.aco_val_caricato -= val_mov;
 					}
 				}
 
@@ -1357,11 +1357,11 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_cali_1 == 1)
 					{
-						aco_main.aco_cali_scarti -= qta_mov;
+						aco_main.aco_cali_scarti += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_cali_scarti += qta_mov;
+						aco_main.aco_cali_scarti -= qta_mov;
 					}
 				}
 
@@ -1369,24 +1369,24 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_qvenduta_1 == 1)
 					{
-						aco_main.aco_qta_venduta -= qta_mov;
-						aco_main.aco_colli_sca -= mov.mov_colli;
+						aco_main.aco_qta_venduta += qta_mov;
+						aco_main.aco_colli_sca += mov.mov_colli;
 					}
 					else
 					{
-						aco_main.aco_qta_venduta += qta_mov;
-						aco_main.aco_colli_sca += mov.mov_colli;
+						aco_main.aco_qta_venduta -= qta_mov;
+						aco_main.aco_colli_sca -= mov.mov_colli;
 					}
 				}
 				if (cau.cau_vvenduto_0 != 1)
 				{
 					if (cau.cau_vvenduto_1 == 1)
 					{
-						aco_main.aco_val_venduto -= val_mov;
+						aco_main.aco_val_venduto += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_venduto += val_mov;
+						aco_main.aco_val_venduto -= val_mov;
 					}
 				}
 
@@ -1394,33 +1394,33 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_car_cli_1 == 1)
 					{
-						aco_main.aco_car_nv_cli -= qta_mov;
+						aco_main.aco_car_nv_cli += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_car_nv_cli += qta_mov;
+						aco_main.aco_car_nv_cli -= qta_mov;
 					}
 				}
 				if (cau.cau_qresa_cli_0 != 1)
 				{
 					if (cau.cau_qresa_cli_1 == 1)
 					{
-						aco_main.aco_qta_resa_cli -= qta_mov;
+						aco_main.aco_qta_resa_cli += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_resa_cli += qta_mov;
+						aco_main.aco_qta_resa_cli -= qta_mov;
 					}
 				}
 				if (cau.cau_vreso_cli_0 != 1)
 				{
 					if (cau.cau_vreso_cli_1 == 1)
 					{
-						aco_main.aco_val_reso_cli -= val_mov;
+						aco_main.aco_val_reso_cli += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_reso_cli += val_mov;
+						aco_main.aco_val_reso_cli -= val_mov;
 					}
 				}
 
@@ -1428,33 +1428,33 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_car_for_1 == 1)
 					{
-						aco_main.aco_car_nv_for -= qta_mov;
+						aco_main.aco_car_nv_for += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_car_nv_for += qta_mov;
+						aco_main.aco_car_nv_for -= qta_mov;
 					}
 				}
 				if (cau.cau_qresa_for_0 != 1)
 				{
 					if (cau.cau_qresa_for_1 == 1)
 					{
-						aco_main.aco_qta_resa_for -= qta_mov;
+						aco_main.aco_qta_resa_for += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_resa_for += qta_mov;
+						aco_main.aco_qta_resa_for -= qta_mov;
 					}
 				}
 				if (cau.cau_vreso_for_0 != 1)
 				{
 					if (cau.cau_vreso_for_1 == 1)
 					{
-						aco_main.aco_val_reso_for -= val_mov;
+						aco_main.aco_val_reso_for += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_reso_for += val_mov;
+						aco_main.aco_val_reso_for -= val_mov;
 					}
 				}
 
@@ -1462,11 +1462,11 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_scar_cli_1 == 1)
 					{
-						aco_main.aco_scar_nv_cli -= qta_mov;
+						aco_main.aco_scar_nv_cli += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_scar_nv_cli += qta_mov;
+						aco_main.aco_scar_nv_cli -= qta_mov;
 					}
 				}
 
@@ -1474,22 +1474,22 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_qrimanenza_1 == 1)
 					{
-						aco_main.aco_qta_rim_iniziale -= qta_mov;
+						aco_main.aco_qta_rim_iniziale += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_qta_rim_iniziale += qta_mov;
+						aco_main.aco_qta_rim_iniziale -= qta_mov;
 					}
 				}
 				if (cau.cau_vrimanenza_0 != 1)
 				{
 					if (cau.cau_vrimanenza_1 == 1)
 					{
-						aco_main.aco_val_rim_iniziale -= val_mov;
+						aco_main.aco_val_rim_iniziale += val_mov;
 					}
 					else
 					{
-						aco_main.aco_val_rim_iniziale += val_mov;
+						aco_main.aco_val_rim_iniziale -= val_mov;
 					}
 				}
 
@@ -1497,11 +1497,11 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_scar_for_1 == 1)
 					{
-						aco_main.aco_scar_nv_for -= qta_mov;
+						aco_main.aco_scar_nv_for += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_scar_nv_for += qta_mov;
+						aco_main.aco_scar_nv_for -= qta_mov;
 					}
 				}
 
@@ -1509,11 +1509,11 @@ namespace FacileWebApiService.Models
 				{
 					if (cau.cau_qvenduta_p_1 == 1)
 					{
-						aco_main.aco_venduto_periodo -= qta_mov;
+						aco_main.aco_venduto_periodo += qta_mov;
 					}
 					else
 					{
-						aco_main.aco_venduto_periodo += qta_mov;
+						aco_main.aco_venduto_periodo -= qta_mov;
 					}
 				}
 			}
@@ -1995,7 +1995,7 @@ namespace FacileWebApiService.Models
 			{
 				DbUtils.Initialize(ref aco_main);
 				wr_msg = DbMessage.DB_INSERT;
-				aco_main.aco_codice = mov.mov_codice;
+				aco_main.aco_codice = ana_arti.ana_codice;
 				aco_main.aco_dep = mov.mov_dep;
 				aco_main.aco_anno = mov.mov_anno;
 				aco_main.aco_sez = mov.mov_sez;
@@ -2715,6 +2715,9 @@ namespace FacileWebApiService.Models
 				// DB_REWRITE applies the new values to the counters, and this method does not take
 				// the stored values off first.
 				case DbMessage.DB_REWRITE:
+					if (!CauMagaDb.Search(ref cmd, mov.mov_cau, ref cma_doc, false))
+						throw new RsaException(RsaException.CaumagaMsg + l_errdoc, RsaException.CaumagaErr);
+
 					cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mov, MovimentiDb.GetTableName(), "WHERE mov_anno = ? AND mov_serial = ?", MovimentiDb.ExcludeFields);
 					cmd.Parameters.Add("@anno", OdbcType.Int).Value = mov.mov_anno;
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = mov.mov_serial;
