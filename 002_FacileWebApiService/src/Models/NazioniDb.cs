@@ -98,10 +98,10 @@ namespace FacileWebApiService.Models
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
-                    cmd = new OdbcCommand() { Connection = cn };
+                    OdbcCommand cm = new OdbcCommand() { Connection = cn };
                     // Returning inside the using disposes the connection after the recursive call
                     // has finished with the reader.
-                    return (SearchByDesc(ref cmd, desc, ref naz));
+                    return (SearchByDesc(ref cm, desc, ref naz));
                 }
             }
             else
@@ -133,8 +133,8 @@ namespace FacileWebApiService.Models
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     cn.Open();
-                    cmd = new OdbcCommand() { Connection = cn };
-                    bool rc = FullSearch(ref cmd, codice, ref naz);
+                    OdbcCommand cm = new OdbcCommand() { Connection = cn };
+                    bool rc = FullSearch(ref cm, codice, ref naz);
                     cn.Close();
                     return (rc);
                 }
