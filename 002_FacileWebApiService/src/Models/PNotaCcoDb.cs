@@ -195,7 +195,7 @@ namespace FacileWebApiService.Models
 		public static void Reload(ref OdbcCommand cmd, ref PNotaCcoDb pco, bool joined)
 		{
 			// reload record from database (to get changes)
-			if (!Search(ref cmd, pco.pco_codice, pco.pco_row, pco.pco_idx, ref pco, false))
+			if (!Search(ref cmd, pco.pco_codice, pco.pco_row, pco.pco_idx, ref pco, joined))
 				throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
 		}
 
