@@ -248,7 +248,7 @@ namespace FacileWebApiService.Models
                         cmd.ExecuteNonQuery();
 
                         // reinserisci il record
-                        cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref row, "admin.pnotaro2");
+                        cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref row, "admin.pnotaro2", null, ExcludeFields);
                         cmd.ExecuteNonQuery();
                     }
                 }
