@@ -101,7 +101,7 @@ namespace FacileWebApiService.Models
             }
             catch( OdbcException ex )
             {
-              if( ex.Errors[ 0 ].SQLState == "23000" ) pic.pic_codice++; // 23000 = errore duplicated key
+              if( DbUtils.IsDupKeyErr( ex ) ) pic.pic_codice++;
               else throw;
             }
           } while( true );
