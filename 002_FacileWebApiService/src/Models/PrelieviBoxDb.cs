@@ -204,7 +204,7 @@ namespace FacileWebApiService.Models
                                   "WHERE mov_anno = ? AND  mov_tip_doc = ? AND mov_cod_doc = ?  " +
                                   DbUtils.GetLockString(LockType.LOCK_TYPE_WRITE).Trim();
                 cmd.Parameters.Clear();
-                cmd.Parameters.Add("@anno", OdbcType.Int).Value = DbUtils.GetImpoOptions().dit_anno;
+                cmd.Parameters.Add("@anno", OdbcType.Int).Value = prl.prl_anno;
                 cmd.Parameters.Add("@type", OdbcType.SmallInt).Value = 16;
                 cmd.Parameters.Add("@cod", OdbcType.Int).Value = prl.prl_codice;
                 OdbcDataReader reader = cmd.ExecuteReader();
@@ -246,7 +246,7 @@ namespace FacileWebApiService.Models
                         catch (OdbcException e)
                         {
                             // Any other SQL failure is rethrown and ends the loop.
-                            if (Int32.Parse(e.Errors[0].SQLState) == 2)
+                            if (DbUtils.IsDupKeyErr(e))
                             {
                                 // primary key duplicata, si prova di nuovo
                                 prl.prl_codice += 1;
