@@ -641,7 +641,7 @@ namespace FacileWebApiService.Models
 		/// </summary>
 		public static void Reload(ref OdbcCommand cmd, ref PromoTesDb prt, bool joined)
 		{
-			if (!Search(ref cmd, prt.prt_codice, ref prt))
+			if (!Search(ref cmd, prt.prt_codice, ref prt, joined))
 				throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
 		}
 	}
