@@ -266,7 +266,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 							try
 							{
 								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref fal, "admin.firallegati", "WHERE fal_id = ?", ExcludeFields);
-								cmd.Parameters.Add("@numero", OdbcType.Int).Value = fal.fal_codice;
+								cmd.Parameters.Add("@numero", OdbcType.Int).Value = fal.fal_id;
 								cmd.ExecuteNonQuery();
 							}
 							catch (OdbcException e2)
