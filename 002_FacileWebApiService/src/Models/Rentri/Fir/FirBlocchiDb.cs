@@ -77,15 +77,15 @@ namespace FacileWebApiService.Models.Rentri.Fir
 				return true;
 
 			// With no command given, a connection is opened just for this lookup and closed again;
-			// the reassigned cmd stays bound to that closed connection.
+			// the caller's cmd stays null.
 			if (cmd == null)
 			{
 				// Allocazione cmd, connessione, comando db, scrittura e rilascio
 				using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					dbConn.Open();
-					cmd = new OdbcCommand { Connection = dbConn };
-					result = Search(ref cmd, codice, ref blo, joined, writeLock);
+					var localCmd = new OdbcCommand { Connection = dbConn };
+					result = Search(ref localCmd, codice, ref blo, joined, writeLock);
 					dbConn.Close();
 				}
 				return result;
