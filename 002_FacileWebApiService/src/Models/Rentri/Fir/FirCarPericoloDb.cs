@@ -141,6 +141,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 			switch (msg)
 			{
 				case DbMessage.DB_INSERT:
+				case DbMessage.DB_BULK_INS:
 					while (true) // manage any dup repeating until find a good code
 					{
 						try
