@@ -494,9 +494,9 @@ namespace FacileWebApiService.Models.Rentri.Fir
             object? dummy = null;
             if (fir.fdt_list is not null)
             {
-                // The starting id is 1 plus the sum of every fdt_id in the table. The query is
-                // ordered descending but every row is read. For example, existing ids 1, 2 and 3
-                // give a start of 7. Each later record takes the id after the one just written, so
+                // The starting id is 1 plus the highest fdt_id in the table. The query is
+                // ordered descending so only the first row is read. For example, existing ids 1, 2 and 3
+                // give a start of 4. Each later record takes the id after the one just written, so
                 // Write may change rec.fdt_id first.
                 var fdt_id = 1;
                 cmd.Parameters.Clear(); cmd.CommandText = DbUtils.QueryAdapt("SELECT fdt_id FROM admin.fidtrasportatori ORDER BY fdt_id DESC", 1);
@@ -570,6 +570,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
                 {
                     var rec = fal_rec;
                     rec.fal_codice = fir.frd_id;
+                    rec.fal_tipo_fir = 1;
                     rec.fal_id = fal_id;
                     FirAllegatiDb.Write(ref cmd, DbMessage.DB_INSERT, ref rec, ref dummy);
                     fal_id = rec.fal_id + 1;
@@ -641,9 +642,9 @@ namespace FacileWebApiService.Models.Rentri.Fir
                 cmd.Parameters.Clear(); cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.fircarpericolo WHERE fcp_tipo_fir = ? AND fcp_codice = ?");
                 cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)1;
                 cmd.Parameters.Add("@codice", OdbcType.Int).Value = frd.frd_id; cmd.ExecuteNonQuery();
-                // This delete filters only on fal_codice, while the load filters on fal_tipo_fir
-                // and fal_codice.
-                cmd.Parameters.Clear(); cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.firallegati WHERE fal_codice = ?");
+                // This delete filters on fal_tipo_fir and fal_codice, the same as the load.
+                cmd.Parameters.Clear(); cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.firallegati WHERE fal_tipo_fir = ? AND fal_codice = ?");
+                cmd.Parameters.Add("@tipo", OdbcType.SmallInt).Value = (short)1;
                 cmd.Parameters.Add("@codice", OdbcType.Int).Value = frd.frd_id; cmd.ExecuteNonQuery();
             }
             switch (msg)
@@ -700,15 +701,14 @@ namespace FacileWebApiService.Models.Rentri.Fir
                         {
                             cmd.CommandText = DbUtils.SqlCommand<FirDigitaleDb>(ref cmd, DbMessage.DB_INSERT, ref frd, "admin.firdigitale", null, ExcludeFields);
                             cmd.ExecuteNonQuery();
-                            // Reload runs before MoveJoined so frd holds the stored row, including
-                            // the final frd_id after any retries, before child rows are tagged
-                            // with it. Reload also resets every field, so the child lists must
-                            // still hold the caller's entries when MoveJoined reads them.
-                            Reload(ref cmd, ref frd, false);
+                            // MoveJoined runs before Reload, while the child lists still hold the
+                            // caller's entries, and tags them with the final frd_id after any
+                            // retries. Reload then resets every field to the stored row.
                             // Child rows are written only after the parent insert succeeds, so a
                             // duplicate-key retry never leaves children pointing at an id that was
                             // not stored.
                             MoveJoined(ref cmd, ref frd);
+                            Reload(ref cmd, ref frd, false);
                             if (joined)
                             {
                                 // This second reload fills the lookup descriptions and child lists
