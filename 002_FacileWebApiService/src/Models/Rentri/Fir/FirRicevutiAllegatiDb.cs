@@ -277,7 +277,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
 							try
 							{
 								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref ral, "admin.rfiallegati", "WHERE ral_id = ?", ExcludeFields);
-								cmd.Parameters.Add("@numero", OdbcType.Int).Value = ral.ral_codice;
+								cmd.Parameters.Add("@numero", OdbcType.Int).Value = ral.ral_id;
 								cmd.ExecuteNonQuery();
 							}
 							catch (OdbcException e2)
