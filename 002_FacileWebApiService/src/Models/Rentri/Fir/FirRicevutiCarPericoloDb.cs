@@ -68,8 +68,8 @@ namespace FacileWebApiService.Models.Rentri.Fir
 				using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					dbConn.Open();
-					cmd = new OdbcCommand { Connection = dbConn };
-					result = Search(ref cmd, codice, ref rcp, joined, writeLock);
+					var localCmd = new OdbcCommand { Connection = dbConn };
+					result = Search(ref localCmd, codice, ref rcp, joined, writeLock);
 					dbConn.Close();
 				}
 				return result;
