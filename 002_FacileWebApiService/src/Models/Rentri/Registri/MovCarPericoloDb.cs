@@ -243,9 +243,9 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							try
 							{
 								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mcp, "admin.movcarpericolo", "WHERE mcp_id = ?", ExcludeFields);
-								// This fallback binds mcp_codice to the mcp_id placeholder, unlike
+								// This fallback binds mcp_id to the mcp_id placeholder, like
 								// the regular update.
-								cmd.Parameters.Add("@numero", OdbcType.Int).Value = mcp.mcp_codice;
+								cmd.Parameters.Add("@numero", OdbcType.Int).Value = mcp.mcp_id;
 								cmd.ExecuteNonQuery();
 							}
 							catch(OdbcException ex2)
