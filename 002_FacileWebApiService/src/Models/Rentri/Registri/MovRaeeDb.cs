@@ -244,9 +244,8 @@ namespace FacileWebApiService.Models.Rentri.Registri
 							try
 							{
 								cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref mra, "admin.movraee", "WHERE mra_id = ?", ExcludeFields);
-								// The key bound here is mra_codice, not mra_id as in the normal
-								// update path.
-								cmd.Parameters.Add("@numero", OdbcType.Int).Value = mra.mra_codice;
+								// The key bound here is mra_id, as in the normal update path.
+								cmd.Parameters.Add("@numero", OdbcType.Int).Value = mra.mra_id;
 								cmd.ExecuteNonQuery();
 							}
 							catch(OdbcException ex2)
