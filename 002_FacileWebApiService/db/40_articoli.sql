@@ -1495,7 +1495,7 @@ CREATE TABLE admin.rispren (
 -- Descriptions of serial numbers, removed with the serial (columns as the serial delete names
 -- them).
 CREATE TABLE admin.serdesc (
-    sr_cod_art varchar,
+    srd_cod_art varchar,
     srd_serial varchar,
-    PRIMARY KEY (sr_cod_art, srd_serial)
+    PRIMARY KEY (srd_cod_art, srd_serial)
 );

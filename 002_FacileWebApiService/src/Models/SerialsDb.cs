@@ -233,7 +233,7 @@ namespace FacileWebApiService.Models
                     // deleted serial.
                     cmd.CommandText =
                         DbUtils.QueryAdapt("DELETE FROM admin.serdesc WHERE " +
-                            "sr_cod_art = ? AND srd_serial = ?", 0, 0);
+                            "srd_cod_art = ? AND srd_serial = ?", 0, 0);
                     cmd.Parameters.Clear();
                     AddKeyParameters(cmd, ser);
                     cmd.ExecuteNonQuery();
