@@ -185,7 +185,6 @@ namespace FacileWebApiService.Models
             {
                 case DbMessage.DB_INSERT:
                     cmd.CommandText = DbUtils.SqlCommand(ref cmd, msg, ref smv, "admin.serimov", null, null);
-                    cmd.Parameters.Clear();
                     cmd.ExecuteNonQuery();
                     // Reload after insert so the caller gets the values as stored, including the
                     // server-set columns, which Update and Delete later compare against.
