@@ -194,6 +194,7 @@ namespace FacileWebApiService.Models
                 case DbMessage.DB_CLEAR:
                     cmd.CommandText = "DELETE FROM " + GetTableName() +
                     " WHERE spd_codice = ?";
+                    cmd.Parameters.Clear();
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = spd.spd_codice;
                     cmd.ExecuteNonQuery();
                     break;
