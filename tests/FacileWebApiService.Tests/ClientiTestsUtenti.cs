@@ -316,6 +316,14 @@ namespace FacileWebApiService.Tests
             Assert.Equal(0, (int)body["RecordsTotal"]);
             (status, _) = await _api.Send(HttpMethod.Delete, "api/usergroups/delete/" + code);
             Assert.True(status == 404, "" + status + body);
+
+            // A group of another type keeps its rights under that type.
+            (status, body) = await _api.Send(HttpMethod.Post, "api/usergroups/post", ApiFixture.Rows(new { usg_desc = "cassa", usg_tipo = 1, items = new[] { new { aut_cod_end = 3, aut_view = true } } }));
+            Assert.True(status == 200, body?.ToString());
+            (status, body) = await _api.Get("api/usergroups/get/" + body["Data"][0]["usg_codice"] + "/true");
+            (status, body) = await _api.Send(HttpMethod.Put, "api/usergroups/put/" + body["Data"][0]["usg_codice"], ApiFixture.Rows(body["Data"][0]));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(3, (int)body["Data"][0]["items"].Single()["aut_cod_end"]);
         }
 
         [Fact]

@@ -324,12 +324,14 @@ namespace FacileWebApiService.Models
 			switch (msg) 
 			{
 				case DbMessage.DB_INSERT: // Se è una insert
+					bool grpInserted = false;
 					while (true) 
 					{
 						try 
 						{
 							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref usg, "admin.usergroups", null, ExcludeFields);
 							cmd.ExecuteNonQuery();
+							grpInserted = true;
 
 							if (usg.items != null) 
 							{
@@ -339,10 +341,9 @@ namespace FacileWebApiService.Models
 									// themselves are changed.
 									AuthorizationsDb tmpAut = aut;
 									tmpAut.aut_cod_usg		= usg.usg_codice;
-									// The rows are stored with aut_tipo_end 0 whatever usg_tipo
-									// is, while Search filters on usg_tipo, so they read back only
-									// when usg_tipo is 0.
-									tmpAut.aut_tipo_end		= 0;
+									// The rows are stored with aut_tipo_end equal to usg_tipo,
+									// the same value Search filters on.
+									tmpAut.aut_tipo_end		= usg.usg_tipo;
 
 									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref tmpAut, "admin.autorizza", null, null);
 									cmd.ExecuteNonQuery();
@@ -353,10 +354,9 @@ namespace FacileWebApiService.Models
 						} 
 						catch (OdbcException ex) 
 						{
-							// A duplicate key raises usg_codice and repeats the group insert and
-							// every authorization insert, since nothing is committed or cleared
-							// between tries.
-							if (DbUtils.IsDupKeyErr(ex))
+							// A duplicate key on the group insert raises usg_codice and repeats
+							// the group insert; other errors are rethrown.
+							if (!grpInserted && DbUtils.IsDupKeyErr(ex))
 							{
 								usg.usg_codice++; // contatore chiave primaria per gestione in un solo passaggio degli errori di duplicazione
 								continue;
@@ -386,7 +386,7 @@ namespace FacileWebApiService.Models
 						{
 							AuthorizationsDb tmpAut = aut;
 							tmpAut.aut_cod_usg		= usg.usg_codice;
-							tmpAut.aut_tipo_end		= 0;
+							tmpAut.aut_tipo_end		= usg.usg_tipo;
 
 							cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_INSERT, ref tmpAut, "admin.autorizza", null, null);
 							cmd.ExecuteNonQuery();
