@@ -127,10 +127,16 @@ namespace FacileWebApiService.Models
                     throw new RsaException(ModifiedMsg, ModifiedErr);
             }
 
-            // Only insert, update and rewrite write anything; delete and clear pass the existence
-            // check and then do nothing.
+            // Insert, update and rewrite write the row; delete and clear remove it.
             switch (msg)
             {
+                case DbMessage.DB_DELETE:
+                case DbMessage.DB_CLEAR:
+                    cmd.CommandText = "DELETE FROM admin.varbar WHERE vba_serial = ?";
+                    cmd.Parameters.Clear();
+                    cmd.Parameters.Add("@numero", OdbcType.Int).Value = vba.vba_serial;
+                    cmd.ExecuteNonQuery();
+                    break;
                 case DbMessage.DB_INSERT:
                     // A duplicate serial is incremented and the insert retried; the caller's vba
                     // keeps the serial finally used.
