@@ -129,7 +129,7 @@ namespace FacileWebApiService.Models
 						}
 						catch (OdbcException e)
 						{
-							if (int.Parse(e.Errors[0].SQLState) == 2)
+							if (DbUtils.IsDupKeyErr(e))
 							{
 								// On this error the next code is tried. After the loop, vat_codice
 								// holds the code actually stored.
@@ -150,7 +150,8 @@ namespace FacileWebApiService.Models
 					break;
 				case DbMessage.DB_DELETE:
 				case DbMessage.DB_CLEAR:
-					cmd.CommandText = "DELETE FROM admin.vartype WHERE vat_codice = ?";
+					cmd.CommandText = DbUtils.QueryAdapt("DELETE FROM admin.vartype WHERE vat_codice = ?");
+					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = vat.vat_codice;
 					cmd.ExecuteNonQuery();
 					break;
