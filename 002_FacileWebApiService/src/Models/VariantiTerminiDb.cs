@@ -143,7 +143,7 @@ namespace FacileWebApiService.Models
 						}
 						catch (OdbcException e)
 						{
-							if (int.Parse(e.Errors[0].SQLState) == 2)
+							if (DbUtils.IsDupKeyErr(e))
 							{
 								// On this error the next code is tried. After the loop, vte_codice
 								// holds the code actually stored.
