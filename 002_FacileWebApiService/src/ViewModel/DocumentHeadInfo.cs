@@ -311,7 +311,7 @@ namespace FacileWebApiService.ViewModel
             }
 
             // articoli da non concludere
-            if (dejaqta != null)
+            if (dejaqta != null && docAnomalie != null)
             {
                 foreach (int i in dejaqta)
                 {
@@ -664,7 +664,7 @@ namespace FacileWebApiService.ViewModel
                                             {
                                                 artCounter.aco_codice = rowOrder.rig_art;
                                                 artCounter.aco_dep = rowOrder.rig_dep;
-                                                artCounter.aco_anno = DbUtils.GetImpoOptions().dit_anno;
+                                                artCounter.aco_anno = rowOrder.rig_anno != 0 ? rowOrder.rig_anno : DbUtils.GetImpoOptions().dit_anno;
                                                 artCounter.aco_sez = docOrigine.fat_sez;
                                                 artCounter.aco_idxtag = 0;
                                                 artCounter.aco_col = 0;
