@@ -533,6 +533,7 @@ namespace FacileWebApiService.ViewModel
                         // line is found by year, type, number and insert date/time. Rows whose
                         // year is the previous one are looked up through the previous-year
                         // connection.
+                        if (riga.rig_n_doc == 0) continue; // libero
                         if (riga.rig_tipo != 9 && riga.rig_tipo != 7) continue; // libero
                         if (string.IsNullOrWhiteSpace(riga.rig_art)) continue; // libero
 
@@ -565,12 +566,11 @@ namespace FacileWebApiService.ViewModel
                         {
                             bool inAnnoPrec = false;
                             var fatture = new FattureDb();
-                            // Here the year comes from the company settings, not from the document
-                            // header. The two match only when the document is for the current
-                            // company year.
-                            if (!FattureDb.Search(ref cmd, DbUtils.GetImpoOptions().dit_anno, 9, numDoc, ref fatture, false, true))
+                            // Here the year comes from the document header, as in the lookups
+                            // above.
+                            if (!FattureDb.Search(ref cmd, val.header.fat_anno, 9, numDoc, ref fatture, false, true))
                             {
-                                if (!FattureDb.Search(ref cmd1, DbUtils.GetImpoOptions().dit_anno - 1, 9, numDoc, ref fatture, false, true))
+                                if (!FattureDb.Search(ref cmd1, val.header.fat_anno - 1, 9, numDoc, ref fatture, false, true))
                                 {
                                     throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
@@ -647,9 +647,9 @@ namespace FacileWebApiService.ViewModel
                         {
                             bool inAnnoPrec = false;
                             var fatture = new FattureDb();
-                            if (!FattureDb.Search(ref cmd, DbUtils.GetImpoOptions().dit_anno, 7, numDoc, ref fatture, false, true))
+                            if (!FattureDb.Search(ref cmd, val.header.fat_anno, 7, numDoc, ref fatture, false, true))
                             {
-                                if (!FattureDb.Search(ref cmd1, DbUtils.GetImpoOptions().dit_anno - 1, 7, numDoc, ref fatture, false, true))
+                                if (!FattureDb.Search(ref cmd1, val.header.fat_anno - 1, 7, numDoc, ref fatture, false, true))
                                 {
                                     throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
                                 }
