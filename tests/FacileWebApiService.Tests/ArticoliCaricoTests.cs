@@ -109,6 +109,29 @@ namespace FacileWebApiService.Tests
         }
 
         [Fact]
+        public async Task Header_change_gives_no_cost_centre_to_rows_whose_reason_has_none()
+        {
+            await Art.Articolo(_api, "CAR3");
+            var (status, body) = await _api.Send(HttpMethod.Post, "api/cencosto/post", ApiFixture.Rows(new { cco_desc = "reparto" }));
+            Assert.True(status == 200, body?.ToString());
+            int cco = (int)body["Data"][0]["cco_codice"];
+            JToken doc = await Carico();
+            doc["rows"] = new JArray(JObject.FromObject(new { mov_codice = "CAR3", mov_quantita = 1, mov_prezzo = 2 }));
+            (status, body) = await _api.Send(HttpMethod.Post, "api/caricomerci/addrow", ApiFixture.Rows(doc));
+            Assert.True(status == 200, body?.ToString());
+            JToken head = await Get(doc);
+            var upd = new JObject { ["header"] = head.DeepClone(), ["rows"] = new JArray() };
+            upd["header"]["tes_cco"] = cco;
+            (status, body) = await _api.Send(HttpMethod.Put, "api/caricomerci/updateheader", ApiFixture.Rows(upd));
+            Assert.True(status == 200, body?.ToString());
+            head = await Get(doc);
+            Assert.Equal(cco, (int)head["tes_cco"]);
+            // the load reason 901 keeps no cost centre on its rows (the document read shows the header's)
+            (status, body) = await _api.Get("api/movimenti/get?filter=mov_codice = 'CAR3'");
+            Assert.Equal(0, (int)body["Data"].Single()["mov_cco"]);
+        }
+
+        [Fact]
         public async Task CaricoMerci_post_refuses_a_reason_that_is_no_supplier_load()
         {
             await Art.Base(_api);

@@ -253,7 +253,7 @@ namespace FacileWebApiService.ViewModel
             {
                 case DbMessage.DB_INSERT:
                     // The insert is retried with the next document number each time the driver
-                    // reports a SQLState that parses to 2. Any other database error is passed on
+                    // reports a duplicate key. Any other database error is passed on
                     // to the caller.
                     while (true)
                     {
@@ -265,7 +265,7 @@ namespace FacileWebApiService.ViewModel
                         }
                         catch (OdbcException ex)
                         {
-                            if (int.Parse(ex.Errors[0].SQLState) != 2)
+                            if (!DbUtils.IsDupKeyErr(ex))
                                 throw;
 
                             header.tes_num++;
@@ -299,6 +299,7 @@ namespace FacileWebApiService.ViewModel
                         else
                         {
                             cmd.CommandText = "DELETE FROM admin.textcar1 WHERE txc_anno = ? AND txc_codice = ?";
+                            cmd.Parameters.Clear();
                             cmd.Parameters.Add("@anno", OdbcType.Int).Value = car.header.tes_anno;
                             cmd.Parameters.Add("@codice", OdbcType.Int).Value = car.header.tes_num;
                             cmd.ExecuteNonQuery();
@@ -563,8 +564,6 @@ namespace FacileWebApiService.ViewModel
                                         mov.mov_cco = temp_cc;
                                     }
                                 }
-                                mov.mov_cco = header.tes_cco;
-
                                 mov.mov_mis = artAnagDb.ana_mis;
                                 mov.mov_iva = artAnagDb.ana_iva;
 
@@ -1113,8 +1112,6 @@ namespace FacileWebApiService.ViewModel
                                         mov.mov_cco = temp_cc;
                                     }
                                 }
-                                mov.mov_cco = header.tes_cco;
-
                                 MovimentiDb.Recalc(ref mov);
 
                                 SerialParam sp = null;
@@ -1152,6 +1149,7 @@ namespace FacileWebApiService.ViewModel
                     else
                     {
                         cmd.CommandText = "DELETE FROM admin.textcar1 WHERE txc_anno = ? AND txc_codice = ?";
+                        cmd.Parameters.Clear();
                         cmd.Parameters.Add("@anno", OdbcType.Int).Value = car.header.tes_anno;
                         cmd.Parameters.Add("@codice", OdbcType.Int).Value = car.header.tes_num;
                         cmd.ExecuteNonQuery();
