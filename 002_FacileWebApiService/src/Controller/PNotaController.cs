@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using FacileWebApiService.Extensions;
@@ -177,6 +178,8 @@ namespace FacileWebApiService.Controller
 						}
 						else
 						{
+							if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+								throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 							cmdText += " ORDER BY " + orderby;
 						}
 
