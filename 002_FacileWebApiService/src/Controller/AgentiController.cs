@@ -102,6 +102,8 @@ namespace FacileWebApiService.Controller
 		{
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new Helpers.RsaException(Helpers.RsaException.ReservedWordsMsg, Helpers.RsaException.ReservedWordsErr);
 				using (OdbcConnection conn = new OdbcConnection(Helpers.DbUtils.GetConnectionString()))
 				{
 					// Prepara uno oggetto JSON ed un comando SQL vuoti

@@ -61,6 +61,9 @@ namespace FacileWebApiService.Controller {
         [Route("api/banche/get")]
         public FacileJson<BancheDb> GetList(int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false) {
             try {
+                if (filter.SqlDangerCheck()) {
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                }
                 using (OdbcConnection MyConnection = new OdbcConnection(DbUtils.GetConnectionString())) {
                     FacileJson<BancheDb> Risposta = new FacileJson<BancheDb>();
                     MyConnection.Open();

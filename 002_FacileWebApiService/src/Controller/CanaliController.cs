@@ -84,6 +84,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<CanaliDb> oRet = new FacileJson<CanaliDb>();

@@ -106,6 +106,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 var connection = DbUtils.GetConnectionString(0, false);
                 using (var conn = new OdbcConnection(connection))
                 {

@@ -97,6 +97,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck()) throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection oConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<CatEcoDb> retVal = new FacileJson<CatEcoDb>();

@@ -92,6 +92,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var dbConn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     var ret = new FacileJson<CatMercDb>();
