@@ -432,6 +432,8 @@ namespace FacileWebApiService.Controller
 			if (top == 0) top = 2000;
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					cn.Open();

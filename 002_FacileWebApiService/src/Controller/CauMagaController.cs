@@ -11,6 +11,7 @@ using System.Web.Http.Cors;
 using System.Diagnostics;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
+using FacileWebApiService.Extensions;
 using static FacileWebApiService.Helpers.DbUtils;
 
 namespace FacileWebApiService.Controller
@@ -187,6 +188,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 // codice connessione
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {

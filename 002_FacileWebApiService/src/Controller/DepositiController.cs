@@ -96,6 +96,8 @@ namespace FacileWebApiService.Controller {
         [Route(template: "api/depositi/getjoined")]
         public FacileJson<DepositiDb> GetJoinedList(int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false, bool joined = true) {
             try {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using OdbcConnection odbcconn = new OdbcConnection(connectionString : DbUtils.GetConnectionString());
                 FacileJson<DepositiDb> js = new FacileJson<DepositiDb>();
                 odbcconn.Open();

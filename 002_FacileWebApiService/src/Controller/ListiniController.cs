@@ -24,6 +24,8 @@ public class ListiniController : RsaApiController
 
         try
         {
+            if (filter.SqlDangerCheck())
+                throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
             using (OdbcConnection cn = new(DbUtils.GetConnectionString()))
             {
                 cn.Open();
