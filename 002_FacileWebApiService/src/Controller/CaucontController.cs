@@ -100,6 +100,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<CauContDb> ret = new FacileJson<CauContDb>();

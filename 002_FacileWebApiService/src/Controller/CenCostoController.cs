@@ -76,6 +76,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var cn = new System.Data.Odbc.OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     var ret = new FacileJson<CenCostoDb>();

@@ -126,6 +126,10 @@ namespace FacileWebApiService.Controller
     {
       try
       {
+        if( filter.SqlDangerCheck() )
+        {
+          throw new RsaException( RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr );
+        }
         using( OdbcConnection cn = new OdbcConnection( DbUtils.GetConnectionString( 0 ) ) )
         {
           cn.Open();

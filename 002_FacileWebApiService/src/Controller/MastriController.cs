@@ -84,6 +84,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck()) throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection dbc = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<MastriDb> reply = new FacileJson<MastriDb>();

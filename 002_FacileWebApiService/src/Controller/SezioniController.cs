@@ -90,6 +90,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 string connectionString = DbUtils.GetConnectionString();
                 using (OdbcConnection connection = new OdbcConnection(connectionString))
                 {
