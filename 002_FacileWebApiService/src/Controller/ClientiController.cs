@@ -86,6 +86,8 @@ namespace FacileWebApiService.Controller
 
 			try
 			{
+				if (id.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					connection.Open();
@@ -143,6 +145,8 @@ namespace FacileWebApiService.Controller
 		{
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					connection.Open();

@@ -111,6 +111,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<ComuniDb> rows = new FacileJson<ComuniDb>();

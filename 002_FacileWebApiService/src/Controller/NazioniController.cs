@@ -76,6 +76,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck()) throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, traceMode: false)))
                 {
                     FacileJson<NazioniDb> resp = new FacileJson<NazioniDb>();

@@ -169,6 +169,8 @@ namespace FacileWebApiService.Controller
 		{
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (var cn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					FacileJson<ZoneDb> result = new FacileJson<ZoneDb>();
