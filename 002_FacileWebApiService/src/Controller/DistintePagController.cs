@@ -8,6 +8,7 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
+using FacileWebApiService.Extensions;
 
 namespace FacileWebApiService.Controller
 {
@@ -30,6 +31,8 @@ namespace FacileWebApiService.Controller
 
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();

@@ -86,6 +86,8 @@ namespace FacileWebApiService.Controller
 
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					cn.Open();

@@ -105,6 +105,10 @@ namespace FacileWebApiService.Controller
 
             try
             {
+                if (filter.SqlDangerCheck())
+                {
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                }
                 // Collegamento al db
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {

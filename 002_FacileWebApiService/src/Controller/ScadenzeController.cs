@@ -86,6 +86,8 @@ namespace FacileWebApiService.Controller
 
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					Conn.Open();
