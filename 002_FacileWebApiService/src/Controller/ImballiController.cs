@@ -121,6 +121,8 @@ namespace FacileWebApiService.Controller
             // Inizio gestione errori
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection Conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     // Json di ritorno

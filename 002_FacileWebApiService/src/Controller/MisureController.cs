@@ -81,6 +81,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     FacileJson<MisureDb> fj = new FacileJson<MisureDb>();

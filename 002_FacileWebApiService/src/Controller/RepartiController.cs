@@ -102,6 +102,10 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                {
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                }
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<RepartiDb> json = new FacileJson<RepartiDb>();

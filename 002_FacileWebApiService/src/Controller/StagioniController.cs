@@ -1,5 +1,6 @@
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
+using FacileWebApiService.Extensions;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -78,6 +79,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection con = new OdbcConnection(GetConnectionString(0)))
                 {
                     FacileJson<StagioniDb> j = new FacileJson<StagioniDb>();

@@ -63,6 +63,7 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if ( filter.SqlDangerCheck() ) throw new RsaException( RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr );
                 using ( var cnn = new OdbcConnection( DbUtils.GetConnectionString() ) )
                 {
                     cnn.Open();

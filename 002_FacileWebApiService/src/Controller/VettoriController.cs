@@ -118,6 +118,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection myCon = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     FacileJson<VettoriDb> resp = new FacileJson<VettoriDb>();
