@@ -544,6 +544,8 @@ namespace FacileWebApiService.Controller
             FacileJson<ScontriniDb> conn = new FacileJson<ScontriniDb>();
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using var connection = new OdbcConnection(DbUtils.GetConnectionString());
                 connection.Open();
                 OdbcCommand command = new OdbcCommand() { Connection = connection };

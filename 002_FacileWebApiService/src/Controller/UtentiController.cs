@@ -120,6 +120,8 @@ namespace FacileWebApiService.Controller {
 			}
 
 			try {
+				if ( filter.SqlDangerCheck() )
+					throw new RsaException( RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr );
 
 				using ( OdbcConnection connection = new OdbcConnection( DbUtils.GetConnectionString() ) ) {
 

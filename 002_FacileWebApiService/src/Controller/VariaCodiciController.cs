@@ -75,6 +75,8 @@ namespace FacileWebApiService.Controller
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection db = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     var dataJson = new FacileJson<VariaCodiciDb>();

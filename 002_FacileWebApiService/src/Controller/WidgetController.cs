@@ -985,6 +985,8 @@ namespace FacileWebApiService.Controller
 		{
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(DbUtils.FREE_ARCH_ID)))
 				{
 					FacileJson<MovimentiDb> instance = new FacileJson<MovimentiDb>();
