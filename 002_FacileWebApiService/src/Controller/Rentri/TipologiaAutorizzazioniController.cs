@@ -70,6 +70,8 @@ namespace FacileWebApiService.Controller.Rentri
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb> ret = new FacileJson<FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb>();

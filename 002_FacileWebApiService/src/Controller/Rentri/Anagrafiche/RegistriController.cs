@@ -59,6 +59,8 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<RegistriDb> result = new FacileJson<RegistriDb>();

@@ -59,6 +59,7 @@ public class UnitaLocaliController : RsaApiController
     {
         try
         {
+            if (filter.SqlDangerCheck()) throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
             using OdbcConnection connection = new(DbUtils.GetConnectionString(0));
             FacileJson<UnitaLocaliDb> retValue = new();
 
