@@ -71,6 +71,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<CaratteristicheDb> jrc = new FacileJson<CaratteristicheDb>();

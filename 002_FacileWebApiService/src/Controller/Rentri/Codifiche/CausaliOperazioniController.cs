@@ -60,6 +60,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using var conn = new OdbcConnection(DbUtils.GetConnectionString(0));
                 FacileJson<CausaliOperazioniDb> listCausali = new FacileJson<CausaliOperazioniDb>();
                 conn.Open();

@@ -124,6 +124,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<CausaliRespingimentiDb> output = new FacileJson<CausaliRespingimentiDb>();

@@ -73,6 +73,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     FacileJson<ClassiAdrDb> response = new FacileJson<ClassiAdrDb>();

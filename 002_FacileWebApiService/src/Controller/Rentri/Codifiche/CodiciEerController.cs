@@ -75,6 +75,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
     {
       try
       {
+        if (filter.SqlDangerCheck())
+          throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
         using (OdbcConnection SqlCnn = new OdbcConnection(DbUtils.GetConnectionString(0)))
         {
           // Risultato usato

@@ -93,6 +93,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<MaterialiDb> json = new FacileJson<MaterialiDb>();

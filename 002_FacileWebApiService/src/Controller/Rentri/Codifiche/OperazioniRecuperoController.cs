@@ -87,6 +87,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<OperazioniRecuperoDb> Out = new FacileJson<OperazioniRecuperoDb>();

@@ -75,6 +75,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var conn = new OdbcConnection(GetConnectionString()))
                 {
                     var answer = new FacileJson<ProvenienzeDb>();

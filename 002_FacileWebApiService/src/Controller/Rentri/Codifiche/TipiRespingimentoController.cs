@@ -60,6 +60,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 		public FacileJson<TipiRespingimentoDb> GetList(int top = 0, int skip = 0, string orderby = "", string search="", string filter = "", bool inlinecount = false)
 		{
             try {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 
                 using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {

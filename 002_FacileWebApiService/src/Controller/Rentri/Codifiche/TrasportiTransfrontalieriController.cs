@@ -61,6 +61,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var conDb = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     var fj = new FacileJson<TrasportiTransfrontalieriDb>();
