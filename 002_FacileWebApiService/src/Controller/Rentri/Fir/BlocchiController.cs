@@ -82,6 +82,8 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 		{
 			try
 			{
+				if (filter.SqlDangerCheck())
+					throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 				using (OdbcConnection odbcConn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					FacileJson<FirBlocchiDb> answer = new FacileJson<FirBlocchiDb>();

@@ -197,6 +197,8 @@ namespace FacileWebApiService.Controller.Rentri.Fir
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (OdbcConnection connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<FirCartaceoDb> json = new FacileJson<FirCartaceoDb>();

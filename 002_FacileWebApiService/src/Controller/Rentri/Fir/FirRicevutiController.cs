@@ -176,6 +176,10 @@ namespace FacileWebApiService.Controller.Rentri.Fir
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                {
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                }
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<FirRicevutiDb> H = new FacileJson<FirRicevutiDb>();

@@ -102,6 +102,10 @@ namespace FacileWebApiService.Controller.Rentri.Registri
         {
             try
             {
+                if (filter.SqlDangerCheck())
+                {
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
+                }
                 using var cn = new OdbcConnection(DbUtils.GetConnectionString());
                 var ret = new FacileJson<MovIntegrazioniDb>();
                 cn.Open();

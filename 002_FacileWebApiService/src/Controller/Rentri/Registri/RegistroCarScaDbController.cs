@@ -121,6 +121,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
             try
             {
+                if (filter.SqlDangerCheck())
+                    throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
                 using (var connection = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     FacileJson<RegistroCarScaDb> output = new FacileJson<RegistroCarScaDb>();

@@ -100,6 +100,8 @@ public FacileJson<RegistroCronologicoDb> GetList(int top = 0, int skip = 0, stri
 {
 try
 {
+ if (filter.SqlDangerCheck())
+  throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
  using (var connection = new OdbcConnection(DbUtils.GetConnectionString()))
  {
   var lstrspost = new FacileJson<RegistroCronologicoDb>();
