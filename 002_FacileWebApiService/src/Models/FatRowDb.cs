@@ -1874,7 +1874,7 @@ namespace FacileWebApiService.Models
 											peso_in_kg = ana.ana_peso / 1000;
 
 										if (ana.ana_peso_mis == "Hg.")
-											peso_in_kg = ana.ana_peso / 100;
+											peso_in_kg = ana.ana_peso / 10;
 
 										if (ana.ana_peso_mis == "Kg.")
 											peso_in_kg = ana.ana_peso;
