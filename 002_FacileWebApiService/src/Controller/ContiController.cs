@@ -210,6 +210,7 @@ namespace FacileWebApiService.Controller
           }
 
           cmd.CommandText = DbUtils.QueryAdapt( qry, top, skip );
+          cmd.Parameters.Clear();
           if( ! string.IsNullOrWhiteSpace( search ) )
           {
             cmd.Parameters.Add( "clip1", OdbcType.VarChar ).Value = cleanSearch;

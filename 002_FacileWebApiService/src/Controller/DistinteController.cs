@@ -270,6 +270,7 @@ namespace FacileWebApiService.Controller
 					else
 						sql += "\nORDER BY " + orderby;
 					cmd.CommandText = DbUtils.QueryAdapt(sql, top, skip);
+					cmd.Parameters.Clear();
 					if (!string.IsNullOrWhiteSpace(search))
 					{
 						cmd.Parameters.Add("clip1", OdbcType.VarChar).Value = clip;
