@@ -263,7 +263,6 @@ namespace FacileWebApiService.Models
                     break;
                 case DbMessage.DB_UPDATE:
                     cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref row, "admin.pnotaro2", "WHERE row_codice = ? AND row_idx = ?", ExcludeFields);
-                    cmd.Parameters.Clear();
                     cmd.Parameters.Add("codice", OdbcType.Int).Value = row.row_codice;
                     cmd.Parameters.Add("idx", OdbcType.Int).Value = row.row_idx;
                     cmd.ExecuteNonQuery();
