@@ -883,7 +883,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 
                     string id_pubkey = certificate.PublicKey.Oid.FriendlyName == "RSA" ? "RS256" : certificate.PublicKey.Oid.FriendlyName == "ECC" ? "ES256" : throw new InvalidOperationException("Unsupported key algorithm");
 
-                    string api = DbUtils.GetStartupOptions().RentriUrl + "/vidimazione-formulari/v1.0//copia-cartacea/conferma/" + DbUtils.GetStartupOptions().RentriCertIssuer;
+                    string api = DbUtils.GetStartupOptions().RentriUrl + "/vidimazione-formulari/v1.0/copia-cartacea/conferma/" + DbUtils.GetStartupOptions().RentriCertIssuer;
 
                     string value_jti = Guid.NewGuid().ToString();
 
