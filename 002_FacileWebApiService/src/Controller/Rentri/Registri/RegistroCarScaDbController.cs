@@ -331,7 +331,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 var jti = Guid.NewGuid().ToString();
 
                 // preparo api e content della richiesta
-                var api = $"{DbUtils.GetStartupOptions().RentriUrl}/dati-registri/v1.0/operatore/{registro.Trim()}/movimenti?data_registrazione_da={start:O}&data_registrazione_a={stop:O}";
+                var api = $"{DbUtils.GetStartupOptions().RentriUrl}/dati-registri/v1.0/operatore/{registro.Trim()}/movimenti?data_registrazione_da={Uri.EscapeDataString(start.ToString("O"))}&data_registrazione_a={Uri.EscapeDataString(stop.ToString("O"))}";
                 var content = new StringContent("", Encoding.UTF8, "application/json");
 
                 // genero l'header (Authorization) della chiamata
