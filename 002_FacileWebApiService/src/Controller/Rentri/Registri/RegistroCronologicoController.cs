@@ -611,7 +611,7 @@ catch (Exception e)
            };
            ((IDictionary<string, object>)token_descriptor.Claims).Add("signed_headers",signed_headers);
            sing_head = token_handler.CreateToken(token_descriptor);
-           api = $"{DbUtils.GetStartupOptions().RentriUrl}/dati-registri/v1.0/operatore/{registro.Trim()}/movimenti?data_registrazione_da={start:O}&data_registrazione_a={stop:O}";
+           api = $"{DbUtils.GetStartupOptions().RentriUrl}/dati-registri/v1.0/operatore/{registro.Trim()}/movimenti?data_registrazione_da={Uri.EscapeDataString(start.ToString("O"))}&data_registrazione_a={Uri.EscapeDataString(stop.ToString("O"))}";
            
            client = new HttpClient {
             DefaultRequestHeaders = {
