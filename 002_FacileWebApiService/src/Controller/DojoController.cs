@@ -46,7 +46,7 @@ namespace FacileWebApiService.Controller
                 String basicAuthToken = "Basic " + GetDojoOptions().DojoApiToken;
                 Dictionary<String, Object> dict = new Dictionary<string, object>
                 {
-                    { "value", ( value.amount * 100 ) },
+                    { "value", (long)Math.Round(value.amount * 100, MidpointRounding.AwayFromZero) },
                     { "currencyCode", "EUR" }                    
                 };
                 Dictionary<String, Object> dict1 = new Dictionary<string, object>
