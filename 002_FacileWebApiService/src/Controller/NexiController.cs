@@ -39,13 +39,13 @@ namespace FacileWebApiService.Controller
                 var order = new Dictionary<string, object>
                 {
                     ["orderId"] = DateTime.Now.Ticks.ToString(),
-                    ["amount"] = value.amount * 100,   //centesimi
+                    ["amount"] = (long)Math.Round(value.amount * 100, MidpointRounding.AwayFromZero),   //centesimi
                     ["currency"] = "EUR"
                 };
 
                 var paymentSession = new Dictionary<string, object>
                 {
-                    ["amount"] = value.amount * 100,   //centesimi
+                    ["amount"] = (long)Math.Round(value.amount * 100, MidpointRounding.AwayFromZero),   //centesimi
                     ["language"] = "ita",
                     ["captureType"] = "IMPLICIT"
                 };
