@@ -54,7 +54,7 @@ namespace FacileWebApiService.Controller
                 var requestBodyDict = new Dictionary<string, object>
                 {
                     { "flow", value.type },
-                    { "amount_unit", value.amount * 100 },
+                    { "amount_unit", (long)Math.Round(value.amount * 100, MidpointRounding.AwayFromZero) },
                     { "currency", "EUR" }
                 };
 
