@@ -159,12 +159,12 @@ namespace FacileWebApiService.Models
                         }
                         catch (OdbcException odbcError)
                         {
-                            // An SQLState that parses to 2 is read here as a key collision, so the
+                            // A duplicate key is read here as a key collision, so the
                             // code is bumped by one and the insert retried; the loop ends only on
                             // success or on any other error, so a run of taken codes costs one
                             // round trip each (codes 5, 6, 7 taken means three retries from 5 to
                             // 8).
-                            if (int.TryParse(odbcError.Errors[0].SQLState, out int sqlState) && sqlState == 2)
+                            if (DbUtils.IsDupKeyErr(odbcError))
                             {
                                 cco.cco_codice++;
                             }
