@@ -441,8 +441,7 @@ namespace FacileWebApiService.Models
 					cmd.ExecuteNonQuery();
 				}
 				catch(OdbcException e) {
-					int code = int.Parse(e.Errors[0].SQLState);
-					if (code == 2) {
+					if (DbUtils.IsDupKeyErr(e)) {
 						pro.pro_serial++;
 						continue;
 					}
