@@ -154,8 +154,7 @@ public class InvelettDb
 		case DbMessage.DB_CLEAR:            
 			// delete
 			cmd.CommandText = "DELETE FROM " + InvelettDb.GetTableName() + " WHERE inv_serial = ?";
-			// Parameters are not cleared first, so this relies on the collection holding only what
-			// the earlier locked Search left in it.
+			cmd.Parameters.Clear();
 			cmd.Parameters.Add("@codice", OdbcType.Int).Value = inv.inv_serial;
 			cmd.ExecuteNonQuery();
 			break;
