@@ -166,6 +166,7 @@ namespace FacileWebApiService.Models
 				case DbMessage.DB_DELETE:
 				case DbMessage.DB_CLEAR:
 					cmd.CommandText = "DELETE FROM admin.varterm WHERE vte_tipo = ? AND vte_codice = ?";
+					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@tipo", OdbcType.Int).Value = vte.vte_tipo;
 					cmd.Parameters.Add("@codice", OdbcType.Int).Value = vte.vte_codice;
 					cmd.ExecuteNonQuery();
