@@ -360,8 +360,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					conn.Open();
-					cmd = new OdbcCommand() { Connection = conn };
-					SetupPrice(ref cmd, fat, ana, ref rig);
+					OdbcCommand tempCmd = new OdbcCommand() { Connection = conn };
+					SetupPrice(ref tempCmd, fat, ana, ref rig);
 					conn.Close();
 				}
 			}
@@ -1136,8 +1136,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					conn.Open();
-					cmd = new OdbcCommand() { Connection = conn };
-					SetupRow(ref cmd, fat, ana, ref rig);
+					OdbcCommand tempCmd = new OdbcCommand() { Connection = conn };
+					SetupRow(ref tempCmd, fat, ana, ref rig);
 					conn.Close();
 				}
 			}
@@ -1289,8 +1289,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					conn.Open();
-					cmd = new OdbcCommand() { Connection = conn };
-					UltimeVendite(ref cmd, fat, ref rig);
+					OdbcCommand tempCmd = new OdbcCommand() { Connection = conn };
+					UltimeVendite(ref tempCmd, fat, ref rig);
 					conn.Close();
 				}
 			}
@@ -1371,8 +1371,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					conn.Open();
-					cmd = new OdbcCommand() { Connection = conn };
-					Blank(ref cmd, codDep, anno, tipo, nDoc, codCau, codLis, coefMol, ivaCli, ref rig);
+					OdbcCommand tempCmd = new OdbcCommand() { Connection = conn };
+					Blank(ref tempCmd, codDep, anno, tipo, nDoc, codCau, codLis, coefMol, ivaCli, ref rig);
 					conn.Close();
 				}
 			}
@@ -1431,8 +1431,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection conn = new OdbcConnection(DbUtils.GetConnectionString()))
 				{
 					conn.Open();
-					cmd = new OdbcCommand() { Connection = conn };
-					Blank(ref cmd, ref rig, tipo, anno, numDoc);
+					OdbcCommand tempCmd = new OdbcCommand() { Connection = conn };
+					Blank(ref tempCmd, ref rig, tipo, anno, numDoc);
 					conn.Close();
 				}
 			}
