@@ -115,13 +115,11 @@ namespace FacileWebApiService.Models
                 using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     cn.Open();
-                    // Unlike Search, this assigns the new command to the caller's ref cmd, and
-                    // that command's connection is disposed when the using block ends.
-                    cmd = new OdbcCommand
+                    OdbcCommand cs = new OdbcCommand
                     {
                         Connection = cn
                     };
-                    Blank(ref cmd, ref sft);
+                    Blank(ref cs, ref sft);
                 }
             }
             else
