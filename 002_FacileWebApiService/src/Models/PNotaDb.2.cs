@@ -28,10 +28,10 @@ namespace FacileWebApiService.Models
                 using (System.Data.Odbc.OdbcConnection cn = new System.Data.Odbc.OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     cn.Open();
-                    cmd = new System.Data.Odbc.OdbcCommand { Connection = cn };
-                    // This has to run inside the using block. CodivaDb.Search runs on cmd, and
-                    // once the block ends cn is disposed and cmd can no longer reach the database.
-                    RecalcPNota(ref cmd, ref pno, aggiorna, cauCons, cauResa, bolli, art15);
+                    var cmd2 = new System.Data.Odbc.OdbcCommand { Connection = cn };
+                    // This has to run inside the using block. CodivaDb.Search runs on cmd2, and
+                    // once the block ends cn is disposed and cmd2 can no longer reach the database.
+                    RecalcPNota(ref cmd2, ref pno, aggiorna, cauCons, cauResa, bolli, art15);
                     cn.Close();
                 }
             }
