@@ -80,14 +80,13 @@ namespace FacileWebApiService.Models
             if (cmd == null)
             {
                 // With no caller command, it opens a private connection and re-enters with it. The
-                // connection is disposed on return, so the cmd handed back through ref is no
-                // longer usable.
+                // connection is disposed on return.
                 using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     conn.Open();
-                    cmd = new OdbcCommand { Connection = conn };
+                    var cmd2 = new OdbcCommand { Connection = conn };
 
-                    CreaPNota(ref cmd, ref fat, ref fil);
+                    CreaPNota(ref cmd2, ref fat, ref fil);
                     conn.Close();
                 }
             }
