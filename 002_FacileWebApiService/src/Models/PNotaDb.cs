@@ -597,9 +597,9 @@ namespace FacileWebApiService.Models
                 using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     conn.Open();
-                    cmd = new OdbcCommand(){Connection = conn};
+                    var cmd2 = new OdbcCommand(){Connection = conn};
 
-                    var res = Squadratura(ref cmd, ref pno);
+                    var res = Squadratura(ref cmd2, ref pno);
 
                     conn.Close();
 
