@@ -238,12 +238,12 @@ namespace FacileWebApiService.Models
                 using (var conn = new OdbcConnection(DbUtils.GetConnectionString()))
                 {
                     conn.Open();
-                    cmd = new OdbcCommand
+                    var c = new OdbcCommand
                     {
                         Connection = conn
                     };
 
-                    Blank(ref cmd, ref sca, tipo);
+                    Blank(ref c, ref sca, tipo);
                 }
             }
         }
