@@ -308,8 +308,8 @@ namespace FacileWebApiService.Models
                 using (var conn = new OdbcConnection(DbUtils.GetConnectionString(0, false)))
                 {
                     conn.Open();
-                    cmd = new OdbcCommand { Connection = conn };
-                    ReadSerialMov(ref cmd, ref mov, ref arrSer, sheet, row);
+                    var cmd1 = new OdbcCommand { Connection = conn };
+                    ReadSerialMov(ref cmd1, ref mov, ref arrSer, sheet, row);
                     conn.Close();
                 }
                 return;
