@@ -147,10 +147,9 @@ namespace FacileWebApiService.Models
                 using (OdbcConnection cn = new OdbcConnection(FacileWebapi.DbUtils.GetConnectionString()))
                 {
                     cn.Open();
-                    // The command is assigned through the ref parameter. The recursive call below
-                    // then takes the branch that has a command.
-                    cmd = new OdbcCommand() { Connection = cn };
-                    LoadSezArray(ref cmd, ref sezArr);
+                    // The recursive call below takes the branch that has a command.
+                    OdbcCommand _cmd = new OdbcCommand() { Connection = cn };
+                    LoadSezArray(ref _cmd, ref sezArr);
                 }
                 return;
             }
