@@ -257,8 +257,8 @@ namespace FacileWebApiService.Models
 				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString((int)0)))
 				{
 					cn.Open();
-					cmd = new OdbcCommand { Connection = cn };
-					bool Ret = Search(ref cmd, user, password, ref ute, joined);
+					OdbcCommand cmd1 = new OdbcCommand { Connection = cn };
+					bool Ret = Search(ref cmd1, user, password, ref ute, joined);
 					cn.Close();
 					return Ret;
 				}
