@@ -486,7 +486,7 @@ namespace FacileWebApiService.Models
                     cmd.Parameters.Add("@codice", OdbcType.Int).Value = cli.cli_codice;
                     cmd.ExecuteNonQuery();
                     if (cli.cli_txt != 0)
-                        Execute(ref cmd, "DELETE FROM admin.textnote WHERE txt_codice = ?", cli.cli_codice);
+                        Execute(ref cmd, "DELETE FROM admin.textnote WHERE txt_codice = ?", cli.cli_txt);
                     Execute(ref cmd, "DELETE FROM admin.clienti1 WHERE cli_codice = ?", cli.cli_codice);
                     break;
                 // Upsert for bulk loads: insert, and on a duplicate key update the row with the
