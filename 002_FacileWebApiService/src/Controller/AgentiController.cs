@@ -697,7 +697,7 @@ namespace FacileWebApiService.Controller
 
                 // applica eventuali trim/merge/case ai dati da scrivere
 
-                updateItem.age_desc = updateItem.age_desc.ToUpper().Trim();
+                updateItem.age_desc = (updateItem.age_desc ?? "").ToUpper().Trim();
 
                 // controlla che i dati che servono siano pieni...
 
