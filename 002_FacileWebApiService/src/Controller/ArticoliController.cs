@@ -1311,7 +1311,7 @@ namespace FacileWebApiService.Controller
 				foreach (ArtAnagDb item in value.Data)
 				{
 					ArtAnagDb anag = item;
-					anag.ana_codice = anag.ana_codice.ToUpper().Trim();
+					anag.ana_codice = (anag.ana_codice ?? string.Empty).ToUpper().Trim();
 					if (anag.ana_codice.Contains('?'))
 					{
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il codice dell'articolo contiene un carattere non ammesso (?)");
@@ -1456,7 +1456,7 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				}
 
-				anag.ana_desc1 = anag.ana_desc1.ToUpper().Trim();
+				anag.ana_desc1 = (anag.ana_desc1 ?? string.Empty).ToUpper().Trim();
 				if (string.IsNullOrWhiteSpace(anag.ana_desc1))
 				{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "La descrizione non può essere vuota");
@@ -1548,7 +1548,7 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				}
 
-				item.ana_desc1 = item.ana_desc1.ToUpper().Trim();
+				item.ana_desc1 = (item.ana_desc1 ?? string.Empty).ToUpper().Trim();
 				if (string.IsNullOrWhiteSpace(item.ana_desc1))
 				{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione Articolo non può essere vuota");
