@@ -314,7 +314,7 @@ namespace FacileWebApiService.Controller {
                         object retObj = null;
                         BancheDb Obj = Rec;
                         Obj.ban_codice = 1 + (int)id;
-                        Obj.ban_desc = Obj.ban_desc.ToUpper().Trim();
+                        Obj.ban_desc = (Obj.ban_desc ?? string.Empty).ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(Obj.ban_desc)) {
                             if (value.Data.Count == 1) {
                                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -370,7 +370,7 @@ namespace FacileWebApiService.Controller {
                 if (Obj.ban_codice != id) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                Obj.ban_desc = Obj.ban_desc.ToUpper().Trim();
+                Obj.ban_desc = (Obj.ban_desc ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(Obj.ban_desc)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
@@ -425,7 +425,7 @@ namespace FacileWebApiService.Controller {
                 if (NewObj.ban_codice != id) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                NewObj.ban_desc = NewObj.ban_desc.ToUpper().Trim();
+                NewObj.ban_desc = (NewObj.ban_desc ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(NewObj.ban_desc)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
