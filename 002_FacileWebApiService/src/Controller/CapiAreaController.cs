@@ -476,7 +476,7 @@ namespace FacileWebApiService.Controller
 
                         // normalizzazioni e controlli fk
                         record.cpr_codice = 1 + (int)lid;
-                        record.cpr_desc = record.cpr_desc.ToUpper().Trim();
+                        record.cpr_desc = (record.cpr_desc ?? string.Empty).ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(record.cpr_desc))
                         {
                             if (value.Data.Count == 1)
@@ -561,7 +561,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                record.cpr_desc = record.cpr_desc.ToUpper().Trim();
+                record.cpr_desc = (record.cpr_desc ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(record.cpr_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -648,7 +648,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                sv.cpr_desc = sv.cpr_desc.ToUpper().Trim();
+                sv.cpr_desc = (sv.cpr_desc ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(sv.cpr_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
