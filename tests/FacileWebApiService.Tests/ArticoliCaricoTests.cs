@@ -159,6 +159,12 @@ namespace FacileWebApiService.Tests
                 ana_codice = "NUOVO CAR", ana_desc1 = "x", iva_codice = 0, ana_cod_fornitore = "", ana_gruppo = "", ana_sottog = "", bar_barcode = ""
             }));
             Assert.Equal(400, status);
+            // an article sent with a null code is refused, not failed
+            (status, _) = await _api.Send(HttpMethod.Post, "api/caricomerci/createrow", ApiFixture.Rows(new
+            {
+                ana_codice = (string)null, ana_desc1 = "x", iva_codice = 22, ana_cod_fornitore = "", ana_gruppo = "", ana_sottog = "", bar_barcode = ""
+            }));
+            Assert.Equal(400, status);
 
             await Art.Movimento(_api, "NUOVO CAR", 901, 1, 4.5);
             (status, body) = await _api.Send(HttpMethod.Post, $"api/caricomerci/searchart/{Art.Dep}/0/{DateTime.Today:yyyy-MM-dd}", new { ana_codice = "9990001112223", mov = new { } });

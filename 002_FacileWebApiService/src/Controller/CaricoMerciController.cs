@@ -1115,8 +1115,8 @@ namespace FacileWebApiService.Controller
 					{
 						object result = null;
 						CaricoRow data = entry;
-						data.ana_codice = data.ana_codice.ToUpper().Trim();
-						data.ana_desc1 = data.ana_desc1.ToUpper().Trim();
+						data.ana_codice = (data.ana_codice ?? string.Empty).ToUpper().Trim();
+						data.ana_desc1 = (data.ana_desc1 ?? string.Empty).ToUpper().Trim();
 						data.ana_cod_fornitore = data.ana_cod_fornitore.ToUpper().Trim();
 						data.ana_gruppo = data.ana_gruppo.ToUpper().Trim();
 						data.ana_sottog = data.ana_sottog.ToUpper().Trim();
