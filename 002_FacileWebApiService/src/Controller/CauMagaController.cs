@@ -660,7 +660,7 @@ namespace FacileWebApiService.Controller
 
                         // Record changes
                         instance.cau_codice = (int)(1 + codice);
-                        instance.cau_desc = instance.cau_desc.ToUpper().Trim();
+                        instance.cau_desc = (instance.cau_desc ?? string.Empty).ToUpper().Trim();
                         if (String.IsNullOrWhiteSpace(instance.cau_desc))
                         {
                             if (value.Data.Count == 1)
@@ -748,7 +748,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
                 // Record changes
-                instance.cau_desc = instance.cau_desc.ToUpper().Trim();
+                instance.cau_desc = (instance.cau_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(instance.cau_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -838,7 +838,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                     }
                     // Record changes
-                    instance.cau_desc = instance.cau_desc.ToUpper().Trim();
+                    instance.cau_desc = (instance.cau_desc ?? string.Empty).ToUpper().Trim();
                     if (String.IsNullOrWhiteSpace(instance.cau_desc))
                     {
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
