@@ -804,7 +804,7 @@ namespace FacileWebApiService.Controller
 							outd.cli_codice = 1 + cli_base.cli_codice;
 						}
 
-						outd.cli_rag_soc1 = outd.cli_rag_soc1.ToUpper().Trim();
+						outd.cli_rag_soc1 = (outd.cli_rag_soc1 ?? string.Empty).ToUpper().Trim();
 						if (cli.cli_rag_soc1.Length > 45)
 						{
 							if (String.IsNullOrWhiteSpace(cli.cli_rag_soc2))
@@ -1004,7 +1004,7 @@ namespace FacileWebApiService.Controller
 							outd.cli_codice = 1 + cli_base.cli_codice;
 						}
 
-						outd.cli_rag_soc1 = outd.cli_rag_soc1.ToUpper().Trim();
+						outd.cli_rag_soc1 = (outd.cli_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
 						if (String.IsNullOrWhiteSpace(cli.cli_pers))
 							cli.cli_pers = "F";
@@ -1178,7 +1178,7 @@ namespace FacileWebApiService.Controller
 				if (outd.cli_codice != id)
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-				outd.cli_rag_soc1 = outd.cli_rag_soc1.ToUpper().Trim();
+				outd.cli_rag_soc1 = (outd.cli_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
 				if (string.IsNullOrWhiteSpace(outd.cli_rag_soc1))
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ragione Sociale 1 non può essere vuota");
@@ -1454,7 +1454,7 @@ namespace FacileWebApiService.Controller
 				if (outd.cli_codice != id)
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-				outd.cli_rag_soc1 = outd.cli_rag_soc1.ToUpper().Trim();
+				outd.cli_rag_soc1 = (outd.cli_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
 				if (string.IsNullOrWhiteSpace(outd.cli_rag_soc1))
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ragione Sociale 1 non può essere vuota");
