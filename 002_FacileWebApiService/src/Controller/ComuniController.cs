@@ -344,7 +344,7 @@ namespace FacileWebApiService.Controller
                         object nothing = null;
                         ComuniDb insert = row;
                         insert.com_codice = (int)(1 + next_n);
-                        insert.com_desc = insert.com_desc.ToUpper().Trim();
+                        insert.com_desc = (insert.com_desc ?? string.Empty).ToUpper().Trim();
                         if (String.IsNullOrWhiteSpace(insert.com_desc))
                         {
                             if (value.Data.Count == 1)
@@ -460,7 +460,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                row.com_desc = row.com_desc.ToUpper().Trim();
+                row.com_desc = (row.com_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(row.com_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -576,7 +576,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                row.com_desc = row.com_desc.ToUpper().Trim();
+                row.com_desc = (row.com_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(row.com_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
