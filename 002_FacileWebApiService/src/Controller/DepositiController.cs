@@ -517,7 +517,7 @@ namespace FacileWebApiService.Controller {
                     object log = null;
                     DepositiDb item = ritem;
                     item.dep_codice = (int) (key + 1);
-                    item.dep_desc = item.dep_desc.ToUpper().Trim();
+                    item.dep_desc = (item.dep_desc ?? string.Empty).ToUpper().Trim();
                     if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
                         if (value.Data.Count == 1){
                             throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
@@ -598,7 +598,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
                     responseObj : "Id risorsa non corrisponde all'id dei dati");
                 }
-                item.dep_desc = item.dep_desc.ToUpper().Trim();
+                item.dep_desc = (item.dep_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
                     throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
                 }
@@ -674,7 +674,7 @@ namespace FacileWebApiService.Controller {
                     throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest,
                     responseObj : "Id risorsa non corrisponde all'id dei dati");
                 }
-                item.dep_desc = item.dep_desc.ToUpper().Trim();
+                item.dep_desc = (item.dep_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(value: item.dep_desc)) {
                     throw CreateHttpResponseException(statusCode : HttpStatusCode.BadRequest, responseObj : "Descrizione vuota"); 
                 }
