@@ -345,7 +345,7 @@ namespace FacileWebApiService.Controller {
                         object res = null;
                         DescrizDb row = rec;
                         row.des_codice = 1 + (int)codice;
-                        row.des_newdes = row.des_newdes.ToUpper().Trim();
+                        row.des_newdes = (row.des_newdes ?? string.Empty).ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(row.des_newdes)) {
                             if (value.Data.Count == 1) {
                                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -406,7 +406,7 @@ namespace FacileWebApiService.Controller {
                 if (row.des_codice != id) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                row.des_newdes = row.des_newdes.ToUpper().Trim();
+                row.des_newdes = (row.des_newdes ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(row.des_newdes)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
@@ -466,7 +466,7 @@ namespace FacileWebApiService.Controller {
                 if (row.des_codice != id) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                row.des_newdes = row.des_newdes.ToUpper().Trim();
+                row.des_newdes = (row.des_newdes ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(row.des_newdes)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
