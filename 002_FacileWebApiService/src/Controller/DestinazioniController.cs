@@ -735,7 +735,7 @@ namespace FacileWebApiService.Controller
 
                         // Name 1 is upper-cased and trimmed before the emptiness check. A null
                         // dst_rag_soc1 makes ToUpper throw, which ends up as a 500.
-                        valu.dst_rag_soc1 = valu.dst_rag_soc1.ToUpper().Trim();
+                        valu.dst_rag_soc1 = (valu.dst_rag_soc1 ?? string.Empty).ToUpper().Trim();
                         if (String.IsNullOrWhiteSpace(valu.dst_rag_soc1))
                         {
                             // An empty name is rejected with 400 only when a single record was
@@ -846,7 +846,7 @@ namespace FacileWebApiService.Controller
 
                 // A null name makes ToUpper throw and is reported as a 500. A blank name gives a
                 // 400.
-                record.dst_rag_soc1 = record.dst_rag_soc1.ToUpper().Trim();
+                record.dst_rag_soc1 = (record.dst_rag_soc1 ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.dst_rag_soc1))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -956,7 +956,7 @@ namespace FacileWebApiService.Controller
 
                 // The name is normalised and validated after the merge, so a patch that omits it
                 // is checked against the stored value.
-                record.dst_rag_soc1 = record.dst_rag_soc1.ToUpper().Trim();
+                record.dst_rag_soc1 = (record.dst_rag_soc1 ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.dst_rag_soc1))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
