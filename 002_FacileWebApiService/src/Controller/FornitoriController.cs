@@ -494,7 +494,7 @@ namespace FacileWebApiService.Controller
                         FornitoriDb a = forn;
 
                         a.for_codice = (int)(nextCodiceFornitore + 1);
-                        a.for_rag_soc1 = a.for_rag_soc1.ToUpper().Trim();
+                        a.for_rag_soc1 = (a.for_rag_soc1 ?? string.Empty).ToUpper().Trim();
                         a.for_rag_soc2 = a.for_rag_soc2.ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(a.for_rag_soc1))
                         {
@@ -573,7 +573,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                a.for_rag_soc1 = a.for_rag_soc1.ToUpper().Trim();
+                a.for_rag_soc1 = (a.for_rag_soc1 ?? string.Empty).ToUpper().Trim();
                 a.for_rag_soc2 = a.for_rag_soc2.ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(a.for_rag_soc1))
                 {
@@ -659,7 +659,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                a.for_rag_soc1 = a.for_rag_soc1.ToUpper().Trim();
+                a.for_rag_soc1 = (a.for_rag_soc1 ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(a.for_rag_soc1))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ragione Sociale 1 vuota");
