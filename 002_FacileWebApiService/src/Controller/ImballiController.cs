@@ -746,7 +746,7 @@ namespace FacileWebApiService.Controller
                     {
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                     }
-                    DbItem.imb_desc = DbItem.imb_desc.ToUpper().Trim();
+                    DbItem.imb_desc = (DbItem.imb_desc ?? "").ToUpper().Trim();
                     if (string.IsNullOrWhiteSpace(DbItem.imb_desc))
                     {
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
