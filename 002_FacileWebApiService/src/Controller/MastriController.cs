@@ -459,7 +459,7 @@ namespace FacileWebApiService.Controller
 
                         MastriDb c = mastri;
                         c.mas_codice = 1 + (int)prossimo;
-                        c.mas_desc = c.mas_desc.ToUpper().Trim();
+                        c.mas_desc = (c.mas_desc ?? string.Empty).ToUpper().Trim();
 
                         if (string.IsNullOrWhiteSpace(c.mas_desc))
                         {
@@ -541,7 +541,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                c.mas_desc = c.mas_desc.ToUpper().Trim();
+                c.mas_desc = (c.mas_desc ?? string.Empty).ToUpper().Trim();
 
                 if (string.IsNullOrWhiteSpace(c.mas_desc))
                 {
@@ -626,7 +626,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                c.mas_desc = c.mas_desc.ToUpper().Trim();
+                c.mas_desc = (c.mas_desc ?? string.Empty).ToUpper().Trim();
 
                 if (string.IsNullOrWhiteSpace(c.mas_desc))
                 {
