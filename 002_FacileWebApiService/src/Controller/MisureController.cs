@@ -417,7 +417,7 @@ namespace FacileWebApiService.Controller
                         var _MisureDb = item;
 
                         _MisureDb.mis_codice = (1 + (int)id);
-                        _MisureDb.mis_desc = _MisureDb.mis_desc.ToUpper().Trim();
+                        _MisureDb.mis_desc = (_MisureDb.mis_desc ?? string.Empty).ToUpper().Trim();
                         if (String.IsNullOrWhiteSpace(_MisureDb.mis_desc))
                         {
                             if (value.Data.Count == 1)
@@ -486,7 +486,7 @@ namespace FacileWebApiService.Controller
                 if (_MisureDb.mis_codice != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                _MisureDb.mis_desc = _MisureDb.mis_desc.ToUpper().Trim();
+                _MisureDb.mis_desc = (_MisureDb.mis_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(_MisureDb.mis_desc))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
@@ -558,7 +558,7 @@ namespace FacileWebApiService.Controller
                     if (_MisureDb.mis_codice != id)
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    _MisureDb.mis_desc = _MisureDb.mis_desc.ToUpper().Trim();
+                    _MisureDb.mis_desc = (_MisureDb.mis_desc ?? string.Empty).ToUpper().Trim();
                     if (String.IsNullOrWhiteSpace(_MisureDb.mis_desc))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
