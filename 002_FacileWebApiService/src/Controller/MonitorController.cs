@@ -1136,7 +1136,7 @@ namespace FacileWebApiService.Controller
 					}
 
 				// validazione
-				mon.mon_desc = mon.mon_desc.ToUpper().Trim();
+				mon.mon_desc = (mon.mon_desc ?? string.Empty).ToUpper().Trim();
 				if (string.IsNullOrWhiteSpace(mon.mon_desc))
 					{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -1428,7 +1428,7 @@ namespace FacileWebApiService.Controller
 					}
 
 				// validazione
-				newmon.mon_desc = newmon.mon_desc.ToUpper().Trim();
+				newmon.mon_desc = (newmon.mon_desc ?? string.Empty).ToUpper().Trim();
 				if (string.IsNullOrWhiteSpace(newmon.mon_desc))
 					{
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
