@@ -352,8 +352,8 @@ namespace FacileWebApiService.Controller
                     {
                         object? output = null;
                         var record = rec;
-                        record.naz_codice = record.naz_codice.ToUpper().Trim();
-                        record.naz_desc = record.naz_desc.ToUpper().Trim();
+                        record.naz_codice = (record.naz_codice ?? string.Empty).ToUpper().Trim();
+                        record.naz_desc = (record.naz_desc ?? string.Empty).ToUpper().Trim();
                         if (String.IsNullOrWhiteSpace(record.naz_codice))
                         {
                             if (value.Data.Count == 1) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Codice vuoto");
@@ -413,7 +413,7 @@ namespace FacileWebApiService.Controller
                 FacileJson<NazioniDb> resp = new FacileJson<NazioniDb>();
                 var record = value.Data[0];
                 if (record.naz_codice != id) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                record.naz_desc = record.naz_desc.ToUpper().Trim();
+                record.naz_desc = (record.naz_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.naz_desc)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                 object? output = null;
                 DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.DB_UPDATE, ref record, ref output, false);
@@ -465,7 +465,7 @@ namespace FacileWebApiService.Controller
                 if (!NazioniDb.Search(ref command, id, ref record, false)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.NotFound, "Risorsa non trovata");
                 DbUtils.MapField(ref record, value.Data[0]);
                 if (record.naz_codice != id) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                record.naz_desc = record.naz_desc.ToUpper().Trim();
+                record.naz_desc = (record.naz_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(record.naz_desc)) throw this.CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Descrizione vuota");
                 object? output = null;
                 DbUtils.SqlWrite<NazioniDb, object?>(NazioniDb.Write, DbMessage.DB_UPDATE, ref record, ref output, false);
