@@ -644,7 +644,7 @@ namespace FacileWebApiService.Controller
 
 						xObj.pno_codice = 1 + (int)cnt;
 						xObj.pno_desc = "";
-						xObj.pno_des_cau = xObj.pno_des_cau.ToUpper().Trim();
+						xObj.pno_des_cau = (xObj.pno_des_cau ?? "").ToUpper().Trim();
 
 						if (string.IsNullOrWhiteSpace(xObj.pno_des_cau))
 						{
@@ -1523,7 +1523,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				obj.pno_desc = "";
-				obj.pno_des_cau = obj.pno_des_cau.ToUpper().Trim();
+				obj.pno_des_cau = (obj.pno_des_cau ?? "").ToUpper().Trim();
 
 				if (string.IsNullOrWhiteSpace(obj.pno_des_cau))
 				{
@@ -1611,7 +1611,7 @@ namespace FacileWebApiService.Controller
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 				}
 
-				obj.pno_des_cau = obj.pno_des_cau.ToUpper().Trim();
+				obj.pno_des_cau = (obj.pno_des_cau ?? "").ToUpper().Trim();
 
 				if (string.IsNullOrWhiteSpace(obj.pno_des_cau))
 				{
