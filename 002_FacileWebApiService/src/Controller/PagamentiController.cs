@@ -605,7 +605,7 @@ namespace FacileWebApiService.Controller
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                nItem.pag_desc = nItem.pag_desc.ToUpper().Trim();
+                nItem.pag_desc = (nItem.pag_desc ?? "").ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(nItem.pag_desc))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
