@@ -225,7 +225,7 @@ namespace FacileWebApiService.Controller {
                             row.prl_codice = 1 + iNew;
                             // Article and lot codes are stored upper case and trimmed; the
                             // description is only trimmed, keeping its case.
-                            row.prl_art = row.prl_art.ToUpper().Trim();
+                            row.prl_art = (row.prl_art ?? string.Empty).ToUpper().Trim();
                             row.prl_desc = row.prl_desc.Trim();
                             row.prl_lotto = (row.prl_lotto ?? string.Empty).ToUpper().Trim();
 
@@ -285,8 +285,8 @@ namespace FacileWebApiService.Controller {
                     // cannot be written through another's address.
                     if (row.prl_codice != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    row.prl_art = row.prl_art.ToUpper().Trim();
-                    row.prl_desc = row.prl_desc.Trim();
+                    row.prl_art = (row.prl_art ?? string.Empty).ToUpper().Trim();
+                    row.prl_desc = (row.prl_desc ?? string.Empty).Trim();
                     // A missing lot is treated as an empty string, and an empty lot is allowed.
                     // Article and description must end up non-blank after trimming.
                     row.prl_lotto = (row.prl_lotto ?? string.Empty).ToUpper().Trim();
@@ -343,8 +343,8 @@ namespace FacileWebApiService.Controller {
                     // prl_codice is refused.
                     if (row.prl_codice != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    row.prl_art = row.prl_art.ToUpper().Trim();
-                    row.prl_desc = row.prl_desc.Trim();
+                    row.prl_art = (row.prl_art ?? string.Empty).ToUpper().Trim();
+                    row.prl_desc = (row.prl_desc ?? string.Empty).Trim();
                     row.prl_lotto = (row.prl_lotto ?? string.Empty).ToUpper().Trim();
 
                     if (string.IsNullOrWhiteSpace(row.prl_art)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice Articolo vuoto");
