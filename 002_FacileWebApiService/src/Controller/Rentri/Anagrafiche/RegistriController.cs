@@ -373,8 +373,8 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                         object other = null;
                         var theRow = row;
 
-                        theRow.rre_identificativo = theRow.rre_identificativo.Trim();
-                        theRow.rre_descrizione = theRow.rre_descrizione.Trim();
+                        theRow.rre_identificativo = (theRow.rre_identificativo ?? string.Empty).Trim();
+                        theRow.rre_descrizione = (theRow.rre_descrizione ?? string.Empty).Trim();
                         if (string.IsNullOrWhiteSpace(theRow.rre_identificativo))
                         {
                             if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -433,8 +433,8 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                 var theRow = value.Data[0];
                 if (theRow.rre_identificativo != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                theRow.rre_identificativo = theRow.rre_identificativo.Trim();
-                theRow.rre_descrizione = theRow.rre_descrizione.Trim();
+                theRow.rre_identificativo = (theRow.rre_identificativo ?? string.Empty).Trim();
+                theRow.rre_descrizione = (theRow.rre_descrizione ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(theRow.rre_identificativo)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 if (string.IsNullOrWhiteSpace(theRow.rre_descrizione)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
@@ -492,8 +492,8 @@ namespace FacileWebApiService.Controller.Rentri.Anagrafiche
                     DbUtils.MapField(ref row, value.Data[0]);
                     if (row.rre_identificativo != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    row.rre_identificativo = row.rre_identificativo.Trim();
-                    row.rre_descrizione = row.rre_descrizione.Trim();
+                    row.rre_identificativo = (row.rre_identificativo ?? string.Empty).Trim();
+                    row.rre_descrizione = (row.rre_descrizione ?? string.Empty).Trim();
                     if (string.IsNullOrWhiteSpace(row.rre_identificativo)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                     if (string.IsNullOrWhiteSpace(row.rre_descrizione)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
