@@ -385,8 +385,8 @@ public class UnitaLocaliController : RsaApiController
             {
                 object extra = null;
                 UnitaLocaliDb unst = item;
-                unst.rul_num_iscr_sito = unst.rul_num_iscr_sito.Trim();
-                unst.rul_num_iscr_operatore = unst.rul_num_iscr_operatore.Trim();
+                unst.rul_num_iscr_sito = (unst.rul_num_iscr_sito ?? string.Empty).Trim();
+                unst.rul_num_iscr_operatore = (unst.rul_num_iscr_operatore ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_sito))
                 {
                     if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -447,8 +447,8 @@ public class UnitaLocaliController : RsaApiController
             FacileJson<UnitaLocaliDb> retValue = new();
             UnitaLocaliDb unst = value.Data[0];
             if (unst.rul_num_iscr_sito != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-            unst.rul_num_iscr_sito = unst.rul_num_iscr_sito.Trim();
-            unst.rul_num_iscr_operatore = unst.rul_num_iscr_operatore.Trim();
+            unst.rul_num_iscr_sito = (unst.rul_num_iscr_sito ?? string.Empty).Trim();
+            unst.rul_num_iscr_operatore = (unst.rul_num_iscr_operatore ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_sito)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_operatore)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Iscrizione Operatore vuoto");
 
@@ -512,8 +512,8 @@ public class UnitaLocaliController : RsaApiController
 
             DbUtils.MapField(ref unst, value.Data[0]);
             if (unst.rul_num_iscr_sito != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-            unst.rul_num_iscr_sito = unst.rul_num_iscr_sito.Trim();
-            unst.rul_num_iscr_operatore = unst.rul_num_iscr_operatore.Trim();
+            unst.rul_num_iscr_sito = (unst.rul_num_iscr_sito ?? string.Empty).Trim();
+            unst.rul_num_iscr_operatore = (unst.rul_num_iscr_operatore ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_sito)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
             if (string.IsNullOrWhiteSpace(unst.rul_num_iscr_operatore)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Iscrizione Operatore vuoto");
 
