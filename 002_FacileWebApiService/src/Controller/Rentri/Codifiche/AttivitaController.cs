@@ -411,8 +411,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             object id = null;
 
             AttivitaDb dato = data;
-            dato.rat_code = dato.rat_code.Trim();
-            dato.rat_name = dato.rat_name.Trim();
+            dato.rat_code = (dato.rat_code ?? string.Empty).Trim();
+            dato.rat_name = (dato.rat_name ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(dato.rat_code))
             {
               if (value.Data.Count == 1)
@@ -492,8 +492,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
         if (dato.rat_id != id)
           throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-        dato.rat_code = dato.rat_code.Trim();
-        dato.rat_name = dato.rat_name.Trim();
+        dato.rat_code = (dato.rat_code ?? string.Empty).Trim();
+        dato.rat_name = (dato.rat_name ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(dato.rat_code))
           throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
         if (string.IsNullOrWhiteSpace(dato.rat_name))
@@ -571,8 +571,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
           if (aDb.rat_id != id)
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-          aDb.rat_code = aDb.rat_code.Trim();
-          aDb.rat_name = aDb.rat_name.Trim();
+          aDb.rat_code = (aDb.rat_code ?? string.Empty).Trim();
+          aDb.rat_name = (aDb.rat_name ?? string.Empty).Trim();
           if (string.IsNullOrWhiteSpace(aDb.rat_code))
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
           if (string.IsNullOrWhiteSpace(aDb.rat_name))
