@@ -407,8 +407,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         object stub = null;
                         CaratteristicheDb o = item;
 
-                        o.cap_code = o.cap_code.ToUpper().Trim();
-                        o.cap_name = o.cap_name.Trim();
+                        o.cap_code = (o.cap_code ?? string.Empty).ToUpper().Trim();
+                        o.cap_name = (o.cap_name ?? string.Empty).Trim();
 
                         if (string.IsNullOrWhiteSpace(o.cap_code))
                         {
@@ -490,8 +490,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (o.cap_id != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                o.cap_code = o.cap_code.Trim();
-                o.cap_name = o.cap_name.Trim();
+                o.cap_code = (o.cap_code ?? string.Empty).Trim();
+                o.cap_name = (o.cap_name ?? string.Empty).Trim();
 
                 if (string.IsNullOrWhiteSpace(o.cap_code))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -578,8 +578,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (o1.cap_id != id)
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    o1.cap_code = o1.cap_code.Trim();
-                    o1.cap_name = o1.cap_name.Trim();
+                    o1.cap_code = (o1.cap_code ?? string.Empty).Trim();
+                    o1.cap_name = (o1.cap_name ?? string.Empty).Trim();
 
                     if (string.IsNullOrWhiteSpace(o1.cap_code))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice  vuoto");
