@@ -344,8 +344,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 {
                     object temp = null;
                     CausaliOperazioniDb data = record;
-                    data.cop_code = data.cop_code.Trim();
-                    data.cop_name = data.cop_name.Trim();
+                    data.cop_code = (data.cop_code ?? string.Empty).Trim();
+                    data.cop_name = (data.cop_name ?? string.Empty).Trim();
                     if (string.IsNullOrWhiteSpace(data.cop_code))
                     {
                         if (value.Data.Count == 1)
@@ -413,8 +413,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 CausaliOperazioniDb data = value.Data[0];
                 if (data.cop_id != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                data.cop_code = data.cop_code.Trim();
-                data.cop_name = data.cop_name.Trim();
+                data.cop_code = (data.cop_code ?? string.Empty).Trim();
+                data.cop_name = (data.cop_name ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(data.cop_code))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -479,8 +479,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 object temp = null;
                 if (data.cop_id != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                data.cop_code = data.cop_code.Trim();
-                data.cop_name = data.cop_name.Trim();
+                data.cop_code = (data.cop_code ?? string.Empty).Trim();
+                data.cop_name = (data.cop_name ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(data.cop_code))
                 {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
