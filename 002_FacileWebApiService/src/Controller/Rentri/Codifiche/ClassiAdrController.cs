@@ -406,8 +406,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     {
                         object key = null;
                         ClassiAdrDb r = item;
-                        r.adr_code = r.adr_code.Trim();
-                        r.adr_name = r.adr_name.Trim();
+                        r.adr_code = (r.adr_code ?? string.Empty).Trim();
+                        r.adr_name = (r.adr_name ?? string.Empty).Trim();
                         if (string.IsNullOrWhiteSpace(r.adr_code))
                         {
                             if (value.Data.Count == 1)
@@ -482,8 +482,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 ClassiAdrDb r = value.Data[0];
                 if (r.adr_id != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                r.adr_code = r.adr_code.Trim();
-                r.adr_name = r.adr_name.Trim();
+                r.adr_code = (r.adr_code ?? string.Empty).Trim();
+                r.adr_name = (r.adr_name ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(r.adr_code))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 else if (string.IsNullOrWhiteSpace(r.adr_name))
@@ -561,8 +561,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (r.adr_id != id)
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                    r.adr_code = r.adr_code.Trim();
-                    r.adr_name = r.adr_name.Trim();
+                    r.adr_code = (r.adr_code ?? string.Empty).Trim();
+                    r.adr_name = (r.adr_name ?? string.Empty).Trim();
                     if (string.IsNullOrWhiteSpace(r.adr_code))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                     else if (string.IsNullOrWhiteSpace(r.adr_name))
