@@ -442,8 +442,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         MaterialiDb wrow = v;
 
                         // correggo codice e nome
-                        wrow.mat_code = wrow.mat_code.Trim();
-                        wrow.mat_name = wrow.mat_name.Trim();
+                        wrow.mat_code = (wrow.mat_code ?? string.Empty).Trim();
+                        wrow.mat_name = (wrow.mat_name ?? string.Empty).Trim();
 
                         // se i valori non sono validi li tolgo alla prova
                         if (String.IsNullOrWhiteSpace(wrow.mat_code))
@@ -521,8 +521,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (wrow.mat_id != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                wrow.mat_code = wrow.mat_code.Trim();
-                wrow.mat_name = wrow.mat_name.Trim();
+                wrow.mat_code = (wrow.mat_code ?? string.Empty).Trim();
+                wrow.mat_name = (wrow.mat_name ?? string.Empty).Trim();
 
                 if (String.IsNullOrWhiteSpace(wrow.mat_code))
                 {
@@ -605,8 +605,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
                     // correggo valori esistenti
-                    old.mat_code = old.mat_code.Trim();
-                    old.mat_name = old.mat_name.Trim();
+                    old.mat_code = (old.mat_code ?? string.Empty).Trim();
+                    old.mat_name = (old.mat_name ?? string.Empty).Trim();
 
                     if (String.IsNullOrWhiteSpace(old.mat_code))
                     {
