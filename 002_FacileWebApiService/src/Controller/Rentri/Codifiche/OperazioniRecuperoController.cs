@@ -406,8 +406,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     {
                         object op = null;
                         OperazioniRecuperoDb data = el;
-                        data.opr_code = data.opr_code.Trim();
-                        data.opr_name = data.opr_name.Trim();
+                        data.opr_code = (data.opr_code ?? string.Empty).Trim();
+                        data.opr_name = (data.opr_name ?? string.Empty).Trim();
                         if(String.IsNullOrWhiteSpace(data.opr_code)) { if(value.Data.Count == 1)  throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto"); }
                         else if(String.IsNullOrWhiteSpace(data.opr_name)) { if (value.Data.Count == 1) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota"); }
                         else
@@ -467,8 +467,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 FacileJson<OperazioniRecuperoDb> Out = new FacileJson<OperazioniRecuperoDb>();
                 OperazioniRecuperoDb data = value.Data[0];
                 if (data.opr_id != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                data.opr_code = data.opr_code.Trim();
-                data.opr_name = data.opr_name.Trim();
+                data.opr_code = (data.opr_code ?? string.Empty).Trim();
+                data.opr_name = (data.opr_name ?? string.Empty).Trim();
                 if (String.IsNullOrWhiteSpace(data.opr_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                 if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
@@ -535,8 +535,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
                     DbUtils.MapField<OperazioniRecuperoDb>(ref data, value.Data[0]);
                     if (data.opr_id != id) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                    data.opr_code = data.opr_code.Trim();
-                    data.opr_name = data.opr_name.Trim();
+                    data.opr_code = (data.opr_code ?? string.Empty).Trim();
+                    data.opr_name = (data.opr_name ?? string.Empty).Trim();
                     if (String.IsNullOrWhiteSpace(data.opr_code)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
                     if (String.IsNullOrWhiteSpace(data.opr_name)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
