@@ -360,8 +360,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 						// insert data //
 			            object p = null;
 			            TipiRespingimentoDb temprow = row;
-			            temprow.trs_code = temprow.trs_code.Trim();
-			            temprow.trs_name = temprow.trs_name.Trim();
+			            temprow.trs_code = (temprow.trs_code ?? string.Empty).Trim();
+			            temprow.trs_name = (temprow.trs_name ?? string.Empty).Trim();
 
 			            // check se valori vuoti //
 			            if (String.IsNullOrWhiteSpace(temprow.trs_code)) {
@@ -445,8 +445,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 	                throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
 				// different data checks //	            
-	            temprow.trs_code = temprow.trs_code.Trim(); 
-	            temprow.trs_name = temprow.trs_name.Trim(); 
+	            temprow.trs_code = (temprow.trs_code ?? string.Empty).Trim(); 
+	            temprow.trs_name = (temprow.trs_name ?? string.Empty).Trim(); 
 
 	            // check se valori vuoti
 	            if (String.IsNullOrWhiteSpace(temprow.trs_code))
@@ -528,8 +528,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 		                throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
 					// different data checks //	            
-		            temprow.trs_code = temprow.trs_code.Trim(); 
-		            temprow.trs_name = temprow.trs_name.Trim(); 
+		            temprow.trs_code = (temprow.trs_code ?? string.Empty).Trim(); 
+		            temprow.trs_name = (temprow.trs_name ?? string.Empty).Trim(); 
 
 		            // check se valori vuoti
 		            if (String.IsNullOrWhiteSpace(temprow.trs_code))
