@@ -349,8 +349,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     {
                         object wBefore = null;
                         var x = item;
-                        x.ttt_code = x.ttt_code.Trim();
-                        x.ttt_name = x.ttt_name.Trim();
+                        x.ttt_code = (x.ttt_code ?? string.Empty).Trim();
+                        x.ttt_name = (x.ttt_name ?? string.Empty).Trim();
                         if (string.IsNullOrWhiteSpace(x.ttt_code))
                         {
                             if (value.Data.Count == 1)
@@ -418,8 +418,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                 if (x.ttt_id != id)
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest,
                         "Id risorsa non corrisponde all'id dei dati");
-                x.ttt_code = x.ttt_code.Trim();
-                x.ttt_name = x.ttt_name.Trim();
+                x.ttt_code = (x.ttt_code ?? string.Empty).Trim();
+                x.ttt_name = (x.ttt_name ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(x.ttt_code))
                     throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Codice vuoto");
                 if (string.IsNullOrWhiteSpace(x.ttt_name))
@@ -483,8 +483,8 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     if (item.ttt_id != id)
                         throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest,
                             "Id risorsa non corrisponde all'id dei dati");
-                    item.ttt_code = item.ttt_code.Trim();
-                    item.ttt_name = item.ttt_name.Trim();
+                    item.ttt_code = (item.ttt_code ?? string.Empty).Trim();
+                    item.ttt_name = (item.ttt_name ?? string.Empty).Trim();
                     if (string.IsNullOrWhiteSpace(item.ttt_code))
                         throw CreateHttpResponseException(System.Net.HttpStatusCode.BadRequest, "Codice vuoto");
                     if (string.IsNullOrWhiteSpace(item.ttt_name))
