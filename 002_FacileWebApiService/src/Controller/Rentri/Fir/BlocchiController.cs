@@ -434,8 +434,8 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 						FirBlocchiDb record = singleValue;
 
 						// FA DA SE
-						record.blo_blocco = record.blo_blocco.Trim();
-						record.blo_descrizione = record.blo_descrizione.Trim();
+						record.blo_blocco = (record.blo_blocco ?? string.Empty).Trim();
+						record.blo_descrizione = (record.blo_descrizione ?? string.Empty).Trim();
 
 						if (string.IsNullOrWhiteSpace(record.blo_blocco))
 						{
@@ -518,8 +518,8 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
 				// FA DA SE
-				record.blo_blocco = record.blo_blocco.Trim();
-				record.blo_descrizione = record.blo_descrizione.Trim();
+				record.blo_blocco = (record.blo_blocco ?? string.Empty).Trim();
+				record.blo_descrizione = (record.blo_descrizione ?? string.Empty).Trim();
 
 				if (string.IsNullOrWhiteSpace(record.blo_blocco))
 					throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -604,8 +604,8 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
 					// FA DA SE
-					record.blo_blocco = record.blo_blocco.Trim();
-					record.blo_descrizione = record.blo_descrizione.Trim();
+					record.blo_blocco = (record.blo_blocco ?? string.Empty).Trim();
+					record.blo_descrizione = (record.blo_descrizione ?? string.Empty).Trim();
 
 					if (string.IsNullOrWhiteSpace(record.blo_blocco))
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
