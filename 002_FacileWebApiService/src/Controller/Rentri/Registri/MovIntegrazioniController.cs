@@ -350,7 +350,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     var tipo = record;
 
                     tipo.mif_id = 1 + id;
-                    tipo.mif_numero_fir = tipo.mif_numero_fir.Trim();
+                    tipo.mif_numero_fir = (tipo.mif_numero_fir ?? string.Empty).Trim();
 
                     if (string.IsNullOrWhiteSpace(tipo.mif_numero_fir))
                     {
@@ -443,7 +443,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                tipo.mif_numero_fir = tipo.mif_numero_fir.Trim();
+                tipo.mif_numero_fir = (tipo.mif_numero_fir ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(tipo.mif_numero_fir))
                 {
                     throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -539,7 +539,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
 
-                tipo.mif_numero_fir = tipo.mif_numero_fir.Trim();
+                tipo.mif_numero_fir = (tipo.mif_numero_fir ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(tipo.mif_numero_fir))
                 {
                     throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
