@@ -270,7 +270,7 @@ try
     object result = null;
     var rcr = item;
     rcr.rcr_codice = 1 + (int)rcr_codice;
-    rcr.rcr_registro = rcr.rcr_registro.Trim();
+    rcr.rcr_registro = (rcr.rcr_registro ?? "").Trim();
     rcr.rcr_filename = rcr.rcr_filename.Trim();
     rcr.rcr_digest = rcr.rcr_digest.Trim();
     rcr.rcr_transaction_id = rcr.rcr_transaction_id.Trim();
@@ -331,7 +331,7 @@ try
  var rcr = value.Data[0];
  if (rcr.rcr_codice != codice)
   throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
- rcr.rcr_registro = rcr.rcr_registro.Trim();
+ rcr.rcr_registro = (rcr.rcr_registro ?? "").Trim();
  rcr.rcr_filename = rcr.rcr_filename.Trim();
  rcr.rcr_digest = rcr.rcr_digest.Trim();
  rcr.rcr_transaction_id = rcr.rcr_transaction_id.Trim();
@@ -389,7 +389,7 @@ try
  DbUtils.MapField(ref rcr, value.Data[0]);
  if (rcr.rcr_codice != codice)
   throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
- rcr.rcr_registro = rcr.rcr_registro.Trim();
+ rcr.rcr_registro = (rcr.rcr_registro ?? "").Trim();
  rcr.rcr_filename = rcr.rcr_filename.Trim();
  rcr.rcr_digest = rcr.rcr_digest.Trim();
  rcr.rcr_transaction_id = rcr.rcr_transaction_id.Trim();
