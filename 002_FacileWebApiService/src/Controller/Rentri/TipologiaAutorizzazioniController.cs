@@ -416,9 +416,9 @@ namespace FacileWebApiService.Controller.Rentri
                         FacileWebApiService.Models.Rentri.Codifiche.TipologiaAutorizzazioniDb row = item;
 
                         //Controllo campi obbligatori.
-                        row.tau_code = row.tau_code.Trim();
+                        row.tau_code = (row.tau_code ?? string.Empty).Trim();
 
-                        row.tau_name = row.tau_name.Trim();
+                        row.tau_name = (row.tau_name ?? string.Empty).Trim();
 
                         if (string.IsNullOrWhiteSpace(row.tau_code))
                         {
@@ -497,9 +497,9 @@ namespace FacileWebApiService.Controller.Rentri
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
                 //Controllo campi obbligatori.
-                newValue.tau_code = newValue.tau_code.Trim();
+                newValue.tau_code = (newValue.tau_code ?? string.Empty).Trim();
 
-                newValue.tau_name = newValue.tau_name.Trim();
+                newValue.tau_name = (newValue.tau_name ?? string.Empty).Trim();
 
                 if (string.IsNullOrWhiteSpace(newValue.tau_code))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
@@ -577,9 +577,9 @@ namespace FacileWebApiService.Controller.Rentri
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
                     //Controllo campi obbligatori.
-                    item.tau_code = item.tau_code.Trim();
+                    item.tau_code = (item.tau_code ?? string.Empty).Trim();
 
-                    item.tau_name = item.tau_name.Trim();
+                    item.tau_name = (item.tau_name ?? string.Empty).Trim();
 
                     if (string.IsNullOrWhiteSpace(item.tau_code))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice vuoto");
