@@ -588,7 +588,7 @@ namespace FacileWebApiService.Controller
                         command.Parameters.Add("@con", OdbcType.Int).Value = sotdata.sot_con;
                         Int64 maxid = Convert.ToInt64(command.ExecuteScalar());
                         sotdata.sot_codice = (int)(maxid + 1);
-                        sotdata.sot_desc1 = sotdata.sot_desc1.ToUpper().Trim();
+                        sotdata.sot_desc1 = (sotdata.sot_desc1 ?? string.Empty).ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(sotdata.sot_desc1))
                         {
                             if (value.Data.Count == 1)
@@ -663,7 +663,7 @@ namespace FacileWebApiService.Controller
                 if (data.sot_mas != mas || data.sot_con != con || data.sot_codice != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
 
-                data.sot_desc1 = data.sot_desc1.ToUpper().Trim();
+                data.sot_desc1 = (data.sot_desc1 ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(data.sot_desc1))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
@@ -741,7 +741,7 @@ namespace FacileWebApiService.Controller
 
                 if (data.sot_mas != mas || data.sot_con != con || data.sot_codice != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                data.sot_desc1 = data.sot_desc1.ToUpper().Trim();
+                data.sot_desc1 = (data.sot_desc1 ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(data.sot_desc1))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
