@@ -510,7 +510,7 @@ namespace FacileWebApiService.Controller
                 }
 
                 // Correct description
-                val.txn_desc = val.txn_desc.Trim();
+                val.txn_desc = (val.txn_desc ?? string.Empty).Trim();
 
                 if (string.IsNullOrWhiteSpace(val.txn_desc))
                 {
@@ -651,7 +651,7 @@ namespace FacileWebApiService.Controller
                         var val = loc_val;
 
                         // Correct description
-                        val.txn_desc = val.txn_desc.Trim();
+                        val.txn_desc = (val.txn_desc ?? string.Empty).Trim();
 
                         if (string.IsNullOrWhiteSpace(val.txn_desc))
                         {
