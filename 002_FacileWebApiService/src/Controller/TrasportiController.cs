@@ -396,7 +396,7 @@ namespace FacileWebApiService.Controller
 
                         TrasportiDb item = tb;
                         item.tra_codice = 1+(int)codice;
-                        item.tra_desc = item.tra_desc.ToUpper().Trim();
+                        item.tra_desc = (item.tra_desc ?? string.Empty).ToUpper().Trim();
                         if (string.IsNullOrWhiteSpace(item.tra_desc)) {
                             if (value.Data.Count == 1)
                                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
@@ -460,7 +460,7 @@ namespace FacileWebApiService.Controller
                 TrasportiDb item = value.Data[0];
                 if (item.tra_codice != id)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                item.tra_desc = item.tra_desc.ToUpper().Trim();
+                item.tra_desc = (item.tra_desc ?? string.Empty).ToUpper().Trim();
                 if (string.IsNullOrWhiteSpace(item.tra_desc))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 object j = null;
@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller
                     DbUtils.MapField(ref item, value.Data[0]);
                     if (item.tra_codice != id)
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
-                    item.tra_desc = item.tra_desc.ToUpper().Trim();
+                    item.tra_desc = (item.tra_desc ?? string.Empty).ToUpper().Trim();
                     if (string.IsNullOrWhiteSpace(item.tra_desc))
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
 
