@@ -517,7 +517,7 @@ namespace FacileWebApiService.Controller {
 
 						// eventuali riempimenti campi aggiuntivi chiave della tabella
 
-						clip.ute_desc = clip.ute_desc.Trim();
+						clip.ute_desc = ( clip.ute_desc ?? "" ).Trim();
 
 						// test gestione record specifica
 
@@ -621,7 +621,7 @@ namespace FacileWebApiService.Controller {
 
 				// eventuali riempimenti campi aggiuntivi chiave della tabella
 
-				record.ute_desc = record.ute_desc.Trim();
+				record.ute_desc = ( record.ute_desc ?? "" ).Trim();
 
 				// test gestione record specifica
 
@@ -725,7 +725,7 @@ namespace FacileWebApiService.Controller {
 
 				// eventuali riempimenti campi aggiuntivi chiave della tabella
 
-				record.ute_desc = record.ute_desc.Trim();
+				record.ute_desc = ( record.ute_desc ?? "" ).Trim();
 
 				// test gestione record specifica
 
