@@ -604,7 +604,7 @@ namespace FacileWebApiService.Controller
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                     }
 
-                    dbItem.vco_old_codice = dbItem.vco_old_codice.ToUpper().Trim();
+                    dbItem.vco_old_codice = dbItem.vco_old_codice?.ToUpper().Trim();
                     dbItem.vco_new_codice = dbItem.vco_new_codice.ToUpper().Trim();
 
                     if (string.IsNullOrWhiteSpace(dbItem.vco_old_codice))
