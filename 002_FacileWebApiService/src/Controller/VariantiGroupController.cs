@@ -355,7 +355,7 @@ namespace FacileWebApiService.Controller
 						field.group.vag_codice = 1 + (int)codice;
 
 						// Storicizza il record
-						field.group.vag_desc = field.group.vag_desc.ToUpper().Trim();
+						field.group.vag_desc = (field.group.vag_desc ?? string.Empty).ToUpper().Trim();
 						// The description is tested after upper-casing and trimming, so a
 						// spaces-only value counts as empty and is never written.
 						if (String.IsNullOrWhiteSpace(field.group.vag_desc))
@@ -480,7 +480,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				// Controlla la descrizione
-				field.group.vag_desc = field.group.vag_desc.ToUpper().Trim();
+				field.group.vag_desc = (field.group.vag_desc ?? string.Empty).ToUpper().Trim();
 				// A blank or spaces-only description is refused after normalisation. A null
 				// description throws in ToUpper and ends as a 500 through the general catch.
 				if (String.IsNullOrWhiteSpace(field.group.vag_desc))
@@ -595,7 +595,7 @@ namespace FacileWebApiService.Controller
 				}
 
 				// Controlla la descrizione
-				field.group.vag_desc = field.group.vag_desc.ToUpper().Trim();
+				field.group.vag_desc = (field.group.vag_desc ?? string.Empty).ToUpper().Trim();
 				// Re-applied because the mapped description may arrive in any case or with
 				// padding.
 				if (String.IsNullOrWhiteSpace(field.group.vag_desc))
