@@ -202,7 +202,7 @@ namespace FacileWebApiService.Controller {
                         rsaRec.vat_codice = 1 + (int)intKey;
                         // ToUpper runs before the blank check, so a null description throws here
                         // and is reported through the generic handler as 500, not 400.
-                        rsaRec.vat_desc = rsaRec.vat_desc.ToUpper().Trim();
+                        rsaRec.vat_desc = (rsaRec.vat_desc ?? string.Empty).ToUpper().Trim();
                         // A blank description rejects the request only when it is the sole record;
                         // in a batch the blank record is silently skipped and left out of the
                         // response.
@@ -282,7 +282,7 @@ namespace FacileWebApiService.Controller {
                 if (rsaItem.vat_codice != id) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Id risorsa non corrisponde all'id dei dati");
                 }
-                rsaItem.vat_desc = rsaItem.vat_desc.ToUpper().Trim();
+                rsaItem.vat_desc = (rsaItem.vat_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(rsaItem.vat_desc)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
@@ -359,7 +359,7 @@ namespace FacileWebApiService.Controller {
                 }
                 // The normalisation applies to the merged record, so a patch that omits the
                 // description still re-upper-cases and trims the stored one.
-                rsaItem.vat_desc = rsaItem.vat_desc.ToUpper().Trim();
+                rsaItem.vat_desc = (rsaItem.vat_desc ?? string.Empty).ToUpper().Trim();
                 if (String.IsNullOrWhiteSpace(rsaItem.vat_desc)) {
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Descrizione vuota");
                 }
