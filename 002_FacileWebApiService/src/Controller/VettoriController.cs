@@ -510,7 +510,7 @@ namespace FacileWebApiService.Controller
 
                         #region Parsing
 
-                        val.vet_rag_soc1 = val.vet_rag_soc1.ToUpper().Trim();
+                        val.vet_rag_soc1 = (val.vet_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
                         // Parsing  di esempio personalizzati
                         if (string.IsNullOrWhiteSpace(val.vet_rag_soc1))
@@ -600,7 +600,7 @@ namespace FacileWebApiService.Controller
 
                 #region Parsing
 
-                val.vet_rag_soc1 = val.vet_rag_soc1.ToUpper().Trim();
+                val.vet_rag_soc1 = (val.vet_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
                 // Parsing  di esempio personalizzati
                 if (string.IsNullOrWhiteSpace(val.vet_rag_soc1))
@@ -688,7 +688,7 @@ namespace FacileWebApiService.Controller
 
                 #region Parsing
 
-                val.vet_rag_soc1 = val.vet_rag_soc1.ToUpper().Trim();
+                val.vet_rag_soc1 = (val.vet_rag_soc1 ?? string.Empty).ToUpper().Trim();
 
                 // Parsing  di esempio personalizzati
                 if (string.IsNullOrWhiteSpace(val.vet_rag_soc1))
