@@ -350,7 +350,7 @@ namespace FacileWebApiService.ViewModel
                             if (mov == null)
                                 continue;
 
-                            mov.mov_codice = mov.mov_codice.Trim();
+                            mov.mov_codice = (mov.mov_codice ?? string.Empty).Trim();
 
                             var artAnagDb = new ArtAnagDb();
                             if (string.IsNullOrWhiteSpace(mov.mov_codice))
@@ -495,7 +495,7 @@ namespace FacileWebApiService.ViewModel
                             // row is inserted with the serial the client sent.
                             if (MovimentiDb.Search(ref cmd, mov.mov_anno, mov.mov_serial, ref detOld, false, false))
                             {
-                                mov.mov_codice = mov.mov_codice.Trim();
+                                mov.mov_codice = (mov.mov_codice ?? string.Empty).Trim();
 
                                 var artAnagDb = new ArtAnagDb();
                                 if (string.IsNullOrWhiteSpace(mov.mov_codice))
@@ -624,7 +624,7 @@ namespace FacileWebApiService.ViewModel
                                     mov.mov_anno = header.tes_anno;
                                 }
 
-                                mov.mov_codice = mov.mov_codice.Trim();
+                                mov.mov_codice = (mov.mov_codice ?? string.Empty).Trim();
 
                                 var artAnag = new ArtAnagDb();
                                 if (string.IsNullOrWhiteSpace(mov.mov_codice))
@@ -1292,7 +1292,7 @@ namespace FacileWebApiService.ViewModel
                     foreach (MovimentiDb item in car.rows)
                     {
                         MovimentiDb mov = item;
-                        mov.mov_codice = mov.mov_codice.Trim();
+                        mov.mov_codice = (mov.mov_codice ?? string.Empty).Trim();
 
                         var artAnagDb = new ArtAnagDb();
                         if (string.IsNullOrWhiteSpace(mov.mov_codice))
