@@ -525,7 +525,7 @@ namespace FacileWebApiService.Controller
 
 		[HttpGet]
 		[Route("api/articoli/getubicazionefas")]
-		public FacileJson<UbicazioneFasArt?> GetUbicazioneFabs(int dep = 0, int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false)
+		public FacileJson<UbicazioneFasArt?> GetUbicazioneFas(int dep = 0, int top = 0, int skip = 0, string orderby = "", string search = "", string filter = "", bool inlinecount = false)
 		{
 			if (orderby.SqlDangerCheck())
 			{
@@ -617,9 +617,9 @@ namespace FacileWebApiService.Controller
 				OdbcDataReader rd = cmd.ExecuteReader();
 				while (rd.Read())
 				{
-					UbicazioneFasArt ubicazioneFab = new UbicazioneFasArt();
-					DbUtils.SqlRead(ref rd, ref ubicazioneFab);
-					resp.Data.Add(ubicazioneFab);
+					UbicazioneFasArt ubicazioneFas = new UbicazioneFasArt();
+					DbUtils.SqlRead(ref rd, ref ubicazioneFas);
+					resp.Data.Add(ubicazioneFas);
 					resp.RecordsTotal++;
 				}
 
