@@ -322,7 +322,7 @@ namespace FacileWebApiService.Controller
 		[Route("api/pnota/schedaconto/{mas}/{con}/{sot}/{start}/{stop}/{saldoIniziale}/{sez}")]
 		[Route("api/pnota/schedaconto/get/{mas}/{con}/{sot}/{start}/{stop}/{saldoIniziale}")]
 		[Route("api/pnota/schedaconto/get/{mas}/{con}/{sot}/{start}/{stop}/{saldoIniziale}/{sez}")]
-		public FacileJson<SchedaPNota> ShedaConto(int mas, int con, int sot, DateTime? start, DateTime? stop, bool saldoIniziale = false, int sez = 0)
+		public FacileJson<SchedaPNota> SchedaConto(int mas, int con, int sot, DateTime? start, DateTime? stop, bool saldoIniziale = false, int sez = 0)
 		{
 			FacileJson<SchedaPNota> jsonObject = new FacileJson<SchedaPNota> {Data = new List<SchedaPNota>()};
 
