@@ -1246,7 +1246,7 @@ namespace FacileWebApiService.Controller
 		[HttpPut]
 		[Route("api/clienti/notifybirthdaydiscount/{id}")]
 		[Route("api/clienti/notifybirthdaydiscount/{id}/{pieces}")]
-		public FacileJson<ClientiDb> NotifyBirtdayDiscount(int id, float pieces = 0)
+		public FacileJson<ClientiDb> NotifyBirthdayDiscount(int id, float pieces = 0)
 		{
 			FacileJson<ClientiDb> json = new FacileJson<ClientiDb>();
 
