@@ -1648,7 +1648,7 @@ namespace FacileWebApiService.Controller.Rentri
         /// </summary>
         [HttpGet]
         [Route("api/rentri/codifiche/attivita-rs-download")]
-        public async Task<FacileJson<OperazioniRecuperoDb>> AttivitaREcuperoSmaltimento()
+        public async Task<FacileJson<OperazioniRecuperoDb>> AttivitaRecuperoSmaltimento()
         {
             DbUtils.RentriSetupCheck(Request);
 
