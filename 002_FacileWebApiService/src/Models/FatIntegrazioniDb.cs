@@ -36,7 +36,7 @@ namespace FacileWebApiService.Models
 			var doc = this; DbUtils.Initialize(ref doc);
 		}
 
-		static public string GetTableDesription()
+		static public string GetTableDescription()
 		{
 			return "Integrazioni Documenti";
 		}
