@@ -55,7 +55,7 @@ namespace FacileWebApiService.Models
                 "FROM admin.artattach";
         }
 
-        public static List<string> GetPartialxcludeFields()
+        public static List<string> GetPartialExcludeFields()
         {
             return ExcludeFields;
         }
