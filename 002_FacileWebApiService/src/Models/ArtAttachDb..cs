@@ -179,8 +179,8 @@ namespace FacileWebApiService.Models
                 // article.
                 if (!string.IsNullOrWhiteSpace(ath.ath_serial))
                 {
-                    SerialsDb? maticola = null;
-                    if (!SerialsDb.Search(ref cmd, ath.ath_codart, ath.ath_serial, ref maticola))
+                    SerialsDb? matricola = null;
+                    if (!SerialsDb.Search(ref cmd, ath.ath_codart, ath.ath_serial, ref matricola))
                     {
                         // codice matricola errato
                         throw new RsaException(RsaException.MatricolaMsg, RsaException.MatricolaErr);
