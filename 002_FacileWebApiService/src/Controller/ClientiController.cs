@@ -907,7 +907,7 @@ namespace FacileWebApiService.Controller
 							if (!String.IsNullOrWhiteSpace(cli.cli_cel) && !String.IsNullOrWhiteSpace(DbUtils.GetStartupOptions().SmsText))
 							{
 								ZallaDexSmS sms = new ZallaDexSmS();
-								await sms.SenMessage(cli.cli_cel, DbUtils.GetStartupOptions().SmsText);
+								await sms.SendMessage(cli.cli_cel, DbUtils.GetStartupOptions().SmsText);
 							}
 
 							first = false;
@@ -1109,7 +1109,7 @@ namespace FacileWebApiService.Controller
 							if (!String.IsNullOrWhiteSpace(cli.cli_cel) && !String.IsNullOrWhiteSpace(DbUtils.GetStartupOptions().SmsText))
 							{
 								ZallaDexSmS sms = new ZallaDexSmS();
-								await sms.SenMessage(cli.cli_cel, DbUtils.GetStartupOptions().SmsText);
+								await sms.SendMessage(cli.cli_cel, DbUtils.GetStartupOptions().SmsText);
 							}
 
 							first = false;

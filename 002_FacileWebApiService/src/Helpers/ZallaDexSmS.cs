@@ -14,7 +14,7 @@ namespace FacileWebApiService.Helpers
         /// are missing, or the number is not an Italian mobile. Returns false only when the request
         /// fails or throws.
         /// </summary>
-        public async Task<bool> SenMessage(string number, string text)
+        public async Task<bool> SendMessage(string number, string text)
         {
             bool sended = true;
 
