@@ -1635,7 +1635,7 @@ namespace FacileWebApiService.Extensions
                             {
                                 CatMercDb catmrc = new();
                                 CatMercDb.Search(ref cmd, artra.ana_mer, ref catmrc);
-                                double TotDiscount = CatMercDb.GetTotlDiscount(fat.fat_sconto, rowTmp.rig_sconto1, rowTmp.rig_sconto2, rowTmp.rig_sconto3, rowTmp.rig_sconto4, rowTmp.rig_sconto5, rowTmp.rig_sconto6, rowTmp.rig_sconto7);
+                                double TotDiscount = CatMercDb.GetTotalDiscount(fat.fat_sconto, rowTmp.rig_sconto1, rowTmp.rig_sconto2, rowTmp.rig_sconto3, rowTmp.rig_sconto4, rowTmp.rig_sconto5, rowTmp.rig_sconto6, rowTmp.rig_sconto7);
                                 rowTmp.rig_provvig = (float)CatMercDb.GetProvvigione(catmrc, TotDiscount);
                                 rowTmp.rig_tot_prov_cpr = 0;
                                 rowTmp.rig_tot_prov_age = Math.Round(impr * (rowTmp.rig_provvig / 100), 5, MidpointRounding.AwayFromZero);

@@ -178,7 +178,7 @@ namespace FacileWebApiService.Models
         /// Total percentage of the document discount and the row's cascading discounts, each taken
         /// on what the previous ones left: 10 and 10 give 19.
         /// </summary>
-        public static double GetTotlDiscount(double sconto, params double[] sconti)
+        public static double GetTotalDiscount(double sconto, params double[] sconti)
         {
             double rest = 1 - sconto / 100;
             foreach (double s in sconti)
