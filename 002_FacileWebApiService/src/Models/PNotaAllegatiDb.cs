@@ -49,9 +49,9 @@ namespace FacileWebApiService.Models
             using( OdbcConnection conn = new OdbcConnection( cString ) )
             {
               conn.Open();
-              OdbcCommand comamnd = new OdbcCommand();
-              comamnd.Connection = conn;
-              Blank( ref comamnd, ref pat );
+              OdbcCommand command = new OdbcCommand();
+              command.Connection = conn;
+              Blank( ref command, ref pat );
             }
             return;
           }
@@ -77,9 +77,9 @@ namespace FacileWebApiService.Models
             using( OdbcConnection conn = new OdbcConnection( cString ) )
             {
               conn.Open();
-              OdbcCommand comamnd = new OdbcCommand();
-              comamnd.Connection = conn;
-              bool result = Search( ref comamnd, codice, ref pat, partial, writeLock );
+              OdbcCommand command = new OdbcCommand();
+              command.Connection = conn;
+              bool result = Search( ref command, codice, ref pat, partial, writeLock );
               conn.Close();
               return result;
             }

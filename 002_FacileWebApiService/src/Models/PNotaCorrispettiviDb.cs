@@ -32,9 +32,9 @@ namespace FacileWebApiService.Models
         using( OdbcConnection conn = new OdbcConnection( cString ) )
         {
           conn.Open();
-          OdbcCommand comamnd = new OdbcCommand();
-          comamnd.Connection = conn;
-          bool result = Search( ref comamnd, codice, ref coi, writeLock );
+          OdbcCommand command = new OdbcCommand();
+          command.Connection = conn;
+          bool result = Search( ref command, codice, ref coi, writeLock );
           conn.Close();
           return result;
         }

@@ -34,9 +34,9 @@ namespace FacileWebApiService.Models
         using( OdbcConnection conn = new OdbcConnection( cString ) )
         {
           conn.Open();
-          OdbcCommand comamnd = new OdbcCommand();
-          comamnd.Connection = conn;
-          bool result = Search( ref comamnd, codice, ref pic, writeLock );
+          OdbcCommand command = new OdbcCommand();
+          command.Connection = conn;
+          bool result = Search( ref command, codice, ref pic, writeLock );
           conn.Close();
           return result;
         }
