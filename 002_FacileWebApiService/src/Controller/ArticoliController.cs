@@ -914,7 +914,7 @@ namespace FacileWebApiService.Controller
 				rd.Close();
 
 				string query;
-				if ((start.Year == DbUtils.GetImpoOptions().dit_anno && stop.Year == DbUtils.GetImpoOptions().dit_anno) || DbUtils.GetStartupOptions().DbType != 0)
+				if ((start.Year == DbUtils.GetImpoOptions().dit_anno && stop.Year == DbUtils.GetImpoOptions().dit_anno) || DbUtils.GetStartupOptions().DbType != (int)RsaDbType.FAIRCOM_DB)
 				{
 					query = @"
 						SELECT movimen2.*, (cau_esistenza_1 - cau_esistenza_2) AS segno, (cau_qrimanenza_1 - cau_qrimanenza_2) AS rimanenza, cli_desc, for_desc

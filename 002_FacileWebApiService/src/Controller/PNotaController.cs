@@ -116,7 +116,7 @@ namespace FacileWebApiService.Controller
 
 						if (!string.IsNullOrWhiteSpace(search))
 						{
-							if (DbUtils.GetStartupOptions().DbType == 0)
+							if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 							{
 								cmdText += " AND (pno_des_cau LIKE " + search1 +
 								           " OR cli_desc LIKE " + search1 +
@@ -154,7 +154,7 @@ namespace FacileWebApiService.Controller
 
 						if (!string.IsNullOrWhiteSpace(search))
 						{
-							if (DbUtils.GetStartupOptions().DbType == 0)
+							if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 							{
 								cmdText += " AND (pno_des_cau LIKE " + search1 +
 								           " OR cli_desc LIKE " + search1 +

@@ -469,7 +469,7 @@ namespace FacileWebApiService.Controller
 					String B;
 					var opt = DbUtils.GetStartupOptions();
 
-					if (opt.DbType == 1)
+					if (opt.DbType == (int)RsaDbType.POSTGRESQL_DB)
 					{
 						B = @"
 						SELECT *
@@ -595,7 +595,7 @@ namespace FacileWebApiService.Controller
 					String B;
 					var opt = DbUtils.GetStartupOptions();
 
-					if (opt.DbType == 1)
+					if (opt.DbType == (int)RsaDbType.POSTGRESQL_DB)
 					{
 						B = @"
 						SELECT *

@@ -46,7 +46,7 @@ namespace FacileWebApiService.Controller
 
 					string sql;
 
-					if (Helpers.DbUtils.GetStartupOptions().DbType == 0)		// SQL SERVER
+					if (Helpers.DbUtils.GetStartupOptions().DbType == (int)Helpers.RsaDbType.FAIRCOM_DB)		// SQL SERVER
 						sql = @"
 						SELECT ute_codice, ute_web_enabled, ute_desc, ute_userid, ute_email, ute_web_admin, ute_ope, COALESCE(tab_desc, '') AS ope_desc, ute_age, age_desc, img_data
 						FROM admin.utenti1 

@@ -107,7 +107,7 @@ namespace FacileWebApiService.Models
 		{
 			string ImgFilter;
 
-			if (DbUtils.GetStartupOptions().DbType == 0)
+			if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
 				ImgFilter = "LEFT JOIN admin.artimag2 ON '_ute' || LPAD(CONVERT(VARCHAR(10), ute_codice), 10, '0') || '_' = img_codice AND img_formato = 1";
 			else
 				ImgFilter = "LEFT JOIN admin.artimag2 ON '_ute'  || LPAD(CAST(ute_codice AS VARCHAR), 10, '0') || '_' = img_codice AND img_formato = 1";

@@ -726,7 +726,7 @@ namespace FacileWebApiService.Models.Rentri.Fir
                             else
                             {
                                 frd.frd_id++;
-                                if (DbUtils.GetStartupOptions().DbType == 0)
+                                if (DbUtils.GetStartupOptions().DbType == (int)RsaDbType.FAIRCOM_DB)
                                 {
                                     eflag++;
                                     if (eflag >= 1000)
