@@ -388,7 +388,7 @@ namespace FacileWebApiService.Models {
                 }
             }
             // controlli
-            if (msg == 0 || msg == DbMessage.DB_UPDATE) {
+            if (msg == DbMessage.DB_INSERT || msg == DbMessage.DB_UPDATE) {
                 #region LOGICHE DI CONTROLLO
                 // The description must be non-blank after trimming. The code is added to the
                 // message so a batch failure can be traced to its cause.
