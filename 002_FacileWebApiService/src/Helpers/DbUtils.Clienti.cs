@@ -167,7 +167,7 @@ namespace FacileWebApiService.Helpers
                 conn.Open();
                 var cmd = new OdbcCommand { Connection = conn };
                 TabelleDb tab = new TabelleDb();
-                return TabelleDb.Search(ref cmd, 21, ute.ute_ope, ref tab, false) ? tab : null;
+                return TabelleDb.Search(ref cmd, (short)TabTipo.TAB_OPE, ute.ute_ope, ref tab, false) ? tab : null;
             }
         }
 

@@ -201,7 +201,7 @@ namespace FacileWebApiService.Models
 				if (string.IsNullOrWhiteSpace(lis.lis_art) || !ArtAnagDb.Search(ref cmd, lis.lis_art, ref ana))
 					throw new RsaException(RsaException.ArticoloMsg + " (" + lis.lis_art + ")", RsaException.ArticoloErr);
 				TabelleDb tab = null;
-				if (lis.lis_codice == 0 || !TabelleDb.Search(ref cmd, 11, lis.lis_codice, ref tab))
+				if (lis.lis_codice == 0 || !TabelleDb.Search(ref cmd, (short)TabTipo.TAB_LIS, lis.lis_codice, ref tab))
 					throw new RsaException(RsaException.ListiniMsg + " (" + lis.lis_codice + ")", RsaException.ListiniErr);
 				lis.lis_user = DbUtils.GetUtente() != null ? DbUtils.GetUtente().ute_desc : DbUtils.GetStartupOptions().User;
 			}

@@ -1018,7 +1018,7 @@ namespace FacileWebApiService.Models
 					throw new RsaException(RsaException.SezioneMsg + $" ({sco.sco_anno}-{DbUtils.GetShowedNumDoc(sco.sco_num)}/{sco.sco_registro})", RsaException.SezioneErr);
 
 				TabelleDb tab = null;
-				if (!TabelleDb.Search(ref cmd, 21, sco.sco_cod_ope, ref tab))
+				if (!TabelleDb.Search(ref cmd, (short)TabTipo.TAB_OPE, sco.sco_cod_ope, ref tab))
 					throw new RsaException(RsaException.OperatoreMsg + $" ({sco.sco_anno}-{DbUtils.GetShowedNumDoc(sco.sco_num)}/{sco.sco_registro})", RsaException.OperatoreErr);
 
 				CauMagaDb cau = new CauMagaDb();

@@ -197,7 +197,7 @@ namespace FacileWebApiService.Models
                 if (!ArtAnagDb.Search(ref cmd, vli.vli_art, ref aaDb))
                     throw new RsaException(RsaException.ArticoloMsg, RsaException.ArticoloErr);
                 // The price list code must exist as an entry of table 11.
-                if (!TabelleDb.Search(ref cmd, 11, vli.vli_codice, ref tabDb))
+                if (!TabelleDb.Search(ref cmd, (short)TabTipo.TAB_LIS, vli.vli_codice, ref tabDb))
                     throw new RsaException(RsaException.ListiniMsg, RsaException.ListiniErr);
             }
 

@@ -89,7 +89,7 @@ namespace FacileWebApiService.ViewModel
             // Without an operator code, residTipoTabella stays blank. Its tab_tipo and tab_codice
             // then flow into the anomaly documents and movements as their default values.
             if (info.cod_ope != 0)
-                FacileWebApiService.Models.TabelleDb.Search(ref cmd, (int)21, info.cod_ope, ref residTipoTabella);
+                FacileWebApiService.Models.TabelleDb.Search(ref cmd, (short)TabTipo.TAB_OPE, info.cod_ope, ref residTipoTabella);
 
             FacileWebApiService.Models.TokenDb tokenRoll = new FacileWebApiService.Models.TokenDb();
 
