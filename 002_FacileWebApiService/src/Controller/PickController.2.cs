@@ -42,7 +42,7 @@ namespace  FacileWebApiService.Controller
         FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
         // op is passed by ref, and only its value differs between endpoints: 2 here, 0 in PostFat
         // and 13 in PostFpf.
-        short op = 2;
+        short op = (short)Models.DocTipo.TIPO_DDT;
         // record is passed by ref, so the response carries whatever SqlWrite leaves in it, not
         // necessarily the object that was posted.
         PrelieviInfo record = value.Data[0];
@@ -109,7 +109,7 @@ namespace  FacileWebApiService.Controller
         FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
         // op differs from PostDdt (2) and PostFpf (13). Everything else in this method is the
         // same.
-        short op = 0;
+        short op = (short)Models.DocTipo.TIPO_FAT;
         PrelieviInfo record = value.Data[0];
         DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
         if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
@@ -164,7 +164,7 @@ namespace  FacileWebApiService.Controller
       {
         FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
         // op differs from PostDdt (2) and PostFat (0). Everything else in this method is the same.
-        short op = 13;
+        short op = (short)Models.DocTipo.TIPO_FPF;
         PrelieviInfo record = value.Data[0];
         DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
         if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();

@@ -179,7 +179,7 @@ namespace FacileWebApiService.Controller {
 						throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 					}
 
-					if (tipo == 2 && cli.cli_cau != 0) {
+					if (tipo == (short)DocTipo.TIPO_DDT && cli.cli_cau != 0) {
 						doc.fat_mag = cli.cli_cau;
 					}
 
