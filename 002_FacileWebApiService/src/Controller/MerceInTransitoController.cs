@@ -595,7 +595,7 @@ namespace FacileWebApiService.Controller
 							CarRow.mov_pimp = Math.Round(CarRow.mov_pimp / (1.0 + Iva.iva_aliq / 100.0), nPuntiDecimali, MidpointRounding.AwayFromZero);
 						}
 						CarRow.mov_note = String.Format("RIF. CARICO N. {0}/{1}", DbUtils.GetShowedNumDoc(Carico.tes_num), Carico.tes_registro);
-						CarRow.mov_tipo = (short)0;
+						CarRow.mov_tipo = (short)MovTipo.CARICO;
 						
 						CarRow.mov_sco = Carico.tes_sco;
 						CarRow.mov_sco1 = mov.mov_sco1;

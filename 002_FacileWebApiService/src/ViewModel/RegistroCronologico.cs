@@ -393,7 +393,7 @@ namespace FacileWebApiService.ViewModel
                             mov.mov_note = String.Format("RIF. CARICO N. {0}/{1}",
                                                                           DbUtils.GetShowedNumDoc(header.tes_num),
                                                                           header.tes_registro);
-                            mov.mov_tipo = (short)0;
+                            mov.mov_tipo = (short)MovTipo.CARICO;
 
                             mov.mov_sco = header.tes_sco;
 
@@ -535,7 +535,7 @@ namespace FacileWebApiService.ViewModel
                                                                               DbUtils.GetShowedNumDoc(header.tes_num),
                                                                               header.tes_registro);
 
-                                mov.mov_tipo = (short)0;
+                                mov.mov_tipo = (short)MovTipo.CARICO;
                                 mov.mov_sco = header.tes_sco;
 
                                 int temp_cms = mov.mov_cms;
@@ -664,7 +664,7 @@ namespace FacileWebApiService.ViewModel
                                                                               DbUtils.GetShowedNumDoc(header.tes_num),
                                                                               header.tes_registro);
 
-                                mov.mov_tipo = (short)0;
+                                mov.mov_tipo = (short)MovTipo.CARICO;
                                 mov.mov_sco = header.tes_sco;
 
                                 int temp_cms = mov.mov_cms;
@@ -1357,7 +1357,7 @@ namespace FacileWebApiService.ViewModel
                                                                       DbUtils.GetShowedNumDoc(header.tes_num),
                                                                       header.tes_registro);
 
-                        mov.mov_tipo = (short)0;
+                        mov.mov_tipo = (short)MovTipo.CARICO;
 
                         mov.mov_sco = header.tes_sco;
 
