@@ -34,7 +34,7 @@ namespace FacileWebApiService.Controller
 
                 if (value == null)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null input value");
-                if (value.amount < (double)5)
+                if (value.amount < 5)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Inserire un importo maggiore o uguale a 5 euro");
 
                 var channels = new List<string>();
@@ -203,7 +203,7 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "L'operatorId non può essere vuoto");
                 if (string.IsNullOrWhiteSpace(value.orderId))
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "L'orderId non può essere vuoto");
-                if (value.amount < (double)5)
+                if (value.amount < 5)
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Inserire un importo maggiore o uguale a 5 euro");
 
                 var body = new Dictionary<string, object>

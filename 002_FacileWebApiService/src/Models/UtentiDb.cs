@@ -157,12 +157,12 @@ namespace FacileWebApiService.Models
 				ute.dep_items?.Clear();
 			}
 
-			if (codice == (int)0)
+			if (codice == 0)
 				return true;
 
 			if (cmd == null)
 			{
-				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString((int)0)))
+				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					cn.Open();
 					OdbcCommand cmd1 = new OdbcCommand { Connection = cn };
@@ -254,7 +254,7 @@ namespace FacileWebApiService.Models
 
 			if (cmd == null)
 			{
-				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString((int)0)))
+				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					cn.Open();
 					OdbcCommand cmd1 = new OdbcCommand { Connection = cn };
@@ -535,7 +535,7 @@ namespace FacileWebApiService.Models
 
 			if (cmd == null)
 			{
-				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString((int)0)))
+				using (OdbcConnection cn = new OdbcConnection(DbUtils.GetConnectionString(0)))
 				{
 					cn.Open();
 					OdbcCommand cmd1 = new OdbcCommand { Connection = cn };
