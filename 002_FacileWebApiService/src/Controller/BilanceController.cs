@@ -545,8 +545,7 @@ namespace FacileWebApiService.Controller
                                 // The remote envelope is returned as received, including its
                                 // RecordsTotal and any errors. A null or malformed body is not
                                 // re-checked here.
-                                FacileJson<Weight> result = JsonConvert.DeserializeObject<FacileJson<Weight>>(response);
-                                return result;
+                                return JsonConvert.DeserializeObject<FacileJson<Weight>>(response);
                             }
                         }
                     }

@@ -50,8 +50,7 @@ namespace FacileWebApiService.Models
                 {
                     cnn.Open();
                     OdbcCommand cmdd = new OdbcCommand { Connection = cnn };
-                    Boolean retVal = Search(ref cmdd, codUsg, tipoEnd, codEnd, ref aut, writeLock);
-                    return retVal;
+                    return Search(ref cmdd, codUsg, tipoEnd, codEnd, ref aut, writeLock);
                 }
             }
 

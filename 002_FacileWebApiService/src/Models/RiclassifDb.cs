@@ -86,8 +86,7 @@ namespace FacileWebApiService.Models
                     {
                         conn.Open();
                         OdbcCommand connCmd = new OdbcCommand() { Connection = conn };
-                        Boolean found = Search(ref connCmd, codice1, codice2, codice3, codice4, codice5, ref ric, writeLock);
-                        return found;
+                        return Search(ref connCmd, codice1, codice2, codice3, codice4, codice5, ref ric, writeLock);
                     }
                 }
                 else
