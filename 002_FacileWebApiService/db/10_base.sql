@@ -1,4 +1,4 @@
--- Base registries (issue 3): the coded lists and their tables.
+-- Base registries: the coded lists and their tables.
 
 CREATE TABLE admin.agenti1 (
     age_codice integer,

@@ -1,4 +1,4 @@
--- Customers, suppliers, users and attachments (issue 6): the tables of the customer and supplier
+-- Customers, suppliers, users and attachments: the tables of the customer and supplier
 -- registries, their destinations and contracts, attachments and images, users, user groups and
 -- rights, endpoints, logins, tokens and licences. Columns and types come from the models'
 -- properties (DESIGN.md), keys from the models' searches.

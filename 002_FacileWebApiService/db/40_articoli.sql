@@ -1,4 +1,4 @@
--- Articles, prices and stock (issue 7): the tables of the article models, price lists,
+-- Articles, prices and stock: the tables of the article models, price lists,
 -- barcodes, variants, taxonomies, lots and serials, stock movements and counters, goods loads,
 -- picking, promotions and rentals. Columns and types come from the models' properties
 -- (DESIGN.md), keys from the models' searches.

@@ -1,4 +1,4 @@
--- Accounting, due dates and payment batches (issue 9): ledger (mastri, conti, sotcon), causals,
+-- Accounting, due dates and payment batches: ledger (mastri, conti, sotcon), causals,
 -- sections and their totals, journal entries with rows, cost-centre splits, VAT rows, images,
 -- attachments, co-holders and receipts, due dates (scadenze), payment batches (scapaghe with rows
 -- scapagro) and bills of materials (distinta). Columns are the models' properties; keys are the

@@ -1,4 +1,4 @@
--- RENTRI: codes, registries, waste forms (FIR) and registers (issues 11-13).
+-- RENTRI: codes, registries, waste forms (FIR) and registers.
 -- One table per model of Models/Rentri; columns are the model properties that are written
 -- (join-only fields left out), keys from the models' searches.
 

@@ -11,7 +11,7 @@ using Xunit;
 namespace FacileWebApiService.Tests
 {
     /// <summary>
-    /// Base registries (issue 3): each controller's CRUD round, the sync routes between two
+    /// Base registries: each controller's CRUD round, the sync routes between two
     /// databases, and the rules the writes rest on.
     /// </summary>
     [Collection("api")]
