@@ -1,7 +1,7 @@
 -- Customers, suppliers, users and attachments: the tables of the customer and supplier
 -- registries, their destinations and contracts, attachments and images, users, user groups and
 -- rights, endpoints, logins, tokens and licences. Columns and types come from the models'
--- properties (DESIGN.md), keys from the models' searches.
+-- properties, keys from the models' searches.
 
 CREATE TABLE admin.clienti1 (
     cli_codice integer,

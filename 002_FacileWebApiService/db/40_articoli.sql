@@ -1,7 +1,7 @@
 -- Articles, prices and stock: the tables of the article models, price lists,
 -- barcodes, variants, taxonomies, lots and serials, stock movements and counters, goods loads,
--- picking, promotions and rentals. Columns and types come from the models' properties
--- (DESIGN.md), keys from the models' searches.
+-- picking, promotions and rentals. Columns and types come from the models' properties,
+-- keys from the models' searches.
 
 CREATE TABLE admin.artanag (
     ana_codice varchar,
