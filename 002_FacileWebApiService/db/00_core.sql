@@ -1,4 +1,4 @@
--- Core schema: the admin schema and the tables of the first jobs (banks).
+-- Core schema: the admin schema and the banks table.
 CREATE SCHEMA IF NOT EXISTS admin;
 
 CREATE TABLE admin.banche1 (

@@ -462,7 +462,7 @@ CREATE TABLE admin.tabelle (
 );
 
 
--- Tables no model of this part owns, read by the deletes' reference counts (only the columns
+-- Tables no base registry model owns, read by the deletes' reference counts (only the columns
 -- the code uses).
 CREATE TABLE admin.associaz (
     asg_age integer,

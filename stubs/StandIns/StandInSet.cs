@@ -1,4 +1,4 @@
-// The stand-ins of the receipts and payments part, built from the settings the service reads
+// The stand-ins the receipt and payment routes call, built from the settings the service reads
 // (cfg/*.json): each listens on the 127.0.0.1 port its setting names. Tests start them in their
 // own process with StandInSet.Start(cfgDir); Program starts them for a service run by hand, with
 // the other outside servers (SMS gateway, login register, SMTP, e-invoice hub and its FTP store),

@@ -10,7 +10,7 @@ namespace FacileWebApiService.Tests
 {
     /// <summary>
     /// Picking, boxes, counts, promotions, customer orders, goods in transit and rentals.
-    /// Documents (admin.fatture2/fatrow2) are inserted in SQL: they belong to the documents part.
+    /// Documents (admin.fatture2/fatrow2) are inserted in SQL: DocumentiTests covers their routes.
     /// </summary>
     [Collection("api")]
     public class ArticoliPrelieviTests

@@ -16,7 +16,7 @@ namespace FacileWebApiService.Tests
     {
         private static bool _base;
         public static readonly HttpMethod Patch = new HttpMethod("PATCH");
-        /// <summary>Warehouses of these tests (other parts' tests make their own).</summary>
+        /// <summary>Warehouses of these tests (other test classes make their own).</summary>
         public const int Dep = 701, Dep2 = 702;
 
         public static async Task Base(ApiFixture api)
