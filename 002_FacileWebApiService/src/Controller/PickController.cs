@@ -1,405 +1,201 @@
-using FacileWebApiService.Extensions;
-using FacileWebApiService.Helpers;
-using FacileWebApiService.Models;
 using System;
+using System.Net;
+using System.Net.Http;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Odbc;
+using System.Web.Http;
+using System.Web.Http.Cors;
 
-namespace FacileWebApiService.Controller {
-	public class DocBoxInfo {
-		public int doc_anno {
-			get;
-			set;
-		}
-		public short doc_tipo {
-			get;
-			set;
-		}
-		public int doc_num {
-			get;
-			set;
-		}
-		public int doc_box {
-			get;
-			set;
-		}
-	}
+using FacileWebApiService.Helpers;
+using Serilog;
 
-	public class PrelieviInfo {
-		public int doc_anno {
-			get;
-			set;
-		}
-		public short doc_tipo {
-			get;
-			set;
-		}
-		public int doc_num {
-			get;
-			set;
-		}
-		public DateTime? doc_data {
-			get;
-			set;
-		}
-		public short doc_chiudi {
-			get;
-			set;
-		}
-		public List<String> doc_desc {
-			get;
-			set;
-		}
-		public bool doc_unico { get; set; } = true;
+namespace  FacileWebApiService.Controller
+{
+  /// <summary>
+  /// Handles posted stock withdrawals. Each endpoint writes value.Data[0] through DbUtils.SqlWrite
+  /// and returns the record in a new envelope.
+  /// </summary>
+  public class PickController : RsaApiController
+  {
+    [EnableCors(origins: "*", headers: "*", methods: "*")]
+    [HttpPost]
+    public FacileJson<PrelieviInfo> PostDdt([FromBody] FacileJson<PrelieviInfo> value)
+    {
+      // Input checks run outside the try, so the BadRequest exceptions reach the client directly
+      // instead of being turned into a 500.
+      if (value == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null input value");
 
-		public static void Write(ref OdbcCommand cmd, DbMessage msg, ref PrelieviInfo info, ref short tipo, bool joined = false) {
-			if(info.doc_num == 0) {
-				throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-			}
+      if (value.Data == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null Data value");
 
-			if(info.doc_anno == 0) {
-				info.doc_anno = DbUtils.GetImpoOptions().dit_anno;
-			}
+      // This runs before the empty check, so an empty list with a nonzero RecordsTotal gets the
+      // mismatch message rather than "Nessun Prelievo Inviato".
+      if (value.Data.Count != value.RecordsTotal)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non corrispondente");
+      // This guarantees that Data[0] below exists.
+      if (value.Data.Count == 0)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Nessun Prelievo Inviato");
 
-			FattureDb head = new FattureDb();
+      try
+      {
+        FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
+        // op is passed by ref, and only its value differs between endpoints: 2 here, 0 in PostFat
+        // and 13 in PostFpf.
+        short op = (short)Models.DocTipo.TIPO_DDT;
+        // record is passed by ref, so the response carries whatever SqlWrite leaves in it, not
+        // necessarily the object that was posted.
+        PrelieviInfo record = value.Data[0];
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
+        // This covers an envelope whose constructor leaves Data null.
+        if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
+        out_value.Data.Add(record);
+        // This keeps RecordsTotal in step with Data.Count, the same rule the input check enforces
+        // on requests.
+        out_value.RecordsTotal++;
+        return out_value;
 
-			if(!FattureDb.Search(ref cmd, info.doc_anno, info.doc_tipo, info.doc_num, ref head)) {
-				throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-			}
+      }
+      catch (RsaException rsaex)
+      {
+        // Library errors keep their own error code and stack trace in the 500 body.
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (OdbcException odbcex)
+      {
+        // An OdbcException can carry an empty Errors collection. In that case the code sent is 0.
+        int errore = 0;
+        if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (HttpResponseException httpex)
+      {
+        // This clause must stay before catch (Exception). Otherwise an HttpResponseException
+        // raised inside the try would be wrapped as a generic 500 instead of being logged and
+        // rethrown unchanged.
+        Log.Error("Generata HttpResponseException non gestita : " + httpex.GetType().FullName + ": " + httpex.Message + "\n" + httpex.StackTrace + "\n\n");
+        throw;
+      }
+      catch (Exception ex)
+      {
+        // Any other failure is reported with error code 0.
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+    }
 
-			// Only orders in status 1 or 4 can be picked.
-			if(head.fat_status != 1 && head.fat_status != 4) {
-				throw new RsaException(RsaException.StatusMsg, RsaException.StatusErr);
-			}
+    /// <summary>
+    /// This is the same flow as PostDdt with op set to 0, and it has no EnableCors attribute of its
+    /// own.
+    /// </summary>
+    [HttpPost]
+    public FacileJson<PrelieviInfo> PostFat([FromBody] FacileJson<PrelieviInfo> value)
+    {
+      if (value == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null input value");
 
-			short o = 2;
-			FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref head, ref o);
+      if (value.Data == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null Data value");
 
-			if(!FattureDb.Search(ref cmd, info.doc_anno, info.doc_tipo, info.doc_num, ref head)) {
-				throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-			}
+      if (value.Data.Count != value.RecordsTotal)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non corrispondente");
+      if (value.Data.Count == 0)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Nessun Prelievo Inviato");
 
-			o = 2;
-			FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref head, ref o);
+      try
+      {
+        FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
+        // op differs from PostDdt (2) and PostFpf (13). Everything else in this method is the
+        // same.
+        short op = (short)Models.DocTipo.TIPO_FAT;
+        PrelieviInfo record = value.Data[0];
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
+        if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
+        out_value.Data.Add(record);
+        out_value.RecordsTotal++;
+        return out_value;
 
-			List<PrelieviBoxDb> list = new List<PrelieviBoxDb>();
+      }
+      catch (RsaException rsaex)
+      {
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (OdbcException odbcex)
+      {
+        int errore = 0;
+        if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (HttpResponseException httpex)
+      {
+        Log.Error("Generata HttpResponseException non gestita : " + httpex.GetType().FullName + ": " + httpex.Message + "\n" + httpex.StackTrace + "\n\n");
+        throw;
+      }
+      catch (Exception ex)
+      {
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+    }
 
-			cmd.CommandText = DbUtils.QueryAdapt(@"
-			SELECT prl_tipo, prl_n_doc, prl_d_ins, prl_t_ins, prl_art, prl_box, prl_lotto, prl_scadenza, prl_partita, prl_origine, prl_desc, prl_sostituzione, SUM(prl_qta) AS prl_qta, SUM(prl_colli) AS prl_colli, COUNT(*) AS numrec, SUM(prl_tara_imballo) AS prl_tara_imballo
-			FROM admin.prelebox WHERE prl_anno IN (0, ?) AND  prl_tipo = ? AND prl_n_doc = ?
-			GROUP BY prl_tipo, prl_n_doc, prl_d_ins, prl_t_ins, prl_art, prl_box, prl_lotto, prl_scadenza, prl_partita, prl_origine, prl_desc, prl_sostituzione");
+    /// <summary>
+    /// This is the same flow as PostDdt with op set to 13, and it has no EnableCors attribute of
+    /// its own.
+    /// </summary>
+    [HttpPost]
+    public FacileJson<PrelieviInfo> PostFpf([FromBody] FacileJson<PrelieviInfo> value)
+    {
+      if (value == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null input value");
 
-			cmd.Parameters.Clear();
-			cmd.Parameters.Add("@anno", OdbcType.Int).Value = info.doc_anno;
-			cmd.Parameters.Add("@type", OdbcType.SmallInt).Value = info.doc_tipo;
-			cmd.Parameters.Add("@ndoc", OdbcType.Int).Value = info.doc_num;
-			OdbcDataReader dtrd = cmd.ExecuteReader();
-			while(dtrd.Read()) {
-				PrelieviBoxDb row = new PrelieviBoxDb() {
-					prl_tipo = dtrd.GetInt16(dtrd.GetOrdinal("prl_tipo")),
-					prl_n_doc = dtrd.GetInt32(dtrd.GetOrdinal("prl_n_doc")),
-					prl_t_ins = dtrd.IsDBNull(dtrd.GetOrdinal("prl_t_ins")) ? (TimeSpan?) null : dtrd.GetTime(dtrd.GetOrdinal("prl_t_ins")),
-					prl_d_ins = dtrd.IsDBNull(dtrd.GetOrdinal("prl_d_ins")) ? (DateTime?) null : dtrd.GetDate(dtrd.GetOrdinal("prl_d_ins")),
-					prl_art = dtrd.GetString(dtrd.GetOrdinal("prl_art")).Trim(),
-					prl_desc = dtrd.GetString(dtrd.GetOrdinal("prl_desc")).Trim(),
-					prl_box = dtrd.GetInt32(dtrd.GetOrdinal("prl_box")),
-					prl_lotto = dtrd.GetString(dtrd.GetOrdinal("prl_lotto")).Trim(),
-					prl_scadenza = dtrd.IsDBNull(dtrd.GetOrdinal("prl_scadenza")) ? (DateTime?) null : dtrd.GetDate(dtrd.GetOrdinal("prl_scadenza")),
-					prl_partita = dtrd.GetInt32(dtrd.GetOrdinal("prl_partita")),
-					prl_origine = dtrd.GetInt32(dtrd.GetOrdinal("prl_origine")),
-					prl_qta = dtrd.GetDouble(dtrd.GetOrdinal("prl_qta")),
-					prl_colli = Convert.ToInt32(dtrd.GetValue(dtrd.GetOrdinal("prl_colli"))),
-					prl_tara_imballo = dtrd.GetFloat(dtrd.GetOrdinal("prl_tara_imballo"))
-				};
+      if (value.Data == null)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Null Data value");
 
-				int num = Convert.ToInt32(dtrd.GetValue(dtrd.GetOrdinal("numrec")));
+      if (value.Data.Count != value.RecordsTotal)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Il numero di record non corrispondente");
+      if (value.Data.Count == 0)
+        throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Nessun Prelievo Inviato");
 
-				if (num > 0) {
-					// The pick query sums tare across the numrec grouped records, so this turns it
-					// back into a per-record value: a summed 3.00 over 4 records gives 0.75. The
-					// num > 0 check keeps an empty group from dividing by zero.
-					row.prl_tara_imballo = (float) Math.Round(row.prl_tara_imballo / num, 2, MidpointRounding.AwayFromZero);
-				}
+      try
+      {
+        FacileJson<PrelieviInfo> out_value = new FacileJson<PrelieviInfo>();
+        // op differs from PostDdt (2) and PostFat (0). Everything else in this method is the same.
+        short op = (short)Models.DocTipo.TIPO_FPF;
+        PrelieviInfo record = value.Data[0];
+        DbUtils.SqlWrite<PrelieviInfo, short>(PrelieviInfo.Write, DbMessage.DB_INSERT, ref record, ref op, false);
+        if (out_value.Data == null) out_value.Data = new List<PrelieviInfo>();
+        out_value.Data.Add(record);
+        out_value.RecordsTotal++;
+        return out_value;
 
-				row.prl_sostituzione = false;
+      }
+      catch (RsaException rsaex)
+      {
+        RsaResponse response = new RsaResponse(ExceptionsType.RSA_EXCEPTION, rsaex.GetError(), rsaex.Message, rsaex.GetStackTrace(), null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (OdbcException odbcex)
+      {
+        int errore = 0;
+        if (odbcex.Errors.Count > 0) errore = odbcex.Errors[0].NativeError;
+        RsaResponse response = new RsaResponse(ExceptionsType.ODBC_EXCEPTION, errore, odbcex.Message, odbcex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+      catch (HttpResponseException httpex)
+      {
+        Log.Error("Generata HttpResponseException non gestita : " + httpex.GetType().FullName + ": " + httpex.Message + "\n" + httpex.StackTrace + "\n\n");
+        throw;
+      }
+      catch (Exception ex)
+      {
+        RsaResponse response = new RsaResponse(ExceptionsType.GENERIC_EXCEPTION, 0, ex.Message, ex.StackTrace, null, null, null);
+        throw CreateHttpResponseException(HttpStatusCode.InternalServerError, response);
+      }
+    }
 
-				// The substitution column may be read back as a small integer or as a boolean, so
-				// its type is checked before reading. Any other type leaves the flag false.
-				Type t = dtrd.GetFieldType(dtrd.GetOrdinal("prl_sostituzione"));
-				if(t != null) {
-					switch(t.Name) {
-						case "Int16": {
-								row.prl_sostituzione = dtrd.GetInt16(dtrd.GetOrdinal("prl_sostituzione")) != 0;
-								break;
-							}
-						case "Boolean": {
-								row.prl_sostituzione = dtrd.GetBoolean(dtrd.GetOrdinal("prl_sostituzione"));
-								break;
-							}
-					}
-				}
-
-				list.Add(row);
-			}
-
-			dtrd.Close();
-
-			// An order with no pick records cannot produce any document, so processing stops
-			// before anything is created.
-			if(list.Count == 0) {
-				throw new RsaException(RsaException.NessunPrelievoMsg, RsaException.NessunPrelievoErr);
-			}
-
-			List<FattureDb> doca = new List<FattureDb>();
-			List<DocBoxInfo> docb = new List<DocBoxInfo>();
-
-			foreach(var row in list) {
-				short type = 0;
-				int ndoc = 0;
-				bool found = true;
-				foreach(var x in docb) {
-					// When doc_unico is set, the first document created is reused for every row
-					// whatever its box, so one shared document receives all picked goods.
-					// Otherwise a new document is opened for each box not yet seen.
-					if(x.doc_box == row.prl_box || info.doc_unico) {
-						type = x.doc_tipo;
-						ndoc = x.doc_num;
-						found = false;
-						break;
-					}
-				}
-
-				if(found) {
-					o = 0;
-					FattureDb doc = new FattureDb();
-					ClientiDb cli = new ClientiDb();
-					FattureDb.Blank(ref cmd, ref doc, tipo);
-					if (!ClientiDb.Search(ref cmd, head.fat_inte, ref cli)) {
-						throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-					}
-
-					if (tipo == (short)DocTipo.TIPO_DDT && cli.cli_cau != 0) {
-						doc.fat_mag = cli.cli_cau;
-					}
-
-					doc.fat_rel = 0;
-					doc.fat_inte = head.fat_inte;
-					doc.fat_dest = head.fat_dest;
-					doc.fat_d_doc = DateTime.Now;
-					// The order reference is built as shown number, a slash, then the register,
-					// both taken from the stored order number.
-					doc.fat_prot_ord = "" + DbUtils.GetShowedNumDoc(head.fat_n_doc) + "/" + DbUtils.GetRegistroFromStoredNumDoc(head.fat_n_doc);
-					doc.fat_d_ord = head.fat_d_doc;
-					doc.fat_sez = head.fat_sez;
-					doc.fat_pag = head.fat_pag;
-					doc.fat_ban = head.fat_ban;
-					doc.fat_cms = head.fat_cms;
-					doc.fat_cco = head.fat_cco;
-					doc.fat_sconto = head.fat_sconto;
-					doc.fat_listino = head.fat_listino;
-
-					doc.fat_spese = cli.cli_spese;
-					doc.fat_bolli = cli.cli_bolli;
-					doc.fat_vet_0 = (head.fat_vet_0 != 0) ? head.fat_vet_0 : cli.cli_vet;
-					doc.fat_imb = head.fat_imb;
-                    doc.fat_tra = head.fat_tra;
-                    // A document with a carrier but no packaging or transport code falls back to
-                    // the record with code 1 of each table.
-                    if (doc.fat_vet_0 != 0 && doc.fat_imb == 0) {
-                        ImballiDb imb = new ImballiDb();
-                        ImballiDb.Search(ref cmd, 1, ref imb);
-                        doc.fat_imb = imb.imb_codice;
-                    }
-                    if (doc.fat_vet_0 != 0 && doc.fat_tra == 0) {
-                        TrasportiDb tra = new TrasportiDb();
-                        TrasportiDb.Search(ref cmd, 1, ref tra);
-                        doc.fat_tra = tra.tra_codice;
-                    }
-                    if (doc.fat_tipo != 0 && doc.fat_tipo != 7 && doc.fat_tipo != 6 && doc.fat_tipo != 3) {
-						doc.fat_rag = cli.cli_ragg;
-					}
-
-					if (DbUtils.GetOperatore() != null) {
-						doc.fat_tab_ope = DbUtils.GetOperatore().tab_tipo;
-						doc.fat_cod_ope = DbUtils.GetOperatore().tab_codice;
-					}
-					else {
-						doc.fat_tab_ope = 0;
-						doc.fat_cod_ope = 0;
-					}
-
-					// New documents are dated now, and they may only be created when the current
-					// year matches the configured working year.
-					if (DbUtils.GetImpoOptions().dit_anno != doc.fat_d_doc.Year) {
-						throw new RsaException(RsaException.InvalidAnnoMsg, RsaException.InvalidAnnoErr);
-					}
-					
-					FattureDb.Write(ref cmd, DbMessage.DB_INSERT, ref doc, ref o);
-
-					doca.Add(doc);
-
-					DocBoxInfo bi = new DocBoxInfo();
-					bi.doc_anno = doc.fat_anno;
-					bi.doc_tipo = doc.fat_tipo;
-					bi.doc_num = doc.fat_n_doc;
-					bi.doc_box = row.prl_box;
-					docb.Add(bi);
-
-					type = doc.fat_tipo;
-					ndoc = doc.fat_n_doc;
-				}
-
-				SerialParam serial = null;
-
-				FatRowDb rowdoc = new FatRowDb();
-
-				if (!FatRowDb.Search(ref cmd, (row.prl_anno != 0) ? row.prl_anno : info.doc_anno, row.prl_tipo, row.prl_n_doc, row.prl_d_ins, row.prl_t_ins, ref rowdoc)) {
-					throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-				}
-
-				// An article that differs from the order row is only accepted when the pick is
-				// flagged as a substitution; any other mismatch means the order changed after
-				// picking.
-				if (rowdoc.rig_art.Trim() != row.prl_art.Trim() && !row.prl_sostituzione) {
-					throw new RsaException(RsaException.ModifiedMsg, RsaException.ModifiedErr);
-				}
-
-				// Picking the ordered article adds the quantity to what the order row has already
-				// evaded. A substitute leaves the order row untouched and only takes the list
-				// price of the new article, or zero price and discounts when it has no price-list
-				// entry.
-				if (rowdoc.rig_art.Trim() == row.prl_art.Trim()) {
-					rowdoc.rig_qevasa += row.prl_qta;
-					rowdoc.rig_colli_evasi += row.prl_colli;
-					rowdoc.rig_tara_imballo = row.prl_tara_imballo;
-
-					FatRowDb.Write(ref cmd, DbMessage.DB_REWRITE, ref rowdoc, ref serial);
-				}
-				else {
-					ListiniDb lis = new ListiniDb();
-					if (ListiniDb.Search(ref cmd, row.prl_art, (head.fat_listino != 0) ? head.fat_listino : DbUtils.GetImpoOptions().dit_listino, ref lis)) {
-
-						rowdoc.rig_prezzo = lis.lis_prezzo;
-						rowdoc.rig_sconto1 = lis.lis_sco1;
-						rowdoc.rig_sconto2 = lis.lis_sco2;
-						rowdoc.rig_sconto3 = lis.lis_sco3;
-						rowdoc.rig_sconto4 = lis.lis_sco4;
-						rowdoc.rig_sconto5 = lis.lis_sco5;
-						rowdoc.rig_sconto6 = lis.lis_sco6;
-						rowdoc.rig_sconto7 = lis.lis_sco7;
-						rowdoc.rig_scomerce = 0;
-						rowdoc.rig_scovalore = 0;
-					}
-					else {
-						rowdoc.rig_prezzo = 0;
-						rowdoc.rig_sconto1 = 0;
-						rowdoc.rig_sconto2 = 0;
-						rowdoc.rig_sconto3 = 0;
-						rowdoc.rig_sconto4 = 0;
-						rowdoc.rig_sconto5 = 0;
-						rowdoc.rig_sconto6 = 0;
-						rowdoc.rig_sconto7 = 0;
-						rowdoc.rig_scomerce = 0;
-						rowdoc.rig_scovalore = 0;
-					}
-
-					rowdoc.rig_art = row.prl_art;
-					rowdoc.rig_newdes = row.prl_desc;
-				}
-
-				rowdoc.rig_tipo = type;
-				rowdoc.rig_n_doc = ndoc;
-				// The copied order row carries the order's evaded quantity, so it is reset to zero
-				// before the row is inserted into the new document as a fresh line for the picked
-				// quantity.
-				rowdoc.rig_qevasa = 0;
-				rowdoc.rig_tara_altre = 0;
-				rowdoc.rig_qta = row.prl_qta;
-				rowdoc.rig_colli = row.prl_colli;
-				rowdoc.rig_box = row.prl_box;
-				rowdoc.rig_num_car = row.prl_partita;
-				rowdoc.rig_lotto = row.prl_lotto;
-				rowdoc.rig_scadenza = row.prl_scadenza;
-				if(row.prl_origine != 0) {
-					rowdoc.rig_tab_col = 16;
-					rowdoc.rig_cod_col = row.prl_origine;
-				}
-
-				rowdoc.Recalc(ref cmd);
-
-				FatRowDb.Write(ref cmd, DbMessage.DB_INSERT, ref rowdoc, ref serial);
-			}
-
-
-			// The order's new status is computed after all rows are written, then stored with a
-			// rewrite on a freshly read header.
-			short prog = FattureDb.CheckOrderStatus(ref cmd, head);
-			if (!FattureDb.Search(ref cmd, head.fat_anno, head.fat_tipo, head.fat_n_doc, ref head)) {
-				throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-			}
-			o = 1;
-			FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref head, ref o);
-
-			if (!FattureDb.Search(ref cmd, info.doc_anno, info.doc_tipo, info.doc_num, ref head)) {
-				throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-			}
-			o = prog;
-			FattureDb.Write(ref cmd, DbMessage.DB_REWRITE, ref head, ref o);
-
-			// The order is closed when the caller asks for it or when the order header has no
-			// grouping code.
-			if (info.doc_chiudi == 1 || head.fat_rag == 0) {
-				o = 0;
-				if (!FattureDb.Search(ref cmd, info.doc_anno, info.doc_tipo, info.doc_num, ref head)) {
-					throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
-				}
-				FattureDb.Write(ref cmd, DbMessage.DB_CHIUDI, ref head, ref o);
-			}
-
-
-			list.Clear();
-
-			// The picking records are read again in full, not grouped, so every single record can
-			// be deleted after the documents are built.
-			cmd.CommandText = DbUtils.QueryAdapt("SELECT * FROM admin.prelebox WHERE prl_anno IN (0, ?) AND prl_tipo = ? AND prl_n_doc = ?");
-			cmd.Parameters.Clear();
-			cmd.Parameters.Add("@anno", OdbcType.Int).Value = info.doc_anno;
-			cmd.Parameters.Add("@type", OdbcType.SmallInt).Value = info.doc_tipo;
-			cmd.Parameters.Add("@nudoc", OdbcType.Int).Value = info.doc_num;
-			dtrd = cmd.ExecuteReader();
-			while(dtrd.Read()) {
-				PrelieviBoxDb row = new PrelieviBoxDb();
-				DbUtils.SqlRead(ref dtrd, ref row);
-				list.Add(row);
-			}
-			dtrd.Close();
-			foreach(var row in list) {
-				object par = null;
-				PrelieviBoxDb rec = row;
-				PrelieviBoxDb.Write(ref cmd, DbMessage.DB_DELETE, ref rec, ref par);
-			}
-
-			// Only new documents still in status 0 have their totals recalculated and saved.
-			foreach(var doc in doca) {
-				if(!FattureDb.Search(ref cmd, doc.fat_anno, doc.fat_tipo, doc.fat_n_doc, ref head) || head.fat_status != 0) {
-					continue;
-				}
-
-				o = 1;
-				head.FatCalcola(cmd);
-				FattureDb.Write(ref cmd, DbMessage.DB_UPDATE, ref head, ref o);
-
-			}
-
-			foreach(var row in docb) {
-				if(info.doc_desc == null) {
-					info.doc_desc = new List<string>();
-				}
-				// Each created document is reported as number/register together with the box it
-				// was created for.
-				info.doc_desc.Add(string.Format("{0}/{1} - Cassa {2}", DbUtils.GetShowedNumDoc(row.doc_num), DbUtils.GetRegistroFromStoredNumDoc(row.doc_num), row.doc_box));
-			}
-		}
-	}
+  }
 }
