@@ -1,6 +1,6 @@
 // Runs the stand-ins of the outside servers (receipts and payments, messaging, SMS gateway, login
 // register, SMTP, e-invoice hub and its FTP store) for a FacileWebApiService started by hand:
-//   mono StandIns.exe [cfg folder]   (default: 002_FacileWebApiService/cfg)
+//   mono StandIns.exe [cfg folder]   (default: FacileWebApiService/cfg)
 // It writes on the console what the outside servers take, and stops on Enter or when the process
 // is ended.
 using System;
@@ -15,7 +15,7 @@ namespace StandIns
     {
         public static int Main(string[] args)
         {
-            string cfg = args.Length > 0 ? args[0] : Path.Combine("002_FacileWebApiService", "cfg");
+            string cfg = args.Length > 0 ? args[0] : Path.Combine("FacileWebApiService", "cfg");
             if (!Directory.Exists(cfg))
             {
                 Console.Error.WriteLine("cfg folder not found: " + cfg);

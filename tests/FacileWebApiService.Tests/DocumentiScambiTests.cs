@@ -199,9 +199,9 @@ namespace FacileWebApiService.Tests
             if (File.Exists(Path.Combine(DbUtils.GetProgramPath(), opt.ReportPath ?? "", "riepilog.rpt")))
                 return;
             string dir = DbUtils.GetProgramPath();
-            while (!Directory.Exists(Path.Combine(dir, "002_FacileWebApiService")))
+            while (!Directory.Exists(Path.Combine(dir, "FacileWebApiService")))
                 dir = Path.GetDirectoryName(dir);
-            opt.ReportPath = Path.Combine(dir, "002_FacileWebApiService", "reports");
+            opt.ReportPath = Path.Combine(dir, "FacileWebApiService", "reports");
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the RENTRI portal sign-in layer that RegistroCarScaDbController.8.cs calls (a
+// Stand-in for the RENTRI portal sign-in layer that RegistroCarScaDbController.Registro.cs calls (a
 // sign-in service: not rebuilt). No portal user signs in here, so every request is answered as not
 // authenticated and the action returns its empty result.
 using System.Collections.Generic;
