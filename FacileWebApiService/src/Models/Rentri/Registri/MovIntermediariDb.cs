@@ -153,7 +153,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 				case DbMessage.DB_INSERT:
 					// On a duplicate key the id is bumped by one and the insert retried. For
 					// example, if ids 5 and 6 are taken, a row sent as 5 ends up stored as 7. The
-					// loop stops on success, on another error, or on a duplicate of another key.
+					// loop only stops on success or on another error.
 					while (true)
 					{
 						try
@@ -169,9 +169,6 @@ namespace FacileWebApiService.Models.Rentri.Registri
 						{
 							if (DbUtils.IsDupKeyErr(ex))
 							{
-								MovIntermediariDb existing = null;
-								if (!MovIntermediariDb.Search(ref cmd, min.min_id, ref existing, false, false))
-									throw new RsaException(RsaException.DuplicateMsg + string.Format(" ({0})", min.min_codice), RsaException.DuplicateErr, 120, "C:\\RSA.NET\\FacileWepApiServices\\FacileWebApiService\\Models\\Rentri\\Registri\\MovIntermediariDb.cs", "Write");
 								++min.min_id;
 								continue;
 							}
@@ -216,8 +213,7 @@ namespace FacileWebApiService.Models.Rentri.Registri
 								{
 									cmd.CommandText = DbUtils.SqlCommand(ref cmd, DbMessage.DB_UPDATE, ref min, "admin.movintermediari", "WHERE min_id = ?", MovIntermediariDb.ExcludeFields);
 									cmd.Parameters.Add("@numero", OdbcType.Int).Value = min.min_id;
-									if (cmd.ExecuteNonQuery() == 0)
-										throw new RsaException(RsaException.DuplicateMsg + string.Format(" ({0})", min.min_codice), RsaException.DuplicateErr, 120, "C:\\RSA.NET\\FacileWepApiServices\\FacileWebApiService\\Models\\Rentri\\Registri\\MovIntermediariDb.cs", "Write");
+									cmd.ExecuteNonQuery();
 									break;
 								}
 								catch (OdbcException ex_1)
