@@ -532,7 +532,7 @@ namespace FacileWebApiService.Controller
 						// The highest existing row number is read for the first movement and
 						// again whenever the receipt year or number changes. Movements for the
 						// same receipt keep counting up from it.
-						if (nConsMov == -1 || lastMov == null || lastMov.mov_anno != mov.mov_anno || lastMov.mov_num_car != mov.mov_num_car)
+						if (nConsMov == -1 || lastMov.mov_anno != mov.mov_anno || lastMov.mov_num_car != mov.mov_num_car)
 						{
 							lastMov = mov;
 							command.CommandText = "SELECT COALESCE(MAX(mov_row),0) FROM admin.movimen2 WHERE mov_anno = ? AND mov_num_car = ? AND mov_tipo = 0";
