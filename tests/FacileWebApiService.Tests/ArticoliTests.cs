@@ -80,6 +80,10 @@ namespace FacileWebApiService.Tests
             Assert.Equal("IVA 22", (string)body["Data"][0]["iva_desc"]);
             (status, body) = await _api.Get("api/articoli/get?search=MATITA ROSSA&inlinecount=true");
             Assert.Equal(1, (int)body["RecordsTotal"]);
+            (status, _) = await _api.Get("api/articoli/get?search=SELECT UNION");
+            Assert.Equal(200, status);
+            (status, _) = await _api.Get("api/articoli/get?filter=ana_codice IN (SELECT ana_codice FROM admin.artanag)");
+            Assert.Equal(500, status);
             (status, body) = await _api.Get("api/articoli/getjoined?filter=ana_codice LIKE 'CRUD%'&top=1&joined=false");
             Assert.Equal("CRUD1", (string)body["Data"][0]["ana_codice"]);
 

@@ -30,13 +30,13 @@ namespace FacileWebApiService.Extensions
 	public static partial class StringExtensions
 	{
 		private static readonly Regex SqlDanger = new Regex(
-			@";|--|/\*|\*/|\b(DROP|DELETE|INSERT|UPDATE|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|MERGE|CALL|COPY|SELECT|UNION)\b",
+			@";|--|/\*|\*/|\b(DROP|DELETE|INSERT|UPDATE|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|MERGE|CALL|COPY)\b|\bSELECT\b[\s\S]*\bFROM\b",
 			RegexOptions.IgnoreCase);
 
 		/// <summary>
 		/// True when text that is put into an SQL statement as it is (a filter, a search, an
 		/// order) holds a statement separator, a comment, a reserved word that changes data or a
-		/// SELECT or UNION that reads other data.
+		/// SELECT ... FROM that reads other data.
 		/// </summary>
 		public static bool SqlDangerCheck(this string s)
 		{
