@@ -1011,12 +1011,12 @@ namespace FacileWebApiService.Models
 
         /// <summary>
         /// Re-reads the row by its current code into prm. After an INSERT that moved the code, the
-        /// caller sees the code actually stored. The lookup runs with Search's default joined value
-        /// of false, not with the joined argument. Throws DeletedErr when the row cannot be found.
+        /// caller sees the code actually stored, joined when the write was. Throws DeletedErr when
+        /// the row cannot be found.
         /// </summary>
         public static void Reload(ref OdbcCommand cmd, ref PromoRowDb prm, bool joined)
         {
-            if (!Search(ref cmd, prm.prm_codice, ref prm))
+            if (!Search(ref cmd, prm.prm_codice, ref prm, joined))
             {
                 throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr);
             }

@@ -233,12 +233,12 @@ namespace FacileWebApiService.Models.Rentri.Registri
 		}
 
 		/// <summary>
-		/// The reload always uses the plain read, so joined has no effect here and mra keeps its
-		/// initialized join fields.
+		/// mra is refreshed from the stored row, with the joined trasp_transf columns when joined
+		/// is set, or Deleted is thrown.
 		/// </summary>
 		public static void Reload(ref OdbcCommand cmd, ref MovIntegrazioniDb mra, bool joined)
 		{
-			if (!MovIntegrazioniDb.Search(ref cmd, mra.mif_id, ref mra, false, false))
+			if (!MovIntegrazioniDb.Search(ref cmd, mra.mif_id, ref mra, joined, false))
 				throw new RsaException(RsaException.DeletedMsg, RsaException.DeletedErr, 182, "C:\\RSA.NET\\FacileWepApiServices\\FacileWebApiService\\Models\\Rentri\\Registri\\MovIntegrazioniDb.cs", "Reload");
 		}
 	}
