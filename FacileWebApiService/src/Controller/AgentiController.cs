@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using System.Web.SessionState;
@@ -152,7 +151,7 @@ namespace FacileWebApiService.Controller
 
 					if (string.IsNullOrWhiteSpace(orderby))
 						cmds += " ORDER BY age_codice";
-					else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*(,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase))
+					else if (orderby.IsOrderByList())
 						cmds += " ORDER BY " + orderby;
 					else
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -19,7 +18,7 @@ namespace FacileWebApiService.Controller
 
         private static bool IsValidOrderBy(string orderby)
         {
-            return Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*(,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*)*$", RegexOptions.IgnoreCase);
+            return orderby.IsOrderByList();
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Linq;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -234,7 +233,7 @@ namespace FacileWebApiService.Controller
                     }
                     // ordinamento
                     if (String.IsNullOrWhiteSpace(orderby)) { var_query += " ORDER BY cau_codice"; }
-                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) { throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido"); }
+                    else if (!orderby.IsOrderByList()) { throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido"); }
                     else { var_query += " ORDER BY " + orderby; }
                     cmd.CommandText = DbUtils.QueryAdapt(sql: var_query, top: top, skip: skip);
                     OdbcDataReader reader = cmd.ExecuteReader();

@@ -8,7 +8,6 @@ using System.Data;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -213,7 +212,7 @@ namespace FacileWebApiService.Controller
         // Ammette solo elenchi di colonne con ASC/DESC opzionale
         private static bool IsValidOrderBy(string orderby)
         {
-            return Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase);
+            return orderby.IsOrderByList();
         }
 
         // GET: api/caucont/getjoined?key1=value&key2=value&...

@@ -9,7 +9,6 @@ using System.Web.Http.Cors;
 using Serilog;
 using FacileWebApiService.Extensions;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace FacileWebApiService.Controller
 {
@@ -111,7 +110,7 @@ namespace FacileWebApiService.Controller
                         sSelect += $" AND (cco_desc LIKE {sSearch} OR TRIM(CAST(cco_codice AS VARCHAR(15))) LIKE {sSearch})";
                     if (string.IsNullOrWhiteSpace(orderby))
                         sSelect += " ORDER BY cco_codice";
-                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (orderby.IsOrderByList())
                         sSelect += $" ORDER BY {orderby}";
                     else
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Parametro orderby non valido");

@@ -210,7 +210,7 @@ namespace FacileWebApiService.Controller
 					}
 					else
 					{
-						if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+						if (!orderby.IsOrderByList())
 							throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 						query += " ORDER BY " + orderby;
 					}

@@ -14,7 +14,6 @@ using System.Data.Odbc;
 
 using Serilog;
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
@@ -163,7 +162,7 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                         {
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         }

@@ -100,7 +100,7 @@ namespace FacileWebApiService.Controller {
                     if (!string.IsNullOrWhiteSpace(search)) { commandText += " AND (des_newdes LIKE " + searchString + " OR TRIM(CAST(des_codice AS VARCHAR(15))) LIKE " + searchString + ")"; }
                     if (string.IsNullOrWhiteSpace(orderby)) { commandText += " ORDER BY des_codice"; }
                     else {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) {
+                        if (!orderby.IsOrderByList()) {
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         }
                         commandText += " ORDER BY " + orderby;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -79,7 +78,7 @@ public class ListiniController : RsaApiController
 
                 if (string.IsNullOrWhiteSpace(orderby))
                     query += " ORDER BY lis_codice, lis_art";
-                else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                else if (orderby.IsOrderByList())
                     query += " ORDER BY " + orderby;
                 else
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

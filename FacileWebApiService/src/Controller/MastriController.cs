@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net.Http;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using System.Web.Http.Description;
@@ -143,7 +142,7 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         query += $" ORDER BY {orderby}";
                     }

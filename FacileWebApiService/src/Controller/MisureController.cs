@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -122,7 +121,7 @@ namespace FacileWebApiService.Controller
 
                     if (String.IsNullOrWhiteSpace(orderby))
                         sqlc += " ORDER BY mis_codice";
-                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (orderby.IsOrderByList())
                         sqlc += " ORDER BY " + orderby;
                     else
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

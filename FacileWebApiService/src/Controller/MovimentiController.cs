@@ -14,7 +14,6 @@ using System.Data.Odbc;
 using Newtonsoft.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
 
 namespace FacileWebApiService.Controller
 {
@@ -146,7 +145,7 @@ namespace FacileWebApiService.Controller
                         strFind += " ORDER BY mov_data DESC, mov_serial DESC";
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         strFind += " ORDER BY " + orderby;
                     }

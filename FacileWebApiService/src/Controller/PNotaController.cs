@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using FacileWebApiService.Extensions;
@@ -180,7 +179,7 @@ namespace FacileWebApiService.Controller
 						}
 						else
 						{
-							if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+							if (!orderby.IsOrderByList())
 								throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 							cmdText += " ORDER BY " + orderby;
 						}

@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -167,7 +166,7 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                         {
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Parametro orderby non valido");
                         }

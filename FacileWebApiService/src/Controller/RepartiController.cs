@@ -6,7 +6,6 @@ using System.Web.Http.Cors;
 using System.Net;
 using Serilog;
 using System.Data.Odbc;
-using System.Text.RegularExpressions;
 using FacileWebApiService.Helpers;
 using FacileWebApiService.Extensions;
 
@@ -154,7 +153,7 @@ namespace FacileWebApiService.Controller
                     }
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                         {
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Campo di ordinamento non valido");
                         }

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO;
 using System.Dynamic;
-using System.Text.RegularExpressions;
 
 using FacileWebApiService.Extensions;
 using FacileWebApiService.Helpers;
@@ -168,7 +167,7 @@ namespace FacileWebApiService.Controller
 
 					if (string.IsNullOrWhiteSpace(orderby))
 						B += " ORDER BY sca_num DESC";
-					else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(?i:ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(?i:ASC|DESC))?)*\s*$"))
+					else if (orderby.IsOrderByList())
 						B += " ORDER BY " + orderby;
 					else
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Bad input value");

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Dynamic;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Cors;
@@ -625,7 +624,7 @@ namespace FacileWebApiService.Controller
 
                 if (string.IsNullOrWhiteSpace(orderby))
 				    sql += " ORDER BY sco_data DESC, sco_num DESC";
-                else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                else if (!orderby.IsOrderByList())
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                 else
                     sql += " ORDER BY " + orderby;
@@ -817,7 +816,7 @@ namespace FacileWebApiService.Controller
 
                     if (string.IsNullOrWhiteSpace(orderby))
                         sql += " ORDER BY sco_data DESC, sco_time DESC, sco_num DESC";
-                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (!orderby.IsOrderByList())
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else
                         sql += " ORDER BY " + orderby;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using static FacileWebApiService.Helpers.DbMessage;
@@ -113,7 +112,7 @@ namespace FacileWebApiService.Controller
                         str += $" AND (sta_desc LIKE {search_s} OR TRIM(CAST(sta_codice AS VARCHAR(15))) LIKE {search_s})";
                     if (string.IsNullOrWhiteSpace(orderby))
                         str += " ORDER BY sta_codice";
-                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (orderby.IsOrderByList())
                         str += " ORDER BY " + orderby;
                     else
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Web.Http;
 using System.Net;
-using System.Text.RegularExpressions;
 using Serilog;
 using System.Net.Http;
 using System.Web.Http.Cors;
@@ -121,7 +120,7 @@ namespace FacileWebApiService.Controller
 
                         if (string.IsNullOrWhiteSpace(orderby))
                             stmt += " ORDER BY vco_codice";
-                        else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        else if (orderby.IsOrderByList())
                             stmt += " ORDER BY " + orderby;
                         else
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

@@ -43,6 +43,18 @@ namespace FacileWebApiService.Extensions
 			return !string.IsNullOrEmpty(s) && SqlDanger.IsMatch(s);
 		}
 
+		private static readonly Regex OrderByList = new Regex(
+			@"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$",
+			RegexOptions.IgnoreCase);
+
+		/// <summary>
+		/// True when the text is an ORDER BY list: column names, each with an optional ASC or DESC.
+		/// </summary>
+		public static bool IsOrderByList(this string s)
+		{
+			return OrderByList.IsMatch(s);
+		}
+
 		/// <summary>
 		/// True when the text is not empty and holds only the digits 0-9.
 		/// </summary>

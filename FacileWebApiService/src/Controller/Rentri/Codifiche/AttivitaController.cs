@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -115,7 +114,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
             sql += " AND (UPPER(rat_name) LIKE " + strSearch + " OR UPPER(rat_code) LIKE " + strSearch + ")";
           if (string.IsNullOrWhiteSpace(orderby))
             sql += " ORDER BY rat_id";
-          else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+          else if (!orderby.IsOrderByList())
             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
           else
             sql += " ORDER BY " + orderby;

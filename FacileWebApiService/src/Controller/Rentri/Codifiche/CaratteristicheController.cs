@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -111,7 +110,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         txtSql += $" AND (UPPER(cap_name) LIKE {search1} OR UPPER(cap_code) LIKE {search1})";
                     if (string.IsNullOrWhiteSpace(orderby))
                         txtSql += " ORDER BY cap_id";
-                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (!orderby.IsOrderByList())
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else
                         txtSql += $" ORDER BY {orderby}";

@@ -7,7 +7,6 @@ using FacileWebApiService.Helpers;
 using FacileWebApiService.Models;
 using FacileWebApiService.Extensions;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http.Cors;
 using Serilog;
 
@@ -174,7 +173,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     // order
                     if (string.IsNullOrWhiteSpace(orderby))
                         sql += $" ORDER BY crs_id";
-                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_\.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    else if (!orderby.IsOrderByList())
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else
                         sql += $" ORDER BY {orderby}";

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -115,7 +114,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                         query += $" ORDER BY adr_id";
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Parametro orderby non valido");
                         query += $" ORDER BY {orderby}";
                     }

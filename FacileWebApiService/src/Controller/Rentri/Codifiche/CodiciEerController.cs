@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -142,7 +141,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
           if (string.IsNullOrWhiteSpace(orderby))
             // Ordinamento di default
             sqlQuery += @" ORDER BY eer_id";
-          else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+          else if (orderby.IsOrderByList())
             // Ordinamento passato
             sqlQuery += @" ORDER BY " + orderby;
           else

@@ -9,7 +9,6 @@ using System.Security.Claims;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Net.Http.Headers;
 using Serilog;
 using FacileWebApiService.Extensions;
@@ -135,7 +134,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
 
                     if (String.IsNullOrWhiteSpace(orderby))
                         qq += " ORDER BY mat_id";
-                    else if (Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?\s*(,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?\s*)*$", RegexOptions.IgnoreCase))
+                    else if (orderby.IsOrderByList())
                         qq += " ORDER BY " + orderby;
                     else
                         throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");

@@ -5,7 +5,6 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using Serilog;
 using System.Data.Odbc;
-using System.Text.RegularExpressions;
 
 using FacileWebApiService.Models;
 using FacileWebApiService.Models.Rentri;
@@ -127,7 +126,7 @@ namespace FacileWebApiService.Controller.Rentri.Codifiche
                     }
                     else
                     {
-                        if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                        if (!orderby.IsOrderByList())
                             throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                         query += $" ORDER BY {orderby}";
                     }

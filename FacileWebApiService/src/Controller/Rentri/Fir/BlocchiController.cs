@@ -10,7 +10,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -123,7 +122,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 						sqlCommand += " AND (UPPER(blo_descrizione) LIKE " + odbcSearch + " OR UPPER(blo_code) LIKE " + odbcSearch + ")";
 					if (string.IsNullOrWhiteSpace(orderby))
 						sqlCommand += " ORDER BY blo_blocco";
-					else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+					else if (!orderby.IsOrderByList())
 						throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
 					else
 						sqlCommand += " ORDER BY " + orderby;

@@ -27,7 +27,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -253,7 +252,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     }
 
                     if (string.IsNullOrWhiteSpace(orderby)) query += $" ORDER BY fir_id DESC";
-                    else if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase)) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
+                    else if (!orderby.IsOrderByList()) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     else query += $" ORDER BY {orderby}";
 
                     cmd.CommandText = DbUtils.QueryAdapt(query, top, skip);

@@ -168,7 +168,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 }
                 else
                 {
-                    if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                    if (!orderby.IsOrderByList())
                     {
                         throw this.CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                     }

@@ -18,7 +18,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -195,7 +194,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                             cmd += " ORDER BY rcs_codice DESC";
                         else
                         {
-                            if (!Regex.IsMatch(orderby, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                            if (!orderby.IsOrderByList())
                                 throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Ordinamento non valido");
                             cmd += " ORDER BY " + orderby;
                         }
