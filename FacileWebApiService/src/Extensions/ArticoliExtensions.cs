@@ -30,13 +30,14 @@ namespace FacileWebApiService.Extensions
 	public static partial class StringExtensions
 	{
 		private static readonly Regex SqlDanger = new Regex(
-			@";|--|/\*|\*/|\b(DROP|DELETE|INSERT|UPDATE|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|MERGE|CALL|COPY)\b|\bSELECT\b[\s\S]*\bFROM\b",
+			@";|--|/\*|\*/|\b(DROP|DELETE|INSERT|UPDATE|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|MERGE|CALL|COPY)\b|\bSELECT\b[\s\S]*\bFROM\b|\w_to_xml|\b(pg|lo)_\w|\b(ts_stat|dblink\w*|setval|set_config)\b|\bU&",
 			RegexOptions.IgnoreCase);
 
 		/// <summary>
 		/// True when text that is put into an SQL statement as it is (a filter, a search, an
-		/// order) holds a statement separator, a comment, a reserved word that changes data or a
-		/// SELECT ... FROM that reads other data.
+		/// order) holds a statement separator, a comment, a reserved word that changes data, a
+		/// SELECT ... FROM that reads other data, or a call that reads other data or server files
+		/// or changes data without those words (table_to_xml, pg_read_file, lo_import, setval ...).
 		/// </summary>
 		public static bool SqlDangerCheck(this string s)
 		{
