@@ -38,6 +38,8 @@ namespace FacileWebApiService.Tests
             var (status, body) = await _api.Get("api/fir/fir-blocchi/get/" + Rentri.Blocco);
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, body?.ToString());
             Assert.Equal(Rentri.Operatore, ((string)body["Data"][0]["blo_identificativo_soggetto"]).Trim());
+            (status, body) = await _api.Get("api/fir/fir-blocchi/get?inlinecount=true&search=" + Rentri.Blocco);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "search " + body);
         }
 
         // Paper forms issued and received: blank, insert, read, list, change, delete, sync.
@@ -51,6 +53,7 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "blank " + body);
             JToken fir = body["Data"][0];
             fir[p + "_blocco"] = Rentri.Blocco;
+            fir[p + "_numero"] = "CRUD " + p.ToUpper();
             (status, body) = await _api.Send(HttpMethod.Post, route + "/post", ApiFixture.Rows(fir));
             Assert.True(status == 200, "post " + body);
             int id = (int)body["Data"][0][p + "_id"];
@@ -60,8 +63,11 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "getjoined " + body);
             (status, body) = await _api.Get(route + "/get?inlinecount=true&filter=" + p + "_id = " + id);
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "list " + body);
+            (status, body) = await _api.Get(route + "/getjoined?inlinecount=true&search=crud " + p);
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "search " + body);
             fir = (await _api.Get(route + "/get/" + id)).Body["Data"][0];
             fir[p + "_num_onu"] = "1203";
+            fir[p + "_numero"] = "";
             (status, body) = await _api.Send(HttpMethod.Put, route + "/put/" + id, ApiFixture.Rows(fir));
             Assert.True(status == 200, "put " + body);
             (status, body) = await _api.Send(new HttpMethod("PATCH"), route + "/patch/" + id, ApiFixture.Rows(new JObject { [p + "_alla_rinfusa"] = true }));

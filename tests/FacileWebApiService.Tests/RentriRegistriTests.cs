@@ -175,6 +175,8 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Get("api/movimenti-integrazioni/getjoined?filter=mif_id = " + id);
             Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "getjoined " + body);
             mif = body["Data"][0];
+            (status, body) = await _api.Get("api/movimenti-integrazioni/get?inlinecount=true&search=BLKAA 000001 XX");
+            Assert.True(status == 200 && (int)body["RecordsTotal"] == 1, "search " + body);
             mif["mif_numero_fir"] = "BLKAA 000002 XX";
             (status, body) = await _api.Send(HttpMethod.Put, "api/movimenti-integrazioni/put/" + id, ApiFixture.Rows(mif));
             Assert.True(status == 200, "put " + body);

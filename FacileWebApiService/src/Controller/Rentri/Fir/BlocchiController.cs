@@ -105,7 +105,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 						else
 							sqlCommandCount += " WHERE blo_blocco <> '' AND (" + filter + ")";
 						if (!string.IsNullOrWhiteSpace(odbcSearch))
-							sqlCommandCount += " AND (UPPER(blo_descrizione) LIKE " + odbcSearch + " OR UPPER(blo_code) LIKE " + odbcSearch + ")";
+							sqlCommandCount += " AND (UPPER(blo_descrizione) LIKE " + odbcSearch + " OR UPPER(blo_blocco) LIKE " + odbcSearch + ")";
 						odbc.CommandText = DbUtils.QueryAdapt(sqlCommandCount);
 
 						SqlCountRecords = Convert.ToInt64(odbc.ExecuteScalar());
@@ -119,7 +119,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
 					else
 						sqlCommand += " WHERE blo_blocco <> '' AND (" + filter + ")";
 					if (!string.IsNullOrWhiteSpace(odbcSearch))
-						sqlCommand += " AND (UPPER(blo_descrizione) LIKE " + odbcSearch + " OR UPPER(blo_code) LIKE " + odbcSearch + ")";
+						sqlCommand += " AND (UPPER(blo_descrizione) LIKE " + odbcSearch + " OR UPPER(blo_blocco) LIKE " + odbcSearch + ")";
 					if (string.IsNullOrWhiteSpace(orderby))
 						sqlCommand += " ORDER BY blo_blocco";
 					else if (!orderby.IsOrderByList())

@@ -246,7 +246,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                     if (!string.IsNullOrWhiteSpace(search))
                     {
                         if (joined)
-                            query += $" AND (fir_numero LIKE {_search} OR fir_identificativo LIKE {_search} OR cli_desc LIKE {_search} OR eer_code LIKE {_search} OR eer_name LIKE {_search})";
+                            query += $" AND (fir_numero LIKE {_search} OR fir_identificativo LIKE {_search} OR cli.cli_desc LIKE {_search} OR eer_code LIKE {_search} OR eer_name LIKE {_search})";
                         else
                             query += $" AND (fir_numero LIKE {_search} OR fir_identificativo LIKE {_search})";
                     }

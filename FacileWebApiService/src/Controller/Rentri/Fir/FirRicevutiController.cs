@@ -242,7 +242,7 @@ namespace FacileWebApiService.Controller.Rentri.Fir
                         if (joined)
                         {
                             sql += " AND (rfi_numero LIKE " + searchQuoted + " OR rfi_identificativo LIKE " + searchQuoted +
-                                    " OR cli_desc LIKE " + searchQuoted +
+                                    " OR cli.cli_desc LIKE " + searchQuoted +
                                     " OR eer_code LIKE " + searchQuoted + " OR eer_name LIKE " + searchQuoted + ")";
                         }
                         else

@@ -133,7 +133,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                     if (!string.IsNullOrWhiteSpace(ss))
                     {
                         query += " AND ("
-                                 + "numero_fir LIKE " + ss + " OR " // number *
+                                 + "mif_numero_fir LIKE " + ss + " OR " // number *
                                  + "TRIM(CAST(mif_id AS VARCHAR(15))) LIKE " + ss // mif_id *
                                  + ")";
                     }
@@ -156,7 +156,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                 if (!string.IsNullOrWhiteSpace(ss))
                 {
                     query += " AND ("
-                                 + "numero_fir LIKE " + ss + " OR " // number *
+                                 + "mif_numero_fir LIKE " + ss + " OR " // number *
                                  + "TRIM(CAST(mif_id AS VARCHAR(15))) LIKE " + ss // mif_id *
                                  + ")";
                 }
