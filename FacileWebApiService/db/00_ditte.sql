@@ -10,6 +10,7 @@ CREATE TABLE admin.ditte (
     dit_piva                     varchar,
     dit_codfis                   varchar,
     dit_tel                      varchar,
+    dit_email                    varchar,
     dit_fax                      varchar,
     dit_smtp_replyto             varchar,
     dit_cod_regime               varchar,

@@ -299,10 +299,15 @@ UPDATE admin.fatture2 SET fat_recalc_bolli = false, fat_bolli_eff = 2 WHERE fat_
 
             (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows((await Read(fat))["header"]));
             Assert.True(status == 200, body?.ToString());
+            var impo = DbUtils.GetImpoOptions();
+            var old = (impo.dit_tel, impo.dit_email);
+            (impo.dit_tel, impo.dit_email) = ("055 123456", "ditta@example.com");
             (status, body) = await _api.Get("api/documenti/getfordigithub");
+            (impo.dit_tel, impo.dit_email) = old;
             Assert.True(status == 200, body?.ToString());
             JToken row = body["Data"].Single(d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
             Assert.Equal("ABC1234", (string)row["cli_cod_destinatario"]);
+            Assert.Equal("ditta@example.com", (string)row["dit_email"]);
             (status, body) = await _api.Get("api/documenti/getfordigithub/" + Anno);
             Assert.Contains(body["Data"], d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
             Assert.Equal("ABC1234", (string)body["Data"].Single(d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"])["cli_cod_destinatario"]);

@@ -253,7 +253,7 @@ namespace FacileWebApiService.Controller
                         // VAT number is blank.
                         expandoObject.Add("dit_codfis", String.IsNullOrWhiteSpace(DbUtils.GetImpoOptions().dit_piva)? DbUtils.GetImpoOptions().dit_codfis : DbUtils.GetImpoOptions().dit_piva);
                         expandoObject.Add("dit_tel", DbUtils.GetImpoOptions().dit_tel);
-                        expandoObject.Add("dit_email", DbUtils.GetImpoOptions().dit_tel);
+                        expandoObject.Add("dit_email", DbUtils.GetImpoOptions().dit_email);
 
                         // With no matching invoices, Data stays null and RecordsTotal is 0, not an
                         // empty list.

@@ -21,6 +21,7 @@ namespace FacileWebApiService.Models
         public string dit_piva { get; set; }
         public string dit_codfis { get; set; }
         public string dit_tel { get; set; }
+        public string dit_email { get; set; }
         public string dit_fax { get; set; }
         public string dit_smtp_replyto { get; set; }
         public string dit_cod_regime { get; set; }
