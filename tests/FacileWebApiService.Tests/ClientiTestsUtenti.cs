@@ -203,6 +203,8 @@ namespace FacileWebApiService.Tests
                     Assert.True(status == 200, body?.ToString());
                     Assert.Equal(mails + 1, smtp.Messages.Count);
                     Assert.Equal(email, smtp.Messages.Last().To.Single());
+                    string sent = smtp.Messages.Last().Data;
+                    Assert.DoesNotContain("Seconda2", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(sent.Substring(sent.IndexOf("\r\n\r\n") + 4))));
                     (status, _) = await Login(email, "Seconda2", 42);
                     Assert.True(status == 200, "" + status + body);
 

@@ -999,7 +999,7 @@ namespace FacileWebApiService.Controller {
 		</tr>
 		<tr>
 			<td style='width:40;'>Password</td>
-			<td style='margin-left:10%;'><b> {value.Data[ 0 ].new_password} </b></td>
+			<td style='margin-left:10%;'><b> ******** </b></td>
 		</tr>
 		<tr>
 			<td height='15'></td>
