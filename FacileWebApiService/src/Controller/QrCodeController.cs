@@ -399,6 +399,13 @@ namespace FacileWebApiService.Controller
                 // Calcola il path assoluto dove mettere il file
                 string upload_path = DbUtils.GetStartupOptions().QrCodePath.Trim() + "/" + dir.Trim();
 
+                // La cartella deve restare sotto QrCodePath
+                string rootDir = Path.GetFullPath( DbUtils.GetStartupOptions().QrCodePath.Trim()).TrimEnd( Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!Path.GetFullPath( upload_path + "/").StartsWith( rootDir, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new RsaException( "Invalid input value");
+                }
+
                 // Crea tutta la struttura del percorso (se non c'è)
 
                 Directory.CreateDirectory( upload_path);
