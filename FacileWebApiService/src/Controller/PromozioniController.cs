@@ -149,7 +149,7 @@ namespace FacileWebApiService.Controller
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 			if (filter.SqlDangerCheck())
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
-			if (orderby.SqlDangerCheck())
+			if (orderby.SqlDangerCheck() || !string.IsNullOrWhiteSpace(orderby) && !orderby.IsOrderByList())
 				throw new RsaException(RsaException.ReservedWordsMsg, RsaException.ReservedWordsErr);
 			var ret = new FacileJson<PromoTesDb>();
 			try
