@@ -191,6 +191,12 @@ namespace FacileWebApiService.Tests
             Assert.DoesNotContain(body["Data"] ?? new JArray(), d => (int)d["fat_n_doc"] == (int)fat["fat_n_doc"]);
             (status, body) = await _api.Send(HttpMethod.Put, $"api/documenti/exporttoxml/{DocumentiTests.Anno}/0/999999", xdt);
             Assert.Equal(500, status);
+
+            // A document of another type is found under its own type.
+            JToken ndc = await _d.NewDoc(3, "B");
+            (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/exporttoxml/" + DocumentiTests.Key(ndc), ApiFixture.Rows(new { send = false }));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Contains("<Numero>" + DbUtils.GetShowedNumDoc((int)ndc["fat_n_doc"]) + "/B</Numero>", (string)body["Data"][0]["xml_data"]);
         }
 
         private static void UseReports()

@@ -11,8 +11,7 @@ namespace FacileWebApiService.Controller
     {
         /// <summary>
         /// Takes exactly one caller-supplied transmission record, fills it from the invoice found
-        /// by year and number, and returns it wrapped in a new response. The route's tipo value is
-        /// not used in the lookup.
+        /// by year, type and number, and returns it wrapped in a new response.
         /// </summary>
         [HttpPut, Route("api/documenti/exporttoxml/{anno}/{tipo}/{numdoc}")]
         public FacileJson<XmlDatiTras> ExportToXml(int anno, Int16 tipo, int numdoc, [FromBody] FacileJson<XmlDatiTras> value)
@@ -38,10 +37,9 @@ namespace FacileWebApiService.Controller
 
                     FattureDb filtro = new FattureDb();
 
-                    // Searches with a fixed 0 in place of the route's tipo. When no invoice
-                    // matches, the RsaException is turned into a 500 response carrying the
-                    // not-found code, not a 404.
-                    if (!FattureDb.Search(ref cmd, anno, 0, numdoc, ref filtro, false, false))
+                    // When no invoice matches, the RsaException is turned into a 500 response
+                    // carrying the not-found code, not a 404.
+                    if (!FattureDb.Search(ref cmd, anno, tipo, numdoc, ref filtro, false, false))
                         throw new RsaException(RsaException.NotFoundMsg, RsaException.NotFoundErr);
 
 
