@@ -415,6 +415,7 @@ INSERT INTO admin.contrcli (ccl_codice, ccl_cli, ccl_anno, ccl_tipo, ccl_dep, cc
             head["fat_pag"] = 0;
             var (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(head));
             Assert.Equal(500, status);
+            Assert.Equal("Indicare il tipo di pagamento !", (string)body["block_list"][0]);
             Assert.Equal(0, (int)(await Read(fat))["header"]["fat_status"]);
 
             // Credit limit 50 against a document of 122.
@@ -424,6 +425,7 @@ INSERT INTO admin.contrcli (ccl_codice, ccl_cli, ccl_anno, ccl_tipo, ccl_dep, cc
                 head = (await Read(fat))["header"];
                 (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/true", ApiFixture.Rows(head));
                 Assert.Equal(500, status);
+                Assert.StartsWith("E' stato superato il Fido", (string)body["user_list"][0]);
                 // Without the checks the document is confirmed.
                 (status, body) = await _api.Send(HttpMethod.Put, "api/documenti/stampa/false", ApiFixture.Rows(head));
                 Assert.True(status == 200, body?.ToString());

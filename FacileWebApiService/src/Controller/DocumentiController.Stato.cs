@@ -384,7 +384,7 @@ namespace FacileWebApiService.Controller
             }
             catch (RsaException r) // errori logici
             {
-                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), null, null, null);
+                RsaResponse resp = new RsaResponse(ExceptionsType.RSA_EXCEPTION, r.GetError(), r.Message, r.GetStackTrace(), elencoAvvertimenti, elencoErrori, elencoFido);
 
                 throw CreateHttpResponseException(HttpStatusCode.InternalServerError, resp);
             }
