@@ -104,8 +104,9 @@ namespace FacileWebApiService.Tests
             Assert.False(string.IsNullOrWhiteSpace((string)body["Data"][0]["rcs_identificativo"]), body.ToString());
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(a));
             Assert.True(status == 200, "rettifica " + body);
-            Assert.Equal((int)a["rcs_codice"], (int)body["Data"][0]["rcs_rettifica_codice"]);
-            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(body["Data"][0]));
+            Assert.True((bool)body["Data"][0]["rcs_rettificato"] && (int)body["Data"][0]["rcs_codice"] == (int)a["rcs_codice"], "rettifica " + body);
+            Assert.Equal((int)a["rcs_codice"], (int)body["Data"][1]["rcs_rettifica_codice"]);
+            (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(body["Data"][1]));
             Assert.Equal(400, status);
             (status, body) = await _api.Get("api/rentri/registri/movimenti/ricevuta/" + Key(a));
             Assert.True(status == 200, "ricevuta " + body);

@@ -65,8 +65,8 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                     object dummy = null;
 
-                    // The original is flagged as rectified and saved first. The same object is
-                    // then reused to build the corrected copy.
+                    // The original is flagged as rectified and saved first. The corrected copy is
+                    // then built on a fresh read of it, so the original's entry keeps its state.
                     reg_car_sca.rcs_rettificato = true;
 
                     DbUtils.SqlWrite<RegistroCarScaDb,object>(ref db_cmd, RegistroCarScaDb.Write, DbMessage.DB_UPDATE, ref reg_car_sca, ref dummy);
@@ -78,6 +78,9 @@ namespace FacileWebApiService.Controller.Rentri.Registri
 
                     result.Data.Add(reg_car_sca);
                     result.RecordsTotal++;
+
+                    reg_car_sca = new RegistroCarScaDb();
+                    RegistroCarScaDb.Search(ref db_cmd, registro, anno, codice, ref reg_car_sca, true);
 
                     // Year and registry code are read before the object is overwritten for the
                     // copy. The copy points back to the original through these two values, and the
