@@ -74,6 +74,29 @@ namespace FacileWebApiService.Tests
             Assert.Equal(404, status);
             (status, _) = await _api.Send(HttpMethod.Delete, "api/pnota/delete/" + code);
             Assert.Equal(404, status);
+
+            // An entry with a VAT code adds its amounts to the VAT totals; an update puts them back.
+            int cauIva = (int)(await ContabTests.Post(_api, "api/caucont/post", new { cac_desc = "corrispettivi", cac_reg = 1, cac_cli_for = 2, cac_iva = 1 }))["cac_codice"];
+            pno = await ContabTests.Post(_api, "api/pnota/post", new
+            {
+                pno_cau = cauIva, pno_sez = l.Sez, pno_des_cau = "corrispettivi", pno_data = DateTime.Today,
+                pno_iva_0 = 9322, pno_impo_corrispettivi_0 = 100.0, pno_iva_corrispettivi_0 = 22.0,
+                row_list = new[] { Row(0, l.MasCassa, 1, 2, "D", 122), Row(1, l.MasCassa, 1, 1, "A", 122) },
+            });
+            string tiv = $"SELECT tiv_iva_corrispettivi_12 FROM admin.totiva2 WHERE tiv_codice = 9322 AND tiv_sez = {l.Sez}";
+            Assert.Equal(22, Scalar(tiv));
+            (status, body) = await _api.Send(HttpMethod.Put, "api/pnota/put/" + (int)pno["pno_codice"], ApiFixture.Rows(pno));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(22, Scalar(tiv));
+        }
+
+        private static double Scalar(string sql)
+        {
+            using (var conn = new System.Data.Odbc.OdbcConnection(Helpers.DbUtils.GetConnectionString()))
+            {
+                conn.Open();
+                return Convert.ToDouble(new System.Data.Odbc.OdbcCommand(sql, conn).ExecuteScalar());
+            }
         }
 
         [Fact]
