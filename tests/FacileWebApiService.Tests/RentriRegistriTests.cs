@@ -102,8 +102,10 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, "results " + body);
             (status, body) = await _api.Get("api/rentri/registri/movimenti/get/" + Key(b));
             Assert.False(string.IsNullOrWhiteSpace((string)body["Data"][0]["rcs_identificativo"]), body.ToString());
+            _api.Sql($"INSERT INTO admin.movriferimenti (mri_id, mri_registro, mri_anno, mri_codice, mri_riferimento_anno, mri_riferimento_codice) VALUES (9000, '{registro}', {a["rcs_anno"]}, {a["rcs_codice"]}, 2025, 7)");
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(a));
             Assert.True(status == 200, "rettifica " + body);
+            Assert.Single(body["Data"][0]["mri_list"]);
             Assert.True((bool)body["Data"][0]["rcs_rettificato"] && (int)body["Data"][0]["rcs_codice"] == (int)a["rcs_codice"], "rettifica " + body);
             Assert.Equal((int)a["rcs_codice"], (int)body["Data"][1]["rcs_rettifica_codice"]);
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(body["Data"][1]));

@@ -43,7 +43,7 @@ namespace FacileWebApiService.Controller.Rentri.Registri
                         Connection = db_conn
                     };
                     RegistroCarScaDb reg_car_sca = new RegistroCarScaDb();
-                    if (RegistroCarScaDb.Search(ref db_cmd, registro, anno, codice, ref reg_car_sca) == false)
+                    if (RegistroCarScaDb.Search(ref db_cmd, registro, anno, codice, ref reg_car_sca, true) == false)
                     {
                         throw CreateHttpResponseException(HttpStatusCode.NotFound, "Risorsa non trovata");
                     }
