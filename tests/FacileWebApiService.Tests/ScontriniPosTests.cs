@@ -45,6 +45,11 @@ namespace FacileWebApiService.Tests
             // The card is refused until the test lets it through.
             pos.Approve = false;
             Assert.Equal((400, "TRANSAZIONE RIFIUTATA"), await Refused("api/eftpos/payment/1", new { cassa_id = "1", amount = 12.34 }));
+            // Requests for another terminal meanwhile do not steer this one's commands.
+            var payment = Refused("api/eftpos/payment/1", new { cassa_id = "1", amount = 12.34 });
+            while (!payment.IsCompleted)
+                Assert.Equal(500, (await _api.Get("api/eftpos/status/9")).Status);
+            Assert.Equal((400, "TRANSAZIONE RIFIUTATA"), await payment);
             pos.Approve = true;
             try
             {

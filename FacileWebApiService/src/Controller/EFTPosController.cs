@@ -23,7 +23,7 @@ namespace FacileWebApiService.Controller
     {
         public const byte NackStartByte = 21;
         public const byte AckStartByte = 6;
-        public static short pos_id;
+        public short pos_id;
 
         public byte[] ack_frame = new byte[] { 6, 3, 122 };
 
@@ -1697,7 +1697,7 @@ namespace FacileWebApiService.Controller
             return result;
         }
 
-        public static Models.EftPosOption GetEftPosOptions()
+        public Models.EftPosOption GetEftPosOptions()
         {
             string currentPath = DbUtils.GetProgramPath();
             string fullPath = currentPath + @"\cfg\eftpos.json";
