@@ -289,7 +289,8 @@ namespace FacileWebApiService.Controller
                         {
 
                             response = new byte[108];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -321,7 +322,8 @@ namespace FacileWebApiService.Controller
                         while (true)
                         {
                             response = new byte[2048];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             byte[] lineBuffer = new byte[2037];
                             Array.Copy(response, 11, lineBuffer, 0, 2037);
@@ -432,7 +434,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -568,7 +571,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length).ConfigureAwait(false);
+                            if (await stream.ReadAsync(response, 0, response.Length).ConfigureAwait(false) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -600,7 +604,8 @@ namespace FacileWebApiService.Controller
                         while (true)
                         {
                             response = new byte[213];
-                            await stream.ReadAsync(response, 0, response.Length).ConfigureAwait(false);
+                            if (await stream.ReadAsync(response, 0, response.Length).ConfigureAwait(false) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             byte[] lineBuffer = new byte[200];
                             Array.Copy(response, 11, lineBuffer, 0, 200);
@@ -706,7 +711,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -820,7 +826,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -930,7 +937,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -1052,7 +1060,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -1179,7 +1188,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             messageFinded = new byte[8];
                             Array.Copy(response, 1, messageFinded, 0, 8);
@@ -1303,7 +1313,8 @@ namespace FacileWebApiService.Controller
                         do
                         {
                             response = new byte[1024];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             /*
                              *  ultimo esito transazione ,'Header' + '!'
@@ -1552,7 +1563,8 @@ namespace FacileWebApiService.Controller
                         while (true)
                         {
                             response = new byte[213];
-                            await stream.ReadAsync(response, 0, response.Length);
+                            if (await stream.ReadAsync(response, 0, response.Length) == 0)
+                                throw CreateHttpResponseException(HttpStatusCode.InternalServerError, "Connessione con il POS interrotta");
 
                             byte[] lineBuffer = new byte[200];
                             Array.Copy(response, 11, lineBuffer, 0, 200);
