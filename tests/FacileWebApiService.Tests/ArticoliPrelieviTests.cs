@@ -65,6 +65,11 @@ namespace FacileWebApiService.Tests
             Assert.Equal(404, status);
 
             await _api.Send(HttpMethod.Post, "api/picking/post", ApiFixture.Rows(new { pic_barcode = "X1", pic_pal_cod = 4, pic_quantita = 1 }, new { pic_barcode = "X2", pic_pal_cod = 4, pic_quantita = 1 }));
+            // Reads of one barcode that arrive together are summed in one record.
+            var together = await Task.WhenAll(Enumerable.Range(0, 8).Select(i => Task.Run(() => _api.Send(HttpMethod.Post, "api/picking/post", ApiFixture.Rows(new { pic_barcode = "Y1", pic_pal_cod = 4, pic_pal_desc = "palmare", pic_quantita = 1 })))));
+            Assert.All(together, r => Assert.True(r.Status == 200, r.Body?.ToString()));
+            (_, body) = await _api.Get("api/picking/palmare/4");
+            Assert.Equal(8.0, (double)body["Data"].Single()["pic_quantita"]);
             (status, body) = await _api.Send(HttpMethod.Delete, "api/picking/deleteall/4");
             Assert.True(status == 200, body?.ToString());
             (_, body) = await _api.Get("api/picking/palmare/4");

@@ -14,6 +14,8 @@ namespace FacileWebApiService.Controller
     [EnableCors(origins: "*", headers: "*", methods: "*")]
     public class PickingController : RsaApiController
     {
+        private static readonly object PickingCodeLock = new object();
+
         // GET api/picking/blank
         [HttpGet]
         [Route("api/picking/blank")]
@@ -350,6 +352,7 @@ namespace FacileWebApiService.Controller
             var response = new FacileJson<PickingDb>();
             try
             {
+                lock (PickingCodeLock)
                 using (OdbcConnection dbOdbc = new OdbcConnection(DbUtils.GetConnectionString(0)))
                 {
                     dbOdbc.Open();
