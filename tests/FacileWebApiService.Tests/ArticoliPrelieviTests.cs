@@ -170,6 +170,9 @@ namespace FacileWebApiService.Tests
             promo["rows"] = new JArray(JObject.FromObject(new { prm_prt = code, prm_art = "PROMO1", prm_desc = "RIGA" }));
             (status, _) = await _api.Get("api/promozioni/blank/1");
             Assert.Equal(400, status);
+            // A register with no promotions yet starts from its own first number.
+            (status, body) = await _api.Get("api/promozioni/blank/B");
+            Assert.Equal(10000001, (int)body["Data"][0]["header"]["prt_codice"]);
 
             // a promotion comes from another site through postfromsync, twice
             for (int i = 0; i < 2; i++)

@@ -67,10 +67,11 @@ namespace FacileWebApiService.Controller
 					var data = new ViewModel.Promozioni();
 					data.rows = new List<PromoRowDb>();
 					data.header.prt_codice = DbUtils.GetFirstRegNumber(registro) + 1;
-					nonQueryCommand.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(prt_codice), 0) AS codice " +
+					nonQueryCommand.CommandText = DbUtils.QueryAdapt("SELECT COALESCE(MAX(prt_codice), ?) AS codice " +
 						"FROM admin.promote1 " +
 						"WHERE prt_codice > ? AND prt_codice <= ?");
 					nonQueryCommand.Parameters.Clear();
+					nonQueryCommand.Parameters.Add("@first", OdbcType.Int).Value = DbUtils.GetFirstRegNumber(registro);
 					nonQueryCommand.Parameters.Add("@start", OdbcType.Int).Value = DbUtils.GetFirstRegNumber(registro);
 					nonQueryCommand.Parameters.Add("@stop", OdbcType.Int).Value = DbUtils.GetLastRegNumber(registro);
 					var readerResult = nonQueryCommand.ExecuteReader();
