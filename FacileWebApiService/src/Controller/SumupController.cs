@@ -704,10 +704,11 @@ namespace FacileWebApiService.Controller
 				}
 				var resObj = JsonSerializer.Deserialize<SumupCheckoutResponse>(res);
 
-				// Wait for the end of the transaction
+				// Wait for the end of the transaction, two minutes at most: then the last state read is returned
 				var totggg = new SumupTransactionResponse();
 				var isFirstTime = true;
-				while (totggg.id == null || totggg.status == "PENDING")
+				var waitUntil = DateTime.Now.AddMinutes(2);
+				while ((totggg.id == null || totggg.status == "PENDING") && DateTime.Now < waitUntil)
 				{
 					await Task.Delay(isFirstTime ? 1500 : 500);
 					totggg = (await GetTransactionById(resObj.data.client_transaction_id)).Data[0];
