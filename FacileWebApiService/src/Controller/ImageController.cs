@@ -406,20 +406,16 @@ FROM admin.artimag2 WHERE MOD(img_formato, 2) = 0 ORDER BY img_formato, img_codi
                     MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(root);
                     await Request.Content.ReadAsMultipartAsync(provider);
                     // The query finds the highest even format already used by this code. COALESCE
-                    // turns "no rows" into 0.
+                    // turns "no rows" into -2.
                     cmd.CommandText =
-                        DbUtils.QueryAdapt("SELECT COALESCE(CAST(ABS(MAX(img_formato)) AS INT), 0) AS codice "
+                        DbUtils.QueryAdapt("SELECT COALESCE(CAST(ABS(MAX(img_formato)) AS INT), -2) AS codice "
                          + "FROM admin.artimag2 WHERE img_codice = " + codice.SqlQuote()
                          + " AND Mod(img_formato, 2) = 0");
                     cmd.Parameters.Clear();
                     Int64 formato = Convert.ToInt64(cmd.ExecuteScalar());
-                    // A result of 0 means either no images or only format 0 in use. Both cases
-                    // leave 0, so with only format 0 present a new upload is also given 0.
-                    // Otherwise the step of 2 keeps new formats even, for example 4 becomes 6.
-                    if (formato != 0)
-                    {
-                        formato += 2;  // Second (or more) image
-                    }
+                    // The step of 2 keeps new formats even: no images gives 0, only format 0 in
+                    // use gives 2, and 4 becomes 6.
+                    formato += 2;
 
                     foreach (MultipartFileData file in provider.FileData)
                     {
