@@ -76,6 +76,10 @@ namespace FacileWebApiService.Tests
             Assert.True(status == 200, body?.ToString());
             Assert.True((bool)body["Data"][0]["all_escludi"]);
             Assert.Equal("Contratto firmato", (string)body["Data"][0]["all_desc"]);
+            // New bytes come as base64 text, as the get endpoint gives them.
+            (status, body) = await _api.Send(new HttpMethod("PATCH"), "api/allegati/patch/" + anno + "/" + codice + "/false", ApiFixture.Rows(new { all_data = "AQIDBAU=" }));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal("AQIDBAU=", (string)body["Data"][0]["all_data"]);
 
             (status, body) = await _api.Send(HttpMethod.Delete, "api/allegati/delete/" + anno + "/" + codice);
             Assert.True(status == 204, body?.ToString());

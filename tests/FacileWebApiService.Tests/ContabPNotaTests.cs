@@ -209,11 +209,16 @@ namespace FacileWebApiService.Tests
             (status, body) = await _api.Send(HttpMethod.Put, $"api/pnotaallegati/put/{code}/true", ApiFixture.Rows(pat));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal(8, (int)body["Data"][0]["pat_bytes_size"]);
-            string twice = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("nuova"))));
-            (status, body) = await _api.Send(Patch, $"api/pnotaallegati/patch/{code}/false", ApiFixture.Rows(new { pat_data = twice }));
+            string once = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("nuova"));
+            (status, body) = await _api.Send(Patch, $"api/pnotaallegati/patch/{code}/false", ApiFixture.Rows(new { pat_data = once }));
             Assert.True(status == 200, body?.ToString());
             Assert.Equal("scontrino", (string)body["Data"][0]["pat_desc"]);
             Assert.Equal(5, (int)body["Data"][0]["pat_bytes_size"]);
+            // A record sent back as the get endpoint gives it keeps its bytes.
+            (status, body) = await _api.Get($"api/pnotaallegati/getbyid/{code}/false");
+            (status, body) = await _api.Send(HttpMethod.Put, $"api/pnotaallegati/put/{code}/false", ApiFixture.Rows(body["Data"][0]));
+            Assert.True(status == 200, body?.ToString());
+            Assert.Equal(once, (string)body["Data"][0]["pat_data"]);
 
             (status, _) = await _api.Send(HttpMethod.Delete, "api/pnotaallegati/delete/" + code);
             Assert.Equal(204, status);

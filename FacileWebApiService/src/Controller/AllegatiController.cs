@@ -510,14 +510,6 @@ namespace FacileWebApiService.Controller
                 if (rec.all_anno != anno) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Anno risorsa non corrisponde all'anno dei dati");
                 if (rec.all_codice != codice) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice risorsa non corrisponde al codice dei dati");
                 object extra = null;
-                // all_data is expected to hold base64 text. Its bytes are turned back into text
-                // and then decoded, so four base64 characters yield three stored bytes. An empty
-                // or missing array is left untouched.
-                if ((rec.all_data != null) && (rec.all_data.Length > 0)) { // assume che gli array di byte sono sempre passati in base64
-                    // Text that is not valid base64 makes FromBase64String throw FormatException.
-                    // The generic catch reports this as 500.
-                    rec.all_data = Convert.FromBase64String(Encoding.Default.GetString(rec.all_data));
-                }
                 // The partial flag from the route is passed straight to the write.
                 DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extra, partial);
                 if (json.Data == null) json.Data = new List<AllegatiDb>();
@@ -649,11 +641,6 @@ namespace FacileWebApiService.Controller
                 if (rec.all_anno != anno) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Anno risorsa non corrisponde all'anno dei dati");
                 if (rec.all_codice != codice) throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice risorsa non corrisponde al codice dei dati");
                 object extra = null;
-                // Decoding happens on whatever all_data holds after mapping, with the same base64
-                // rule as Put.
-                if ((rec.all_data != null) && (rec.all_data.Length > 0)) { // assume che gli array di byte sono sempre passati in base64
-                    rec.all_data = Convert.FromBase64String(Encoding.Default.GetString(rec.all_data));
-                }
                 // The merged record is written back as an update. The returned record shows the
                 // stored values combined with the patched ones.
                 DbUtils.SqlWrite<AllegatiDb, object>(AllegatiDb.Write, DbMessage.DB_UPDATE, ref rec, ref extra, partial);

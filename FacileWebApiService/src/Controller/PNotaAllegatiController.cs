@@ -337,8 +337,6 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice risorsa non corrisponde al codice dei dati");
 
                 object data = null;
-                if (m.pat_data != null && m.pat_data.Length > 0)
-                    m.pat_data = Convert.FromBase64String(System.Text.Encoding.Default.GetString(m.pat_data));
 
                 DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_UPDATE, ref m, ref data, partial);
 
@@ -403,8 +401,6 @@ namespace FacileWebApiService.Controller
                     throw CreateHttpResponseException(HttpStatusCode.BadRequest, "Codice risorsa non corrisponde al codice dei dati");
 
                 object data = null;
-                if (m.pat_data != null)
-                    m.pat_data = Convert.FromBase64String(System.Text.Encoding.Default.GetString(m.pat_data));
 
                 DbUtils.SqlWrite(PNotaAllegatiDb.Write, DbMessage.DB_UPDATE, ref m, ref data, partial);
 
