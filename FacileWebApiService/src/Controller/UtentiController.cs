@@ -533,6 +533,8 @@ namespace FacileWebApiService.Controller {
 
 							DbUtils.SqlWrite( UtentiDb.Write, DbMessage.DB_INSERT, ref clip, ref recInput, true );
 
+							last_codice = clip.ute_codice;
+
 							if ( facileResult.Data == null ) {
 								facileResult.Data = new List<UtentiDb>();
 							}
