@@ -105,7 +105,7 @@ namespace FacileWebApiService.Tests
             _api.Sql($"INSERT INTO admin.movriferimenti (mri_id, mri_registro, mri_anno, mri_codice, mri_riferimento_anno, mri_riferimento_codice) VALUES (9000, '{registro}', {a["rcs_anno"]}, {a["rcs_codice"]}, 2025, 7)");
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(a));
             Assert.True(status == 200, "rettifica " + body);
-            Assert.Single(body["Data"][0]["mri_list"]);
+            Assert.Contains(body["Data"][0]["mri_list"], r => (int)r["mri_riferimento_codice"] == 7);
             Assert.True((bool)body["Data"][0]["rcs_rettificato"] && (int)body["Data"][0]["rcs_codice"] == (int)a["rcs_codice"], "rettifica " + body);
             Assert.Equal((int)a["rcs_codice"], (int)body["Data"][1]["rcs_rettifica_codice"]);
             (status, body) = await _api.Send(HttpMethod.Post, "api/rentri/registri/movimenti/rettifica/" + Key(body["Data"][1]));
